@@ -1,0 +1,17 @@
+using UnityEngine;
+
+namespace ZallaRex
+{
+    internal static class TreeData
+    {
+        internal sealed class Node
+        {
+            public string Id, Name, Text, Class, Choice, IconSkill;
+            public int Tree, Row, Col, Ranks;
+            public bool Passive;
+            public string[] Parents, Icons;
+            public float[] Per;
+            public string[] Stats;
+        }
+    }
+}
