@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace ZallaRex
 {
-    internal static class TreeData
+    internal static partial class TreeData
     {
         internal sealed class Node
         {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Text;
 using HarmonyLib;
-using ZallaRex.DB;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

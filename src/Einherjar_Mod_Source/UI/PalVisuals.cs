@@ -11,6 +11,9 @@ namespace ZallaRex.Paladin
 {
     public static class PalVisuals
     {
+        /// <summary>FX kinds of OnFx that other classes send by name.</summary>
+        public enum PalMsg { MeteorFall = 38, FlameWave = 39 }
+
         public static readonly Color Gold = new Color(1f, 0.84f, 0.45f);
         private static readonly Dictionary<string, Texture2D> Tex = new Dictionary<string, Texture2D>();
         private static System.Reflection.MethodInfo _loadImage;

@@ -80,3 +80,8 @@ internal static class SpellPower
 		("Paladin_HolyWake", "Ashen Wake (each enemy)", 50f),
 	};
 }
+
+public sealed class Mage_Thunderstorm : MageSkill
+{
+    public override void Execute(System.Func<bool> stopCondition) { }
+}

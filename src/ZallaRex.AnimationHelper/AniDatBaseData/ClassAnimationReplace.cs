@@ -2,37 +2,37 @@ using System.Collections.Generic;
 
 namespace ZallaRex.AnimationHelpers;
 
-public static class ClassAnimationReplace
+public static class CastAnimations
 {
-		public static readonly Dictionary<MH_Animation, string> MH_AnimationNames = new Dictionary<MH_Animation, string>
+		public static readonly Dictionary<CastAnim, string> Names = new Dictionary<CastAnim, string>
 		{
 			{
-				MH_Animation.MageSlam,
+				CastAnim.MageSlam,
 				"gpower"
 			},
 			{
-				MH_Animation.MageSummon,
+				CastAnim.MageSummon,
 				"gpower"
 			},
 			{
-				MH_Animation.MageBuff,
+				CastAnim.MageBuff,
 				"gpower"
 			},
 			{
-				MH_Animation.MageShield,
+				CastAnim.MageShield,
 				"gpower"
 			},
 			{
-				MH_Animation.MageProjectile,
+				CastAnim.MageProjectile,
 				"@StaffFireball"
 			},
 			{
-				MH_Animation.MageWave,
+				CastAnim.MageWave,
 				"@StaffFireball"
 			}
 		};
 
-		public enum MH_Animation
+		public enum CastAnim
 		{
 			MageSlam,
 			MageSummon,

@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using HarmonyLib;
-using ZallaRex.AnimationHelpers.CastAnimations;
+using static ZallaRex.AnimationHelpers.CastAnimations;
 using UnityEngine;
 using System;
 using System.Text;

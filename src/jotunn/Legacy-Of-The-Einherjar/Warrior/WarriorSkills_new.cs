@@ -4,11 +4,7 @@ using System.Text;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using ZallaRex.ApiWrappers;
-using ZallaRex.AttackPatches;
-using ZallaRex.Attacks;
 using ZallaRex.Paladin;
-using ZallaRex.Stats;
 using Object = UnityEngine.Object;
 using UnityEngine;
 

@@ -1,0 +1,5 @@
+namespace ZallaRex.Mage;
+
+internal static class ThunderousRebirth
+{
+}

@@ -1,0 +1,5 @@
+namespace ZallaRex.UI;
+
+internal sealed class MiniScreen
+{
+}

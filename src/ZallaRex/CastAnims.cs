@@ -1,0 +1,5 @@
+namespace ZallaRex;
+
+internal static class CastAnims
+{
+}

@@ -1,0 +1,5 @@
+namespace ZallaRex;
+
+internal sealed class CastTicket
+{
+}

@@ -1,0 +1,6 @@
+// Stand-in for UnityEngine (host not available here): plain working behaviour written from the mod's callers.
+namespace UnityEngine
+{
+
+public class Animator : Behaviour {}
+}

@@ -1,0 +1,7 @@
+// Stand-in for UnityEngine (host not available here): plain working behaviour written from the mod's callers.
+namespace UnityEngine
+{
+
+public sealed class AudioSource : Behaviour {}
+public sealed class AudioClip : Object {}
+}
