@@ -32,7 +32,7 @@ public class Object
     {
         if (!Alive(obj)) return;
         if (obj is GameObject g) g.Kill();
-        else if (obj is Component c) c.Kill();
+        else if (obj is Component c) { if (c is not Transform) c.Kill(); }
         else obj._dead = true;
     }
     internal static void DestroyDue()

@@ -22,7 +22,6 @@ public static class Time
 public static class Input
 {
     internal static HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
-    internal static Dictionary<string, float> axes = new Dictionary<string, float>();
     public static Vector3 mousePosition { get; internal set; }
     public static Vector2 mouseScrollDelta { get; internal set; }
     public static bool anyKey => held.Count > 0;
@@ -33,7 +32,7 @@ public static class Input
     public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
     public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
     public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-    public static float GetAxis(string axisName) => axisName == "Mouse ScrollWheel" ? mouseScrollDelta.y : axes.TryGetValue(axisName, out float v) ? v : 0f;
+    public static float GetAxis(string axisName) => axisName == "Mouse ScrollWheel" ? mouseScrollDelta.y : 0f;
     public static float GetAxisRaw(string axisName) => GetAxis(axisName);
 }
 
@@ -43,7 +42,7 @@ public enum KeyCode
     Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
     Equals = 61, K = 107, Delete = 127, KeypadMinus = 269, KeypadPlus = 270,
     RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
-    Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6
+    Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4
 }
 
 public static class Debug
