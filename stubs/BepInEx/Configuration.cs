@@ -111,7 +111,7 @@ public abstract class ConfigEntryBase
     public void SetSerializedValue(string value)
     {
         try { BoxedValue = TomlConvert.FromText(value, SettingType); }
-        catch (Exception e) { Console.WriteLine($"[Warning:   BepInEx] Config value of setting \"{Definition}\" could not be parsed and will be ignored. Reason: {e.Message}; Value: {value}"); }
+        catch (Exception e) { System.Console.WriteLine($"[Warning:   BepInEx] Config value of setting \"{Definition}\" could not be parsed and will be ignored. Reason: {e.Message}; Value: {value}"); }
     }
     protected object ClampValue(object value) => Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
     protected void OnSettingChanged() => ConfigFile.OnSettingChanged();
