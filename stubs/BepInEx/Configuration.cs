@@ -153,6 +153,7 @@ public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntry
     readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
     readonly Dictionary<ConfigDefinition, string> _orphans = new Dictionary<ConfigDefinition, string>();
     readonly BepInPlugin _owner;
+    bool _loading;
     public string ConfigFilePath { get; }
     public bool SaveOnConfigSet { get; set; } = true;
     public ICollection<ConfigDefinition> Keys => _entries.Keys;
@@ -186,12 +187,12 @@ public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntry
         if (_entries.TryGetValue(configDefinition, out var existing)) return (ConfigEntry<T>)existing;
         var entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
         _entries[configDefinition] = entry;
-        if (_orphans.Remove(configDefinition, out string text)) entry.SetSerializedValue(text);
+        if (_orphans.Remove(configDefinition, out string text)) Load(() => entry.SetSerializedValue(text));
         if (SaveOnConfigSet) { if (File.Exists(ConfigFilePath)) s_dirty.Add(this); else Save(); }
         return entry;
     }
 
-    public void Reload()
+    public void Reload() => Load(() =>
     {
         string section = "";
         foreach (var raw in File.ReadAllLines(ConfigFilePath))
@@ -206,6 +207,13 @@ public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntry
             if (_entries.TryGetValue(def, out var e)) e.SetSerializedValue(value);
             else _orphans[def] = value;
         }
+    });
+
+    void Load(Action read)
+    {
+        _loading = true;
+        try { read(); }
+        finally { _loading = false; }
     }
 
     public void Save()
@@ -235,7 +243,7 @@ public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntry
         File.WriteAllText(ConfigFilePath, sb.ToString(), new UTF8Encoding(true));
     }
 
-    internal void OnSettingChanged() { if (SaveOnConfigSet) Save(); }
+    internal void OnSettingChanged() { if (SaveOnConfigSet && !_loading) Save(); }
     internal static void SaveDirty() { foreach (var f in s_dirty.ToArray()) f.Save(); }
 }
 }

@@ -381,8 +381,6 @@ public struct Rect
     public float xMax => Mathf.Max(x, x + width);
     public float yMax => Mathf.Max(y, y + height);
     public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-    public bool Contains(Vector3 p) => Contains((Vector2)p);
-    public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
     public override string ToString() => Mathf.Fmt("(x:{0}, y:{1}, width:{2}, height:{3})", x, y, width, height);
 }
 
@@ -401,7 +399,6 @@ public struct Bounds
     public bool Contains(Vector3 p) { Vector3 a = min, b = max; return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z; }
     public bool Intersects(Bounds o) { Vector3 a = min, b = max, c = o.min, d = o.max; return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z; }
     public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
-    public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
     public override string ToString() => $"Center: {center}, Extents: {extents}";
 }
 
@@ -418,7 +415,6 @@ public struct Ray
 public struct Matrix4x4
 {
     public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
-    public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
     public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
     {
         Vector3 cx = q * new Vector3(s.x, 0f, 0f), cy = q * new Vector3(0f, s.y, 0f), cz = q * new Vector3(0f, 0f, s.z);
@@ -435,8 +431,6 @@ public struct Matrix4x4
     }
     public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
         m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
-    public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-        m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
     {
         var r = new Matrix4x4();
@@ -453,7 +447,6 @@ public static class Mathf
     public const float Deg2Rad = PI / 180f;
     public const float Rad2Deg = 57.29578f;
     public const float Epsilon = 1.401298E-45f;
-    public const float Infinity = float.PositiveInfinity;
     internal static string Fmt(string f, params object[] v)
     {
         for (int i = 0; i < v.Length; i++) v[i] = ((float)v[i]).ToString("F2", CultureInfo.InvariantCulture);
