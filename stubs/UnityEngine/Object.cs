@@ -124,7 +124,7 @@ public class Object
         var list = new List<FieldInfo>();
         for (var t = type; t != null && t != typeof(object) && !Core(t); t = t.BaseType)
             foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                if (!serialized || ((f.IsPublic || f.IsDefined(typeof(SerializeField)) || Engine(t)) && !f.IsNotSerialized && !f.IsInitOnly
+                if (!serialized || ((f.IsPublic || f.IsDefined(typeof(SerializeField)) || Engine(t)) && !f.IsDefined(typeof(NonSerializedAttribute)) && !f.IsInitOnly
                     && !typeof(Delegate).IsAssignableFrom(f.FieldType)))
                     list.Add(f);
         return s_fields[(type, serialized)] = list.ToArray();
