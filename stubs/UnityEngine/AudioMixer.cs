@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Audio (host not available here): plain working behaviour written from the mod's callers.
+// Stand-in for UnityEngine.Audio: plain working behaviour written from the mod's callers.
 namespace UnityEngine.Audio
 {
 
