@@ -1,6 +1,329 @@
-// Stand-in for Valheim's game types (host not available here): plain working behaviour written from the mod's callers.
+// Stand-in for Valheim's items (ItemDrop, Inventory, ObjectDB, Recipe): plain working behaviour written from the mod's callers.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
 
-public class ItemDrop : UnityEngine.MonoBehaviour { public bool CanPickup(bool autoPickupDelay = true) { return true; } public bool RequestOwn() { return true; } public bool Interact(Humanoid character, bool repeat, bool alt) { return false; } public string GetHoverText() { return ""; } public static ItemDrop DropItem(ItemData item, int amount, UnityEngine.Vector3 position, UnityEngine.Quaternion rotation) { return null; } public class ItemData { public string GetTooltip(int stackOverride = -1) { return ""; } public float GetDrawStaminaDrain() { return 0f; } public float GetWeight(int stackOverride = -1) { return 0f; } public float GetMaxDurability() { return 0f; } public float GetBlockPower(float skillFactor) { return 0f; } public class SharedData {} public enum ItemType { None = 0 } } }
-public class Inventory {}
-public class ObjectDB : UnityEngine.MonoBehaviour {}
-public class Recipe : UnityEngine.ScriptableObject {}
+public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
+{
+    public ItemData m_itemData = new ItemData();
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Start()
+    {
+        m_itemData.m_stack = Math.Clamp(m_itemData.m_stack, 1, Math.Max(1, m_itemData.m_shared.m_maxStackSize));
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool CanPickup(bool autoPickupDelay = true)
+    {
+        return m_itemData != null && m_itemData.m_stack > 0;
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool RequestOwn()
+    {
+        return m_itemData != null;
+    }
+
+    public void Pickup(Humanoid character)
+    {
+        if (CanPickup())
+        {
+            RequestOwn();
+        }
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        if (repeat)
+        {
+            return false;
+        }
+        Pickup(character);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemData item)
+    {
+        return false;
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public string GetHoverText()
+    {
+        return GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup";
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public string GetHoverName()
+    {
+        var name = m_itemData.m_shared.m_name;
+        return m_itemData.m_stack > 1 ? name + " x" + m_itemData.m_stack : name;
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        return null;
+    }
+}
+
+public class Inventory
+{
+    public string m_name;
+    public int m_width;
+    public int m_height;
+    public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+    public float m_totalWeight;
+    public Action m_onChanged;
+
+    public Inventory(string name, Sprite bkg, int w, int h)
+    {
+        m_name = name;
+        m_width = w;
+        m_height = h;
+    }
+
+    public int GetWidth()
+    {
+        return m_width;
+    }
+
+    public int GetHeight()
+    {
+        return m_height;
+    }
+
+    public List<ItemDrop.ItemData> GetAllItems()
+    {
+        return m_inventory;
+    }
+
+    public List<ItemDrop.ItemData> GetEquippedItems()
+    {
+        return m_inventory.FindAll(i => i.m_equipped);
+    }
+
+    public bool ContainsItem(ItemDrop.ItemData item)
+    {
+        return m_inventory.Contains(item);
+    }
+
+    public ItemDrop.ItemData GetItemAt(int x, int y)
+    {
+        return m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
+    }
+
+    public float GetTotalWeight()
+    {
+        return m_totalWeight;
+    }
+
+    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
+    {
+        int count = 0;
+        foreach (var item in m_inventory)
+        {
+            if (item.m_shared.m_name == name && (quality < 0 || item.m_quality == quality))
+            {
+                count += item.m_stack;
+            }
+        }
+        return count;
+    }
+
+    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
+    {
+        int left = stack < 0 ? item.m_stack : stack;
+        int free = 0;
+        for (int y = 0; y < m_height; y++)
+        {
+            for (int x = 0; x < m_width; x++)
+            {
+                var here = GetItemAt(x, y);
+                if (here == null)
+                {
+                    free += item.m_shared.m_maxStackSize;
+                }
+                else if (Stacks(here, item))
+                {
+                    free += here.m_shared.m_maxStackSize - here.m_stack;
+                }
+            }
+        }
+        return free >= left;
+    }
+
+    public bool AddItem(ItemDrop.ItemData item)
+    {
+        if (!CanAddItem(item))
+        {
+            return false;
+        }
+        foreach (var here in m_inventory)
+        {
+            if (item.m_stack > 0 && Stacks(here, item))
+            {
+                int moved = Math.Min(item.m_stack, here.m_shared.m_maxStackSize - here.m_stack);
+                here.m_stack += moved;
+                item.m_stack -= moved;
+            }
+        }
+        while (item.m_stack > 0)
+        {
+            var part = item.Clone();
+            part.m_stack = Math.Min(item.m_stack, item.m_shared.m_maxStackSize);
+            item.m_stack -= part.m_stack;
+            part.m_gridPos = FindEmptySlot();
+            m_inventory.Add(part);
+        }
+        Changed();
+        return true;
+    }
+
+    public bool AddItem(GameObject prefab, int amount)
+    {
+        return false;
+    }
+
+    public bool RemoveItem(ItemDrop.ItemData item)
+    {
+        if (!m_inventory.Remove(item))
+        {
+            return false;
+        }
+        Changed();
+        return true;
+    }
+
+    public bool RemoveItem(ItemDrop.ItemData item, int amount)
+    {
+        if (!m_inventory.Contains(item))
+        {
+            return false;
+        }
+        item.m_stack -= Math.Min(amount, item.m_stack);
+        if (item.m_stack <= 0)
+        {
+            m_inventory.Remove(item);
+        }
+        Changed();
+        return true;
+    }
+
+    public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
+    {
+        foreach (var item in m_inventory.ToArray())
+        {
+            if (amount > 0 && item.m_shared.m_name == name && (itemQuality < 0 || item.m_quality == itemQuality))
+            {
+                int take = Math.Min(amount, item.m_stack);
+                item.m_stack -= take;
+                amount -= take;
+                if (item.m_stack <= 0)
+                {
+                    m_inventory.Remove(item);
+                }
+            }
+        }
+        Changed();
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void UpdateTotalWeight()
+    {
+        m_totalWeight = 0f;
+        foreach (var item in m_inventory)
+        {
+            m_totalWeight += item.GetWeight();
+        }
+    }
+
+    public void Changed()
+    {
+        UpdateTotalWeight();
+        m_onChanged?.Invoke();
+    }
+
+    private static bool Stacks(ItemDrop.ItemData a, ItemDrop.ItemData b)
+    {
+        return a != b && a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality && a.m_stack < a.m_shared.m_maxStackSize;
+    }
+
+    private Vector2i FindEmptySlot()
+    {
+        for (int y = 0; y < m_height; y++)
+        {
+            for (int x = 0; x < m_width; x++)
+            {
+                if (GetItemAt(x, y) == null)
+                {
+                    return new Vector2i(x, y);
+                }
+            }
+        }
+        return new Vector2i(-1, -1);
+    }
+}
+
+public class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+    public List<GameObject> m_items = new List<GameObject>();
+    public List<Recipe> m_recipes = new List<Recipe>();
+    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
+    public Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Awake()
+    {
+        instance = this;
+        UpdateRegisters();
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void CopyOtherDB(ObjectDB other)
+    {
+        m_items = new List<GameObject>(other.m_items);
+        m_recipes = new List<Recipe>(other.m_recipes);
+        m_StatusEffects = new List<StatusEffect>(other.m_StatusEffects);
+        UpdateRegisters();
+    }
+
+    public void UpdateRegisters()
+    {
+        m_itemByHash.Clear();
+    }
+
+    public GameObject GetItemPrefab(string name)
+    {
+        return null;
+    }
+
+    public GameObject GetItemPrefab(int hash)
+    {
+        return m_itemByHash.TryGetValue(hash, out var prefab) ? prefab : null;
+    }
+
+    public StatusEffect GetStatusEffect(int nameHash)
+    {
+        return null;
+    }
+
+    public Recipe GetRecipe(ItemDrop.ItemData item)
+    {
+        return m_recipes.Find(r => r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
+    }
+}
+
+public class Recipe : ScriptableObject
+{
+    public ItemDrop m_item;
+    public int m_amount = 1;
+    public bool m_enabled = true;
+    public CraftingStation m_craftingStation;
+    public CraftingStation m_repairStation;
+    public int m_minStationLevel = 1;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
+}
