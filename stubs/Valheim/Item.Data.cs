@@ -81,6 +81,7 @@ public partial class ItemDrop
         public bool m_equipped;
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
+        public float m_lastAttackTime;
 
         public ItemData Clone()
         {
