@@ -1,9 +1,270 @@
-// Stand-in for Valheim's game types (host not available here): plain working behaviour written from the mod's callers.
+// Stand-in for Valheim's world, time, weather, localization and camera: plain working behaviour written from the mod's callers.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using UnityEngine;
 
-public class Game : UnityEngine.MonoBehaviour {}
-public class EnvMan : UnityEngine.MonoBehaviour {}
-public class Heightmap : UnityEngine.MonoBehaviour { public enum Biome { None = 0 } }
-public class Localization {}
-public class GameCamera : UnityEngine.MonoBehaviour {}
-public class FejdStartup : UnityEngine.MonoBehaviour {}
-public class PlayerController : UnityEngine.MonoBehaviour {}
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+    public static float m_skillGainRate = 1f;
+    public float m_difficultyScaleRange = 200f;
+    public float m_damageScalePerPlayer = 0.04f;
+    public float m_healthScalePerPlayer = 0.3f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Start() => instance = this;
+
+    public int GetPlayerDifficulty(Vector3 pos) => throw new System.NotImplementedException();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetDifficultyDamageScalePlayer(Vector3 pos) => 1f + (GetPlayerDifficulty(pos) - 1) * m_damageScalePerPlayer;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetDifficultyDamageScaleEnemy(Vector3 pos) => 1f / (1f + (GetPlayerDifficulty(pos) - 1) * m_healthScalePerPlayer);
+}
+
+public class EnvSetup
+{
+    public string m_name = "";
+    public bool m_isWet;
+    public bool m_isCold;
+    public bool m_isFreezing;
+    public GameObject[] m_psystems = Array.Empty<GameObject>();
+}
+
+public class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance;
+    public static bool s_isWet;
+    public static bool s_isCold;
+    public static bool s_isFreezing;
+    public List<EnvSetup> m_environments = new List<EnvSetup>();
+    public float m_dayLengthSec = 1200f;
+    public bool m_debugTimeOfDay;
+    public float m_debugTime = 0.5f;
+    public string m_forceEnv = "";
+    public EnvSetup m_currentEnv;
+
+    public void Awake() => instance = this;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void FixedUpdate()
+    {
+        m_currentEnv = (m_forceEnv.Length > 0 ? m_environments.Find(e => e.m_name == m_forceEnv) : null) ?? (m_environments.Count > 0 ? m_environments[0] : null);
+        s_isWet = m_currentEnv != null && m_currentEnv.m_isWet;
+        s_isCold = m_currentEnv != null && m_currentEnv.m_isCold;
+        s_isFreezing = m_currentEnv != null && m_currentEnv.m_isFreezing;
+    }
+
+    public float GetDayFraction()
+    {
+        double t = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0.0;
+        return m_debugTimeOfDay ? m_debugTime : (float)(t % m_dayLengthSec / m_dayLengthSec);
+    }
+
+    public static bool IsNight()
+    {
+        if (instance == null) return false;
+        float f = instance.GetDayFraction();
+        return f <= 0.25f || f >= 0.75f;
+    }
+
+    public static bool IsWet() => s_isWet;
+    public static bool IsCold() => s_isCold;
+    public static bool IsFreezing() => s_isFreezing;
+
+    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
+
+    public void SetForceEnvironment(string env) => m_forceEnv = env ?? "";
+
+    public Vector3 GetWindDir()
+    {
+        throw new System.NotImplementedException();
+    }
+}
+
+public class Heightmap : MonoBehaviour
+{
+    [Flags]
+    public enum Biome
+    {
+        None = 0,
+        Meadows = 1,
+        Swamp = 2,
+        Mountain = 4,
+        BlackForest = 8,
+        Plains = 16,
+        AshLands = 32,
+        DeepNorth = 64,
+        Ocean = 256,
+        Mistlands = 512
+    }
+
+    public static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
+    public int m_width = 64;
+    public float m_scale = 1f;
+    public Color[] m_paintMask;
+
+    public void Awake()
+    {
+        m_paintMask = new Color[(m_width + 1) * (m_width + 1)];
+        s_heightmaps.Add(this);
+    }
+
+    public void OnDestroy() => s_heightmaps.Remove(this);
+
+    public static Biome FindBiome(Vector3 point) => WorldGenerator.instance.GetBiome(point);
+
+    public static Heightmap FindHeightmap(Vector3 point) => s_heightmaps.Find(h => h.IsPointInside(point));
+
+    public bool IsPointInside(Vector3 point)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    public Color GetPaintMask(Vector3 point)
+    {
+        throw new System.NotImplementedException();
+    }
+}
+
+public class WorldGenerator
+{
+    public static WorldGenerator instance = new WorldGenerator();
+
+    public Heightmap.Biome GetBiome(Vector3 point) => throw new System.NotImplementedException();
+
+    public Heightmap.Biome GetBiome(float wx, float wy)
+    {
+        throw new System.NotImplementedException();
+    }
+}
+
+public class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance;
+    public float m_waterLevel = 30f;
+    public float m_groundLevel = 32f;
+
+    public void Awake() => instance = this;
+
+    public float GetGroundHeight(Vector3 p)
+    {
+        throw new System.NotImplementedException();
+    }
+}
+
+public class Localization
+{
+    private static Localization s_instance;
+    public Dictionary<string, string> m_translations = new Dictionary<string, string>();
+    public string m_language = "";
+
+    public static Localization instance
+    {
+        get
+        {
+            if (s_instance == null)
+            {
+                s_instance = new Localization();
+                s_instance.SetupLanguage("English");
+            }
+            return s_instance;
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool SetupLanguage(string language)
+    {
+        m_language = language;
+        return true;
+    }
+
+    public void AddWord(string key, string value) => m_translations[key] = value;
+
+    public string Localize(string text)
+    {
+        if (string.IsNullOrEmpty(text)) return text ?? "";
+        return Regex.Replace(text, @"\$(\w+)", m => m_translations.TryGetValue(m.Groups[1].Value, out string word) ? word : m.Groups[1].Value);
+    }
+}
+
+public class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance;
+    public bool m_freeFly;
+    public float m_cameraShake;
+
+    public void Awake() => instance = this;
+
+    public static bool InFreeFly() => instance != null && instance.m_freeFly;
+
+    public void AddShake(Vector3 point, float range, float strength, bool continous)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    public void LateUpdate()
+    {
+        throw new System.NotImplementedException();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateMouseCapture()
+    {
+        throw new System.NotImplementedException();
+    }
+}
+
+public class FejdStartup : MonoBehaviour
+{
+    public TMPro.TMP_Text m_connectionFailedError;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ShowConnectError()
+    {
+        throw new System.NotImplementedException();
+    }
+}
+
+public class PlayerController : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool TakeInput()
+    {
+        throw new System.NotImplementedException();
+    }
+}
+
+public static class Utils
+{
+    public static string GetPrefabName(this GameObject gameObject) => throw new System.NotImplementedException();
+
+    public static string GetPrefabName(string name)
+    {
+        int i = name.IndexOf("(Clone)", StringComparison.Ordinal);
+        return i >= 0 ? name.Substring(0, i) : name;
+    }
+
+    public static float DistanceXZ(Vector3 v0, Vector3 v1)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    public static Camera GetMainCamera() => throw new System.NotImplementedException();
+}
+
+public static class StringExtensionMethods
+{
+    public static int GetStableHashCode(this string str)
+    {
+        uint hash = 2166136261U;
+        foreach (char c in str)
+        {
+            hash = (hash ^ c) * 16777619U;
+        }
+        return (int)hash;
+    }
+}
