@@ -269,6 +269,7 @@ public class ZPackage
     private readonly MemoryStream m_stream;
     private readonly BinaryWriter m_writer;
     private readonly BinaryReader m_reader;
+    internal readonly List<object> m_refs = new List<object>();
 
     public ZPackage() : this(Array.Empty<byte>()) {}
 
@@ -376,7 +377,10 @@ public class ZRpc
                 case Vector3 v: pkg.Write(v); break;
                 case ZDOID v: pkg.Write(v); break;
                 case ZPackage v: pkg.Write(v); break;
-                default: throw new ArgumentException("ZRpc: can't send a " + (p?.GetType().Name ?? "null"));
+                default:
+                    pkg.Write(pkg.m_refs.Count);
+                    pkg.m_refs.Add(p?.GetType().GetMethod("Clone", Type.EmptyTypes)?.Invoke(p, null) ?? p);
+                    break;
             }
         return pkg;
     }
@@ -392,8 +396,15 @@ public class ZRpc
             Type t = pars[i].ParameterType;
             args[i] = t == typeof(int) ? pkg.ReadInt() : t == typeof(long) ? pkg.ReadLong() : t == typeof(float) ? pkg.ReadSingle()
                 : t == typeof(bool) ? pkg.ReadBool() : t == typeof(string) ? pkg.ReadString() : t == typeof(Vector3) ? pkg.ReadVector3()
-                : t == typeof(ZDOID) ? pkg.ReadZDOID() : t == typeof(ZPackage) ? pkg.ReadPackage() : throw new ArgumentException("ZRpc: can't receive a " + t.Name);
+                : t == typeof(ZDOID) ? pkg.ReadZDOID() : t == typeof(ZPackage) ? pkg.ReadPackage() : pkg.m_refs[pkg.ReadInt()];
         }
-        f.DynamicInvoke(args);
+        try
+        {
+            f.DynamicInvoke(args);
+        }
+        catch (System.Reflection.TargetInvocationException e)
+        {
+            System.Console.Error.WriteLine("RPC " + f.Method.Name + ": " + e.InnerException);
+        }
     }
 }

@@ -16,7 +16,7 @@ public class Game : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() => instance = this;
 
-    public int GetPlayerDifficulty(Vector3 pos) => throw new System.NotImplementedException();
+    private int GetPlayerDifficulty(Vector3 pos) => throw new System.NotImplementedException();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetDifficultyDamageScalePlayer(Vector3 pos) => 1f + (GetPlayerDifficulty(pos) - 1) * m_damageScalePerPlayer;
