@@ -121,7 +121,7 @@ namespace ZallaRex
                 Add(PalConviction.SpendReduction());
             }
 
-            if (se.GetStatusEffect(SE_ZallaRex_Berserk.Hash) is SE_ZallaRex_Berserk berserk)
+            if (se.GetStatusEffect(Warrior.SE_ZallaRex_Berserk.Hash) is Warrior.SE_ZallaRex_Berserk berserk)
             {
                 // Berserk adds to the player's damage taken, percent of what gets through
                 Add(-berserk.DamageTakenPercent);

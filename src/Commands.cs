@@ -42,14 +42,14 @@ namespace ZallaRex
                 if (args.Args.Length < 2 || !int.TryParse(args.Args[1], out int lvl)) { args.Context.AddString("Usage: zallarex_setlevel <level>"); return; }
                 Progress.SetLevel(Progress.Current, lvl);
                 args.Context.AddString($"{Progress.Current.Name} is now level {Progress.Level()}.");
-            }, cheat: true);
+            }, isCheat: true);
             new Terminal.ConsoleCommand("zallarex_addxp", "<amount> - add class EXP (decimals like 2.5 work)", args =>
             {
                 if (args.Args.Length < 2 || !double.TryParse(args.Args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double xp))
                 { args.Context.AddString("Usage: zallarex_addxp <amount> (decimals like 2.5 work)"); return; }
                 Progress.AddXpExact(xp);
                 args.Context.AddString($"Level {Progress.Level()}, {Progress.XpExact(Progress.Current):0.#} EXP.");
-            }, cheat: true);
+            }, isCheat: true);
             new Terminal.ConsoleCommand("zallarex_resetraven", "- Hugin tells you about the enchanting table and the Galdr table again (only those two)", args =>
                 args.Context.AddString(Enchanting.ResetRaven()));
             new Terminal.ConsoleCommand("zallarex_gemcheck", "[drop] - report what every ZallaRex gem within 40 m is doing (floating gems); \"drop\" moves floating ones to the ground", args =>
@@ -63,7 +63,7 @@ namespace ZallaRex
             new Terminal.ConsoleCommand("zallarex_resetcooldowns", "- make all your abilities ready", args =>
             {
                 if (Progress.Current != null) foreach (var s in Progress.Current.Skills) s.ResetCooldown();
-            }, cheat: true);
+            }, isCheat: true);
             new Terminal.ConsoleCommand("zallarex_resetskills", "- set every skill (vanilla and ZallaRex) back to 0", args =>
             {
                 var player = Player.m_localPlayer;
@@ -72,7 +72,7 @@ namespace ZallaRex
                 foreach (var s in player.GetSkills().GetSkillList())
                     if (s != null) { s.m_level = 0f; s.m_accumulator = 0f; n++; }
                 args.Context.AddString($"{n} skills reset to 0.");
-            }, cheat: true);
+            }, isCheat: true);
             new Terminal.ConsoleCommand("zallarex_setskill", "<skill name> <level> - set one skill's level (e.g. zallarex_setskill animal handling 50)", args =>
             {
                 var player = Player.m_localPlayer;
@@ -91,24 +91,24 @@ namespace ZallaRex
                     return;
                 }
                 args.Context.AddString("No skill by that name (use the name from the Skills menu).");
-            }, cheat: true);
-            new Terminal.ConsoleCommand("zallarex_elite", "<monster> <affix> [more affixes] [stars] [infusions] - spawn a monster as an Elite with those affixes (zallarex_elite list: every affix and infusion), e.g. zallarex_elite Greydwarf Thorned 20", args => Affixes.SpawnCommand(args), cheat: true);
+            }, isCheat: true);
+            new Terminal.ConsoleCommand("zallarex_elite", "<monster> <affix> [more affixes] [stars] [infusions] - spawn a monster as an Elite with those affixes (zallarex_elite list: every affix and infusion), e.g. zallarex_elite Greydwarf Thorned 20", args => Affixes.SpawnCommand(args), isCheat: true);
             new Terminal.ConsoleCommand("zallarex_singularity1", "- new Singularities you see are the black hole in orange (for comparing; this game only)", args => Mage.SingularityFx.LookCommand(args, 1));
             new Terminal.ConsoleCommand("zallarex_singularity2", "- new Singularities you see are the black hole in violet (the default)", args => Mage.SingularityFx.LookCommand(args, 2));
-            new Terminal.ConsoleCommand("zallarex_weather", "<name|reset> - force the weather for every player (Clear, Rain, ThunderStorm, Snow, SnowStorm, Mistlands_clear...); reset = normal weather", args => WorldTesting.WeatherCommand(args), cheat: true);
-            new Terminal.ConsoleCommand("zallarex_time", "<0-1|reset> - lock the time of day for every player (0.5 = noon, 0 = midnight); reset = normal time", args => WorldTesting.TimeCommand(args), cheat: true);
-            new Terminal.ConsoleCommand("zallarex_range", "[rings] - show how many meters away the spot under your crosshair is (again to turn off); rings = also draw rings on the ground at 5, 10, 20, 30 and 40 m", args => RangeMeter.Command(args), cheat: true);
-            new Terminal.ConsoleCommand("zallarex_anims", "<monster> - list the animations and animation triggers of the nearest monster of that kind (within 60 m), and which attack uses which", args => MonsterAnims.Command(args), cheat: true);
-            new Terminal.ConsoleCommand("zallarex_chainmsg", "- toggle a message each time one of your Chain Ignition burns jumps to another enemy (shows the chance and whether the tick was a crit)", args => Mage.ChainIgnition.MessageCommand(args), cheat: true);
-            new Terminal.ConsoleCommand("zallarex_staffcheck", "- what the Beginner's Lightning Staff fires, what older ZallaRex versions would have fired, and every Eikthyr projectile (red = spawns a creature)", args => StaffAccuracyPatch.CheckCommand(args), cheat: true);
-            new Terminal.ConsoleCommand("zallarex_loot", "[rarity] [item level] [item] - drop a piece of ZallaRex gear at your feet (default: Rare, your level, a random piece for that level); zallarex_loot cap - the furthest biome your gear drops can come from", args => ZallarexLoot.Command(args), cheat: true);
-            new Terminal.ConsoleCommand("zallarex_give", "<item> [amount] - put items straight into your inventory (no dropping on the ground), e.g. zallarex_give Coins 5000; stops when your inventory is full", args => GiveCommand(args), cheat: true);
+            new Terminal.ConsoleCommand("zallarex_weather", "<name|reset> - force the weather for every player (Clear, Rain, ThunderStorm, Snow, SnowStorm, Mistlands_clear...); reset = normal weather", args => WorldTesting.WeatherCommand(args), isCheat: true);
+            new Terminal.ConsoleCommand("zallarex_time", "<0-1|reset> - lock the time of day for every player (0.5 = noon, 0 = midnight); reset = normal time", args => WorldTesting.TimeCommand(args), isCheat: true);
+            new Terminal.ConsoleCommand("zallarex_range", "[rings] - show how many meters away the spot under your crosshair is (again to turn off); rings = also draw rings on the ground at 5, 10, 20, 30 and 40 m", args => RangeMeter.Command(args), isCheat: true);
+            new Terminal.ConsoleCommand("zallarex_anims", "<monster> - list the animations and animation triggers of the nearest monster of that kind (within 60 m), and which attack uses which", args => MonsterAnims.Command(args), isCheat: true);
+            new Terminal.ConsoleCommand("zallarex_chainmsg", "- toggle a message each time one of your Chain Ignition burns jumps to another enemy (shows the chance and whether the tick was a crit)", args => Mage.ChainIgnition.MessageCommand(args), isCheat: true);
+            new Terminal.ConsoleCommand("zallarex_staffcheck", "- what the Beginner's Lightning Staff fires, what older ZallaRex versions would have fired, and every Eikthyr projectile (red = spawns a creature)", args => StaffAccuracyPatch.CheckCommand(args), isCheat: true);
+            new Terminal.ConsoleCommand("zallarex_loot", "[rarity] [item level] [item] - drop a piece of ZallaRex gear at your feet (default: Rare, your level, a random piece for that level); zallarex_loot cap - the furthest biome your gear drops can come from", args => ZallarexLoot.Command(args), isCheat: true);
+            new Terminal.ConsoleCommand("zallarex_give", "<item> [amount] - put items straight into your inventory (no dropping on the ground), e.g. zallarex_give Coins 5000; stops when your inventory is full", args => GiveCommand(args), isCheat: true);
             new Terminal.ConsoleCommand("zallarex_eitrlog", "[seconds | stop] - log where your Eitr goes and comes from for a while (default 60 s), then print a summary", args =>
             {
                 if (args.Args.Length >= 2 && args.Args[1].ToLowerInvariant() == "stop") { EitrLog.Stop(); return; }
                 float seconds = args.Args.Length >= 2 && float.TryParse(args.Args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float s) ? s : 60f;
                 EitrLog.Start(args, seconds);
-            }, cheat: true);
+            }, isCheat: true);
             new Terminal.ConsoleCommand("zallarex_throwrelease", "<0-1> [cast speed] - when Firebolt and the other projectile spells leave your hand (0 = instantly)", args =>
             {
                 var player = Player.m_localPlayer;
@@ -116,7 +116,7 @@ namespace ZallaRex
                 if (args.Args.Length >= 3 && float.TryParse(args.Args[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float spd)) ZallarexConfig.ThrowSpeed.Value = Mathf.Clamp(spd, 0.5f, 4f);
                 float delay = player != null ? CastAnims.ReleaseDelay(player, "MagicAttackDirect1H01_R", Mathf.Max(0.1f, ZallarexConfig.ThrowSpeed.Value), ZallarexConfig.ThrowRelease.Value) : 0f;
                 args.Context.AddString($"Projectile release point {ZallarexConfig.ThrowRelease.Value:0.##}, cast speed {ZallarexConfig.ThrowSpeed.Value:0.##}: the spell leaves your hand {delay:0.00} s after you cast.");
-            }, cheat: true);
+            }, isCheat: true);
 
             new Terminal.ConsoleCommand("zallarex_skillinfo", "<skill name> - a skill's level, progress and EXP multipliers (for checking EXP rates)", args =>
             {
@@ -137,7 +137,7 @@ namespace ZallaRex
                     return;
                 }
                 args.Context.AddString("No skill by that name (use the name from the Skills menu).");
-            }, cheat: true);
+            }, isCheat: true);
 
             new Terminal.ConsoleCommand("zallarex_anims", "- list ZallaRex's cast animations (try one with zallarex_anim)", args =>
             {

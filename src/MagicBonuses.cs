@@ -74,7 +74,7 @@ namespace ZallaRex
             NecroticMark = SkillEffects.Debuff("necroticmark", "Necrotic Curse", "dmg_necrotic");
             SacrificeBuff = SkillEffects.Buff("sacrifice", "Sacrifice", "dmg_blood");
             Stoneskin = SkillEffects.Buff("stoneskin", "Stoneskin", "dmg_earth");
-            Rooted = SkillEffects.Debuff("rooted", "Rooted", "dmg_earth");
+            Rooted = SkillEffects.Debuff("entangle", "Rooted", "dmg_earth");
             Stoneguard = SkillEffects.ShieldType("stoneguard", "Stoneguard", "dmg_earth");
 
             Unlocks();

@@ -233,7 +233,7 @@ namespace ZallaRex.Warrior
             sb.AppendLine("<color=#9a9a9a>" + (note != null ? note + ". " : "") + "Before buffs, crits and the enemy's armor.</color>");
         }
 
-        protected void AppendStat(System.Text.StringBuilder sb, System.Text.StringBuilder next, string label, Func<int, float> calc, string unit)
+        protected void AppendStat(System.Text.StringBuilder sb, System.Text.StringBuilder next, string label, Func<int, float> calc, string unit = "")
         {
             float now = calc(CurrentLevel);
             sb.AppendLine($"{label}: {Fmt(now)}{unit}");

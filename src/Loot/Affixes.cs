@@ -210,13 +210,13 @@ internal static class Affixes
         GameData.AddStatusEffect<SE_ZallaRex_EitrBurn>("ZallaRex_EitrBurn", "Eitr Ignition", () => ZallaRex.UI.Skin.Np("dmg_arcane"));
         GameData.AddStatusEffect<SE_ZallaRex_Wither>("ZallaRex_Wither", "Withering", () => ZallaRex.UI.Skin.Np("dmg_shadow"));
         GameData.AddStatusEffect<SE_ZallaRex_Bleeding>("ZallaRex_Bleeding", "Bleeding", () => ZallaRex.UI.Skin.Np("dmg_blood"));
-        GameData.AddStatusEffect<SE_ZallaRex_SecondWind>("ZallaRex_SecondWind", "Second Wind", () => ZallaRex.UI.Skin.Np("dmg_nature"));
+        GameData.AddStatusEffect<SE_ZallaRex_SecondWind>(SE_ZallaRex_SecondWind.SEName, "Second Wind", () => ZallaRex.UI.Skin.Np("dmg_nature"));
         GameData.AddStatusEffect<SE_ZallaRex_Winded>("ZallaRex_Winded", "Second Wind spent", () => ZallaRex.UI.Skin.Np("dmg_wind"));
         GameData.AddStatusEffect<SE_ZallaRex_Hunting>("ZallaRex_Hunting", "Hunting Mages", () => ZallaRex.UI.Skin.Np("dmg_psychic"));
         GameData.AddStatusEffect<SE_ZallaRex_Commanded>("ZallaRex_Commanded", "Commanded", () => ZallaRex.UI.Skin.Np("dmg_sonic"));
         GameData.AddStatusEffect<SE_ZallaRex_Leeched>("ZallaRex_Leeched", "Leeching Aura", () => ZallaRex.UI.Skin.Np("dmg_necrotic"));
         GameData.AddStatusEffect<SE_ZallaRex_Quick>("ZallaRex_Quick", "Quick", () => ZallaRex.UI.Skin.Np("dmg_wind"));
-        GameData.AddStatusEffect<SE_ZallaRex_Berserk>("ZallaRex_Berserk", "Berserk", () => ZallaRex.UI.Skin.Np("dmg_chaos"));
+        GameData.AddStatusEffect<SE_ZallaRex_Berserk>(SE_ZallaRex_Berserk.SEName, "Berserk", () => ZallaRex.UI.Skin.Np("dmg_chaos"));
         GameData.AddStatusEffect<SE_ZallaRex_Rejuvenation>("ZallaRex_Rejuvenation", "Rejuvenation", () => ZallaRex.UI.Skin.Np("dmg_nature"));
     }
 

@@ -145,7 +145,7 @@ namespace ZallaRex.Mage
 
         // Tooltip line: current value, and the next rank's value with the +/- delta.
         protected void AppendStat(StringBuilder sb, StringBuilder next, string label,
-                System.Func<int, float> calc, string unit)
+                System.Func<int, float> calc, string unit = "")
         {
             float cur = calc(CurrentLevel);
             sb.AppendLine($"{label}: {Fmt(cur)}{unit}");

@@ -74,7 +74,7 @@ namespace ZallaRex.Mage
             hit.m_pushForce = 10f;
 
             if (!MageFx.Fire(p, "StaffFireball", origin, (aim - origin).normalized, speed, hit,
-                range: range, power: SpellPower.Share(InternalName)))
+                range: range, share: SpellPower.Share(InternalName)))
             {
                 AimPoint(p, 60f, out var who);
                 if (who != null)

@@ -80,6 +80,6 @@ namespace ZallaRex.Mage
         }
 
         public override string BuildDescription()
-            => Describe("Fire Damage", meter: ("Radius", l => RadiusAt(l), "m"));
+            => Describe("Fire Damage", extraStat: ("Radius", l => RadiusAt(l), "m"));
     }
 }

@@ -159,7 +159,7 @@ namespace ZallaRex.Mage
                 SpellSounds.Play("zallarex_meteor_fall", target, volume);
             yield return new WaitForSeconds(delay);
 
-            SpellSounds.Play("zallarex_meteor_impact", target, volume, loudMeters: 100f);
+            SpellSounds.Play("zallarex_meteor_impact", target, volume, range: 100f);
             HitArea(target, radius, dmg, 0f, 0f, 60f, SpellPower.Share(InternalName));
         }
 
@@ -218,7 +218,7 @@ namespace ZallaRex.Mage
 
         public override string BuildDescription()
         {
-            var d = Describe("Fire Damage", aoe: "Blast Radius");
+            var d = Describe("Fire Damage", aoeLabel: "Blast Radius");
             float size = Talents.Stat("meteorshower");
             if (size > 0f)
             {

@@ -62,7 +62,7 @@ public static class ZallarexUtils
         return min.Value >= 0f && max.Value >= 0f ? Mathf.Max(0f, v) : v;
     }
 
-    public static float CalculateSkillValue(ZallarexSkill s, int level)
+    public static float CalculateSkillValue(ZallarexSkill s, int level = -1)
     {
         return CurvedValue(s, level) * (1f + Talents.SkillPct(s.Key, "value"));
     }
@@ -87,18 +87,18 @@ public static class ZallarexUtils
         return d.MinLvlValue.Value >= 0f && d.MaxLvlValue.Value >= 0f ? Mathf.Max(0f, value) : value;
     }
 
-    public static float CalculateSkillCooldown(ZallarexSkill s, int level, bool unused = false)
+    public static float CalculateSkillCooldown(ZallarexSkill s, int level = -1, bool excludeGreenUpgrades = false)
     {
         return Lerp(s, s.Definition.MinLvlCooldown, s.Definition.MaxLvlCooldown, level, false)
             * Balance.CooldownFactor(s.Key, s.Definition.MinLvlCooldown != null ? s.Definition.MinLvlCooldown.Value : 0f);
     }
 
-    public static float CalculateSkillManacost(ZallarexSkill s, int level, bool unused = false)
+    public static float CalculateSkillManacost(ZallarexSkill s, int level = -1, bool unused = false)
     {
         return RankCost(s, level) * Balance.CostFactor(s.Key);
     }
 
-    public static float CalculateSkillBaseManacost(ZallarexSkill s, int level)
+    public static float CalculateSkillBaseManacost(ZallarexSkill s, int level = -1)
     {
         return RankCost(s, level);
     }
@@ -115,7 +115,7 @@ public static class ZallarexUtils
         return Mathf.Max(0f, PrimaryStats.NakedEitr(s.Owner.Id, lv) * pct / 100f);
     }
 
-    public static float CalculateSkillDuration(ZallarexSkill s, int level)
+    public static float CalculateSkillDuration(ZallarexSkill s, int level = -1)
     {
         return Lerp(s, s.Definition.MinLvlDuration, s.Definition.MaxLvlDuration, level) * (1f + Talents.SkillPct(s.Key, "duration"));
     }
@@ -125,7 +125,7 @@ public static class ZallarexUtils
         return Lerp(s, s.Definition.MinLvlChargeTime, s.Definition.MaxLvlChargeTime, level, false);
     }
 
-    public static float CalculateSkillAoe(ZallarexSkill s, int level)
+    public static float CalculateSkillAoe(ZallarexSkill s, int level = -1)
     {
         var d = s.Definition;
         if (d.MinLvlAoE == null) return 0f;

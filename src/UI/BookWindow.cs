@@ -453,7 +453,7 @@ namespace ZallaRex.UI
 
             if (p != null)
             {
-                var bk = p.GetSEMan()?.GetStatusEffect(SE_ZallaRex_Berserk.Hash) as SE_ZallaRex_Berserk;
+                var bk = p.GetSEMan()?.GetStatusEffect(Warrior.SE_ZallaRex_Berserk.Hash) as Warrior.SE_ZallaRex_Berserk;
                 if (bk != null)
                 {
                     pct += bk.AttackSpeedPercent;
@@ -932,7 +932,7 @@ namespace ZallaRex.UI
 
                         int cost = Talents.ResetCost(zallarexClass, part);
                         string what =
-                            part == Talents.ResetPart.Spec
+                            part == Talents.ResetPart.SpecTrees
                                 ? "your spec tree points (" +
                                   string.Join(", ", zallarexClass.TreeNames, 0, Talents.TreeCount) + ")"
                                 : part == Talents.ResetPart.ClassTree
@@ -966,7 +966,7 @@ namespace ZallaRex.UI
                 rst.GetComponentInChildren<TMPro.TextMeshProUGUI>().fontStyle = TMPro.FontStyles.Bold;
                 rst.gameObject.AddComponent<HoverTip>().Text = () =>
                 {
-                    string what = part == Talents.ResetPart.Spec
+                    string what = part == Talents.ResetPart.SpecTrees
                         ? "Resets your three spec trees. Your class tree stays."
                         : part == Talents.ResetPart.ClassTree
                             ? "Resets your class tree. Your spec trees stay."
@@ -983,7 +983,7 @@ namespace ZallaRex.UI
                 };
             }
 
-            Reset(classTree ? Talents.ResetPart.ClassTree : Talents.ResetPart.Spec, 690f, 42f, 13f);
+            Reset(classTree ? Talents.ResetPart.ClassTree : Talents.ResetPart.SpecTrees, 690f, 42f, 13f);
             Reset(Talents.ResetPart.All, 738f, 34f, 12f);
 
             BuildTree(c, classTree ? 3 : _tree);

@@ -10,7 +10,7 @@ namespace ZallaRex
         public int Stacks = 1;
 
         /// <summary>Add one stack (up to `maxStacks`) or refresh the existing stack's timer.</summary>
-        internal static StatusEffect Stack(SEMan sem, int hash, float seconds, int maxStacks)
+        internal static StatusEffect Stack(SEMan sem, int hash, float seconds, int maxStacks = 1)
         {
             if (sem == null) return null;
             SE_ZallaRex_EliteDebuff st = sem.GetStatusEffect(hash) as SE_ZallaRex_EliteDebuff;

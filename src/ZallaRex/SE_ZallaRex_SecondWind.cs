@@ -6,7 +6,7 @@ namespace ZallaRex
 {
     public class SE_ZallaRex_SecondWind : SE_Stats
     {
-        public const string SEName = "ZallaRex_SecondWind";
+        public const string SEName = "ZallaRex_EliteSecondWind";
         public static readonly int Hash = StringExtensionMethods.GetStableHashCode(SEName);
 
         private float _perSecond;

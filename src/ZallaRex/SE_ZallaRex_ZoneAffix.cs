@@ -62,7 +62,7 @@ namespace ZallaRex
     // The berserker signal: an indefinite icon whose label shows the current rage bonus.
     public class SE_ZallaRex_Berserk : SE_Stats, IZallarexNoTimer, IZallarexLabel
     {
-        public const string SEName = "ZallaRex_Berserk";
+        public const string SEName = "ZallaRex_EliteBerserk";
         public static readonly int Hash = StringExtensionMethods.GetStableHashCode(SEName);
 
         // The damage bonus in percent, set from outside; the HUD just reads it.

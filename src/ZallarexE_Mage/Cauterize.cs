@@ -92,7 +92,7 @@ namespace ZallaRex.Mage
             pkg.Write(radius);
             PalVisuals.SendPackage(pkg);
 
-            MageFx.FireCrash(at, isLocalPlayer: false);
+            MageFx.FireCrash(at, local: false);
             SpellSounds.Play("zallarex_flamewave", at + Vector3.up, 1f, 0.9f, 60f);
 
             p.Message(MessageHud.MessageType.Center,

@@ -68,7 +68,7 @@ internal static class BlizzardController
 		pkg.Write(p.GetZDOID());
 		Paladin.PalVisuals.SendPackage(pkg);
 		SpellSounds.Play("zallarex_cast_windup", _center + Vector3.up, 0.8f, 1f, 35f);
-		ZallaRex.Mage.SpellSounds.StartLoop(ZallaRex.Mage.SpellSounds.LoopId("zallarex_blizzard_loop"), "zallarex_blizzard_loop", _center, 0.9f, Mathf.Max(40f, radius * 3f), duration + 1f, follow ? p.GetZDOID() : ZDOID.None);
+		SpellSounds.StartLoop(SpellSounds.LoopId("zallarex_blizzard_loop"), "zallarex_blizzard_loop", _center, 0.9f, Mathf.Max(40f, radius * 3f), duration + 1f, follow ? p.GetZDOID() : ZDOID.None);
 		_loopOn = true;
 	}
 
@@ -259,7 +259,7 @@ internal static class BlizzardController
 	}
 	private static void Stop()
 	{
-		if (_loopOn) { _loopOn = false; ZallaRex.Mage.SpellSounds.StopLoop(ZallaRex.Mage.SpellSounds.LoopId("zallarex_blizzard_loop")); }
+		if (_loopOn) { _loopOn = false; SpellSounds.StopLoop(SpellSounds.LoopId("zallarex_blizzard_loop")); }
 		SetWeather(false);
 		_active = false;
 		if (_dome != null) Object.Destroy(_dome); _dome = null;

@@ -150,24 +150,24 @@ namespace ZallaRex
 
         #region Player buffs
         internal static SE_ZallaRex_SkillBuff Apply(int hash, float seconds, int addStacks = 1, int maxStacks = 1,
-            string tooltip = null, float speedPct = 0f)
+            string stat = null, float speedPct = 0f)
         {
             var me = Player.m_localPlayer;
             var sem = me != null ? me.GetSEMan() : null;
             if (sem == null) return null;
-            var stat = sem.GetStatusEffect(hash) as SE_ZallaRex_SkillBuff;
-            if (stat == null)
+            var se = sem.GetStatusEffect(hash) as SE_ZallaRex_SkillBuff;
+            if (se == null)
             {
-                stat = sem.AddStatusEffect(hash, true) as SE_ZallaRex_SkillBuff;
-                if (stat == null) return null;
-                stat.Stacks = 0;
+                se = sem.AddStatusEffect(hash, true) as SE_ZallaRex_SkillBuff;
+                if (se == null) return null;
+                se.Stacks = 0;
             }
-            stat.Stacks = Mathf.Clamp(stat.Stacks + addStacks, 1, Mathf.Max(1, maxStacks));
-            stat.m_ttl = seconds;
-            stat.ResetTime();
-            if (tooltip != null) stat.m_tooltip = tooltip;
-            stat.m_speedModifier = speedPct / 100f;
-            return stat;
+            se.Stacks = Mathf.Clamp(se.Stacks + addStacks, 1, Mathf.Max(1, maxStacks));
+            se.m_ttl = seconds;
+            se.ResetTime();
+            if (stat != null) se.m_tooltip = stat;
+            se.m_speedModifier = speedPct / 100f;
+            return se;
         }
         #endregion
 

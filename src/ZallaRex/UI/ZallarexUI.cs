@@ -314,7 +314,7 @@ namespace ZallaRex.UI
             Follow();
         }
 
-        internal void Hide(object owner) { if (owner == null || owner == _owner) { _owner = null; gameObject.SetActive(false); } }
+        internal void Hide(object owner = null) { if (owner == null || owner == _owner) { _owner = null; gameObject.SetActive(false); } }
 
         private void Update() { Follow(); }
         private void Follow()

@@ -131,7 +131,7 @@ namespace ZallaRex
                     if (own != null)
                         s.m_icons = new[] { own };
                     else if (s.m_icons != null && s.m_icons.Length > 0)
-                        s.m_icons = new[] { ZallarexItems.TintIcon(s.m_icons[0], f.Tint, 0.35f, prefab: f.Prefab) };
+                        s.m_icons = new[] { ZallarexItems.TintIcon(s.m_icons[0], f.Tint, 0.35f, name: f.Prefab) };
                 });
                 ZallarexItems.AddRecipe(new ZallarexItems.RecipeDef { Item = f.Prefab, Station = "$piece_cauldron", Level = f.Level, Needs = f.Needs });
             }

@@ -47,7 +47,7 @@ namespace ZallaRex.Mage
         public override float CurrentCost => FrozenPath.IsCasterActive ? 0f : base.CurrentCost;
         public override float BaseCost => FrozenPath.IsCasterActive ? 0f : base.BaseCost;
 
-        internal float DrainAt(int level)
+        internal float DrainAt(int level = -1)
         {
             if (level < 0) level = Level;
             return Mathf.Lerp(_minDrain.Value, _maxDrain.Value,

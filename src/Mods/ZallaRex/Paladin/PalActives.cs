@@ -564,7 +564,7 @@ namespace ZallaRex.Paladin
                 float heal = (z.Heal + PalCombat.SpellPowerFor(ConsecrationHealPower)) * z.HealMult;
                 if (heal > 0f)
                     foreach (Player p in PalCombat.PlayersInRange(z.Pos, z.Radius))
-                        if (p.GetHealth() < p.GetMaxHealth()) PalCombat.Heal(p, heal, floater: false);
+                        if (p.GetHealth() < p.GetMaxHealth()) PalCombat.Heal(p, heal, showText: false);
 
                 if (z.Chop > 0f) HitObjects(me, z);
             }

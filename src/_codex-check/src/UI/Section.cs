@@ -108,7 +108,7 @@ internal sealed class Section
     internal bool ShowTitle;
     Image Piece(string name, Sprite sp)
     {
-        var im = ZallarexUI.Img(_root, name, sp);
+        var im = ZallarexUI.Img(_root, name, sp, Color.white);
         im.type = Image.Type.Simple;
         return im;
     }
@@ -202,7 +202,7 @@ internal sealed class Section
 
         while (_icons.Count < max)
         {
-            var ic = ZallarexUI.Img(_root, "Icon", null);
+            var ic = ZallarexUI.Img(_root, "Icon", null, Color.white);
             ic.type = Image.Type.Simple; ic.preserveAspect = true;
             _icons.Add(ic);
             var lab = ZallarexUI.Text(_root, "Label", "", 36f, Color.white, TextAlignmentOptions.Center);
