@@ -70,7 +70,7 @@ namespace ZallaRex.Mage
         }
 
         /// <summary>Where a blink of up to <paramref name="range"/> metres toward the crosshair lands.</summary>
-        internal static Vector3 Destination(Player p, float range)
+        private static Vector3 Destination(Player p, float range)
         {
             Vector3 from = p.transform.position;
             Vector3 flat = AimPoint(p, range + 10f, out Character enemy) - from;
