@@ -3,7 +3,6 @@ namespace UnityEngine
 {
 
 public enum FontStyle { Normal = 0, Bold = 1 }
-public enum TextAnchor { UpperCenter = 1, LowerRight = 8 }
 
 public sealed class Font : Object {}
 
