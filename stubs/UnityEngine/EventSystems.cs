@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.EventSystems: plain working behaviour written from the mod's callers.
 using System.Collections.Generic;
+using UnityEngine.UI;
 
 namespace UnityEngine.EventSystems
 {
@@ -11,11 +12,55 @@ namespace UnityEngine.EventSystems
     {
         public static EventSystem current { get; set; }
 
-        public GameObject currentSelectedGameObject { get; private set; }
+        public GameObject currentSelectedGameObject { get; internal set; }
 
+        private void OnEnable()
+        {
+            current = current != null ? current : this;
+        }
+
+        private void OnDisable()
+        {
+            current = current == this ? null : current;
+        }
+
+        // The graphics under the pointer, topmost first, on canvases that have a raycaster.
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
+            List<Canvas> canvases = Host.Screen.Canvases();
+            for (int i = canvases.Count - 1; i >= 0; i--)
+            {
+                GraphicRaycaster r = canvases[i].GetComponent<GraphicRaycaster>();
+                if (r != null && r.isActiveAndEnabled)
+                {
+                    List<RaycastResult> hits = new List<RaycastResult>();
+                    Hit(canvases[i].transform, eventData.position, hits);
+                    hits.Reverse();
+                    raycastResults.AddRange(hits);
+                }
+            }
+        }
+
+        private static void Hit(Transform t, Vector2 point, List<RaycastResult> hits)
+        {
+            CanvasGroup g = t.GetComponent<CanvasGroup>();
+            RectTransform rt = t as RectTransform;
+            bool inside = rt != null && Host.Screen.Contains(rt, point);
+            if (Host.Screen.Hidden(t) || (g != null && g.enabled && !g.blocksRaycasts)
+                || (!inside && (t.GetComponent<RectMask2D>() != null || t.GetComponent<Mask>() != null)))
+            {
+                return;
+            }
+            Graphic graphic = t.GetComponent<Graphic>();
+            if (inside && graphic != null && graphic.isActiveAndEnabled && graphic.raycastTarget)
+            {
+                hits.Add(new RaycastResult { gameObject = t.gameObject });
+            }
+            foreach (Transform c in t)
+            {
+                Hit(c, point, hits);
+            }
         }
     }
 

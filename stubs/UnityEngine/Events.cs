@@ -1,6 +1,4 @@
 // Stand-in for UnityEngine.Events: plain working behaviour written from the mod's callers.
-using System.Collections.Generic;
-
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
@@ -8,7 +6,8 @@ namespace UnityEngine.Events
 
     public enum UnityEventCallState { Off = 0 }
 
-    // Only run-time listeners exist here: nothing can add persistent (serialised) ones.
+    // Only run-time listeners exist here (nothing can add persistent, serialised ones); like Unity's,
+    // they are not carried over to a copy made by Instantiate.
     public abstract class UnityEventBase
     {
         public int GetPersistentEventCount()
@@ -26,47 +25,41 @@ namespace UnityEngine.Events
 
     public class UnityEvent : UnityEventBase
     {
-        private readonly List<UnityAction> m_calls = new List<UnityAction>();
+        private UnityAction m_calls;
 
         public void AddListener(UnityAction call)
         {
-            m_calls.Add(call);
+            m_calls += call;
         }
 
         public override void RemoveAllListeners()
         {
-            m_calls.Clear();
+            m_calls = null;
         }
 
         public void Invoke()
         {
-            foreach (UnityAction call in m_calls.ToArray())
-            {
-                call();
-            }
+            m_calls?.Invoke();
         }
     }
 
     public class UnityEvent<T0> : UnityEventBase
     {
-        private readonly List<UnityAction<T0>> m_calls = new List<UnityAction<T0>>();
+        private UnityAction<T0> m_calls;
 
         public void AddListener(UnityAction<T0> call)
         {
-            m_calls.Add(call);
+            m_calls += call;
         }
 
         public override void RemoveAllListeners()
         {
-            m_calls.Clear();
+            m_calls = null;
         }
 
         public void Invoke(T0 arg0)
         {
-            foreach (UnityAction<T0> call in m_calls.ToArray())
-            {
-                call(arg0);
-            }
+            m_calls?.Invoke(arg0);
         }
     }
 }

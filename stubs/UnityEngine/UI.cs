@@ -5,11 +5,20 @@ namespace UnityEngine.UI
 {
     public class Graphic : UIBehaviour
     {
-        public Color color { get; set; }
+        public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public RectTransform rectTransform { get; }
-        public Canvas canvas { get; }
-        public CanvasRenderer canvasRenderer { get; }
+        public RectTransform rectTransform => transform as RectTransform;
+        public Canvas canvas => GetComponentInParent<Canvas>();
+        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
+
+        // A graphic always lives on a RectTransform.
+        private void Awake()
+        {
+            if (!(transform is RectTransform))
+            {
+                gameObject.AddComponent<RectTransform>();
+            }
+        }
     }
 
     public class MaskableGraphic : Graphic
@@ -26,7 +35,7 @@ namespace UnityEngine.UI
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public float fillAmount { get; set; } = 1f;
-        public FillMethod fillMethod { get; set; }
+        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
         public int fillOrigin { get; set; }
         public bool fillClockwise { get; set; } = true;
         public bool preserveAspect { get; set; }
@@ -36,7 +45,7 @@ namespace UnityEngine.UI
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; }
+        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
     public class CanvasScaler : UIBehaviour
@@ -44,8 +53,22 @@ namespace UnityEngine.UI
         public enum ScaleMode { ScaleWithScreenSize = 1 }
 
         public ScaleMode uiScaleMode { get; set; }
-        public Vector2 referenceResolution { get; set; }
+        public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public float matchWidthOrHeight { get; set; }
+
+        // The canvas scale for this screen: width and height ratios blended in log space.
+        internal float Factor
+        {
+            get
+            {
+                if (uiScaleMode != ScaleMode.ScaleWithScreenSize || referenceResolution.x <= 0f || referenceResolution.y <= 0f)
+                {
+                    return 1f;
+                }
+                float w = System.MathF.Log2(Screen.width / referenceResolution.x), h = System.MathF.Log2(Screen.height / referenceResolution.y);
+                return System.MathF.Pow(2f, Mathf.Lerp(w, h, matchWidthOrHeight));
+            }
+        }
     }
 
     public class GraphicRaycaster : UIBehaviour
