@@ -162,7 +162,10 @@ namespace Host
                 if (own == null && ChildTexts(go).Count == 0)
                 {
                     string shown = string.Join(", ", go.GetComponentsInChildren<Graphic>().Where(g => g.gameObject != go && g.enabled).Select(g => g.name));
-                    say.Add(shown.Length > 0 ? "(" + shown + ")" : "");
+                    if (shown.Length > 0)
+                    {
+                        say.Add("(" + shown + ")");
+                    }
                 }
             }
             if (slider != null)
@@ -183,7 +186,7 @@ namespace Host
                 return false;
             }
             sb.Append(' ', depth * 2).Append(go.name);
-            foreach (string s in say.Where(s => s.Length > 0))
+            foreach (string s in say)
             {
                 sb.Append(' ').Append(s);
             }
