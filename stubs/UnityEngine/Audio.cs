@@ -36,6 +36,7 @@ public sealed class AudioClip : Object
 public sealed class AudioSource : Behaviour
 {
     bool playing;
+    float start;
     public AudioClip clip { get; set; }
     public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
     public float volume { get; set; } = 1f;
@@ -47,9 +48,13 @@ public sealed class AudioSource : Behaviour
     public float minDistance { get; set; } = 1f;
     public float maxDistance { get; set; } = 500f;
     public float dopplerLevel { get; set; } = 1f;
-    public bool isPlaying => playing;
-    public void Play() => playing = clip != null;
-    public void PlayDelayed(float delay) => playing = clip != null;
+    public bool isPlaying => playing && (loop || Time.time < start + clip.length / Mathf.Max(0.01f, Mathf.Abs(pitch)));
+    public void Play() => PlayDelayed(0f);
+    public void PlayDelayed(float delay)
+    {
+        playing = clip != null;
+        start = Time.time + delay;
+    }
     public void Stop() => playing = false;
 }
 }

@@ -43,10 +43,20 @@ public sealed class Texture2D : Texture
         return r;
     }
     public void SetPixels(Color[] colors) => System.Array.Copy(colors, pixels, System.Math.Min(colors.Length, pixels.Length));
-    public Color32[] GetPixels32() => new Color32[pixels.Length];
-    public void SetPixels32(Color32[] colors) { }
+    public Color32[] GetPixels32() => System.Array.ConvertAll(pixels, c => (Color32)c);
+    public void SetPixels32(Color32[] colors) => SetPixels(System.Array.ConvertAll(colors, c => (Color)c));
     public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
-    public void ReadPixels(Rect source, int destX, int destY) { }
+    public void ReadPixels(Rect source, int destX, int destY)
+    {
+        var rt = RenderTexture.active;
+        if (rt == null) return;
+        for (int y = 0; y < (int)source.height; y++)
+            for (int x = 0; x < (int)source.width; x++)
+            {
+                int sx = (int)source.x + x, sy = (int)source.y + y;
+                if (sx < rt.width && sy < rt.height) SetPixel(destX + x, destY + y, rt.pixels[sy * rt.width + sx]);
+            }
+    }
 }
 
 public class RenderTexture : Texture

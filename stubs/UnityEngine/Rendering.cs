@@ -53,7 +53,25 @@ public class Renderer : Component
         }
         set => sharedMaterial = value;
     }
-    public Bounds bounds => default;
+    public Bounds bounds
+    {
+        get
+        {
+            var pts = new List<Vector3>();
+            var mesh = this is MeshRenderer ? GetComponent<MeshFilter>()?.sharedMesh : null;
+            if (mesh != null)
+            {
+                Vector3 c = mesh.bounds.center, e = mesh.bounds.extents;
+                for (int i = 0; i < 8; i++)
+                    pts.Add(transform.TransformPoint(c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
+            }
+            else if (this is LineRenderer line && line.positionCount > 0)
+                for (int i = 0; i < line.positionCount; i++)
+                    pts.Add(line.useWorldSpace ? line.GetPosition(i) : transform.TransformPoint(line.GetPosition(i)));
+            else pts.Add(transform.position);
+            return Shape.Around(pts);
+        }
+    }
 }
 
 public class MeshRenderer : Renderer {}
@@ -121,10 +139,10 @@ public class LODGroup : Component
 
 public class Shader : Object
 {
-    static readonly Dictionary<string, Shader> Found = new Dictionary<string, Shader>();
+    internal static readonly Dictionary<string, Shader> Found = new Dictionary<string, Shader>();
     public static Shader Find(string name)
     {
-        if (!Found.TryGetValue(name, out var s)) Found[name] = s = new Shader();
+        if (!Found.TryGetValue(name, out var s)) Found[name] = s = new Shader { name = name };
         return s;
     }
 }
@@ -140,6 +158,7 @@ public class Material : Object
     {
         shader = source.shader;
         renderQueue = source.renderQueue;
+        name = source.name;
         foreach (var kv in source.props) props[kv.Key] = kv.Value;
         keywords.AddRange(source.keywords);
     }
@@ -169,20 +188,37 @@ public sealed class Mesh : Object
     public IndexFormat indexFormat { get; set; }
     public Bounds bounds { get; set; }
     public int vertexCount => verts.Length;
-    public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])value.Clone(); }
+    public Vector3[] vertices
+    {
+        get => (Vector3[])verts.Clone();
+        set
+        {
+            verts = (Vector3[])value.Clone();
+            RecalculateBounds();
+        }
+    }
     public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = (Vector3[])value.Clone(); }
     public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = (Vector2[])value.Clone(); }
     public Color[] colors { get => (Color[])cols.Clone(); set => cols = (Color[])value.Clone(); }
     public int[] triangles { get => (int[])tris.Clone(); set => tris = (int[])value.Clone(); }
-    public void SetVertices(List<Vector3> inVertices) => verts = inVertices.ToArray();
+    public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
     public void SetNormals(List<Vector3> inNormals) => norms = inNormals.ToArray();
     public void SetUVs(int channel, List<Vector2> uvs)
     {
         if (channel == 0) this.uvs = uvs.ToArray();
     }
     public void SetTriangles(List<int> triangles, int submesh) => tris = triangles.ToArray();
-    public void RecalculateBounds() { }
-    public void RecalculateNormals() { }
+    public void RecalculateBounds() => bounds = verts.Length > 0 ? Shape.Around(new List<Vector3>(verts)) : default;
+    public void RecalculateNormals()
+    {
+        norms = new Vector3[verts.Length];
+        for (int i = 0; i + 2 < tris.Length; i += 3)
+        {
+            var n = Vector3.Cross(verts[tris[i + 1]] - verts[tris[i]], verts[tris[i + 2]] - verts[tris[i]]);
+            for (int k = 0; k < 3; k++) norms[tris[i + k]] += n;
+        }
+        for (int i = 0; i < norms.Length; i++) norms[i] = norms[i].normalized;
+    }
 }
 
 public sealed class Light : Behaviour
@@ -197,17 +233,44 @@ public sealed class Light : Behaviour
 public sealed class Camera : Behaviour
 {
     public float fieldOfView { get; set; } = 60f;
-    public static Camera main => null;
-    public Vector3 WorldToScreenPoint(Vector3 position) => default;
+    public static Camera main
+    {
+        get
+        {
+            foreach (var c in FindObjectsByType<Camera>(FindObjectsSortMode.None))
+                if (c.enabled && c.gameObject.activeInHierarchy) return c;
+            return null;
+        }
+    }
+    public Vector3 WorldToScreenPoint(Vector3 position)
+    {
+        var l = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+        float f = Screen.height * 0.5f / System.MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad), z = Mathf.Abs(l.z) < 1e-6f ? 1e-6f : l.z;
+        return new Vector3(Screen.width * 0.5f + l.x * f / z, Screen.height * 0.5f + l.y * f / z, l.z);
+    }
 }
 
 public static class Graphics
 {
-    public static void Blit(Texture source, RenderTexture dest) { }
+    public static void Blit(Texture source, RenderTexture dest)
+    {
+        for (int y = 0; y < dest.height; y++)
+            for (int x = 0; x < dest.width; x++)
+                dest.pixels[y * dest.width + x] = source.pixels.Length == 0 ? default : source.pixels[y * source.height / dest.height * source.width + x * source.width / dest.width];
+    }
 }
 
 public static class Resources
 {
-    public static T[] FindObjectsOfTypeAll<T>() where T : Object => new T[0];
+    public static T[] FindObjectsOfTypeAll<T>() where T : Object
+    {
+        var found = new List<T>();
+        foreach (var root in Transform.s_roots.ToArray())
+            foreach (var c in root.gameObject.Down(true))
+                if (c is T t) found.Add(t);
+        foreach (var s in Shader.Found.Values)
+            if (s is T t) found.Add(t);
+        return found.ToArray();
+    }
 }
 }
