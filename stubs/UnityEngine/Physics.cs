@@ -118,7 +118,8 @@ public class Rigidbody : Component
         bool blocked = false;
         foreach (var h in Physics.SphereCastAll(from, r, dir, dist, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
         {
-            if (own.Contains(h.collider) || own.Exists(o => Physics.Ignored(o, h.collider)) || (blocked && h.distance >= best.distance)) continue;
+            if (own.Contains(h.collider) || own.Exists(o => Physics.Ignored(o, h.collider)) || (h.distance == 0f && Vector3.Dot(dir, h.normal) >= 0f)
+                || (blocked && h.distance >= best.distance)) continue;
             best = h;
             blocked = true;
         }
@@ -183,7 +184,11 @@ public static class Physics
         direction = direction.normalized;
         foreach (var c in Live(layerMask, q))
             if (Shape.Cast(c, origin, direction, radius, maxDistance, out var t, out var n))
-                hits.Add(new RaycastHit { collider = c, distance = t, normal = n, point = t > 0f ? origin + direction * t - n * radius : c.ClosestPoint(origin) });
+            {
+                var p = t > 0f ? origin + direction * t - n * radius : c.ClosestPoint(origin);
+                if (t == 0f && (origin - p).sqrMagnitude > 1e-12f) n = (origin - p).normalized;
+                hits.Add(new RaycastHit { collider = c, distance = t, normal = n, point = p });
+            }
         hits.Sort((a, b) => a.distance.CompareTo(b.distance));
         return hits.ToArray();
     }

@@ -11,8 +11,9 @@ public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
 public class Texture : Object
 {
-    internal Color[] pixels = new Color[0];
+    Color[] px;
     internal int w, h;
+    internal Color[] pixels => px ??= new Color[w * h];
     public virtual int width => w;
     public virtual int height => h;
     public TextureWrapMode wrapMode { get; set; }
@@ -22,7 +23,7 @@ public class Texture : Object
     {
         w = System.Math.Max(0, width);
         h = System.Math.Max(0, height);
-        pixels = new Color[w * h];
+        px = null;
     }
 }
 
