@@ -224,7 +224,7 @@ public sealed class Mesh : Object
 public sealed class Light : Behaviour
 {
     public LightType type { get; set; } = LightType.Point;
-    public Color color { get; set; }
+    public Color color { get; set; } = Color.white;
     public float intensity { get; set; } = 1f;
     public float range { get; set; } = 10f;
     public LightShadows shadows { get; set; }
