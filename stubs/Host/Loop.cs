@@ -44,6 +44,7 @@ public static class Loop
         {
             Time.fixedTime += Time.fixedDeltaTime;
             Behaviour.RunAll(m => m.FixedUpdate);
+            Physics.Simulate(Time.fixedDeltaTime);
         }
         Time.inFixedStep = false;
         Behaviour.RunAll(m => m.Update);
