@@ -114,9 +114,13 @@ public class HitData
 
     public HitData Clone() { return (HitData)MemberwiseClone(); }
 
-    public void SetAttacker(Character attacker) { m_attacker = attacker != null ? attacker.GetZDOID() : default; }
+    public void SetAttacker(Character attacker) { m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None; }
 
-    public Character GetAttacker() { return null; }
+    public Character GetAttacker()
+    {
+        GameObject go = m_attacker.IsNone() || ZNetScene.instance == null ? null : ZNetScene.instance.FindInstance(m_attacker);
+        return go != null ? go.GetComponent<Character>() : null;
+    }
 
     public float GetTotalDamage() { return m_damage.GetTotalDamage(); }
     public float GetTotalPhysicalDamage() { return m_damage.GetTotalPhysicalDamage(); }

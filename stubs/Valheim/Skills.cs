@@ -24,7 +24,7 @@ public class Skills : MonoBehaviour
         public bool Raise(float factor)
         {
             if (m_level >= 100f) return false;
-            m_accumulator += m_info.m_increseStep * factor;
+            m_accumulator += m_info.m_increseStep * factor * Game.m_skillGainRate;
             float need = GetNextLevelRequirement();
             if (m_accumulator < need) return false;
             m_level = System.Math.Min(100f, m_level + 1f);
@@ -42,6 +42,7 @@ public class Skills : MonoBehaviour
 
     public void Awake()
     {
+        m_player = GetComponent<Player>();
         foreach (SkillType type in System.Enum.GetValues(typeof(SkillType)))
             if (type != SkillType.None && GetSkillDef(type) == null) m_skills.Add(new SkillDef { m_skill = type });
     }
@@ -76,13 +77,38 @@ public class Skills : MonoBehaviour
         if (skillType == SkillType.None) return;
         Skill skill = GetSkill(skillType);
         if (skill == null) return;
-        float mult = 1f;
-        m_player?.GetSEMan().ModifyRaiseSkill(skillType, ref mult);
-        if (skill.Raise(factor * mult)) m_player?.OnSkillLevelup(skillType, skill.m_level);
+        float before = skill.m_level;
+        if (!skill.Raise(factor) || m_player == null) return;
+        m_player.OnSkillLevelup(skillType, skill.m_level);
+        m_player.Message(before <= 0f ? MessageHud.MessageType.Center : MessageHud.MessageType.TopLeft, "$msg_skillup $skill_" + skillType.ToString().ToLowerInvariant() + ": " + (int)skill.m_level, 0, skill.m_info.m_icon);
     }
 
     public List<Skill> GetSkillList() { return new List<Skill>(m_skillData.Values); }
 
-    public void Save(ZPackage pkg) {}
-    public void Load(ZPackage pkg) {}
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(2);
+        pkg.Write(m_skillData.Count);
+        foreach (KeyValuePair<SkillType, Skill> pair in m_skillData)
+        {
+            pkg.Write((int)pair.Key);
+            pkg.Write(pair.Value.m_level);
+            pkg.Write(pair.Value.m_accumulator);
+        }
+    }
+
+    public void Load(ZPackage pkg)
+    {
+        pkg.ReadInt();
+        m_skillData.Clear();
+        for (int i = pkg.ReadInt(); i > 0; i--)
+        {
+            SkillType type = (SkillType)pkg.ReadInt();
+            float level = pkg.ReadSingle(), accumulator = pkg.ReadSingle();
+            Skill skill = IsSkillValid(type) ? GetSkill(type) : null;
+            if (skill == null) continue;
+            skill.m_level = level;
+            skill.m_accumulator = accumulator;
+        }
+    }
 }

@@ -4,7 +4,8 @@ using UnityEngine;
 
 public class SEMan
 {
-    public static int s_statusEffectBurning = 0, s_statusEffectSpirit = 0, s_statusEffectPoison = 0, s_statusEffectFrost = 0, s_statusEffectLightning = 0;
+    public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode(), s_statusEffectSpirit = "Spirit".GetStableHashCode(), s_statusEffectPoison = "Poison".GetStableHashCode(),
+        s_statusEffectFrost = "Frost".GetStableHashCode(), s_statusEffectLightning = "Lightning".GetStableHashCode();
     public List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     public Character m_character;
     public ZNetView m_nview;
@@ -19,8 +20,8 @@ public class SEMan
     {
         if (nameHash == 0) return null;
         StatusEffect have = GetStatusEffect(nameHash);
-        if (have != null) return AddStatusEffect(have, resetTime, itemLevel, skillLevel, variant);
-        return null;
+        StatusEffect prefab = have ?? (ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect(nameHash) : null);
+        return prefab != null ? AddStatusEffect(prefab, resetTime, itemLevel, skillLevel, variant) : null;
     }
 
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int variant = -1)
@@ -101,21 +102,23 @@ public class SEMan
 public class StatusEffect : ScriptableObject
 {
     public string m_name = "", m_category = "", m_tooltip = "", m_startMessage = "", m_stopMessage = "";
+    public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft, m_stopMessageType = MessageHud.MessageType.TopLeft;
     public Sprite m_icon;
     public bool m_flashIcon, m_cooldownIcon;
     public float m_ttl, m_time;
     public EffectList m_startEffects = new EffectList(), m_stopEffects = new EffectList();
     public GameObject[] m_startEffectInstances;
     public Character m_character;
-    public int m_nameHash;
 
-    public int NameHash() { return m_nameHash; }
+    public int NameHash() { return name.GetStableHashCode(); }
     public StatusEffect Clone() { return (StatusEffect)MemberwiseClone(); }
     public virtual bool CanAdd(Character character) { return true; }
 
     public virtual void Setup(Character character)
     {
         m_character = character;
+        if (m_startMessage.Length > 0) character.Message(m_startMessageType, m_startMessage);
+        m_startEffectInstances = m_startEffects.Create(character.GetCenterPoint(), character.transform.rotation, character.transform, character.GetRadius() * 2f);
     }
 
     public virtual void SetLevel(int itemLevel, float skillLevel) {}
@@ -124,6 +127,11 @@ public class StatusEffect : ScriptableObject
 
     public virtual void Stop()
     {
+        if (m_startEffectInstances != null) foreach (GameObject go in m_startEffectInstances) if (go != null) Destroy(go);
+        m_startEffectInstances = null;
+        if (m_character == null) return;
+        m_stopEffects.Create(m_character.transform.position, m_character.transform.rotation, m_character.transform, 1f);
+        if (m_stopMessage.Length > 0) m_character.Message(m_stopMessageType, m_stopMessage);
     }
 
     public virtual bool IsDone() { return m_ttl > 0f && m_time > m_ttl; }
@@ -305,10 +313,12 @@ public class SE_Shield : StatusEffect
 
     public override void OnDamaged(HitData hit, Character attacker)
     {
-        float absorbed = hit.GetTotalDamage();
-        m_damage += absorbed;
+        m_damage += hit.GetTotalDamage();
         hit.ApplyModifier(0f);
-        if (m_damage > m_totalAbsorbDamage && m_levelUpSkillOnBreak != Skills.SkillType.None) m_character.RaiseSkill(m_levelUpSkillOnBreak, m_levelUpSkillFactor);
+        m_hitEffects.Create(hit.m_point, Quaternion.identity, m_character.transform);
+        if (m_damage <= m_totalAbsorbDamage) return;
+        m_breakEffects.Create(m_character.GetCenterPoint(), Quaternion.identity, m_character.transform);
+        if (m_levelUpSkillOnBreak != Skills.SkillType.None) m_character.RaiseSkill(m_levelUpSkillOnBreak, m_levelUpSkillFactor);
     }
 
     public override bool IsDone() { return m_damage > m_totalAbsorbDamage || base.IsDone(); }
