@@ -368,7 +368,6 @@ public class ZSyncAnimation : MonoBehaviour
 
     public void Awake() { m_animator = GetComponentInChildren<Animator>(); }
     public void SetTrigger(string name) { m_animator?.SetTrigger(name); }
-    public void SetBool(string name, bool value) { m_animator?.SetBool(name, value); }
     public void SetFloat(string name, float value) { m_animator?.SetFloat(name, value); }
     public void SetSpeed(float speed) { if (m_animator != null) m_animator.speed = speed; }
 }

@@ -11,10 +11,6 @@ public class HitData
     {
         public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit, m_nonPlayer;
 
-        public DamageTypes Clone() { return this; }
-        public bool IsZero() { return GetTotalDamage() <= 0f && m_chop <= 0f && m_pickaxe <= 0f; }
-        public float GetTotalPhysicalDamage() { return m_blunt + m_slash + m_pierce; }
-        public float GetTotalElementalDamage() { return m_fire + m_frost + m_lightning; }
         public float GetTotalStaggerDamage() { return m_blunt + m_slash + m_pierce + m_lightning; }
         public float GetTotalBlockableDamage() { return m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit; }
         public float GetTotalDamage() { return m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit; }
@@ -23,14 +19,6 @@ public class HitData
         {
             m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_chop *= multiplier; m_pickaxe *= multiplier;
             m_fire *= multiplier; m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier; m_nonPlayer *= multiplier;
-        }
-
-        public void Add(DamageTypes other, int multiplier = 1)
-        {
-            m_damage += other.m_damage * multiplier; m_blunt += other.m_blunt * multiplier; m_slash += other.m_slash * multiplier;
-            m_pierce += other.m_pierce * multiplier; m_chop += other.m_chop * multiplier; m_pickaxe += other.m_pickaxe * multiplier;
-            m_fire += other.m_fire * multiplier; m_frost += other.m_frost * multiplier; m_lightning += other.m_lightning * multiplier;
-            m_poison += other.m_poison * multiplier; m_spirit += other.m_spirit * multiplier;
         }
 
         public DamageType GetMajorityDamageType()
@@ -64,23 +52,6 @@ public class HitData
                 case DamageType.Lightning: return m_lightning;
                 case DamageType.Poison: return m_poison;
                 default: return m_spirit;
-            }
-        }
-
-        public void SetModifier(DamageType type, DamageModifier mod)
-        {
-            switch (type)
-            {
-                case DamageType.Blunt: m_blunt = mod; break;
-                case DamageType.Slash: m_slash = mod; break;
-                case DamageType.Pierce: m_pierce = mod; break;
-                case DamageType.Chop: m_chop = mod; break;
-                case DamageType.Pickaxe: m_pickaxe = mod; break;
-                case DamageType.Fire: m_fire = mod; break;
-                case DamageType.Frost: m_frost = mod; break;
-                case DamageType.Lightning: m_lightning = mod; break;
-                case DamageType.Poison: m_poison = mod; break;
-                default: m_spirit = mod; break;
             }
         }
 
@@ -123,10 +94,7 @@ public class HitData
     }
 
     public float GetTotalDamage() { return m_damage.GetTotalDamage(); }
-    public float GetTotalPhysicalDamage() { return m_damage.GetTotalPhysicalDamage(); }
-    public float GetTotalElementalDamage() { return m_damage.GetTotalElementalDamage(); }
     public float GetTotalBlockableDamage() { return m_damage.GetTotalBlockableDamage(); }
-    public bool CheckToolTier(int minToolTier) { return m_toolTier >= minToolTier; }
 
     public void ApplyModifier(float multiplier) { m_damage.Modify(multiplier); }
 

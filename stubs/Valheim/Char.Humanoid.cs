@@ -202,9 +202,11 @@ public class Humanoid : Character
         if (Vector3.Dot(hit.m_dir, transform.forward) > 0.5f) return false;
         ItemDrop.ItemData blocker = GetCurrentBlocker();
         if (blocker == null) return false;
-        bool parry = blocker.m_shared.m_timedBlockBonus > 1f && m_blockTimer != -1f && m_blockTimer < 0.25f;
+        float bonus = blocker.m_shared.m_timedBlockBonus;
+        m_seman.ModifyTimedBlockBonus(ref bonus);
+        bool parry = bonus > 1f && m_blockTimer != -1f && m_blockTimer < 0.25f;
         float power = blocker.GetBlockPower(GetSkillFactor(Skills.SkillType.Blocking));
-        if (parry) power *= blocker.m_shared.m_timedBlockBonus;
+        if (parry) power *= bonus;
         float stamina = m_blockStaminaDrain;
         m_seman.ModifyBlockStaminaUsage(stamina, ref stamina);
         UseStamina(stamina);

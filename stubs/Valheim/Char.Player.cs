@@ -54,6 +54,7 @@ public class Player : Humanoid
         s_players.Add(this);
         if (m_localPlayer == null) m_localPlayer = this;
         UpdateFood(0f, true);
+        SetHealth(GetMaxHealth());
     }
 
     public override void OnDestroy()

@@ -146,14 +146,12 @@ public class Character : MonoBehaviour
 
     public Vector3 GetCenterPoint() { return m_collider != null ? m_collider.bounds.center : transform.position + Vector3.up * (GetHeight() / 2f); }
     public Vector3 GetTopPoint() { return GetCenterPoint() + Vector3.up * (GetHeight() / 2f); }
-    public Vector3 GetEyePoint() { return m_eye.position; }
     public float GetRadius() { return m_collider != null ? Mathf.Max(m_collider.bounds.extents.x, m_collider.bounds.extents.z) : 0.5f; }
     public float GetHeight() { return m_collider != null ? m_collider.bounds.size.y : 2f; }
     public Vector3 GetVelocity() { return m_body != null ? m_body.linearVelocity : Vector3.zero; }
     public Collider GetLastGroundCollider() { return m_lastGroundCollider; }
     public float GetLiquidLevel() { return m_liquidLevel; }
     public Vector3 GetLookDir() { return m_lookDir; }
-    public Vector3 GetMoveDir() { return m_moveDir; }
     public void SetMoveDir(Vector3 dir) { m_moveDir = dir; }
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir.sqrMagnitude > 0f) m_lookDir = dir.normalized; }
     public void SetRun(bool run) { m_running = run; }
@@ -172,7 +170,11 @@ public class Character : MonoBehaviour
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) {}
     public virtual float GetBodyArmor() { return 0f; }
     public virtual bool BlockAttack(HitData hit, Character attacker) { return false; }
-    public void AddNoise(float range) { m_noiseRange = Mathf.Max(m_noiseRange, range); }
+    public void AddNoise(float range)
+    {
+        m_seman.ModifyNoise(range, ref range);
+        m_noiseRange = Mathf.Max(m_noiseRange, range);
+    }
 
     public void Heal(float hp, bool showText = true)
     {
@@ -293,7 +295,8 @@ public class Character : MonoBehaviour
 
     public bool AddStaggerDamage(float damage, Vector3 forceDirection, HitData hit = null)
     {
-        if (m_staggerDamageFactor <= 0f && !IsPlayer()) return false;
+        if (m_staggerDamageFactor <= 0f) return false;
+        m_seman.ModifyStagger(damage, ref damage);
         m_staggerDamage += damage;
         if (m_staggerDamage < GetStaggerTreshold()) return false;
         m_staggerDamage = 0f;

@@ -33,7 +33,6 @@ public class Skills : MonoBehaviour
         }
 
         public float GetNextLevelRequirement() { return (float)System.Math.Pow(m_level + 1f, 1.5) * 0.5f + 0.5f; }
-        public float GetLevelPercentage() { return m_level >= 100f ? 0f : m_accumulator / GetNextLevelRequirement(); }
     }
 
     public List<SkillDef> m_skills = new List<SkillDef>();

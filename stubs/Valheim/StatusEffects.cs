@@ -89,6 +89,7 @@ public class SEMan
     public void ModifyStealth(float baseStealth, ref float stealth) { foreach (StatusEffect se in m_statusEffects) se.ModifyStealth(baseStealth, ref stealth); }
     public void ModifyMaxCarryWeight(float baseLimit, ref float limit) { foreach (StatusEffect se in m_statusEffects) se.ModifyMaxCarryWeight(baseLimit, ref limit); }
     public void ModifyArmor(float baseArmor, ref float armor) { foreach (StatusEffect se in m_statusEffects) se.ModifyArmor(baseArmor, ref armor); }
+    public void ModifyTimedBlockBonus(ref float timedBlockBonus) { foreach (StatusEffect se in m_statusEffects) se.ModifyTimedBlockBonus(ref timedBlockBonus); }
     public void ModifyDamageMods(ref HitData.DamageModifiers modifiers) { foreach (StatusEffect se in m_statusEffects) se.ModifyDamageMods(ref modifiers); }
     public void ApplyStatusEffectJumpMods(ref Vector3 jump) { Vector3 baseJump = jump; foreach (StatusEffect se in m_statusEffects) se.ModifyJump(baseJump, ref jump); }
 
@@ -136,12 +137,11 @@ public class StatusEffect : ScriptableObject
 
     public virtual bool IsDone() { return m_ttl > 0f && m_time > m_ttl; }
     public virtual void ResetTime() { m_time = 0f; }
-    public float GetDuration() { return m_time; }
     public float GetRemaningTime() { return m_ttl - m_time; }
     public virtual string GetTooltipString() { return m_tooltip; }
     public virtual string GetIconText() { return m_ttl > 0f ? GetTimeString(m_ttl - m_time) : ""; }
 
-    public static string GetTimeString(float time)
+    static string GetTimeString(float time)
     {
         if (time <= 0f) return "";
         int seconds = (int)System.Math.Ceiling(time);
@@ -168,6 +168,7 @@ public class StatusEffect : ScriptableObject
     public virtual void ModifyStealth(float baseStealth, ref float stealth) {}
     public virtual void ModifyMaxCarryWeight(float baseLimit, ref float limit) {}
     public virtual void ModifyArmor(float baseArmor, ref float armor) {}
+    public virtual void ModifyTimedBlockBonus(ref float timedBlockBonus) {}
     public virtual void ModifyDamageMods(ref HitData.DamageModifiers modifiers) {}
 }
 
@@ -177,10 +178,8 @@ public class SE_Stats : StatusEffect
     public float m_staminaUpFront, m_staminaOverTime, m_staminaOverTimeDuration;
     public float m_eitrUpFront, m_eitrOverTime, m_eitrOverTimeDuration;
     public float m_healthRegenMultiplier = 1f, m_staminaRegenMultiplier = 1f, m_eitrRegenMultiplier = 1f;
-    public Skills.SkillType m_raiseSkill, m_skillLevel;
-    public float m_raiseSkillModifier, m_skillLevelModifier;
-    public float m_speedModifier, m_addArmor, m_addMaxCarryWeight, m_noiseModifier, m_stealthModifier, m_fallDamageModifier, m_timedBlockBonus;
-    public float m_runStaminaDrainModifier, m_jumpStaminaUseModifier, m_swimStaminaUseModifier, m_blockStaminaUseModifier, m_attackStaminaUseModifier;
+    public float m_speedModifier, m_addArmor, m_addMaxCarryWeight, m_noiseModifier, m_timedBlockBonus;
+    public float m_runStaminaDrainModifier, m_blockStaminaUseModifier, m_attackStaminaUseModifier;
     public float m_tickTimer;
 
     public override void Setup(Character character)
@@ -216,18 +215,13 @@ public class SE_Stats : StatusEffect
     public override void ModifyHealthRegen(ref float regenMultiplier) { regenMultiplier *= m_healthRegenMultiplier; }
     public override void ModifyStaminaRegen(ref float staminaRegen) { staminaRegen *= m_staminaRegenMultiplier; }
     public override void ModifyEitrRegen(ref float eitrRegen) { eitrRegen *= m_eitrRegenMultiplier; }
-    public override void ModifyRaiseSkill(Skills.SkillType skill, ref float value) { if (m_raiseSkill != Skills.SkillType.None && m_raiseSkill == skill) value += m_raiseSkillModifier; }
-    public override void ModifySkillLevel(Skills.SkillType skill, ref float level) { if (m_skillLevel != Skills.SkillType.None && m_skillLevel == skill) level += m_skillLevelModifier; }
     public override void ModifyRunStaminaDrain(float baseDrain, ref float drain) { drain += baseDrain * m_runStaminaDrainModifier; }
-    public override void ModifyJumpStaminaUsage(float baseStaminaUse, ref float staminaUse) { staminaUse += baseStaminaUse * m_jumpStaminaUseModifier; }
-    public override void ModifySwimStaminaUsage(float baseStaminaUse, ref float staminaUse) { staminaUse += baseStaminaUse * m_swimStaminaUseModifier; }
     public override void ModifyBlockStaminaUsage(float baseStaminaUse, ref float staminaUse) { staminaUse += baseStaminaUse * m_blockStaminaUseModifier; }
     public override void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse) { staminaUse += baseStaminaUse * m_attackStaminaUseModifier; }
-    public override void ModifyFallDamage(float baseDamage, ref float damage) { damage = System.Math.Max(0f, damage + baseDamage * m_fallDamageModifier); }
     public override void ModifyNoise(float baseNoise, ref float noise) { noise += baseNoise * m_noiseModifier; }
-    public override void ModifyStealth(float baseStealth, ref float stealth) { stealth += baseStealth * m_stealthModifier; }
     public override void ModifyMaxCarryWeight(float baseLimit, ref float limit) { limit += m_addMaxCarryWeight; }
     public override void ModifyArmor(float baseArmor, ref float armor) { armor += m_addArmor; }
+    public override void ModifyTimedBlockBonus(ref float timedBlockBonus) { timedBlockBonus += m_timedBlockBonus; }
 }
 
 public class SE_Burning : SE_Stats
