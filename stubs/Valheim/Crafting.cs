@@ -1,6 +1,8 @@
 // Stand-in for Valheim's building, crafting, cooking and farming types and their GUI: plain working behaviour written from the mod's callers.
 using System.Collections.Generic;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 public class Piece : MonoBehaviour
 {
@@ -27,7 +29,7 @@ public class Piece : MonoBehaviour
 
     public bool IsCreator()
     {
-        return m_creator != 0L;
+        return Player.m_localPlayer != null && m_creator != 0L && m_creator == Player.m_localPlayer.GetPlayerID();
     }
 }
 
@@ -41,79 +43,102 @@ public class CraftingStation : MonoBehaviour
     public string m_name = "";
     public Skills.SkillType m_craftingSkill = Skills.SkillType.Crafting;
     public float m_rangeBuild = 10f;
-    public int m_level = 1;
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Start()
     {
+        m_rangeBuild = Mathf.Max(0f, m_rangeBuild);
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public int GetLevel()
     {
-        return m_level;
+        int level = 1;
+        foreach (var extension in FindObjectsByType<StationExtension>(FindObjectsSortMode.None))
+        {
+            if (extension.m_craftingStation != null && extension.m_craftingStation.m_name == m_name && Vector3.Distance(extension.transform.position, transform.position) <= extension.m_maxStationDistance)
+            {
+                level++;
+            }
+        }
+        return level;
     }
 }
 
 public class StationExtension : MonoBehaviour
 {
     public CraftingStation m_craftingStation;
+    public float m_maxStationDistance = 5f;
 }
 
 public class CookingStation : MonoBehaviour
 {
     public enum Status { NotDone, Done, Burnt }
 
+    public class ItemConversion
+    {
+        public ItemDrop m_from;
+        public ItemDrop m_to;
+        public float m_cookTime = 10f;
+    }
+
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public Transform[] m_slots = new Transform[0];
     public string[] m_slotItems = new string[0];
     public float[] m_slotTimes = new float[0];
-    public float m_cookTime = 10f;
+
+    public void Awake()
+    {
+        m_slotItems = new string[m_slots.Length];
+        m_slotTimes = new float[m_slots.Length];
+    }
+
+    public void Update()
+    {
+        for (int i = 0; i < m_slotItems.Length; i++)
+        {
+            var raw = m_conversion.Find(c => c.m_from != null && c.m_from.gameObject.name == m_slotItems[i]);
+            if (!string.IsNullOrEmpty(m_slotItems[i]) && (m_slotTimes[i] += Time.deltaTime) >= (raw != null ? raw.m_cookTime : float.MaxValue) && raw.m_to != null)
+            {
+                m_slotItems[i] = raw.m_to.gameObject.name;
+            }
+        }
+    }
 
     public void GetSlot(int slot, out string itemName, out float cookedTime, out Status status, out bool occupied)
     {
         itemName = slot < m_slotItems.Length ? m_slotItems[slot] ?? "" : "";
         cookedTime = slot < m_slotTimes.Length ? m_slotTimes[slot] : 0f;
         occupied = itemName.Length > 0;
-        status = !occupied || cookedTime < m_cookTime ? Status.NotDone : cookedTime < m_cookTime * 2f ? Status.Done : Status.Burnt;
+        status = IsItemDone(itemName) ? Status.Done : Status.NotDone;
     }
 
     public bool IsItemDone(string itemName)
     {
-        for (int i = 0; i < m_slotItems.Length; i++)
-        {
-            if (m_slotItems[i] == itemName && m_slotTimes[i] >= m_cookTime)
-            {
-                return true;
-            }
-        }
-        return false;
+        return !string.IsNullOrEmpty(itemName) && m_conversion.Exists(c => c.m_to != null && c.m_to.gameObject.name == itemName);
     }
 
     public bool HaveDoneItem()
     {
-        foreach (var item in m_slotItems)
-        {
-            if (!string.IsNullOrEmpty(item) && IsItemDone(item))
-            {
-                return true;
-            }
-        }
-        return false;
+        return System.Array.Exists(m_slotItems, IsItemDone);
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool OnInteract(Humanoid user)
     {
-        for (int i = 0; i < m_slotItems.Length; i++)
+        int slot = System.Array.FindIndex(m_slotItems, IsItemDone);
+        if (slot < 0)
         {
-            if (!string.IsNullOrEmpty(m_slotItems[i]) && m_slotTimes[i] >= m_cookTime)
-            {
-                m_slotItems[i] = "";
-                m_slotTimes[i] = 0f;
-                return true;
-            }
+            return false;
         }
-        return false;
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(m_slotItems[slot]) : null;
+        if (prefab != null)
+        {
+            Instantiate(prefab, m_slots[slot].position + Vector3.up * 0.2f, Quaternion.identity);
+        }
+        m_slotItems[slot] = "";
+        m_slotTimes[slot] = 0f;
+        return true;
     }
 }
 
@@ -134,11 +159,12 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     public Transform m_outputPoint;
     public ZNetView m_nview;
     public string m_content = "";
-    public float m_startTime;
+    public double m_startTime;
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Awake()
     {
+        m_nview = GetComponent<ZNetView>();
     }
 
     public string GetContentName()
@@ -149,13 +175,17 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public Status GetStatus()
     {
-        return m_content.Length == 0 ? Status.Empty : Status.Fermenting;
+        if (m_content.Length == 0)
+        {
+            return Status.Empty;
+        }
+        return Farming.Now() - m_startTime < m_fermentationDuration ? Status.Fermenting : Status.Ready;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
-        return m_name + " ( " + GetStatus() + " )";
+        return m_name + " ( $piece_fermenter_" + GetStatus().ToString().ToLowerInvariant() + " )";
     }
 
     public string GetHoverName()
@@ -166,11 +196,13 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool AddItem(Humanoid user, ItemDrop.ItemData item)
     {
-        if (GetStatus() != Status.Empty || m_conversion.Find(c => c.m_from != null && c.m_from.m_itemData.m_shared.m_name == item.m_shared.m_name) == null)
+        var conversion = m_conversion.Find(c => c.m_from != null && c.m_from.m_itemData.m_shared.m_name == item.m_shared.m_name);
+        if (GetStatus() != Status.Empty || conversion == null || user.GetInventory() == null || !user.GetInventory().RemoveItem(item, 1))
         {
             return false;
         }
-        m_content = item.m_shared.m_name;
+        m_content = conversion.m_from.gameObject.name;
+        m_startTime = Farming.Now();
         return true;
     }
 
@@ -193,7 +225,26 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void DelayedTap()
     {
+        var conversion = m_conversion.Find(c => c.m_from != null && c.m_from.gameObject.name == m_content);
+        Transform at = m_outputPoint != null ? m_outputPoint : transform;
+        for (int i = 0; conversion != null && conversion.m_to != null && i < conversion.m_producedItems; i++)
+        {
+            Instantiate(conversion.m_to.gameObject, at.position + Random.insideUnitSphere * 0.2f, Quaternion.identity);
+        }
         m_content = "";
+    }
+}
+
+internal static class Farming
+{
+    public static double Now()
+    {
+        return ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
+    }
+
+    public static bool InBiome(Vector3 point, Heightmap.Biome biomes)
+    {
+        return (Heightmap.FindBiome(point) & biomes) != 0;
     }
 }
 
@@ -204,9 +255,29 @@ public class Plant : MonoBehaviour
     public string m_name = "Plant";
     public float m_growTime = 10f;
     public float m_growRadius = 1f;
+    public Heightmap.Biome m_biome = (Heightmap.Biome)(-1);
+    public GameObject[] m_grownPrefabs = new GameObject[0];
     public ZNetView m_nview;
     public Status m_status;
     public double m_plantTime;
+
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_plantTime = Farming.Now();
+        InvokeRepeating(nameof(SUpdate), 1f, 10f);
+    }
+
+    public void SUpdate()
+    {
+        double since = TimeSincePlanted();
+        UpdateHealth(since);
+        if (GetStatus() == Status.Healthy && since > GetGrowTime() && m_grownPrefabs.Length > 0)
+        {
+            Instantiate(m_grownPrefabs[Random.Range(0, m_grownPrefabs.Length)], transform.position, transform.rotation);
+            WorldObjectHealth.Remove(gameObject);
+        }
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public float GetGrowTime()
@@ -216,7 +287,7 @@ public class Plant : MonoBehaviour
 
     public double TimeSincePlanted()
     {
-        return 0.0;
+        return Farming.Now() - m_plantTime;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -228,13 +299,13 @@ public class Plant : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void UpdateHealth(double timeSincePlanted)
     {
-        m_status = Status.Healthy;
+        m_status = Farming.InBiome(transform.position, m_biome) ? Status.Healthy : Status.WrongBiome;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
-        return m_status == Status.Healthy ? m_name + " ( $piece_plant_healthy )" : m_name + " ( " + m_status + " )";
+        return m_name + " ( $piece_plant_" + GetStatus().ToString().ToLowerInvariant() + " )";
     }
 }
 
@@ -244,8 +315,25 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
     public ItemDrop m_honeyItem;
     public Transform m_spawnPoint;
     public Piece m_piece;
+    public Heightmap.Biome m_biome = (Heightmap.Biome)(-1);
+    public float m_secPerUnit = 1200f;
     public int m_maxHoney = 4;
     public int m_honeyLevel;
+    public float m_progress;
+
+    public void Awake()
+    {
+        m_piece = GetComponent<Piece>();
+    }
+
+    public void Update()
+    {
+        if (m_honeyLevel < m_maxHoney && CheckBiome() && (m_progress += Time.deltaTime) >= m_secPerUnit)
+        {
+            m_progress = 0f;
+            m_honeyLevel++;
+        }
+    }
 
     public int GetHoneyLevel()
     {
@@ -255,7 +343,7 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool CheckBiome()
     {
-        return true;
+        return Farming.InBiome(transform.position, m_biome);
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -276,6 +364,11 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
         {
             return false;
         }
+        Transform at = m_spawnPoint != null ? m_spawnPoint : transform;
+        for (int i = 0; m_honeyItem != null && i < m_honeyLevel; i++)
+        {
+            Instantiate(m_honeyItem.gameObject, at.position + Random.insideUnitSphere * 0.3f, Quaternion.identity);
+        }
         m_honeyLevel = 0;
         return true;
     }
@@ -289,7 +382,9 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
 public class RecipeDataPair
 {
     public Recipe Recipe { get; set; }
+    public ItemDrop.ItemData ItemData { get; set; }
     public GameObject InterfaceElement { get; set; }
+    public bool CanCraft { get; set; }
 }
 
 public class InventoryGui : MonoBehaviour
@@ -301,6 +396,7 @@ public class InventoryGui : MonoBehaviour
     public ItemDrop.ItemData m_craftUpgradeItem;
     public int m_multiCraftAmount = 1;
     public float m_craftBonusChance;
+    public InventoryGrid m_playerGrid;
     public RectTransform m_recipeListRoot;
     public float m_recipeListSpace = 30f;
     public float m_recipeListBaseSize;
@@ -311,6 +407,14 @@ public class InventoryGui : MonoBehaviour
     public void Awake()
     {
         instance = this;
+    }
+
+    public void Update()
+    {
+        if (m_visible && m_playerGrid != null && Player.m_localPlayer != null)
+        {
+            m_playerGrid.UpdateGui(Player.m_localPlayer, null);
+        }
     }
 
     public static bool IsVisible()
@@ -326,27 +430,107 @@ public class InventoryGui : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void UpdateCraftingPanel(bool focusView = false)
     {
+        var recipes = new List<Recipe>();
+        Player.m_localPlayer?.GetAvailableRecipes(ref recipes);
+        UpdateRecipeList(recipes);
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void UpdateRecipeList(List<Recipe> recipes)
     {
+        foreach (var pair in m_availableRecipes)
+        {
+            if (pair.InterfaceElement != null)
+            {
+                Destroy(pair.InterfaceElement);
+            }
+        }
+        m_availableRecipes.Clear();
+        Player player = Player.m_localPlayer;
+        foreach (Recipe recipe in recipes)
+        {
+            AddRecipeToList(player, recipe, null, player != null && HaveRequirements(player.GetInventory(), recipe, 1, 1));
+        }
+        m_recipeListRoot?.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, Mathf.Max(m_recipeListBaseSize, m_availableRecipes.Count * m_recipeListSpace));
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void AddRecipeToList(Player player, Recipe recipe, ItemDrop.ItemData item, bool canCraft)
     {
-        m_availableRecipes.Add(new RecipeDataPair { Recipe = recipe });
+        GameObject element = null;
+        if (m_recipeElementPrefab != null && m_recipeListRoot != null)
+        {
+            element = Instantiate(m_recipeElementPrefab, m_recipeListRoot);
+            element.SetActive(true);
+            ((RectTransform)element.transform).anchoredPosition = new Vector2(0f, -m_availableRecipes.Count * m_recipeListSpace);
+            var label = element.transform.Find("name")?.GetComponent<TMP_Text>();
+            if (label != null)
+            {
+                label.text = recipe.m_item.m_itemData.m_shared.m_name + (item != null ? " +" + (item.m_quality + 1) : "");
+            }
+        }
+        m_availableRecipes.Add(new RecipeDataPair { Recipe = recipe, ItemData = item, InterfaceElement = element, CanCraft = canCraft });
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void DoCrafting(Player player)
     {
+        Inventory inventory = player.GetInventory();
+        if (m_craftRecipe == null || m_craftRecipe.m_item == null || inventory == null)
+        {
+            return;
+        }
+        int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
+        int times = m_craftUpgradeItem != null ? 1 : Mathf.Max(1, m_multiCraftAmount);
+        if (quality > m_craftRecipe.m_item.m_itemData.m_shared.m_maxQuality || !HaveRequirements(inventory, m_craftRecipe, quality, times))
+        {
+            return;
+        }
+        if (m_craftUpgradeItem != null)
+        {
+            if (!inventory.ContainsItem(m_craftUpgradeItem))
+            {
+                return;
+            }
+            m_craftUpgradeItem.m_quality = quality;
+            m_craftUpgradeItem.m_durability = m_craftUpgradeItem.GetMaxDurability();
+        }
+        else
+        {
+            var made = m_craftRecipe.m_item.m_itemData.Clone();
+            made.m_dropPrefab = m_craftRecipe.m_item.gameObject;
+            made.m_stack = m_craftRecipe.m_amount * times;
+            made.m_quality = quality;
+            made.m_durability = made.GetMaxDurability();
+            made.m_crafterID = player.GetPlayerID();
+            made.m_crafterName = player.GetPlayerName();
+            if (!inventory.AddItem(made))
+            {
+                return;
+            }
+        }
+        foreach (var requirement in m_craftRecipe.m_resources)
+        {
+            if (requirement.m_resItem != null)
+            {
+                inventory.RemoveItem(requirement.m_resItem.m_itemData.m_shared.m_name, requirement.GetAmount(quality) * times);
+            }
+        }
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void RepairOneItem()
     {
+        var worn = Player.m_localPlayer?.GetInventory()?.GetAllItems().Find(i => i.m_shared.m_useDurability && i.m_durability < i.GetMaxDurability());
+        if (worn != null)
+        {
+            worn.m_durability = worn.GetMaxDurability();
+        }
+    }
+
+    private static bool HaveRequirements(Inventory inventory, Recipe recipe, int quality, int times)
+    {
+        return inventory != null && System.Array.TrueForAll(recipe.m_resources, r => r.m_resItem == null || inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.GetAmount(quality) * times);
     }
 }
 
@@ -355,16 +539,53 @@ public class InventoryGrid : MonoBehaviour
     public int m_width = 4;
     public int m_height = 4;
     public Inventory m_inventory;
+    public GameObject m_elementPrefab;
+    public RectTransform m_gridRoot;
+    public float m_elementSpace = 70f;
     public List<InventoryElement> m_elements = new List<InventoryElement>();
+    public string m_tooltipText = "";
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void UpdateGui(Player player, ItemDrop.ItemData dragItem)
     {
+        m_inventory ??= player?.GetInventory();
+        if (m_inventory == null)
+        {
+            return;
+        }
+        if (m_elements.Count != m_inventory.GetWidth() * m_inventory.GetHeight())
+        {
+            m_width = m_inventory.GetWidth();
+            m_height = m_inventory.GetHeight();
+            m_elements.Clear();
+            for (int i = 0; i < m_width * m_height; i++)
+            {
+                var element = new InventoryElement();
+                if (m_elementPrefab != null && m_gridRoot != null)
+                {
+                    GameObject go = Instantiate(m_elementPrefab, m_gridRoot);
+                    ((RectTransform)go.transform).anchoredPosition = new Vector2(i % m_width, -(i / m_width)) * m_elementSpace;
+                    element.m_icon = go.transform.Find("icon")?.GetComponent<Image>();
+                }
+                m_elements.Add(element);
+            }
+        }
+        for (int i = 0; i < m_elements.Count; i++)
+        {
+            var item = m_inventory.GetItemAt(i % m_width, i / m_width);
+            Image icon = m_elements[i].m_icon;
+            if (icon != null)
+            {
+                icon.enabled = item != null && item != dragItem;
+                icon.sprite = item?.GetIcon();
+            }
+        }
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void CreateItemTooltip(ItemDrop.ItemData item)
+    public void CreateItemTooltip(ItemDrop.ItemData item, UITooltip tooltip)
     {
+        m_tooltipText = item.m_shared.m_name + "\n" + item.GetTooltip();
     }
 }
 
@@ -373,16 +594,49 @@ public class HotkeyBar : MonoBehaviour
     public class ElementData
     {
         public GameObject m_go;
-        public UnityEngine.UI.Image m_icon;
+        public Image m_icon;
         public bool m_used;
     }
 
+    public GameObject m_elementPrefab;
+    public float m_elementSpace = 70f;
     public List<ElementData> m_elements = new List<ElementData>();
     public List<ItemDrop.ItemData> m_items = new List<ItemDrop.ItemData>();
+
+    public void Update()
+    {
+        UpdateIcons(Player.m_localPlayer);
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void UpdateIcons(Player player)
     {
+        m_items.Clear();
+        if (player != null && player.GetInventory() != null)
+        {
+            m_items.AddRange(player.GetInventory().GetAllItems().FindAll(i => i.m_gridPos.y == 0));
+        }
+        while (m_elements.Count < 8)
+        {
+            var element = new ElementData();
+            if (m_elementPrefab != null)
+            {
+                element.m_go = Instantiate(m_elementPrefab, transform);
+                element.m_go.transform.localPosition = new Vector3(m_elements.Count * m_elementSpace, 0f, 0f);
+                element.m_icon = element.m_go.transform.Find("icon")?.GetComponent<Image>();
+            }
+            m_elements.Add(element);
+        }
+        for (int x = 0; x < m_elements.Count; x++)
+        {
+            var item = m_items.Find(i => i.m_gridPos.x == x);
+            m_elements[x].m_used = item != null;
+            if (m_elements[x].m_icon != null)
+            {
+                m_elements[x].m_icon.enabled = item != null;
+                m_elements[x].m_icon.sprite = item?.GetIcon();
+            }
+        }
     }
 }
 
@@ -396,4 +650,33 @@ public class CircleProjector : MonoBehaviour
     public float m_speed = 0.1f;
     public float m_start;
     public float m_turns = 1f;
+    public List<GameObject> m_segments = new List<GameObject>();
+
+    public void Update()
+    {
+        if (m_prefab == null)
+        {
+            return;
+        }
+        while (m_segments.Count < m_nrOfSegments)
+        {
+            m_segments.Add(Instantiate(m_prefab, transform));
+        }
+        while (m_segments.Count > m_nrOfSegments)
+        {
+            Destroy(m_segments[m_segments.Count - 1]);
+            m_segments.RemoveAt(m_segments.Count - 1);
+        }
+        for (int i = 0; i < m_segments.Count; i++)
+        {
+            float angle = (m_start + (float)i / m_segments.Count * m_turns * 360f + Time.time * m_speed * 360f) * Mathf.Deg2Rad;
+            Vector3 at = transform.position + new Vector3(Mathf.Sin(angle), 0f, Mathf.Cos(angle)) * m_radius;
+            if (Physics.Raycast(at + Vector3.up * 500f, Vector3.down, out RaycastHit ground, 1000f, m_mask))
+            {
+                at.y = ground.point.y;
+            }
+            m_segments[i].transform.position = at;
+            m_segments[i].transform.rotation = Quaternion.Euler(0f, angle * Mathf.Rad2Deg + 90f, 0f);
+        }
+    }
 }

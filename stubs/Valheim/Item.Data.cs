@@ -35,6 +35,7 @@ public partial class ItemDrop
             public int m_value;
             public bool m_teleportable = true;
             public bool m_useDurability;
+            public float m_useDurabilityDrain = 1f;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public float m_armor;
@@ -115,7 +116,9 @@ public partial class ItemDrop
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public HitData.DamageTypes GetDamage(int quality, float worldLevel)
         {
-            return m_shared.m_damages;
+            var damages = m_shared.m_damages.Clone();
+            damages.Add(m_shared.m_damagesPerLevel, System.Math.Max(0, quality - 1));
+            return damages;
         }
 
         public float GetArmor()
@@ -193,6 +196,8 @@ public partial class ItemDrop
             text.Append("\n$item_weight: ").Append(item.GetWeight(stackOverride).ToString("0.0"));
             if (s.m_maxQuality > 1 && !crafting) text.Append("\n$item_quality: ").Append(qualityLevel);
             if (s.m_useDurability) text.Append("\n$item_durability: ").Append(System.Math.Ceiling(crafting ? item.GetMaxDurability(qualityLevel) : item.m_durability)).Append('/').Append(System.Math.Ceiling(item.GetMaxDurability(qualityLevel)));
+            float damage = item.GetDamage(qualityLevel, worldLevel).GetTotalDamage();
+            if (damage > 0f) text.Append("\n$inventory_damage: ").Append(damage.ToString("0"));
             float armor = item.GetArmor(qualityLevel, worldLevel);
             if (armor > 0f) text.Append("\n$item_armor: ").Append(armor.ToString("0"));
             float block = item.GetBlockPower(qualityLevel, 0f);

@@ -6,30 +6,58 @@ using UnityEngine;
 public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public ItemData m_itemData = new ItemData();
+    public ZNetView m_nview;
+    public float m_spawnTime;
+
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_spawnTime = Time.time;
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Start()
     {
+        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
+        {
+            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject.name));
+        }
         m_itemData.m_stack = Math.Clamp(m_itemData.m_stack, 1, Math.Max(1, m_itemData.m_shared.m_maxStackSize));
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool CanPickup(bool autoPickupDelay = true)
     {
-        return m_itemData != null && m_itemData.m_stack > 0;
+        if (m_nview == null)
+        {
+            return true;
+        }
+        if (autoPickupDelay && Time.time - m_spawnTime < 0.5f)
+        {
+            return false;
+        }
+        return m_nview.IsValid() && m_nview.IsOwner();
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool RequestOwn()
     {
-        return m_itemData != null;
+        if (m_nview == null || !m_nview.IsValid())
+        {
+            return false;
+        }
+        if (!m_nview.IsOwner())
+        {
+            m_nview.ClaimOwnership();
+        }
+        return m_nview.IsOwner();
     }
 
     public void Pickup(Humanoid character)
     {
-        if (CanPickup())
+        if (CanPickup(false) || RequestOwn())
         {
-            RequestOwn();
+            character.Pickup(gameObject);
         }
     }
 
@@ -65,7 +93,24 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
-        return null;
+        var prefab = item.m_dropPrefab;
+        if (prefab == null && ObjectDB.instance != null)
+        {
+            prefab = ObjectDB.instance.m_items.Find(p => p != null && p.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_name == item.m_shared.m_name);
+        }
+        var drop = prefab != null ? Instantiate(prefab, position, rotation).GetComponent<ItemDrop>() : null;
+        if (drop == null)
+        {
+            return null;
+        }
+        drop.m_itemData = item.Clone();
+        drop.m_itemData.m_dropPrefab = prefab;
+        drop.m_itemData.m_equipped = false;
+        if (amount > 0)
+        {
+            drop.m_itemData.m_stack = amount;
+        }
+        return drop;
     }
 }
 
@@ -144,7 +189,7 @@ public class Inventory
                 var here = GetItemAt(x, y);
                 if (here == null)
                 {
-                    free += item.m_shared.m_maxStackSize;
+                    free += Math.Max(1, item.m_shared.m_maxStackSize);
                 }
                 else if (Stacks(here, item))
                 {
@@ -170,13 +215,18 @@ public class Inventory
                 item.m_stack -= moved;
             }
         }
-        while (item.m_stack > 0)
+        while (item.m_stack > Math.Max(1, item.m_shared.m_maxStackSize))
         {
             var part = item.Clone();
-            part.m_stack = Math.Min(item.m_stack, item.m_shared.m_maxStackSize);
+            part.m_stack = item.m_shared.m_maxStackSize;
             item.m_stack -= part.m_stack;
             part.m_gridPos = FindEmptySlot();
             m_inventory.Add(part);
+        }
+        if (item.m_stack > 0)
+        {
+            item.m_gridPos = FindEmptySlot();
+            m_inventory.Add(item);
         }
         Changed();
         return true;
@@ -184,7 +234,16 @@ public class Inventory
 
     public bool AddItem(GameObject prefab, int amount)
     {
-        return false;
+        var drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+        if (drop == null || amount <= 0)
+        {
+            return false;
+        }
+        var item = drop.m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_stack = amount;
+        item.m_durability = item.GetMaxDurability();
+        return AddItem(item);
     }
 
     public bool RemoveItem(ItemDrop.ItemData item)
@@ -294,11 +353,18 @@ public class ObjectDB : MonoBehaviour
     public void UpdateRegisters()
     {
         m_itemByHash.Clear();
+        foreach (var item in m_items)
+        {
+            if (item != null)
+            {
+                m_itemByHash[item.name.GetStableHashCode()] = item;
+            }
+        }
     }
 
     public GameObject GetItemPrefab(string name)
     {
-        return null;
+        return GetItemPrefab(name.GetStableHashCode());
     }
 
     public GameObject GetItemPrefab(int hash)
@@ -308,7 +374,7 @@ public class ObjectDB : MonoBehaviour
 
     public StatusEffect GetStatusEffect(int nameHash)
     {
-        return null;
+        return m_StatusEffects.Find(se => se != null && se.NameHash() == nameHash);
     }
 
     public Recipe GetRecipe(ItemDrop.ItemData item)
