@@ -25,12 +25,14 @@ public class Hud : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
-        throw new System.NotImplementedException();
+        if (m_rootObject != null) m_rootObject.SetActive(!m_userHidden);
+        m_staminaFlashTimer = Mathf.Max(0f, m_staminaFlashTimer - Time.deltaTime);
+        m_eitrFlashTimer = Mathf.Max(0f, m_eitrFlashTimer - Time.deltaTime);
     }
 
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
-    public static bool IsPieceSelectionVisible() => throw new System.NotImplementedException();
-    public static bool InRadial() => throw new System.NotImplementedException();
+    public static bool IsPieceSelectionVisible() => instance != null && instance.m_pieceSelectionWindow != null && instance.m_pieceSelectionWindow.activeSelf;
+    public static bool InRadial() => instance != null && instance.m_radialMenu != null && instance.m_radialMenu.activeSelf;
     public void StaminaBarEmptyFlash() => m_staminaFlashTimer = 1f;
     public void EitrBarEmptyFlash() => m_eitrFlashTimer = 1f;
 }
@@ -70,21 +72,35 @@ public class Minimap : MonoBehaviour
 
     public void Update()
     {
-        throw new System.NotImplementedException();
+        if (Player.m_localPlayer != null) UpdateExplore(Time.deltaTime, Player.m_localPlayer);
     }
 
-    public static bool IsOpen() => throw new System.NotImplementedException();
-    public static bool InTextInput() => throw new System.NotImplementedException();
+    public static bool IsOpen() => instance != null && instance.m_largeRoot != null && instance.m_largeRoot.activeSelf;
+    public static bool InTextInput() => IsOpen() && instance.m_nameInput != null && instance.m_nameInput.isFocused;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateExplore(float dt, Player player)
     {
-        throw new System.NotImplementedException();
+        m_exploreTimer += dt;
+        if (m_exploreTimer < m_exploreInterval) return;
+        m_exploreTimer = 0f;
+        Explore(player.transform.position, m_exploreRadius);
     }
 
     public bool Explore(Vector3 p, float radius)
     {
-        throw new System.NotImplementedException();
+        if (m_explored == null) Start();
+        int cx = Mathf.RoundToInt(p.x / m_pixelSize + m_textureSize / 2f), cy = Mathf.RoundToInt(p.z / m_pixelSize + m_textureSize / 2f);
+        int r = Mathf.CeilToInt(radius / m_pixelSize);
+        bool changed = false;
+        for (int y = Math.Max(0, cy - r); y <= Math.Min(m_textureSize - 1, cy + r); y++)
+            for (int x = Math.Max(0, cx - r); x <= Math.Min(m_textureSize - 1, cx + r); x++)
+                if ((x - cx) * (x - cx) + (y - cy) * (y - cy) <= r * r && !m_explored[y * m_textureSize + x])
+                {
+                    m_explored[y * m_textureSize + x] = true;
+                    changed = true;
+                }
+        return changed;
     }
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
@@ -180,7 +196,7 @@ public class Console : Terminal
         base.Awake();
     }
 
-    public static bool IsVisible() => throw new System.NotImplementedException();
+    public static bool IsVisible() => instance != null && instance.m_chatWindow != null && instance.m_chatWindow.gameObject.activeInHierarchy;
 
     public void Print(string text) => AddString(text);
 }
@@ -196,7 +212,7 @@ public class Chat : Terminal
         base.Awake();
     }
 
-    public bool HasFocus() => throw new System.NotImplementedException();
+    public bool HasFocus() => m_chatWindow != null && m_chatWindow.gameObject.activeInHierarchy && m_input != null && m_input.isFocused;
 }
 
 public class MessageHud : MonoBehaviour
@@ -241,23 +257,40 @@ public class DamageText : MonoBehaviour
 
     public void ShowText(HitData.DamageModifier type, Vector3 pos, float dmg, bool player = false)
     {
-        throw new System.NotImplementedException();
+        TextType t = type == HitData.DamageModifier.Immune ? TextType.Immune
+            : type == HitData.DamageModifier.Resistant || type == HitData.DamageModifier.VeryResistant || type == HitData.DamageModifier.SlightlyResistant ? TextType.Resistant
+            : type == HitData.DamageModifier.Weak || type == HitData.DamageModifier.VeryWeak || type == HitData.DamageModifier.SlightlyWeak ? TextType.Weak : TextType.Normal;
+        ShowText(t, pos, Mathf.CeilToInt(dmg).ToString(), player);
     }
 
     public void ShowText(TextType type, Vector3 pos, string text, bool player = false)
     {
-        throw new System.NotImplementedException();
+        Camera cam = Utils.GetMainCamera();
+        AddInworldText(type, pos, cam != null ? Vector3.Distance(cam.transform.position, pos) : 0f, text, player);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddInworldText(TextType type, Vector3 pos, float distance, string text, bool mySelf)
     {
-        throw new System.NotImplementedException();
+        if (distance > m_maxTextDistance) return;
+        GameObject gui = m_worldTextBase != null ? Instantiate(m_worldTextBase, transform) : new GameObject("WorldText", typeof(RectTransform), typeof(TextMeshProUGUI));
+        if (m_worldTextBase == null) gui.transform.SetParent(transform, false);
+        var inst = new WorldTextInstance { m_type = type, m_worldPos = pos, m_gui = gui, m_textField = gui.GetComponentInChildren<TMP_Text>() };
+        inst.m_textField.text = text;
+        m_worldTexts.Add(inst);
+        System.Console.WriteLine("[Text] " + type + " " + text);
     }
 
     public void LateUpdate()
     {
-        throw new System.NotImplementedException();
+        for (int i = m_worldTexts.Count - 1; i >= 0; i--)
+        {
+            WorldTextInstance t = m_worldTexts[i];
+            t.m_timer += Time.deltaTime;
+            if (t.m_timer < m_textDuration) continue;
+            Destroy(t.m_gui);
+            m_worldTexts.RemoveAt(i);
+        }
     }
 }
 
@@ -279,12 +312,27 @@ public class EnemyHud : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LateUpdate()
     {
-        throw new System.NotImplementedException();
+        Player player = Player.m_localPlayer;
+        if (player != null)
+            foreach (Character c in Character.GetAllCharacters())
+                if (c != player && !c.IsDead() && !m_huds.ContainsKey(c) && Vector3.Distance(c.transform.position, player.transform.position) <= m_maxShowDistance)
+                    ShowHud(c);
+        var gone = new List<Character>();
+        foreach (KeyValuePair<Character, HudData> kv in m_huds)
+            if (kv.Key == null || kv.Key.IsDead() || player == null || Vector3.Distance(kv.Key.transform.position, player.transform.position) > m_maxShowDistance)
+                gone.Add(kv.Key);
+        foreach (Character c in gone)
+        {
+            Destroy(m_huds[c].m_gui);
+            m_huds.Remove(c);
+        }
     }
 
     public void ShowHud(Character c)
     {
-        throw new System.NotImplementedException();
+        GameObject gui = m_baseHud != null ? Instantiate(m_baseHud, transform) : new GameObject("EnemyHud", typeof(RectTransform));
+        if (m_baseHud == null) gui.transform.SetParent(transform, false);
+        m_huds[c] = new HudData { m_character = c, m_gui = gui };
     }
 }
 
@@ -296,12 +344,12 @@ public class Menu : MonoBehaviour
 
     public void Awake() => instance = this;
 
-    public static bool IsVisible() => throw new System.NotImplementedException();
+    public static bool IsVisible() => instance != null && instance.m_root != null && instance.m_root.gameObject.activeSelf;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
-        throw new System.NotImplementedException();
+        if (m_root != null && ZInput.GetKeyDown(KeyCode.Escape)) m_root.gameObject.SetActive(!m_root.gameObject.activeSelf);
     }
 }
 
@@ -314,7 +362,8 @@ public class KeyHints : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
     {
-        throw new System.NotImplementedException();
+        if (m_fishingHints != null) m_fishingHints.SetActive(false);
+        if (m_buildHints != null) m_buildHints.SetActive(false);
     }
 }
 
@@ -332,30 +381,43 @@ public class Settings : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
-        throw new System.NotImplementedException();
+        instance = this;
+        if (m_tabHandler == null) m_tabHandler = GetComponentInChildren<TabHandler>(true);
+        foreach (Valheim.SettingsGui.ISettingsTab tab in Tabs()) tab.Initialize();
     }
 
     private List<Valheim.SettingsGui.ISettingsTab> Tabs()
     {
-        throw new System.NotImplementedException();
+        var tabs = new List<Valheim.SettingsGui.ISettingsTab>();
+        if (m_tabHandler != null)
+            foreach (TabHandler.Tab t in m_tabHandler.m_tabs)
+                if (t.m_page != null)
+                    foreach (MonoBehaviour b in t.m_page.GetComponents<MonoBehaviour>())
+                        if (b is Valheim.SettingsGui.ISettingsTab tab) tabs.Add(tab);
+        return tabs;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
-        throw new System.NotImplementedException();
+        if (!m_navigationBlocked && ZInput.GetKeyDown(KeyCode.Escape)) OnBack();
     }
 
     public void BlockNavigation(bool block) => m_navigationBlocked = block;
 
     public void OnBack()
     {
-        throw new System.NotImplementedException();
+        foreach (Valheim.SettingsGui.ISettingsTab tab in Tabs()) tab.OnBack();
+        gameObject.SetActive(false);
     }
 
     public void OnOk()
     {
-        throw new System.NotImplementedException();
+        List<Valheim.SettingsGui.ISettingsTab> tabs = Tabs();
+        int pending = tabs.Count;
+        foreach (Valheim.SettingsGui.ISettingsTab tab in tabs)
+            tab.OnOkAsync(() => { if (--pending == 0) gameObject.SetActive(false); });
+        if (pending == 0) gameObject.SetActive(false);
     }
 }
 
@@ -375,12 +437,21 @@ public class TabHandler : MonoBehaviour
 
     public void Start()
     {
-        throw new System.NotImplementedException();
+        for (int i = 0; i < m_tabs.Count; i++)
+        {
+            int index = i;
+            if (m_tabs[i].m_button != null) m_tabs[i].m_button.onClick.AddListener(() => SetActiveTab(index));
+        }
+        int def = m_tabs.FindIndex(t => t.m_default);
+        if (m_tabs.Count > 0) SetActiveTab(Math.Max(0, def));
     }
 
     public void SetActiveTab(int index)
     {
-        throw new System.NotImplementedException();
+        m_selected = index;
+        for (int i = 0; i < m_tabs.Count; i++)
+            if (m_tabs[i].m_page != null) m_tabs[i].m_page.gameObject.SetActive(i == index);
+        m_tabs[index].m_onClick?.Invoke();
     }
 }
 
@@ -388,12 +459,12 @@ public static class ZInput
 {
     private static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>
     {
-        { "Jump", (KeyCode)32 }, { "Use", (KeyCode)101 }, { "Attack", (KeyCode)323 }, { "Block", (KeyCode)324 }
+        { "Jump", (KeyCode)32 }, { "Use", (KeyCode)101 }, { "Attack", KeyCode.Mouse0 }, { "Block", KeyCode.Mouse1 }
     };
 
-    public static bool GetKeyDown(KeyCode key) => throw new System.NotImplementedException();
-    public static bool GetButtonDown(string name) => throw new System.NotImplementedException();
-    public static bool GetMouseButtonDown(int button) => throw new System.NotImplementedException();
+    public static bool GetKeyDown(KeyCode key) => Input.GetKeyDown(key);
+    public static bool GetButtonDown(string name) => s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
+    public static bool GetMouseButtonDown(int button) => Input.GetMouseButtonDown(button);
 }
 
 public class TextInput : MonoBehaviour
@@ -403,7 +474,7 @@ public class TextInput : MonoBehaviour
 
     public void Awake() => instance = this;
 
-    public static bool IsVisible() => throw new System.NotImplementedException();
+    public static bool IsVisible() => instance != null && instance.m_panel != null && instance.m_panel.activeSelf;
 }
 
 public class StoreGui : MonoBehaviour
@@ -413,20 +484,18 @@ public class StoreGui : MonoBehaviour
 
     public void Awake() => instance = this;
 
-    public static bool IsVisible() => throw new System.NotImplementedException();
+    public static bool IsVisible() => instance != null && instance.m_rootPanel != null && instance.m_rootPanel.activeSelf;
 }
 
 public static class ZCursor
 {
-    private static bool s_visible;
-
     public static CursorLockMode LockState
     {
-        get => throw new System.NotImplementedException();
-        set => throw new System.NotImplementedException();
+        get => Cursor.lockState;
+        set => Cursor.lockState = value;
     }
 
-    public static void Show() => s_visible = true;
+    public static void Show() => Cursor.visible = true;
 }
 
 public class UITooltip : MonoBehaviour

@@ -36,7 +36,7 @@ public class ZNet : MonoBehaviour
         OnNewConnection(self);
     }
 
-    public void Update() => throw new System.NotImplementedException();
+    public void Update() => m_netTime += Time.deltaTime;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnNewConnection(ZNetPeer peer)
@@ -74,7 +74,11 @@ public class ZNet : MonoBehaviour
 
     public List<PlayerInfo> GetPlayerList()
     {
-        throw new System.NotImplementedException();
+        m_players.Clear();
+        Player p = Player.m_localPlayer;
+        if (p != null)
+            m_players.Add(new PlayerInfo { m_name = p.GetPlayerName(), m_characterID = p.GetZDOID(), m_publicPosition = m_publicReferencePosition });
+        return m_players;
     }
 }
 
@@ -196,7 +200,9 @@ public class ZNetView : MonoBehaviour
 
     public void Awake()
     {
-        throw new System.NotImplementedException();
+        if (m_forceDisableInit || ZDOMan.instance == null) return;
+        m_zdo = ZDOMan.instance.CreateNewZDO(Utils.GetPrefabName(gameObject).GetStableHashCode());
+        ZNetScene.instance?.AddInstance(m_zdo, this);
     }
 
     public void OnDestroy()
@@ -242,7 +248,9 @@ public class ZNetScene : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
-        throw new System.NotImplementedException();
+        instance = this;
+        foreach (GameObject prefab in m_prefabs)
+            if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
@@ -255,12 +263,21 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject FindInstance(ZDOID id)
     {
-        throw new System.NotImplementedException();
+        ZNetView view = FindInstance(ZDOMan.instance?.GetZDO(id));
+        return view != null ? view.gameObject : null;
     }
 
     public void Destroy(GameObject go)
     {
-        throw new System.NotImplementedException();
+        ZNetView view = go.GetComponent<ZNetView>();
+        ZDO zdo = view != null ? view.GetZDO() : null;
+        if (zdo != null)
+        {
+            view.ResetZDO();
+            m_instances.Remove(zdo);
+            if (zdo.IsOwner()) ZDOMan.instance?.DestroyZDO(zdo);
+        }
+        UnityEngine.Object.Destroy(go);
     }
 }
 
@@ -292,7 +309,7 @@ public class ZPackage
     public void Write(float data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
-    public void Write(Vector3 v) { throw new System.NotImplementedException(); }
+    public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
     public void Write(ZDOID id) { m_writer.Write(id.UserID); m_writer.Write(id.ID); }
     public void Write(ZPackage pkg) { byte[] data = pkg.GetArray(); m_writer.Write(data.Length); m_writer.Write(data); }
 
@@ -301,7 +318,7 @@ public class ZPackage
     public float ReadSingle() => m_reader.ReadSingle();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
-    public Vector3 ReadVector3() => throw new System.NotImplementedException();
+    public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
     public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
     public ZPackage ReadPackage() => new ZPackage(m_reader.ReadBytes(m_reader.ReadInt32()));
 }

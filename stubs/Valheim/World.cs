@@ -16,7 +16,7 @@ public class Game : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() => instance = this;
 
-    private int GetPlayerDifficulty(Vector3 pos) => throw new System.NotImplementedException();
+    private int GetPlayerDifficulty(Vector3 pos) => Mathf.Max(1, Player.GetPlayersInRangeXZ(pos, m_difficultyScaleRange));
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetDifficultyDamageScalePlayer(Vector3 pos) => 1f + (GetPlayerDifficulty(pos) - 1) * m_damageScalePerPlayer;
@@ -81,7 +81,8 @@ public class EnvMan : MonoBehaviour
 
     public Vector3 GetWindDir()
     {
-        throw new System.NotImplementedException();
+        float a = (float)((ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0.0) / 600.0);
+        return new Vector3(Mathf.Sin(a), 0f, Mathf.Cos(a));
     }
 }
 
@@ -121,12 +122,17 @@ public class Heightmap : MonoBehaviour
 
     public bool IsPointInside(Vector3 point)
     {
-        throw new System.NotImplementedException();
+        float half = m_width * m_scale * 0.5f;
+        Vector3 c = transform.position;
+        return point.x >= c.x - half && point.x <= c.x + half && point.z >= c.z - half && point.z <= c.z + half;
     }
 
     public Color GetPaintMask(Vector3 point)
     {
-        throw new System.NotImplementedException();
+        Vector3 local = point - transform.position;
+        int x = Mathf.Clamp(Mathf.RoundToInt(local.x / m_scale + m_width * 0.5f), 0, m_width);
+        int y = Mathf.Clamp(Mathf.RoundToInt(local.z / m_scale + m_width * 0.5f), 0, m_width);
+        return m_paintMask[y * (m_width + 1) + x];
     }
 }
 
@@ -134,11 +140,19 @@ public class WorldGenerator
 {
     public static WorldGenerator instance = new WorldGenerator();
 
-    public Heightmap.Biome GetBiome(Vector3 point) => throw new System.NotImplementedException();
+    public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
 
     public Heightmap.Biome GetBiome(float wx, float wy)
     {
-        throw new System.NotImplementedException();
+        float d = Mathf.Sqrt(wx * wx + wy * wy);
+        if (d > 10000f) return Heightmap.Biome.Ocean;
+        if (d < 1000f) return Heightmap.Biome.Meadows;
+        if (d < 2000f) return Heightmap.Biome.BlackForest;
+        if (d < 3000f) return Heightmap.Biome.Swamp;
+        if (d < 4000f) return Heightmap.Biome.Mountain;
+        if (d < 5000f) return Heightmap.Biome.Plains;
+        if (d < 6000f) return Heightmap.Biome.Mistlands;
+        return wy < 0f ? Heightmap.Biome.AshLands : Heightmap.Biome.DeepNorth;
     }
 }
 
@@ -152,7 +166,8 @@ public class ZoneSystem : MonoBehaviour
 
     public float GetGroundHeight(Vector3 p)
     {
-        throw new System.NotImplementedException();
+        Vector3 top = new Vector3(p.x, p.y + 2000f, p.z);
+        return Physics.Raycast(top, Vector3.down, out RaycastHit hit, 4000f, LayerMask.GetMask("terrain", "piece")) ? hit.point.y : m_groundLevel;
     }
 }
 
@@ -203,18 +218,23 @@ public class GameCamera : MonoBehaviour
 
     public void AddShake(Vector3 point, float range, float strength, bool continous)
     {
-        throw new System.NotImplementedException();
+        float distance = Vector3.Distance(point, transform.position);
+        if (distance > range) return;
+        m_cameraShake = Mathf.Max(m_cameraShake, strength * (1f - distance / range));
     }
 
     public void LateUpdate()
     {
-        throw new System.NotImplementedException();
+        m_cameraShake = Mathf.Max(0f, m_cameraShake - Time.deltaTime);
+        UpdateMouseCapture();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateMouseCapture()
     {
-        throw new System.NotImplementedException();
+        bool free = Menu.IsVisible() || Minimap.IsOpen() || Console.IsVisible() || TextInput.IsVisible() || StoreGui.IsVisible() || InventoryGui.IsVisible();
+        ZCursor.LockState = free ? CursorLockMode.None : CursorLockMode.Locked;
+        if (free) ZCursor.Show();
     }
 }
 
@@ -225,7 +245,7 @@ public class FejdStartup : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowConnectError()
     {
-        throw new System.NotImplementedException();
+        if (m_connectionFailedError != null) m_connectionFailedError.text = Localization.instance.Localize("$error_connectfailed");
     }
 }
 
@@ -234,13 +254,14 @@ public class PlayerController : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TakeInput()
     {
-        throw new System.NotImplementedException();
+        return (Chat.instance == null || !Chat.instance.HasFocus()) && !Console.IsVisible() && !TextInput.IsVisible() && !StoreGui.IsVisible()
+            && !InventoryGui.IsVisible() && !Menu.IsVisible() && !Minimap.IsOpen() && !GameCamera.InFreeFly();
     }
 }
 
 public static class Utils
 {
-    public static string GetPrefabName(this GameObject gameObject) => throw new System.NotImplementedException();
+    public static string GetPrefabName(this GameObject gameObject) => GetPrefabName(gameObject.name);
 
     public static string GetPrefabName(string name)
     {
@@ -250,10 +271,11 @@ public static class Utils
 
     public static float DistanceXZ(Vector3 v0, Vector3 v1)
     {
-        throw new System.NotImplementedException();
+        float x = v1.x - v0.x, z = v1.z - v0.z;
+        return Mathf.Sqrt(x * x + z * z);
     }
 
-    public static Camera GetMainCamera() => throw new System.NotImplementedException();
+    public static Camera GetMainCamera() => Camera.main;
 }
 
 public static class StringExtensionMethods
