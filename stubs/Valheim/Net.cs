@@ -195,6 +195,7 @@ public class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
     public static bool m_forceDisableInit;
+    [NonSerialized]
     public ZDO m_zdo;
     public readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
@@ -236,6 +237,10 @@ public class ZNetView : MonoBehaviour
     {
         if (m_functions.TryGetValue(methodHash, out Delegate f)) ZRpc.Call(f, sender, parameters);
     }
+}
+
+public class ZSyncTransform : MonoBehaviour
+{
 }
 
 public class ZNetScene : MonoBehaviour

@@ -166,8 +166,15 @@ public class ZoneSystem : MonoBehaviour
 
     public float GetGroundHeight(Vector3 p)
     {
+        GetGroundHeight(p, out float height);
+        return height;
+    }
+
+    public bool GetGroundHeight(Vector3 p, out float height)
+    {
         Vector3 top = new Vector3(p.x, p.y + 2000f, p.z);
-        return Physics.Raycast(top, Vector3.down, out RaycastHit hit, 4000f, LayerMask.GetMask("terrain", "piece")) ? hit.point.y : m_groundLevel;
+        height = Physics.Raycast(top, Vector3.down, out RaycastHit hit, 4000f, LayerMask.GetMask("terrain", "piece")) ? hit.point.y : m_groundLevel;
+        return true;
     }
 }
 
