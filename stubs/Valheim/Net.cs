@@ -87,7 +87,6 @@ public class ZNetPeer
     public long m_uid;
     public ZRpc m_rpc;
     public string m_playerName = "";
-    public ZDOID m_characterID;
 
     public ZNetPeer(ISocket socket, long uid)
     {
