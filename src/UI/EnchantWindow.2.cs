@@ -1,0 +1,7 @@
+namespace ZallaRex.UI
+{
+    internal sealed partial class EnchantWindow
+    {
+        private void Outcomes(ref float y) { }
+    }
+}
