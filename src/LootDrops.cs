@@ -26,7 +26,7 @@ internal static class ZallarexLoot
     internal const int ReforgeChoices = 4;
     internal const string KBossTier = "zallarex_bosstier";
 
-    internal enum Rarity { Common, Uncommon, Rare, Epic, Legendary, Mythic, Artifact, Set }
+    internal enum Rarity { Common, Uncommon, Rare, Epic, Legendary, Mythic, Artifact, Set, None = Common }
     internal const Rarity Best = Rarity.Artifact; // the top rolled rarity; Set is never rolled
 
     internal static readonly string[] RarityNames = { "Common", "Uncommon", "Rare", "Epic", "Legendary", "Mythic", "Artifact", "Set" };
