@@ -30,6 +30,8 @@ internal sealed class Plate
     readonly Section[] _sections = new Section[5];
     readonly List<Section.Entry>[] _lists = { new(), new(), new(), new(), new() };
     string _font;
+    float _nextFont;
+    bool _resists;          // the weakness, resistance and immunity panels apply (monsters, not players or tames)
 
     internal RectTransform Rt => _rt;
     internal float ArtHeight { get; private set; }
@@ -130,6 +132,7 @@ internal sealed class Plate
         else
         {
             sub = "";
+            _resists = true;
             foreach (var a in Affixes.Of(c))
                 sub += (sub.Length > 0 ? " " : "") + "<color=#" + ColorUtility.ToHtmlStringRGB(Affixes.ColorOf(a)) + ">" + Affixes.Label(a) + "</color>";
             foreach (var kv in MonsterInfo.Resistances(c))
@@ -162,6 +165,7 @@ internal sealed class Plate
         Sample(2, "dmg_fire", "+50%", 0f); Sample(2, "dmg_spirit", "+100%", 0f);
         Sample(3, "dmg_pierce", "-50%", 0f);
         Sample(4, "dmg_poison", "Immune", 0f);
+        _resists = true;
         string title = "<color=#" + ColorUtility.ToHtmlStringRGB(Affixes.ColorOf(AffixId.Berserking)) + ">" + Affixes.Label(AffixId.Berserking) + "</color>";
         Draw("Greydwarf Brute", title, 12, 1280f, 2000f, 0f, 35f, 100f, StaggerColor, 0f, 0f, pos, scale);
     }
@@ -186,6 +190,7 @@ internal sealed class Plate
     void Clear()
     {
         foreach (var l in _lists) l.Clear();
+        _resists = false;
     }
 
     static Sprite DmgIcon(DmgType t) => Skin.Np("dmg_" + t.ToString().ToLowerInvariant());
@@ -219,7 +224,6 @@ internal sealed class Plate
         bool minimal = o.Style == "Minimal";
         float v = Mathf.Clamp(o.SpaceV, 0f, 3f);
         if (!_rt.gameObject.activeSelf) _rt.gameObject.SetActive(true);
-        if (_font != o.Font) { _font = o.Font; ZallarexFonts.Apply(_rt, _font); }
 
         float y;
         _banner.gameObject.SetActive(!minimal);
@@ -247,6 +251,13 @@ internal sealed class Plate
         y = _second.Draw(!minimal, x, y, 8f * v, w, minimal ? 20f : 36f, second, secondMax, 0f, o);
         y = _eitr.Draw(!minimal, x, y, 8f * v, w, minimal ? 20f : 36f, eitr, eitrMax, 0f, o);
         y = Panels(y, o);
+        // Panels grow labels as they fill, so the font is put on every label now and then, not only when it changes.
+        if (_font != o.Font || Time.unscaledTime >= _nextFont)
+        {
+            _font = o.Font;
+            _nextFont = Time.unscaledTime + 0.5f;
+            ZallarexFonts.Apply(_rt, _font);
+        }
 
         ArtHeight = y + 8f;
         _rt.sizeDelta = new Vector2(Width, ArtHeight);
@@ -257,7 +268,7 @@ internal sealed class Plate
     // Each panel on its row (1 under the bars, down to 5), the panels of a row side by side and centred.
     float Panels(float y, NpOptions o)
     {
-        bool[] on = { o.Buffs, o.Debuffs, o.Weak, o.Resist, o.Immune };
+        bool[] on = { o.Buffs, o.Debuffs, o.Weak && _resists, o.Resist && _resists, o.Immune && _resists };
         bool[] always = { o.BuffsAlways, o.DebuffsAlways, o.WeakAlways, o.ResistAlways, o.ImmuneAlways };
         float[] size = { o.BuffSize, o.DebuffSize, o.WeakSize, o.ResistSize, o.ImmuneSize };
         int[] row = { o.BuffRow, o.DebuffRow, o.WeakRow, o.ResistRow, o.ImmuneRow };
