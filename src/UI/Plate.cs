@@ -72,11 +72,14 @@ internal sealed class Plate
 
     /// Damage the player's absorb shields can still take: the Staff of Protection's, the Arcane Barrier
     /// (and Blink Surge) and the skill shields.
-    internal static float ShieldOn(Player p)
+    internal static float ShieldOn(Player p) => Shield(p);
+
+    // Monsters carry the same shields (an Elite's barrier); theirs show on the owner's screen.
+    static float Shield(Character c)
     {
         float sum = 0f;
-        if (p == null || p.GetSEMan() == null) return sum;
-        foreach (var se in p.GetSEMan().GetStatusEffects())
+        if (c == null || c.GetSEMan() == null) return sum;
+        foreach (var se in c.GetSEMan().GetStatusEffects())
         {
             if (se is SE_Shield s) sum += Mathf.Max(0f, s.m_totalAbsorbDamage - s.m_damage);
             else if (se is SE_ZallaRex_ArcaneBarrier b) sum += Mathf.Max(0f, b.Absorb);
@@ -143,7 +146,7 @@ internal sealed class Plate
             }
         }
         float stagger = tame ? 0f : c.GetStaggerTreshold();
-        Draw(c.GetHoverName(), sub, c.GetLevel(), hp, max, 0f, stagger > 0f ? c.m_staggerDamage : 0f, stagger, StaggerColor, 0f, 0f, localPos, scale);
+        Draw(c.GetHoverName(), sub, c.GetLevel(), hp, max, remote ? 0f : Shield(c), stagger > 0f ? c.m_staggerDamage : 0f, stagger, StaggerColor, 0f, 0f, localPos, scale);
     }
 
     /// A party member as the party messages carry them: class level, health with shield, stamina,
