@@ -19,7 +19,7 @@ namespace ZallaRex
     {
         private static readonly Node[] Nodes = new Node[]
         {
-            // Warrior: class tree (its passives)
+            // Warrior: class tree (its passives and class talents)
             new Node { Id = "Warrior_Toughness", Class = "warrior", Tree = 3, Row = 1, Col = 2, Ranks = 3, Passive = true },
             new Node { Id = "Warrior_Endurance", Class = "warrior", Tree = 3, Row = 1, Col = 4, Ranks = 3, Passive = true },
             new Node { Id = "Warrior_ClubMastery", Class = "warrior", Tree = 3, Row = 2, Col = 1, Ranks = 3, Passive = true },
@@ -31,6 +31,12 @@ namespace ZallaRex
             new Node { Id = "Warrior_Vitality", Class = "warrior", Tree = 3, Row = 4, Col = 2, Ranks = 3, Passive = true },
             new Node { Id = "Warrior_Recovery", Class = "warrior", Tree = 3, Row = 4, Col = 3, Ranks = 3, Passive = true },
             new Node { Id = "Warrior_Bloodlust", Class = "warrior", Tree = 3, Row = 4, Col = 4, Ranks = 3, Passive = true },
+            new Node { Id = "W_Conditioning", Class = "warrior", Tree = 3, Row = 5, Col = 2, Ranks = 3, Name = "Conditioning", Stats = new[] { "maxstamina" }, Per = new[] { 10f }, Icons = new[] { "MeadStaminaMedium" }, Parents = new[] { "Warrior_Vitality" },
+                Text = "+{0} max Stamina." },
+            new Node { Id = "W_PackMule", Class = "warrior", Tree = 3, Row = 5, Col = 3, Ranks = 3, Name = "Pack Mule", Stats = new[] { "carry" }, Per = new[] { 25f }, Icons = new[] { "Wood", "Stone" },
+                Text = "You carry {0} more weight." },
+            new Node { Id = "W_SecondBreath", Class = "warrior", Tree = 3, Row = 5, Col = 4, Ranks = 3, Name = "Second Breath", Stats = new[] { "staminaregen" }, Per = new[] { 5f }, Icons = new[] { "MeadStaminaLingering" }, Parents = new[] { "Warrior_Bloodlust" },
+                Text = "Your Stamina regenerates {0}% faster." },
 
             // Warrior: Battlemaster
             new Node { Id = "WB_Precision", Class = "warrior", Tree = 0, Row = 1, Col = 2, Ranks = 3, Name = "Precision", Stats = new[] { "critchance" }, Per = new[] { 1f }, Icons = new[] { "SwordBronze" },
@@ -142,7 +148,7 @@ namespace ZallaRex
             new Node { Id = "WR_Executioner", Class = "warrior", Tree = 2, Row = 8, Col = 3, Ranks = 1, Name = "Executioner", Stats = new[] { "lowhpdamage" }, Per = new[] { 15f }, Icons = new[] { "Battleaxe" }, Choice = "WR_Red",
                 Text = "You deal up to {0}% more damage the lower your Health runs." },
 
-            // Mage: class tree (its passives)
+            // Mage: class tree (its passives and class talents)
             new Node { Id = "Mage_EitrAttunement", Class = "mage", Tree = 3, Row = 1, Col = 2, Ranks = 3, Passive = true },
             new Node { Id = "Mage_ArcaneFlow", Class = "mage", Tree = 3, Row = 1, Col = 3, Ranks = 3, Passive = true },
             new Node { Id = "Mage_ElementalAttunement", Class = "mage", Tree = 3, Row = 1, Col = 4, Ranks = 3, Passive = true },
