@@ -97,7 +97,8 @@ public class MonsterAI : BaseAI
 {
     public Character m_targetCreature;
     public Vector3 m_lastKnownTargetPos;
-    public bool m_beenAtLastPos, m_fleeIfLowHealth, m_circulateWhileCharging, m_afraidOfFire, m_avoidFire, m_attackPlayerObjects = true, m_enableHuntPlayer, m_eventCreature;
+    public bool m_beenAtLastPos, m_circulateWhileCharging, m_fleeIfNotAlerted, m_afraidOfFire, m_avoidFire, m_attackPlayerObjects = true, m_enableHuntPlayer, m_eventCreature;
+    public float m_fleeIfLowHealth, m_maxChaseDistance, m_circleTargetDuration = 5f, m_circleTargetInterval;
     public float m_timeSinceSensedTargetCreature, m_alertRange = 9999f, m_lastAttackTime = -9999f;
     public GameObject m_follow;
 
@@ -105,7 +106,8 @@ public class MonsterAI : BaseAI
     {
         if (!base.UpdateAI(dt)) return false;
         m_timeSinceSensedTargetCreature += dt;
-        if (m_targetCreature != null && (m_targetCreature.IsDead() || Vector3.Distance(m_targetCreature.transform.position, transform.position) > m_viewRange)) m_targetCreature = null;
+        float chase = m_maxChaseDistance > 0f ? m_maxChaseDistance : m_viewRange;
+        if (m_targetCreature != null && (m_targetCreature.IsDead() || Vector3.Distance(m_targetCreature.transform.position, transform.position) > chase)) m_targetCreature = null;
         if (m_targetCreature == null)
         {
             m_targetCreature = FindClosestEnemy();
@@ -119,6 +121,11 @@ public class MonsterAI : BaseAI
         }
         m_timeSinceSensedTargetCreature = 0f;
         m_lastKnownTargetPos = m_targetCreature.transform.position;
+        if (m_character.GetHealthPercentage() < m_fleeIfLowHealth)
+        {
+            MoveTowards(transform.position * 2f - m_lastKnownTargetPos, true);
+            return true;
+        }
         Humanoid humanoid = m_character as Humanoid;
         ItemDrop.ItemData weapon = humanoid != null ? humanoid.GetCurrentWeapon() : null;
         float range = (weapon != null ? weapon.m_shared.m_aiAttackRange : 2f) + m_targetCreature.GetRadius();

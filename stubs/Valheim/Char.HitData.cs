@@ -21,6 +21,16 @@ public class HitData
             m_fire *= multiplier; m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier; m_nonPlayer *= multiplier;
         }
 
+        public DamageTypes Clone() { return this; }
+
+        public void Add(DamageTypes other, int multiplier = 1)
+        {
+            m_damage += other.m_damage * multiplier; m_blunt += other.m_blunt * multiplier; m_slash += other.m_slash * multiplier;
+            m_pierce += other.m_pierce * multiplier; m_chop += other.m_chop * multiplier; m_pickaxe += other.m_pickaxe * multiplier;
+            m_fire += other.m_fire * multiplier; m_frost += other.m_frost * multiplier; m_lightning += other.m_lightning * multiplier;
+            m_poison += other.m_poison * multiplier; m_spirit += other.m_spirit * multiplier;
+        }
+
         public DamageType GetMajorityDamageType()
         {
             DamageType type = DamageType.Blunt;
@@ -95,6 +105,8 @@ public class HitData
 
     public float GetTotalDamage() { return m_damage.GetTotalDamage(); }
     public float GetTotalBlockableDamage() { return m_damage.GetTotalBlockableDamage(); }
+
+    public bool CheckToolTier(int minToolTier) { return m_toolTier >= minToolTier; }
 
     public void ApplyModifier(float multiplier) { m_damage.Modify(multiplier); }
 

@@ -145,9 +145,9 @@ public class Player : Humanoid
     public bool TryGetUniqueKeyValue(string key, out string value) { return m_uniqueKeyValues.TryGetValue(key, out value); }
     public void AddUniqueKeyValue(string key, string value) { m_uniqueKeyValues[key] = value; }
 
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool priority = false)
     {
-        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon, priority);
     }
 
     public Skills GetSkills() { return m_skills; }

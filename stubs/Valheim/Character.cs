@@ -167,7 +167,7 @@ public class Character : MonoBehaviour
     public virtual void AddEitr(float v) {}
     public virtual float GetSkillFactor(Skills.SkillType skill) { return 0f; }
     public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f) {}
-    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) {}
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool priority = false) {}
     public virtual float GetBodyArmor() { return 0f; }
     public virtual bool BlockAttack(HitData hit, Character attacker) { return false; }
     public void AddNoise(float range)
