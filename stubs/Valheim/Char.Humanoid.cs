@@ -55,7 +55,7 @@ public class Humanoid : Character
     public override void CustomFixedUpdate(float dt)
     {
         base.CustomFixedUpdate(dt);
-        if (m_currentAttack != null)
+        if (m_currentAttack != null && GetTimeSinceLastAttack() > 0.5f)
         {
             m_previousAttack = m_currentAttack;
             m_currentAttack = null;

@@ -251,10 +251,10 @@ public class Character : MonoBehaviour
     {
         if (IsDead() || IsTeleporting()) return;
         float total = hit.GetTotalDamage();
+        m_lastHit = hit;
         if (showDamageText && DamageText.instance != null && (total > 0f || mod == HitData.DamageModifier.Immune))
             DamageText.instance.ShowText(mod, hit.m_point != Vector3.zero ? hit.m_point : GetTopPoint(), total, IsPlayer() || hit.GetAttacker() is Player);
         if (total <= 0f) return;
-        m_lastHit = hit;
         if (triggerEffects) m_hitEffects.Create(hit.m_point, Quaternion.identity, transform);
         SetHealth(GetHealth() - total);
         if (GetHealth() <= 0f) OnDeath();
