@@ -42,12 +42,10 @@ public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
     public Skills.SkillType m_craftingSkill = Skills.SkillType.Crafting;
-    public float m_rangeBuild = 10f;
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Start()
     {
-        m_rangeBuild = Mathf.Max(0f, m_rangeBuild);
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -502,8 +500,6 @@ public class InventoryGui : MonoBehaviour
             made.m_stack = m_craftRecipe.m_amount * times;
             made.m_quality = quality;
             made.m_durability = made.GetMaxDurability();
-            made.m_crafterID = player.GetPlayerID();
-            made.m_crafterName = player.GetPlayerName();
             if (!inventory.AddItem(made))
             {
                 return;

@@ -74,10 +74,6 @@ public partial class ItemDrop
         public int m_stack = 1;
         public float m_durability = 100f;
         public int m_quality = 1;
-        public int m_variant;
-        public int m_worldLevel;
-        public long m_crafterID;
-        public string m_crafterName = "";
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public bool m_equipped;
         public Vector2i m_gridPos;
@@ -93,7 +89,7 @@ public partial class ItemDrop
 
         public Sprite GetIcon()
         {
-            return m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[System.Math.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)];
+            return m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[0];
         }
 
         public bool IsEquipable()
@@ -110,7 +106,7 @@ public partial class ItemDrop
 
         public HitData.DamageTypes GetDamage()
         {
-            return GetDamage(m_quality, m_worldLevel);
+            return GetDamage(m_quality, 0f);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -123,7 +119,7 @@ public partial class ItemDrop
 
         public float GetArmor()
         {
-            return GetArmor(m_quality, m_worldLevel);
+            return GetArmor(m_quality, 0f);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -147,11 +143,6 @@ public partial class ItemDrop
         {
             float power = m_shared.m_blockPower + System.Math.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
             return power + power * skillFactor * 0.5f;
-        }
-
-        public float GetDeflectionForce()
-        {
-            return m_shared.m_deflectionForce + System.Math.Max(0, m_quality - 1) * m_shared.m_deflectionForcePerLevel;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -185,7 +176,7 @@ public partial class ItemDrop
 
         public string GetTooltip(int stackOverride = -1)
         {
-            return GetTooltip(this, m_quality, false, m_worldLevel, stackOverride, false);
+            return GetTooltip(this, m_quality, false, 0f, stackOverride, false);
         }
 
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride, bool brief)

@@ -121,7 +121,6 @@ public class Inventory
     public int m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public float m_totalWeight;
-    public Action m_onChanged;
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
@@ -302,7 +301,6 @@ public class Inventory
     public void Changed()
     {
         UpdateTotalWeight();
-        m_onChanged?.Invoke();
     }
 
     private static bool Stacks(ItemDrop.ItemData a, ItemDrop.ItemData b)
