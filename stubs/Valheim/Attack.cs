@@ -522,8 +522,12 @@ public class EffectList
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, Action<GameObject> onCreated = null)
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID parentID = default)
     {
+        if (baseParent == null && !parentID.IsNone() && ZNetScene.instance != null)
+        {
+            baseParent = ZNetScene.instance.FindInstance(parentID)?.transform;
+        }
         var made = new List<GameObject>();
         foreach (var effect in m_effectPrefabs)
         {
@@ -537,7 +541,6 @@ public class EffectList
             {
                 go.transform.localScale *= scale;
             }
-            onCreated?.Invoke(go);
             made.Add(go);
         }
         return made.ToArray();
