@@ -22,6 +22,11 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         {
             m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject.name));
         }
+        var prefab = m_itemData.m_dropPrefab != null ? m_itemData.m_dropPrefab.GetComponent<ItemDrop>() : null;
+        if (prefab != null && prefab != this)
+        {
+            m_itemData.m_shared = prefab.m_itemData.m_shared;
+        }
         m_itemData.m_stack = Math.Clamp(m_itemData.m_stack, 1, Math.Max(1, m_itemData.m_shared.m_maxStackSize));
     }
 
