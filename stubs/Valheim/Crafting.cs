@@ -326,10 +326,10 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
 
     public void Update()
     {
-        if (m_honeyLevel < m_maxHoney && CheckBiome() && (m_progress += Time.deltaTime) >= m_secPerUnit)
+        if (m_honeyLevel < m_maxHoney && (m_progress += Time.deltaTime) >= m_secPerUnit)
         {
             m_progress = 0f;
-            m_honeyLevel++;
+            m_honeyLevel += CheckBiome() ? 1 : 0;
         }
     }
 
