@@ -22,6 +22,11 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         {
             m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject.name));
         }
+        var prefab = m_itemData.m_dropPrefab != null ? m_itemData.m_dropPrefab.GetComponent<ItemDrop>() : null;
+        if (prefab != null && prefab != this)
+        {
+            m_itemData.m_shared = prefab.m_itemData.m_shared;
+        }
         m_itemData.m_stack = Math.Clamp(m_itemData.m_stack, 1, Math.Max(1, m_itemData.m_shared.m_maxStackSize));
     }
 
@@ -121,7 +126,6 @@ public class Inventory
     public int m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public float m_totalWeight;
-    public Action m_onChanged;
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
@@ -302,7 +306,6 @@ public class Inventory
     public void Changed()
     {
         UpdateTotalWeight();
-        m_onChanged?.Invoke();
     }
 
     private static bool Stacks(ItemDrop.ItemData a, ItemDrop.ItemData b)
