@@ -84,7 +84,7 @@ namespace ZallaRex.Mage
             for (float gone = 0f; gone < dist - 0.05f;)
             {
                 float step = Mathf.Min(Step, dist - gone);
-                if (Physics.Raycast(at + Vector3.up * Climb, dir, out RaycastHit _, step + 0.4f, WallMask)) break;
+                if (Physics.Raycast(at + Vector3.up * Climb, dir, out RaycastHit _, step + 0.6f, WallMask)) break;
                 Vector3 next = at + dir * step;
                 if (!Physics.Raycast(next + Vector3.up * (Climb + 1f), Vector3.down, out RaycastHit ground, 60f, WallMask)) break;
                 float y = Mathf.Max(ground.point.y, water);

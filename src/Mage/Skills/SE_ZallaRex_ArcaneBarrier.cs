@@ -43,7 +43,8 @@ namespace ZallaRex.Mage
         public override void Setup(Character character)
         {
             base.Setup(character);
-            Traverse.Create(this).Field<GameObject[]>("m_startEffectInstances").Value = Bubble(character, Kind);
+            try { Traverse.Create(this).Field<GameObject[]>("m_startEffectInstances").Value = Bubble(character, Kind); }
+            catch { }
         }
 
         // itemLevel is the damage it absorbs, skillLevel its seconds. A recast tops it up again.
@@ -69,18 +70,19 @@ namespace ZallaRex.Mage
             float taken = Mathf.Min(dmg, Absorb);
             Absorb -= taken;
             hit.ApplyModifier((dmg - taken) / dmg);
-            Vector3 at = m_character != null ? m_character.GetCenterPoint() : hit.m_point;
-            if (Absorb <= 0f)
-            {
-                _broken = true;
-                MageFx.ElementBlast(at, Colours[Kind][0], Colours[Kind][1], false);
-            }
-            else if (Time.time - _lastHit > 0.25f)
-            {
-                _lastHit = Time.time;
-                SpellSounds.Play(SpellSounds.BarrierHit, at, 0.8f, 1f, 30f);
-            }
+            _broken = Absorb <= 0f;
             Describe();
+            Vector3 at = m_character != null ? m_character.GetCenterPoint() : hit.m_point;
+            try
+            {
+                if (_broken) MageFx.ElementBlast(at, Colours[Kind][0], Colours[Kind][1], false);
+                else if (Time.time - _lastHit > 0.25f)
+                {
+                    _lastHit = Time.time;
+                    SpellSounds.Play(SpellSounds.BarrierHit, at, 0.8f, 1f, 30f);
+                }
+            }
+            catch { }
         }
 
         public override bool IsDone() => _broken || base.IsDone();
@@ -112,7 +114,8 @@ namespace ZallaRex.Mage
             pkg.Write(m_character.GetZDOID());
             pkg.Write(Kind);
             if (on) pkg.Write(Mathf.Max(1f, m_ttl));
-            PalVisuals.SendPackage(pkg);
+            try { PalVisuals.SendPackage(pkg); }
+            catch { }
         }
 
         /// <summary>Removes a status effect's start effects made on this client only (no network view,
