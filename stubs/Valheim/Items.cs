@@ -62,7 +62,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         if (CanPickup(false) || RequestOwn())
         {
-            character.Pickup(gameObject);
+            character.Pickup(gameObject, true, false);
         }
     }
 

@@ -460,6 +460,7 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
         var stands = FindItemStands();
         if (stands.Count == 0 || stands.Exists(s => !s.HaveAttachment()))
         {
+            user.Message(MessageHud.MessageType.Center, m_incompleteOfferText);
             return true;
         }
         foreach (ItemStand stand in stands)
@@ -473,13 +474,24 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
-        if (m_useItemStands || m_bossItem == null || item.m_shared.m_name != m_bossItem.m_itemData.m_shared.m_name)
+        if (m_useItemStands || m_bossItem == null)
         {
             return false;
         }
-        Inventory inventory = user.GetInventory();
-        if (IsBossSpawnQueued() || inventory == null || inventory.CountItems(item.m_shared.m_name) < m_bossItems)
+        if (item.m_shared.m_name != m_bossItem.m_itemData.m_shared.m_name)
         {
+            user.Message(MessageHud.MessageType.Center, "$msg_offerwrong");
+            return true;
+        }
+        Inventory inventory = user.GetInventory();
+        int have = inventory != null ? inventory.CountItems(item.m_shared.m_name) : 0;
+        if (IsBossSpawnQueued())
+        {
+            return true;
+        }
+        if (have < m_bossItems)
+        {
+            user.Message(MessageHud.MessageType.Center, m_incompleteOfferText + ": " + item.m_shared.m_name + " " + have + " / " + m_bossItems);
             return true;
         }
         inventory.RemoveItem(item.m_shared.m_name, m_bossItems);
