@@ -1,6 +1,7 @@
 // Stand-in for Valheim's attacks, projectiles and effect lists: plain working behaviour written from the mod's callers.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Attack
@@ -50,7 +51,7 @@ public class Attack
         return (Attack)MemberwiseClone();
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Start(Humanoid character, Rigidbody body, ZSyncAnimation zanim, CharacterAnimEvent animEvent, VisEquipment visEquipment, ItemDrop.ItemData weapon, Attack previousAttack, float timeSinceLastAttack, float attackDrawPercentage)
     {
         m_character = character;
@@ -77,7 +78,7 @@ public class Attack
         return true;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetAttackStamina()
     {
         float stamina = Reduced(m_attackStamina);
@@ -85,25 +86,25 @@ public class Attack
         return Mathf.Max(0f, stamina);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetAttackEitr()
     {
         return Reduced(m_attackEitr);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetAttackHealth()
     {
         return Reduced(m_attackHealth);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetLevelDamageFactor()
     {
         return m_character != null && !m_character.IsPlayer() ? 1f + Mathf.Max(0, m_character.GetLevel() - 1) * 0.5f : 1f;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnAttackTrigger()
     {
         if (m_character == null || m_weapon == null)
@@ -135,7 +136,7 @@ public class Attack
         }
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoMeleeAttack()
     {
         Vector3 origin = m_character.transform.position + Vector3.up * m_attackHeight, forward = AimDir();
@@ -143,7 +144,7 @@ public class Attack
         AfterHits(hit);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoAreaAttack()
     {
         Vector3 center = m_character.transform.position + Vector3.up * m_attackHeight + AimDir() * m_attackRange;
@@ -151,7 +152,7 @@ public class Attack
         AfterHits(hit);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ProjectileAttackTriggered()
     {
         WearWeapon();
@@ -161,7 +162,7 @@ public class Attack
         }
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void FireProjectileBurst()
     {
         if (m_attackProjectile == null)
@@ -182,7 +183,7 @@ public class Attack
         }
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoNonAttack()
     {
         WearWeapon();
@@ -309,7 +310,7 @@ public class Projectile : MonoBehaviour, IProjectile
     public ItemDrop.ItemData m_ammo;
     public bool m_didHit;
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
         m_owner = owner;
@@ -380,7 +381,7 @@ public class Projectile : MonoBehaviour, IProjectile
         }
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void LateUpdate()
     {
         if (!m_didHit && m_vel.sqrMagnitude > 0.01f)
@@ -389,7 +390,7 @@ public class Projectile : MonoBehaviour, IProjectile
         }
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
     {
         if (m_didHit)
@@ -436,7 +437,7 @@ public class Projectile : MonoBehaviour, IProjectile
         Remove();
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnOnHit(GameObject go, Collider collider, Vector3 normal)
     {
         Vector3 at = transform.position;
@@ -521,7 +522,7 @@ public class EffectList
         return Array.Exists(m_effectPrefabs, e => e != null && e.m_enabled && e.m_prefab != null);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID parentID = default)
     {
         if (baseParent == null && !parentID.IsNone() && ZNetScene.instance != null)

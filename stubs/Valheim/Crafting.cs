@@ -1,5 +1,6 @@
 // Stand-in for Valheim's building, crafting, cooking and farming types and their GUI: plain working behaviour written from the mod's callers.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -13,7 +14,7 @@ public class Piece : MonoBehaviour
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public int GetAmount(int qualityLevel)
         {
             return qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
@@ -43,12 +44,12 @@ public class CraftingStation : MonoBehaviour
     public string m_name = "";
     public Skills.SkillType m_craftingSkill = Skills.SkillType.Crafting;
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
     {
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetLevel()
     {
         int level = 1;
@@ -121,7 +122,7 @@ public class CookingStation : MonoBehaviour
         return System.Array.Exists(m_slotItems, IsItemDone);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool OnInteract(Humanoid user)
     {
         int slot = System.Array.FindIndex(m_slotItems, IsItemDone);
@@ -159,7 +160,7 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     public string m_content = "";
     public double m_startTime;
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
@@ -170,7 +171,7 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
         return m_content;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Status GetStatus()
     {
         if (m_content.Length == 0)
@@ -180,7 +181,7 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
         return Farming.Now() - m_startTime < m_fermentationDuration ? Status.Fermenting : Status.Ready;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
         return m_name + " ( $piece_fermenter_" + GetStatus().ToString().ToLowerInvariant() + " )";
@@ -191,7 +192,7 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
         return m_name;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddItem(Humanoid user, ItemDrop.ItemData item)
     {
         var conversion = m_conversion.Find(c => c.m_from != null && c.m_from.m_itemData.m_shared.m_name == item.m_shared.m_name);
@@ -209,7 +210,7 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
         return AddItem(user, item);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || GetStatus() != Status.Ready)
@@ -220,7 +221,7 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DelayedTap()
     {
         var conversion = m_conversion.Find(c => c.m_from != null && c.m_from.gameObject.name == m_content);
@@ -277,7 +278,7 @@ public class Plant : MonoBehaviour
         }
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetGrowTime()
     {
         return m_growTime;
@@ -288,19 +289,19 @@ public class Plant : MonoBehaviour
         return Farming.Now() - m_plantTime;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Status GetStatus()
     {
         return m_status;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateHealth(double timeSincePlanted)
     {
         m_status = Farming.InBiome(transform.position, m_biome) ? Status.Healthy : Status.WrongBiome;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
         return m_name + " ( $piece_plant_" + GetStatus().ToString().ToLowerInvariant() + " )";
@@ -338,13 +339,13 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
         return m_honeyLevel;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CheckBiome()
     {
         return Farming.InBiome(transform.position, m_biome);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
         return m_name + " ( $piece_beehive_honey " + m_honeyLevel + " / " + m_maxHoney + " )";
@@ -355,7 +356,7 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
         return m_name;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
         if (repeat || m_honeyLevel <= 0)
@@ -401,7 +402,7 @@ public class InventoryGui : MonoBehaviour
     public GameObject m_recipeElementPrefab;
     public List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         instance = this;
@@ -425,7 +426,7 @@ public class InventoryGui : MonoBehaviour
         return m_craftTab;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateCraftingPanel(bool focusView = false)
     {
         var recipes = new List<Recipe>();
@@ -433,7 +434,7 @@ public class InventoryGui : MonoBehaviour
         UpdateRecipeList(recipes);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateRecipeList(List<Recipe> recipes)
     {
         foreach (var pair in m_availableRecipes)
@@ -452,7 +453,7 @@ public class InventoryGui : MonoBehaviour
         m_recipeListRoot?.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, Mathf.Max(m_recipeListBaseSize, m_availableRecipes.Count * m_recipeListSpace));
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddRecipeToList(Player player, Recipe recipe, ItemDrop.ItemData item, bool canCraft)
     {
         GameObject element = null;
@@ -470,7 +471,7 @@ public class InventoryGui : MonoBehaviour
         m_availableRecipes.Add(new RecipeDataPair { Recipe = recipe, ItemData = item, InterfaceElement = element, CanCraft = canCraft });
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoCrafting(Player player)
     {
         Inventory inventory = player.GetInventory();
@@ -514,7 +515,7 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RepairOneItem()
     {
         var worn = Player.m_localPlayer?.GetInventory()?.GetAllItems().Find(i => i.m_shared.m_useDurability && i.m_durability < i.GetMaxDurability());
@@ -541,7 +542,7 @@ public class InventoryGrid : MonoBehaviour
     public List<InventoryElement> m_elements = new List<InventoryElement>();
     public string m_tooltipText = "";
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateGui(Player player, ItemDrop.ItemData dragItem)
     {
         m_inventory ??= player?.GetInventory();
@@ -578,7 +579,7 @@ public class InventoryGrid : MonoBehaviour
         }
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreateItemTooltip(ItemDrop.ItemData item, UITooltip tooltip)
     {
         m_tooltipText = item.m_shared.m_name + "\n" + item.GetTooltip();
@@ -604,7 +605,7 @@ public class HotkeyBar : MonoBehaviour
         UpdateIcons(Player.m_localPlayer);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateIcons(Player player)
     {
         m_items.Clear();

@@ -1,5 +1,6 @@
 // Stand-in for Valheim's item data (ItemDrop.ItemData, SharedData): plain working behaviour written from the mod's callers.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Text;
 using UnityEngine;
 
@@ -109,7 +110,7 @@ public partial class ItemDrop
             return GetDamage(m_quality, 0f);
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public HitData.DamageTypes GetDamage(int quality, float worldLevel)
         {
             var damages = m_shared.m_damages.Clone();
@@ -122,7 +123,7 @@ public partial class ItemDrop
             return GetArmor(m_quality, 0f);
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetArmor(int quality, float worldLevel)
         {
             return m_shared.m_armor + System.Math.Max(0, quality - 1) * m_shared.m_armorPerLevel;
@@ -138,14 +139,14 @@ public partial class ItemDrop
             return GetBlockPower(m_quality, skillFactor);
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetBlockPower(int quality, float skillFactor)
         {
             float power = m_shared.m_blockPower + System.Math.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
             return power + power * skillFactor * 0.5f;
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetWeight(int stackOverride = -1)
         {
             return m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
@@ -156,19 +157,19 @@ public partial class ItemDrop
             return GetMaxDurability(m_quality);
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetMaxDurability(int quality)
         {
             return m_shared.m_maxDurability + System.Math.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetDrawStaminaDrain()
         {
             return m_shared.m_attack.m_drawStaminaDrain;
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetWeaponLoadingTime()
         {
             return m_shared.m_attack.m_requiresReload ? m_shared.m_attack.m_reloadTime : 1f;

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's items (ItemDrop, Inventory, ObjectDB, Recipe): plain working behaviour written from the mod's callers.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
@@ -15,7 +16,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         m_spawnTime = Time.time;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
     {
         if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
@@ -30,7 +31,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         m_itemData.m_stack = Math.Clamp(m_itemData.m_stack, 1, Math.Max(1, m_itemData.m_shared.m_maxStackSize));
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanPickup(bool autoPickupDelay = true)
     {
         if (m_nview == null)
@@ -44,7 +45,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return m_nview.IsValid() && m_nview.IsOwner();
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RequestOwn()
     {
         if (m_nview == null || !m_nview.IsValid())
@@ -66,7 +67,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
         if (repeat)
@@ -82,20 +83,20 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return false;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
         return GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup";
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverName()
     {
         var name = m_itemData.m_shared.m_name;
         return m_itemData.m_stack > 1 ? name + " x" + m_itemData.m_stack : name;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         var prefab = item.m_dropPrefab;
@@ -291,7 +292,7 @@ public class Inventory
         Changed();
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateTotalWeight()
     {
         m_totalWeight = 0f;
@@ -335,14 +336,14 @@ public class ObjectDB : MonoBehaviour
     public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
     public Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         instance = this;
         UpdateRegisters();
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CopyOtherDB(ObjectDB other)
     {
         m_items = new List<GameObject>(other.m_items);

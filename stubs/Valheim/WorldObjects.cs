@@ -1,5 +1,6 @@
 // Stand-in for Valheim's world objects (destructibles, altars, spawners, vehicles, fishing): plain working behaviour written from the mod's callers.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public interface IDestructible
@@ -38,13 +39,13 @@ public class DropTable
     public int m_dropMax = 1;
     public float m_dropChance = 1f;
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<GameObject> GetDropList()
     {
         return Roll(Random.Range(m_dropMin, m_dropMax + 1));
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<GameObject> GetDropList(int amount)
     {
         return Roll(amount);
@@ -127,7 +128,7 @@ public class WearNTear : MonoBehaviour, IDestructible
     public float m_healthLeft = -1f;
     public MaterialType m_materialType;
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
@@ -137,13 +138,13 @@ public class WearNTear : MonoBehaviour, IDestructible
         }
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         RPC_Damage(0L, hit);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
         float damage = hit.GetTotalDamage() + hit.m_damage.m_chop + hit.m_damage.m_pickaxe;
@@ -188,7 +189,7 @@ public class Destructible : MonoBehaviour, IDestructible
         RPC_Damage(0L, hit);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
         float damage = hit.GetTotalDamage() + hit.m_damage.m_chop + hit.m_damage.m_pickaxe;
@@ -202,7 +203,7 @@ public class Destructible : MonoBehaviour, IDestructible
         }
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Destroy(HitData hit)
     {
         m_healthLeft = 0f;
@@ -233,7 +234,7 @@ public class MineRock : MonoBehaviour, IDestructible
         RPC_Hit(0L, hit, Mathf.Max(0, System.Array.IndexOf(m_hitAreas, hit.m_hitCollider)));
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Hit(long sender, HitData hit, int hitAreaIndex)
     {
         if (hitAreaIndex < 0 || hitAreaIndex >= m_areaHealth.Length || m_areaHealth[hitAreaIndex] <= 0f || hit.m_damage.m_pickaxe <= 0f || !hit.CheckToolTier(m_minToolTier))
@@ -278,7 +279,7 @@ public class MineRock5 : MonoBehaviour, IDestructible
         RPC_Damage(0L, hit, Mathf.Max(0, System.Array.IndexOf(m_hitAreas, hit.m_hitCollider)));
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit, int hitAreaIndex)
     {
         if (DamageArea(hitAreaIndex, hit) && System.Array.TrueForAll(m_areaHealth, h => h <= 0f))
@@ -287,7 +288,7 @@ public class MineRock5 : MonoBehaviour, IDestructible
         }
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool DamageArea(int hitAreaIndex, HitData hit)
     {
         if (hitAreaIndex < 0 || hitAreaIndex >= m_areaHealth.Length || m_areaHealth[hitAreaIndex] <= 0f || hit.m_damage.m_pickaxe <= 0f || !hit.CheckToolTier(m_minToolTier))
@@ -326,7 +327,7 @@ public class TreeBase : MonoBehaviour, IDestructible
         RPC_Damage(0L, hit);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
         if (m_healthLeft == 0f || hit.m_damage.m_chop <= 0f || !hit.CheckToolTier(m_minToolTier))
@@ -365,7 +366,7 @@ public class TreeLog : MonoBehaviour, IDestructible
         RPC_Damage(0L, hit);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
         if (m_healthLeft == 0f || hit.m_damage.m_chop <= 0f || !hit.CheckToolTier(m_minToolTier))
@@ -429,7 +430,7 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
     public ZNetView m_nview;
     public Vector3 m_bossSpawnPoint;
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
     {
         m_nview = GetComponentInParent<ZNetView>();
@@ -439,7 +440,7 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
         return m_useItemStands ? m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_offerbowl_activate" : m_name + "\n[<color=yellow><b>1-8</b></color>] " + m_useItemText;
@@ -450,7 +451,7 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
         return m_name;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || !m_useItemStands || IsBossSpawnQueued())
@@ -471,7 +472,7 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
         if (m_useItemStands || m_bossItem == null)
@@ -523,13 +524,13 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
         Invoke(nameof(DelayedSpawnBoss), m_spawnBossDelay);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_BossSpawnInitiated(long sender)
     {
         m_spawnBossStartEffects.Create(m_bossSpawnPoint, Quaternion.identity);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DelayedSpawnBoss()
     {
         if (m_bossPrefab != null)
@@ -549,7 +550,7 @@ public class CreatureSpawner : MonoBehaviour
     public GameObject m_spawned;
     public float m_deathTime = -1f;
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         InvokeRepeating(nameof(UpdateSpawner), 1f, 2f);
@@ -640,7 +641,7 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
         return character != null && m_attachedTo == character;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMass(float mass)
     {
         if (m_body != null)
@@ -649,7 +650,7 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
         return m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] " + (m_attachedTo != null ? "$piece_cart_detach" : "$piece_cart_attach");
@@ -744,7 +745,7 @@ public class Ship : MonoBehaviour
         return Vector3.Dot(m_velocity, transform.forward);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
         m_players = Player.GetAllPlayers().FindAll(p => p.GetStandingOnShip() == this || p.GetControlledShip() == this);
@@ -758,7 +759,7 @@ public class Ship : MonoBehaviour
         transform.position += m_velocity * fixedDeltaTime;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateWaterForce(float fixedDeltaTime)
     {
         Vector3 at = transform.position;
@@ -766,7 +767,7 @@ public class Ship : MonoBehaviour
         transform.position = at;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetWindAngleFactor()
     {
         float align = Vector3.Dot(EnvMan.instance.GetWindDir(), -transform.forward);
@@ -774,7 +775,7 @@ public class Ship : MonoBehaviour
         return Mathf.Lerp(0.7f, 1f, 1f - Mathf.Abs(align)) * (1f - Mathf.Clamp01((align - a) / (b - a)));
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetSailForce(float sailSize, float dt)
     {
         if (sailSize <= 0f || EnvMan.instance == null)
@@ -790,7 +791,7 @@ public class Leviathan : MonoBehaviour
     public bool m_left;
     public float m_leaveDelay = 10f;
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Leave()
     {
         if (m_left)
@@ -870,7 +871,7 @@ public class FishingFloat : MonoBehaviour, IProjectile
         }
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Catch(Fish fish, Character owner)
     {
         m_fish = null;
