@@ -18,6 +18,7 @@ namespace ZallaRex.Mage
 
         private const float Step = 1f;      // the way ahead is tested a metre at a time
         private const float Climb = 1.2f;   // the highest rise one step may take
+        private const float Keep = 0.6f;    // how far from a wall it lands
 
         private static readonly Color Arcane = new Color(0.55f, 0.6f, 1f);
         private static readonly int WallMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece",
@@ -84,7 +85,13 @@ namespace ZallaRex.Mage
             for (float gone = 0f; gone < dist - 0.05f;)
             {
                 float step = Mathf.Min(Step, dist - gone);
-                if (Physics.Raycast(at + Vector3.up * Climb, dir, out RaycastHit _, step + 0.6f, WallMask)) break;
+                if (Physics.Raycast(at + Vector3.up * Climb, dir, out RaycastHit wall, step + Keep, WallMask))
+                {
+                    // A wall ahead: the last step ends short of it.
+                    step = wall.distance - Keep;
+                    if (step < 0.05f) break;
+                    dist = gone + step;
+                }
                 Vector3 next = at + dir * step;
                 if (!Physics.Raycast(next + Vector3.up * (Climb + 1f), Vector3.down, out RaycastHit ground, 60f, WallMask)) break;
                 float y = Mathf.Max(ground.point.y, water);
