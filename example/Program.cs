@@ -1,0 +1,54 @@
+// The console start: a plain game world with the plug-in loaded, driven by one action a line on standard input.
+using System;
+using System.Linq;
+using Host;
+using UnityEngine;
+
+World.Start();
+const string Help = "Actions: any console command (devcommands, spawn <prefab> [count] [level], killall, the mod's own), "
+    + "press <key> [<key>...], click <label>, wait <seconds>, screen, quit";
+for (string line; (line = System.Console.ReadLine()) != null;)
+{
+    string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    if (words.Length == 0 || words[0].StartsWith("#")) continue;
+    System.Console.WriteLine("> " + line.Trim());
+    string rest = string.Join(" ", words.Skip(1));
+    switch (words[0].ToLowerInvariant())
+    {
+        case "quit":
+        case "exit":
+            return;
+        case "help":
+            System.Console.WriteLine(Help);
+            continue;
+        case "press":
+            var keys = words.Skip(1).Select(k => Enum.TryParse(k, true, out KeyCode key) ? key : KeyCode.None).ToArray();
+            if (keys.Length == 0 || keys.Contains(KeyCode.None))
+            {
+                System.Console.WriteLine("Unknown key in: " + rest + " (KeyCode names, e.g. press LeftAlt Alpha1)");
+                continue;
+            }
+            Loop.Press(keys);
+            Loop.Frame();
+            break;
+        case "click":
+            if (!Host.Screen.Click(rest)) System.Console.WriteLine("Nothing to click labelled '" + rest + "'");
+            break;
+        case "wait":
+            if (!float.TryParse(rest, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float seconds))
+            {
+                System.Console.WriteLine("Usage: wait <seconds>");
+                continue;
+            }
+            World.Frames(seconds);
+            continue;
+        case "screen":
+            System.Console.Write(Host.Screen.Dump());
+            continue;
+        default:
+            if (Terminal.commands.ContainsKey(words[0].ToLowerInvariant())) World.Console(line);
+            else System.Console.WriteLine("Unknown action '" + words[0] + "'. " + Help);
+            break;
+    }
+    World.Frames(0.2f);
+}

@@ -1,0 +1,354 @@
+// Stand-in for the game's start and BepInEx's chainloader: a plain world built the way the game builds one before a player plays.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Reflection.PortableExecutable;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+namespace Host
+{
+
+public static partial class World
+{
+    static readonly ManualLogSource s_log = new ManualLogSource("BepInEx");
+    static readonly List<BaseUnityPlugin> s_plugins = new List<BaseUnityPlugin>();
+    static Transform s_prefabs;
+    static GameObject s_playerPrefab, s_settingsPrefab;
+
+    public static Player Player => global::Player.m_localPlayer;
+    public static IReadOnlyList<BaseUnityPlugin> Plugins => s_plugins;
+
+    // Loads the plug-ins first (their Awake binds settings and applies patches), then the game's scene wakes and starts,
+    // then the local player spawns. A second call finds the world running and does nothing.
+    public static void Start(string configDir = null)
+    {
+        if (s_prefabs != null) return;
+        Paths.ConfigPath = configDir ?? Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
+        var prefabs = new GameObject("_Prefabs");
+        prefabs.SetActive(false);
+        s_prefabs = prefabs.transform;
+        BuildPrefabs();
+        LoadPlugins();
+        BuildScene();
+        Loop.Frame();
+        SpawnPlayer();
+        Loop.Run(0.1f);
+    }
+
+    public static void Frames(float seconds) => Loop.Run(seconds);
+
+    public static void Console(string line)
+    {
+        Terminal t = global::Console.instance != null ? global::Console.instance : Chat.instance;
+        t.TryRunCommand(line.Trim());
+    }
+
+    // Like the game's spawn command: in front of the player, a little apart when there are several.
+    public static GameObject Spawn(string prefab, Vector3? pos = null, int level = 1)
+    {
+        GameObject source = ZNetScene.instance.GetPrefab(prefab);
+        if (source == null) return null;
+        Transform p = Player != null ? Player.transform : null;
+        Vector3 at = pos ?? (p != null ? p.position + p.forward * 2f + Vector3.up : Vector3.up * ZoneSystem.instance.m_groundLevel);
+        GameObject go = Object.Instantiate(source, at, Quaternion.identity);
+        Character c = go.GetComponent<Character>();
+        if (c != null && level > 1) c.SetLevel(level);
+        return go;
+    }
+
+    static void LoadPlugins()
+    {
+        var manager = new GameObject("BepInEx_Manager");
+        manager.SetActive(false);
+        foreach (Type type in PluginTypes())
+        {
+            var meta = (BepInPlugin)Attribute.GetCustomAttribute(type, typeof(BepInPlugin));
+            if (Chainloader.PluginInfos.ContainsKey(meta.GUID)) continue;
+            s_log.LogInfo($"Loading [{meta.Name} {meta.Version}]");
+            try
+            {
+                var plugin = (BaseUnityPlugin)manager.AddComponent(type);
+                Chainloader.PluginInfos[meta.GUID] = plugin.Info;
+                s_plugins.Add(plugin);
+            }
+            catch (Exception e)
+            {
+                s_log.LogError($"Error loading [{meta.Name}] : {(e as TargetInvocationException)?.InnerException ?? e}");
+            }
+        }
+        manager.SetActive(true);
+        s_log.LogMessage("Chainloader startup complete");
+    }
+
+    // The plug-ins beside the program: the assemblies built against BepInEx, and in them each BepInPlugin.
+    static IEnumerable<Type> PluginTypes()
+    {
+        string bepinex = typeof(BaseUnityPlugin).Assembly.GetName().Name;
+        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll").OrderBy(f => f, StringComparer.Ordinal))
+        {
+            if (!References(file, bepinex)) continue;
+            Type[] types;
+            try { types = Assembly.Load(AssemblyName.GetAssemblyName(file)).GetTypes(); }
+            catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+            foreach (Type t in types)
+                if (!t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.IsDefined(typeof(BepInPlugin), false)) yield return t;
+        }
+    }
+
+    static bool References(string file, string assembly)
+    {
+        try
+        {
+            using var pe = new PEReader(File.OpenRead(file));
+            if (!pe.HasMetadata) return false;
+            var md = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
+            return md.AssemblyReferences.Any(h => md.GetString(md.GetAssemblyReference(h).Name) == assembly);
+        }
+        catch (BadImageFormatException) { return false; }
+    }
+
+    // The game's scene: its managers, the ground, the camera and the GUI, each woken once it is filled in.
+    static void BuildScene()
+    {
+        GameObject main = Root("_GameMain");
+        main.AddComponent<ZNet>();
+        var db = main.AddComponent<ObjectDB>();
+        db.m_items = s_items.ToList();
+        db.m_recipes = s_recipes.ToList();
+        db.m_StatusEffects = s_effects.ToList();
+        main.AddComponent<ZNetScene>().m_prefabs = s_scene.ToList();
+        main.AddComponent<Game>();
+        var zones = main.AddComponent<ZoneSystem>();
+        main.AddComponent<EnvMan>().m_environments = Environments();
+        main.AddComponent<StealthSystem>();
+        main.SetActive(true);
+
+        GameObject ground = Root("Terrain");
+        ground.layer = LayerMask.NameToLayer("terrain");
+        ground.transform.position = new Vector3(0f, zones.m_groundLevel, 0f);
+        var box = ground.AddComponent<BoxCollider>();
+        box.size = new Vector3(8192f, 10f, 8192f);
+        box.center = new Vector3(0f, -5f, 0f);
+        var map = ground.AddComponent<Heightmap>();
+        map.m_scale = 8192f / map.m_width;
+        ground.SetActive(true);
+
+        GameObject cam = Root("Main Camera");
+        cam.tag = "MainCamera";
+        cam.AddComponent<Camera>();
+        cam.AddComponent<GameCamera>();
+        cam.transform.position = new Vector3(0f, zones.m_groundLevel + 2f, -4f);
+        cam.SetActive(true);
+
+        new GameObject("EventSystem", typeof(EventSystem));
+        BuildGui();
+    }
+
+    static GameObject Root(string name)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        return go;
+    }
+
+    static List<EnvSetup> Environments()
+    {
+        var list = new List<EnvSetup>();
+        foreach (string e in "Clear Twilight_Clear Misty Rain:w LightRain:w ThunderStorm:w SwampRain:w Snow:cp SnowStorm:cfp Twilight_SnowStorm:cfp Ashrain Mistlands_clear".Split(' '))
+        {
+            string[] f = e.Split(':');
+            string flags = f.Length > 1 ? f[1] : "";
+            list.Add(new EnvSetup
+            {
+                m_name = f[0], m_isWet = flags.Contains('w'), m_isCold = flags.Contains('c'), m_isFreezing = flags.Contains('f'),
+                m_psystems = flags.Contains('p') ? new[] { Effect(f[0].ToLowerInvariant() + "_particles") } : new GameObject[0]
+            });
+        }
+        return list;
+    }
+
+    // The game's GUI canvas: HUD, map, menu, inventory, console, chat, messages, damage texts and enemy bars.
+    static void BuildGui()
+    {
+        GameObject gui = Root("_GameGUI");
+        gui.AddComponent<RectTransform>();
+        gui.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+        gui.AddComponent<CanvasScaler>();
+        gui.AddComponent<GraphicRaycaster>();
+        Transform g = gui.transform;
+
+        var hud = Ui("Hud", g).gameObject.AddComponent<Hud>();
+        Transform hudRoot = Ui("hudroot", hud.transform);
+        hud.m_rootObject = hudRoot.gameObject;
+        hud.m_healthBarRoot = Ui("healthpanel", hudRoot, typeof(Image)).gameObject;
+        hud.m_staminaBar2Root = Ui("staminapanel", hudRoot, typeof(Image)).gameObject;
+        hud.m_eitrBarRoot = Ui("eitrpanel", hudRoot, typeof(Image)).gameObject;
+        hud.m_pieceSelectionWindow = Hidden(Ui("BuildHud", hudRoot));
+        hud.m_radialMenu = Hidden(Ui("Radial", hudRoot));
+        var hints = Ui("KeyHints", hudRoot).gameObject.AddComponent<KeyHints>();
+        hints.m_combatHints = Hints(hints.transform, "CombatHints", "Attack [Mouse0]", "Block [Mouse1]", "Dodge [Space]");
+        hints.m_fishingHints = Hints(hints.transform, "FishingHints", "Reel [Mouse1]", "Cancel [Mouse0]");
+        hints.m_buildHints = Hints(hints.transform, "BuildHints", "Place [Mouse0]", "Remove [Mouse2]", "Rotate [Scroll]");
+
+        var minimap = Ui("Minimap", g).gameObject.AddComponent<Minimap>();
+        minimap.m_smallRoot = Ui("small", minimap.transform).gameObject;
+        minimap.m_mapImageSmall = Ui("map", minimap.m_smallRoot.transform).gameObject.AddComponent<RawImage>();
+        minimap.m_largeRoot = Hidden(Ui("large", minimap.transform));
+        minimap.m_mapImageLarge = Ui("map", minimap.m_largeRoot.transform).gameObject.AddComponent<RawImage>();
+        minimap.m_publicPosition = Ui("PublicPosition", minimap.m_largeRoot.transform).gameObject.AddComponent<Toggle>();
+        minimap.m_nameInput = Hidden(Ui("NameInput", minimap.m_largeRoot.transform)).AddComponent<TMP_InputField>();
+
+        var inv = Ui("Inventory_screen", g).gameObject.AddComponent<InventoryGui>();
+        inv.m_playerGrid = Ui("PlayerGrid", inv.transform).gameObject.AddComponent<InventoryGrid>();
+        inv.m_recipeListRoot = Ui("RecipeList", inv.transform);
+        inv.m_recipeElementPrefab = Hidden(Ui("RecipeElement", inv.transform, typeof(Image)));
+        Text(inv.m_recipeElementPrefab.transform, "name", "");
+
+        var menu = Ui("Menu", g).gameObject.AddComponent<Menu>();
+        menu.m_root = Ui("MenuRoot", menu.transform);
+        Button(menu.m_root, "Continue", () => menu.m_root.gameObject.SetActive(false));
+        Button(menu.m_root, "Settings", () => menu.m_settingsInstance = Object.Instantiate(s_settingsPrefab, menu.transform));
+        Button(menu.m_root, "Logout", () => menu.m_root.gameObject.SetActive(false));
+        menu.m_root.gameObject.SetActive(false);
+
+        var console = Ui("Console", g).gameObject.AddComponent<global::Console>();
+        console.m_chatWindow = Ui("ChatWindow", console.transform);
+        console.m_chatWindow.gameObject.SetActive(false);
+        var chat = Ui("Chat", g).gameObject.AddComponent<Chat>();
+        chat.m_chatWindow = Ui("ChatWindow", chat.transform);
+        chat.m_input = Hidden(Ui("Input", chat.m_chatWindow)).AddComponent<TMP_InputField>();
+        Ui("MessageHud", g).gameObject.AddComponent<MessageHud>();
+        var texts = Ui("DamageText", g).gameObject.AddComponent<DamageText>();
+        texts.m_worldTextBase = Hidden(Ui("WorldText", texts.transform));
+        Text(texts.m_worldTextBase.transform, "Text", "");
+        var bars = Ui("EnemyHud", g).gameObject.AddComponent<EnemyHud>();
+        bars.m_baseHud = Hidden(Ui("BaseHud", bars.transform));
+        Text(bars.m_baseHud.transform, "Name", "");
+        Ui("Health", bars.m_baseHud.transform, typeof(Image));
+        var input = Ui("TextInput", g).gameObject.AddComponent<TextInput>();
+        input.m_panel = Hidden(Ui("panel", input.transform));
+        var store = Ui("Store", g).gameObject.AddComponent<StoreGui>();
+        store.m_rootPanel = Hidden(Ui("StorePanel", store.transform));
+        GameCommands();
+        gui.SetActive(true);
+    }
+
+    // The game's Settings menu, instantiated by the main menu's Settings button.
+    static GameObject SettingsPrefab()
+    {
+        var settings = Ui("Settings", s_prefabs).gameObject.AddComponent<Settings>();
+        Transform panel = Ui("Panel", settings.transform);
+        Transform content = Ui("TabContent", panel);
+        Transform buttons = Ui("TabButtons", panel);
+        var handler = buttons.gameObject.AddComponent<TabHandler>();
+        settings.m_tabHandler = handler;
+        foreach (string name in new[] { "Gameplay", "Controls", "Graphics", "Audio" })
+        {
+            Button b = Button(buttons, name, null);
+            Text(Ui("KeyHint", b.transform), "Key", "[Q]");
+            var page = Hidden(Ui(name, content));
+            Text(page.transform, "Title", name);
+            handler.m_tabs.Add(new TabHandler.Tab { m_button = b, m_page = (RectTransform)page.transform, m_default = name == "Gameplay", m_onClick = new UnityEngine.Events.UnityEvent() });
+        }
+        Button(panel, "Ok", settings.OnOk);
+        Button(panel, "Back", settings.OnBack);
+        return settings.gameObject;
+    }
+
+    static RectTransform Ui(string name, Transform parent, params Type[] components)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        foreach (Type t in components) go.AddComponent(t);
+        return (RectTransform)go.transform;
+    }
+
+    static GameObject Hidden(Transform t)
+    {
+        t.gameObject.SetActive(false);
+        return t.gameObject;
+    }
+
+    static TMP_Text Text(Transform parent, string name, string text)
+    {
+        var label = Ui(name, parent).gameObject.AddComponent<TextMeshProUGUI>();
+        label.text = text;
+        return label;
+    }
+
+    static Button Button(Transform parent, string label, UnityEngine.Events.UnityAction onClick)
+    {
+        var b = Ui(label, parent, typeof(Image)).gameObject.AddComponent<Button>();
+        Text(b.transform, "Text", label);
+        if (onClick != null) b.onClick.AddListener(onClick);
+        return b;
+    }
+
+    static GameObject Hints(Transform parent, string name, params string[] hints)
+    {
+        Transform t = Ui(name, parent, typeof(HorizontalLayoutGroup));
+        foreach (string h in hints) Text(t, h.Split(' ')[0], h);
+        return t.gameObject;
+    }
+
+    // The game's spawn of the local player at the start point, after the world has started.
+    static void SpawnPlayer()
+    {
+        GameObject go = Object.Instantiate(s_playerPrefab, new Vector3(0f, ZoneSystem.instance.m_groundLevel, 0f), Quaternion.identity);
+        var p = go.GetComponent<Player>();
+        p.m_playerID = ZNet.GetUID();
+        p.m_playerName = "Player";
+        global::Player.m_localPlayer = p;
+    }
+
+    // The game's own console commands that a player uses here, registered beside the rest when the console starts.
+    static void GameCommands()
+    {
+        new Terminal.ConsoleCommand("devcommands", "enables cheats", args =>
+        {
+            Terminal.m_cheat = !Terminal.m_cheat;
+            args.Context.AddString("Dev commands: " + Terminal.m_cheat);
+            args.Context.AddString("WARNING: using any dev commands is not recommended and is done at your own risk.");
+        });
+        new Terminal.ConsoleCommand("spawn", "[prefab] [amount] [level] - spawn something in front of you", args =>
+        {
+            if (args.Length < 2) return;
+            int count = args.Length > 2 && int.TryParse(args[2], out int n) ? Math.Max(1, n) : 1;
+            int level = args.Length > 3 && int.TryParse(args[3], out int l) ? Math.Max(1, l) : 1;
+            if (ZNetScene.instance.GetPrefab(args[1]) == null)
+            {
+                args.Context.AddString("Missing object " + args[1]);
+                return;
+            }
+            args.Context.AddString("Spawning object " + args[1]);
+            for (int i = 0; i < count; i++)
+            {
+                Transform p = Player != null ? Player.transform : null;
+                Vector3? at = p != null && count > 1 ? p.position + p.forward * 2f + Vector3.up + UnityEngine.Random.insideUnitSphere * 0.5f * (count - 1) : null;
+                Spawn(args[1], at, level);
+            }
+        }, isCheat: true);
+        new Terminal.ConsoleCommand("killall", "kill nearby creatures", args =>
+        {
+            Vector3 me = Player != null ? Player.transform.position : Vector3.zero;
+            int killed = 0;
+            foreach (Character c in Character.GetAllCharacters().ToArray())
+            {
+                if (c.IsPlayer() || c.IsDead() || Vector3.Distance(c.transform.position, me) > 100f) continue;
+                c.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 1e10f }, m_point = c.transform.position });
+                killed++;
+            }
+            args.Context.AddString($"Killed {killed} monsters");
+        }, isCheat: true);
+    }
+}
+}
