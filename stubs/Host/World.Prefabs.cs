@@ -53,6 +53,7 @@ public static partial class World
         ["bolt"] = new Kind(IT.Misc, ST.Crossbows, "pierce", Stack: 100, Weight: 0.1f),
         ["claw"] = new Kind(IT.OneHandedWeapon, ST.None, "blunt", AT.Horizontal, "attack", Effects: "vfx_BloodHit", Station: null),
         ["throw"] = new Kind(IT.OneHandedWeapon, ST.None, "blunt", AT.Projectile, "throw", Station: null),
+        ["support"] = new Kind(IT.OneHandedWeapon, ST.None, null, AT.None, "heal", Station: null),
     };
 
     // The game's items by kind: a name, or name:value (damage, armor, block power, or food health:stamina:eitr).
@@ -117,40 +118,40 @@ public static partial class World
                  + "TrophySurtling TrophyTheElder TrophyTick TrophyTroll TrophyUlv TrophyVolture TrophyWolf TrophyWraith"),
     };
 
-    // The creatures by faction: name:health:flags:drops:display name. Flags: r throws or shoots, a animal (AnimalAI).
+    // The creatures by faction: name:health:attacks besides the melee one (or "animal" for AnimalAI):drops:display name.
     static readonly (F faction, string list)[] Creatures =
     {
-        (F.AnimalsVeg, "Boar:10::TrophyBoar,RawMeat,LeatherScraps Deer:10:a:TrophyDeer,DeerMeat,DeerHide Hare:20:a:TrophyHare,HareMeat "
+        (F.AnimalsVeg, "Boar:10::TrophyBoar,RawMeat,LeatherScraps Deer:10:animal:TrophyDeer,DeerMeat,DeerHide Hare:20:animal:TrophyHare,HareMeat "
                      + "Chicken:10::ChickenMeat,Feathers Hen:10::ChickenMeat,Feathers Lox_Calf:100::LoxMeat Wolf_cub:20::WolfMeat "
                      + "Asksvin_hatchling:100::AsksvinMeat Neck:5::TrophyNeck,NeckTail"),
-        (F.ForestMonsters, "Greydwarf:40:r:TrophyGreydwarf,Resin,GreydwarfEye Greydwarf_Elite:300::TrophyGreydwarfBrute,Resin,GreydwarfEye "
-                         + "Greydwarf_Shaman:60:r:TrophyGreydwarfShaman,Resin,GreydwarfEye Greyling:20::Resin Troll:600:r:TrophyFrostTroll,TrollHide "
-                         + "Troll_Summoned:600 Abomination:800::TrophyAbomination,Root Bjorn:400::TrophyBjorn"),
-        (F.Undead, "Skeleton:40:r:TrophySkeleton,BoneFragments Skeleton_NoArcher:40::TrophySkeleton,BoneFragments "
+        (F.ForestMonsters, "Greydwarf:40:throw:TrophyGreydwarf,Resin,GreydwarfEye Greydwarf_Elite:300::TrophyGreydwarfBrute,Resin,GreydwarfEye "
+                         + "Greydwarf_Shaman:60:throw+heal:TrophyGreydwarfShaman,Resin,GreydwarfEye Greyling:20::Resin "
+                         + "Troll:600:throw:TrophyFrostTroll,TrollHide Troll_Summoned:600 Abomination:800::TrophyAbomination,Root Bjorn:400::TrophyBjorn"),
+        (F.Undead, "Skeleton:40:bow:TrophySkeleton,BoneFragments Skeleton_NoArcher:40::TrophySkeleton,BoneFragments "
                  + "Skeleton_Poison:100::TrophySkeletonPoison,BoneFragments Skeleton_Hildir:900::BoneFragments Ghost:60::TrophyGhost "
-                 + "Draugr:100::TrophyDraugr,Entrails Draugr_Elite:200::TrophyDraugrElite,Entrails Draugr_Ranged:100:r:TrophyDraugr,Entrails "
+                 + "Draugr:100::TrophyDraugr,Entrails Draugr_Elite:200::TrophyDraugrElite,Entrails Draugr_Ranged:100:bow:TrophyDraugr,Entrails "
                  + "Blob:50::TrophyBlob,Ooze BlobElite:150::Ooze Leech:60::TrophyLeech,Bloodbag Leech_cave:60::Bloodbag Wraith:100::TrophyWraith,Chain "
                  + "Unbjorn:600::TrophyBjornUndead"),
-        (F.MountainMonsters, "Wolf:80::TrophyWolf,WolfPelt,WolfFang Fenring:150::TrophyFenring,WolfClaw Fenring_Cultist:200:r:TrophyCultist "
-                           + "Fenring_Cultist_Hildir:1200:r Cultist:200:r:TrophyCultist Ulv:100::TrophyUlv StoneGolem:800::TrophySGolem,Crystal "
-                           + "Hatchling:100:r:TrophyHatchling,FreezeGland Bat:5::LeatherScraps"),
+        (F.MountainMonsters, "Wolf:80::TrophyWolf,WolfPelt,WolfFang Fenring:150::TrophyFenring,WolfClaw Fenring_Cultist:200:fireball:TrophyCultist "
+                           + "Fenring_Cultist_Hildir:1200:fireball Cultist:200:fireball:TrophyCultist Ulv:100::TrophyUlv "
+                           + "StoneGolem:800::TrophySGolem,Crystal Hatchling:100:spit:TrophyHatchling,FreezeGland Bat:5::LeatherScraps"),
         (F.SeaMonsters, "Serpent:800::TrophySerpent,SerpentMeat,ScaleHide BonemawSerpent:2000::TrophyBonemawSerpent"),
-        (F.PlainsMonsters, "Goblin:175::TrophyGoblin,BlackMetalScrap GoblinArcher:175:r:TrophyGoblin GoblinBrute:800::TrophyGoblinBrute "
-                         + "GoblinShaman:200:r:TrophyGoblinShaman GoblinBrute_Hildir:3000 GoblinShaman_Hildir:1500:r "
+        (F.PlainsMonsters, "Goblin:175::TrophyGoblin,BlackMetalScrap GoblinArcher:175:bow:TrophyGoblin GoblinBrute:800::TrophyGoblinBrute "
+                         + "GoblinShaman:200:fireball+protect:TrophyGoblinShaman GoblinBrute_Hildir:3000 GoblinShaman_Hildir:1500:fireball+protect "
                          + "Deathsquito:10::TrophyDeathsquito,Needle Lox:1000::TrophyLox,LoxMeat,LoxPelt BlobTar:250::TrophyGrowth,Tar"),
         (F.MistlandsMonsters, "Seeker:200::TrophySeeker,Carapace,Mandible SeekerBrood:30::Carapace SeekerBrute:1200::TrophySeekerBrute,Carapace "
-                            + "Gjall:1500:r:TrophyGjall,Bilebag Tick:25::TrophyTick,GiantBloodSack"),
-        (F.Dverger, "Dverger:200::TrophyDvergr DvergerMage:200:r:TrophyDvergr DvergerMageFire:200:r DvergerMageIce:200:r "
-                  + "DvergerMageSupport:200:r DvergerAshlands:500"),
-        (F.Demon, "Surtling:50:r:TrophySurtling,SurtlingCore BlobLava:50::CharcoalResin Charred_Melee:900::TrophyCharredMelee,CharredBone "
-                + "Charred_Archer:600:r:TrophyCharredArcher,CharredBone Charred_Mage:1600:r:TrophyCharredMage,CharredBone "
+                            + "Gjall:1500:spit:TrophyGjall,Bilebag Tick:25::TrophyTick,GiantBloodSack"),
+        (F.Dverger, "Dverger:200::TrophyDvergr DvergerMage:200:fireball:TrophyDvergr DvergerMageFire:200:fireball DvergerMageIce:200:icebolt "
+                  + "DvergerMageSupport:200:heal DvergerAshlands:500"),
+        (F.Demon, "Surtling:50:fireball:TrophySurtling,SurtlingCore BlobLava:50::CharcoalResin Charred_Melee:900::TrophyCharredMelee,CharredBone "
+                + "Charred_Archer:600:bow:TrophyCharredArcher,CharredBone Charred_Mage:1600:fireball:TrophyCharredMage,CharredBone "
                 + "Charred_Twitcher:200::CharredBone Charred_Twitcher_Summoned:200 Charred_Melee_Dyrnwyn:3000::CharredBone "
-                + "Charred_Melee_Fader:900 Charred_Archer_Fader:600:r Asksvin:600::TrophyAsksvin,AskHide,AsksvinMeat "
-                + "Volture:400::TrophyVolture,VoltureMeat FallenValkyrie:3000:r:TrophyFallenValkyrie Morgen:2500::TrophyMorgen,MorgenSinew "
+                + "Charred_Melee_Fader:900 Charred_Archer_Fader:600:bow Asksvin:600::TrophyAsksvin,AskHide,AsksvinMeat "
+                + "Volture:400::TrophyVolture,VoltureMeat FallenValkyrie:3000:throw:TrophyFallenValkyrie Morgen:2500::TrophyMorgen,MorgenSinew "
                 + "Morgen_NonSleeping:2500::TrophyMorgen,MorgenSinew"),
-        (F.Boss, "Eikthyr:500::TrophyEikthyr,HardAntler gd_king:2500:r:TrophyTheElder,CryptKey:The_Elder Bonemass:5000::TrophyBonemass,Wishbone "
-               + "Dragon:7500:r:TrophyDragonQueen,DragonTear:Moder GoblinKing:10000:r:TrophyGoblinKing,YmirRemains:Yagluth "
-               + "SeekerQueen:12500::TrophySeekerQueen,Eitr:The_Queen Fader:20000:r:TrophyFader,Bell"),
+        (F.Boss, "Eikthyr:500:stomp:TrophyEikthyr,HardAntler gd_king:2500:vines:TrophyTheElder,CryptKey:The_Elder Bonemass:5000::TrophyBonemass,Wishbone "
+               + "Dragon:7500:spit:TrophyDragonQueen,DragonTear:Moder GoblinKing:10000:meteors+beam:TrophyGoblinKing,YmirRemains:Yagluth "
+               + "SeekerQueen:12500::TrophySeekerQueen,Eitr:The_Queen Fader:20000:fireball:TrophyFader,Bell"),
     };
 
     // The crafting stations and other pieces: prefab:station name:resources (item*amount,...).
@@ -352,7 +353,7 @@ public static partial class World
         (s.m_itemType, s.m_skillType, s.m_maxStackSize, s.m_weight) = (k.Type, k.Skill, k.Stack, k.Weight);
         s.m_icons = new[] { Icon(name) };
         s.m_value = kind == "trophy" ? 10 : 0;
-        bool gear = k.Stack == 1 && kind != "claw" && kind != "throw";
+        bool gear = k.Stack == 1 && k.Station != null;
         if (gear) (s.m_maxQuality, s.m_useDurability, s.m_maxDurability, s.m_durabilityPerLevel) = (4, true, 200f, 50f);
         string damage = kind == "staff" ? (name.Contains("Ice") ? "frost" : name.Contains("Lightning") ? "lightning" : "fire") : k.Damage;
         s.m_damages = Damages(damage, a);
@@ -398,9 +399,9 @@ public static partial class World
         return p.gameObject;
     }
 
-    static void Creature(string name, float hp, F faction, string flags, string[] drops, string display)
+    static void Creature(string name, float hp, F faction, string attacks, string[] drops, string display)
     {
-        bool animal = flags.Contains('a'), boss = faction == F.Boss;
+        bool animal = attacks == "animal", boss = faction == F.Boss;
         GameObject go = Prefab(name, "character", typeof(Rigidbody), typeof(CapsuleCollider));
         var capsule = go.GetComponent<CapsuleCollider>();
         (capsule.radius, capsule.height, capsule.center) = boss ? (1.5f, 5f, new Vector3(0f, 2.5f, 0f)) : (0.5f, 1.8f, new Vector3(0f, 0.9f, 0f));
@@ -418,10 +419,15 @@ public static partial class World
         }).ToList();
         if (c is Humanoid h)
         {
-            float dmg = Mathf.Round(4f + Mathf.Sqrt(hp) * 1.6f);
-            var items = new List<GameObject> { Item(name + "_attack", "claw", dmg).gameObject };
-            if (flags.Contains('r')) items.Add(Item(name + "_throw", "throw", Mathf.Round(dmg * 0.8f)).gameObject);
-            h.m_defaultItems = items.ToArray();
+            float dmg = Mathf.Round(Mathf.Pow(hp, 0.55f));
+            var items = new List<ItemDrop> { Item(name + "_attack", "claw", dmg) };
+            foreach (string a in attacks.Split('+', StringSplitOptions.RemoveEmptyEntries))
+            {
+                ItemDrop item = Item(name + "_" + a, a is "heal" or "protect" ? "support" : "throw", Mathf.Round(dmg * 0.8f));
+                item.m_itemData.m_shared.m_aiTargetType = a == "heal" ? ItemDrop.ItemData.AiTarget.FriendHurt : a == "protect" ? ItemDrop.ItemData.AiTarget.Friends : ItemDrop.ItemData.AiTarget.Enemy;
+                items.Add(item);
+            }
+            h.m_defaultItems = items.Select(i => i.gameObject).ToArray();
         }
     }
 
@@ -450,7 +456,7 @@ public static partial class World
         var cs = go.AddComponent<CraftingStation>();
         cs.m_name = station;
         var marker = Child(go.transform, "AreaMarker").AddComponent<CircleProjector>();
-        (marker.m_radius, marker.m_prefab) = (cs.m_rangeBuild, Child(s_prefabs, "AreaMarkerSegment"));
+        (marker.m_radius, marker.m_prefab) = (20f, Child(s_prefabs, "AreaMarkerSegment"));
         marker.m_prefab.AddComponent<MeshRenderer>();
         if (name == "piece_magetable")
             Child(go.transform, "GuidePoint").AddComponent<GuidePoint>().m_text = new Raven.RavenText

@@ -23,6 +23,7 @@ public static partial class World
     static readonly List<BaseUnityPlugin> s_plugins = new List<BaseUnityPlugin>();
     static Transform s_prefabs;
     static GameObject s_playerPrefab, s_settingsPrefab;
+    static readonly List<TMP_FontAsset> s_fonts = new List<TMP_FontAsset>();
 
     public static Player Player => global::Player.m_localPlayer;
     public static IReadOnlyList<BaseUnityPlugin> Plugins => s_plugins;
@@ -36,6 +37,12 @@ public static partial class World
         var prefabs = new GameObject("_Prefabs");
         prefabs.SetActive(false);
         s_prefabs = prefabs.transform;
+        foreach (string face in new[] { "AveriaSansLibre-Regular", "AveriaSansLibre-Bold", "AveriaSerifLibre-Regular", "AveriaSerifLibre-Bold", "Norsebold" })
+        {
+            TMP_FontAsset asset = TMP_FontAsset.CreateFontAsset(new Font { name = face });
+            asset.name = "Valheim-" + face.Replace("-Regular", "");
+            s_fonts.Add(asset);
+        }
         BuildPrefabs();
         LoadPlugins();
         BuildScene();
@@ -46,10 +53,11 @@ public static partial class World
 
     public static void Frames(float seconds) => Loop.Run(seconds);
 
+    // The console's input line; like the engine, an exception in a command is logged and the game goes on.
     public static void Console(string line)
     {
-        Terminal t = global::Console.instance != null ? global::Console.instance : Chat.instance;
-        t.TryRunCommand(line.Trim());
+        try { global::Console.instance.TryRunCommand(line.Trim()); }
+        catch (Exception e) { Debug.LogException(e); }
     }
 
     // Like the game's spawn command: in front of the player, a little apart when there are several.
@@ -210,7 +218,7 @@ public static partial class World
         var inv = Ui("Inventory_screen", g).gameObject.AddComponent<InventoryGui>();
         inv.m_playerGrid = Ui("PlayerGrid", inv.transform).gameObject.AddComponent<InventoryGrid>();
         inv.m_recipeListRoot = Ui("RecipeList", inv.transform);
-        inv.m_recipeElementPrefab = Hidden(Ui("RecipeElement", inv.transform, typeof(Image)));
+        inv.m_recipeElementPrefab = Ui("RecipeElement", s_prefabs, typeof(Image)).gameObject;
         Text(inv.m_recipeElementPrefab.transform, "name", "");
 
         var menu = Ui("Menu", g).gameObject.AddComponent<Menu>();
@@ -228,10 +236,10 @@ public static partial class World
         chat.m_input = Hidden(Ui("Input", chat.m_chatWindow)).AddComponent<TMP_InputField>();
         Ui("MessageHud", g).gameObject.AddComponent<MessageHud>();
         var texts = Ui("DamageText", g).gameObject.AddComponent<DamageText>();
-        texts.m_worldTextBase = Hidden(Ui("WorldText", texts.transform));
+        texts.m_worldTextBase = Ui("WorldText", s_prefabs).gameObject;
         Text(texts.m_worldTextBase.transform, "Text", "");
         var bars = Ui("EnemyHud", g).gameObject.AddComponent<EnemyHud>();
-        bars.m_baseHud = Hidden(Ui("BaseHud", bars.transform));
+        bars.m_baseHud = Ui("BaseHud", s_prefabs).gameObject;
         Text(bars.m_baseHud.transform, "Name", "");
         Ui("Health", bars.m_baseHud.transform, typeof(Image));
         var input = Ui("TextInput", g).gameObject.AddComponent<TextInput>();
@@ -254,7 +262,7 @@ public static partial class World
         foreach (string name in new[] { "Gameplay", "Controls", "Graphics", "Audio" })
         {
             Button b = Button(buttons, name, null);
-            Text(Ui("KeyHint", b.transform), "Key", "[Q]");
+            if (name is "Gameplay" or "Audio") Text(Ui("KeyHint", b.transform), "Key", name == "Gameplay" ? "[Q]" : "[E]");
             var page = Hidden(Ui(name, content));
             Text(page.transform, "Title", name);
             handler.m_tabs.Add(new TabHandler.Tab { m_button = b, m_page = (RectTransform)page.transform, m_default = name == "Gameplay", m_onClick = new UnityEngine.Events.UnityEvent() });
@@ -281,7 +289,7 @@ public static partial class World
     static TMP_Text Text(Transform parent, string name, string text)
     {
         var label = Ui(name, parent).gameObject.AddComponent<TextMeshProUGUI>();
-        label.text = text;
+        (label.text, label.font) = (text, s_fonts.FirstOrDefault());
         return label;
     }
 
