@@ -53,6 +53,7 @@ public static partial class World
         ["bolt"] = new Kind(IT.Misc, ST.Crossbows, "pierce", Stack: 100, Weight: 0.1f),
         ["claw"] = new Kind(IT.OneHandedWeapon, ST.None, "blunt", AT.Horizontal, "attack", Effects: "vfx_BloodHit", Station: null),
         ["throw"] = new Kind(IT.OneHandedWeapon, ST.None, "blunt", AT.Projectile, "throw", Station: null),
+        ["unarmed"] = new Kind(IT.OneHandedWeapon, ST.Unarmed, "blunt", AT.Horizontal, "punch", Effects: "vfx_clubhit", Station: null),
         ["support"] = new Kind(IT.OneHandedWeapon, ST.None, null, AT.None, "heal", Station: null),
     };
 
@@ -87,7 +88,7 @@ public static partial class World
         ("atgeir", "AtgeirBronze:40 AtgeirIron:60 AtgeirBlackmetal:85 AtgeirHimminAfl:110"),
         ("spear", "SpearFlint:20 SpearBronze:35 SpearElderbark:45 SpearWolfFang:60 SpearChitin:30 SpearCarapace:90"),
         ("knife", "KnifeFlint:10 KnifeCopper:16 KnifeChitin:30 KnifeSilver:40 KnifeBlackMetal:55 KnifeSkollAndHati:70"),
-        ("fist", "FistFenrirClaw:70 PlayerUnarmed:4"),
+        ("fist", "FistFenrirClaw:70"),
         ("bow", "Bow:22 BowFineWood:32 BowHuntsman:42 BowDraugrFang:47 BowSpineSnap:62 BowAshlands:80"),
         ("crossbow", "CrossbowArbalest:120 CrossbowRipper:140"),
         ("staff", "StaffFireball:60 StaffIceShards:12 StaffLightning:30 StaffClusterbomb:40"),
@@ -503,7 +504,7 @@ public static partial class World
         var p = go.AddComponent<Player>();
         (p.m_name, p.m_faction, p.m_health, p.m_skills, p.m_visEquipment) = ("Human", F.Players, 25f, skills, vis);
         p.m_eye = Child(go.transform, "EyePos", 1.6f).transform;
-        p.m_unarmedWeapon = Item<ItemDrop>("PlayerUnarmed");
+        p.m_unarmedWeapon = Item("PlayerUnarmed", "unarmed", 4f);
         Wire(p, visual, null);
         p.m_animator.runtimeAnimatorController = new RuntimeAnimatorController
         {

@@ -20,13 +20,11 @@ namespace Host
 public static partial class World
 {
     static readonly ManualLogSource s_log = new ManualLogSource("BepInEx");
-    static readonly List<BaseUnityPlugin> s_plugins = new List<BaseUnityPlugin>();
     static Transform s_prefabs;
     static GameObject s_playerPrefab, s_settingsPrefab;
     static readonly List<TMP_FontAsset> s_fonts = new List<TMP_FontAsset>();
 
     public static Player Player => global::Player.m_localPlayer;
-    public static IReadOnlyList<BaseUnityPlugin> Plugins => s_plugins;
 
     // Loads the plug-ins first (their Awake binds settings and applies patches), then the game's scene wakes and starts,
     // then the local player spawns. A second call finds the world running and does nothing.
@@ -43,8 +41,8 @@ public static partial class World
             asset.name = "Valheim-" + face.Replace("-Regular", "");
             s_fonts.Add(asset);
         }
-        BuildPrefabs();
         LoadPlugins();
+        BuildPrefabs();
         BuildScene();
         Loop.Frame();
         SpawnPlayer();
@@ -84,9 +82,7 @@ public static partial class World
             s_log.LogInfo($"Loading [{meta.Name} {meta.Version}]");
             try
             {
-                var plugin = (BaseUnityPlugin)manager.AddComponent(type);
-                Chainloader.PluginInfos[meta.GUID] = plugin.Info;
-                s_plugins.Add(plugin);
+                Chainloader.PluginInfos[meta.GUID] = ((BaseUnityPlugin)manager.AddComponent(type)).Info;
             }
             catch (Exception e)
             {
