@@ -182,6 +182,13 @@ public static partial class World
         + "Potion_stamina_medium:2 Potion_stamina_lingering:120 Potion_eitr_minor:2 Potion_eitr_lingering:120 Potion_tasty:600 "
         + "Potion_poison_resist:600 Potion_frost_resist:600";
 
+    // The game's English for its own keys that the game's messages and pieces show.
+    const string Words = "msg_youdied=You died;msg_skillup=Skill improved;msg_added=Added;msg_incompleteoffering=Incomplete offering;"
+        + "hud_equipping=Equipping;hud_reloading=Reloading;error_connectfailed=Connection failed;tool_cart=Cart;piece_cart_attach=Attach;"
+        + "piece_cart_detach=Detach;piece_beehive=Beehive;piece_fermenter=Fermenter;piece_offerbowl=Offering bowl;piece_offerbowl_offeritem=Offer;"
+        + "piece_workbench=Workbench;piece_forge=Forge;piece_cauldron=Cauldron;piece_blackforge=Black forge;piece_magetable=Galdr table;"
+        + "piece_artisanstation=Artisan table;piece_stonecutter=Stonecutter;piece_woodwallhalf=Wood wall;piece_stonewall2x1=Stone wall";
+
     static readonly string[] CastClips = { "CastingEnter01", "Direct1H01_L", "Direct1H01_R", "MagicAttackCall1H01_L", "MagicAttackDirect1H01_R", "MagicAttackDirect2H01", "MagicAttackOmni01" };
 
     static readonly List<GameObject> s_items = new List<GameObject>(), s_scene = new List<GameObject>();
@@ -233,6 +240,7 @@ public static partial class World
         foreach (var (item, kind) in recipes) Recipe(item, kind);
         PlayerPrefab();
         s_settingsPrefab = SettingsPrefab();
+        foreach (string w in Words.Split(';')) Word(w.Split('=')[0], null, w.Split('=')[1]);
     }
 
     static float Num(string s) => float.Parse(s, CultureInfo.InvariantCulture);
@@ -411,6 +419,8 @@ public static partial class World
         c.m_name = Word("$enemy_" + name.ToLowerInvariant().Replace("_", ""), name, display);
         (c.m_health, c.m_faction, c.m_boss) = (hp, faction, boss);
         c.m_eye = Child(go.transform, "EyePos", boss ? 4f : 1.6f).transform;
+        Prefab(name + "_ragdoll", "character_ghost", typeof(Rigidbody), typeof(BoxCollider), typeof(Ragdoll));
+        (c.m_hitEffects, c.m_deathEffects) = (Fx(new[] { "vfx_BloodHit" }), Fx(new[] { name + "_ragdoll", "vfx_BloodHit" }));
         Wire(c, visual, animal ? typeof(AnimalAI) : typeof(MonsterAI));
         var loot = go.AddComponent<CharacterDrop>();
         loot.m_character = c;
@@ -449,7 +459,7 @@ public static partial class World
     {
         GameObject go = Prefab(name, "piece", typeof(BoxCollider), typeof(Piece), typeof(WearNTear));
         var piece = go.GetComponent<Piece>();
-        piece.m_name = Word(station, name);
+        piece.m_name = station;
         piece.m_icon = Icon(name);
         piece.m_resources = resources.Split(',').Select(r => new Piece.Requirement { m_resItem = Item<ItemDrop>(r.Split('*')[0]), m_amount = (int)Num(r.Split('*')[1]) }).ToArray();
         go.GetComponent<WearNTear>().m_health = 1000f;
