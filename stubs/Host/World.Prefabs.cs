@@ -174,7 +174,7 @@ public static partial class World
         + "vfx_BloodHit vfx_Frost vfx_GoblinBrute_GroundSlam vfx_HealthUpgrade vfx_HitSparks vfx_Potion_eitr_minor vfx_Potion_health_medium "
         + "vfx_Potion_health_minor vfx_Potion_stamina_medium vfx_RockDestroyed vfx_RockDestroyed_large vfx_blood_hit vfx_clubhit vfx_frosthit "
         + "vfx_lightning vfx_lootspawn vfx_lox_groundslam vfx_rock_destroyed vfx_sledge_hit vfx_sledge_iron_hit vfx_spawn vfx_spawn_small "
-        + "vfx_stonegolem_hit vfx_troll_groundslam vfx_StaffShield vfx_Burning vfx_Poison vfx_Wet";
+        + "vfx_stonegolem_hit vfx_troll_groundslam vfx_StaffShield";
 
     // The status effects the game registers: name:duration.
     const string Statuses = "Burning:5 Spirit:3 Poison:10 Frost:5 Lightning:3 Wet:120 Cold:0 Freezing:0 Rested:480 SlowFall:0 Staff_shield:120 "
