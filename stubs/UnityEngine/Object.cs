@@ -15,6 +15,8 @@ public class Object
     int _id = ++s_lastId;
     string _name = "";
     internal bool _dead;
+    internal static readonly List<WeakReference<Object>> s_assets = new List<WeakReference<Object>>();
+    public Object() { if (this is not GameObject && this is not Component) s_assets.Add(new WeakReference<Object>(this)); }
     public HideFlags hideFlags { get; set; }
     internal virtual Object NameHolder => this;
     public string name { get => NameHolder._name; set => NameHolder._name = value; }

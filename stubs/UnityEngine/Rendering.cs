@@ -268,8 +268,8 @@ public static class Resources
         foreach (var root in Transform.s_roots.ToArray())
             foreach (var c in root.gameObject.Down(true))
                 if (c is T t) found.Add(t);
-        foreach (var s in Shader.Found.Values)
-            if (s is T t) found.Add(t);
+        foreach (var w in Object.s_assets.ToArray())
+            if (w.TryGetTarget(out var o) && o && o is T t) found.Add(t);
         return found.ToArray();
     }
 }

@@ -297,3 +297,14 @@ public static class StringExtensionMethods
         return (int)hash;
     }
 }
+
+public static class ParticleMist
+{
+    public static bool IsInMist(Vector3 p) { return false; }
+    public static bool IsMistBlocked(Vector3 p) { return false; }
+}
+
+public static class Mister
+{
+    public static bool InsideMister(Vector3 p) { return false; }
+}
