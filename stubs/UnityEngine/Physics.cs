@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine (physics): plain working behaviour written from the mod's callers; queries search the live colliders.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -106,17 +107,20 @@ public class Rigidbody : Component
         float dist = v.magnitude * dt;
         if (dist <= 0f) return;
         Vector3 dir = v.normalized, from = transform.position;
-        float r = 0f;
+        float r = 0f, up = 0f;
         var own = new List<Collider>();
         foreach (var c in GetComponentsInChildren<Collider>())
         {
             if (!c.enabled || c.isTrigger) continue;
-            if (own.Count == 0) { var b0 = c.bounds; from = b0.center; r = Mathf.Min(b0.extents.x, Mathf.Min(b0.extents.y, b0.extents.z)); }
+            if (own.Count == 0) { var b0 = c.bounds; from = b0.center; r = Mathf.Min(b0.extents.x, Mathf.Min(b0.extents.y, b0.extents.z)); up = b0.extents.y - r; }
             own.Add(c);
         }
         var best = default(RaycastHit);
         bool blocked = false;
-        foreach (var h in Physics.SphereCastAll(from, r, dir, dist, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+        // a tall body is swept as its lower and upper spheres (a capsule), so it stands on its feet
+        var sweep = Physics.SphereCastAll(from + Vector3.down * up, r, dir, dist, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+        if (up > 0f) sweep = sweep.Concat(Physics.SphereCastAll(from + Vector3.up * up, r, dir, dist, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)).ToArray();
+        foreach (var h in sweep)
         {
             if (own.Contains(h.collider) || own.Exists(o => Physics.Ignored(o, h.collider)) || (h.distance == 0f && Vector3.Dot(dir, h.normal) >= 0f)
                 || (blocked && h.distance >= best.distance)) continue;
