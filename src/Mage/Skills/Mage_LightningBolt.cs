@@ -50,7 +50,7 @@ namespace ZallaRex.Mage
             if (p == null) return;
 
             // Turn to face the aim point before the cast animation plays.
-            MageSkill.FaceAim(p, MageSkill.AimPoint(p, 40f, out _));
+            MageSkill.FaceAim(p, MageSkill.AimPoint(p, _range.Value, out _));
             float dmg = ZallarexUtils.CalculateSkillValue(this);
             string anim = CastAnimName;
             AtRelease(p, () => Shoot(p, dmg, anim));
@@ -59,7 +59,7 @@ namespace ZallaRex.Mage
 
         private void Shoot(Player p, float dmg, string anim)
         {
-            Vector3 aim = MageSkill.AimPoint(p, 40f, out _);
+            Vector3 aim = MageSkill.AimPoint(p, _range.Value, out _);
             MageSkill.FaceAim(p, aim);
             Vector3 origin = MageSkill.HandPoint(p, anim);
             var hit = new HitData();
@@ -68,7 +68,7 @@ namespace ZallaRex.Mage
             hit.m_staggerMultiplier = 1.5f;
             // When the staff projectile can't be fired, a drawn bolt and a direct hit stand in.
             if (!MageFx.Fire(p, "StaffLightning", origin, (aim - origin).normalized,
-                Mathf.Max(10f, _speed.Value), hit, null, MageFx.StormDark, WithRange(40f),
+                Mathf.Max(10f, _speed.Value), hit, null, MageFx.StormDark, WithRange(_range.Value),
                 SpellPower.Share(InternalName), true, "zallarex_lightningbolt", null,
                 Mathf.Clamp(_volume.Value, 0f, 2f), 1f, null))
             {
