@@ -224,4 +224,75 @@ public class MageTests
         Game.Wait(1.1f);
         Assert.True(P.GetEitr() > 5f);
     }
+
+    [Theory]
+    [InlineData("MF_MeteorSpell", "Mage_Meteor", 3f)]
+    [InlineData("ML_ArcTether", "Mage_ArcTether", 2f)]
+    [InlineData("MR_FrostbiteSpell", "Mage_Frostbite", 3f)]
+    public void TalentSpellsAreLockedUntilTakenThenHurt(string talent, string spell, float seconds)
+    {
+        Mage(1450f);
+        var m = Monster();
+        float before = m.GetHealth();
+        Assert.Contains("Learn it from the", Cast(spell, 0.2f));
+        Learn(talent);
+        Cast(spell, seconds);
+        Assert.True(m.GetHealth() < before);
+        Game.Run("zallarex_resetcooldowns");
+        Cast(spell, 0.2f);   // a tether is cast again to stop it
+        Gone(m);
+    }
+
+    [Fact]
+    public void ArcWebJumpsToAnotherEnemy()
+    {
+        Mage(1500f);
+        Learn("ML_ArcWeb");
+        var first = Monster(8f);
+        var second = World.Spawn("Troll", first.transform.position + Vector3.right * 3f).GetComponent<Character>();
+        second.GetComponent<BaseAI>().enabled = false;
+        Game.Wait(0.1f);
+        float b = second.GetHealth();
+        Cast("Mage_ArcTether", 3f);
+        Assert.True(second.GetHealth() < b);
+        Cast("Mage_ArcTether", 0.2f);
+        Gone(first, second);
+    }
+
+    [Fact]
+    public void FrostbiteBurstsIntoShardsOnDeath()
+    {
+        Mage(1550f);
+        Learn("MR_FrostbiteSpell");
+        var m = Monster(8f);
+        var near = World.Spawn("Troll", m.transform.position + Vector3.right * 3f).GetComponent<Character>();
+        near.GetComponent<BaseAI>().enabled = false;
+        Game.Wait(0.1f);
+        Cast("Mage_Frostbite", 1.5f);
+        float b = near.GetHealth();
+        m.SetHealth(1f);
+        Game.Wait(3f);
+        Assert.True(m.IsDead() || m == null);
+        Assert.True(near.GetHealth() < b);
+        Gone(near);
+    }
+
+    [Fact]
+    public void CryofreezeEncasesHealsAndTakesNoDamage()
+    {
+        Mage(1600f);
+        Learn("MR_Cryofreeze");
+        P.SetHealth(5f);
+        Cast("Mage_Cryofreeze", 2f);
+        Assert.True(Has(P, "ZallaRex_SK_cryofreeze"));
+        float h = P.GetHealth();
+        Assert.True(h > 5f);
+        var hit = new HitData { m_point = P.GetCenterPoint() };
+        hit.m_damage.m_blunt = 20f;
+        P.Damage(hit);
+        Assert.True(P.GetHealth() >= h);
+        Assert.Contains("encased", Cast("Mage_Firebolt", 0.1f));
+        Cast("Mage_Cryofreeze", 0.2f);
+        Assert.False(Has(P, "ZallaRex_SK_cryofreeze"));
+    }
 }
