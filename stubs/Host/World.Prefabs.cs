@@ -161,6 +161,9 @@ public static partial class World
         + "piece_magetable:$piece_magetable:YggdrasilWood*15,Sap*10,Eitr*10 piece_artisanstation:$piece_artisanstation:Wood*10,DragonTear*2 "
         + "piece_stonecutter:$piece_stonecutter:Wood*10,Iron*2 wood_wall_half:$piece_woodwallhalf:Wood*1 stone_wall_2x1:$piece_stonewall2x1:Stone*3";
 
+    // Trees (each drops the log listed before it), logs and rocks: prefab:kind:health:drops (item*most,...).
+    const string Gatherables = "Beech_log:log:60:Wood*4 Beech1:tree:40:Wood*3 rock4_forest:rock5:60:Stone*4 MineRock_Copper:rock:100:CopperOre*3";
+
     // The boss altars: prefab:boss:offered item:amount.
     const string Altars = "offeraltar_deer:Eikthyr:TrophyDeer:2 offeraltar_elder:gd_king:AncientSeed:3 offeraltar_bonemass:Bonemass:WitheredBone:10 "
         + "offeraltar_dragon:Dragon:DragonEgg:3 offeraltar_goblinking:GoblinKing:GoblinTotem:5 offeraltar_queen:SeekerQueen:DvergrKeyFragment:3 "
@@ -227,6 +230,8 @@ public static partial class World
             string[] f = entry.Split(':');
             table.m_pieces.Add(Piece(f[0], f[1], f[2]));
         }
+        GameObject log = null;
+        foreach (string entry in Gatherables.Split(' ')) log = Gatherable(entry.Split(':'), log);
         foreach (string entry in Altars.Split(' '))
         {
             string[] f = entry.Split(':');
@@ -380,6 +385,7 @@ public static partial class World
         if (kind is "staff" or "bloodstaff") (at.m_attackEitr, at.m_attackStamina) = (15f, 0f);
         if (kind is "staff" or "throw" or "rod") at.m_attackProjectile = Projectile(name.ToLowerInvariant() + "_projectile", damage, a);
         if (kind is "arrow" or "bolt") at.m_attackProjectile = Projectile(kind == "arrow" ? "bow_projectile" : "arbalest_projectile", null, 0f);
+        if (s.m_damages.m_chop > 0f) (at.m_specialHitSkill, at.m_specialHitType) = (ST.WoodCutting, DestructibleType.Tree);
         if (kind == "crossbow") (at.m_requiresReload, at.m_reloadTime) = (true, 2.5f);
         if (kind == "bow") at.m_drawStaminaDrain = 10f;
         string[] fx = k.Effects.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -477,6 +483,22 @@ public static partial class World
         return go;
     }
 
+    static GameObject Gatherable(string[] f, GameObject log)
+    {
+        GameObject go = Prefab(f[0], "static_solid", typeof(CapsuleCollider));
+        var table = new DropTable { m_dropMin = 1, m_dropMax = 1 };
+        foreach (string d in f[3].Split(',')) table.m_drops.Add(new DropTable.DropData { m_item = s_named[d.Split('*')[0]], m_stackMax = (int)Num(d.Split('*')[1]) });
+        float hp = Num(f[2]);
+        switch (f[1])
+        {
+            case "tree": var tree = go.AddComponent<TreeBase>(); (tree.m_health, tree.m_dropWhenDestroyed, tree.m_logPrefab) = (hp, table, log); break;
+            case "log": var l = go.AddComponent<TreeLog>(); (l.m_health, l.m_dropWhenDestroyed) = (hp, table); return go;
+            case "rock": var r = go.AddComponent<MineRock>(); (r.m_health, r.m_dropItems) = (hp, table); break;
+            default: var r5 = go.AddComponent<MineRock5>(); (r5.m_health, r5.m_dropItems) = (hp, table); break;
+        }
+        return log;
+    }
+
     // The game's recipe for a crafted item: its kind's station and a plain material cost.
     static void Recipe(string item, string kind)
     {
@@ -507,7 +529,7 @@ public static partial class World
         (capsule.radius, capsule.height, capsule.center) = (0.5f, 1.8f, new Vector3(0f, 0.9f, 0f));
         var skills = go.GetComponent<Skills>();
         skills.m_skills = Enum.GetValues<ST>().Where(t => t != ST.None)
-            .Select(t => new Skills.SkillDef { m_skill = t, m_icon = Icon(t.ToString()), m_description = "$skill_" + t.ToString().ToLowerInvariant() + "_description" }).ToList();
+            .Select(t => new Skills.SkillDef { m_skill = t, m_icon = Icon(t.ToString()), m_description = Word("$skill_" + t.ToString().ToLowerInvariant(), t.ToString()) + "_description" }).ToList();
         GameObject visual = Child(go.transform, "Visual");
         var vis = go.AddComponent<VisEquipment>();
         (vis.m_rightHand, vis.m_leftHand) = (Child(visual.transform, "RightHand", 1.2f).transform, Child(visual.transform, "LeftHand", 1.2f).transform);

@@ -45,6 +45,8 @@ public class Attack
     public ItemDrop.ItemData m_weapon;
     public ItemDrop.ItemData m_ammoItem;
     public float m_attackDrawPercentage;
+    public Skills.SkillType m_specialHitSkill;
+    public DestructibleType m_specialHitType;
 
     public Attack Clone()
     {
@@ -241,7 +243,8 @@ public class Attack
             Vector3 point = collider.ClosestPoint(center);
             if (target != null && !(target is Character) && InArc(point - center, range, forward, halfAngle))
             {
-                any |= Strike(target.Damage, point, point - center);
+                bool special = m_specialHitType == DestructibleType.Tree && (target is TreeBase || target is TreeLog || (target as Destructible)?.m_destructibleType == DestructibleType.Tree);
+                any |= Strike(target.Damage, point, point - center, special ? m_specialHitSkill : Skills.SkillType.None);
             }
         }
         return any;
@@ -253,9 +256,10 @@ public class Attack
         return to.magnitude <= range && (forward == Vector3.zero || flat.sqrMagnitude < 0.01f || Vector3.Angle(forward, flat) <= halfAngle);
     }
 
-    private bool Strike(Action<HitData> damage, Vector3 point, Vector3 dir)
+    private bool Strike(Action<HitData> damage, Vector3 point, Vector3 dir, Skills.SkillType skill = Skills.SkillType.None)
     {
         HitData hit = CreateHit();
+        if (skill != Skills.SkillType.None) hit.m_skill = skill;
         hit.m_point = point;
         hit.m_dir = dir.normalized;
         damage(hit);

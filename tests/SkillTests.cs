@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using Host;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+using ST = Skills.SkillType;
+
+// The mod's skills: their EXP, their unlocks at levels and the skill commands.
+[Collection("game")]
+public class SkillTests
+{
+    internal static Player P => World.Player;
+    internal static Skills.Skill Skill(ST t) => P.GetSkills().GetSkill(t);
+    internal static Skills.Skill Skill(string name) => Skill(Type(name));
+    internal static string Name(ST t) => Localization.instance.Localize("$skill_" + t.ToString().ToLowerInvariant());
+    // A skill by the name the Skills list shows.
+    internal static ST Type(string name) => P.GetSkills().GetSkillList().Select(s => s.m_info.m_skill).First(t => Name(t) == name);
+    // EXP a skill holds: its levels' requirements (0.5 (n+1)^1.5 + 0.5 each) plus what it has toward the next.
+    internal static float Exp(string name)
+    {
+        var s = Skill(name);
+        float sum = s.m_accumulator;
+        for (int n = 0; n < s.m_level; n++) sum += Mathf.Pow(n + 1, 1.5f) * 0.5f + 0.5f;
+        return sum;
+    }
+
+    internal static ConfigEntry<T> Setting<T>(string section, string key) =>
+        (ConfigEntry<T>)Chainloader.PluginInfos["local.LegacyOfTheEinherjar"].Instance.Config[section, key];
+
+    // Cheats on, and skills set by the console, for one test; all put back after it.
+    internal sealed class Setup : IDisposable
+    {
+        readonly bool _cheat = Terminal.m_cheat;
+        readonly List<(Skills.Skill s, float level, float acc)> _old = new List<(Skills.Skill, float, float)>();
+        internal readonly List<GameObject> Spawned = new List<GameObject>();
+        public Setup()
+        {
+            if (!Terminal.m_cheat) Game.Run("devcommands");
+            P.SetHealth(P.GetMaxHealth());
+        }
+        public Setup Level(string name, int level)
+        {
+            var s = Skill(name);
+            if (!_old.Any(o => o.s == s)) _old.Add((s, s.m_level, s.m_accumulator));
+            Assert.Contains($"{name} is now {level}", Game.Run($"zallarex_setskill {name} {level}"));
+            return this;
+        }
+        public void Dispose()
+        {
+            foreach (var (s, level, acc) in _old) (s.m_level, s.m_accumulator) = (level, acc);
+            foreach (var go in Spawned.Where(g => g)) ZNetScene.instance.Destroy(go);
+            foreach (var d in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => Vector3.Distance(d.transform.position, P.transform.position) < 6f))
+                ZNetScene.instance.Destroy(d.gameObject);
+            if (Terminal.m_cheat != _cheat) Game.Run("devcommands");
+        }
+        // A fresh prefab a little in front of the player; a creature stands still (its AI off) and never fights back.
+        public GameObject Spawn(string prefab, float ahead = 1.5f)
+        {
+            var go = World.Spawn(prefab, P.transform.position + P.transform.forward * ahead);
+            foreach (var ai in go.GetComponents<BaseAI>()) ai.enabled = false;
+            Spawned.Add(go);
+            return go;
+        }
+    }
+
+    // Equips a fresh item from the game's prefabs.
+    internal static ItemDrop.ItemData Equip(string prefab)
+    {
+        var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = ObjectDB.instance.GetItemPrefab(prefab);
+        P.GetInventory().AddItem(item);
+        P.EquipItem(item);
+        return item;
+    }
+
+    // One swing through the player's attack, as the attack button starts it.
+    internal static void Swing(float wait = 0.1f)
+    {
+        P.m_currentAttack = null;
+        P.AddStamina(999f);
+        P.AddEitr(999f);
+        Assert.True(P.StartAttack(null, false));
+        World.Frames(wait);
+    }
+
+    [Fact]
+    public void SkillCommandsSetResetAndDescribe()
+    {
+        using var t = new Setup();
+        Assert.Contains("Usage: zallarex_setskill <skill name> <level>", Game.Run("zallarex_setskill Run"));
+        Assert.Contains("Usage: zallarex_skillinfo <skill name>", Game.Run("zallarex_skillinfo"));
+        Assert.Contains("No skill by that name", Game.Run("zallarex_setskill Wizardry 5"));
+        Assert.Contains("No skill by that name", Game.Run("zallarex_skillinfo Wizardry"));
+        Assert.Contains("Animal Handling is now 100", Game.Run("zallarex_setskill animal handling 250"));
+        t.Level("Run", 50);
+        Assert.Contains("Run: level 50, 0 / 182.61 EXP to the next level.", Game.Run("zallarex_skillinfo run"));
+        Assert.Contains("EXP multiplier x1 (config x1, status effects x1, world x1).", Game.Run("zallarex_skillinfo Run"));
+        int n = P.GetSkills().GetSkillList().Count;
+        Assert.Contains($"{n} skills reset to 0.", Game.Run("zallarex_resetskills"));
+        Assert.Equal(0f, Skill("Run").m_level);
+        Assert.Equal(0f, Skill("Animal Handling").m_level);
+    }
+
+    [Fact]
+    public void TheSkillsListShowsTheModsSkillsByName()
+    {
+        var names = P.GetSkills().GetSkillList().Select(s => Name(s.m_info.m_skill)).ToList();
+        foreach (string n in "Greatswords Battleaxes Sledges Jump Sneak Run Swim Dodge Blocking Fire Frost Lightning Arcane Spatial Holy Spirit Nature Shadow Necrotic Summoning Earth Blood Magic Wood Cutting Pickaxes Forging Alchemy Crafting Cooking Ride Animal Handling Packmaster Sailing"
+                     .Replace("Blood Magic", "Blood_Magic").Replace("Wood Cutting", "Wood_Cutting").Replace("Animal Handling", "Animal_Handling").Split(' '))
+            Assert.Contains(n.Replace('_', ' '), names);
+        Assert.DoesNotContain("Elemental Magic", names);
+    }
+
+    [Theory]
+    [InlineData("THSwordKrom", "Greatswords")]
+    [InlineData("Battleaxe", "Battleaxes")]
+    [InlineData("SledgeIron", "Sledges")]
+    [InlineData("AxeBerzerkr", "Axes")]
+    [InlineData("SwordIron", "Swords")]
+    public void WeaponsTrainTheirSkillOnHits(string weapon, string skill)
+    {
+        using var t = new Setup();
+        var item = Equip(weapon);
+        Assert.Equal(skill, Name(item.m_shared.m_skillType));
+        t.Spawn("Troll");
+        float before = Exp(skill);
+        Swing();
+        Assert.True(Exp(skill) > before);
+        P.UnequipItem(item);
+    }
+
+    [Fact]
+    public void StaffsMoveToTheirSchoolAndTrainItOnHits()
+    {
+        using var t = new Setup();
+        Assert.Equal("Fire", Name(ObjectDB.instance.GetItemPrefab("StaffFireball").GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType));
+        Assert.Equal("Frost", Name(ObjectDB.instance.GetItemPrefab("StaffIceShards").GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType));
+        Assert.Equal("Summoning", Name(ObjectDB.instance.GetItemPrefab("StaffSkeleton").GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType));
+        var staff = Equip("StaffLightning");
+        t.Level("Lightning", 50).Spawn("Troll");   // aims well enough to hit from 1.5 m
+        float before = Exp("Lightning");
+        Swing(1f);
+        Assert.True(Exp("Lightning") > before);
+        P.UnequipItem(staff);
+    }
+
+    [Fact]
+    public void ChoppingAndMiningTrainWoodcuttingAndMining()
+    {
+        using var t = new Setup();
+        var axe = Equip("AxeBronze");
+        float wood = Exp("Wood Cutting");
+        t.Spawn("Beech1", 1.2f);
+        Swing();
+        Assert.Equal(wood + 2f + 5f, Exp("Wood Cutting"), 3);   // a hit, and the tree felled
+        foreach (var log in Object.FindObjectsByType<TreeLog>(FindObjectsSortMode.None)) t.Spawned.Add(log.gameObject);
+        var pick = Equip("PickaxeIron");
+        float mine = Exp("Pickaxes");
+        t.Spawn("MineRock_Copper", 1.2f);
+        Swing(0.6f);
+        Assert.Equal(mine + 2f, Exp("Pickaxes"), 3);
+        P.UnequipItem(pick);
+    }
+}
