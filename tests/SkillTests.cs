@@ -36,6 +36,7 @@ public class SkillTests
     internal sealed class Setup : IDisposable
     {
         readonly bool _cheat = Terminal.m_cheat;
+        readonly List<ItemDrop.ItemData> _items = P.GetInventory().GetAllItems().ToList();
         readonly List<(Skills.Skill s, float level, float acc)> _old = new List<(Skills.Skill, float, float)>();
         internal readonly List<GameObject> Spawned = new List<GameObject>();
         public Setup()
@@ -52,6 +53,10 @@ public class SkillTests
         }
         public void Dispose()
         {
+            foreach (var item in P.GetInventory().GetAllItems().Except(_items).ToList()) { P.UnequipItem(item); P.GetInventory().RemoveItem(item); }
+            P.m_currentStation = null;
+            InventoryGui.instance.m_craftRecipe = null;
+            InventoryGui.instance.m_craftUpgradeItem = null;
             foreach (var (s, level, acc) in _old) (s.m_level, s.m_accumulator) = (level, acc);
             foreach (var go in Spawned.Where(g => g)) ZNetScene.instance.Destroy(go);
             foreach (var d in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => Vector3.Distance(d.transform.position, P.transform.position) < 6f))
@@ -165,5 +170,96 @@ public class SkillTests
         Swing(0.6f);
         Assert.Equal(mine + 2f, Exp("Pickaxes"), 3);
         P.UnequipItem(pick);
+    }
+
+    // The player's controls for a while, as the input sets them each frame.
+    internal static void Controls(float seconds, Vector3 move = default, bool jump = false, bool crouch = false, bool run = false, bool dodge = false, bool block = false)
+    {
+        P.AddStamina(999f);
+        P.SetControls(move, false, false, false, false, block, block, jump, crouch, run, false, dodge);
+        World.Frames(seconds);
+        P.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+        World.Frames(0.6f);
+    }
+
+    [Fact]
+    public void MovingJumpingSneakingDodgingAndBlockingTrainTheirSkills()
+    {
+        using var t = new Setup();
+        var foe = t.Spawn("Greydwarf", 3f).GetComponent<Humanoid>();
+        var exp = new[] { "Jump", "Run", "Sneak", "Dodge", "Blocking" }.ToDictionary(n => n, Exp);
+        Controls(0.5f, jump: true);
+        Controls(1.5f, P.transform.forward * -1f, run: true);
+        Controls(2.1f, crouch: true);
+        foe.transform.position = P.transform.position + P.transform.forward * 1.2f;
+        Controls(0.8f, P.transform.right, dodge: true);
+        var shield = Equip("ShieldWood");
+        P.SetControls(Vector3.zero, false, false, false, false, true, true, false, false, false, false);
+        World.Frames(0.5f);
+        foe.transform.position = P.transform.position + P.transform.forward * 1.2f;
+        foe.SetLookDir(P.transform.position - foe.transform.position);
+        Assert.True(foe.StartAttack(P, false));
+        World.Frames(0.2f);
+        P.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+        foreach (var kv in exp) Assert.True(Exp(kv.Key) > kv.Value, kv.Key);
+        P.UnequipItem(shield);
+    }
+
+    // The Craft button of the crafting panel at a station: a recipe made (or an item upgraded).
+    internal static void Craft(CraftingStation at, string item, ItemDrop.ItemData upgrade = null)
+    {
+        P.m_currentStation = at;
+        InventoryGui.instance.m_craftRecipe = ObjectDB.instance.m_recipes.First(r => r.m_item.name == item);
+        InventoryGui.instance.m_craftUpgradeItem = upgrade;
+        InventoryGui.instance.DoCrafting(P);
+    }
+
+    [Fact]
+    public void CraftingUpgradingRepairingAndBuildingTrainTheProfessions()
+    {
+        using var t = new Setup();
+        foreach (string give in new[] { "Wood 40", "Iron 20", "LeatherScraps 4" }) Game.Run("zallarex_give " + give);
+        var forge = t.Spawn("forge", 4f).GetComponent<CraftingStation>();
+        var bench = t.Spawn("piece_workbench", -4f).GetComponent<CraftingStation>();
+        World.Frames(0.1f);
+        float forging = Exp("Forging"), crafting = Exp("Crafting");
+        Craft(forge, "SwordIron");                                            // Wood*2 Iron*8: 1 + 10/5
+        Assert.Equal(forging + 3f, Exp("Forging"), 3);
+        var sword = P.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "SwordIron");
+        Craft(forge, "SwordIron", sword);                                     // to quality 2: its new quality
+        Assert.Equal(forging + 5f, Exp("Forging"), 3);
+        Craft(bench, "Bow");                                                   // Wood*10 LeatherScraps*2: 1 + 12/5
+        Assert.Equal(crafting + 3.4f, Exp("Crafting"), 3);
+        sword.m_durability = sword.GetMaxDurability() / 2f;
+        InventoryGui.instance.RepairOneItem();                                 // half of it at the workbench: 0.05 x 50%
+        Assert.Equal(crafting + 5.9f, Exp("Crafting"), 3);
+        var wall = ZNetScene.instance.GetPrefab("wood_wall_half").GetComponent<Piece>();
+        Assert.True(P.PlacePiece(wall, P.transform.position + P.transform.forward * 6f, Quaternion.identity, false, true));
+        Assert.Equal(crafting + 6.1f, Exp("Crafting"), 3);                    // Wood*1: 1/5
+        t.Spawned.Add(Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).First(p => p.name.StartsWith("wood_wall_half")).gameObject);
+    }
+
+    [Fact]
+    public void CookingAndBrewingTrainCookingAndAlchemy()
+    {
+        using var t = new Setup();
+        foreach (string give in new[] { "Honey 12", "Mushroom 2", "Blueberries 5", "MeadBaseTasty 1" }) Game.Run("zallarex_give " + give);
+        var cauldron = t.Spawn("piece_cauldron", 4f).GetComponent<CraftingStation>();
+        var rack = t.Spawn("piece_cookingstation", -3f).GetComponent<CookingStation>();
+        var vat = t.Spawn("fermenter", -5f).GetComponent<Fermenter>();
+        float cooking = Exp("Cooking"), alchemy = Exp("Alchemy");
+        Craft(cauldron, "QueensJam");                           // food at the cauldron
+        Assert.True(Exp("Cooking") > cooking);
+        Craft(cauldron, "MeadTasty");                           // a mead there: Honey*10 Blueberries*5, 1 + 15/5
+        Assert.Equal(alchemy + 4f, Exp("Alchemy"), 3);
+        cooking = Exp("Cooking");
+        rack.m_slotItems[0] = "RawMeat";                        // meat on the fire, taken off cooked
+        World.Frames(2.2f);
+        Assert.True(rack.OnInteract(P));
+        Assert.True(Exp("Cooking") > cooking);
+        Assert.True(vat.AddItem(P, P.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "MeadBaseTasty")));
+        vat.m_startTime -= vat.m_fermentationDuration;          // the brew's time passed
+        Assert.True(vat.Interact(P, false, false));             // tapped: 0.5 for each of its 6 meads
+        Assert.Equal(alchemy + 7f, Exp("Alchemy"), 3);
     }
 }

@@ -159,7 +159,8 @@ public static partial class World
     const string Pieces = "piece_workbench:$piece_workbench:Wood*10 forge:$piece_forge:Stone*4,Coal*4,Wood*10,Copper*6 "
         + "piece_cauldron:$piece_cauldron:Tin*10 blackforge:$piece_blackforge:Copper*10,BlackMarble*8,Eitr*5 "
         + "piece_magetable:$piece_magetable:YggdrasilWood*15,Sap*10,Eitr*10 piece_artisanstation:$piece_artisanstation:Wood*10,DragonTear*2 "
-        + "piece_stonecutter:$piece_stonecutter:Wood*10,Iron*2 wood_wall_half:$piece_woodwallhalf:Wood*1 stone_wall_2x1:$piece_stonewall2x1:Stone*3";
+        + "piece_stonecutter:$piece_stonecutter:Wood*10,Iron*2 wood_wall_half:$piece_woodwallhalf:Wood*1 stone_wall_2x1:$piece_stonewall2x1:Stone*3 "
+        + "piece_cookingstation:$piece_cookingstation:Wood*2 fermenter:$piece_fermenter:FineWood*30,Bronze*5,Resin*10";
 
     // Trees (each drops the log listed before it), logs and rocks: prefab:kind:health:drops (item*most,...).
     const string Gatherables = "Beech_log:log:60:Wood*4 Beech1:tree:40:Wood*3 rock4_forest:rock5:60:Stone*4 MineRock_Copper:rock:100:CopperOre*3";
@@ -469,9 +470,18 @@ public static partial class World
         piece.m_icon = Icon(name);
         piece.m_resources = resources.Split(',').Select(r => new Piece.Requirement { m_resItem = Item<ItemDrop>(r.Split('*')[0]), m_amount = (int)Num(r.Split('*')[1]) }).ToArray();
         go.GetComponent<WearNTear>().m_health = 1000f;
+        if (name == "fermenter")
+            go.AddComponent<Fermenter>().m_conversion.Add(new Fermenter.ItemConversion { m_from = Item<ItemDrop>("MeadBaseTasty"), m_to = Item<ItemDrop>("MeadTasty"), m_producedItems = 6 });
+        if (name == "piece_cookingstation")
+        {
+            var cook = go.AddComponent<CookingStation>();
+            cook.m_slots = new[] { Child(go.transform, "slot0", 0.5f).transform };
+            cook.m_conversion.Add(new CookingStation.ItemConversion { m_from = Item<ItemDrop>("RawMeat"), m_to = Item<ItemDrop>("CookedMeat"), m_cookTime = 2f });
+        }
+        if (name is "fermenter" or "piece_cookingstation") return go;
         if (!name.StartsWith("piece_") && name != "forge" && name != "blackforge") return go;
         var cs = go.AddComponent<CraftingStation>();
-        cs.m_name = station;
+        (cs.m_name, cs.m_craftingSkill) = (station, name == "piece_cauldron" ? ST.Cooking : ST.Crafting);
         var marker = Child(go.transform, "AreaMarker").AddComponent<CircleProjector>();
         (marker.m_radius, marker.m_prefab) = (20f, Child(s_prefabs, "AreaMarkerSegment"));
         marker.m_prefab.AddComponent<MeshRenderer>();
