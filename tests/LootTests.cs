@@ -1,0 +1,186 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using BepInEx.Configuration;
+using Host;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+[Collection("game")]
+public class LootTests
+{
+    // The ZallaRex gear that appears on the ground while the action runs.
+    internal static List<ItemDrop> NewGear(Action act)
+    {
+        var before = new HashSet<ItemDrop>(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None));
+        act();
+        return Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+            .Where(d => !before.Contains(d) && d.m_itemData.m_customData.ContainsKey("zallarex_rar")).ToList();
+    }
+
+    internal static void Remove(IEnumerable<ItemDrop> drops) { foreach (var d in drops) if (d) ZNetScene.instance.Destroy(d.gameObject); }
+
+    // A setting of the main config file (as a player sets it in the file); returns the old value.
+    internal static object Setting(string section, string key, object value)
+    {
+        var cfg = (ConfigFile)Type.GetType("ZallaRex.ZallarexConfig, LegacyOfTheEinherjar").GetField("Main", (System.Reflection.BindingFlags)40).GetValue(null);
+        var e = cfg[section, key];
+        object old = e.BoxedValue;
+        e.BoxedValue = value;
+        return old;
+    }
+
+    internal static void Cheats() { if (!Terminal.m_cheat) Game.Run("devcommands"); }
+
+    internal static ItemDrop Loot(string args) { Cheats(); var d = NewGear(() => Game.Run("zallarex_loot " + args)); Assert.Single(d); return d[0]; }
+
+    internal static string Tip(ItemDrop.ItemData i) => i.GetTooltip();
+
+    static int PrimaryCount(string tip) => Regex.Matches(tip, @"<color=#ffffff>\+\d+ (Strength|Agility|Constitution|Intellect|Wisdom)").Count;
+
+    [Fact]
+    public void KillingAnEliteDropsGearWithRarityLevelAndStatsForTheKiller()
+    {
+        Cheats();
+        var drops = NewGear(() => { Game.Run("zallarex_elite Greydwarf Thorned 7", 0.5f); Game.Run("killall", 0.5f); });
+        Assert.NotEmpty(drops);
+        var d = drops[0];
+        Assert.Matches(@"^<color=#\w+>\[(Uncommon|Rare|Epic)\]</color> ", d.GetHoverText());
+        string tip = Tip(d.m_itemData);
+        Assert.True(tip.Contains("Item Level 7"), tip);                           // the monster's stars
+        Assert.True(PrimaryCount(tip) >= 1, tip);
+        Assert.Equal(World.Player.GetPlayerID(), d.GetComponent<ZNetView>().GetZDO().GetLong("zallarex_for", 0L)); // personal loot
+        Remove(drops);
+    }
+
+    [Fact]
+    public void BossDropsItsPiecesAndNormalMonstersDropByChance()
+    {
+        Cheats();
+        var boss = NewGear(() => { World.Spawn("Eikthyr", World.Player.transform.position + Vector3.forward * 15f); Game.Run("killall", 0.5f); });
+        Assert.InRange(boss.Count, 4, 5);                               // "Boss drops" 4, one more if it rolled Elite
+        Assert.All(boss, b => Assert.Matches(@"\[(Uncommon|Rare|Epic)\]", b.GetHoverText()));
+        Remove(boss);
+        object old = Setting("20 - Loot", "Gear drop chance (percent)", 100f);
+        try
+        {
+            var one = NewGear(() => { World.Spawn("Boar"); Game.Run("killall", 0.5f); });
+            Assert.Single(one);
+            Assert.Contains("Item Level 1", Tip(one[0].m_itemData));
+            Assert.Equal(0L, one[0].GetComponent<ZNetView>().GetZDO().GetLong("zallarex_for", 0L)); // shared
+            Remove(one);
+            Setting("20 - Loot", "Gear drop chance (percent)", 0f);
+            Setting("20 - Loot", "Extra drop chance per star (percent)", 0f);
+            Assert.Empty(NewGear(() => { World.Spawn("Boar", null, 30); Game.Run("killall", 0.5f); }));
+        }
+        finally { Setting("20 - Loot", "Gear drop chance (percent)", old); Setting("20 - Loot", "Extra drop chance per star (percent)", 0.05f); }
+    }
+
+    [Fact]
+    public void LootCommandDropsWhatItNamesAndRefusesWhatIsNotGear()
+    {
+        Cheats();
+        var d = Loot("epic 30 SwordIron");
+        Assert.Equal("SwordIron", d.m_itemData.m_dropPrefab.name);
+        string tip = Tip(d.m_itemData);
+        Assert.StartsWith("<color=#a335ee>Epic</color>  <color=#bfb59e>Item Level 30</color>", tip);
+        Assert.InRange(PrimaryCount(tip), 2, 3);                        // "Stats per rarity": Epic 2-3
+        Remove(new[] { d });
+        var any = Loot("");
+        Assert.StartsWith("<color=#0070dd>Rare</color>", Tip(any.m_itemData)); // the default rarity
+        Remove(new[] { any });
+        Assert.Contains("No gear called Bogus (use the prefab name", Game.Run("zallarex_loot Rare Bogus"));
+        Assert.Contains("No gear called Wood", Game.Run("zallarex_loot Wood"));
+        Assert.Matches(@"Monster gear drops up to \w+ gear", Game.Run("zallarex_loot cap"));
+    }
+
+    [Theory]
+    [InlineData("Uncommon", 1, 1)]
+    [InlineData("Rare", 2, 2)]
+    [InlineData("Legendary", 3, 3)]
+    [InlineData("Set", 3, 3)]       // Set is never rolled: the command gives Artifact
+    [InlineData("Common", 0, 0)]
+    public void RarityDecidesHowManyStatsRoll(string rarity, int min, int max)
+    {
+        var d = Loot(rarity + " 40 ArmorIronChest");
+        string tip = Tip(d.m_itemData);
+        Assert.InRange(PrimaryCount(tip), min, max);
+        Assert.StartsWith("<color=#", tip);
+        Assert.Contains(rarity == "Set" ? "Artifact" : rarity, tip.Substring(0, 40));
+        Assert.Equal(rarity == "Common" ? "" : "<color=#", Regex.Match(d.GetHoverText(), "^<color=#").Value);
+        Remove(new[] { d });
+    }
+
+    [Fact]
+    public void StatPointsGrowWithItemLevelAndRarity()
+    {
+        // The top of each stat's range: (2 + 0.4 x level) x rarity x slot x 1.33, shared by the stats.
+        int Top(string args)
+        {
+            var d = Loot(args);
+            int sum = Regex.Matches(Tip(d.m_itemData), @"<color=#ffffff>\+\d+ \w+</color> <color=#9a9a9a>\((\d+)-(\d+)\)").Sum(m => int.Parse(m.Groups[2].Value));
+            Remove(new[] { d });
+            return sum;
+        }
+        Assert.InRange(Top("Rare 60 ArmorIronChest"), 33, 37);          // 26 points x 1.33
+        Assert.InRange(Top("Artifact 60 ArmorIronChest"), 102, 106);    // x 3
+        Assert.InRange(Top("Rare 90 SwordIron"), 40, 44);               // 38 x 0.8 x 1.33
+    }
+
+    [Fact]
+    public void EquippedGearStatsChangeWhatTheyName()
+    {
+        Cheats(); Game.Run("ZALLAREX_class_choice"); Game.Click("Warrior");
+        var p = World.Player;
+        var chest = Loot("Rare 60 ArmorIronChest").m_itemData;
+        chest.m_customData["zallarex_sec"] = "bonusarmor:1:1";          // all secondary points in Bonus Armor, top roll
+        var sword = Loot("Rare 60 SwordIron").m_itemData;
+        sword.m_customData["zallarex_sec"] = "weapondamage:1:1";
+        int bonus = int.Parse(Regex.Match(Tip(chest), @"\+(\d+) Bonus Armor").Groups[1].Value);
+        int wd = int.Parse(Regex.Match(Tip(sword), @"\+(\d+) Weapon Damage").Groups[1].Value);
+        Assert.InRange(bonus, 30, 40);                                  // 26 points x 1 per point x 1.33
+        Assert.Contains("$inventory_damage: " + (55 + wd), Tip(sword));
+        float before = p.GetBodyArmor();
+        Assert.True(p.GetInventory().AddItem(chest));
+        p.EquipItem(chest);
+        Game.Wait(0.1f);
+        Assert.Equal(before + chest.GetArmor() + bonus, p.GetBodyArmor(), 1);
+        p.UnequipItem(chest);
+        p.GetInventory().RemoveItem(chest);
+        Remove(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.m_itemData == sword));
+    }
+
+    // The drop's ground glow (LootGlow) is up.
+    static bool Glows(ItemDrop d)
+    {
+        var g = d.GetComponents<MonoBehaviour>().First(c => c.GetType().Name == "LootGlow");
+        var root = (Transform)g.GetType().GetField("_root", (System.Reflection.BindingFlags)36).GetValue(g);
+        return root != null && root.gameObject.activeSelf;
+    }
+
+    [Fact]
+    public void PersonalLootIsHiddenFromOtherPlayers()
+    {
+        var d = Loot("Epic 20 HelmetBronze");
+        var zdo = d.GetComponent<ZNetView>().GetZDO();
+        zdo.Set("zallarex_for", World.Player.GetPlayerID() + 1);       // another player's drop
+        Game.Wait(0.6f);
+        Assert.Equal("", d.GetHoverText());
+        Assert.Equal("", d.GetHoverName());
+        Assert.False(d.CanPickup(false));
+        Assert.False(World.Player.Interact(d.gameObject, false, false));
+        Assert.DoesNotContain(d.m_itemData.m_shared.m_name, World.Player.GetInventory().GetAllItems().Select(i => i.m_shared.m_name));
+        Assert.False(Glows(d));
+        zdo.Set("zallarex_for", World.Player.GetPlayerID());           // mine
+        Game.Wait(0.6f);
+        Assert.StartsWith("<color=#a335ee>[Epic]</color>", d.GetHoverText());
+        Assert.True(Glows(d));
+        var item = d.m_itemData;
+        Assert.True(World.Player.Interact(d.gameObject, false, false));
+        Game.Wait(0.2f);
+        Assert.Contains(World.Player.GetInventory().GetAllItems(), i => i.m_customData.TryGetValue("zallarex_rar", out var r) && r == "3" && i.m_shared.m_name == item.m_shared.m_name);
+        World.Player.GetInventory().RemoveItem(World.Player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == item.m_shared.m_name));
+    }
+}
