@@ -432,6 +432,7 @@ public static partial class World
         {
             float dmg = Mathf.Round(Mathf.Pow(hp, 0.55f));
             var items = new List<ItemDrop> { Item(name + "_attack", "claw", dmg) };
+            items[0].m_itemData.m_shared.m_aiAttackRange = 1.4f;   // closes in to where its swipe reaches
             foreach (string a in attacks.Split('+', StringSplitOptions.RemoveEmptyEntries))
             {
                 ItemDrop item = Item(name + "_" + a, a is "heal" or "protect" ? "support" : "throw", Mathf.Round(dmg * 0.8f));

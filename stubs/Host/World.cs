@@ -209,6 +209,7 @@ public static partial class World
         minimap.m_largeRoot = Hidden(Ui("large", minimap.transform));
         minimap.m_mapImageLarge = Ui("map", minimap.m_largeRoot.transform).gameObject.AddComponent<RawImage>();
         minimap.m_publicPosition = Ui("PublicPosition", minimap.m_largeRoot.transform).gameObject.AddComponent<Toggle>();
+        Text(minimap.m_publicPosition.transform, "Label", "Share position");
         minimap.m_nameInput = Hidden(Ui("NameInput", minimap.m_largeRoot.transform)).AddComponent<TMP_InputField>();
 
         var inv = Ui("Inventory_screen", g).gameObject.AddComponent<InventoryGui>();

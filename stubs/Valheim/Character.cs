@@ -91,12 +91,12 @@ public class Character : MonoBehaviour, IDestructible
         if (GetHealth() > health) SetHealth(health);
     }
 
-    public float GetMaxHealthBase() { return m_health * GetLevel(); }
+    public float GetMaxHealthBase() { return m_health; }
 
     public void SetupMaxHealth()
     {
         bool full = GetHealth() >= GetMaxHealth();
-        SetMaxHealth(GetMaxHealthBase());
+        SetMaxHealth(GetMaxHealthBase() * GetLevel());
         if (full) SetHealth(GetMaxHealth());
     }
 

@@ -73,6 +73,7 @@ public class Minimap : MonoBehaviour
     public void Update()
     {
         if (Player.m_localPlayer != null) UpdateExplore(Time.deltaTime, Player.m_localPlayer);
+        if (ZInput.GetButtonDown("Map") && m_largeRoot != null) m_largeRoot.SetActive(!m_largeRoot.activeSelf);
     }
 
     public static bool IsOpen() => instance != null && instance.m_largeRoot != null && instance.m_largeRoot.activeSelf;
@@ -459,7 +460,7 @@ public static class ZInput
 {
     private static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>
     {
-        { "Jump", (KeyCode)32 }, { "Use", (KeyCode)101 }, { "Attack", KeyCode.Mouse0 }, { "Block", KeyCode.Mouse1 }
+        { "Jump", (KeyCode)32 }, { "Use", (KeyCode)101 }, { "Attack", KeyCode.Mouse0 }, { "Block", KeyCode.Mouse1 }, { "Map", KeyCode.M }
     };
 
     public static bool GetKeyDown(KeyCode key) => Input.GetKeyDown(key);

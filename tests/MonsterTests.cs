@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using Host;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+// Helpers for the monster, Elite, ability and boss tests: the plug-in's settings, cheats and monsters of their own.
+static class Mon
+{
+    static ConfigFile Config => Chainloader.PluginInfos.Values.First(i => i.Instance is ZallaRex.Plugin).Instance.Config;
+
+    /// <summary>Sets (section, key, value) settings of the main config file; disposing puts the old values back.</summary>
+    public static IDisposable Set(params (string section, string key, string value)[] settings)
+    {
+        var old = new List<(ConfigEntryBase, string)>();
+        foreach (var (section, key, value) in settings)
+        {
+            ConfigEntryBase e = Config[new ConfigDefinition(section, key)];
+            old.Add((e, e.GetSerializedValue()));
+            e.SetSerializedValue(value);
+        }
+        return new Undo(() => { foreach (var (e, v) in old) e.SetSerializedValue(v); });
+    }
+
+    sealed class Undo : IDisposable
+    {
+        readonly Action _a;
+        public Undo(Action a) => _a = a;
+        public void Dispose() => _a();
+    }
+
+    public static void Cheats()
+    {
+        if (!Terminal.m_cheat) Game.Run("devcommands");
+    }
+
+    /// <summary>A monster spawned at a spot (in front of the player when none), set up by its first frames.</summary>
+    public static Character Spawn(string prefab, Vector3? at = null)
+    {
+        Character c = World.Spawn(prefab, at).GetComponent<Character>();
+        Game.Wait(0.1f);
+        return c;
+    }
+
+    public static Vector3 At(float x, float z = 0f) => new Vector3(x, 32f, z);
+
+    public static void Remove(params Character[] cs)
+    {
+        foreach (Character c in cs) if (c != null) Object.Destroy(c.gameObject);
+        Game.Wait(0.05f);
+    }
+
+    public static void Kill(Character c) =>
+        c.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 1e9f }, m_point = c.transform.position });
+
+    /// <summary>The player back on full health, alive, at the start point.</summary>
+    public static void Heal()
+    {
+        Player p = World.Player;
+        p.m_dead = false;
+        p.GetSEMan().RemoveAllStatusEffects();
+        p.transform.position = At(0f);
+        p.SetHealth(p.GetMaxHealth());
+    }
+
+    public static int Count(string prefab, Vector3 near, float range = 5f) =>
+        Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+            .Where(i => i.name.StartsWith(prefab + "(") && Vector3.Distance(i.transform.position, near) < range).Sum(i => i.m_itemData.m_stack);
+}
+
+[Collection("game")]
+public class MonsterTests
+{
+    const string M = "6 - Monsters";
+    static readonly (string, string, string) NoElites = ("7 - Elites", "Elite chance (percent)", "0");
+
+    // Ring 3 (1000-1500 m at 500 m rings) is in the Black Forest: ring stars, biome stars, the health they give.
+    [Fact]
+    public void MonsterSpawnedInARingGetsItsStarsAndHealth()
+    {
+        Mon.Cheats();
+        Game.Run("zallarex_time 0.5");
+        using (Mon.Set((M, "Ring 3 levels", "7"), (M, "Biome bonus Black Forest", "2"), NoElites))
+        {
+            Character c = Mon.Spawn("Greydwarf", Mon.At(1200f));
+            Assert.Equal(10, c.GetLevel());
+            Assert.Equal(40f + 50f * 0.15f * 9 + 81f, c.GetMaxHealth(), 1);   // floor 50 x 15% per star, + stars squared
+            Assert.Equal(c.GetMaxHealth(), c.GetHealth());
+            Mon.Remove(c);
+        }
+        Game.Run("zallarex_time reset");
+    }
+
+    // Health per star: small monsters grow from the floor, big ones from their own health, bosses on their own rule.
+    [Theory]
+    [InlineData("Neck", 2, 5f + 50f * 0.15f * 2 + 4f)]
+    [InlineData("Troll", 3, 600f + 600f * 0.15f * 3 + 9f)]
+    [InlineData("Eikthyr", 4, 500f * (1f + 0.05f * 4 + 0.0025f * 16))]
+    public void HealthPerStarFollowsTheFloorAndTheBossRule(string prefab, int stars, float health)
+    {
+        Game.Run("zallarex_time 0.5");
+        using (Mon.Set((M, "Ring 3 levels", stars.ToString()), (M, "Biome bonus Black Forest", "0"), NoElites))
+        {
+            Character c = Mon.Spawn(prefab, Mon.At(1200f));
+            Assert.Equal(stars + 1, c.GetLevel());
+            Assert.Equal(health, c.GetMaxHealth(), 1);
+            Mon.Remove(c);
+        }
+        Game.Run("zallarex_time reset");
+    }
+
+    // Night adds the night bonus, to bosses only when the setting says so; past the last ring the last ring's levels count;
+    // unreadable text rolls nothing.
+    [Fact]
+    public void NightBonusLastRingAndUnreadableLevels()
+    {
+        Mon.Cheats();
+        Game.Run("zallarex_time 0");
+        using (Mon.Set((M, "Ring 3 levels", "2"), (M, "Biome bonus Black Forest", "0"), (M, "Night bonus", "3"), (M, "Ring 16 levels", "4"),
+                   (M, "Biome bonus Ocean", "0"), (M, "Ring 1 levels", "lots"), NoElites))
+        {
+            Character night = Mon.Spawn("Greydwarf", Mon.At(1200f)), boss = Mon.Spawn("Eikthyr", Mon.At(-1200f));
+            Character far = Mon.Spawn("Greydwarf", Mon.At(20000f)), bad = Mon.Spawn("Greydwarf", Mon.At(100f));
+            Assert.Equal((6, 3, 8, 4), (night.GetLevel(), boss.GetLevel(), far.GetLevel(), bad.GetLevel()));
+            using (Mon.Set((M, "Bosses get the night bonus", "true")))
+            {
+                Character boss2 = Mon.Spawn("Eikthyr", Mon.At(-1200f));
+                Assert.Equal(6, boss2.GetLevel());
+                Mon.Remove(boss2);
+            }
+            Mon.Remove(night, boss, far, bad);
+        }
+        Game.Run("zallarex_time reset");
+    }
+
+    // A monster's hit, size and loot grow with its stars: 10 stars at 2.5% damage from a 40 floor, 1% size per even star,
+    // 50% loot per star instead of the game's x level.
+    [Fact]
+    public void DamageSizeAndLootGrowPerStar()
+    {
+        Mon.Cheats();
+        Game.Run("zallarex_time 0.5");
+        Mon.Heal();
+        using (Mon.Set((M, "Ring 1 levels", "10"), (M, "Extra loot per star (percent)", "50"), NoElites))
+        {
+            Character c = Mon.Spawn("Greyling");
+            Assert.Equal(11, c.GetLevel());
+            Assert.Equal(1.05f, c.transform.localScale.x, 3);
+            Player p = World.Player;
+            for (int i = 0; i < 200 && p.GetHealth() >= p.GetMaxHealth(); i++) Game.Wait(0.05f);
+            Assert.Equal(5f * (1f + 0.025f * 10 * 40f / 5f), p.GetMaxHealth() - p.GetHealth(), 1);
+            Vector3 at = c.transform.position;
+            Mon.Kill(c);
+            Game.Wait(2.5f);
+            Assert.InRange(Mon.Count("Resin", at), 6, 12);   // the game: 11-22
+        }
+        Mon.Heal();
+        Game.Run("zallarex_time reset");
+    }
+
+    // Each extra player nearby (two here, the local one is far) adds 40% health (after stars); players out of range don't count.
+    [Fact]
+    public void ExtraPlayersNearbyAddHealth()
+    {
+        using (Mon.Set((M, "Ring 3 levels", "0"), (M, "Biome bonus Black Forest", "0"), (M, "Night bonus", "0"), NoElites))
+        {
+            Player one = World.Spawn("Player", Mon.At(1250f)).GetComponent<Player>(), two = World.Spawn("Player", Mon.At(1150f)).GetComponent<Player>();
+            Character near = Mon.Spawn("Troll", Mon.At(1200f)), alone = Mon.Spawn("Troll", Mon.At(1000f, 600f));
+            Assert.Equal((600f * 1.4f, 600f), (near.GetMaxHealth(), alone.GetMaxHealth()));
+            Mon.Remove(near, alone, one, two);
+        }
+    }
+}
