@@ -55,8 +55,11 @@ static class Mon
         Game.Wait(0.05f);
     }
 
-    public static void Kill(Character c) =>
-        c.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 1e9f }, m_point = c.transform.position });
+    public static void Kill(Character c)
+    {
+        for (int i = 0; i < 30 && !c.IsDead(); i++)
+            c.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 1e9f }, m_point = c.transform.position });
+    }
 
     /// <summary>The player back on full health, alive, at the start point.</summary>
     public static void Heal()
@@ -174,5 +177,80 @@ public class MonsterTests
             Assert.Equal((600f * 1.4f, 600f), (near.GetMaxHealth(), alone.GetMaxHealth()));
             Mon.Remove(near, alone, one, two);
         }
+    }
+
+    // Monsters.txt is written on first use; a [Monster] entry it gains shows on the nameplate once the file is read again
+    // (at the next start: here its loader runs again).
+    [Fact]
+    public void MonstersTxtChangesAResistance()
+    {
+        string file = Path.Combine(GameFixture.ConfigDir, "LegacyOfTheEinherjar.Monsters.txt");
+        var load = HarmonyLib.AccessTools.Method("ZallaRex.MonsterInfo:Load");
+        Character deer = Mon.Spawn("Deer", World.Player.transform.position + new Vector3(0f, 0f, 6f));
+        Game.Wait(0.5f);
+        Assert.True(File.Exists(file));
+        Assert.DoesNotContain("Immune", Host.Screen.Dump());
+        string text = File.ReadAllText(file);
+        try
+        {
+            File.WriteAllText(file, text + "\n[Monster: Deer]\nFire = Immune\nBlunt = Weak\n");
+            load.Invoke(null, null);
+            Game.Wait(0.5f);
+            string screen = Host.Screen.Dump();
+            Assert.Contains("Immune", screen);
+            Assert.Contains("+50%", screen);
+        }
+        finally
+        {
+            File.WriteAllText(file, text);
+            load.Invoke(null, null);
+            Mon.Remove(deer);
+        }
+    }
+
+    // A spawner's monster comes back the "9 - Respawns" minutes after it dies (here 0.05 min = 3 s, in a dungeon).
+    [Fact]
+    public void SpawnerRespawnsAfterItsTime()
+    {
+        using (Mon.Set(("9 - Respawns", "Dungeon monsters (minutes)", "0.05"), NoElites))
+        {
+            CreatureSpawner sp = Spawner("Draugr", new Vector3(3000f, 5000f, 0f));
+            Game.Wait(1.2f);
+            Character first = sp.m_spawned.GetComponent<Character>();
+            Mon.Kill(first);
+            Game.Wait(2f);
+            Assert.True(sp.m_spawned == null);
+            Game.Wait(5f);
+            Assert.True(sp.m_spawned != null && sp.m_spawned != first.gameObject);
+            Mon.Remove(sp.m_spawned.GetComponent<Character>());
+            Object.Destroy(sp.gameObject);
+        }
+    }
+
+    // Dungeon (below ground, y > 3000), camp and boss spawners take their own times; 0 keeps the game's.
+    [Theory]
+    [InlineData("Draugr", 5000f, "Dungeon monsters (minutes)", "12", 12f)]
+    [InlineData("Goblin", 32f, "Camp monsters (minutes)", "7", 7f)]
+    [InlineData("Eikthyr", 32f, "Boss monsters at fixed spots (minutes)", "90", 90f)]
+    [InlineData("Goblin", 32f, "Camp monsters (minutes)", "0", 20f)]
+    public void RespawnTimesByKindOfSpot(string prefab, float y, string key, string minutes, float expected)
+    {
+        using (Mon.Set(("9 - Respawns", key, minutes)))
+        {
+            CreatureSpawner sp = Spawner(prefab, new Vector3(3000f, y, 0f));
+            Assert.Equal(expected, sp.m_respawnTimeMinuts);
+            Object.Destroy(sp.gameObject);
+        }
+    }
+
+    static CreatureSpawner Spawner(string prefab, Vector3 at)
+    {
+        var go = new GameObject("Spawner_" + prefab);
+        go.SetActive(false);
+        go.transform.position = at;
+        var sp = go.AddComponent<CreatureSpawner>();
+        sp.m_creaturePrefab = ZNetScene.instance.GetPrefab(prefab);
+        go.SetActive(true);
+        return sp;
     }
 }
