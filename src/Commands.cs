@@ -139,8 +139,9 @@ namespace ZallaRex
                 args.Context.AddString("No skill by that name (use the name from the Skills menu).");
             }, isCheat: true);
 
-            new Terminal.ConsoleCommand("zallarex_anims", "- list ZallaRex's cast animations (try one with zallarex_anim)", args =>
+            new Terminal.ConsoleCommand("zallarex_anims", "[monster] - list ZallaRex's cast animations (try one with zallarex_anim); with a monster, the nearest one's animations", args =>
             {
+                if (args.Args.Length > 1) { MonsterAnims.Command(args); return; }   // one name, two commands: the monster's list too
                 var names = new System.Collections.Generic.List<string>();
                 foreach (string n in CastAnims.Names)
                     if (!n.StartsWith("HumanF_")) names.Add(n.StartsWith("HumanM_") ? n.Substring(7) : n);

@@ -51,6 +51,8 @@ public static class Loop
         MonoBehaviour.RunInvokes();
         Coroutine.ResumeAll();
         Behaviour.RunAll(m => m.LateUpdate);
+        GUI.Shown.Clear();
+        Behaviour.RunAll(m => m.OnGUI);
         Object.DestroyDue();
         BepInEx.Configuration.ConfigFile.SaveDirty();
     }

@@ -23,6 +23,10 @@ namespace Host
                 sb.Append("[canvas ").Append(c.sortingOrder).Append("] ");
                 Write(c.transform, 0, false, sb);
             }
+            foreach (string label in GUI.Shown.Distinct())
+            {
+                sb.Append("[gui] \"").Append(label).Append("\"\n");
+            }
             return sb.ToString();
         }
 

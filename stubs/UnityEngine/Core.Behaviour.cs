@@ -119,8 +119,8 @@ public class Behaviour : Component
 internal sealed class Messages
 {
     static readonly Dictionary<Type, Messages> s_cache = new Dictionary<Type, Messages>();
-    public MethodInfo Awake, OnEnable, OnDisable, Start, Update, LateUpdate, FixedUpdate, OnDestroy;
-    public bool Ticks => Start != null || Update != null || LateUpdate != null || FixedUpdate != null;
+    public MethodInfo Awake, OnEnable, OnDisable, Start, Update, LateUpdate, FixedUpdate, OnDestroy, OnGUI;
+    public bool Ticks => Start != null || Update != null || LateUpdate != null || FixedUpdate != null || OnGUI != null;
 
     public static Messages For(Type t)
     {
@@ -128,7 +128,7 @@ internal sealed class Messages
         return s_cache[t] = new Messages
         {
             Awake = Find(t, "Awake"), OnEnable = Find(t, "OnEnable"), OnDisable = Find(t, "OnDisable"), Start = Find(t, "Start"),
-            Update = Find(t, "Update"), LateUpdate = Find(t, "LateUpdate"), FixedUpdate = Find(t, "FixedUpdate"), OnDestroy = Find(t, "OnDestroy")
+            Update = Find(t, "Update"), LateUpdate = Find(t, "LateUpdate"), FixedUpdate = Find(t, "FixedUpdate"), OnDestroy = Find(t, "OnDestroy"), OnGUI = Find(t, "OnGUI")
         };
     }
     public static MethodInfo Find(Type t, string name)

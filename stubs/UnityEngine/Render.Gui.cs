@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (immediate-mode GUI and fonts): plain working behaviour written from the mod's callers; nothing is drawn.
+// Stand-in for UnityEngine (immediate-mode GUI and fonts): plain working behaviour written from the mod's callers; nothing is drawn, labels are listed.
 namespace UnityEngine
 {
 
@@ -35,6 +35,8 @@ public sealed class GUISkin : ScriptableObject
 public static class GUI
 {
     public static GUISkin skin { get; set; } = new GUISkin();
-    public static void Label(Rect position, string text, GUIStyle style) {}
+    // The labels drawn in this frame's OnGUI pass, in drawing order (Host.Screen shows them).
+    public static readonly System.Collections.Generic.List<string> Shown = new System.Collections.Generic.List<string>();
+    public static void Label(Rect position, string text, GUIStyle style) => Shown.Add(text);
 }
 }
