@@ -59,6 +59,7 @@ public class MageTests
         if (flat.sqrMagnitude > 0f) P.transform.rotation = Quaternion.LookRotation(flat);
         P.m_eye.rotation = Quaternion.LookRotation(dir);
         P.SetLookDir(dir);
+        GameCamera.instance.transform.SetPositionAndRotation(ZallarexUtils.GetPerfectEyePosition(), P.m_eye.rotation);   // the crosshair
     }
 
     // The spell dragged onto slot 1, Eitr full, Alt+1 pressed; then the frames it needs.
