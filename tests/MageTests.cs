@@ -296,4 +296,19 @@ public class MageTests
         Cast("Mage_Cryofreeze", 0.2f);
         Assert.False(Has(P, "ZallaRex_SK_cryofreeze"));
     }
+
+    [Fact]
+    public void FrozenPathWalksOnWaterForEitr()
+    {
+        Mage(2100f);   // out at sea: the water's surface is at 30 m, its bed at 26 m
+        P.transform.position = new Vector3(2100f, 30.1f, 0f);
+        Cast("Mage_FrozenPath", 0.1f);
+        float eitr = P.GetEitr();
+        Game.Wait(2f);
+        Assert.InRange(P.transform.position.y, 29.8f, 30.3f);
+        Assert.InRange(eitr - P.GetEitr(), 3f, 5f);   // 2 a second at the top rank
+        Game.Run("zallarex_resetcooldowns");
+        Cast("Mage_FrozenPath", 2f);
+        Assert.True(P.transform.position.y < 29f);
+    }
 }

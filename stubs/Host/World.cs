@@ -140,8 +140,11 @@ public static partial class World
         ground.layer = LayerMask.NameToLayer("terrain");
         ground.transform.position = new Vector3(0f, zones.m_groundLevel, 0f);
         var box = ground.AddComponent<BoxCollider>();
-        box.size = new Vector3(8192f, 10f, 8192f);
-        box.center = new Vector3(0f, -5f, 0f);
+        box.size = new Vector3(6096f, 10f, 8192f);
+        box.center = new Vector3(-1048f, -5f, 0f);
+        // east of x = 2000 the land drops into the sea: its bed 6 m down, under the water level
+        var bed = ground.AddComponent<BoxCollider>();
+        (bed.size, bed.center) = (new Vector3(2096f, 10f, 8192f), new Vector3(3048f, -11f, 0f));
         var map = ground.AddComponent<Heightmap>();
         map.m_scale = 8192f / map.m_width;
         ground.SetActive(true);
