@@ -35,6 +35,8 @@ namespace ZallaRex
             if (Crits.Enabled == null || !Crits.Enabled.Value || hit == null)
                 return;
             _has = Crits.Of(hit.GetAttacker(), out _phys, out _spell, out _damage);
+            // the school's own crit talents (Burning Soul, Inferno) reach the burns it sets
+            if (_has && hit.GetAttacker() == Player.m_localPlayer) { _spell += MagicSchools.CritChanceBonus(hit); _damage += MagicSchools.CritDamageBonus(hit); }
         }
 
         internal static void End() { _has = false; }

@@ -49,9 +49,11 @@ public class MageTests
         var c = World.Spawn(prefab, P.transform.position + P.transform.forward * dist + P.transform.right * side).GetComponent<Character>();
         c.GetComponent<BaseAI>().enabled = false;
         Game.Wait(0.1f);
-        Look(c.GetCenterPoint() - ZallarexUtils.GetPerfectEyePosition());
+        Aim(c);
         return c;
     }
+
+    static void Aim(Character c) => Look(c.GetCenterPoint() - ZallarexUtils.GetPerfectEyePosition());
 
     static void Look(Vector3 dir)
     {
@@ -76,10 +78,30 @@ public class MageTests
 
     static bool Has(Character c, string se) => c.GetSEMan().HaveStatusEffect(se.GetStableHashCode());
 
-    static ConfigEntry<T> Setting<T>(string section, string key)
+    // A setting of local.LegacyOfTheEinherjar(.Mage).cfg, as the player edits it.
+    static ConfigEntry<T> Setting<T>(string section, string key, string file = "Mage")
     {
-        var file = (ConfigFile)typeof(Progress).Assembly.GetType("ZallaRex.ZallarexConfig").GetField("Mage", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
-        return (ConfigEntry<T>)file[section, key];
+        var cfg = (ConfigFile)typeof(Progress).Assembly.GetType("ZallaRex.ZallarexConfig").GetField(file, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+        return (ConfigEntry<T>)cfg[section, key];
+    }
+
+    static Character Troll(Vector3 at)
+    {
+        var c = World.Spawn("Troll", at).GetComponent<Character>();
+        c.GetComponent<BaseAI>().enabled = false;
+        return c;
+    }
+
+    // Health a cast takes off the monster, from a cast that didn't crit.
+    static float Dmg(string spell, Character m)
+    {
+        for (int i = 0; ; i++)
+        {
+            Game.Run("zallarex_resetcooldowns");
+            Aim(m);
+            float h = m.GetHealth();
+            if (!Cast(spell, 0.5f).Contains("Crit") || i > 5) return h - m.GetHealth();
+        }
     }
 
     static void Gone(params Character[] cs)
@@ -310,5 +332,223 @@ public class MageTests
         Game.Run("zallarex_resetcooldowns");
         Cast("Mage_FrozenPath", 2f);
         Assert.True(P.transform.position.y < 29f);
+    }
+
+    [Fact]
+    public void PermafrostStacksBitterColdUntilTheEnemyFreezes()
+    {
+        Mage(1650f);
+        Learn("MR_Permafrost");
+        var m = Monster(6f);
+        for (int i = 0; i < 12 && !Has(m, "ZallaRex_SK_frozenthrough"); i++) { Aim(m); Cast("Mage_IceShards", 0.3f); }
+        Assert.True(Has(m, "ZallaRex_SK_frozenthrough"));
+        Assert.True(Has(m, "ZallaRex_SK_rooted"));
+        Gone(m);
+    }
+
+    [Fact]
+    public void FrostArmorAndIceVeinsProtectYou()
+    {
+        Mage(1700f);
+        float armor = P.GetBodyArmor();
+        Learn("MR_IceVeins");   // under Frost Armor, taken in full first
+        Assert.Equal(armor * 1.15f, P.GetBodyArmor(), 2);
+        Game.Wait(0.5f);
+        Assert.True(Has(P, "ZallaRex_SK_frostarmor"));
+        var hit = new HitData { m_point = P.GetCenterPoint() };
+        hit.m_damage.m_blunt = 50f;
+        P.Damage(hit);
+        Assert.Equal(P.GetMaxHealth(), P.GetHealth());
+    }
+
+    [Fact]
+    public void CauterizeBurstsAndHealsBelowAThirdOfHealth()
+    {
+        Mage(1750f);
+        Learn("MF_Cauterize");
+        var m = Monster(3f);
+        float before = m.GetHealth();
+        P.SetHealth(P.GetMaxHealth() * 0.2f);
+        string seen = Game.Wait(2.2f);
+        Assert.Contains("Cauterize!", seen);
+        Assert.True(m.GetHealth() < before);
+        Assert.True(P.GetHealth() > P.GetMaxHealth() * 0.3f);
+        Gone(m);
+    }
+
+    [Fact]
+    public void ChainIgnitionHandsTheBurnOnAndTellsOfIt()
+    {
+        Mage(1800f);
+        Learn("MF_ChainIgnition");
+        Assert.Contains("Chain Ignition messages on", Game.Run("zallarex_chainmsg"));
+        var m = Monster(8f);
+        var other = Troll(m.transform.position + Vector3.right * 5f);
+        Game.Wait(0.1f);
+        float before = other.GetHealth();
+        string seen = "";
+        for (int i = 0; i < 20 && !seen.Contains("burn jumped"); i++) { Aim(m); seen += Cast("Mage_Firebolt", 2f); }
+        Assert.Contains("Chain Ignition: burn jumped", seen);
+        Assert.True(other.GetHealth() < before);
+        Assert.Contains("messages off", Game.Run("zallarex_chainmsg"));
+        Gone(m, other);
+    }
+
+    [Fact]
+    public void ThunderousRebirthTurnsAKillingBlowIntoAThunderclap()
+    {
+        Mage(1850f);
+        Learn("ML_ThunderousRebirth");
+        var m = Monster(3f);
+        float before = m.GetHealth();
+        var hit = new HitData { m_point = P.GetCenterPoint() };
+        hit.m_damage.m_blunt = 10000f;
+        hit.SetAttacker(m);
+        string seen = Game.Capture(() => P.Damage(hit)) + Game.Wait(0.3f);
+        Assert.True(seen.Contains("Thunderous Rebirth!"), seen + " dead " + P.IsDead() + " hp " + P.GetHealth() + " stat " + Talents.Stat("thunderousrebirth"));
+        Assert.False(P.IsDead());
+        Assert.Equal(P.GetMaxHealth() * 0.3f, P.GetHealth(), 0);
+        Assert.True(m.GetHealth() < before);
+        Gone(m);
+    }
+
+    [Fact]
+    public void BurningSoulLetsFireSpellsCrit()
+    {
+        Mage(1900f);
+        var chance = Setting<float>("8 - Crits", "Base spell crit chance (percent)", "Main");
+        chance.Value = 0f;
+        string Waves()   // Flame Wave four times at eight fresh monsters around, then their burns tick out
+        {
+            var ring = Enumerable.Range(0, 8).Select(i => Troll(P.transform.position + Quaternion.Euler(0, i * 45f, 0) * Vector3.forward * 4f)).ToArray();
+            Game.Wait(0.1f);
+            UnityEngine.Random.InitState(7);
+            string seen = string.Concat(Enumerable.Range(0, 4).Select(_ => { Game.Run("zallarex_resetcooldowns"); return Cast("Mage_FlameWave", 0.1f); })) + Game.Wait(4f);
+            Gone(ring);
+            return seen;
+        }
+        try
+        {
+            Assert.DoesNotContain("Crit!", Waves());
+            Learn("MF_BurningSoul");
+            Assert.Contains("Crit!", Waves());
+        }
+        finally { chance.Value = 5f; }
+    }
+
+    [Fact]
+    public void SpellPiercerLetsResistedDamageThrough()
+    {
+        Mage(1950f);
+        Learn("Mage_SpellPiercer");
+        var m = Monster(8f);
+        m.m_damageModifiers.m_lightning = HitData.DamageModifier.Resistant;
+        var top = Setting<float>("Mage_SpellPiercer", "MAX Rank Resistant Damage (%)");
+        float pierced = Dmg("Mage_LightningBolt", m);
+        top.Value = 50f;   // the normal share: nothing pierced
+        try { Assert.Equal(80f / 50f, pierced / Dmg("Mage_LightningBolt", m), 1); }
+        finally { top.Value = 80f; }
+        Gone(m);
+    }
+
+    [Fact]
+    public void ArcaneFeedbackHealsForAShareOfSpellDamage()
+    {
+        Mage(2000f);
+        Learn("Mage_ArcaneFeedback");
+        var m = Monster(8f);
+        P.SetHealth(10f);
+        float dealt = Dmg("Mage_LightningBolt", m);
+        Assert.True(P.GetHealth() > 10f);
+        Assert.InRange(P.GetHealth() - 10f, dealt * Talents.Stat("spellleech") / 100f * 0.7f, dealt * Talents.Stat("spellleech") / 100f * 1.01f);   // of the damage before the target's own bonuses
+        Gone(m);
+    }
+
+    [Fact]
+    public void ElementalOverflowFollowsAQuietSpell()
+    {
+        Mage(2050f);
+        Learn("MF_Overflow");
+        var m = Monster(8f);
+        Game.Wait(10.5f);
+        Cast("Mage_FrostNova", 0.1f);   // the first spell after 10 s opens the window
+        Assert.True(Has(P, "ZallaRex_SK_elemental_overflow"));
+        float inside = Dmg("Mage_LightningBolt", m);
+        Game.Wait(5f);
+        Assert.False(Has(P, "ZallaRex_SK_elemental_overflow"));
+        Assert.Equal(1.15f, inside / Dmg("Mage_LightningBolt", m), 2);
+        Gone(m);
+    }
+
+    [Fact]
+    public void SingularityLookCommands()
+    {
+        Mage(2200f);
+        Assert.Contains("orange", Game.Run("zallarex_singularity1"));
+        Look(P.transform.forward * 10f + Vector3.down * 1.5f);
+        Cast("Mage_Singularity", 0.3f);
+        var trail = GameObject.Find("ZallaRex_Singularity").GetComponentInChildren<TrailRenderer>(true);
+        Assert.Equal(1f, trail.startColor.r);
+        Assert.Contains("violet", Game.Run("zallarex_singularity2"));
+        Game.Wait(12f);
+    }
+
+    [Fact]
+    public void ThrowReleaseSetsWhenTheSpellLeavesTheHand()
+    {
+        Mage(2250f);
+        string instant = Game.Run("zallarex_throwrelease 0");
+        Assert.Contains("release point 0, cast speed 1.6: the spell leaves your hand 0.00 s", instant);
+        string late = Game.Run("zallarex_throwrelease 0.5");
+        Assert.Contains("release point 0.5", late);
+        Assert.DoesNotContain("0.00 s", late);
+        Assert.Contains("release point 0.5", Game.Run("zallarex_throwrelease fast"));   // a bad value keeps it
+        Game.Run("zallarex_throwrelease 0.25");
+    }
+
+    [Fact]
+    public void SpellPowerAddsItsShareToTheHit()
+    {
+        Mage(2300f);
+        var m = Monster(8f);
+        var share = Setting<float>("10 - Spell and attack power", "Spell power share: Lightning Bolt (percent)", "Main");
+        try
+        {
+            share.Value = 0f;
+            float bare = Dmg("Mage_LightningBolt", m);
+            share.Value = 100f;
+            Assert.Equal((182f + Talents.Stat("spellpower")) / 182f, Dmg("Mage_LightningBolt", m) / bare, 2);
+        }
+        finally { share.Value = 51.3f; }
+        Gone(m);
+    }
+
+    [Fact]
+    public void SchoolSkillRaisesItsSpellsDamageAndRisesWithThem()
+    {
+        Mage(2350f);
+        var m = Monster(8f);
+        Game.Run("zallarex_setskill lightning 0");
+        float low = Dmg("Mage_LightningBolt", m);
+        Assert.Contains("Skill improved Lightning", Game.Run("zallarex_skillinfo lightning") + Cast("Mage_LightningBolt", 0.5f));
+        Game.Run("zallarex_setskill lightning 20");   // below its first unlock at 25
+        float pool = 100f + Talents.Stat("damage") + Talents.Stat("magicdamage") + Talents.Stat("spelldamage");
+        Assert.Equal((pool + 6f) / pool, Dmg("Mage_LightningBolt", m) / low, 2);
+        Game.Run("zallarex_setskill lightning 0");
+        Gone(m);
+    }
+
+    [Fact]
+    public void FrostNovaCostsAShareOfTheEitrPool()
+    {
+        Mage(2400f);
+        var pct = Setting<float>("Mage_FrostNova", "Eitr Cost (percent of a gearless Mage pool)");
+        float Cost() { Game.Run("zallarex_resetcooldowns"); P.AddEitr(10000f); float e = P.GetEitr(); Cast("Mage_FrostNova", 0.1f); return e - P.GetEitr(); }
+        float full = Cost();
+        pct.Value = 15f;
+        try { Assert.Equal(2f, full / Cost(), 2); }
+        finally { pct.Value = 30f; }
+        Game.Run("zallarex_setlevel 30", 0.5f);
+        Assert.True(Cost() < full);   // a lower level's smaller pool
     }
 }

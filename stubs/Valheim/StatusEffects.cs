@@ -252,7 +252,7 @@ public class SE_Burning : SE_Stats
         m_timer += dt;
         if (m_timer < m_damageInterval) return;
         m_timer -= m_damageInterval;
-        HitData hit = new HitData();
+        HitData hit = new HitData { m_point = m_character.GetCenterPoint() };
         hit.m_damage.m_fire = System.Math.Min(m_fireDamagePerHit, m_fireDamageLeft);
         hit.m_damage.m_spirit = System.Math.Min(m_spiritDamagePerHit, m_spiritDamageLeft);
         hit.m_hitType = HitData.HitType.Burning;
@@ -282,7 +282,7 @@ public class SE_Poison : SE_Stats
         m_timer += dt;
         if (m_timer < m_damageInterval || m_damageLeft <= 0f) return;
         m_timer -= m_damageInterval;
-        HitData hit = new HitData();
+        HitData hit = new HitData { m_point = m_character.GetCenterPoint() };
         hit.m_damage.m_poison = System.Math.Min(m_damagePerHit, m_damageLeft);
         hit.m_hitType = HitData.HitType.Poisoned;
         m_damageLeft -= hit.m_damage.m_poison;
