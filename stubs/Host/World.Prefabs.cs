@@ -414,6 +414,7 @@ public static partial class World
         GameObject go = Prefab(name, "character", typeof(Rigidbody), typeof(CapsuleCollider));
         var capsule = go.GetComponent<CapsuleCollider>();
         (capsule.radius, capsule.height, capsule.center) = boss ? (1.5f, 5f, new Vector3(0f, 2.5f, 0f)) : (0.5f, 1.8f, new Vector3(0f, 0.9f, 0f));
+        go.GetComponent<Rigidbody>().mass = boss ? 100f : 10f;   // a hit's push force moves a creature by force / mass
         GameObject visual = Child(go.transform, "Visual");
         var c = (Character)go.AddComponent(animal ? typeof(Character) : typeof(Humanoid));
         c.m_name = Word("$enemy_" + name.ToLowerInvariant().Replace("_", ""), name, display);
@@ -505,6 +506,7 @@ public static partial class World
         GameObject go = Prefab("Player", "character", typeof(Rigidbody), typeof(CapsuleCollider), typeof(Skills));
         var capsule = go.GetComponent<CapsuleCollider>();
         (capsule.radius, capsule.height, capsule.center) = (0.5f, 1.8f, new Vector3(0f, 0.9f, 0f));
+        go.GetComponent<Rigidbody>().mass = 10f;
         var skills = go.GetComponent<Skills>();
         skills.m_skills = Enum.GetValues<ST>().Where(t => t != ST.None)
             .Select(t => new Skills.SkillDef { m_skill = t, m_icon = Icon(t.ToString()), m_description = "$skill_" + t.ToString().ToLowerInvariant() + "_description" }).ToList();

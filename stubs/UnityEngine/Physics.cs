@@ -103,8 +103,15 @@ public class Rigidbody : Component
         if (isKinematic || asleep || !gameObject.activeInHierarchy) return;
         if (useGravity) v += new Vector3(0f, -9.81f, 0f) * dt;
         v /= 1f + linearDamping * dt;
+        // A blocked move slides on along what it met for the rest of the step (three contacts at most).
+        for (int i = 0; i < 3 && dt > 0f && !asleep; i++) dt = Move(dt);
+    }
+
+    // Moves along v for dt; returns the time left when something blocks the way.
+    float Move(float dt)
+    {
         float dist = v.magnitude * dt;
-        if (dist <= 0f) return;
+        if (dist <= 0f) return 0f;
         Vector3 dir = v.normalized, from = transform.position;
         float r = 0f;
         var own = new List<Collider>();
@@ -118,7 +125,7 @@ public class Rigidbody : Component
         bool blocked = false;
         foreach (var h in Physics.SphereCastAll(from, r, dir, dist, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
         {
-            if (own.Contains(h.collider) || own.Exists(o => Physics.Ignored(o, h.collider)) || (h.distance == 0f && Vector3.Dot(dir, h.normal) >= 0f)
+            if (own.Contains(h.collider) || own.Exists(o => Physics.Ignored(o, h.collider)) || (h.distance == 0f && Vector3.Dot(dir, h.normal) > -1e-3f)
                 || (blocked && h.distance >= best.distance)) continue;
             best = h;
             blocked = true;
@@ -126,12 +133,13 @@ public class Rigidbody : Component
         if (!blocked)
         {
             transform.position += dir * dist;
-            return;
+            return 0f;
         }
         transform.position += dir * Mathf.Max(0f, best.distance - 0.001f);
         float into = Vector3.Dot(v, best.normal);
         if (into < 0f) v -= best.normal * into;
         if (v.sqrMagnitude < 0.01f) { v = Vector3.zero; asleep = true; }
+        return dt * (1f - best.distance / dist);
     }
 }
 

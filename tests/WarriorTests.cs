@@ -1,0 +1,173 @@
+using System.Linq;
+using Host;
+using UnityEngine;
+using Xunit;
+using Xunit.Abstractions;
+using ZallaRex.Warrior;
+
+// The Warrior's abilities, each cast from its hotbar slot (Alt+1, Alt+2) as a player does.
+[Collection("game")]
+public class WarriorTests
+{
+    readonly ITestOutputHelper _out;
+    public WarriorTests(ITestOutputHelper o) { _out = o; }
+
+    static Player P => World.Player;
+    static readonly KeyCode[] Slot1 = { KeyCode.LeftAlt, KeyCode.Alpha1 }, Slot2 = { KeyCode.LeftAlt, KeyCode.Alpha2 };
+
+    // Warrior (class menu) at a level with cheats on, no monsters about, full and standing at the start spot
+    // looking north, none of the Warrior's buffs; each ability dragged from the book onto slots 1, 2...
+    static void Warrior(int level, params string[] abilities)
+    {
+        if (!Terminal.m_cheat) Game.Run("devcommands");
+        Clear();
+        Game.Run("ZALLAREX_class_choice");
+        if (!Host.Screen.Click("Warrior")) Game.Click("X");
+        Game.Run("zallarex_setlevel " + level);
+        Game.Run("zallarex_resetcooldowns");
+        foreach (string se in new[] { "BattleCry", "SecondWind", "IronSkin", "Berserk", "Rally", "Rend" })
+            P.GetSEMan().RemoveStatusEffect(("ZallaRex_" + se).GetStableHashCode());
+        P.transform.position = new Vector3(0f, 31.6f, 0f);
+        P.transform.rotation = Quaternion.identity;
+        P.SetLookDir(Vector3.forward);
+        P.m_moveDir = Vector3.zero;
+        Game.Wait(0.1f);
+        P.SetHealth(P.GetMaxHealth());
+        P.m_stamina = P.GetMaxStamina();
+        if (abilities.Length == 0) return;
+        Game.Press(KeyCode.K);
+        for (int i = 0; i < abilities.Length; i++)
+        {
+            Game.Click(abilities[i]);
+            Assert.True(Host.Screen.Drag(GameObject.Find("Detail").transform.Find("Icon").gameObject, GameObject.Find("Slot" + (i + 1))));
+        }
+        Game.Press(KeyCode.K);
+    }
+
+    static Character Mob(float x, float z)
+    {
+        var m = World.Spawn("Greydwarf", new Vector3(x, 32f, z)).GetComponent<Character>();
+        Game.Wait(0.05f);
+        m.SetMaxHealth(5000f);   // sturdy: lives through every hit a test counts
+        m.SetHealth(5000f);
+        return m;
+    }
+
+    static T Buff<T>() where T : StatusEffect => P.GetSEMan().GetStatusEffects().OfType<T>().FirstOrDefault();
+
+    // Takes away the monsters, their ragdolls and their loot: nothing left in the way of the next test.
+    static void Clear()
+    {
+        foreach (var c in Character.GetAllCharacters().Where(c => !c.IsPlayer())) Object.Destroy(c.gameObject);
+        foreach (var r in Object.FindObjectsOfType<Ragdoll>()) Object.Destroy(r.gameObject);
+        foreach (var d in Object.FindObjectsOfType<ItemDrop>().Where(d => d.GetComponentInParent<Character>() == null)) Object.Destroy(d.gameObject);
+        Game.Wait(0.05f);
+    }
+
+    [Fact]
+    public void BattleCryRaisesTheDamageOfHits()
+    {
+        Warrior(60, "Warrior_BattleCry");
+        float stamina = P.GetStamina();
+        Game.Press(Slot1);
+        var cry = Buff<SE_ZallaRex_BattleCry>();
+        Assert.Equal(30f, cry.DamagePercent);
+        Assert.Equal(20f, cry.m_ttl);
+        Assert.Equal(15f, stamina - P.GetStamina(), 0.5f);
+        var hit = new HitData();
+        hit.m_damage.m_slash = 100f;
+        P.GetSEMan().ModifyAttack(Skills.SkillType.Swords, ref hit);
+        Assert.Equal(130f, hit.m_damage.m_slash, 0.01f);
+    }
+
+    [Fact]
+    public void ChargeDashesForwardAndHitsWhatIsInThePath()
+    {
+        Warrior(60, "Warrior_Charge");
+        var m = Mob(0f, 10f);
+        float hp = m.GetHealth();
+        string seen = Game.Press(Slot1) + Game.Wait(0.5f);
+        Assert.True(P.transform.position.z > 5f, seen + P.transform.position);
+        Assert.True(m.GetHealth() < hp);
+        Assert.Contains("[Text] Normal", seen);
+        Clear();
+    }
+
+    [Fact]
+    public void SecondWindRestoresStaminaThenRegenerates()
+    {
+        Warrior(8, "Warrior_SecondWind");
+        P.m_stamina = 0f;
+        Game.Press(Slot1);
+        float max = P.GetMaxStamina(), now = P.GetStamina();
+        Assert.Equal(0.6f * max, now, 2f);
+        var wind = Buff<SE_ZallaRex_SecondWind>();
+        Assert.Equal("Regenerating 40% Stamina over 20s", wind.GetTooltipString());
+        Game.Wait(5f);
+        Assert.True(P.GetStamina() > now + 0.4f * max * 5f / 20f - 1f);
+    }
+
+    [Theory]
+    [InlineData("Warrior_IronSkin", 0.6f)]
+    [InlineData("Warrior_Berserk", 1.2f)]
+    public void IronSkinAndBerserkChangeDamageTakenAndStopStagger(string ability, float factor)
+    {
+        Warrior(60, ability);
+        float Hit()
+        {
+            float before = P.GetHealth();
+            P.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 50f }, m_point = P.transform.position });
+            Game.Wait(0.1f);
+            return before - P.GetHealth();
+        }
+        float plain = Hit();
+        Game.Press(Slot1);
+        Assert.Equal(plain * factor, Hit(), 0.5f);
+        P.Stagger(Vector3.back);
+        Assert.False(P.IsStaggering());
+    }
+
+    [Fact]
+    public void GroundSlamHitsEveryEnemyAround()
+    {
+        Warrior(60, "Warrior_GroundSlam");
+        var near = new[] { Mob(3f, 0f), Mob(0f, -4f) };
+        var far = Mob(0f, 20f);
+        float[] hp = near.Select(m => m.GetHealth()).ToArray();
+        float farHp = far.GetHealth();
+        string seen = Game.Press(Slot1);
+        Assert.True(near[0].GetHealth() < hp[0] && near[1].GetHealth() < hp[1]);
+        Assert.Equal(farHp, far.GetHealth());
+        Clear();
+    }
+
+    [Fact]
+    public void RallyingCryRaisesMaxHealthAndStamina()
+    {
+        Warrior(60, "Warrior_RallyingBanner");
+        float hp = P.GetMaxHealth(), st = P.GetMaxStamina();
+        Game.Press(Slot1);
+        Game.Wait(0.5f);
+        Assert.Equal(hp + 75f, P.GetMaxHealth(), 0.5f);
+        Assert.Equal(st + 75f, P.GetMaxStamina(), 0.5f);
+        Assert.Equal(60f, Buff<SE_ZallaRex_Rally>().m_ttl);
+    }
+
+    [Fact]
+    public void WhirlwindSpinsWithDamageTicks()
+    {
+        Warrior(60, "Warrior_Whirlwind");
+        var m = Mob(0f, 2f);
+        int ticks = 0;
+        float hp = m.GetHealth();
+        for (int i = 0; i < 200; i++)
+        {
+            Loop.Frame();
+            if (i == 0) Loop.Press(Slot1);
+            if (m.GetHealth() < hp) ticks++;
+            hp = m.GetHealth();
+        }
+        Assert.Equal(6, ticks);
+        Clear();
+    }
+}
