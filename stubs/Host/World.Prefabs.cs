@@ -159,7 +159,11 @@ public static partial class World
     const string Pieces = "piece_workbench:$piece_workbench:Wood*10 forge:$piece_forge:Stone*4,Coal*4,Wood*10,Copper*6 "
         + "piece_cauldron:$piece_cauldron:Tin*10 blackforge:$piece_blackforge:Copper*10,BlackMarble*8,Eitr*5 "
         + "piece_magetable:$piece_magetable:YggdrasilWood*15,Sap*10,Eitr*10 piece_artisanstation:$piece_artisanstation:Wood*10,DragonTear*2 "
-        + "piece_stonecutter:$piece_stonecutter:Wood*10,Iron*2 wood_wall_half:$piece_woodwallhalf:Wood*1 stone_wall_2x1:$piece_stonewall2x1:Stone*3";
+        + "piece_stonecutter:$piece_stonecutter:Wood*10,Iron*2 wood_wall_half:$piece_woodwallhalf:Wood*1 stone_wall_2x1:$piece_stonewall2x1:Stone*3 "
+        + "piece_cookingstation:$piece_cookingstation:Wood*2 fermenter:$piece_fermenter:FineWood*30,Bronze*5,Resin*10";
+
+    // Trees (each drops the log listed before it), logs and rocks: prefab:kind:health:drops (item*most,...).
+    const string Gatherables = "Beech_log:log:60:Wood*4 Beech1:tree:40:Wood*3 rock4_forest:rock5:60:Stone*4 MineRock_Copper:rock:100:CopperOre*3";
 
     // The boss altars: prefab:boss:offered item:amount.
     const string Altars = "offeraltar_deer:Eikthyr:TrophyDeer:2 offeraltar_elder:gd_king:AncientSeed:3 offeraltar_bonemass:Bonemass:WitheredBone:10 "
@@ -227,6 +231,8 @@ public static partial class World
             string[] f = entry.Split(':');
             table.m_pieces.Add(Piece(f[0], f[1], f[2]));
         }
+        GameObject log = null;
+        foreach (string entry in Gatherables.Split(' ')) log = Gatherable(entry.Split(':'), log);
         foreach (string entry in Altars.Split(' '))
         {
             string[] f = entry.Split(':');
@@ -380,6 +386,7 @@ public static partial class World
         if (kind is "staff" or "bloodstaff") (at.m_attackEitr, at.m_attackStamina) = (15f, 0f);
         if (kind is "staff" or "throw" or "rod") at.m_attackProjectile = Projectile(name.ToLowerInvariant() + "_projectile", damage, a);
         if (kind is "arrow" or "bolt") at.m_attackProjectile = Projectile(kind == "arrow" ? "bow_projectile" : "arbalest_projectile", null, 0f);
+        if (s.m_damages.m_chop > 0f) (at.m_specialHitSkill, at.m_specialHitType) = (ST.WoodCutting, DestructibleType.Tree);
         if (kind == "crossbow") (at.m_requiresReload, at.m_reloadTime) = (true, 2.5f);
         if (kind == "bow") at.m_drawStaminaDrain = 10f;
         string[] fx = k.Effects.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -433,6 +440,7 @@ public static partial class World
         {
             float dmg = Mathf.Round(Mathf.Pow(hp, 0.55f));
             var items = new List<ItemDrop> { Item(name + "_attack", "claw", dmg) };
+            items[0].m_itemData.m_shared.m_aiAttackRange = 1.4f;   // closes in to where its swipe reaches
             foreach (string a in attacks.Split('+', StringSplitOptions.RemoveEmptyEntries))
             {
                 ItemDrop item = Item(name + "_" + a, a is "heal" or "protect" ? "support" : "throw", Mathf.Round(dmg * 0.8f));
@@ -464,9 +472,18 @@ public static partial class World
         piece.m_icon = Icon(name);
         piece.m_resources = resources.Split(',').Select(r => new Piece.Requirement { m_resItem = Item<ItemDrop>(r.Split('*')[0]), m_amount = (int)Num(r.Split('*')[1]) }).ToArray();
         go.GetComponent<WearNTear>().m_health = 1000f;
+        if (name == "fermenter")
+            go.AddComponent<Fermenter>().m_conversion.Add(new Fermenter.ItemConversion { m_from = Item<ItemDrop>("MeadBaseTasty"), m_to = Item<ItemDrop>("MeadTasty"), m_producedItems = 6 });
+        if (name == "piece_cookingstation")
+        {
+            var cook = go.AddComponent<CookingStation>();
+            cook.m_slots = new[] { Child(go.transform, "slot0", 0.5f).transform };
+            cook.m_conversion.Add(new CookingStation.ItemConversion { m_from = Item<ItemDrop>("RawMeat"), m_to = Item<ItemDrop>("CookedMeat"), m_cookTime = 2f });
+        }
+        if (name is "fermenter" or "piece_cookingstation") return go;
         if (!name.StartsWith("piece_") && name != "forge" && name != "blackforge") return go;
         var cs = go.AddComponent<CraftingStation>();
-        cs.m_name = station;
+        (cs.m_name, cs.m_craftingSkill) = (station, name == "piece_cauldron" ? ST.Cooking : ST.Crafting);
         var marker = Child(go.transform, "AreaMarker").AddComponent<CircleProjector>();
         (marker.m_radius, marker.m_prefab) = (20f, Child(s_prefabs, "AreaMarkerSegment"));
         marker.m_prefab.AddComponent<MeshRenderer>();
@@ -476,6 +493,22 @@ public static partial class World
                 m_key = "magetable", m_topic = "$tutorial_magetable_topic", m_label = "$tutorial_magetable_label", m_text = "$tutorial_magetable_text"
             };
         return go;
+    }
+
+    static GameObject Gatherable(string[] f, GameObject log)
+    {
+        GameObject go = Prefab(f[0], "static_solid", typeof(CapsuleCollider));
+        var table = new DropTable { m_dropMin = 1, m_dropMax = 1 };
+        foreach (string d in f[3].Split(',')) table.m_drops.Add(new DropTable.DropData { m_item = s_named[d.Split('*')[0]], m_stackMax = (int)Num(d.Split('*')[1]) });
+        float hp = Num(f[2]);
+        switch (f[1])
+        {
+            case "tree": var tree = go.AddComponent<TreeBase>(); (tree.m_health, tree.m_dropWhenDestroyed, tree.m_logPrefab) = (hp, table, log); break;
+            case "log": var l = go.AddComponent<TreeLog>(); (l.m_health, l.m_dropWhenDestroyed) = (hp, table); return go;
+            case "rock": var r = go.AddComponent<MineRock>(); (r.m_health, r.m_dropItems) = (hp, table); break;
+            default: var r5 = go.AddComponent<MineRock5>(); (r5.m_health, r5.m_dropItems) = (hp, table); break;
+        }
+        return log;
     }
 
     // The game's recipe for a crafted item: its kind's station and a plain material cost.
@@ -509,7 +542,7 @@ public static partial class World
         go.GetComponent<Rigidbody>().mass = 10f;
         var skills = go.GetComponent<Skills>();
         skills.m_skills = Enum.GetValues<ST>().Where(t => t != ST.None)
-            .Select(t => new Skills.SkillDef { m_skill = t, m_icon = Icon(t.ToString()), m_description = "$skill_" + t.ToString().ToLowerInvariant() + "_description" }).ToList();
+            .Select(t => new Skills.SkillDef { m_skill = t, m_icon = Icon(t.ToString()), m_description = Word("$skill_" + t.ToString().ToLowerInvariant(), t.ToString()) + "_description" }).ToList();
         GameObject visual = Child(go.transform, "Visual");
         var vis = go.AddComponent<VisEquipment>();
         (vis.m_rightHand, vis.m_leftHand) = (Child(visual.transform, "RightHand", 1.2f).transform, Child(visual.transform, "LeftHand", 1.2f).transform);
