@@ -7,10 +7,18 @@ using ZallaRex.Warrior;
 
 // The Warrior's abilities, each cast from its hotbar slot (Alt+1, Alt+2) as a player does.
 [Collection("game")]
-public class WarriorTests
+public class WarriorTests : System.IDisposable
 {
     readonly ITestOutputHelper _out;
     public WarriorTests(ITestOutputHelper o) { _out = o; }
+
+    // After each test: no monsters, loot or Warrior buffs left, the player standing still.
+    public void Dispose()
+    {
+        Clear();
+        NoBuffs();
+        P.m_moveDir = Vector3.zero;
+    }
 
     static Player P => World.Player;
     static readonly KeyCode[] Slot1 = { KeyCode.LeftAlt, KeyCode.Alpha1 }, Slot2 = { KeyCode.LeftAlt, KeyCode.Alpha2 };
@@ -25,8 +33,7 @@ public class WarriorTests
         if (!Host.Screen.Click("Warrior")) Game.Click("X");
         Game.Run("zallarex_setlevel " + level);
         Game.Run("zallarex_resetcooldowns");
-        foreach (string se in new[] { "BattleCry", "SecondWind", "IronSkin", "Berserk", "Rally", "Rend" })
-            P.GetSEMan().RemoveStatusEffect(("ZallaRex_" + se).GetStableHashCode());
+        NoBuffs();
         P.transform.position = new Vector3(0f, 31.6f, 0f);
         P.transform.rotation = Quaternion.identity;
         P.SetLookDir(Vector3.forward);
@@ -54,6 +61,12 @@ public class WarriorTests
     }
 
     static T Buff<T>() where T : StatusEffect => P.GetSEMan().GetStatusEffects().OfType<T>().FirstOrDefault();
+
+    static void NoBuffs()
+    {
+        foreach (string se in new[] { "BattleCry", "SecondWind", "IronSkin", "Berserk", "Rally", "Rend" })
+            P.GetSEMan().RemoveStatusEffect(("ZallaRex_" + se).GetStableHashCode());
+    }
 
     // Takes away the monsters, their ragdolls and their loot: nothing left in the way of the next test.
     static void Clear()
@@ -90,7 +103,6 @@ public class WarriorTests
         Assert.True(P.transform.position.z > 5f, seen + P.transform.position);
         Assert.True(m.GetHealth() < hp);
         Assert.Contains("[Text] Normal", seen);
-        Clear();
     }
 
     [Fact]
@@ -138,7 +150,6 @@ public class WarriorTests
         string seen = Game.Press(Slot1);
         Assert.True(near[0].GetHealth() < hp[0] && near[1].GetHealth() < hp[1]);
         Assert.Equal(farHp, far.GetHealth());
-        Clear();
     }
 
     [Fact]
@@ -168,6 +179,5 @@ public class WarriorTests
             hp = m.GetHealth();
         }
         Assert.Equal(6, ticks);
-        Clear();
     }
 }
