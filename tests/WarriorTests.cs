@@ -60,6 +60,35 @@ public class WarriorTests : System.IDisposable
         return m;
     }
 
+    // Holds the slot key while aiming at the ground that far ahead, then lets go.
+    static string Aim(float ahead)
+    {
+        Vector3 eye = P.m_eye.position + P.m_eye.right * 0.3f + Vector3.up * 0.5f;
+        P.SetLookDir(new Vector3(0f, 32f, ahead) - eye);
+        Loop.Hold(Slot1);
+        string seen = Game.Wait(0.3f);
+        Loop.Release(Slot1);
+        return seen + Game.Wait(0.1f);
+    }
+
+    // The damage numbers shown over monsters (plain white ones and coloured ones).
+    static float[] Damage(string seen) => System.Text.RegularExpressions.Regex.Matches(seen, @"\[Text\] Normal (?:<color=#\w+>)?([\d.]+)")
+        .Select(x => float.Parse(x.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+
+    // A game setting changed for one test and put back after it.
+    sealed class Setting<T> : System.IDisposable
+    {
+        readonly BepInEx.Configuration.ConfigEntry<T> _entry;
+        readonly T _old;
+        public Setting(string section, string key, T value)
+        {
+            _entry = (BepInEx.Configuration.ConfigEntry<T>)BepInEx.Bootstrap.Chainloader.PluginInfos.Values.Select(i => i.Instance.Config)
+                .First(c => c.ContainsKey(new BepInEx.Configuration.ConfigDefinition(section, key)))[section, key];
+            (_old, _entry.Value) = (_entry.Value, value);
+        }
+        public void Dispose() => _entry.Value = _old;
+    }
+
     static T Buff<T>() where T : StatusEffect => P.GetSEMan().GetStatusEffects().OfType<T>().FirstOrDefault();
 
     static void NoBuffs()
@@ -179,5 +208,73 @@ public class WarriorTests : System.IDisposable
             hp = m.GetHealth();
         }
         Assert.Equal(6, ticks);
+    }
+
+    // Bleed stacks: one per hit while Rending Strikes lasts, each ticking 25% of its hit every second, three at most.
+    [Fact]
+    public void RendingStrikesMakesHitsStackBleeds()
+    {
+        Warrior(60, "Warrior_RendingStrikes", "Warrior_ThunderousExecution");
+        using var noCrits = new Setting<bool>("8 - Crits", "Crits", false);
+        var m = Mob(0f, 2.5f);
+        Game.Press(Slot1);
+        Assert.Equal(25f, Buff<SE_ZallaRex_Rend>().Percent);
+        float Strike() { Game.Run("zallarex_resetcooldowns", 1f); return Damage(Game.Press(Slot2) + Game.Wait(0.5f)).Take(2).Sum(); }
+        float NextTick()
+        {
+            float hp = m.GetHealth();
+            for (int i = 0; i < 60 && m.GetHealth() == hp; i++) Loop.Frame();
+            return hp - m.GetHealth();
+        }
+        float hit = Strike(), one = NextTick();
+        Assert.Equal(hit * 0.25f, one, 0.2f);
+        float last3 = Strike() + Strike() + Strike();   // a fourth stack takes the place of the oldest
+        Assert.Equal(last3 * 0.25f, NextTick(), 0.3f);
+    }
+
+    [Fact]
+    public void LeapFliesToTheAimedSpotAndSlamsDown()
+    {
+        Warrior(60, "Warrior_Leap");
+        var m = Mob(0f, 12f);
+        float hp = m.GetHealth();
+        Aim(10f);
+        Game.Wait(2f);
+        Assert.Equal(10f, P.transform.position.z, 1f);
+        Assert.True(m.GetHealth() < hp);
+    }
+
+    [Theory]
+    [InlineData(0f, 4f)]      // the weapon's damage again as lightning (unarmed: 4)
+    [InlineData(20f, 10f)]    // + 30% of the missing health
+    [InlineData(2500f, 16f)]  // which never passes 3 times the weapon's damage
+    public void ThunderousExecutionHitsHarderTheMoreHealthIsMissing(float missing, float lightning)
+    {
+        Warrior(60, "Warrior_ThunderousExecution");
+        using var noCrits = new Setting<bool>("8 - Crits", "Crits", false);
+        var m = Mob(0f, 2.5f);
+        m.SetHealth(m.GetMaxHealth() - missing);
+        Assert.Contains($"<color=#ffe14a>{lightning}</color>", Game.Press(Slot1) + Game.Wait(0.6f));
+    }
+
+    [Fact]
+    public void EarthquakeRootsWhileItsShockwavesHit()
+    {
+        Warrior(60, "Warrior_Earthquake");
+        var m = Mob(0f, 8f);
+        int hits = 0;
+        float hp = m.GetHealth(), z = 0f;
+        Game.Press(Slot1);
+        P.m_moveDir = Vector3.forward;   // walking on
+        for (int i = 0; i < 150; i++)
+        {
+            Loop.Frame();
+            if (i == 0) z = P.transform.position.z;
+            if (i == 105) Assert.Equal(z, P.transform.position.z, 0.01f);   // rooted till the last quake is struck
+            if (m.GetHealth() < hp) hits++;
+            hp = m.GetHealth();
+        }
+        Assert.Equal(3, hits);
+        Assert.True(P.transform.position.z > z + 0.5f);
     }
 }
