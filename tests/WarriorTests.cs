@@ -72,8 +72,9 @@ public class WarriorTests : System.IDisposable
     }
 
     // The damage numbers shown over monsters (plain white ones and coloured ones).
-    static float[] Damage(string seen) => System.Text.RegularExpressions.Regex.Matches(seen, @"\[Text\] Normal (?:<color=#\w+>)?([\d.]+)")
-        .Select(x => float.Parse(x.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+    static float[] Damage(string seen, bool coloured = false) => System.Text.RegularExpressions.Regex.Matches(seen, @"\[Text\] Normal (<color=#\w+>)?([\d.]+)")
+        .Where(x => !coloured || x.Groups[1].Success)
+        .Select(x => float.Parse(x.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
 
     // A game setting changed for one test and put back after it.
     sealed class Setting<T> : System.IDisposable
@@ -219,7 +220,12 @@ public class WarriorTests : System.IDisposable
         var m = Mob(0f, 2.5f);
         Game.Press(Slot1);
         Assert.Equal(25f, Buff<SE_ZallaRex_Rend>().Percent);
-        float Strike() { Game.Run("zallarex_resetcooldowns", 1f); return Damage(Game.Press(Slot2) + Game.Wait(0.5f)).Take(2).Sum(); }
+        float Strike()
+        {
+            Game.Run("zallarex_resetcooldowns", 1f);
+            P.m_stamina = P.GetMaxStamina();
+            return Damage(Game.Press(Slot2) + Game.Wait(0.5f), true).Sum();
+        }
         float NextTick()
         {
             float hp = m.GetHealth();
