@@ -314,6 +314,19 @@ public static partial class World
         global::Player.m_localPlayer = p;
     }
 
+    // The player leaves and comes back (the game's logout and load): the character is saved, its body goes, and a
+    // new local player is spawned and loaded from that save, as the game's profile loads it.
+    public static void Relog()
+    {
+        var save = new ZPackage();
+        Player.Save(save);
+        Object.Destroy(Player.gameObject);
+        Loop.Run(0.1f);
+        SpawnPlayer();
+        Player.Load(new ZPackage(save.GetArray()));
+        Loop.Run(0.1f);
+    }
+
     // The game's own console commands that a player uses here, registered beside the rest when the console starts.
     static void GameCommands()
     {
