@@ -33,7 +33,7 @@ internal static class Lx
         double before = Progress.XpExact(c);
         saw = Game.Run("killall");
         double got = Progress.XpExact(c) - before;
-        while (!Game.Run("killall").Contains("Killed 0")) { }
+        for (int i = 0; i < 5 && !Game.Run("killall").Contains("Killed 0"); i++) { }
         return got;
     }
 
