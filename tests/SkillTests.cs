@@ -43,6 +43,7 @@ public class SkillTests
         {
             if (!Terminal.m_cheat) Game.Run("devcommands");
             P.SetHealth(P.GetMaxHealth());
+            P.SetLookDir(P.transform.forward);
         }
         public Setup Level(string name, int level)
         {
@@ -261,5 +262,39 @@ public class SkillTests
         vat.m_startTime -= vat.m_fermentationDuration;          // the brew's time passed
         Assert.True(vat.Interact(P, false, false));             // tapped: 0.5 for each of its 6 meads
         Assert.Equal(alchemy + 7f, Exp("Alchemy"), 3);
+    }
+
+    [Fact]
+    public void RidingTamingCarryingAndSailingTrainTheUtilitySkills()
+    {
+        using var t = new Setup();
+        var exp = new[] { "Ride", "Animal Handling", "Packmaster", "Sailing" }.ToDictionary(n => n, Exp);
+        var boar = t.Spawn("Boar", 3f).GetComponent<Tameable>();
+        boar.m_lastFed = Time.time;                              // it has eaten: tame-able while near, tamed in time
+        World.Frames(1.2f);
+        Assert.Equal(exp["Animal Handling"] + 0.1f, Exp("Animal Handling"), 3);
+        boar.m_tamingTime = 3f;
+        World.Frames(3f);
+        Assert.True(boar.m_character.IsTamed());
+        Assert.True(Exp("Animal Handling") >= exp["Animal Handling"] + 10.2f);
+
+        Game.Run("zallarex_give Stone 300");                     // a load of 300 walked with for 3 s
+        Controls(3.2f, -P.transform.forward);
+        Assert.True(Exp("Packmaster") > exp["Packmaster"]);
+        P.GetInventory().RemoveItem("$item_stone", 300);
+
+        var lox = t.Spawn("Lox", 4f).GetComponent<Character>();
+        var saddle = lox.GetComponentInChildren<Sadle>();
+        (P.m_doodadController, saddle.m_speed) = (saddle, Sadle.Speed.Run);
+        for (int i = 0; i < 60; i++) { lox.transform.position += lox.transform.forward * 0.3f; Loop.Frame(); }
+        P.m_doodadController = null;
+        World.Frames(0.6f);
+        Assert.True(Exp("Ride") > exp["Ride"]);
+
+        var ship = t.Spawn("Karve", 8f).GetComponent<Ship>();
+        (P.m_controlledShip, ship.m_velocity) = (ship, ship.transform.forward * 6f);
+        World.Frames(1.2f);
+        P.m_controlledShip = null;
+        Assert.True(Exp("Sailing") > exp["Sailing"]);
     }
 }

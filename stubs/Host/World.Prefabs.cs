@@ -160,7 +160,7 @@ public static partial class World
         + "piece_cauldron:$piece_cauldron:Tin*10 blackforge:$piece_blackforge:Copper*10,BlackMarble*8,Eitr*5 "
         + "piece_magetable:$piece_magetable:YggdrasilWood*15,Sap*10,Eitr*10 piece_artisanstation:$piece_artisanstation:Wood*10,DragonTear*2 "
         + "piece_stonecutter:$piece_stonecutter:Wood*10,Iron*2 wood_wall_half:$piece_woodwallhalf:Wood*1 stone_wall_2x1:$piece_stonewall2x1:Stone*3 "
-        + "piece_cookingstation:$piece_cookingstation:Wood*2 fermenter:$piece_fermenter:FineWood*30,Bronze*5,Resin*10";
+        + "piece_cookingstation:$piece_cookingstation:Wood*2 fermenter:$piece_fermenter:FineWood*30,Bronze*5,Resin*10 Karve:$ship_karve:FineWood*30";
 
     // Trees (each drops the log listed before it), logs and rocks: prefab:kind:health:drops (item*most,...).
     const string Gatherables = "Beech_log:log:60:Wood*4 Beech1:tree:40:Wood*3 rock4_forest:rock5:60:Stone*4 MineRock_Copper:rock:100:CopperOre*3";
@@ -429,6 +429,8 @@ public static partial class World
         Prefab(name + "_ragdoll", "character_ghost", typeof(Rigidbody), typeof(BoxCollider), typeof(Ragdoll));
         (c.m_hitEffects, c.m_deathEffects) = (Fx(new[] { "vfx_BloodHit" }), Fx(new[] { name + "_ragdoll", "vfx_BloodHit" }));
         Wire(c, visual, animal ? typeof(AnimalAI) : typeof(MonsterAI));
+        if (name is "Boar" or "Wolf" or "Lox") go.AddComponent<Tameable>();
+        if (name == "Lox") Child(go.transform, "Saddle", 2f).AddComponent<Sadle>();
         var loot = go.AddComponent<CharacterDrop>();
         loot.m_character = c;
         loot.m_drops = drops.Select(d => new CharacterDrop.Drop
@@ -478,7 +480,8 @@ public static partial class World
             cook.m_slots = new[] { Child(go.transform, "slot0", 0.5f).transform };
             cook.m_conversion.Add(new CookingStation.ItemConversion { m_from = Item<ItemDrop>("RawMeat"), m_to = Item<ItemDrop>("CookedMeat"), m_cookTime = 2f });
         }
-        if (name is "fermenter" or "piece_cookingstation") return go;
+        if (name == "Karve") go.AddComponent<Ship>();
+        if (name is "fermenter" or "piece_cookingstation" or "Karve") return go;
         if (!name.StartsWith("piece_") && name != "forge" && name != "blackforge") return go;
         var cs = go.AddComponent<CraftingStation>();
         (cs.m_name, cs.m_craftingSkill) = (station, name == "piece_cauldron" ? ST.Cooking : ST.Crafting);

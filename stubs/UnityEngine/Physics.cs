@@ -105,32 +105,38 @@ public class Rigidbody : Component
         v /= 1f + linearDamping * dt;
         float dist = v.magnitude * dt;
         if (dist <= 0f) return;
-        Vector3 dir = v.normalized, from = transform.position;
         float r = 0f;
         var own = new List<Collider>();
         foreach (var c in GetComponentsInChildren<Collider>())
         {
             if (!c.enabled || c.isTrigger) continue;
-            if (own.Count == 0) { var b0 = c.bounds; from = b0.center; r = Mathf.Min(b0.extents.x, Mathf.Min(b0.extents.y, b0.extents.z)); }
+            if (own.Count == 0) { var b0 = c.bounds; r = Mathf.Min(b0.extents.x, Mathf.Min(b0.extents.y, b0.extents.z)); }
             own.Add(c);
         }
-        var best = default(RaycastHit);
-        bool blocked = false;
-        foreach (var h in Physics.SphereCastAll(from, r, dir, dist, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+        // A blocked move slides along what blocked it, for the rest of its distance.
+        for (int slide = 0; slide < 3 && dist > 0f && v.sqrMagnitude > 0f; slide++)
         {
-            if (own.Contains(h.collider) || own.Exists(o => Physics.Ignored(o, h.collider)) || (h.distance == 0f && Vector3.Dot(dir, h.normal) >= 0f)
-                || (blocked && h.distance >= best.distance)) continue;
-            best = h;
-            blocked = true;
+            Vector3 dir = v.normalized, from = own.Count > 0 ? own[0].bounds.center : transform.position;
+            var best = default(RaycastHit);
+            bool blocked = false;
+            foreach (var h in Physics.SphereCastAll(from, r, dir, dist, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+            {
+                if (own.Contains(h.collider) || own.Exists(o => Physics.Ignored(o, h.collider)) || (h.distance == 0f && Vector3.Dot(dir, h.normal) >= 0f)
+                    || (blocked && h.distance >= best.distance)) continue;
+                best = h;
+                blocked = true;
+            }
+            if (!blocked)
+            {
+                transform.position += dir * dist;
+                return;
+            }
+            float moved = Mathf.Max(0f, best.distance - 0.001f);
+            transform.position += dir * moved;
+            float before = v.magnitude, into = Vector3.Dot(v, best.normal);
+            if (into < 0f) v -= best.normal * into;
+            dist = (dist - moved) * v.magnitude / before;
         }
-        if (!blocked)
-        {
-            transform.position += dir * dist;
-            return;
-        }
-        transform.position += dir * Mathf.Max(0f, best.distance - 0.001f);
-        float into = Vector3.Dot(v, best.normal);
-        if (into < 0f) v -= best.normal * into;
         if (v.sqrMagnitude < 0.01f) { v = Vector3.zero; asleep = true; }
     }
 }
