@@ -34,7 +34,24 @@ public class LootTests
 
     internal static void Cheats() { if (!Terminal.m_cheat) Game.Run("devcommands"); }
 
+    // The Warrior class, chosen from the class menu (closed again when it already is).
+    internal static void Warrior()
+    {
+        Cheats();
+        Game.Run("ZALLAREX_class_choice");
+        Game.Click(Host.Screen.Dump().Contains("[button \"Warrior\" disabled]") ? "X" : "Warrior");
+    }
+
     internal static ItemDrop Loot(string args) { Cheats(); var d = NewGear(() => Game.Run("zallarex_loot " + args)); Assert.Single(d); return d[0]; }
+
+    // A monster in front of the player that stands still (its AI off), so it can't kill the shared world's player.
+    internal static Character Dummy(string prefab, float dist = 1.5f, int level = 1)
+    {
+        var p = World.Player;
+        var go = World.Spawn(prefab, p.transform.position + p.transform.forward * dist + Vector3.up, level);
+        foreach (var ai in go.GetComponents<BaseAI>()) ai.enabled = false;
+        return go.GetComponent<Character>();
+    }
 
     internal static string Tip(ItemDrop.ItemData i) => i.GetTooltip();
 
@@ -59,21 +76,21 @@ public class LootTests
     public void BossDropsItsPiecesAndNormalMonstersDropByChance()
     {
         Cheats();
-        var boss = NewGear(() => { World.Spawn("Eikthyr", World.Player.transform.position + Vector3.forward * 15f); Game.Run("killall", 0.5f); });
+        var boss = NewGear(() => { Dummy("Eikthyr", 15f); Game.Run("killall", 0.5f); });
         Assert.InRange(boss.Count, 4, 5);                               // "Boss drops" 4, one more if it rolled Elite
         Assert.All(boss, b => Assert.Matches(@"\[(Uncommon|Rare|Epic)\]", b.GetHoverText()));
         Remove(boss);
         object old = Setting("20 - Loot", "Gear drop chance (percent)", 100f);
         try
         {
-            var one = NewGear(() => { World.Spawn("Boar"); Game.Run("killall", 0.5f); });
+            var one = NewGear(() => { Dummy("Boar"); Game.Run("killall", 0.5f); });
             Assert.Single(one);
             Assert.Contains("Item Level 1", Tip(one[0].m_itemData));
             Assert.Equal(0L, one[0].GetComponent<ZNetView>().GetZDO().GetLong("zallarex_for", 0L)); // shared
             Remove(one);
             Setting("20 - Loot", "Gear drop chance (percent)", 0f);
             Setting("20 - Loot", "Extra drop chance per star (percent)", 0f);
-            Assert.Empty(NewGear(() => { World.Spawn("Boar", null, 30); Game.Run("killall", 0.5f); }));
+            Assert.Empty(NewGear(() => { Dummy("Boar", 2f, 30); Game.Run("killall", 0.5f); }));
         }
         finally { Setting("20 - Loot", "Gear drop chance (percent)", old); Setting("20 - Loot", "Extra drop chance per star (percent)", 0.05f); }
     }
@@ -132,10 +149,10 @@ public class LootTests
     [Fact]
     public void EquippedGearStatsChangeWhatTheyName()
     {
-        Cheats(); Game.Run("ZALLAREX_class_choice"); Game.Click("Warrior");
+        Warrior();
         var p = World.Player;
         var chest = Loot("Rare 60 ArmorIronChest").m_itemData;
-        chest.m_customData["zallarex_sec"] = "bonusarmor:1:1";          // all secondary points in Bonus Armor, top roll
+        chest.m_customData["zallarex_sec"] = "bonusarmor:1:1"; chest.m_customData["zallarex_stats"] = "";          // all secondary points in Bonus Armor, top roll
         var sword = Loot("Rare 60 SwordIron").m_itemData;
         sword.m_customData["zallarex_sec"] = "weapondamage:1:1";
         int bonus = int.Parse(Regex.Match(Tip(chest), @"\+(\d+) Bonus Armor").Groups[1].Value);
@@ -150,6 +167,40 @@ public class LootTests
         p.UnequipItem(chest);
         p.GetInventory().RemoveItem(chest);
         Remove(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.m_itemData == sword));
+    }
+
+    [Fact]
+    public void WeaponStatsActOnHitsAndKills()
+    {
+        Warrior();
+        var p = World.Player;
+        var sword = Loot("Rare 60 SwordIron").m_itemData;
+        sword.m_customData["zallarex_sec"] = "procfire:0.5:1;slow:0.3:1;plunder:0.2:1";
+        Assert.Matches(@"\+[\d.]+% Slow on Hit", Tip(sword));
+        object chance = Setting("20 - Loot", "Chance on hit (percent)", 100f), rates = Setting("20 - Loot", "Secondary stat per point", "plunder:50");
+        try
+        {
+            Remove(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.m_itemData == sword));
+            p.GetInventory().AddItem(sword);
+            p.EquipItem(sword);
+            Game.Wait(1.2f);                                                // the kill stats are published once a second
+            var troll = Dummy("Troll");
+            p.StartAttack(null, false);
+            Game.Wait(0.8f);
+            var on = troll.GetSEMan().GetStatusEffects().Select(s => s.m_name).ToList();
+            Assert.Contains("$se_burning_name", on);                        // the fire proc
+            Assert.Contains("Slowed", on);
+            ZNetScene.instance.Destroy(troll.gameObject);
+            var g = Dummy("Greydwarf");
+            string saw = Game.Capture(() => { p.StartAttack(null, false); Game.Wait(2.5f); });
+            Assert.True(g.IsDead(), saw + " stamina " + p.GetStamina());
+            Assert.Matches(@"Plunder: valuables worth \d+!", saw);
+        }
+        finally
+        {
+            Setting("20 - Loot", "Chance on hit (percent)", chance); Setting("20 - Loot", "Secondary stat per point", rates);
+            p.UnequipItem(sword); p.GetInventory().RemoveItem(sword);
+        }
     }
 
     // The drop's ground glow (LootGlow) is up.
@@ -180,7 +231,7 @@ public class LootTests
         var item = d.m_itemData;
         Assert.True(World.Player.Interact(d.gameObject, false, false));
         Game.Wait(0.2f);
-        Assert.Contains(World.Player.GetInventory().GetAllItems(), i => i.m_customData.TryGetValue("zallarex_rar", out var r) && r == "3" && i.m_shared.m_name == item.m_shared.m_name);
+        Assert.True(World.Player.GetInventory().GetAllItems().Exists(i => i.m_customData.TryGetValue("zallarex_rar", out var r) && r == "3" && i.m_shared.m_name == item.m_shared.m_name), string.Join(",", World.Player.GetInventory().GetAllItems().Select(i => i.m_shared.m_name)) + d.CanPickup(false));
         World.Player.GetInventory().RemoveItem(World.Player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == item.m_shared.m_name));
     }
 }

@@ -361,7 +361,7 @@ public static partial class World
         s.m_description = s.m_name + "_description";
         (s.m_itemType, s.m_skillType, s.m_maxStackSize, s.m_weight) = (k.Type, k.Skill, k.Stack, k.Weight);
         s.m_icons = new[] { Icon(name) };
-        s.m_value = kind == "trophy" ? 10 : 0;
+        s.m_value = kind == "trophy" ? 10 : name == "Ruby" ? 20 : name == "AmberPearl" ? 10 : name == "Amber" ? 5 : 0;
         bool gear = k.Stack == 1 && k.Station != null;
         if (gear) (s.m_maxQuality, s.m_useDurability, s.m_maxDurability, s.m_durabilityPerLevel) = (4, true, 200f, 50f);
         string damage = kind == "staff" ? (name.Contains("Ice") ? "frost" : name.Contains("Lightning") ? "lightning" : "fire") : k.Damage;
