@@ -49,6 +49,25 @@ static class Mon
 
     public static Vector3 At(float x, float z = 0f) => new Vector3(x, 32f, z);
 
+    /// <summary>The monster a console line spawned (null if none), after its first frames; the text the player saw.</summary>
+    public static (Character c, string text) Command(string line, float wait = 0.5f)
+    {
+        var before = Character.s_characters.ToList();
+        string text = Game.Run(line, wait);
+        return (Character.s_characters.Except(before).LastOrDefault(x => !x.IsPlayer()), text);
+    }
+
+    /// <summary>A hit of plain damage from one character to another; returns the health it took.</summary>
+    public static float Hit(Character target, Character from, float damage, Skills.SkillType skill = Skills.SkillType.Swords, bool ranged = false)
+    {
+        float before = target.GetHealth();
+        var hit = new HitData { m_skill = skill, m_ranged = ranged, m_point = target.transform.position };
+        hit.m_damage.m_slash = damage;
+        hit.SetAttacker(from);
+        target.Damage(hit);
+        return before - target.GetHealth();
+    }
+
     public static void Remove(params Character[] cs)
     {
         foreach (Character c in cs) if (c != null) Object.Destroy(c.gameObject);

@@ -70,7 +70,7 @@ internal static class EliteLoot
             return _ok;
         }
         _looked = true;
-        if (!Chainloader.PluginInfos.ContainsKey("examplemods.mods.epicloot")) {
+        if (!Chainloader.PluginInfos.ContainsKey("randyknapp.mods.epicloot")) {
             return _ok = false;
         }
         try {
