@@ -220,7 +220,13 @@ public static partial class World
         var menu = Ui("Menu", g).gameObject.AddComponent<Menu>();
         menu.m_root = Ui("MenuRoot", menu.transform);
         Button(menu.m_root, "Continue", () => menu.m_root.gameObject.SetActive(false));
-        Button(menu.m_root, "Settings", () => menu.m_settingsInstance = Object.Instantiate(s_settingsPrefab, menu.transform));
+        Button(menu.m_root, "Settings", () =>
+        {
+            // The menu's own OK and Back act on this copy (the prefab's listeners are not carried over).
+            var settings = (menu.m_settingsInstance = Object.Instantiate(s_settingsPrefab, menu.transform)).GetComponent<Settings>();
+            settings.transform.Find("Panel/Ok").GetComponent<Button>().onClick.AddListener(settings.OnOk);
+            settings.transform.Find("Panel/Back").GetComponent<Button>().onClick.AddListener(settings.OnBack);
+        });
         Button(menu.m_root, "Logout", () => menu.m_root.gameObject.SetActive(false));
         menu.m_root.gameObject.SetActive(false);
 
@@ -263,8 +269,8 @@ public static partial class World
             Text(page.transform, "Title", name);
             handler.m_tabs.Add(new TabHandler.Tab { m_button = b, m_page = (RectTransform)page.transform, m_default = name == "Gameplay", m_onClick = new UnityEngine.Events.UnityEvent() });
         }
-        Button(panel, "Ok", settings.OnOk);
-        Button(panel, "Back", settings.OnBack);
+        Button(panel, "Ok", null);
+        Button(panel, "Back", null);
         return settings.gameObject;
     }
 
