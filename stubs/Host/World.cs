@@ -256,8 +256,9 @@ public static partial class World
     static GameObject SettingsPrefab()
     {
         var settings = Ui("Settings", s_prefabs).gameObject.AddComponent<Settings>();
-        Transform panel = Ui("Panel", settings.transform);
-        Transform content = Ui("TabContent", panel);
+        RectTransform panel = Ui("Panel", settings.transform), content = Ui("TabContent", panel);
+        panel.sizeDelta = new Vector2(1600f, 900f);                             // the window, its pages under the tab bar
+        (content.anchorMin, content.anchorMax, content.offsetMin, content.offsetMax) = (Vector2.zero, Vector2.one, new Vector2(0f, 60f), new Vector2(0f, -60f));
         Transform buttons = Ui("TabButtons", panel);
         var handler = buttons.gameObject.AddComponent<TabHandler>();
         settings.m_tabHandler = handler;

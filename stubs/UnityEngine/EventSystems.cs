@@ -24,6 +24,23 @@ namespace UnityEngine.EventSystems
             current = current == this ? null : current;
         }
 
+        // The input module's mouse wheel: a turn goes to the scroll handlers of the first object, from the
+        // topmost graphic under the pointer up through its parents, that has any.
+        private void Update()
+        {
+            if (current != this || Input.mouseScrollDelta.y == 0f) return;
+            PointerEventData e = new PointerEventData(this) { position = Input.mousePosition, scrollDelta = Input.mouseScrollDelta };
+            List<RaycastResult> hits = new List<RaycastResult>();
+            RaycastAll(e, hits);
+            for (Transform t = hits.Count > 0 ? hits[0].gameObject.transform : null; t != null; t = t.parent)
+            {
+                IScrollHandler[] handlers = t.GetComponents<IScrollHandler>();
+                if (handlers.Length == 0) continue;
+                foreach (IScrollHandler h in handlers) if (!(h is Behaviour b) || b.isActiveAndEnabled) h.OnScroll(e);
+                return;
+            }
+        }
+
         // The graphics under the pointer, topmost first, on canvases that have a raycaster.
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
