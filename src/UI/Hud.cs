@@ -183,7 +183,10 @@ internal sealed class SlotView : MonoBehaviour, IPointerEnterHandler, IPointerEx
     public void OnPointerClick(PointerEventData e)
     {
         if (e.button == PointerEventData.InputButton.Right && Progress.Current != null)
-        { Progress.SetSlot(Progress.Current, Index, null); ZallarexUI.Tip?.Hide(this); }
+        {
+            if (_skill != null && _skill.CanRightClickCast) Caster.Cast(_skill, () => Input.GetMouseButton(1));
+            else { Progress.SetSlot(Progress.Current, Index, null); ZallarexUI.Tip?.Hide(this); }
+        }
     }
 
     public void OnBeginDrag(PointerEventData e)
