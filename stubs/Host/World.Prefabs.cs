@@ -160,7 +160,7 @@ public static partial class World
         + "piece_cauldron:$piece_cauldron:Tin*10 blackforge:$piece_blackforge:Copper*10,BlackMarble*8,Eitr*5 "
         + "piece_magetable:$piece_magetable:YggdrasilWood*15,Sap*10,Eitr*10 piece_artisanstation:$piece_artisanstation:Wood*10,DragonTear*2 "
         + "piece_stonecutter:$piece_stonecutter:Wood*10,Iron*2 wood_wall_half:$piece_woodwallhalf:Wood*1 stone_wall_2x1:$piece_stonewall2x1:Stone*3 "
-        + "piece_cookingstation:$piece_cookingstation:Wood*2 fermenter:$piece_fermenter:FineWood*30,Bronze*5,Resin*10";
+        + "piece_cookingstation:$piece_cookingstation:Wood*2 fermenter:$piece_fermenter:FineWood*30,Bronze*5,Resin*10 Karve:$ship_karve:FineWood*30";
 
     // Trees (each drops the log listed before it), logs and rocks: prefab:kind:health:drops (item*most,...).
     const string Gatherables = "Beech_log:log:60:Wood*4 Beech1:tree:40:Wood*3 rock4_forest:rock5:60:Stone*4 MineRock_Copper:rock:100:CopperOre*3";
@@ -367,7 +367,7 @@ public static partial class World
         s.m_description = s.m_name + "_description";
         (s.m_itemType, s.m_skillType, s.m_maxStackSize, s.m_weight) = (k.Type, k.Skill, k.Stack, k.Weight);
         s.m_icons = new[] { Icon(name) };
-        s.m_value = kind == "trophy" ? 10 : 0;
+        s.m_value = kind == "trophy" ? 10 : name == "Ruby" ? 20 : name == "AmberPearl" ? 10 : name == "Amber" ? 5 : 0;
         bool gear = k.Stack == 1 && k.Station != null;
         if (gear) (s.m_maxQuality, s.m_useDurability, s.m_maxDurability, s.m_durabilityPerLevel) = (4, true, 200f, 50f);
         string damage = kind == "staff" ? (name.Contains("Ice") ? "frost" : name.Contains("Lightning") ? "lightning" : "fire") : k.Damage;
@@ -430,6 +430,8 @@ public static partial class World
         Prefab(name + "_ragdoll", "character_ghost", typeof(Rigidbody), typeof(BoxCollider), typeof(Ragdoll));
         (c.m_hitEffects, c.m_deathEffects) = (Fx(new[] { "vfx_BloodHit" }), Fx(new[] { name + "_ragdoll", "vfx_BloodHit" }));
         Wire(c, visual, animal ? typeof(AnimalAI) : typeof(MonsterAI));
+        if (name is "Boar" or "Wolf" or "Lox") go.AddComponent<Tameable>();
+        if (name == "Lox") Child(go.transform, "Saddle", 2f).AddComponent<Sadle>();
         var loot = go.AddComponent<CharacterDrop>();
         loot.m_character = c;
         loot.m_drops = drops.Select(d => new CharacterDrop.Drop
@@ -480,7 +482,8 @@ public static partial class World
             cook.m_slots = new[] { Child(go.transform, "slot0", 0.5f).transform };
             cook.m_conversion.Add(new CookingStation.ItemConversion { m_from = Item<ItemDrop>("RawMeat"), m_to = Item<ItemDrop>("CookedMeat"), m_cookTime = 2f });
         }
-        if (name is "fermenter" or "piece_cookingstation") return go;
+        if (name == "Karve") go.AddComponent<Ship>();
+        if (name is "fermenter" or "piece_cookingstation" or "Karve") return go;
         if (!name.StartsWith("piece_") && name != "forge" && name != "blackforge") return go;
         var cs = go.AddComponent<CraftingStation>();
         (cs.m_name, cs.m_craftingSkill) = (station, name == "piece_cauldron" ? ST.Cooking : ST.Crafting);
