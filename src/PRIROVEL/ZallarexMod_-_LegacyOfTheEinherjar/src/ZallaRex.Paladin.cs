@@ -199,7 +199,7 @@ namespace ZallaRex.Paladin
 		private string ExtraLines(int rank)
 		{
 			string prefix = null;
-			if (Skill == PalSkills.Avenger) prefix = string.Format("Enemies Hit: {0}", 3 + rank / 5);
+			if (Skill == PalSkills.Avenger) prefix = string.Format("Enemies Hit: {0}", Mathf.Max(1, PalConfig.AvengerTargets.Value + Mathf.RoundToInt(Talents.Stat("avengerbounces"))));
 			else if (Skill.Toggle) prefix = "Only one aura can be active at a time. Cast again to turn it off.";
 			else if (Skill == PalSkills.HolyLance) prefix = string.Format("While flying: you take {0:0}% damage and can't be staggered or knocked back. No fall damage.", PalConfig.LanceDamageTaken.Value);
 			else if (Skill == PalSkills.Judgment)
