@@ -473,6 +473,7 @@ namespace ZallaRex
             Run("Holy Lance", ZallaRex.Paladin.PalLance.Reset);
             Run("Light's Hammer", ZallaRex.Paladin.PalHammer.Reset);
             Run("Paladin zones and aura", ZallaRex.Paladin.PalActives.Reset);
+            Run("Conviction", ZallaRex.Paladin.PalConviction.Clear);
             Run("Blizzard", ZallaRex.Mage.BlizzardController.Reset);
             Run("Fire Tornado", ZallaRex.Mage.FireTornadoController.Reset);
             Run("Charge", ZallaRex.Warrior.ChargeController.Reset);

@@ -18,10 +18,11 @@ public class PaladinTests : IDisposable
     readonly bool _cheat = Terminal.m_cheat;
     readonly Dictionary<ConfigEntryBase, object> _settings = new Dictionary<ConfigEntryBase, object>();
 
-    // A setting of the mod's main config file, put back after the test.
-    void Set(string section, string key, object value)
+    // A setting (of the mod's main config file, or any), put back after the test.
+    void Set(string section, string key, object value) => Set(BepInEx.Bootstrap.Chainloader.PluginInfos.Values.First(i => i.Metadata.Name == "Legacy of the Einherjar").Instance.Config[section, key], value);
+
+    void Set(ConfigEntryBase e, object value)
     {
-        var e = BepInEx.Bootstrap.Chainloader.PluginInfos.Values.First(i => i.Metadata.Name == "Legacy of the Einherjar").Instance.Config[section, key];
         _settings.TryAdd(e, e.BoxedValue);
         e.BoxedValue = value;
     }
@@ -43,7 +44,7 @@ public class PaladinTests : IDisposable
     public void Dispose()
     {
         foreach (Character c in _spawned) if (c) Object.Destroy(c.gameObject);
-        PalActives.ClearAura();
+        HarmonyLib.AccessTools.Method(typeof(PalActives), "Reset").Invoke(null, null);   // no zone or falling sword carries into the next test
         Talents();
         Me.GetSEMan().RemoveAllStatusEffects(true);
         Game.Wait(0.1f);
@@ -55,8 +56,7 @@ public class PaladinTests : IDisposable
     static void Talents(params string[] ids)
     {
         Progress.SaveTalents(Progress.Current, ids.ToDictionary(i => i, i => Progress.Current.GetTalent(i).MaxRank));
-        Game.Run("zallarex_resetcooldowns");
-        Game.Wait(0.6f);
+        Game.Run("zallarex_resetcooldowns", 1f);
         Me.Heal(1e4f, false);
         Me.AddEitr(1e4f);
     }
@@ -75,8 +75,10 @@ public class PaladinTests : IDisposable
         var c = World.Spawn(prefab, Me.transform.position + (offset ?? Me.transform.forward * ahead)).GetComponent<Character>();
         c.GetComponent<BaseAI>().enabled = false;
         c.GetComponent<Rigidbody>().mass = 1e6f;   // and isn't pushed away
-        c.SetMaxHealth(health);
-        c.SetHealth(health);
+        Game.Wait(0.1f);
+        c.m_health = health;
+        c.SetLevel(1);
+        c.SetHealth(c.GetMaxHealth());
         _spawned.Add(c);
         return c;
     }
@@ -116,17 +118,29 @@ public class PaladinTests : IDisposable
 
     // A hit of this much blunt damage (or armor-free "pure" damage) from one character on another; when it lands on
     // me, blocked with the block key held this long before (block >= 0).
-    static void Hit(Character on, Character from, float damage, float block = -1f, bool pure = false)
+    static void Hit(Character on, Character from, float damage, float block = -1f, bool pure = false, Skills.SkillType skill = Skills.SkillType.None)
     {
         if (block >= 0f) { Controls(block: true); Game.Wait(block); }
         var hit = new HitData { m_point = on.GetCenterPoint(), m_dir = (on.transform.position - from.transform.position).normalized, m_blockable = true, m_dodgeable = true };
-        if (pure) hit.m_damage.m_damage = damage; else hit.m_damage.m_blunt = damage;
+        if (pure) hit.m_damage.m_damage = damage; else if (skill != Skills.SkillType.None) hit.m_damage.m_slash = damage; else hit.m_damage.m_blunt = damage;
+        hit.m_skill = skill;
         hit.SetAttacker(from);
         on.Damage(hit);
         Game.Wait(0.1f);
         Controls();
         Game.Wait(0.05f);
     }
+
+    // The tooltip of what the pointer rests on, then the pointer moves on to an empty slot.
+    static string Tip(string label)
+    {
+        Assert.True(Host.Screen.Hover(label), label);
+        string seen = Host.Screen.Dump();
+        Host.Screen.Hover("Slot2");
+        return seen;
+    }
+
+    static float Absorbs() => ((SE_Shield)Me.GetSEMan().GetStatusEffect("ZallaRex_PAL_DivineShield".GetStableHashCode())).m_totalAbsorbDamage;
 
     static float HealShown(string seen) => float.Parse(seen.Split("[Text] Heal +")[1].Split('\n')[0]);
 
@@ -173,17 +187,16 @@ public class PaladinTests : IDisposable
     [Fact]
     public void HolyStrikeEmpowersTheNextMeleeHitAndHealsYou()
     {
-        Equip("SwordIron");
         Character troll = Mob("Troll", 1.5f);
-        Swing();
+        Hit(troll, Me, 100f, skill: Skills.SkillType.Swords);     // a sword's hit
         float plain = Lost(troll);
         Cast(PalSkills.HolyStrike);
         Assert.NotNull(Se<SE_PAL_HolyStrike>(Me)?.m_icon);
         Me.SetHealth(20f);
-        Swing();
+        Hit(troll, Me, 100f, skill: Skills.SkillType.Swords);
         float bonus = Lost(troll) - 2f * plain;
-        Assert.True(bonus >= plain * 2f, $"{plain} {bonus} inattack={Me.InAttack()} stag={Me.IsStaggering()} stam={Me.GetStamina()} w={Me.GetCurrentWeapon()?.m_shared.m_name} start={Me.StartAttack(null,false)} troll={troll.transform.position} me={Me.transform.position} {Me.GetLookDir()}");       // 200% of the weapon's hit, as holy damage
-        Assert.True(Me.GetHealth() > 20f);
+        Assert.True(bonus >= 2f * plain, $"{plain} {bonus}");       // 200% of the weapon's hit, as holy damage
+        Assert.InRange(Me.GetHealth() - 20f, 0.2f * bonus * 0.5f, 0.2f * bonus * 1.1f);   // 20% of it heals me
         Assert.Null(Se<SE_PAL_HolyStrike>(Me));
     }
 
@@ -223,7 +236,7 @@ public class PaladinTests : IDisposable
     {
         Character troll = Mob("Troll", 2f);
         Cast(PalSkills.DivineShield);
-        Assert.NotNull(Me.GetSEMan().GetStatusEffect("ZallaRex_PAL_DivineShield".GetStableHashCode()));
+        Assert.True(Absorbs() >= PalSkills.DivineShield.Mine("absorb"));
         float hp = Me.GetHealth();
         Hit(Me, troll, 30f);
         Assert.Equal(hp, Me.GetHealth());
@@ -240,8 +253,10 @@ public class PaladinTests : IDisposable
         Game.Wait(3.2f);
         Assert.Null(Se<SE_PAL_Devotion>(Me));                     // the other aura is gone
         Character troll = Mob("Troll", 2f);
-        Hit(Me, troll, 40f);                                         // attackers take 25% back
-        Assert.True(Lost(troll) > 0f);
+        Hit(Me, troll, 40f);                                      // attackers take 25% back
+        Assert.Equal(10f, Lost(troll), 0.01f);
+        Hit(troll, Me, 100f, pure: true);                         // my hits carry 10% more as holy damage
+        Assert.Equal(120f, Lost(troll), 0.01f);
         Assert.Contains("Retribution Aura: off", Cast(PalSkills.Retribution));
         Me.SetHealth(10f);
         Cast(PalSkills.Restoration);
@@ -331,18 +346,19 @@ public class PaladinTests : IDisposable
     }
 
     [Fact]
-    public void AvengingWrathRaisesDamageAndHealing()
+    public void AvengingWrathRaisesDamageAndHealingAndStopsStaggers()
     {
+        Character troll = Mob("Troll", 2f);
         float heal = PalCombat.HealMultiplier();
         Cast(PalSkills.Wrath);
         var wrath = (SE_PAL_Wrath)Se<SE_PAL_Wrath>(Me);
-        Assert.Equal(PalSkills.Wrath.Mine("power"), wrath.Power);
-        Assert.Equal(heal * (1f + wrath.Power / 100f), PalCombat.HealMultiplier(), 0.01f);
-        Equip("SwordIron");
-        NoShield();
-        Character troll = Mob("Troll", 1.5f);
-        Swing();
-        Assert.True(Lost(troll) > 0f);
+        Assert.Equal(25f, wrath.Power);
+        Assert.Equal(heal * 1.25f, PalCombat.HealMultiplier(), 0.001f);
+        float stagger = 100f;
+        Me.GetSEMan().ModifyStagger(stagger, ref stagger);        // what a blow adds to my stagger: nothing
+        Assert.Equal(0f, stagger);
+        Hit(troll, Me, 100f, pure: true);
+        Assert.Equal(125f, Lost(troll), 0.01f);
     }
 
     [Fact]
@@ -362,5 +378,185 @@ public class PaladinTests : IDisposable
         Assert.Contains("Divine Intervention saved you!", seen);
         Assert.False(Me.IsDead());
         Assert.Equal(Me.GetMaxHealth() * 0.5f, Me.GetHealth(), 1f);
+    }
+
+    [Fact]
+    public void JudgmentBladeBuildsConvictionThatItsBarShowsAndACharacterChangeClears()
+    {
+        Talents("PC_Conviction", "PC_JudgmentBlade");
+        Equip("SwordIron");
+        Character troll = Mob("Troll", 5f);
+        Cast(PalSkills.JudgmentBlade);
+        Game.Wait(1f);
+        Assert.True(Lost(troll) >= 40f + 4.25f * Me.GetCurrentWeapon().GetDamage().GetTotalDamage());
+        Assert.Contains("Conviction  1 / 5", Tip("Frame"));
+        Player first = Me, second = Ally(Vector3.right * 3f);     // another Paladin character, with Conviction, logs in
+        second.m_customData = new Dictionary<string, string>(first.m_customData) { ["ZallaRex_Talents_paladin"] = "PC_Conviction:1" };
+        Player.m_localPlayer = second;
+        string tip;
+        try { Game.Wait(0.2f); tip = Tip("Frame"); }
+        finally { Player.m_localPlayer = first; Game.Wait(0.2f); }
+        Assert.Contains("Conviction  0 / 5", tip);
+    }
+
+    [Fact]
+    public void FinalVerdictFallsOnItsTargetAndExecutesAsSoonAsItCanKill()
+    {
+        Talents("PC_FallingSword");
+        Equip("SwordIron");
+        float weapon = 2.5f * Me.GetCurrentWeapon().GetDamage().GetTotalDamage();
+        Character target = Mob("Troll", health: weapon + 200f), other = Mob("Troll", 0f, Vector3.right * 6f);
+        Cast(PalSkills.FallingSword);
+        Game.Wait(1f);
+        Assert.Equal(0f, Lost(target));                           // still falling
+        Hit(other, Me, 1000f, pure: true);                        // a quarter of my damage adds on: now it kills
+        Assert.True(target.IsDead());
+        Character next = Mob("Troll");
+        Cast(PalSkills.FallingSword);
+        Game.Wait(7.5f);
+        Assert.Equal(0f, Lost(next));
+        Game.Wait(1f);                                            // it lands after 8 s
+        Assert.True(Lost(next) >= weapon);
+    }
+
+    [Fact]
+    public void AshenWakeBurnsTheConeStunningUndeadAndStaggeringTheRest()
+    {
+        Talents("PC_AshenWake");
+        Equip("SwordIron");
+        Set(PalConfig.UndeadNames, PalConfig.UndeadNames.Value + ",Bonemass");
+        Character troll = Mob("Troll", 6f), skeleton = Mob("Skeleton", 0f, new Vector3(-4f, 0f, 8f)),
+            boss = Mob("Bonemass", 0f, new Vector3(5f, 0f, 12f)), behind = Mob("Troll", 0f, Vector3.back * 5f);
+        Cast(PalSkills.HolyWake);
+        Game.Wait(0.5f);
+        Assert.True(Lost(troll) >= PalSkills.HolyWake.Mine("damage"));
+        Assert.True(troll.IsStaggering());
+        Assert.NotNull(Se<SE_PAL_Stun>(skeleton));
+        Assert.True(boss.IsStaggering());                         // "Bosses Are Only Staggered": not stunned
+        Assert.Null(Se<SE_PAL_Stun>(boss));
+        Assert.Equal(0f, Lost(behind));
+    }
+
+    [Fact]
+    public void BlessingsBlessYouAndEachReplacesYourLast()
+    {
+        Me.SetHealth(10f);
+        Cast(PalSkills.Recovery);
+        var recovery = (SE_PAL_Recovery)Se<SE_PAL_Recovery>(Me);
+        Assert.Equal(PalSkills.Recovery.Mine("eitr"), recovery.EitrPerSecond, 0.01f);
+        Game.Wait(2f);
+        Assert.True(Me.GetHealth() >= 10f + Me.GetMaxHealth() * recovery.HealPercent / 100f);
+        float max = Me.GetMaxHealth();
+        Cast(PalSkills.Vitality);
+        Game.Wait(1f);
+        Assert.Null(Se<SE_PAL_Recovery>(Me));
+        Assert.Equal(max * 1.1f, Me.GetMaxHealth(), 0.5f);        // max Health +10%
+        Cast(PalSkills.Conquest);
+        Assert.Null(Se<SE_PAL_Vitality>(Me));
+        Character troll = Mob("Troll", 2f);
+        Hit(troll, Me, 100f, pure: true);                         // melee attacks +10%
+        Assert.Equal(110f, Lost(troll), 0.01f);
+    }
+
+    // Another paladin's blessing arrives by its RPC with the packed numbers of the cast; what isn't a blessing is dropped.
+    [Theory]
+    [InlineData(0, 1.25f, 0.5f, 0f, 60f, "Heal 1.25% of max Health per second | Restore 0.5 Eitr per second")]
+    [InlineData(0, 2000f, 200f, 0f, 60f, "Heal 999.99% of max Health per second | Restore 99.99 Eitr per second")]
+    [InlineData(1, 10f, 0f, 0f, 60f, "Max Health, Eitr and Stamina +10% | Spell power +10% | Attack power +10%")]
+    [InlineData(2, 10f, 150f, 5f, 60f, "Melee attack damage +10% | Attack speed +99% | Crit chance +5%")]
+    [InlineData(3, 25f, 0f, 0f, 60f, null)]
+    [InlineData(1, 10f, 0f, 0f, -1f, null)]
+    public void BlessingsFromAnotherPaladinArriveByRpc(int kind, float a, float b, float c, float seconds, string shown)
+    {
+        int[] hashes = { SE_PAL_Recovery.Hash, SE_PAL_Vitality.Hash, SE_PAL_Conquest.Hash, SE_PAL_Wrath.Hash };
+        int level = kind == 0 ? SE_PAL_Recovery.Pack(a, b) : kind == 2 ? SE_PAL_Conquest.Pack(a, b, c) : kind == 3 ? SE_PAL_Wrath.Pack(a, b) : (int)a;
+        var pkg = new ZPackage();
+        pkg.Write(4242L); pkg.Write("Uther"); pkg.Write(hashes[kind]); pkg.Write(level); pkg.Write(seconds);
+        ZRoutedRpc.instance.InvokeRoutedRPC(ZNet.GetUID(), "ZallaRex_PalBlessing", pkg);
+        Game.Wait(0.1f);
+        StatusEffect se = Me.GetSEMan().GetStatusEffect(hashes[kind]);
+        if (shown == null) { Assert.Null(se); return; }
+        Assert.Equal(shown + " | Blessed by Uther", se.GetTooltipString().Replace("\n", " | "));
+    }
+
+    [Fact]
+    public void DivineGloryHealsYouButNoOneOutsideYourParty()
+    {
+        Player stranger = Ally(Vector3.forward * 3f);
+        stranger.SetHealth(5f);
+        Me.SetHealth(10f);
+        Assert.Contains("[Text] Heal +", Cast(PalSkills.Glory));
+        Assert.Equal(Me.GetMaxHealth(), Me.GetHealth());
+        Assert.Equal(5f, stranger.GetHealth());
+    }
+
+    [Fact]
+    public void HolyFortitudeAndDevoutMindRaiseMaxHealthAndEitr()
+    {
+        float health = Me.GetMaxHealth(), eitr = Me.GetMaxEitr();
+        Talents("Paladin_HolyFortitude", "Paladin_DevoutMind");
+        Assert.True(Me.GetMaxHealth() > health);
+        Assert.True(Me.GetMaxEitr() > eitr);
+    }
+
+    [Fact]
+    public void ShieldOfFaithWidensTheParryWindowAndDivineVengeanceStrikesBack()
+    {
+        Equip("ShieldWood");
+        Character troll = Mob("Troll", 2f);
+        Hit(Me, troll, 8f, block: 0.28f);                         // past the game's 0.25 s parry window
+        Assert.False(troll.IsStaggering());
+        Assert.Equal(0f, Lost(troll));
+        Talents("Paladin_ShieldOfFaith", "Paladin_DivineVengeance");
+        Hit(Me, troll, 8f, block: 0.5f);                          // a block: the blocked 8 back as holy damage
+        Assert.InRange(Lost(troll), 8f, 8f * 1.1f);               // (holy spells gain a little with the Holy skill)
+        Hit(Me, troll, 8f, block: 0.28f);                         // within Shield of Faith's window: a parry, which staggers
+        Assert.True(troll.IsStaggering());
+    }
+
+    [Fact]
+    public void HolyDamageHitsUndeadHarderAndFeedsUndeadBaneSearingLightAndHolyPower()
+    {
+        Character troll = Mob("Troll", 3f), skeleton = Mob("Skeleton", 0f, new Vector3(2f, 0f, 3f));
+        Cast(PalSkills.Consecration);
+        Game.Wait(1f);
+        float troll1 = Lost(troll);
+        Assert.True(troll1 >= PalSkills.Consecration.Mine("dps"));
+        Assert.Equal(1.5f * troll1, Lost(skeleton), 0.01f);       // undead are weak to holy
+        Talents("Paladin_UndeadBane", "Paladin_SearingLight", "Paladin_HolyPower");
+        float t0 = Lost(troll), s0 = Lost(skeleton);
+        Me.UseEitr(Me.GetEitr());
+        Game.Wait(3f);
+        float dt = Lost(troll) - t0;
+        Assert.Equal(1.5f * 1.3f * dt, Lost(skeleton) - s0, 0.5f); // and more so with Undead Bane
+        Assert.True(dt > 3f * troll1 * 1.2f);                     // Holy Fire burns on top
+        Assert.True(Me.GetEitr() >= 0.12f * dt);                  // Holy Power: Eitr from the holy damage
+    }
+
+    [Fact]
+    public void HealingLightAndAuraMasteryStrengthenDivineShieldAndTheAuras()
+    {
+        Cast(PalSkills.DivineShield);
+        float absorb = Absorbs(), armor = Me.GetBodyArmor();
+        Cast(PalSkills.Devotion);
+        float devotion = Me.GetBodyArmor() - armor;
+        Cast(PalSkills.Devotion);
+        Me.GetSEMan().RemoveAllStatusEffects(true);
+        Talents("Paladin_HealingLight", "Paladin_AuraMastery");
+        Cast(PalSkills.DivineShield);
+        Assert.Equal(absorb * 1.15f, Absorbs(), 0.5f);
+        Cast(PalSkills.Devotion);
+        Assert.Equal(devotion * 1.5f, Me.GetBodyArmor() - armor, 0.1f);
+    }
+
+    [Fact]
+    public void BlessedWeaponsAddHolyDamageToMeleeHits()
+    {
+        Character troll = Mob("Troll", 2f);
+        Hit(troll, Me, 100f, skill: Skills.SkillType.Swords);
+        float plain = Lost(troll);
+        Talents("Paladin_BlessedWeapons");
+        Hit(troll, Me, 100f, skill: Skills.SkillType.Swords);
+        Assert.Equal(plain * 1.24f, Lost(troll) - plain, 0.5f);
     }
 }

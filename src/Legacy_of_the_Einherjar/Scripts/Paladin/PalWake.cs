@@ -82,6 +82,7 @@ internal static class PalWake
                     // Undead are stunned on the spot; bosses may be spared the stun.
                     if (!target.IsBoss() || !PalConfig.StaggerBossesInsteadOfStun.Value)
                         target.GetSEMan().AddStatusEffect(SE_PAL_Stun.Hash, true, 0, stun);
+                    else target.Stagger(dir.sqrMagnitude > 0.01f ? dir.normalized : fwd);
                 }
                 else if (!target.IsBoss()) target.Stagger(dir.sqrMagnitude > 0.01f ? dir.normalized : fwd);
             });
