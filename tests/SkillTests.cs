@@ -69,6 +69,12 @@ public class SkillTests
         {
             var go = World.Spawn(prefab, P.transform.position + P.transform.forward * ahead);
             foreach (var ai in go.GetComponents<BaseAI>()) ai.enabled = false;
+            if (go.GetComponent<Character>() is Character c)
+            {
+                World.Frames(0.1f);                 // the mod sizes its health; a swing or two must not kill it
+                c.SetMaxHealth(1e5f);
+                c.SetHealth(1e5f);
+            }
             Spawned.Add(go);
             return go;
         }
@@ -133,7 +139,7 @@ public class SkillTests
         using var t = new Setup();
         var item = Equip(weapon);
         Assert.Equal(skill, Name(item.m_shared.m_skillType));
-        t.Spawn("Troll");
+        t.Level(skill, 10).Spawn("Troll");
         float before = Exp(skill);
         Swing();
         Assert.True(Exp(skill) > before);
