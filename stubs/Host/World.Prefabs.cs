@@ -166,6 +166,9 @@ public static partial class World
         + "offeraltar_dragon:Dragon:DragonEgg:3 offeraltar_goblinking:GoblinKing:GoblinTotem:5 offeraltar_queen:SeekerQueen:DvergrKeyFragment:3 "
         + "offeraltar_fader:Fader:Bell:3";
 
+    // The rocks a pickaxe mines: prefab:drops (item*amount,...), each broken part dropping one of them.
+    const string Rocks = "rock4_copper:CopperOre*2,Stone*2 rock4_silver:SilverOre*2,Stone*2";
+
     // The effects the game's prefabs and the mod play.
     const string Effects = "fx_GP_Activation fx_Lightning fx_eikthyr_forwardshockwave fx_fallenfalkyrie_spin fx_summon_start fx_troll_groundslam "
         + "sfx_Potion_stamina_medium sfx_atgeir_swing sfx_axe_swing sfx_battleaxe_swing_wosh sfx_club_hit sfx_coins_placed "
@@ -236,6 +239,13 @@ public static partial class World
             bowl.m_bossItem = Item<ItemDrop>(f[2]);
             bowl.m_bossItems = (int)Num(f[3]);
             bowl.m_bossSpawnPoint = new Vector3(0f, 0f, 8f);
+        }
+        foreach (string entry in Rocks.Split(' '))
+        {
+            var rock = Prefab(entry.Split(':')[0], "static_solid", typeof(MineRock5)).GetComponent<MineRock5>();
+            (rock.m_health, rock.m_dropItems.m_dropMin, rock.m_dropItems.m_dropMax) = (30f, 1, 1);
+            for (int i = 0; i < 2; i++) Child(rock.transform, "area" + i, i).AddComponent<BoxCollider>();
+            rock.m_dropItems.m_drops = entry.Split(':')[1].Split(',').Select(d => new DropTable.DropData { m_item = s_named[d.Split('*')[0]], m_stackMin = (int)Num(d.Split('*')[1]), m_stackMax = (int)Num(d.Split('*')[1]) }).ToList();
         }
         foreach (var (item, kind) in recipes) Recipe(item, kind);
         PlayerPrefab();

@@ -921,7 +921,16 @@ public class Raven : MonoBehaviour
     }
 }
 
+// Hugin (or Munin) tells a guide point's text once to the local player who comes near; the key is then kept as seen on the character.
 public class GuidePoint : MonoBehaviour
 {
     public Raven.RavenText m_text = new Raven.RavenText();
+
+    public void Update()
+    {
+        Player p = Player.m_localPlayer;
+        if (p == null || m_text == null || p.m_shownTutorials.Contains(m_text.m_key) || Vector3.Distance(p.transform.position, transform.position) > 10f) return;
+        p.m_shownTutorials.Add(m_text.m_key);
+        System.Console.WriteLine((m_text.m_munin ? "[Munin] " : "[Hugin] ") + Localization.instance.Localize(m_text.m_topic) + ": " + Localization.instance.Localize(m_text.m_text));
+    }
 }
