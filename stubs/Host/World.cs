@@ -198,6 +198,8 @@ public static partial class World
         hud.m_eitrBarRoot = Ui("eitrpanel", hudRoot, typeof(Image)).gameObject;
         hud.m_pieceSelectionWindow = Hidden(Ui("BuildHud", hudRoot));
         hud.m_radialMenu = Hidden(Ui("Radial", hudRoot));
+        var bar = Ui("HotKeyBar", hudRoot).gameObject.AddComponent<HotkeyBar>();
+        bar.m_elementPrefab = Slot("HotkeyElement");
         var hints = Ui("KeyHints", hudRoot).gameObject.AddComponent<KeyHints>();
         hints.m_combatHints = Hints(hints.transform, "CombatHints", "Attack [Mouse0]", "Block [Mouse1]", "Dodge [Space]");
         hints.m_fishingHints = Hints(hints.transform, "FishingHints", "Reel [Mouse1]", "Cancel [Mouse0]");
@@ -212,10 +214,24 @@ public static partial class World
         minimap.m_nameInput = Hidden(Ui("NameInput", minimap.m_largeRoot.transform)).AddComponent<TMP_InputField>();
 
         var inv = Ui("Inventory_screen", g).gameObject.AddComponent<InventoryGui>();
-        inv.m_playerGrid = Ui("PlayerGrid", inv.transform).gameObject.AddComponent<InventoryGrid>();
-        inv.m_recipeListRoot = Ui("RecipeList", inv.transform);
+        inv.m_root = Hidden(Ui("root", inv.transform));
+        Transform root = inv.m_root.transform;
+        inv.m_playerGrid = Ui("PlayerGrid", root).gameObject.AddComponent<InventoryGrid>();
+        inv.m_playerGrid.m_gridRoot = Ui("Grid", inv.m_playerGrid.transform);
+        inv.m_playerGrid.m_elementPrefab = Slot("Element", typeof(UITooltip));
+        var tip = Ui("InventoryTooltip", s_prefabs).gameObject;
+        Transform tipBox = Ui("Bkg", tip.transform, typeof(Image));
+        Text(tipBox, "Topic", "");
+        Text(tipBox, "Text", "");
+        inv.m_playerGrid.m_elementPrefab.GetComponent<UITooltip>().m_tooltipPrefab = tip;
+        inv.m_recipeListRoot = Ui("RecipeList", root);
         inv.m_recipeElementPrefab = Ui("RecipeElement", s_prefabs, typeof(Image)).gameObject;
+        inv.m_recipeElementPrefab.AddComponent<Button>();
         Text(inv.m_recipeElementPrefab.transform, "name", "");
+        inv.m_craftButton = Button(root, "CraftButton", null);
+        inv.m_craftButton.GetComponentInChildren<TMP_Text>(true).text = "Craft";
+        (inv.m_tabCraft, inv.m_tabUpgrade) = (Button(root, "Craft", null), Button(root, "Upgrade", null));
+        inv.m_recipeDecription = Text(root, "RecipeDescription", "");
 
         var menu = Ui("Menu", g).gameObject.AddComponent<Menu>();
         menu.m_root = Ui("MenuRoot", menu.transform);
@@ -274,6 +290,14 @@ public static partial class World
         go.transform.SetParent(parent, false);
         foreach (Type t in components) go.AddComponent(t);
         return (RectTransform)go.transform;
+    }
+
+    // An inventory or hotbar slot: a frame with the item's icon in it.
+    static GameObject Slot(string name, params Type[] components)
+    {
+        var slot = Ui(name, s_prefabs, components.Prepend(typeof(Image)).ToArray());
+        Ui("icon", slot, typeof(Image));
+        return slot.gameObject;
     }
 
     static GameObject Hidden(Transform t)

@@ -38,7 +38,7 @@ public static class Input
 
 public enum KeyCode
 {
-    None = 0, Backspace = 8, Escape = 27, Minus = 45,
+    None = 0, Backspace = 8, Tab = 9, Escape = 27, Minus = 45,
     Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
     Equals = 61, K = 107, Delete = 127, KeypadMinus = 269, KeypadPlus = 270,
     RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,

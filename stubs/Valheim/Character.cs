@@ -237,9 +237,7 @@ public class Character : MonoBehaviour, IDestructible
         AddLightningDamage(hit.m_damage.m_lightning);
         if (hit.m_statusEffectHash != 0)
         {
-            StatusEffect se = m_seman.GetStatusEffect(hit.m_statusEffectHash);
-            if (se == null) se = m_seman.AddStatusEffect(hit.m_statusEffectHash, false, hit.m_itemLevel, hit.m_skillLevel);
-            else se.ResetTime();
+            StatusEffect se = m_seman.AddStatusEffect(hit.m_statusEffectHash, true, hit.m_itemLevel, hit.m_skillLevel);
             if (se != null && attacker != null) se.SetAttacker(attacker);
         }
         AddStaggerDamage(hit.m_damage.GetTotalStaggerDamage() * hit.m_staggerMultiplier, hit.m_dir, hit);

@@ -39,10 +39,21 @@ public class PieceTable : MonoBehaviour
     public List<GameObject> m_pieces = new List<GameObject>();
 }
 
-public class CraftingStation : MonoBehaviour
+public class CraftingStation : MonoBehaviour, Interactable
 {
     public string m_name = "";
     public Skills.SkillType m_craftingSkill = Skills.SkillType.Crafting;
+
+    // Using a station opens the inventory at its recipes.
+    public bool Interact(Humanoid user, bool repeat, bool alt)
+    {
+        if (repeat || !(user is Player p) || p != Player.m_localPlayer || InventoryGui.instance == null) return false;
+        p.m_currentStation = this;
+        InventoryGui.instance.Show();
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
@@ -401,18 +412,54 @@ public class InventoryGui : MonoBehaviour
     public float m_recipeListBaseSize;
     public GameObject m_recipeElementPrefab;
     public List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
+    public GameObject m_root;
+    public Button m_tabCraft, m_tabUpgrade, m_craftButton;
+    public TMP_Text m_recipeDecription;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         instance = this;
+        m_tabCraft?.onClick.AddListener(() => { m_craftTab = true; UpdateCraftingPanel(); });
+        m_tabUpgrade?.onClick.AddListener(() => { m_craftTab = false; UpdateCraftingPanel(); });
+        m_craftButton?.onClick.AddListener(() => { if (Player.m_localPlayer != null) DoCrafting(Player.m_localPlayer); UpdateCraftingPanel(); });
     }
 
     public void Update()
     {
+        if (ZInput.GetButtonDown("Inventory") && Player.m_localPlayer != null && !Console.IsVisible())
+        {
+            if (m_visible) Hide(); else Show();
+        }
         if (m_visible && m_playerGrid != null && Player.m_localPlayer != null)
         {
             m_playerGrid.UpdateGui(Player.m_localPlayer, null);
+        }
+    }
+
+    // The inventory with the recipes of the station in use (or hand-crafting); hiding it leaves the station.
+    public void Show()
+    {
+        m_visible = true;
+        m_root?.SetActive(true);
+        UpdateCraftingPanel();
+    }
+
+    public void Hide()
+    {
+        m_visible = false;
+        m_root?.SetActive(false);
+        if (Player.m_localPlayer != null) Player.m_localPlayer.m_currentStation = null;
+    }
+
+    // A recipe row picked: the recipe (or the upgrade of that item) and its item's tooltip at the quality it makes.
+    public void SetRecipe(RecipeDataPair pair)
+    {
+        (m_craftRecipe, m_craftUpgradeItem) = (pair.Recipe, pair.ItemData);
+        ItemDrop.ItemData item = pair.ItemData ?? pair.Recipe.m_item.m_itemData;
+        if (m_recipeDecription != null)
+        {
+            m_recipeDecription.text = Localization.instance.Localize(ItemDrop.ItemData.GetTooltip(item, pair.ItemData != null ? pair.ItemData.m_quality + 1 : 1, true, 0f, -1, false));
         }
     }
 
@@ -448,7 +495,19 @@ public class InventoryGui : MonoBehaviour
         Player player = Player.m_localPlayer;
         foreach (Recipe recipe in recipes)
         {
-            AddRecipeToList(player, recipe, null, player != null && HaveRequirements(player.GetInventory(), recipe, 1, 1));
+            if (InCraftTab())
+            {
+                AddRecipeToList(player, recipe, null, player != null && HaveRequirements(player.GetInventory(), recipe, 1, 1));
+                continue;
+            }
+            // The upgrade tab: every held item of the recipe below its top quality.
+            foreach (ItemDrop.ItemData item in player != null ? player.GetInventory().GetAllItems() : new List<ItemDrop.ItemData>())
+            {
+                if (item.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name && item.m_quality < item.m_shared.m_maxQuality)
+                {
+                    AddRecipeToList(player, recipe, item, HaveRequirements(player.GetInventory(), recipe, item.m_quality + 1, 1));
+                }
+            }
         }
         m_recipeListRoot?.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, Mathf.Max(m_recipeListBaseSize, m_availableRecipes.Count * m_recipeListSpace));
     }
@@ -465,10 +524,12 @@ public class InventoryGui : MonoBehaviour
             var label = element.transform.Find("name")?.GetComponent<TMP_Text>();
             if (label != null)
             {
-                label.text = recipe.m_item.m_itemData.m_shared.m_name + (item != null ? " +" + (item.m_quality + 1) : "");
+                label.text = Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name) + (item != null ? " +" + (item.m_quality + 1) : "");
             }
         }
-        m_availableRecipes.Add(new RecipeDataPair { Recipe = recipe, ItemData = item, InterfaceElement = element, CanCraft = canCraft });
+        var pair = new RecipeDataPair { Recipe = recipe, ItemData = item, InterfaceElement = element, CanCraft = canCraft };
+        element?.GetComponent<Button>()?.onClick.AddListener(() => SetRecipe(pair));
+        m_availableRecipes.Add(pair);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -563,6 +624,8 @@ public class InventoryGrid : MonoBehaviour
                     GameObject go = Instantiate(m_elementPrefab, m_gridRoot);
                     ((RectTransform)go.transform).anchoredPosition = new Vector2(i % m_width, -(i / m_width)) * m_elementSpace;
                     element.m_icon = go.transform.Find("icon")?.GetComponent<Image>();
+                    element.m_tooltip = go.GetComponent<UITooltip>();
+                    go.name = "Slot " + (i % m_width) + "," + (i / m_width);
                 }
                 m_elements.Add(element);
             }
@@ -576,6 +639,15 @@ public class InventoryGrid : MonoBehaviour
                 icon.enabled = item != null && item != dragItem;
                 icon.sprite = item?.GetIcon();
             }
+            UITooltip tip = m_elements[i].m_tooltip;
+            if (tip != null && item != null && UITooltip.m_current == tip)
+            {
+                CreateItemTooltip(item, tip);
+            }
+            else if (tip != null && item == null)
+            {
+                tip.Set("", "");
+            }
         }
     }
 
@@ -583,6 +655,7 @@ public class InventoryGrid : MonoBehaviour
     public void CreateItemTooltip(ItemDrop.ItemData item, UITooltip tooltip)
     {
         m_tooltipText = item.m_shared.m_name + "\n" + item.GetTooltip();
+        tooltip?.Set(item.m_shared.m_name, item.GetTooltip());
     }
 }
 

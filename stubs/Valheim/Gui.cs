@@ -370,6 +370,7 @@ public class KeyHints : MonoBehaviour
 public class InventoryElement
 {
     public Image m_icon;
+    public UITooltip m_tooltip;
 }
 
 public class Settings : MonoBehaviour
@@ -459,7 +460,7 @@ public static class ZInput
 {
     private static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>
     {
-        { "Jump", (KeyCode)32 }, { "Use", (KeyCode)101 }, { "Attack", KeyCode.Mouse0 }, { "Block", KeyCode.Mouse1 }
+        { "Jump", (KeyCode)32 }, { "Use", (KeyCode)101 }, { "Attack", KeyCode.Mouse0 }, { "Block", KeyCode.Mouse1 }, { "Inventory", KeyCode.Tab }
     };
 
     public static bool GetKeyDown(KeyCode key) => Input.GetKeyDown(key);
@@ -498,7 +499,39 @@ public static class ZCursor
     public static void Show() => Cursor.visible = true;
 }
 
-public class UITooltip : MonoBehaviour
+// A tooltip on a UI element: shown (a copy of its prefab, its "Topic" and "Text" filled in) while the pointer is over it.
+public class UITooltip : MonoBehaviour, UnityEngine.EventSystems.IPointerEnterHandler, UnityEngine.EventSystems.IPointerExitHandler
 {
     public static GameObject m_tooltip;
+    public static UITooltip m_current;
+    public GameObject m_tooltipPrefab;
+    public string m_topic = "", m_text = "";
+
+    public void Set(string topic, string text)
+    {
+        (m_topic, m_text) = (topic, text);
+        if (m_current != this || m_tooltip == null) return;
+        foreach (TMP_Text t in m_tooltip.GetComponentsInChildren<TMP_Text>())
+            if (t.name == "Topic" || t.name == "Text") t.text = Localization.instance.Localize(t.name == "Topic" ? m_topic : m_text);
+    }
+
+    public void OnPointerEnter(UnityEngine.EventSystems.PointerEventData eventData)
+    {
+        HideTooltip();
+        if (m_tooltipPrefab == null) return;
+        m_current = this;
+        m_tooltip = Instantiate(m_tooltipPrefab, GetComponentInParent<Canvas>().transform);
+        m_tooltip.SetActive(true);
+        Set(m_topic, m_text);
+    }
+
+    public void OnPointerExit(UnityEngine.EventSystems.PointerEventData eventData) { if (m_current == this) HideTooltip(); }
+
+    public void OnDisable() { if (m_current == this) HideTooltip(); }
+
+    public static void HideTooltip()
+    {
+        if (m_tooltip != null) Destroy(m_tooltip);
+        (m_tooltip, m_current) = (null, null);
+    }
 }
