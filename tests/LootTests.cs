@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using BepInEx.Configuration;
 using Host;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -201,6 +202,38 @@ public class LootTests
             Setting("20 - Loot", "Chance on hit (percent)", chance); Setting("20 - Loot", "Secondary stat per point", rates);
             p.UnequipItem(sword); p.GetInventory().RemoveItem(sword);
         }
+    }
+
+    // The rarity glow behind a slot's icon: its colour, or null when the slot shows none.
+    static Color? Frame(Image icon)
+    {
+        var back = icon.transform.parent.Find("ZallaRex_Rarity");
+        return back != null && back.gameObject.activeSelf && back.GetComponent<Image>().enabled ? back.GetComponent<Image>().color : null;
+    }
+
+    [Fact]
+    public void RarityFramesMarkInventoryAndHotbarSlots()
+    {
+        var inv = World.Player.GetInventory();
+        var epic = Loot("Epic 20 HelmetBronze").m_itemData;
+        var rare = Loot("Rare 20 SwordIron").m_itemData;
+        Remove(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.m_itemData == epic || d.m_itemData == rare));
+        inv.AddItem(epic); inv.AddItem(rare);
+        (epic.m_gridPos, rare.m_gridPos) = (new Vector2i(5, 2), new Vector2i(7, 0));  // dragged to a bag slot and the hotbar
+        var grid = InventoryGui.instance.m_playerGrid;
+        var bar = Object.FindObjectsByType<HotkeyBar>(FindObjectsSortMode.None).Single();
+        try
+        {
+            Game.Press(KeyCode.Tab);
+            Color? bag = Frame(grid.m_elements[2 * grid.m_width + 5].m_icon), hot = Frame(bar.m_elements[7].m_icon);
+            Assert.Equal(new Color(0.64f, 0.21f, 0.93f, 0.35f), bag.Value);           // Epic purple
+            Assert.Equal(new Color(0f, 0.44f, 0.87f, 0.35f), hot.Value);              // Rare blue
+            Assert.Null(Frame(grid.m_elements[2 * grid.m_width + 6].m_icon));          // an empty slot
+            inv.RemoveItem(epic);
+            Game.Wait(0.1f);
+            Assert.Null(Frame(grid.m_elements[2 * grid.m_width + 5].m_icon));
+        }
+        finally { if (InventoryGui.IsVisible()) Game.Press(KeyCode.Tab); inv.RemoveItem(epic); inv.RemoveItem(rare); }
     }
 
     // The drop's ground glow (LootGlow) is up.

@@ -511,8 +511,9 @@ public class UITooltip : MonoBehaviour, UnityEngine.EventSystems.IPointerEnterHa
     {
         (m_topic, m_text) = (topic, text);
         if (m_current != this || m_tooltip == null) return;
-        foreach (TMP_Text t in m_tooltip.GetComponentsInChildren<TMP_Text>())
-            if (t.name == "Topic" || t.name == "Text") t.text = Localization.instance.Localize(t.name == "Topic" ? m_topic : m_text);
+        TMP_Text[] texts = m_tooltip.GetComponentsInChildren<TMP_Text>();
+        foreach (TMP_Text t in new[] { Array.Find(texts, x => x.name == "Topic"), Array.Find(texts, x => x.name == "Text") })
+            if (t != null) t.text = Localization.instance.Localize(t.name == "Topic" ? m_topic : m_text);
     }
 
     public void OnPointerEnter(UnityEngine.EventSystems.PointerEventData eventData)
