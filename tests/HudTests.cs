@@ -229,6 +229,25 @@ public class HudTests
     }
 
     [Fact]
+    public void ALookedAtPlayerShowsWhatTheirGamePublishes()
+    {
+        var other = World.Spawn("Player", GameCamera.instance.transform.position + new Vector3(0f, -1.5f, 8f)).GetComponent<Player>();
+        try
+        {
+            other.m_playerName = "Astrid";
+            var zdo = other.GetComponent<ZNetView>().GetZDO();          // as PlayerSync on Astrid's own game writes it
+            zdo.Set("zallarex_cls", "Warrior");
+            zdo.Set("zallarex_lvl", 12);
+            zdo.Set("zallarex_st", 40f);
+            zdo.Set("zallarex_stm", 80f);
+            Game.Wait(0.6f);
+            Assert.StartsWith("12  Astrid  Warrior|", Texts(PlateOf("Astrid")));
+            Assert.Contains("50%   40 / 80", Texts(PlateOf("Astrid")));
+        }
+        finally { UnityEngine.Object.Destroy(other.gameObject); }
+    }
+
+    [Fact]
     public void AHitWithTwoDamageTypesShowsOneNumberPerType()
     {
         var c = Spawn("Troll");
