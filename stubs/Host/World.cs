@@ -140,8 +140,11 @@ public static partial class World
         ground.layer = LayerMask.NameToLayer("terrain");
         ground.transform.position = new Vector3(0f, zones.m_groundLevel, 0f);
         var box = ground.AddComponent<BoxCollider>();
-        box.size = new Vector3(8192f, 10f, 8192f);
-        box.center = new Vector3(0f, -5f, 0f);
+        box.size = new Vector3(6096f, 10f, 8192f);
+        box.center = new Vector3(-1048f, -5f, 0f);
+        // east of x = 2000 the land drops into the sea: its bed 6 m down, under the water level
+        var bed = ground.AddComponent<BoxCollider>();
+        (bed.size, bed.center) = (new Vector3(2096f, 10f, 8192f), new Vector3(3048f, -11f, 0f));
         var map = ground.AddComponent<Heightmap>();
         map.m_scale = 8192f / map.m_width;
         ground.SetActive(true);
@@ -209,6 +212,7 @@ public static partial class World
         minimap.m_largeRoot = Hidden(Ui("large", minimap.transform));
         minimap.m_mapImageLarge = Ui("map", minimap.m_largeRoot.transform).gameObject.AddComponent<RawImage>();
         minimap.m_publicPosition = Ui("PublicPosition", minimap.m_largeRoot.transform).gameObject.AddComponent<Toggle>();
+        Text(minimap.m_publicPosition.transform, "Label", "Share position");
         minimap.m_nameInput = Hidden(Ui("NameInput", minimap.m_largeRoot.transform)).AddComponent<TMP_InputField>();
 
         var inv = Ui("Inventory_screen", g).gameObject.AddComponent<InventoryGui>();
@@ -319,6 +323,19 @@ public static partial class World
         p.m_playerID = ZNet.GetUID();
         p.m_playerName = "Player";
         global::Player.m_localPlayer = p;
+    }
+
+    // The player leaves and comes back (the game's logout and load): the character is saved, its body goes, and a
+    // new local player is spawned and loaded from that save, as the game's profile loads it.
+    public static void Relog()
+    {
+        var save = new ZPackage();
+        Player.Save(save);
+        Object.Destroy(Player.gameObject);
+        Loop.Run(0.1f);
+        SpawnPlayer();
+        Player.Load(new ZPackage(save.GetArray()));
+        Loop.Run(0.1f);
     }
 
     // The game's own console commands that a player uses here, registered beside the rest when the console starts.

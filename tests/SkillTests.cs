@@ -1,0 +1,300 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using Host;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+using ST = Skills.SkillType;
+
+// The mod's skills: their EXP, their unlocks at levels and the skill commands.
+[Collection("game")]
+public class SkillTests
+{
+    internal static Player P => World.Player;
+    internal static Skills.Skill Skill(ST t) => P.GetSkills().GetSkill(t);
+    internal static Skills.Skill Skill(string name) => Skill(Type(name));
+    internal static string Name(ST t) => Localization.instance.Localize("$skill_" + t.ToString().ToLowerInvariant());
+    // A skill by the name the Skills list shows.
+    internal static ST Type(string name) => P.GetSkills().GetSkillList().Select(s => s.m_info.m_skill).First(t => Name(t) == name);
+    // EXP a skill holds: its levels' requirements (0.5 (n+1)^1.5 + 0.5 each) plus what it has toward the next.
+    internal static float Exp(string name)
+    {
+        var s = Skill(name);
+        float sum = s.m_accumulator;
+        for (int n = 0; n < s.m_level; n++) sum += Mathf.Pow(n + 1, 1.5f) * 0.5f + 0.5f;
+        return sum;
+    }
+
+    internal static ConfigEntry<T> Setting<T>(string section, string key) =>
+        (ConfigEntry<T>)Chainloader.PluginInfos["local.LegacyOfTheEinherjar"].Instance.Config[section, key];
+
+    // Cheats on, and skills set by the console, for one test; all put back after it.
+    internal sealed class Setup : IDisposable
+    {
+        readonly bool _cheat = Terminal.m_cheat;
+        readonly List<ItemDrop.ItemData> _items = P.GetInventory().GetAllItems().ToList();
+        readonly List<(Skills.Skill s, float level, float acc)> _old = new List<(Skills.Skill, float, float)>();
+        internal readonly List<GameObject> Spawned = new List<GameObject>();
+        public Setup()
+        {
+            if (!Terminal.m_cheat) Game.Run("devcommands");
+            P.SetHealth(P.GetMaxHealth());
+            P.SetLookDir(P.transform.forward);
+        }
+        public Setup Level(string name, int level)
+        {
+            var s = Skill(name);
+            if (!_old.Any(o => o.s == s)) _old.Add((s, s.m_level, s.m_accumulator));
+            Assert.Contains($"{name} is now {level}", Game.Run($"zallarex_setskill {name} {level}"));
+            return this;
+        }
+        public void Dispose()
+        {
+            foreach (var item in P.GetInventory().GetAllItems().Except(_items).ToList()) { P.UnequipItem(item); P.GetInventory().RemoveItem(item); }
+            P.m_currentStation = null;
+            InventoryGui.instance.m_craftRecipe = null;
+            InventoryGui.instance.m_craftUpgradeItem = null;
+            foreach (var (s, level, acc) in _old) (s.m_level, s.m_accumulator) = (level, acc);
+            foreach (var go in Spawned.Where(g => g)) ZNetScene.instance.Destroy(go);
+            foreach (var d in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => Vector3.Distance(d.transform.position, P.transform.position) < 6f))
+                ZNetScene.instance.Destroy(d.gameObject);
+            if (Terminal.m_cheat != _cheat) Game.Run("devcommands");
+        }
+        // A fresh prefab a little in front of the player; a creature stands still (its AI off) and never fights back.
+        public GameObject Spawn(string prefab, float ahead = 1.5f)
+        {
+            var go = World.Spawn(prefab, P.transform.position + P.transform.forward * ahead);
+            foreach (var ai in go.GetComponents<BaseAI>()) ai.enabled = false;
+            Spawned.Add(go);
+            return go;
+        }
+    }
+
+    // Equips a fresh item from the game's prefabs.
+    internal static ItemDrop.ItemData Equip(string prefab)
+    {
+        var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = ObjectDB.instance.GetItemPrefab(prefab);
+        P.GetInventory().AddItem(item);
+        P.EquipItem(item);
+        return item;
+    }
+
+    // One swing through the player's attack, as the attack button starts it.
+    internal static void Swing(float wait = 0.1f)
+    {
+        P.m_currentAttack = null;
+        P.AddStamina(999f);
+        P.AddEitr(999f);
+        Assert.True(P.StartAttack(null, false));
+        World.Frames(wait);
+    }
+
+    [Fact]
+    public void SkillCommandsSetResetAndDescribe()
+    {
+        using var t = new Setup();
+        Assert.Contains("Usage: zallarex_setskill <skill name> <level>", Game.Run("zallarex_setskill Run"));
+        Assert.Contains("Usage: zallarex_skillinfo <skill name>", Game.Run("zallarex_skillinfo"));
+        Assert.Contains("No skill by that name", Game.Run("zallarex_setskill Wizardry 5"));
+        Assert.Contains("No skill by that name", Game.Run("zallarex_skillinfo Wizardry"));
+        Assert.Contains("Animal Handling is now 100", Game.Run("zallarex_setskill animal handling 250"));
+        t.Level("Run", 50);
+        Assert.Contains("Run: level 50, 0 / 182.61 EXP to the next level.", Game.Run("zallarex_skillinfo run"));
+        Assert.Contains("EXP multiplier x1 (config x1, status effects x1, world x1).", Game.Run("zallarex_skillinfo Run"));
+        int n = P.GetSkills().GetSkillList().Count;
+        Assert.Contains($"{n} skills reset to 0.", Game.Run("zallarex_resetskills"));
+        Assert.Equal(0f, Skill("Run").m_level);
+        Assert.Equal(0f, Skill("Animal Handling").m_level);
+    }
+
+    [Fact]
+    public void TheSkillsListShowsTheModsSkillsByName()
+    {
+        var names = P.GetSkills().GetSkillList().Select(s => Name(s.m_info.m_skill)).ToList();
+        foreach (string n in "Greatswords Battleaxes Sledges Jump Sneak Run Swim Dodge Blocking Fire Frost Lightning Arcane Spatial Holy Spirit Nature Shadow Necrotic Summoning Earth Blood Magic Wood Cutting Pickaxes Forging Alchemy Crafting Cooking Ride Animal Handling Packmaster Sailing"
+                     .Replace("Blood Magic", "Blood_Magic").Replace("Wood Cutting", "Wood_Cutting").Replace("Animal Handling", "Animal_Handling").Split(' '))
+            Assert.Contains(n.Replace('_', ' '), names);
+        Assert.DoesNotContain("Elemental Magic", names);
+    }
+
+    [Theory]
+    [InlineData("THSwordKrom", "Greatswords")]
+    [InlineData("Battleaxe", "Battleaxes")]
+    [InlineData("SledgeIron", "Sledges")]
+    [InlineData("AxeBerzerkr", "Axes")]
+    [InlineData("SwordIron", "Swords")]
+    public void WeaponsTrainTheirSkillOnHits(string weapon, string skill)
+    {
+        using var t = new Setup();
+        var item = Equip(weapon);
+        Assert.Equal(skill, Name(item.m_shared.m_skillType));
+        t.Spawn("Troll");
+        float before = Exp(skill);
+        Swing();
+        Assert.True(Exp(skill) > before);
+        P.UnequipItem(item);
+    }
+
+    [Fact]
+    public void StaffsMoveToTheirSchoolAndTrainItOnHits()
+    {
+        using var t = new Setup();
+        Assert.Equal("Fire", Name(ObjectDB.instance.GetItemPrefab("StaffFireball").GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType));
+        Assert.Equal("Frost", Name(ObjectDB.instance.GetItemPrefab("StaffIceShards").GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType));
+        Assert.Equal("Summoning", Name(ObjectDB.instance.GetItemPrefab("StaffSkeleton").GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType));
+        var staff = Equip("StaffLightning");
+        t.Level("Lightning", 50).Spawn("Troll");   // aims well enough to hit from 1.5 m
+        float before = Exp("Lightning");
+        Swing(1f);
+        Assert.True(Exp("Lightning") > before);
+        P.UnequipItem(staff);
+    }
+
+    [Fact]
+    public void ChoppingAndMiningTrainWoodcuttingAndMining()
+    {
+        using var t = new Setup();
+        var axe = Equip("AxeBronze");
+        float wood = Exp("Wood Cutting");
+        t.Spawn("Beech1", 1.2f);
+        Swing();
+        Assert.Equal(wood + 2f + 5f, Exp("Wood Cutting"), 3);   // a hit, and the tree felled
+        foreach (var log in Object.FindObjectsByType<TreeLog>(FindObjectsSortMode.None)) t.Spawned.Add(log.gameObject);
+        var pick = Equip("PickaxeIron");
+        float mine = Exp("Pickaxes");
+        t.Spawn("MineRock_Copper", 1.2f);
+        Swing(0.6f);
+        Assert.Equal(mine + 2f, Exp("Pickaxes"), 3);
+        P.UnequipItem(pick);
+    }
+
+    // The player's controls for a while, as the input sets them each frame.
+    internal static void Controls(float seconds, Vector3 move = default, bool jump = false, bool crouch = false, bool run = false, bool dodge = false, bool block = false)
+    {
+        P.AddStamina(999f);
+        P.SetControls(move, false, false, false, false, block, block, jump, crouch, run, false, dodge);
+        World.Frames(seconds);
+        P.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+        World.Frames(0.6f);
+    }
+
+    [Fact]
+    public void MovingJumpingSneakingDodgingAndBlockingTrainTheirSkills()
+    {
+        using var t = new Setup();
+        var foe = t.Spawn("Greydwarf", 3f).GetComponent<Humanoid>();
+        var exp = new[] { "Jump", "Run", "Sneak", "Dodge", "Blocking" }.ToDictionary(n => n, Exp);
+        Controls(0.5f, jump: true);
+        Controls(1.5f, P.transform.forward * -1f, run: true);
+        Controls(2.1f, crouch: true);
+        foe.transform.position = P.transform.position + P.transform.forward * 1.2f;
+        Controls(0.8f, P.transform.right, dodge: true);
+        var shield = Equip("ShieldWood");
+        P.SetControls(Vector3.zero, false, false, false, false, true, true, false, false, false, false);
+        World.Frames(0.5f);
+        foe.transform.position = P.transform.position + P.transform.forward * 1.2f;
+        foe.SetLookDir(P.transform.position - foe.transform.position);
+        Assert.True(foe.StartAttack(P, false));
+        World.Frames(0.2f);
+        P.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+        foreach (var kv in exp) Assert.True(Exp(kv.Key) > kv.Value, kv.Key);
+        P.UnequipItem(shield);
+    }
+
+    // The Craft button of the crafting panel at a station: a recipe made (or an item upgraded).
+    internal static void Craft(CraftingStation at, string item, ItemDrop.ItemData upgrade = null)
+    {
+        P.m_currentStation = at;
+        InventoryGui.instance.m_craftRecipe = ObjectDB.instance.m_recipes.First(r => r.m_item.name == item);
+        InventoryGui.instance.m_craftUpgradeItem = upgrade;
+        InventoryGui.instance.DoCrafting(P);
+    }
+
+    [Fact]
+    public void CraftingUpgradingRepairingAndBuildingTrainTheProfessions()
+    {
+        using var t = new Setup();
+        foreach (string give in new[] { "Wood 40", "Iron 20", "LeatherScraps 4" }) Game.Run("zallarex_give " + give);
+        var forge = t.Spawn("forge", 4f).GetComponent<CraftingStation>();
+        var bench = t.Spawn("piece_workbench", -4f).GetComponent<CraftingStation>();
+        World.Frames(0.1f);
+        float forging = Exp("Forging"), crafting = Exp("Crafting");
+        Craft(forge, "SwordIron");                                            // Wood*2 Iron*8: 1 + 10/5
+        Assert.Equal(forging + 3f, Exp("Forging"), 3);
+        var sword = P.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "SwordIron");
+        Craft(forge, "SwordIron", sword);                                     // to quality 2: its new quality
+        Assert.Equal(forging + 5f, Exp("Forging"), 3);
+        Craft(bench, "Bow");                                                   // Wood*10 LeatherScraps*2: 1 + 12/5
+        Assert.Equal(crafting + 3.4f, Exp("Crafting"), 3);
+        sword.m_durability = sword.GetMaxDurability() / 2f;
+        InventoryGui.instance.RepairOneItem();                                 // half of it at the workbench: 0.05 x 50%
+        Assert.Equal(crafting + 5.9f, Exp("Crafting"), 3);
+        var wall = ZNetScene.instance.GetPrefab("wood_wall_half").GetComponent<Piece>();
+        Assert.True(P.PlacePiece(wall, P.transform.position + P.transform.forward * 6f, Quaternion.identity, false, true));
+        Assert.Equal(crafting + 6.1f, Exp("Crafting"), 3);                    // Wood*1: 1/5
+        t.Spawned.Add(Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).First(p => p.name.StartsWith("wood_wall_half")).gameObject);
+    }
+
+    [Fact]
+    public void CookingAndBrewingTrainCookingAndAlchemy()
+    {
+        using var t = new Setup();
+        foreach (string give in new[] { "Honey 12", "Mushroom 2", "Blueberries 5", "MeadBaseTasty 1" }) Game.Run("zallarex_give " + give);
+        var cauldron = t.Spawn("piece_cauldron", 4f).GetComponent<CraftingStation>();
+        var rack = t.Spawn("piece_cookingstation", -3f).GetComponent<CookingStation>();
+        var vat = t.Spawn("fermenter", -5f).GetComponent<Fermenter>();
+        float cooking = Exp("Cooking"), alchemy = Exp("Alchemy");
+        Craft(cauldron, "QueensJam");                           // food at the cauldron
+        Assert.True(Exp("Cooking") > cooking);
+        Craft(cauldron, "MeadTasty");                           // a mead there: Honey*10 Blueberries*5, 1 + 15/5
+        Assert.Equal(alchemy + 4f, Exp("Alchemy"), 3);
+        cooking = Exp("Cooking");
+        rack.m_slotItems[0] = "RawMeat";                        // meat on the fire, taken off cooked
+        World.Frames(2.2f);
+        Assert.True(rack.OnInteract(P));
+        Assert.True(Exp("Cooking") > cooking);
+        Assert.True(vat.AddItem(P, P.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "MeadBaseTasty")));
+        vat.m_startTime -= vat.m_fermentationDuration;          // the brew's time passed
+        Assert.True(vat.Interact(P, false, false));             // tapped: 0.5 for each of its 6 meads
+        Assert.Equal(alchemy + 7f, Exp("Alchemy"), 3);
+    }
+
+    [Fact]
+    public void RidingTamingCarryingAndSailingTrainTheUtilitySkills()
+    {
+        using var t = new Setup();
+        var exp = new[] { "Ride", "Animal Handling", "Packmaster", "Sailing" }.ToDictionary(n => n, Exp);
+        var boar = t.Spawn("Boar", 3f).GetComponent<Tameable>();
+        boar.m_lastFed = Time.time;                              // it has eaten: tame-able while near, tamed in time
+        World.Frames(1.2f);
+        Assert.Equal(exp["Animal Handling"] + 0.1f, Exp("Animal Handling"), 3);
+        boar.m_tamingTime = 3f;
+        World.Frames(3f);
+        Assert.True(boar.m_character.IsTamed());
+        Assert.True(Exp("Animal Handling") >= exp["Animal Handling"] + 10.2f);
+
+        Game.Run("zallarex_give Stone 300");                     // a load of 300 walked with for 3 s
+        Controls(3.2f, -P.transform.forward);
+        Assert.True(Exp("Packmaster") > exp["Packmaster"]);
+        P.GetInventory().RemoveItem("$item_stone", 300);
+
+        var lox = t.Spawn("Lox", 4f).GetComponent<Character>();
+        var saddle = lox.GetComponentInChildren<Sadle>();
+        (P.m_doodadController, saddle.m_speed) = (saddle, Sadle.Speed.Run);
+        for (int i = 0; i < 60; i++) { lox.transform.position += lox.transform.forward * 0.3f; Loop.Frame(); }
+        P.m_doodadController = null;
+        World.Frames(0.6f);
+        Assert.True(Exp("Ride") > exp["Ride"]);
+
+        var ship = t.Spawn("Karve", 8f).GetComponent<Ship>();
+        (P.m_controlledShip, ship.m_velocity) = (ship, ship.transform.forward * 6f);
+        World.Frames(1.2f);
+        P.m_controlledShip = null;
+        Assert.True(Exp("Sailing") > exp["Sailing"]);
+    }
+}
