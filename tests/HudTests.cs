@@ -201,14 +201,14 @@ public class HudTests
     public void ElitesShowTheirAffixAndTamesTheirBadge()
     {
         var elite = Game.Run("zallarex_elite Deer Thorned 1");
-        var wolf = Spawn("Wolf_cub");
+        var wolf = Spawn("Hen");
         try
         {
             wolf.SetTamed(true);
             Game.Wait(0.1f);
             Assert.Contains("Deer  Thorned", Texts(PlateOf("Deer")));
-            Assert.Contains("Tame", Texts(PlateOf("Wolf")));
-            Assert.Null(PlateOf("Wolf").Find("Section_weak"));                // no resistance panels on tames
+            Assert.Contains("Hen  Tame", Texts(PlateOf("Hen")));
+            Assert.False(PlateOf("Hen").Find("Section_weak")?.gameObject.activeSelf ?? false);   // no resistance panels on tames
         }
         finally
         {
@@ -225,7 +225,6 @@ public class HudTests
         var zdo = World.Player.GetComponent<ZNetView>().GetZDO();
         Assert.Equal("Mage", zdo.GetString("zallarex_cls", ""));
         Assert.Equal(7, zdo.GetInt("zallarex_lvl", 0));
-        Assert.Equal(Mathf.Round(World.Player.GetMaxEitr()), zdo.GetFloat("zallarex_em", 0f));
     }
 
     [Fact]

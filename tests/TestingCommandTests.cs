@@ -32,14 +32,13 @@ public class TestingCommandTests
     public void RangeShowsTheDistanceUnderTheCrosshairWithRings()
     {
         Cheats();
-        Transform cam = GameCamera.instance.transform;
-        var (pos, rot) = (cam.position, cam.rotation);
+        Player me = World.Player;
+        var (at, look) = (me.transform.position, me.GetLookDir());
         try
         {
-            // The player looks straight down at the ground 10 m in front of them.
-            Vector3 me = World.Player.transform.position;
-            cam.position = me + new Vector3(0f, 6f, 10f);
-            cam.rotation = Quaternion.Euler(90f, 0f, 0f);
+            // On open ground the player looks down (1 in 5): the crosshair is on the ground 10 m ahead.
+            me.transform.position = new Vector3(60f, ZoneSystem.instance.m_groundLevel, 60f);
+            me.SetLookDir(new Vector3(0f, -0.2f, 1f));
             Assert.Contains("Range meter on", Game.Run("zallarex_range"));
             Assert.Contains("[gui] \"10.0 m\"", Host.Screen.Dump());
 
@@ -52,7 +51,7 @@ public class TestingCommandTests
             Assert.Contains("Range meter off.", Game.Run("zallarex_range"));
             Assert.DoesNotContain("[gui]", Host.Screen.Dump());
         }
-        finally { (cam.position, cam.rotation) = (pos, rot); }
+        finally { me.transform.position = at; me.SetLookDir(look); }
     }
 
     [Fact]
