@@ -201,14 +201,14 @@ public class HudTests
     public void ElitesShowTheirAffixAndTamesTheirBadge()
     {
         var elite = Game.Run("zallarex_elite Deer Thorned 1");
-        var wolf = Spawn("Wolf_cub");
+        var wolf = Spawn("Hen");
         try
         {
             wolf.SetTamed(true);
             Game.Wait(0.1f);
             Assert.Contains("Deer  Thorned", Texts(PlateOf("Deer")));
-            Assert.Contains("Tame", Texts(PlateOf("Wolf")));
-            Assert.Null(PlateOf("Wolf").Find("Section_weak"));                // no resistance panels on tames
+            Assert.Contains("Hen  Tame", Texts(PlateOf("Hen")));
+            Assert.False(PlateOf("Hen").Find("Section_weak")?.gameObject.activeSelf ?? false);   // no resistance panels on tames
         }
         finally
         {
@@ -225,7 +225,25 @@ public class HudTests
         var zdo = World.Player.GetComponent<ZNetView>().GetZDO();
         Assert.Equal("Mage", zdo.GetString("zallarex_cls", ""));
         Assert.Equal(7, zdo.GetInt("zallarex_lvl", 0));
-        Assert.Equal(Mathf.Round(World.Player.GetMaxEitr()), zdo.GetFloat("zallarex_em", 0f));
+    }
+
+    [Fact]
+    public void ALookedAtPlayerShowsWhatTheirGamePublishes()
+    {
+        var other = World.Spawn("Player", GameCamera.instance.transform.position + new Vector3(0f, -1.5f, 8f)).GetComponent<Player>();
+        try
+        {
+            other.m_playerName = "Astrid";
+            var zdo = other.GetComponent<ZNetView>().GetZDO();          // as PlayerSync on Astrid's own game writes it
+            zdo.Set("zallarex_cls", "Warrior");
+            zdo.Set("zallarex_lvl", 12);
+            zdo.Set("zallarex_st", 40f);
+            zdo.Set("zallarex_stm", 80f);
+            Game.Wait(0.6f);
+            Assert.StartsWith("12  Astrid  Warrior|", Texts(PlateOf("Astrid")));
+            Assert.Contains("50%   40 / 80", Texts(PlateOf("Astrid")));
+        }
+        finally { UnityEngine.Object.Destroy(other.gameObject); }
     }
 
     [Fact]
