@@ -160,7 +160,7 @@ public static partial class World
         + "piece_cauldron:$piece_cauldron:Tin*10 blackforge:$piece_blackforge:Copper*10,BlackMarble*8,Eitr*5 "
         + "piece_magetable:$piece_magetable:YggdrasilWood*15,Sap*10,Eitr*10 piece_artisanstation:$piece_artisanstation:Wood*10,DragonTear*2 "
         + "piece_stonecutter:$piece_stonecutter:Wood*10,Iron*2 wood_wall_half:$piece_woodwallhalf:Wood*1 stone_wall_2x1:$piece_stonewall2x1:Stone*3 "
-        + "piece_cookingstation:$piece_cookingstation:Wood*2 fermenter:$piece_fermenter:FineWood*30,Bronze*5,Resin*10";
+        + "piece_cookingstation:$piece_cookingstation:Wood*2 fermenter:$piece_fermenter:FineWood*30,Bronze*5,Resin*10 Karve:$ship_karve:FineWood*30";
 
     // Trees (each drops the log listed before it), logs and rocks: prefab:kind:health:drops (item*most,...).
     const string Gatherables = "Beech_log:log:60:Wood*4 Beech1:tree:40:Wood*3 rock4_forest:rock5:60:Stone*4 MineRock_Copper:rock:100:CopperOre*3";
@@ -169,6 +169,9 @@ public static partial class World
     const string Altars = "offeraltar_deer:Eikthyr:TrophyDeer:2 offeraltar_elder:gd_king:AncientSeed:3 offeraltar_bonemass:Bonemass:WitheredBone:10 "
         + "offeraltar_dragon:Dragon:DragonEgg:3 offeraltar_goblinking:GoblinKing:GoblinTotem:5 offeraltar_queen:SeekerQueen:DvergrKeyFragment:3 "
         + "offeraltar_fader:Fader:Bell:3";
+
+    // The rocks a pickaxe mines: prefab:drops (item*amount,...), each broken part dropping one of them.
+    const string Rocks = "rock4_copper:CopperOre*2,Stone*2 rock4_silver:SilverOre*2,Stone*2";
 
     // The effects the game's prefabs and the mod play.
     const string Effects = "fx_GP_Activation fx_Lightning fx_eikthyr_forwardshockwave fx_fallenfalkyrie_spin fx_summon_start fx_troll_groundslam "
@@ -242,6 +245,13 @@ public static partial class World
             bowl.m_bossItem = Item<ItemDrop>(f[2]);
             bowl.m_bossItems = (int)Num(f[3]);
             bowl.m_bossSpawnPoint = new Vector3(0f, 0f, 8f);
+        }
+        foreach (string entry in Rocks.Split(' '))
+        {
+            var rock = Prefab(entry.Split(':')[0], "static_solid", typeof(MineRock5)).GetComponent<MineRock5>();
+            (rock.m_health, rock.m_dropItems.m_dropMin, rock.m_dropItems.m_dropMax) = (30f, 1, 1);
+            for (int i = 0; i < 2; i++) Child(rock.transform, "area" + i, i).AddComponent<BoxCollider>();
+            rock.m_dropItems.m_drops = entry.Split(':')[1].Split(',').Select(d => new DropTable.DropData { m_item = s_named[d.Split('*')[0]], m_stackMin = (int)Num(d.Split('*')[1]), m_stackMax = (int)Num(d.Split('*')[1]) }).ToList();
         }
         foreach (var (item, kind) in recipes) Recipe(item, kind);
         PlayerPrefab();
@@ -367,7 +377,7 @@ public static partial class World
         s.m_description = s.m_name + "_description";
         (s.m_itemType, s.m_skillType, s.m_maxStackSize, s.m_weight) = (k.Type, k.Skill, k.Stack, k.Weight);
         s.m_icons = new[] { Icon(name) };
-        s.m_value = kind == "trophy" ? 10 : 0;
+        s.m_value = kind == "trophy" ? 10 : name == "Ruby" ? 20 : name == "AmberPearl" ? 10 : name == "Amber" ? 5 : 0;
         bool gear = k.Stack == 1 && k.Station != null;
         if (gear) (s.m_maxQuality, s.m_useDurability, s.m_maxDurability, s.m_durabilityPerLevel) = (4, true, 200f, 50f);
         string damage = kind == "staff" ? (name.Contains("Ice") ? "frost" : name.Contains("Lightning") ? "lightning" : "fire") : k.Damage;
@@ -421,6 +431,7 @@ public static partial class World
         GameObject go = Prefab(name, "character", typeof(Rigidbody), typeof(CapsuleCollider));
         var capsule = go.GetComponent<CapsuleCollider>();
         (capsule.radius, capsule.height, capsule.center) = boss ? (1.5f, 5f, new Vector3(0f, 2.5f, 0f)) : (0.5f, 1.8f, new Vector3(0f, 0.9f, 0f));
+        go.GetComponent<Rigidbody>().mass = boss ? 100f : 10f;   // a hit's push force moves a creature by force / mass
         GameObject visual = Child(go.transform, "Visual");
         var c = (Character)go.AddComponent(animal ? typeof(Character) : typeof(Humanoid));
         c.m_name = Word("$enemy_" + name.ToLowerInvariant().Replace("_", ""), name, display);
@@ -429,6 +440,8 @@ public static partial class World
         Prefab(name + "_ragdoll", "character_ghost", typeof(Rigidbody), typeof(BoxCollider), typeof(Ragdoll));
         (c.m_hitEffects, c.m_deathEffects) = (Fx(new[] { "vfx_BloodHit" }), Fx(new[] { name + "_ragdoll", "vfx_BloodHit" }));
         Wire(c, visual, animal ? typeof(AnimalAI) : typeof(MonsterAI));
+        if (name is "Boar" or "Wolf" or "Lox") go.AddComponent<Tameable>();
+        if (name == "Lox") Child(go.transform, "Saddle", 2f).AddComponent<Sadle>();
         var loot = go.AddComponent<CharacterDrop>();
         loot.m_character = c;
         loot.m_drops = drops.Select(d => new CharacterDrop.Drop
@@ -479,7 +492,8 @@ public static partial class World
             cook.m_slots = new[] { Child(go.transform, "slot0", 0.5f).transform };
             cook.m_conversion.Add(new CookingStation.ItemConversion { m_from = Item<ItemDrop>("RawMeat"), m_to = Item<ItemDrop>("CookedMeat"), m_cookTime = 2f });
         }
-        if (name is "fermenter" or "piece_cookingstation") return go;
+        if (name == "Karve") go.AddComponent<Ship>();
+        if (name is "fermenter" or "piece_cookingstation" or "Karve") return go;
         if (!name.StartsWith("piece_") && name != "forge" && name != "blackforge") return go;
         var cs = go.AddComponent<CraftingStation>();
         (cs.m_name, cs.m_craftingSkill) = (station, name == "piece_cauldron" ? ST.Cooking : ST.Crafting);
@@ -538,6 +552,7 @@ public static partial class World
         GameObject go = Prefab("Player", "character", typeof(Rigidbody), typeof(CapsuleCollider), typeof(Skills));
         var capsule = go.GetComponent<CapsuleCollider>();
         (capsule.radius, capsule.height, capsule.center) = (0.5f, 1.8f, new Vector3(0f, 0.9f, 0f));
+        go.GetComponent<Rigidbody>().mass = 10f;
         var skills = go.GetComponent<Skills>();
         skills.m_skills = Enum.GetValues<ST>().Where(t => t != ST.None)
             .Select(t => new Skills.SkillDef { m_skill = t, m_icon = Icon(t.ToString()), m_description = Word("$skill_" + t.ToString().ToLowerInvariant(), t.ToString()) + "_description" }).ToList();

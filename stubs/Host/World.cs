@@ -201,6 +201,8 @@ public static partial class World
         hud.m_eitrBarRoot = Ui("eitrpanel", hudRoot, typeof(Image)).gameObject;
         hud.m_pieceSelectionWindow = Hidden(Ui("BuildHud", hudRoot));
         hud.m_radialMenu = Hidden(Ui("Radial", hudRoot));
+        var bar = Ui("HotKeyBar", hudRoot).gameObject.AddComponent<HotkeyBar>();
+        bar.m_elementPrefab = Slot("HotkeyElement");
         var hints = Ui("KeyHints", hudRoot).gameObject.AddComponent<KeyHints>();
         hints.m_combatHints = Hints(hints.transform, "CombatHints", "Attack [Mouse0]", "Block [Mouse1]", "Dodge [Space]");
         hints.m_fishingHints = Hints(hints.transform, "FishingHints", "Reel [Mouse1]", "Cancel [Mouse0]");
@@ -216,15 +218,35 @@ public static partial class World
         minimap.m_nameInput = Hidden(Ui("NameInput", minimap.m_largeRoot.transform)).AddComponent<TMP_InputField>();
 
         var inv = Ui("Inventory_screen", g).gameObject.AddComponent<InventoryGui>();
-        inv.m_playerGrid = Ui("PlayerGrid", inv.transform).gameObject.AddComponent<InventoryGrid>();
-        inv.m_recipeListRoot = Ui("RecipeList", inv.transform);
+        inv.m_root = Hidden(Ui("root", inv.transform));
+        Transform root = inv.m_root.transform;
+        inv.m_playerGrid = Ui("PlayerGrid", root).gameObject.AddComponent<InventoryGrid>();
+        inv.m_playerGrid.m_gridRoot = Ui("Grid", inv.m_playerGrid.transform);
+        inv.m_playerGrid.m_elementPrefab = Slot("Element", typeof(UITooltip));
+        var tip = Ui("InventoryTooltip", s_prefabs).gameObject;
+        Transform tipBox = Ui("Bkg", tip.transform, typeof(Image));
+        Text(tipBox, "Topic", "");
+        Text(tipBox, "Text", "");
+        inv.m_playerGrid.m_elementPrefab.GetComponent<UITooltip>().m_tooltipPrefab = tip;
+        inv.m_recipeListRoot = Ui("RecipeList", root);
         inv.m_recipeElementPrefab = Ui("RecipeElement", s_prefabs, typeof(Image)).gameObject;
+        inv.m_recipeElementPrefab.AddComponent<Button>();
         Text(inv.m_recipeElementPrefab.transform, "name", "");
+        inv.m_craftButton = Button(root, "CraftButton", null);
+        inv.m_craftButton.GetComponentInChildren<TMP_Text>(true).text = "Craft";
+        (inv.m_tabCraft, inv.m_tabUpgrade) = (Button(root, "Craft", null), Button(root, "Upgrade", null));
+        inv.m_recipeDecription = Text(root, "RecipeDescription", "");
 
         var menu = Ui("Menu", g).gameObject.AddComponent<Menu>();
         menu.m_root = Ui("MenuRoot", menu.transform);
         Button(menu.m_root, "Continue", () => menu.m_root.gameObject.SetActive(false));
-        Button(menu.m_root, "Settings", () => menu.m_settingsInstance = Object.Instantiate(s_settingsPrefab, menu.transform));
+        Button(menu.m_root, "Settings", () =>
+        {
+            // The menu's own OK and Back act on this copy (the prefab's listeners are not carried over).
+            var settings = (menu.m_settingsInstance = Object.Instantiate(s_settingsPrefab, menu.transform)).GetComponent<Settings>();
+            settings.transform.Find("Panel/Ok").GetComponent<Button>().onClick.AddListener(settings.OnOk);
+            settings.transform.Find("Panel/Back").GetComponent<Button>().onClick.AddListener(settings.OnBack);
+        });
         Button(menu.m_root, "Logout", () => menu.m_root.gameObject.SetActive(false));
         menu.m_root.gameObject.SetActive(false);
 
@@ -254,8 +276,9 @@ public static partial class World
     static GameObject SettingsPrefab()
     {
         var settings = Ui("Settings", s_prefabs).gameObject.AddComponent<Settings>();
-        Transform panel = Ui("Panel", settings.transform);
-        Transform content = Ui("TabContent", panel);
+        RectTransform panel = Ui("Panel", settings.transform), content = Ui("TabContent", panel);
+        panel.sizeDelta = new Vector2(1600f, 900f);                             // the window, its pages under the tab bar
+        (content.anchorMin, content.anchorMax, content.offsetMin, content.offsetMax) = (Vector2.zero, Vector2.one, new Vector2(0f, 60f), new Vector2(0f, -60f));
         Transform buttons = Ui("TabButtons", panel);
         var handler = buttons.gameObject.AddComponent<TabHandler>();
         settings.m_tabHandler = handler;
@@ -267,8 +290,8 @@ public static partial class World
             Text(page.transform, "Title", name);
             handler.m_tabs.Add(new TabHandler.Tab { m_button = b, m_page = (RectTransform)page.transform, m_default = name == "Gameplay", m_onClick = new UnityEngine.Events.UnityEvent() });
         }
-        Button(panel, "Ok", settings.OnOk);
-        Button(panel, "Back", settings.OnBack);
+        Button(panel, "Ok", null);
+        Button(panel, "Back", null);
         return settings.gameObject;
     }
 
@@ -278,6 +301,14 @@ public static partial class World
         go.transform.SetParent(parent, false);
         foreach (Type t in components) go.AddComponent(t);
         return (RectTransform)go.transform;
+    }
+
+    // An inventory or hotbar slot: a frame with the item's icon in it.
+    static GameObject Slot(string name, params Type[] components)
+    {
+        var slot = Ui(name, s_prefabs, components.Prepend(typeof(Image)).ToArray());
+        Ui("icon", slot, typeof(Image));
+        return slot.gameObject;
     }
 
     static GameObject Hidden(Transform t)
@@ -316,6 +347,19 @@ public static partial class World
         p.m_playerID = ZNet.GetUID();
         p.m_playerName = "Player";
         global::Player.m_localPlayer = p;
+    }
+
+    // The player leaves and comes back (the game's logout and load): the character is saved, its body goes, and a
+    // new local player is spawned and loaded from that save, as the game's profile loads it.
+    public static void Relog()
+    {
+        var save = new ZPackage();
+        Player.Save(save);
+        Object.Destroy(Player.gameObject);
+        Loop.Run(0.1f);
+        SpawnPlayer();
+        Player.Load(new ZPackage(save.GetArray()));
+        Loop.Run(0.1f);
     }
 
     // The game's own console commands that a player uses here, registered beside the rest when the console starts.
