@@ -9,9 +9,24 @@ using Object = UnityEngine.Object;
 
 // The Mage's spells, each cast from its hotbar slot (Alt+1) at a monster the player looks at.
 [Collection("game")]
-public class MageTests
+public class MageTests : IDisposable
 {
     static Player P => World.Player;
+    readonly bool _cheats = Terminal.m_cheat;
+    readonly Vector3 _at = P.transform.position, _camera = GameCamera.instance.transform.position;
+    readonly Quaternion _look = GameCamera.instance.transform.rotation;
+
+    // Each test leaves the world as it found it: no talents, dev commands as they were, the player and camera back.
+    public void Dispose()
+    {
+        if (Progress.Current?.Id == "mage") Talents.ResetAll(Progress.Current);
+        foreach (var se in P.GetSEMan().GetStatusEffects().ToList()) P.GetSEMan().RemoveStatusEffect(se, true);
+        if (Terminal.m_cheat != _cheats) Game.Run("devcommands");
+        P.transform.position = _at;
+        P.m_body.linearVelocity = Vector3.zero;
+        GameCamera.instance.transform.SetPositionAndRotation(_camera, _look);
+        Game.Wait(0.1f);
+    }
 
     // Mage chosen through the class menu, levelled, talents reset, cooldowns ready, full health, at a spot of its own.
     static void Mage(float spot, int level = 60)
@@ -44,10 +59,9 @@ public class MageTests
     }
 
     // A monster standing still in front of the player (its AI off), looked at.
-    static Character Monster(float dist = 8f, float side = 0f, string prefab = "Troll")
+    static Character Monster(float dist = 8f, float side = 0f)
     {
-        var c = World.Spawn(prefab, P.transform.position + P.transform.forward * dist + P.transform.right * side).GetComponent<Character>();
-        c.GetComponent<BaseAI>().enabled = false;
+        var c = Troll(P.transform.position + P.transform.forward * dist + P.transform.right * side);
         Game.Wait(0.1f);
         Aim(c);
         return c;
@@ -85,6 +99,7 @@ public class MageTests
         return (ConfigEntry<T>)cfg[section, key];
     }
 
+    // A monster of its own that stands still (its AI off).
     static Character Troll(Vector3 at)
     {
         var c = World.Spawn("Troll", at).GetComponent<Character>();
@@ -211,8 +226,7 @@ public class MageTests
     {
         Mage(1300f);
         var first = Monster(8f);
-        var second = World.Spawn("Troll", first.transform.position + Vector3.right * 4f).GetComponent<Character>();
-        second.GetComponent<BaseAI>().enabled = false;
+        var second = Troll(first.transform.position + Vector3.right * 4f);
         Game.Wait(0.1f);
         float a = first.GetHealth(), b = second.GetHealth();
         Cast("Mage_ChainLightning", 1.5f);
@@ -272,8 +286,7 @@ public class MageTests
         Mage(1500f);
         Learn("ML_ArcWeb");
         var first = Monster(8f);
-        var second = World.Spawn("Troll", first.transform.position + Vector3.right * 3f).GetComponent<Character>();
-        second.GetComponent<BaseAI>().enabled = false;
+        var second = Troll(first.transform.position + Vector3.right * 3f);
         Game.Wait(0.1f);
         float b = second.GetHealth();
         Cast("Mage_ArcTether", 3f);
@@ -288,8 +301,7 @@ public class MageTests
         Mage(1550f);
         Learn("MR_FrostbiteSpell");
         var m = Monster(8f);
-        var near = World.Spawn("Troll", m.transform.position + Vector3.right * 3f).GetComponent<Character>();
-        near.GetComponent<BaseAI>().enabled = false;
+        var near = Troll(m.transform.position + Vector3.right * 3f);
         Game.Wait(0.1f);
         Cast("Mage_Frostbite", 1.5f);
         float b = near.GetHealth();
@@ -388,9 +400,10 @@ public class MageTests
         float before = other.GetHealth();
         string seen = "";
         for (int i = 0; i < 20 && !seen.Contains("burn jumped"); i++) { Aim(m); seen += Cast("Mage_Firebolt", 2f); }
+        Game.Wait(1.5f);
+        Assert.Contains("messages off", Game.Run("zallarex_chainmsg"));
         Assert.Contains("Chain Ignition: burn jumped", seen);
         Assert.True(other.GetHealth() < before);
-        Assert.Contains("messages off", Game.Run("zallarex_chainmsg"));
         Gone(m, other);
     }
 
