@@ -119,6 +119,9 @@ public class MageTests : IDisposable
         }
     }
 
+    // Damage ratios, within what a school level gained on the way can move them.
+    static void Near(float expected, float actual) => Assert.InRange(actual, expected - 0.015f, expected + 0.015f);
+
     static void Gone(params Character[] cs)
     {
         foreach (var c in cs) if (c != null) Object.Destroy(c.gameObject);
@@ -459,7 +462,7 @@ public class MageTests : IDisposable
         var top = Setting<float>("Mage_SpellPiercer", "MAX Rank Resistant Damage (%)");
         float pierced = Dmg("Mage_LightningBolt", m);
         top.Value = 50f;   // the normal share: nothing pierced
-        try { Assert.Equal(80f / 50f, pierced / Dmg("Mage_LightningBolt", m), 1); }
+        try { Near(80f / 50f, pierced / Dmg("Mage_LightningBolt", m)); }
         finally { top.Value = 80f; }
         Gone(m);
     }
@@ -489,7 +492,7 @@ public class MageTests : IDisposable
         float inside = Dmg("Mage_LightningBolt", m);
         Game.Wait(5f);
         Assert.False(Has(P, "ZallaRex_SK_elemental_overflow"));
-        Assert.Equal(1.15f, inside / Dmg("Mage_LightningBolt", m), 2);
+        Near(1.15f, inside / Dmg("Mage_LightningBolt", m));
         Gone(m);
     }
 
@@ -530,7 +533,7 @@ public class MageTests : IDisposable
             share.Value = 0f;
             float bare = Dmg("Mage_LightningBolt", m);
             share.Value = 100f;
-            Assert.Equal((182f + Talents.Stat("spellpower")) / 182f, Dmg("Mage_LightningBolt", m) / bare, 2);
+            Near((182f + Talents.Stat("spellpower")) / 182f, Dmg("Mage_LightningBolt", m) / bare);
         }
         finally { share.Value = 51.3f; }
         Gone(m);
@@ -546,7 +549,7 @@ public class MageTests : IDisposable
         Assert.Contains("Skill improved Lightning", Game.Run("zallarex_skillinfo lightning") + Cast("Mage_LightningBolt", 0.5f));
         Game.Run("zallarex_setskill lightning 20");   // below its first unlock at 25
         float pool = 100f + Talents.Stat("damage") + Talents.Stat("magicdamage") + Talents.Stat("spelldamage");
-        Assert.Equal((pool + 6f) / pool, Dmg("Mage_LightningBolt", m) / low, 2);
+        Near((pool + 6f) / pool, Dmg("Mage_LightningBolt", m) / low);
         Game.Run("zallarex_setskill lightning 0");
         Gone(m);
     }
@@ -559,7 +562,7 @@ public class MageTests : IDisposable
         float Cost() { Game.Run("zallarex_resetcooldowns"); P.AddEitr(10000f); float e = P.GetEitr(); Cast("Mage_FrostNova", 0.1f); return e - P.GetEitr(); }
         float full = Cost();
         pct.Value = 15f;
-        try { Assert.Equal(2f, full / Cost(), 2); }
+        try { Near(2f, full / Cost()); }
         finally { pct.Value = 30f; }
         Game.Run("zallarex_setlevel 30", 0.5f);
         Assert.True(Cost() < full);   // a lower level's smaller pool
