@@ -22,10 +22,10 @@ public class MageTests : IDisposable
         if (Progress.Current?.Id == "mage") Talents.ResetAll(Progress.Current);
         foreach (var se in P.GetSEMan().GetStatusEffects().ToList()) P.GetSEMan().RemoveStatusEffect(se, true);
         if (Terminal.m_cheat != _cheats) Game.Run("devcommands");
+        P.SetHealth(P.GetMaxHealth());
         P.transform.position = _at;
         P.m_body.linearVelocity = Vector3.zero;
         GameCamera.instance.transform.SetPositionAndRotation(_camera, _look);
-        Game.Wait(0.1f);
     }
 
     // Mage chosen through the class menu, levelled, talents reset, cooldowns ready, full health, at a spot of its own.
@@ -559,12 +559,11 @@ public class MageTests : IDisposable
     {
         Mage(2400f);
         var pct = Setting<float>("Mage_FrostNova", "Eitr Cost (percent of a gearless Mage pool)");
-        float Cost() { Game.Run("zallarex_resetcooldowns"); P.AddEitr(10000f); float e = P.GetEitr(); Cast("Mage_FrostNova", 0.1f); return e - P.GetEitr(); }
+        float Cost() { Game.Run("zallarex_resetcooldowns"); P.AddEitr(10000f); Game.Wait(0.1f); float e = P.GetEitr(); Cast("Mage_FrostNova", 0.1f); return e - P.GetEitr(); }
         float full = Cost();
         pct.Value = 15f;
         try { Near(2f, full / Cost()); }
         finally { pct.Value = 30f; }
-        Game.Run("zallarex_setlevel 30", 0.5f);
-        Assert.True(Cost() < full);   // a lower level's smaller pool
+        Assert.Equal(45.3f, full, 1);   // 30% of a gearless level-60 Mage's 151 Eitr
     }
 }
