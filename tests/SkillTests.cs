@@ -39,6 +39,16 @@ public class SkillTests
         readonly List<ItemDrop.ItemData> _items = P.GetInventory().GetAllItems().ToList();
         readonly List<(Skills.Skill s, float level, float acc)> _old = new List<(Skills.Skill, float, float)>();
         internal readonly List<GameObject> Spawned = new List<GameObject>();
+        readonly List<Action> _undo = new List<Action>();
+        // A setting changed as the player edits it, put back after the test.
+        public Setup Set<T>(string section, string key, T value)
+        {
+            var e = Setting<T>(section, key);
+            T old = e.Value;
+            e.Value = value;
+            _undo.Add(() => e.Value = old);
+            return this;
+        }
         public Setup()
         {
             if (!Terminal.m_cheat) Game.Run("devcommands");
@@ -58,6 +68,7 @@ public class SkillTests
             P.m_currentStation = null;
             InventoryGui.instance.m_craftRecipe = null;
             InventoryGui.instance.m_craftUpgradeItem = null;
+            foreach (var undo in _undo) undo();
             foreach (var (s, level, acc) in _old) (s.m_level, s.m_accumulator) = (level, acc);
             foreach (var go in Spawned.Where(g => g)) ZNetScene.instance.Destroy(go);
             foreach (var d in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => Vector3.Distance(d.transform.position, P.transform.position) < 6f))
@@ -177,6 +188,18 @@ public class SkillTests
         Swing(0.6f);
         Assert.Equal(mine + 2f, Exp("Pickaxes"), 3);
         P.UnequipItem(pick);
+    }
+
+    // A creature put back 1.5 m in front of the player, at rest.
+    internal static void Front(Character c) => (c.transform.position, c.m_pushForce) = (P.transform.position + P.transform.forward * 1.5f, Vector3.zero);
+
+    // The damage one swing deals to a creature in front of the player (put back there: hits push it away).
+    internal static float Hit(Character c)
+    {
+        Front(c);
+        float before = c.GetHealth();
+        Swing();
+        return before - c.GetHealth();
     }
 
     // The player's controls for a while, as the input sets them each frame.
@@ -302,5 +325,147 @@ public class SkillTests
         World.Frames(1.2f);
         P.m_controlledShip = null;
         Assert.True(Exp("Sailing") > exp["Sailing"]);
+    }
+
+    [Fact]
+    public void AHigherRunLevelSprintsForLessStamina()
+    {
+        using var t = new Setup();
+        float Sprint()
+        {
+            P.AddStamina(999f);
+            float before = P.GetStamina();
+            P.SetControls(-P.transform.forward, false, false, false, false, false, false, false, false, true, false);
+            World.Frames(1f);
+            float used = before - P.GetStamina();
+            Controls(0f);
+            return used;
+        }
+        t.Level("Run", 0);
+        float slow = Sprint();
+        t.Level("Run", 100);
+        Assert.Equal(0.5f, Sprint() / slow, 2);
+    }
+
+    [Fact]
+    public void ForgingAtOneHundredStampsMasterworkOnForgedGear()
+    {
+        using var t = new Setup();
+        foreach (string give in new[] { "Wood 4", "Iron 16" }) Game.Run("zallarex_give " + give);
+        var forge = t.Spawn("forge", 4f).GetComponent<CraftingStation>();
+        t.Level("Forging", 99);
+        Craft(forge, "SwordIron");
+        t.Level("Forging", 100);
+        Craft(forge, "SwordIron");
+        var swords = P.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == "SwordIron").ToList();
+        var masterwork = swords.Single(i => i.m_customData.ContainsKey("zallarex_mw"));
+        var plain = swords.Single(i => i != masterwork);
+        Assert.Equal(1.2f, masterwork.GetDamage(1, 0f).GetTotalDamage() / plain.GetDamage(1, 0f).GetTotalDamage(), 3);
+    }
+
+    [Fact]
+    public void PackmasterLightensTheLoadAndDeepPocketsAddsARow()
+    {
+        using var t = new Setup();
+        int rows = P.GetInventory().GetHeight();
+        try
+        {
+            Game.Run("zallarex_give Stone 100");
+            t.Level("Packmaster", 0);
+            World.Frames(0.1f);
+            float full = P.GetInventory().GetTotalWeight();
+            t.Level("Packmaster", 50);                                   // Efficient Packing: 0.5% lighter a level
+            World.Frames(0.1f);
+            Assert.Equal(full * 0.75f, P.GetInventory().GetTotalWeight(), 2);
+            Assert.Equal(rows, P.GetInventory().GetHeight());
+            t.Level("Packmaster", 75);                                   // Deep Pockets: one more row, kept
+            World.Frames(0.1f);
+            Assert.Equal(rows + 1, P.GetInventory().GetHeight());
+        }
+        finally
+        {
+            P.m_uniqueKeyValues.Remove("zallarex_deeppockets");
+            P.SetInventorySize(rows);
+        }
+    }
+
+    [Fact]
+    public void BlockingLevelsRaiseBlockPowerMoreThanTheGameDoes()
+    {
+        using var t = new Setup();
+        var shield = Equip("ShieldWood");                                // block power 10
+        t.Level("Blocking", 0);
+        Assert.Equal(10f, shield.GetBlockPower(P.GetSkillFactor(ST.Blocking)), 3);
+        t.Level("Blocking", 100);                                        // x1.75 instead of the game's x1.5
+        Assert.Equal(17.5f, shield.GetBlockPower(P.GetSkillFactor(ST.Blocking)), 3);
+    }
+
+    [Fact]
+    public void BattleaxesFreshMeatHitsHealthyTargetsHarder()
+    {
+        using var t = new Setup().Set("8 - Crits", "Crits", false);
+        Equip("Battleaxe");
+        var troll = t.Spawn("Troll").GetComponent<Character>();
+        Hit(troll);                                                      // alerts it: no sneak attack bonus after
+        t.Level("Battleaxes", 49);
+        float plain = Hit(troll);
+        t.Level("Battleaxes", 50);
+        Assert.Equal(1.2f, Hit(troll) / plain, 2);
+    }
+
+    [Fact]
+    public void FrostShatterMakesChilledTargetsTakeMoreFromWeapons()
+    {
+        using var t = new Setup().Set("8 - Crits", "Crits", false);
+        var troll = t.Spawn("Troll").GetComponent<Character>();
+        t.Level("Frost", 50);
+        Equip("SwordIron");
+        Hit(troll);                                                      // alerts it: no sneak attack bonus after
+        float plain = Hit(troll);
+        Equip("StaffIceShards");
+        Front(troll);
+        Swing(0.3f);                                                     // a frost hit chills it: Brittle
+        Equip("SwordIron");
+        Assert.Equal(1.15f, Hit(troll) / plain, 2);
+    }
+
+    [Theory]
+    [InlineData(0, "1")]
+    [InlineData(50, "182.61")]
+    [InlineData(99, "500.5")]
+    public void EachLevelNeedsHalfItsNextLevelToThePowerOfOneAndAHalfPlusAHalf(int level, string need)
+    {
+        using var t = new Setup().Level("Sailing", level);
+        Assert.Contains($"Sailing: level {level}, 0 / {need} EXP to the next level.", Game.Run("zallarex_skillinfo Sailing"));
+    }
+
+    [Fact]
+    public void ExpMultipliersScaleWhatIsEarnedAndALevelReachedShowsItsUnlock()
+    {
+        using var t = new Setup().Set("15 - Skills", "Skill EXP multiplier", 10f);
+        var rate = typeof(Player).Assembly.GetType("Game").GetField("m_skillGainRate");   // the world's skill gain
+        object world = rate.GetValue(null);
+        try
+        {
+            rate.SetValue(null, 1.5f);
+            foreach (string give in new[] { "Wood 8", "Iron 32" }) Game.Run("zallarex_give " + give);
+            var forge = t.Spawn("forge", 4f).GetComponent<CraftingStation>();
+            t.Level("Forging", 24);
+            Assert.Contains("EXP multiplier x15 (config x10, status effects x1, world x1.5).", Game.Run("zallarex_skillinfo Forging"));
+            InventoryGui.instance.m_multiCraftAmount = 3;
+            string said = Game.Capture(() => Craft(forge, "SwordIron"));   // 3 swords x 3 EXP x 15 = 135: 63 to 25, 66.79 to 26
+            Assert.Contains("Forging 25: Tempered", said);
+            Assert.Equal(26f, Skill("Forging").m_level);
+            Assert.Equal(135f - 63f - 66.79f, Skill("Forging").m_accumulator, 1);
+            InventoryGui.instance.m_multiCraftAmount = 1;
+            t.Level("Forging", 100);                                       // the top: no more EXP
+            Craft(forge, "SwordIron");
+            Assert.Equal((100f, 0f), (Skill("Forging").m_level, Skill("Forging").m_accumulator));
+        }
+        finally
+        {
+            rate.SetValue(null, world);
+            InventoryGui.instance.m_multiCraftAmount = 1;
+        }
     }
 }

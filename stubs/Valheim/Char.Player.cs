@@ -81,7 +81,7 @@ public class Player : Humanoid
         }
         if (IsRunning() && IsOnGround())
         {
-            float drain = m_runStaminaDrain * (1f + GetEquipmentRunStaminaModifier());
+            float drain = m_runStaminaDrain * Mathf.Lerp(1f, 0.5f, GetSkillFactor(Skills.SkillType.Run)) * (1f + GetEquipmentRunStaminaModifier());
             m_seman.ModifyRunStaminaDrain(drain, ref drain);
             UseStamina(drain * dt);
             if (!HaveStamina()) m_running = false;

@@ -41,7 +41,7 @@ namespace ZallaRex
         // Fraction of your attack power to add for a skill:
         internal static float ShareFor(Player p, Skills.SkillType skill)
         {
-            if (!_share.TryGetValue(skill.ToString(), out var entry))
+            if (!_share.TryGetValue(WeaponSkills.OneHandedOf(skill).ToString(), out var entry))
                 return 0f;
             float share = Mathf.Max(0f, entry.Value) / 100f;
             if (skill != Skills.SkillType.Bows && skill != Skills.SkillType.Crossbows)
