@@ -37,6 +37,8 @@ public class SkillTests
     {
         readonly bool _cheat = Terminal.m_cheat;
         readonly List<ItemDrop.ItemData> _items = P.GetInventory().GetAllItems().ToList();
+        // The items the test has added, of one prefab.
+        public List<ItemDrop.ItemData> Made(string prefab) => P.GetInventory().GetAllItems().Except(_items).Where(i => i.m_dropPrefab.name == prefab).ToList();
         readonly List<(Skills.Skill s, float level, float acc)> _old = new List<(Skills.Skill, float, float)>();
         internal readonly List<GameObject> Spawned = new List<GameObject>();
         readonly List<Action> _undo = new List<Action>();
@@ -255,7 +257,7 @@ public class SkillTests
         float forging = Exp("Forging"), crafting = Exp("Crafting");
         Craft(forge, "SwordIron");                                            // Wood*2 Iron*8: 1 + 10/5
         Assert.Equal(forging + 3f, Exp("Forging"), 3);
-        var sword = P.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "SwordIron");
+        var sword = t.Made("SwordIron").Single();
         Craft(forge, "SwordIron", sword);                                     // to quality 2: its new quality
         Assert.Equal(forging + 5f, Exp("Forging"), 3);
         Craft(bench, "Bow");                                                   // Wood*10 LeatherScraps*2: 1 + 12/5
@@ -287,7 +289,7 @@ public class SkillTests
         World.Frames(2.2f);
         Assert.True(rack.OnInteract(P));
         Assert.True(Exp("Cooking") > cooking);
-        Assert.True(vat.AddItem(P, P.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "MeadBaseTasty")));
+        Assert.True(vat.AddItem(P, t.Made("MeadBaseTasty").Single()));
         vat.m_startTime -= vat.m_fermentationDuration;          // the brew's time passed
         Assert.True(vat.Interact(P, false, false));             // tapped: 0.5 for each of its 6 meads
         Assert.Equal(alchemy + 7f, Exp("Alchemy"), 3);
@@ -357,7 +359,7 @@ public class SkillTests
         Craft(forge, "SwordIron");
         t.Level("Forging", 100);
         Craft(forge, "SwordIron");
-        var swords = P.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == "SwordIron").ToList();
+        var swords = t.Made("SwordIron");
         var masterwork = swords.Single(i => i.m_customData.ContainsKey("zallarex_mw"));
         var plain = swords.Single(i => i != masterwork);
         Assert.Equal(1.2f, masterwork.GetDamage(1, 0f).GetTotalDamage() / plain.GetDamage(1, 0f).GetTotalDamage(), 3);
