@@ -355,13 +355,14 @@ public class SkillTests
         using var t = new Setup();
         foreach (string give in new[] { "Wood 4", "Iron 16" }) Game.Run("zallarex_give " + give);
         var forge = t.Spawn("forge", 4f).GetComponent<CraftingStation>();
+        bool Stamped(ItemDrop.ItemData i) => i.m_customData.ContainsKey("zallarex_mw");
         t.Level("Forging", 99);
         Craft(forge, "SwordIron");
+        var plain = t.Made("SwordIron").First();
+        Assert.DoesNotContain(t.Made("SwordIron"), Stamped);
         t.Level("Forging", 100);
         Craft(forge, "SwordIron");
-        var swords = t.Made("SwordIron");
-        var masterwork = swords.Single(i => i.m_customData.ContainsKey("zallarex_mw"));
-        var plain = swords.Single(i => i != masterwork);
+        var masterwork = t.Made("SwordIron").First(Stamped);
         Assert.Equal(1.2f, masterwork.GetDamage(1, 0f).GetTotalDamage() / plain.GetDamage(1, 0f).GetTotalDamage(), 3);
     }
 
