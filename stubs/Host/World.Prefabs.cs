@@ -170,6 +170,9 @@ public static partial class World
         + "offeraltar_dragon:Dragon:DragonEgg:3 offeraltar_goblinking:GoblinKing:GoblinTotem:5 offeraltar_queen:SeekerQueen:DvergrKeyFragment:3 "
         + "offeraltar_fader:Fader:Bell:3";
 
+    // The rocks a pickaxe mines: prefab:drops (item*amount,...), each broken part dropping one of them.
+    const string Rocks = "rock4_copper:CopperOre*2,Stone*2 rock4_silver:SilverOre*2,Stone*2";
+
     // The effects the game's prefabs and the mod play.
     const string Effects = "fx_GP_Activation fx_Lightning fx_eikthyr_forwardshockwave fx_fallenfalkyrie_spin fx_summon_start fx_troll_groundslam "
         + "sfx_Potion_stamina_medium sfx_atgeir_swing sfx_axe_swing sfx_battleaxe_swing_wosh sfx_club_hit sfx_coins_placed "
@@ -242,6 +245,13 @@ public static partial class World
             bowl.m_bossItem = Item<ItemDrop>(f[2]);
             bowl.m_bossItems = (int)Num(f[3]);
             bowl.m_bossSpawnPoint = new Vector3(0f, 0f, 8f);
+        }
+        foreach (string entry in Rocks.Split(' '))
+        {
+            var rock = Prefab(entry.Split(':')[0], "static_solid", typeof(MineRock5)).GetComponent<MineRock5>();
+            (rock.m_health, rock.m_dropItems.m_dropMin, rock.m_dropItems.m_dropMax) = (30f, 1, 1);
+            for (int i = 0; i < 2; i++) Child(rock.transform, "area" + i, i).AddComponent<BoxCollider>();
+            rock.m_dropItems.m_drops = entry.Split(':')[1].Split(',').Select(d => new DropTable.DropData { m_item = s_named[d.Split('*')[0]], m_stackMin = (int)Num(d.Split('*')[1]), m_stackMax = (int)Num(d.Split('*')[1]) }).ToList();
         }
         foreach (var (item, kind) in recipes) Recipe(item, kind);
         PlayerPrefab();
@@ -367,7 +377,7 @@ public static partial class World
         s.m_description = s.m_name + "_description";
         (s.m_itemType, s.m_skillType, s.m_maxStackSize, s.m_weight) = (k.Type, k.Skill, k.Stack, k.Weight);
         s.m_icons = new[] { Icon(name) };
-        s.m_value = kind == "trophy" ? 10 : 0;
+        s.m_value = kind == "trophy" ? 10 : name == "Ruby" ? 20 : name == "AmberPearl" ? 10 : name == "Amber" ? 5 : 0;
         bool gear = k.Stack == 1 && k.Station != null;
         if (gear) (s.m_maxQuality, s.m_useDurability, s.m_maxDurability, s.m_durabilityPerLevel) = (4, true, 200f, 50f);
         string damage = kind == "staff" ? (name.Contains("Ice") ? "frost" : name.Contains("Lightning") ? "lightning" : "fire") : k.Damage;
@@ -421,6 +431,7 @@ public static partial class World
         GameObject go = Prefab(name, "character", typeof(Rigidbody), typeof(CapsuleCollider));
         var capsule = go.GetComponent<CapsuleCollider>();
         (capsule.radius, capsule.height, capsule.center) = boss ? (1.5f, 5f, new Vector3(0f, 2.5f, 0f)) : (0.5f, 1.8f, new Vector3(0f, 0.9f, 0f));
+        go.GetComponent<Rigidbody>().mass = boss ? 100f : 10f;   // a hit's push force moves a creature by force / mass
         GameObject visual = Child(go.transform, "Visual");
         var c = (Character)go.AddComponent(animal ? typeof(Character) : typeof(Humanoid));
         c.m_name = Word("$enemy_" + name.ToLowerInvariant().Replace("_", ""), name, display);
@@ -541,6 +552,7 @@ public static partial class World
         GameObject go = Prefab("Player", "character", typeof(Rigidbody), typeof(CapsuleCollider), typeof(Skills));
         var capsule = go.GetComponent<CapsuleCollider>();
         (capsule.radius, capsule.height, capsule.center) = (0.5f, 1.8f, new Vector3(0f, 0.9f, 0f));
+        go.GetComponent<Rigidbody>().mass = 10f;
         var skills = go.GetComponent<Skills>();
         skills.m_skills = Enum.GetValues<ST>().Where(t => t != ST.None)
             .Select(t => new Skills.SkillDef { m_skill = t, m_icon = Icon(t.ToString()), m_description = Word("$skill_" + t.ToString().ToLowerInvariant(), t.ToString()) + "_description" }).ToList();
