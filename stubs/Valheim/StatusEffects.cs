@@ -255,7 +255,7 @@ public class SE_Burning : SE_Stats
         HitData hit = new HitData();
         hit.m_damage.m_fire = System.Math.Min(m_fireDamagePerHit, m_fireDamageLeft);
         hit.m_damage.m_spirit = System.Math.Min(m_spiritDamagePerHit, m_spiritDamageLeft);
-        hit.m_hitType = HitData.HitType.Burning;
+        (hit.m_hitType, hit.m_point) = (HitData.HitType.Burning, m_character.GetTopPoint());
         m_fireDamageLeft -= hit.m_damage.m_fire;
         m_spiritDamageLeft -= hit.m_damage.m_spirit;
         m_character.ApplyDamage(hit, true, false);
@@ -284,7 +284,7 @@ public class SE_Poison : SE_Stats
         m_timer -= m_damageInterval;
         HitData hit = new HitData();
         hit.m_damage.m_poison = System.Math.Min(m_damagePerHit, m_damageLeft);
-        hit.m_hitType = HitData.HitType.Poisoned;
+        (hit.m_hitType, hit.m_point) = (HitData.HitType.Poisoned, m_character.GetTopPoint());
         m_damageLeft -= hit.m_damage.m_poison;
         m_character.ApplyDamage(hit, true, false);
     }
