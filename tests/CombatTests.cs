@@ -159,4 +159,165 @@ public class CombatTests
         t.Set("10 - Spell and attack power", Share, 50f).Level("Lightning", 0);
         Assert.Equal(sp * 0.5f, Cast("Mage_LightningBolt", troll) - without, 1);
     }
+
+    // What a 10-blunt hit from a creature takes off the player's health.
+    static float Taken(Character from)
+    {
+        P.SetHealth(P.GetMaxHealth());
+        float before = P.GetHealth();
+        var hit = new HitData { m_point = P.GetCenterPoint(), m_dir = P.transform.forward * -1f };
+        hit.m_damage.m_blunt = 10f;
+        hit.SetAttacker(from);
+        P.Damage(hit);
+        return before - P.GetHealth();
+    }
+
+    [Fact]
+    public void PercentArmorTakesAShareOffHitsOnThePlayerWithinItsCaps()
+    {
+        const string A = "19 - Armor";
+        using var t = new Setup().Set(A, "Armor needed per attacker level", 0f);
+        foreach (var se in P.GetSEMan().GetStatusEffects().ToList()) P.GetSEMan().RemoveStatusEffect(se, true);
+        var foe = t.Spawn("Greydwarf", 3f).GetComponent<Character>();
+        Equip("ArmorIronChest");
+        float armor = P.GetBodyArmor();
+        Assert.Equal(10f * (1f - armor / (armor + 20f)), Taken(foe), 2);  // armor / (armor + 20) of it blocked
+        t.Set(A, "Armor constant", 0f);
+        Assert.Equal(2.5f, Taken(foe), 2);                                 // never more than 75%
+        t.Set(A, "Most armor can block (percent)", 50f);
+        Assert.Equal(5f, Taken(foe), 2);
+        t.Set(A, "Most armor can block (percent)", 75f);
+        var skin = "ZallaRex_IronSkin".GetStableHashCode();
+        P.GetSEMan().AddStatusEffect(skin, true, 90);                      // Iron Skin: 90% less, the Balance cap keeps 25%
+        Assert.Equal(1.5f, Taken(foe), 2);                                 // armor's 75% on top stops at 85% in total
+        t.Set(A, "Most damage reduction in total (percent)", 100f);
+        Assert.Equal(0.625f, Taken(foe), 2);
+        t.Set("18 - Balance", "Damage reduction cap (percent)", 50f);
+        Assert.Equal(1.25f, Taken(foe), 2);
+        P.GetSEMan().RemoveStatusEffect(skin, true);
+    }
+
+    [Theory]
+    [InlineData("Warrior", 0f)]
+    [InlineData("Paladin", 0f)]
+    [InlineData("Mage", -0.05f)]
+    public void HeavyArmorTrainingTakesAwayTheMovementPenaltyOfWarriorsAndPaladins(string cls, float penalty)
+    {
+        using var t = new Setup();
+        Pick(cls, 10);
+        Equip("ArmorIronChest");                                          // 5% slower to move
+        Assert.Equal(penalty, P.GetEquipmentMovementModifier(), 3);
+    }
+
+    [Fact]
+    public void TheParryWindowGrowsWithBlockingUpToItsCap()
+    {
+        using var t = new Setup().Level("Blocking", 75);                  // Bulwark: 0.25 + 0.15 s
+        var foe = t.Spawn("Draugr", 1.2f).GetComponent<Humanoid>();
+        Equip("ShieldWood");
+        bool Parried()
+        {
+            foe.m_staggerTimer = 0f;
+            P.SetControls(Vector3.zero, false, false, false, false, true, true, false, false, false, false);
+            World.Frames(0.35f);                                         // the shield raised a third of a second
+            foe.transform.position = P.transform.position + P.transform.forward * 1.2f;
+            foe.SetLookDir(P.transform.position - foe.transform.position);
+            foe.m_currentAttack = null;
+            Assert.True(foe.StartAttack(P, false));                      // a claw: it lands at once
+            P.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+            World.Frames(0.1f);
+            return foe.IsStaggering();                                   // a parry staggers the attacker
+        }
+        Assert.True(Parried());
+        t.Set("13 - Parry", "Parry window cap (seconds)", 0.3f);
+        Assert.False(Parried());
+        t.Level("Blocking", 0);
+        t.Set("13 - Parry", "Parry window cap (seconds)", 0.5f);
+        Assert.False(Parried());
+    }
+
+    [Fact]
+    public void TrueDamageStrikesComeOnlyFromAPlayerOnTheirOwnMachine()
+    {
+        using var t = new Setup();
+        var troll = t.Spawn("Troll", 3f).GetComponent<Character>();
+        var other = t.Spawn("Greydwarf", -3f).GetComponent<Character>();
+        float Struck(Character c, ZDOID by)
+        {
+            float before = c.GetHealth();
+            c.GetComponent<ZNetView>().InvokeRPC("ZallaRex_TrueDamage", by, 30f, c.transform.position);
+            Game.Wait(0.1f);
+            return before - c.GetHealth();
+        }
+        Assert.Equal(30f, Struck(troll, P.GetZDOID()), 2);                 // whole: no armor, no resistance
+        Assert.Equal(0f, Struck(troll, ZDOID.None));                       // nobody named
+        Assert.Equal(0f, Struck(troll, other.GetZDOID()));                 // a monster
+        Assert.Equal(0f, Struck(P, P.GetZDOID()));                         // a player out of PvP
+    }
+
+    [Fact]
+    public void OldSettingsAreMovedToTheNewNumbersOnce()
+    {
+        var mod = typeof(Progress).Assembly;
+        var damage = (BepInEx.Configuration.ConfigEntry<float>)ZallaRex.Paladin.PalConfig.File["Paladin_HolyWake", "Holy Damage (Rank 1)"];
+        var version = Setting<int>("18 - Balance", "Balance version");
+        var update = mod.GetType("ZallaRex.Balance").GetMethod("UpdateOldSettings", (System.Reflection.BindingFlags)60);
+        float was = damage.Value;
+        try
+        {
+            Assert.Equal(78, version.Value);                              // brought up to date at the start
+            (version.Value, damage.Value) = (77, 60f);                     // a settings file from before update 78
+            Assert.Contains("Balance update 78: 1 Ashen Wake settings moved.", Game.Capture(() => update.Invoke(null, null)));
+            Assert.Equal((78, 150f), (version.Value, damage.Value));
+            damage.Value = 60f;                                           // changed back by hand: left alone
+            Assert.DoesNotContain("Balance update", Game.Capture(() => update.Invoke(null, null)));
+            Assert.Equal(60f, damage.Value);
+        }
+        finally { (version.Value, damage.Value) = (78, was); }
+    }
+
+    [Fact]
+    public void EitrDoesNotRegenerateForAWhileAfterItIsSpent()
+    {
+        using var t = new Setup().Level("Lightning", 50);
+        var staff = Equip("StaffLightning");
+        float Regen(float wait)
+        {
+            P.AddEitr(999f);
+            staff.m_shared.m_attack.m_attackProjectile = null;             // the cast alone, nothing flies
+            P.m_currentAttack = null;
+            Assert.True(P.StartAttack(null, false));
+            float spent = P.GetEitr();
+            Game.Wait(wait);
+            return P.GetEitr() - spent;
+        }
+        var bolt = staff.m_shared.m_attack.m_attackProjectile;
+        try
+        {
+            Assert.Equal(0f, Regen(4.5f));                                // the 5 s pause
+            Assert.True(Regen(6f) > 0f);
+            t.Set("17 - Eitr", "Eitr regen pause after use (seconds)", 0f);   // the game's own short delay
+            Assert.True(Regen(2f) > 0f);
+        }
+        finally { staff.m_shared.m_attack.m_attackProjectile = bolt; }
+    }
+
+    [Fact]
+    public void PathsAndBuiltFloorsMakeYouFaster()
+    {
+        using var t = new Setup();
+        var floor = t.Spawn("stone_wall_2x1", 0f);
+        floor.transform.position = P.transform.position + Vector3.down * 0.3f;    // a stone floor to stand on
+        P.transform.position += Vector3.up * 0.3f;
+        Game.Wait(1f);
+        var path = P.GetSEMan().GetStatusEffect("ZallaRex_Path".GetStableHashCode());
+        Assert.NotNull(path);
+        Assert.Equal("Stone", path.m_name);
+        float speed = 5f;
+        P.GetSEMan().ApplyStatusEffectSpeedMods(ref speed, Vector3.forward);
+        Assert.Equal(7f, speed, 2);                                        // 1.4 times as fast
+        ZNetScene.instance.Destroy(floor);
+        Game.Wait(1f);
+        Assert.False(P.GetSEMan().HaveStatusEffect("ZallaRex_Path".GetStableHashCode()));
+    }
 }

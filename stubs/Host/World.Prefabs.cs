@@ -384,6 +384,7 @@ public static partial class World
         s.m_damages = Damages(damage, a);
         s.m_damagesPerLevel = Damages(damage, gear ? 6f : 0f);
         if (kind is "helmet" or "chest" or "legs" or "cape") (s.m_armor, s.m_armorPerLevel) = (a, 2f);
+        if (kind is "chest" or "legs" && name.Contains("Iron")) s.m_movementModifier = -0.05f;
         if (kind == "shield") (s.m_blockPower, s.m_blockPowerPerLevel, s.m_deflectionForce) = (a, 5f, 20f);
         if (kind == "food") (s.m_food, s.m_foodStamina, s.m_foodEitr, s.m_foodBurnTime, s.m_foodRegen) = (a, v.ElementAtOrDefault(1), v.ElementAtOrDefault(2), 1200f, 2f);
         if (kind == "mead")
@@ -483,7 +484,8 @@ public static partial class World
         piece.m_name = station;
         piece.m_icon = Icon(name);
         piece.m_resources = resources.Split(',').Select(r => new Piece.Requirement { m_resItem = Item<ItemDrop>(r.Split('*')[0]), m_amount = (int)Num(r.Split('*')[1]) }).ToArray();
-        go.GetComponent<WearNTear>().m_health = 1000f;
+        var wear = go.GetComponent<WearNTear>();
+        (wear.m_health, wear.m_materialType) = (1000f, name.StartsWith("stone") ? WearNTear.MaterialType.Stone : WearNTear.MaterialType.Wood);
         if (name == "fermenter")
             go.AddComponent<Fermenter>().m_conversion.Add(new Fermenter.ItemConversion { m_from = Item<ItemDrop>("MeadBaseTasty"), m_to = Item<ItemDrop>("MeadTasty"), m_producedItems = 6 });
         if (name == "piece_cookingstation")

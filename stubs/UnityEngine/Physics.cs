@@ -181,7 +181,7 @@ public struct RaycastHit
 
 public static class Physics
 {
-    public const int DefaultRaycastLayers = -5;
+    public const int DefaultRaycastLayers = -1;   // every layer: the stand-in names no "Ignore Raycast" layer
     static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
 
     static IEnumerable<Collider> Live(int layerMask, QueryTriggerInteraction q)

@@ -351,11 +351,12 @@ public class Character : MonoBehaviour, IDestructible
         m_inWater = transform.position.y < m_liquidLevel;
         float reach = GetHeight() / 2f + 0.2f;
         bool ground = false;
+        float nearest = float.MaxValue;
         foreach (RaycastHit h in Physics.RaycastAll(GetCenterPoint(), Vector3.down, reach))
         {
-            if (h.collider.isTrigger || h.collider.transform.IsChildOf(transform)) continue;
-            ground = true;
-            m_lastGroundCollider = h.collider;
+            if (h.collider.isTrigger || h.collider.transform.IsChildOf(transform) || h.distance >= nearest) continue;
+            (ground, nearest) = (true, h.distance);
+            m_lastGroundCollider = h.collider;   // what the feet stand on: the nearest below
         }
         float y = transform.position.y;
         if (!ground)
