@@ -25,8 +25,20 @@ public class Component : Object
     public void GetComponentsInChildren<T>(List<T> results) => _go.GetComponentsInChildren(results);
     public T GetComponentInParent<T>(bool includeInactive = false) => _go.GetComponentInParent<T>(includeInactive);
     public T[] GetComponentsInParent<T>(bool includeInactive = false) => _go.GetComponentsInParent<T>(includeInactive);
+    // live components by their own type, so that scene-wide finds don't walk the whole scene
+    internal static readonly Dictionary<Type, List<Component>> s_byType = new Dictionary<Type, List<Component>>();
+    internal static int s_version;   // bumped whenever what is live may have changed
+    internal static void Listed(Component c)
+    {
+        if (c is Transform) return;
+        s_version++;
+        if (!s_byType.TryGetValue(c.GetType(), out var list)) s_byType[c.GetType()] = list = new List<Component>();
+        list.Add(c);
+    }
     internal virtual void Kill()
     {
+        if (s_byType.TryGetValue(GetType(), out var list)) list.Remove(this);
+        s_version++;
         _go.comps.Remove(this);
         _dead = true;
     }

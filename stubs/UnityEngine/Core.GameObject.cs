@@ -38,6 +38,7 @@ public sealed class GameObject : Object
     public void SetActive(bool value)
     {
         if (_active == value) return;
+        Component.s_version++;
         bool was = activeInHierarchy;
         _active = value;
         if (was != activeInHierarchy) Propagate(!was);
@@ -58,6 +59,7 @@ public sealed class GameObject : Object
     {
         c._go = this;
         comps.Add(c);
+        Component.Listed(c);
     }
 
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));

@@ -73,6 +73,7 @@ public class Transform : Component, IEnumerable
     {
         if (!p) p = null;
         if (p == _parent || (p is not null && p.IsChildOf(this))) return;
+        Component.s_version++;
         Vector3 wp = position, ws = lossyScale;
         Quaternion wr = rotation;
         bool was = _go.activeInHierarchy;

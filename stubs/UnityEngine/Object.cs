@@ -45,8 +45,17 @@ public class Object
     }
     public static void DontDestroyOnLoad(Object target) {}
 
-    public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
-        Transform.s_roots.ToArray().SelectMany(t => t._go.Down(false)).OfType<T>().ToArray();
+    public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
+    {
+        if (!typeof(Component).IsAssignableFrom(typeof(T)) || typeof(Transform).IsAssignableFrom(typeof(T)))
+            return Transform.s_roots.ToArray().SelectMany(t => t._go.Down(false)).OfType<T>().ToArray();
+        var found = new List<T>();
+        foreach (var kv in Component.s_byType)
+            if (typeof(T).IsAssignableFrom(kv.Key))
+                foreach (var c in kv.Value)
+                    if (c._go.activeInHierarchy) found.Add((T)(Object)c);
+        return found.ToArray();
+    }
     public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
     public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
 

@@ -184,10 +184,19 @@ public static class Physics
     public const int DefaultRaycastLayers = -5;
     static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
 
+    static Collider[] s_active = new Collider[0];
+    static Rigidbody[] s_bodies = new Rigidbody[0];
+    static int s_bodiesVersion = -1;
+    static int s_activeVersion = -1;
     static IEnumerable<Collider> Live(int layerMask, QueryTriggerInteraction q)
     {
-        foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
-            if (c.enabled && c.gameObject.activeInHierarchy && (layerMask & 1 << c.gameObject.layer) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore))
+        if (s_activeVersion != Component.s_version)
+        {
+            s_active = Object.FindObjectsByType<Collider>(FindObjectsSortMode.None);
+            s_activeVersion = Component.s_version;
+        }
+        foreach (var c in s_active)
+            if (c && c.enabled && (layerMask & 1 << c.gameObject.layer) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore))
                 yield return c;
     }
     static RaycastHit[] Cast(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)
@@ -245,7 +254,12 @@ public static class Physics
     }
     public static void Simulate(float step)
     {
-        foreach (var b in Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None)) b.Step(step);
+        if (s_bodiesVersion != Component.s_version)
+        {
+            s_bodies = Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None);
+            s_bodiesVersion = Component.s_version;
+        }
+        foreach (var b in s_bodies) if (b) b.Step(step);
     }
 }
 
