@@ -51,14 +51,47 @@ public class WarriorTests : System.IDisposable
         Game.Press(KeyCode.K);
     }
 
-    static Character Mob(float x, float z)
+    static Character Mob(float x, float z, bool still = false)
     {
         var m = World.Spawn("Greydwarf", new Vector3(x, 32f, z)).GetComponent<Character>();
+        m.GetComponent<BaseAI>().enabled = !still;
         Game.Wait(0.05f);
         m.SetMaxHealth(5000f);   // sturdy: lives through every hit a test counts
         m.SetHealth(5000f);
         return m;
     }
+
+    // Ranks taken in a tree of the book (its tab, the spec, then each node clicked once a rank) and submitted;
+    // given back (Reset All) when the returned scope ends.
+    static System.IDisposable Talents(string tab, string spec, params string[] nodes)
+    {
+        Game.Press(KeyCode.K);
+        Game.Click(tab);
+        if (spec != null) Game.Click(spec);
+        foreach (string n in nodes) Game.Click(n);
+        Game.Click("Submit");
+        Game.Click("Submit");
+        Game.Press(KeyCode.K);
+        return new Undo(() =>
+        {
+            Game.Press(KeyCode.K);
+            Game.Click(tab);
+            Game.Click("ResetAll");
+            var pay = System.Text.RegularExpressions.Regex.Match(Host.Screen.Dump(), @"\[button ""Pay (\d+)""\]");
+            if (pay.Success) Game.Run("zallarex_give Coins " + pay.Groups[1].Value);   // a reset past the free levels costs coins
+            Game.Click(pay.Success ? pay.Value.Substring(9, pay.Value.Length - 11) : "Reset");
+            Game.Press(KeyCode.K);
+        });
+    }
+
+    sealed class Undo : System.IDisposable
+    {
+        readonly System.Action _undo;
+        public Undo(System.Action undo) { _undo = undo; }
+        public void Dispose() => _undo();
+    }
+
+    static string[] Ranks(int n, params string[] nodes) => nodes.SelectMany(x => Enumerable.Repeat(x, n)).ToArray();
 
     // Holds the slot key while aiming at the ground that far ahead, then lets go.
     static string Aim(float ahead)
@@ -282,5 +315,31 @@ public class WarriorTests : System.IDisposable
         }
         Assert.Equal(3, hits);
         Assert.True(P.transform.position.z > z + 0.5f);
+    }
+
+    // Blood Reaver talents: Hemorrhage (bleeds tick 30% faster), Open Wounds (+30% on enemies under half Health),
+    // Blood in the Water (a dying enemy's bleeds jump to enemies within 10 m).
+    [Fact]
+    public void BleedTalentsSpeedUpStrengthenAndSpreadBleeds()
+    {
+        Warrior(60, "Warrior_RendingStrikes", "Warrior_ThunderousExecution");
+        using var noCrits = new Setting<bool>("8 - Crits", "Crits", false);
+        using var taken = Talents("TALENTS", "Spec3", Ranks(3, "WR_BloodThirst", "WR_SerratedEdge", "WR_Hemorrhage", "WR_Savagery", "WR_OpenWounds")
+            .Concat(Ranks(2, "WR_BloodInTheWater")).ToArray());
+        var m = Mob(0f, 2.5f, true);
+        var next = Mob(6f, 2.5f, true);
+        m.SetHealth(m.GetMaxHealth() * 0.4f);
+        Game.Press(Slot1);
+        float rend = Buff<SE_ZallaRex_Rend>().Percent / 100f;
+        Game.Wait(1f);
+        float hit = Damage(Game.Press(Slot2) + Game.Wait(0.5f), true).Sum();
+        var ticks = new System.Collections.Generic.List<(int frame, float dmg)>();
+        float hp = m.GetHealth();
+        for (int i = 0; i < 100; i++) { Loop.Frame(); if (m.GetHealth() < hp) ticks.Add((i, hp - m.GetHealth())); hp = m.GetHealth(); }
+        Assert.InRange(ticks[1].frame - ticks[0].frame, 37, 40);           // every 0.77 s (50 frames without)
+        Assert.Equal(hit * rend * 1.3f, ticks[0].dmg, 0.2f);
+        m.SetHealth(1f);                                                   // the next tick kills it
+        Game.Wait(3f);
+        Assert.True(next.GetHealth() < next.GetMaxHealth(), "no bleed jumped over");
     }
 }

@@ -54,6 +54,20 @@ namespace ZallaRex.Warrior
             }
         }
 
+        // A bleeding enemy that dies hands its stacks on now: by the next tick its body is gone
+        [HarmonyPatch(typeof(Character), "OnDeath")]
+        private static class DeathPatch
+        {
+            private static void Postfix(Character __instance)
+            {
+                float spread = Mathf.Max(0f, Talents.Stat("bleedspread"));
+                if (!__instance.IsDead() || spread <= 0f || Player.m_localPlayer == null || !Bleeds.TryGetValue(__instance, out List<Stack> stacks)) { return; }
+                if (_dealingBleed) { Spreads.Add(new KeyValuePair<Vector3, List<Stack>>(__instance.transform.position, new List<Stack>(stacks))); Dead.Add(__instance); return; } // killed by a tick: the tick hands them on
+                Bleeds.Remove(__instance);
+                Spread(Player.m_localPlayer, __instance.transform.position, stacks, spread);
+            }
+        }
+
         private static bool _dealingBleed = false;
         private static int _maxStacks = 3;
         private static float _duration = 10f;
