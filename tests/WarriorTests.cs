@@ -38,11 +38,12 @@ public class WarriorTests : System.IDisposable
         P.transform.rotation = Quaternion.identity;
         P.SetLookDir(Vector3.forward);
         P.m_moveDir = Vector3.zero;
-        Game.Wait(0.1f);
+        Game.Wait(1f);
         P.SetHealth(P.GetMaxHealth());
         P.m_stamina = P.GetMaxStamina();
         if (abilities.Length == 0) return;
         Game.Press(KeyCode.K);
+        Game.Click("ACTIVE");
         for (int i = 0; i < abilities.Length; i++)
         {
             Game.Click(abilities[i]);
@@ -94,13 +95,13 @@ public class WarriorTests : System.IDisposable
     static string[] Ranks(int n, params string[] nodes) => nodes.SelectMany(x => Enumerable.Repeat(x, n)).ToArray();
 
     // Holds the slot key while aiming at the ground that far ahead, then lets go.
-    static string Aim(float ahead)
+    static string Aim(float ahead, KeyCode[] slot)
     {
         Vector3 eye = P.m_eye.position + P.m_eye.right * 0.3f + Vector3.up * 0.5f;
         P.SetLookDir(new Vector3(0f, 32f, ahead) - eye);
-        Loop.Hold(Slot1);
+        Loop.Hold(slot);
         string seen = Game.Wait(0.3f);
-        Loop.Release(Slot1);
+        Loop.Release(slot);
         return seen + Game.Wait(0.1f);
     }
 
@@ -221,7 +222,7 @@ public class WarriorTests : System.IDisposable
         Warrior(60, "Warrior_RallyingBanner");
         float hp = P.GetMaxHealth(), st = P.GetMaxStamina();
         Game.Press(Slot1);
-        Game.Wait(0.5f);
+        Game.Wait(1f);                           // the maxima follow the food totals once a second
         Assert.Equal(hp + 75f, P.GetMaxHealth(), 0.5f);
         Assert.Equal(st + 75f, P.GetMaxStamina(), 0.5f);
         Assert.Equal(60f, Buff<SE_ZallaRex_Rally>().m_ttl);
@@ -250,7 +251,7 @@ public class WarriorTests : System.IDisposable
     {
         Warrior(60, "Warrior_RendingStrikes", "Warrior_ThunderousExecution");
         using var noCrits = new Setting<bool>("8 - Crits", "Crits", false);
-        var m = Mob(0f, 2.5f);
+        var m = Mob(0f, 2.5f, true);
         Game.Press(Slot1);
         Assert.Equal(25f, Buff<SE_ZallaRex_Rend>().Percent);
         float Strike()
@@ -277,7 +278,7 @@ public class WarriorTests : System.IDisposable
         Warrior(60, "Warrior_Leap");
         var m = Mob(0f, 12f);
         float hp = m.GetHealth();
-        Aim(10f);
+        Aim(10f, Slot1);
         Game.Wait(2f);
         Assert.Equal(10f, P.transform.position.z, 1f);
         Assert.True(m.GetHealth() < hp);
@@ -300,7 +301,7 @@ public class WarriorTests : System.IDisposable
     public void EarthquakeRootsWhileItsShockwavesHit()
     {
         Warrior(60, "Warrior_Earthquake");
-        var m = Mob(0f, 8f);
+        var m = Mob(0f, 8f, true);
         int hits = 0;
         float hp = m.GetHealth(), z = 0f;
         Game.Press(Slot1);
@@ -341,5 +342,80 @@ public class WarriorTests : System.IDisposable
         m.SetHealth(1f);                                                   // the next tick kills it
         Game.Wait(3f);
         Assert.True(next.GetHealth() < next.GetMaxHealth(), "no bleed jumped over");
+    }
+
+    // The Warrior tree's passives at 3/3: Toughness and Endurance +50 max Health and Stamina, Sword Mastery +15 Swords,
+    // Vitality heals 0.75% of max Health a second (with its text), Bloodlust up to +40% damage as Health runs out.
+    [Fact]
+    public void WarriorTreePassivesWorkAtTheirRank()
+    {
+        Warrior(60);
+        float hp = P.GetMaxHealth(), st = P.GetMaxStamina(), swords = P.GetSkills().GetSkillLevel(Skills.SkillType.Swords);
+        using var taken = Talents("WARRIOR", null, Ranks(3, "Warrior_Toughness", "Warrior_Endurance", "Warrior_ClubMastery",
+            "Warrior_SwordMastery", "Warrior_AxeMastery", "Warrior_Vitality", "Warrior_Bloodlust"));
+        Game.Wait(1f);
+        Assert.Equal(hp + 50f, P.GetMaxHealth(), 0.5f);
+        Assert.Equal(st + 50f, P.GetMaxStamina(), 0.5f);
+        Assert.Equal(swords + 15f, P.GetSkills().GetSkillLevel(Skills.SkillType.Swords), 0.01f);
+        P.SetHealth(P.GetMaxHealth() / 2f);
+        Assert.Contains($"[Text] Heal +{P.GetMaxHealth() * 0.0075f:0.0} Vitality", Game.Wait(1.1f));
+        var hit = new HitData();
+        hit.m_damage.m_slash = 100f;
+        P.GetSEMan().ModifyAttack(Skills.SkillType.Swords, ref hit);
+        Assert.Equal(100f * (1f + 0.4f * (1f - P.GetHealthPercentage())), hit.m_damage.m_slash, 0.1f);
+    }
+
+    // Rank scaling from the skill's settings: rank 1 at level 1 (the MIN values), rank 5 at level 30, rank 10 at the
+    // top (the MAX values); the book shows them and the cast pays, applies and waits what it shows.
+    [Theory]
+    [InlineData(1, "Current Rank (1)", 10f, 30f, "60 Alt+1 30", "Damage Bonus: 10% | Duration: 10s | Ally Radius: 10m | Cooldown: 60s | Stamina Cost: 30")]
+    [InlineData(30, "Current Rank (5)", 19f, 23.3f, "47 Alt+1 23", "Damage Bonus: 18.9% | Duration: 14.4s | Ally Radius: 14.4m | Cooldown: 46.7s | Stamina Cost: 23.3")]
+    [InlineData(60, "Current Rank (10) - max", 30f, 15f, "30 Alt+1 15", "Damage Bonus: 30% | Duration: 20s | Ally Radius: 20m | Cooldown: 30s | Stamina Cost: 15")]
+    public void RanksScaleValueCostAndCooldown(int level, string rank, float bonus, float cost, string slot, string lines)
+    {
+        Warrior(level, "Warrior_BattleCry");
+        Game.Press(KeyCode.K);
+        string book = Host.Screen.Dump();
+        Game.Press(KeyCode.K);
+        Assert.Contains($"Head \"{rank}\"", book);
+        Assert.Contains($"Lines \"{lines}\"", book);
+        float stamina = P.GetStamina();
+        Game.Press(Slot1);
+        Assert.Equal(bonus, Buff<SE_ZallaRex_BattleCry>().DamagePercent);
+        Assert.Equal(cost, stamina - P.GetStamina(), 0.5f);
+        Assert.Contains($"Slot1 [clickable \"{slot}\"]", Host.Screen.Dump());   // cooldown left, key, cost
+    }
+
+    // What a cast is refused for: a locked ability, one cooling down, too little Stamina, a leap aimed too far.
+    [Fact]
+    public void CastsAreRefusedWithAMessage()
+    {
+        Warrior(49, "Warrior_Earthquake", "Warrior_Leap");
+        Assert.Contains("[Center] Earthquake unlocks at level 50", Game.Press(Slot1));
+        Game.Run("zallarex_setlevel 60");
+        Game.Press(Slot1);
+        Assert.Contains("[Center] Earthquake is ready in", Game.Wait(3f) + Game.Press(Slot1));
+        Game.Wait(1f);
+        P.m_stamina = 10f;
+        Assert.Contains("Not enough Stamina", Game.Press(Slot2));
+        Assert.True(P.GetStamina() >= 10f);
+        P.m_stamina = P.GetMaxStamina();
+        float stamina = P.GetStamina();
+        Assert.Contains("Too far", Aim(70f, Slot2));
+        Assert.Equal(stamina, P.GetStamina(), 0.5f);          // paid back
+        Game.Wait(1f);
+        Aim(30f, Slot2);                                      // and no cooldown started: it leaps
+        Assert.Equal(stamina - 40f, P.GetStamina(), 0.5f);
+    }
+
+    // The Warrior's buffs are its own effects, apart from the Elite affixes that once shared their names.
+    [Fact]
+    public void WarriorBuffsAreRegisteredUnderTheirOwnNames()
+    {
+        Warrior(1);
+        Assert.IsType<SE_ZallaRex_Berserk>(ObjectDB.instance.GetStatusEffect("ZallaRex_Berserk".GetStableHashCode()));
+        Assert.IsType<SE_ZallaRex_SecondWind>(ObjectDB.instance.GetStatusEffect("ZallaRex_SecondWind".GetStableHashCode()));
+        Assert.IsType<ZallaRex.SE_ZallaRex_Berserk>(ObjectDB.instance.GetStatusEffect("ZallaRex_EliteBerserk".GetStableHashCode()));
+        Assert.IsType<ZallaRex.SE_ZallaRex_SecondWind>(ObjectDB.instance.GetStatusEffect("ZallaRex_EliteSecondWind".GetStableHashCode()));
     }
 }
