@@ -151,6 +151,7 @@ public class WarriorTests : System.IDisposable
         Assert.Equal(30f, cry.DamagePercent);
         Assert.Equal(20f, cry.m_ttl);
         Assert.Equal(15f, stamina - P.GetStamina(), 0.5f);
+        Assert.Contains("StatusEffect(Clone) \"Battle Cry 20\"", Host.Screen.Dump());   // on the HUD, with its time
         var hit = new HitData();
         hit.m_damage.m_slash = 100f;
         P.GetSEMan().ModifyAttack(Skills.SkillType.Swords, ref hit);
@@ -184,9 +185,9 @@ public class WarriorTests : System.IDisposable
     }
 
     [Theory]
-    [InlineData("Warrior_IronSkin", 0.6f)]
-    [InlineData("Warrior_Berserk", 1.2f)]
-    public void IronSkinAndBerserkChangeDamageTakenAndStopStagger(string ability, float factor)
+    [InlineData("Warrior_IronSkin", 0.6f, "Iron Skin 15")]
+    [InlineData("Warrior_Berserk", 1.2f, "Berserk 15")]
+    public void IronSkinAndBerserkChangeDamageTakenAndStopStagger(string ability, float factor, string hud)
     {
         Warrior(60, ability);
         float Hit()
@@ -201,6 +202,7 @@ public class WarriorTests : System.IDisposable
         Assert.Equal(plain * factor, Hit(), 0.5f);
         P.Stagger(Vector3.back);
         Assert.False(P.IsStaggering());
+        Assert.Contains($"\"{hud}\"", Host.Screen.Dump());
     }
 
     [Fact]

@@ -201,6 +201,8 @@ public static partial class World
         hud.m_eitrBarRoot = Ui("eitrpanel", hudRoot, typeof(Image)).gameObject;
         hud.m_pieceSelectionWindow = Hidden(Ui("BuildHud", hudRoot));
         hud.m_radialMenu = Hidden(Ui("Radial", hudRoot));
+        hud.m_statusEffectListRoot = (RectTransform)Ui("StatusEffects", hudRoot);
+        hud.m_statusEffectTemplate = (RectTransform)Hidden(Text(hud.m_statusEffectListRoot, "StatusEffect", "").transform).transform;
         var bar = Ui("HotKeyBar", hudRoot).gameObject.AddComponent<HotkeyBar>();
         bar.m_elementPrefab = Slot("HotkeyElement");
         var hints = Ui("KeyHints", hudRoot).gameObject.AddComponent<KeyHints>();

@@ -15,6 +15,8 @@ public class Hud : MonoBehaviour
     public GameObject m_eitrBarRoot;
     public GameObject m_pieceSelectionWindow;
     public GameObject m_radialMenu;
+    public RectTransform m_statusEffectListRoot, m_statusEffectTemplate;
+    readonly List<RectTransform> m_statusEffects = new List<RectTransform>();
     public bool m_userHidden;
     public float m_staminaFlashTimer;
     public float m_eitrFlashTimer;
@@ -28,6 +30,19 @@ public class Hud : MonoBehaviour
         if (m_rootObject != null) m_rootObject.SetActive(!m_userHidden);
         m_staminaFlashTimer = Mathf.Max(0f, m_staminaFlashTimer - Time.deltaTime);
         m_eitrFlashTimer = Mathf.Max(0f, m_eitrFlashTimer - Time.deltaTime);
+        if (Player.m_localPlayer != null && m_statusEffectListRoot != null) UpdateStatusEffects(Player.m_localPlayer.GetSEMan().GetStatusEffects());
+    }
+
+    // The local player's status effects that have an icon, one line each: the name and the icon text (time left).
+    void UpdateStatusEffects(List<StatusEffect> effects)
+    {
+        List<StatusEffect> shown = effects.FindAll(se => se.m_icon != null);
+        while (m_statusEffects.Count < shown.Count) m_statusEffects.Add(Instantiate(m_statusEffectTemplate, m_statusEffectListRoot));
+        for (int i = 0; i < m_statusEffects.Count; i++)
+        {
+            m_statusEffects[i].gameObject.SetActive(i < shown.Count);
+            if (i < shown.Count) m_statusEffects[i].GetComponent<TMP_Text>().text = (Localization.instance.Localize(shown[i].m_name) + " " + shown[i].GetIconText()).Trim();
+        }
     }
 
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
