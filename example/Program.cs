@@ -6,7 +6,7 @@ using UnityEngine;
 
 World.Start();
 const string Help = "Actions: any console command (devcommands, spawn <prefab> [count] [level], killall, the mod's own), "
-    + "press <key> [<key>...], click <label>, wait <seconds>, screen, quit";
+    + "press <key> [<key>...], click <label>, drag <from> <to>, wait <seconds>, screen, quit";
 for (string line; (line = System.Console.ReadLine()) != null;)
 {
     string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -33,6 +33,17 @@ for (string line; (line = System.Console.ReadLine()) != null;)
             break;
         case "click":
             if (!Host.Screen.Click(rest)) System.Console.WriteLine("Nothing to click labelled '" + rest + "'");
+            break;
+        case "drag":
+            // drag <from> <to>: elements by name, a path below a named one allowed (e.g. drag Detail/Icon Slot1)
+            GameObject Named(string path)
+            {
+                int cut = path.IndexOf('/');
+                GameObject go = GameObject.Find(cut < 0 ? path : path.Substring(0, cut));
+                return go == null || cut < 0 ? go : go.transform.Find(path.Substring(cut + 1))?.gameObject;
+            }
+            GameObject from = words.Length == 3 ? Named(words[1]) : null, to = words.Length == 3 ? Named(words[2]) : null;
+            if (from == null || to == null || !Host.Screen.Drag(from, to)) System.Console.WriteLine("Usage: drag <from> <to> (element names, e.g. drag Detail/Icon Slot1)");
             break;
         case "wait":
             if (!float.TryParse(rest, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float seconds))
