@@ -16,7 +16,6 @@ public class PaladinTests : IDisposable
     static Player Me => World.Player;
     readonly List<Character> _spawned = new List<Character>();
     readonly bool _cheat = Terminal.m_cheat;
-    readonly (Vector3, Quaternion) _camera = (GameCamera.instance.transform.position, GameCamera.instance.transform.rotation);
     readonly Dictionary<ConfigEntryBase, object> _settings = new Dictionary<ConfigEntryBase, object>();
 
     // A setting (of the mod's main config file, or any), put back after the test.
@@ -51,7 +50,6 @@ public class PaladinTests : IDisposable
         Game.Wait(0.1f);
         if (Terminal.m_cheat != _cheat) Game.Run("devcommands");
         foreach (var kv in _settings) kv.Key.BoxedValue = kv.Value;
-        (GameCamera.instance.transform.position, GameCamera.instance.transform.rotation) = _camera;
     }
 
     // The talents as the tree's Submit saves them (full ranks), then everything ready and full.
@@ -63,12 +61,10 @@ public class PaladinTests : IDisposable
         Me.AddEitr(1e4f);
     }
 
-    // The player looks that way, the camera (and so the crosshair) behind and above them on that look.
+    // The player looks that way (the camera, and so the crosshair, follows the look).
     static void Face(Vector3 dir)
     {
         Me.SetLookDir(dir);
-        Transform cam = GameCamera.instance.transform;
-        (cam.position, cam.rotation) = (Me.transform.position + Vector3.up * 2f - Me.GetLookDir() * 4f, Quaternion.LookRotation(Me.GetLookDir()));
         dir.y = 0f;
         Me.transform.rotation = Quaternion.LookRotation(dir);
         Game.Wait(0.05f);

@@ -233,6 +233,8 @@ public class GameCamera : MonoBehaviour
     public void LateUpdate()
     {
         m_cameraShake = Mathf.Max(0f, m_cameraShake - Time.deltaTime);
+        Player p = Player.m_localPlayer;   // follows the local player: behind and above, looking where the player looks
+        if (p != null && !m_freeFly) (transform.position, transform.rotation) = (p.transform.position + Vector3.up * 2f - p.GetLookDir() * 4f, Quaternion.LookRotation(p.GetLookDir()));
         UpdateMouseCapture();
     }
 
