@@ -160,14 +160,13 @@ public class LootTests
         int wd = int.Parse(Regex.Match(Tip(sword), @"\+(\d+) Weapon Damage").Groups[1].Value);
         Assert.InRange(bonus, 30, 40);                                  // 26 points x 1 per point x 1.33
         Assert.Contains("$inventory_damage: " + (55 + wd), Tip(sword));
-        float before = p.GetBodyArmor();
         Assert.True(p.GetInventory().AddItem(chest));
-        p.EquipItem(chest);
-        Game.Wait(0.1f);
-        Assert.Equal(before + chest.GetArmor() + bonus, p.GetBodyArmor(), 1);
+        float Worn(string sec) { p.UnequipItem(chest); chest.m_customData["zallarex_sec"] = sec; p.EquipItem(chest); Game.Wait(0.1f); return p.GetBodyArmor(); }
+        float plain = Worn(""), with = Worn("bonusarmor:1:1");
+        Assert.InRange(with - plain, bonus - 0.01f, bonus * 1.5f);                 // (more when the class has an armor percent)
         p.UnequipItem(chest);
         p.GetInventory().RemoveItem(chest);
-        Remove(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.m_itemData == sword));
+        Remove(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.m_itemData == sword || d.m_itemData == chest));
     }
 
     [Fact]
