@@ -180,6 +180,8 @@ public class MonsterTests
             Mon.Kill(c);
             Game.Wait(2.5f);
             Assert.InRange(Mon.Count("Resin", at), 6, 12);   // the game: 11-22
+            foreach (ItemDrop i in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
+                if (Vector3.Distance(i.transform.position, at) < 5f) Object.Destroy(i.gameObject);   // out of later monsters' way
         }
         Mon.Heal();
         Game.Run("zallarex_time reset");
