@@ -159,12 +159,19 @@ public static partial class World
     const string Pieces = "piece_workbench:$piece_workbench:Wood*10 forge:$piece_forge:Stone*4,Coal*4,Wood*10,Copper*6 "
         + "piece_cauldron:$piece_cauldron:Tin*10 blackforge:$piece_blackforge:Copper*10,BlackMarble*8,Eitr*5 "
         + "piece_magetable:$piece_magetable:YggdrasilWood*15,Sap*10,Eitr*10 piece_artisanstation:$piece_artisanstation:Wood*10,DragonTear*2 "
-        + "piece_stonecutter:$piece_stonecutter:Wood*10,Iron*2 wood_wall_half:$piece_woodwallhalf:Wood*1 stone_wall_2x1:$piece_stonewall2x1:Stone*3";
+        + "piece_stonecutter:$piece_stonecutter:Wood*10,Iron*2 wood_wall_half:$piece_woodwallhalf:Wood*1 stone_wall_2x1:$piece_stonewall2x1:Stone*3 "
+        + "piece_cookingstation:$piece_cookingstation:Wood*2 fermenter:$piece_fermenter:FineWood*30,Bronze*5,Resin*10 Karve:$ship_karve:FineWood*30";
+
+    // Trees (each drops the log listed before it), logs and rocks: prefab:kind:health:drops (item*most,...).
+    const string Gatherables = "Beech_log:log:60:Wood*4 Beech1:tree:40:Wood*3 rock4_forest:rock5:60:Stone*4 MineRock_Copper:rock:100:CopperOre*3";
 
     // The boss altars: prefab:boss:offered item:amount.
     const string Altars = "offeraltar_deer:Eikthyr:TrophyDeer:2 offeraltar_elder:gd_king:AncientSeed:3 offeraltar_bonemass:Bonemass:WitheredBone:10 "
         + "offeraltar_dragon:Dragon:DragonEgg:3 offeraltar_goblinking:GoblinKing:GoblinTotem:5 offeraltar_queen:SeekerQueen:DvergrKeyFragment:3 "
         + "offeraltar_fader:Fader:Bell:3";
+
+    // The rocks a pickaxe mines: prefab:drops (item*amount,...), each broken part dropping one of them.
+    const string Rocks = "rock4_copper:CopperOre*2,Stone*2 rock4_silver:SilverOre*2,Stone*2";
 
     // The effects the game's prefabs and the mod play.
     const string Effects = "fx_GP_Activation fx_Lightning fx_eikthyr_forwardshockwave fx_fallenfalkyrie_spin fx_summon_start fx_troll_groundslam "
@@ -227,6 +234,8 @@ public static partial class World
             string[] f = entry.Split(':');
             table.m_pieces.Add(Piece(f[0], f[1], f[2]));
         }
+        GameObject log = null;
+        foreach (string entry in Gatherables.Split(' ')) log = Gatherable(entry.Split(':'), log);
         foreach (string entry in Altars.Split(' '))
         {
             string[] f = entry.Split(':');
@@ -236,6 +245,13 @@ public static partial class World
             bowl.m_bossItem = Item<ItemDrop>(f[2]);
             bowl.m_bossItems = (int)Num(f[3]);
             bowl.m_bossSpawnPoint = new Vector3(0f, 0f, 8f);
+        }
+        foreach (string entry in Rocks.Split(' '))
+        {
+            var rock = Prefab(entry.Split(':')[0], "static_solid", typeof(MineRock5)).GetComponent<MineRock5>();
+            (rock.m_health, rock.m_dropItems.m_dropMin, rock.m_dropItems.m_dropMax) = (30f, 1, 1);
+            for (int i = 0; i < 2; i++) Child(rock.transform, "area" + i, i).AddComponent<BoxCollider>();
+            rock.m_dropItems.m_drops = entry.Split(':')[1].Split(',').Select(d => new DropTable.DropData { m_item = s_named[d.Split('*')[0]], m_stackMin = (int)Num(d.Split('*')[1]), m_stackMax = (int)Num(d.Split('*')[1]) }).ToList();
         }
         foreach (var (item, kind) in recipes) Recipe(item, kind);
         PlayerPrefab();
@@ -361,7 +377,7 @@ public static partial class World
         s.m_description = s.m_name + "_description";
         (s.m_itemType, s.m_skillType, s.m_maxStackSize, s.m_weight) = (k.Type, k.Skill, k.Stack, k.Weight);
         s.m_icons = new[] { Icon(name) };
-        s.m_value = kind == "trophy" ? 10 : 0;
+        s.m_value = kind == "trophy" ? 10 : name == "Ruby" ? 20 : name == "AmberPearl" ? 10 : name == "Amber" ? 5 : 0;
         bool gear = k.Stack == 1 && k.Station != null;
         if (gear) (s.m_maxQuality, s.m_useDurability, s.m_maxDurability, s.m_durabilityPerLevel) = (4, true, 200f, 50f);
         string damage = kind == "staff" ? (name.Contains("Ice") ? "frost" : name.Contains("Lightning") ? "lightning" : "fire") : k.Damage;
@@ -380,6 +396,7 @@ public static partial class World
         if (kind is "staff" or "bloodstaff") (at.m_attackEitr, at.m_attackStamina) = (15f, 0f);
         if (kind is "staff" or "throw" or "rod") at.m_attackProjectile = Projectile(name.ToLowerInvariant() + "_projectile", damage, a);
         if (kind is "arrow" or "bolt") at.m_attackProjectile = Projectile(kind == "arrow" ? "bow_projectile" : "arbalest_projectile", null, 0f);
+        if (s.m_damages.m_chop > 0f) (at.m_specialHitSkill, at.m_specialHitType) = (ST.WoodCutting, DestructibleType.Tree);
         if (kind == "crossbow") (at.m_requiresReload, at.m_reloadTime) = (true, 2.5f);
         if (kind == "bow") at.m_drawStaminaDrain = 10f;
         string[] fx = k.Effects.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -414,6 +431,7 @@ public static partial class World
         GameObject go = Prefab(name, "character", typeof(Rigidbody), typeof(CapsuleCollider));
         var capsule = go.GetComponent<CapsuleCollider>();
         (capsule.radius, capsule.height, capsule.center) = boss ? (1.5f, 5f, new Vector3(0f, 2.5f, 0f)) : (0.5f, 1.8f, new Vector3(0f, 0.9f, 0f));
+        go.GetComponent<Rigidbody>().mass = boss ? 100f : 10f;   // a hit's push force moves a creature by force / mass
         GameObject visual = Child(go.transform, "Visual");
         var c = (Character)go.AddComponent(animal ? typeof(Character) : typeof(Humanoid));
         c.m_name = Word("$enemy_" + name.ToLowerInvariant().Replace("_", ""), name, display);
@@ -422,6 +440,8 @@ public static partial class World
         Prefab(name + "_ragdoll", "character_ghost", typeof(Rigidbody), typeof(BoxCollider), typeof(Ragdoll));
         (c.m_hitEffects, c.m_deathEffects) = (Fx(new[] { "vfx_BloodHit" }), Fx(new[] { name + "_ragdoll", "vfx_BloodHit" }));
         Wire(c, visual, animal ? typeof(AnimalAI) : typeof(MonsterAI));
+        if (name is "Boar" or "Wolf" or "Lox") go.AddComponent<Tameable>();
+        if (name == "Lox") Child(go.transform, "Saddle", 2f).AddComponent<Sadle>();
         var loot = go.AddComponent<CharacterDrop>();
         loot.m_character = c;
         loot.m_drops = drops.Select(d => new CharacterDrop.Drop
@@ -464,9 +484,19 @@ public static partial class World
         piece.m_icon = Icon(name);
         piece.m_resources = resources.Split(',').Select(r => new Piece.Requirement { m_resItem = Item<ItemDrop>(r.Split('*')[0]), m_amount = (int)Num(r.Split('*')[1]) }).ToArray();
         go.GetComponent<WearNTear>().m_health = 1000f;
+        if (name == "fermenter")
+            go.AddComponent<Fermenter>().m_conversion.Add(new Fermenter.ItemConversion { m_from = Item<ItemDrop>("MeadBaseTasty"), m_to = Item<ItemDrop>("MeadTasty"), m_producedItems = 6 });
+        if (name == "piece_cookingstation")
+        {
+            var cook = go.AddComponent<CookingStation>();
+            cook.m_slots = new[] { Child(go.transform, "slot0", 0.5f).transform };
+            cook.m_conversion.Add(new CookingStation.ItemConversion { m_from = Item<ItemDrop>("RawMeat"), m_to = Item<ItemDrop>("CookedMeat"), m_cookTime = 2f });
+        }
+        if (name == "Karve") go.AddComponent<Ship>();
+        if (name is "fermenter" or "piece_cookingstation" or "Karve") return go;
         if (!name.StartsWith("piece_") && name != "forge" && name != "blackforge") return go;
         var cs = go.AddComponent<CraftingStation>();
-        cs.m_name = station;
+        (cs.m_name, cs.m_craftingSkill) = (station, name == "piece_cauldron" ? ST.Cooking : ST.Crafting);
         var marker = Child(go.transform, "AreaMarker").AddComponent<CircleProjector>();
         (marker.m_radius, marker.m_prefab) = (20f, Child(s_prefabs, "AreaMarkerSegment"));
         marker.m_prefab.AddComponent<MeshRenderer>();
@@ -476,6 +506,22 @@ public static partial class World
                 m_key = "magetable", m_topic = "$tutorial_magetable_topic", m_label = "$tutorial_magetable_label", m_text = "$tutorial_magetable_text"
             };
         return go;
+    }
+
+    static GameObject Gatherable(string[] f, GameObject log)
+    {
+        GameObject go = Prefab(f[0], "static_solid", typeof(CapsuleCollider));
+        var table = new DropTable { m_dropMin = 1, m_dropMax = 1 };
+        foreach (string d in f[3].Split(',')) table.m_drops.Add(new DropTable.DropData { m_item = s_named[d.Split('*')[0]], m_stackMax = (int)Num(d.Split('*')[1]) });
+        float hp = Num(f[2]);
+        switch (f[1])
+        {
+            case "tree": var tree = go.AddComponent<TreeBase>(); (tree.m_health, tree.m_dropWhenDestroyed, tree.m_logPrefab) = (hp, table, log); break;
+            case "log": var l = go.AddComponent<TreeLog>(); (l.m_health, l.m_dropWhenDestroyed) = (hp, table); return go;
+            case "rock": var r = go.AddComponent<MineRock>(); (r.m_health, r.m_dropItems) = (hp, table); break;
+            default: var r5 = go.AddComponent<MineRock5>(); (r5.m_health, r5.m_dropItems) = (hp, table); break;
+        }
+        return log;
     }
 
     // The game's recipe for a crafted item: its kind's station and a plain material cost.
@@ -506,9 +552,10 @@ public static partial class World
         GameObject go = Prefab("Player", "character", typeof(Rigidbody), typeof(CapsuleCollider), typeof(Skills));
         var capsule = go.GetComponent<CapsuleCollider>();
         (capsule.radius, capsule.height, capsule.center) = (0.5f, 1.8f, new Vector3(0f, 0.9f, 0f));
+        go.GetComponent<Rigidbody>().mass = 10f;
         var skills = go.GetComponent<Skills>();
         skills.m_skills = Enum.GetValues<ST>().Where(t => t != ST.None)
-            .Select(t => new Skills.SkillDef { m_skill = t, m_icon = Icon(t.ToString()), m_description = "$skill_" + t.ToString().ToLowerInvariant() + "_description" }).ToList();
+            .Select(t => new Skills.SkillDef { m_skill = t, m_icon = Icon(t.ToString()), m_description = Word("$skill_" + t.ToString().ToLowerInvariant(), t.ToString()) + "_description" }).ToList();
         GameObject visual = Child(go.transform, "Visual");
         var vis = go.AddComponent<VisEquipment>();
         (vis.m_rightHand, vis.m_leftHand) = (Child(visual.transform, "RightHand", 1.2f).transform, Child(visual.transform, "LeftHand", 1.2f).transform);
