@@ -10,7 +10,7 @@ public class BossTests
 
     static Player P => World.Player;
 
-    // A deer altar 60 m ahead of the start (its boss comes 5 m past it), looked at by the player, no window in the way.
+    // A deer altar 60 m ahead of the player (its boss comes 5 m past it), looked at by the player, no window in the way.
     static OfferingBowl Altar()
     {
         Mon.Cheats();
@@ -18,7 +18,7 @@ public class BossTests
         Game.Wait(3.5f);                                  // the class menu a new player gets, out of the way
         if (Host.Screen.Dump().Contains("ZallaRex_ClassChoice")) Game.Press(KeyCode.Escape);
         P.GetInventory().RemoveItem("$item_trophydeer", Trophies());
-        var bowl = World.Spawn("offeraltar_deer", Mon.At(0f, 60f)).GetComponent<OfferingBowl>();
+        var bowl = World.Spawn("offeraltar_deer", P.transform.position + new Vector3(0f, 0.4f, 60f)).GetComponent<OfferingBowl>();
         Game.Wait(0.1f);
         P.m_hovering = bowl.gameObject;
         Intensity(0);
@@ -49,7 +49,7 @@ public class BossTests
         P.GetInventory().RemoveItem("$item_trophydeer", Trophies());
         if (boss != null) Mon.Remove(boss);
         Object.Destroy(bowl.gameObject);
-        Mon.Heal();
+        Mon.Done();
     }
 
     // Intensity 2 (= and keypad +): the altar says so, takes 2 more trophies, and Eikthyr comes 10 levels higher, on the clock.
@@ -125,7 +125,7 @@ public class BossTests
             boss.SetHealth(boss.GetMaxHealth() * 0.5f);
             Game.Wait(3f);
             Assert.Equal(0.5f, boss.GetHealthPercentage(), 3);
-            P.transform.position = Mon.At(0f, -30f);
+            P.transform.position += new Vector3(0f, 0f, -30f);
             Game.Wait(3.1f);
             Assert.True(boss.GetHealthPercentage() > 0.65f);
             Assert.Contains("Healing 10% a second: nobody within 80 m", Host.Screen.Dump());

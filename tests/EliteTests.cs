@@ -19,6 +19,7 @@ public class EliteTests
         Mon.Cheats();
         Character c = Mon.Command("zallarex_elite " + args).c;
         c.transform.position = Mon.At(x, 300f);
+        Game.Wait(1f);                                    // what it threw on the way lands first
         Mon.Heal();
         return c;
     }
@@ -33,9 +34,9 @@ public class EliteTests
         Assert.Equal((20f + 50f * 0.15f * 5 + 25f) * 1.25f, c.GetMaxHealth(), 1);     // the stars' health, then +25%
         Game.Wait(1f);
         Assert.Equal(1.02f * 1.25f, c.transform.localScale.x, 3);                    // 1% per even star, then +25%
-        Assert.Contains("6  Greyling  Thorned Splitting", Host.Screen.Dump());       // its nameplate
+        Assert.True(Host.Screen.Dump().Contains("6  Greyling  Thorned Splitting"), Host.Screen.Dump().Split("canvas 2]").Last());       // its nameplate
         Mon.Remove(c);
-        Mon.Heal();
+        Mon.Done();
     }
 
     [Theory]
@@ -75,7 +76,7 @@ public class EliteTests
         took = Mon.Hit(c, p, 10f);
         Assert.Equal(max * 0.8f - took * 0.15f, p.GetHealth(), 2);
         Mon.Remove(c);
-        Mon.Heal();
+        Mon.Done();
     }
 
     // On death it bursts into 5 copies one star lower, which don't split again.
@@ -165,7 +166,7 @@ public class EliteTests
         using (Mon.Set((E, "Elite chance (percent)", "0")))
         {
             Character cmd = Elite("Draugr Commander 0", 100f), regen = Elite("Draugr Regenerating 0", 150f), healer = Elite("Draugr Healer 0", 200f);
-            Character sw = Elite("Draugr SecondWind 0", 250f), res = Elite("Draugr Resilient 0", 300f), leech = Elite("Draugr LeechingAura 0", 0f);
+            Character sw = Elite("Draugr SecondWind 0", 250f), res = Elite("Draugr Resilient 0", 300f), leech = Elite("Dverger LeechingAura 0", 0f);   // a Dvergr leaves players be
             leech.transform.position = World.Player.transform.position + Vector3.forward * 10f;
             Character ally = Mon.Spawn("Draugr", Mon.At(100f, 305f)), hurt = Mon.Spawn("Draugr", Mon.At(200f, 305f));
             regen.SetHealth(regen.GetMaxHealth() / 2f);
@@ -183,7 +184,7 @@ public class EliteTests
             Assert.True(sw.GetHealthPercentage() < 0.3f);
             Assert.Equal(5f, res.GetSEMan().AddStatusEffect("Poison".GetStableHashCode(), true).m_ttl);
             Mon.Remove(cmd, regen, healer, sw, res, leech, ally, hurt);
-            Mon.Heal();
+            Mon.Done();
         }
     }
 
@@ -199,6 +200,7 @@ public class EliteTests
         float dealt = Mon.Hit(p, c, 5f);
         Assert.Equal(before + dealt * 0.2f, c.GetHealth(), 2);
         foreach (string se in new[] { "ZallaRex_Crippled", "ZallaRex_Sundered", "ZallaRex_Cursed", "ZallaRex_EitrBurn", "Burning" }) Assert.True(Has(p, se), se);
+        p.SetHealth(p.GetMaxHealth() - 10f);
         float hp = p.GetHealth();
         p.Heal(4f);
         Assert.Equal(hp + 2f, p.GetHealth(), 2);
@@ -208,7 +210,7 @@ public class EliteTests
         b.SetHealth(b.GetMaxHealth() * 0.1f);
         Assert.Equal(7f, Mon.Hit(p, b, 5f), 2);
         Mon.Remove(b);
-        Mon.Heal();
+        Mon.Done();
     }
 
     // The glossary in the Einherjar settings tab shows the current Elite settings.

@@ -57,7 +57,7 @@ public class MonsterAbilityTests
         Assert.Contains(p.GetSEMan().GetStatusEffects(), s => s.name == "ZallaRex_GhostChill");
         Assert.Equal(normal * 0.8f, Swing(p), 3);
         Mon.Remove(weak, ghost);
-        Mon.Heal();
+        Mon.Done();
     }
 
     // How much a swing scales the player's animation speed as it starts.
@@ -86,7 +86,7 @@ public class MonsterAbilityTests
         Assert.Equal(hp - 4f, p.GetHealth(), 2);
         Mon.Remove(elder);
         Game.Wait(5f);
-        Mon.Heal();
+        Mon.Done();
     }
 
     // Frost Patch (Hatchlings) and Tar Puddle (Tar Growths) from 10 stars: the ground they hit slows whoever stands in it.
@@ -105,6 +105,6 @@ public class MonsterAbilityTests
         else Assert.DoesNotContain(ses, s => s.Contains("Ground"));
         Mon.Remove(owner);
         Game.Wait(6f);
-        Mon.Heal();
+        Mon.Done();
     }
 }

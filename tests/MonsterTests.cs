@@ -80,15 +80,19 @@ static class Mon
             c.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 1e9f }, m_point = c.transform.position });
     }
 
-    /// <summary>The player back on full health, alive, at the start point.</summary>
-    public static void Heal()
+    /// <summary>The player alive, on full health, with no effects, at a spot of these tests' own (ring 1, the Meadows),
+    /// away from what other tests leave at the start point.</summary>
+    public static void Heal(bool home = false)
     {
         Player p = World.Player;
         p.m_dead = false;
         p.GetSEMan().RemoveAllStatusEffects();
-        p.transform.position = At(0f);
+        p.transform.position = home ? At(0f) : At(-250f, -250f);
         p.SetHealth(p.GetMaxHealth());
     }
+
+    /// <summary>The player healed and back at the start point.</summary>
+    public static void Done() => Heal(true);
 
     public static int Count(string prefab, Vector3 near, float range = 5f) =>
         Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
@@ -160,7 +164,7 @@ public class MonsterTests
         Game.Run("zallarex_time reset");
     }
 
-    // A monster's hit, size and loot grow with its stars: 10 stars at 2.5% damage from a 40 floor, 1% size per even star,
+    // A monster's hit, size and loot grow with its stars (ring 1 reaches 424 m out): 10 stars at 2.5% damage from a 40 floor, 1% size per even star,
     // 50% loot per star instead of the game's x level.
     [Fact]
     public void DamageSizeAndLootGrowPerStar()
@@ -170,12 +174,13 @@ public class MonsterTests
         Mon.Heal();
         using (Mon.Set((M, "Ring 1 levels", "10"), (M, "Extra loot per star (percent)", "50"), NoElites))
         {
-            Character c = Mon.Spawn("Greyling");
+            Player other = World.Spawn("Player", Mon.At(300f, 301.5f)).GetComponent<Player>();      // a new player: no gear, no class
+            Character c = World.Spawn("Greyling", Mon.At(300f, 300f)).GetComponent<Character>();
+            for (int i = 0; i < 200 && other.GetHealth() >= other.GetMaxHealth(); i++) Game.Wait(0.02f);
+            Assert.Equal(5f * (1f + 0.025f * 10 * 40f / 5f), other.GetMaxHealth() - other.GetHealth(), 1);
+            Mon.Remove(other);
             Assert.Equal(11, c.GetLevel());
             Assert.Equal(1.05f, c.transform.localScale.x, 3);
-            Player p = World.Player;
-            for (int i = 0; i < 200 && p.GetHealth() >= p.GetMaxHealth(); i++) Game.Wait(0.05f);
-            Assert.Equal(5f * (1f + 0.025f * 10 * 40f / 5f), p.GetMaxHealth() - p.GetHealth(), 1);
             Vector3 at = c.transform.position;
             Mon.Kill(c);
             Game.Wait(2.5f);
@@ -183,7 +188,7 @@ public class MonsterTests
             foreach (ItemDrop i in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
                 if (Vector3.Distance(i.transform.position, at) < 5f) Object.Destroy(i.gameObject);   // out of later monsters' way
         }
-        Mon.Heal();
+        Mon.Done();
         Game.Run("zallarex_time reset");
     }
 
