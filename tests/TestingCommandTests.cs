@@ -45,6 +45,8 @@ public class TestingCommandTests
             Assert.Contains("Rings at 5, 10, 20, 30 and 40 m are on", Game.Run("zallarex_range rings"));
             var rings = GameObject.Find("ZallaRex_RangeMeter").GetComponentsInChildren<LineRenderer>();
             Assert.Equal(5, rings.Count(r => r.enabled));
+            Game.Wait(0.05f);
+            Assert.Equal(40f, Vector3.Distance(rings[4].GetPosition(0), me.transform.position + Vector3.up * 0.15f), 2);   // round the player
             Game.Run("zallarex_range rings");
             Assert.DoesNotContain(rings, r => r.enabled);
 
