@@ -4,10 +4,21 @@ using System.Linq;
 using Host;
 using UnityEngine;
 
-World.Start();
+World.Start(null, args);
 const string Help = "Actions: any console command (devcommands, spawn <prefab> [count] [level], killall, the mod's own), "
     + "press <key> [<key>...], click <label>, wait <seconds>, screen, quit";
-for (string line; (line = System.Console.ReadLine()) != null;)
+// With other players the world goes on in real time while waiting for the next line.
+System.Threading.Tasks.Task<string> next = null;
+string ReadLine()
+{
+    if (!World.Networked) return System.Console.ReadLine();
+    next ??= System.Threading.Tasks.Task.Run(System.Console.ReadLine);
+    while (!next.Wait(20)) World.Frames(0.02f);
+    string read = next.Result;
+    next = null;
+    return read;
+}
+for (string line; (line = ReadLine()) != null;)
 {
     string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
     if (words.Length == 0 || words[0].StartsWith("#")) continue;

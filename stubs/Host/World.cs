@@ -23,14 +23,24 @@ public static partial class World
     static Transform s_prefabs;
     static GameObject s_playerPrefab, s_settingsPrefab;
     static readonly List<TMP_FontAsset> s_fonts = new List<TMP_FontAsset>();
+    static string s_name = "Player";
+
+    // With other players: --host <address>:<port> opens this world to them, --join <address>:<port> plays in the one hosted
+    // there (in real time while waiting for input); --name <name> is the player's name.
+    public static bool Networked { get; private set; }
 
     public static Player Player => global::Player.m_localPlayer;
 
     // Loads the plug-ins first (their Awake binds settings and applies patches), then the game's scene wakes and starts,
     // then the local player spawns. A second call finds the world running and does nothing.
-    public static void Start(string configDir = null)
+    public static void Start(string configDir = null, params string[] args)
     {
         if (s_prefabs != null) return;
+        string Arg(string name) => Array.IndexOf(args, name) is int i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
+        (string host, string join) = (Arg("--host"), Arg("--join"));
+        s_name = Arg("--name") ?? s_name;
+        Networked = host != null || join != null;
+        if (join != null) ZNet.SetServerHost(join.Substring(0, join.LastIndexOf(':')), int.Parse(join.Substring(join.LastIndexOf(':') + 1)));
         Paths.ConfigPath = configDir ?? Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
         var prefabs = new GameObject("_Prefabs");
         prefabs.SetActive(false);
@@ -47,6 +57,15 @@ public static partial class World
         Loop.Frame();
         SpawnPlayer();
         Loop.Run(0.1f);
+        if (host != null) Host(host);
+    }
+
+    // Opens this world to other games on <address>:<port> (port 0: a free one); returns the port.
+    public static int Host(string address)
+    {
+        int port = ZNet.instance.OpenServer(address.Substring(0, address.LastIndexOf(':')), int.Parse(address.Substring(address.LastIndexOf(':') + 1)));
+        System.Console.WriteLine($"Hosting on {address.Substring(0, address.LastIndexOf(':'))}:{port}");
+        return port;
     }
 
     public static void Frames(float seconds) => Loop.Run(seconds);
@@ -250,6 +269,12 @@ public static partial class World
         Ui("Health", bars.m_baseHud.transform, typeof(Image));
         var input = Ui("TextInput", g).gameObject.AddComponent<TextInput>();
         input.m_panel = Hidden(Ui("panel", input.transform));
+        var start = Ui("StartGui", g).gameObject.AddComponent<FejdStartup>();
+        start.m_connectionFailedPanel = Hidden(Ui("ConnectionFailed", start.transform));
+        start.m_connectionFailedError = Text(start.m_connectionFailedPanel.transform, "Error", "");
+        Word("$error_incompatibleversion", "", "Incompatible version");
+        Word("$error_disconnected", "", "Disconnected");
+        Word("$error_connectfailed", "", "Failed to connect");
         var store = Ui("Store", g).gameObject.AddComponent<StoreGui>();
         store.m_rootPanel = Hidden(Ui("StorePanel", store.transform));
         GameCommands();
@@ -321,7 +346,7 @@ public static partial class World
         GameObject go = Object.Instantiate(s_playerPrefab, new Vector3(0f, ZoneSystem.instance.m_groundLevel, 0f), Quaternion.identity);
         var p = go.GetComponent<Player>();
         p.m_playerID = ZNet.GetUID();
-        p.m_playerName = "Player";
+        p.m_playerName = s_name;
         global::Player.m_localPlayer = p;
     }
 

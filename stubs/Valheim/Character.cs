@@ -49,6 +49,8 @@ public class Character : MonoBehaviour, IDestructible
         if (m_eye == null) m_eye = transform.Find("EyePos") ?? transform;
         s_characters.Add(this);
         m_seman = new SEMan(this, m_nview);
+        m_nview?.Register<float, bool>("RPC_Heal", RPC_Heal);
+        m_nview?.Register<int, bool, int, float>("RPC_AddStatusEffect", (sender, hash, resetTime, itemLevel, skillLevel) => m_seman.AddStatusEffect(hash, resetTime, itemLevel, skillLevel));
         if (!IsPlayer() && Z.GetFloat("max_health") <= 0f) SetupMaxHealth();
     }
 
@@ -178,7 +180,8 @@ public class Character : MonoBehaviour, IDestructible
 
     public void Heal(float hp, bool showText = true)
     {
-        if (hp > 0f) RPC_Heal(ZNet.GetUID(), hp, showText);
+        if (hp > 0f && !IsOwner()) m_nview.InvokeRPC("RPC_Heal", hp, showText);   // another game's character: healed there
+        else if (hp > 0f) RPC_Heal(ZNet.GetUID(), hp, showText);
     }
 
     public void RPC_Heal(long sender, float hp, bool showText)

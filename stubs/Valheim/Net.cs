@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -10,8 +11,54 @@ public interface ISocket
     string GetHostName();
 }
 
+// One TCP connection on the loopback: each ZPackage goes as its length and its bytes; reads are polled from the main thread.
+public class ZSocket : ISocket
+{
+    readonly TcpClient m_tcp;
+    readonly List<byte> m_recv = new List<byte>();
+    readonly string m_host;
+    bool m_closed;
+
+    public ZSocket(TcpClient tcp)
+    {
+        m_tcp = tcp;
+        tcp.NoDelay = true;
+        m_host = tcp.Client.RemoteEndPoint?.ToString() ?? "";
+    }
+
+    public string GetHostName() => m_host;
+    public bool IsConnected() => !m_closed;
+    public void Close() { m_closed = true; m_tcp.Close(); }
+
+    public void Send(ZPackage pkg)
+    {
+        byte[] data = pkg.GetArray();
+        try { m_tcp.GetStream().Write(BitConverter.GetBytes(data.Length)); m_tcp.GetStream().Write(data); }
+        catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException) { m_closed = true; }
+    }
+
+    public ZPackage Recv()
+    {
+        try
+        {
+            var buf = new byte[8192];
+            while (!m_closed && m_tcp.Available > 0) m_recv.AddRange(new ArraySegment<byte>(buf, 0, m_tcp.GetStream().Read(buf, 0, buf.Length)));
+            if (!m_closed && m_tcp.Client.Poll(0, SelectMode.SelectRead) && m_tcp.Available == 0) m_closed = true;
+        }
+        catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is SocketException || e is InvalidOperationException) { m_closed = true; }
+        if (m_recv.Count < 4) return null;
+        int length = BitConverter.ToInt32(m_recv.GetRange(0, 4).ToArray(), 0);
+        if (m_recv.Count < 4 + length) return null;
+        byte[] data = m_recv.GetRange(4, length).ToArray();
+        m_recv.RemoveRange(0, 4 + length);
+        return new ZPackage(data);
+    }
+}
+
 public class ZNet : MonoBehaviour
 {
+    public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed }
+
     public struct PlayerInfo
     {
         public string m_name;
@@ -20,28 +67,130 @@ public class ZNet : MonoBehaviour
     }
 
     public static ZNet instance;
+    static string s_serverHost;
+    static int s_serverPort;
+    static ConnectionStatus s_connectionStatus;
     public bool m_isServer = true;
     public bool m_publicReferencePosition;
     public double m_netTime = 2040.0;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public readonly List<PlayerInfo> m_players = new List<PlayerInfo>();
+    TcpListener m_listener;
+    bool m_sentPeerInfo;
+    float m_nextSend;
+
+    // Set before the world loads: this game joins the one hosted there instead of being its own server.
+    public static void SetServerHost(string host, int port) => (s_serverHost, s_serverPort) = (host, port);
+
+    public static ConnectionStatus GetConnectionStatus() => s_connectionStatus;
 
     public void Awake()
     {
         instance = this;
+        m_isServer = s_serverHost == null;
+        if (!m_isServer) ZDOMan.s_sessionID = new System.Random().NextInt64(2L, long.MaxValue);   // each game its own peer id
         new ZDOMan();
         new ZRoutedRpc();
-        var self = new ZNetPeer(null, ZDOMan.GetSessionID());
-        m_peers.Add(self);
-        OnNewConnection(self);
+        if (m_isServer)
+        {
+            var self = new ZNetPeer(null, ZDOMan.GetSessionID());
+            m_peers.Add(self);
+            OnNewConnection(self);
+            return;
+        }
+        s_connectionStatus = ConnectionStatus.Connecting;
+        try
+        {
+            var server = new ZNetPeer(new ZSocket(new TcpClient(s_serverHost, s_serverPort)), 0L);
+            m_peers.Add(server);
+            s_connectionStatus = ConnectionStatus.Connected;
+            OnNewConnection(server);
+        }
+        catch (SocketException e)
+        {
+            s_connectionStatus = ConnectionStatus.ErrorConnectFailed;
+            Debug.LogWarning($"Could not connect to {s_serverHost}:{s_serverPort}: {e.Message}");
+        }
     }
 
-    public void Update() => m_netTime += Time.deltaTime;
+    // The server opens to other games on this address (port 0: any free one); returns the port it listens on.
+    public int OpenServer(string host, int port)
+    {
+        m_listener = new TcpListener(System.Net.IPAddress.Parse(host), port);
+        m_listener.Start();
+        return ((System.Net.IPEndPoint)m_listener.LocalEndpoint).Port;
+    }
+
+    // Stops listening and drops every connected game.
+    public void CloseServer()
+    {
+        m_listener?.Stop();
+        m_listener = null;
+        foreach (ZNetPeer peer in m_peers.ToArray())
+            if (peer.m_socket != null) Disconnect(peer);
+    }
+
+    public void Update()
+    {
+        m_netTime += Time.deltaTime;
+        while (m_listener != null && m_listener.Pending())
+        {
+            var peer = new ZNetPeer(new ZSocket(m_listener.AcceptTcpClient()), 0L);
+            m_peers.Add(peer);
+            OnNewConnection(peer);
+        }
+        foreach (ZNetPeer peer in m_peers.ToArray())
+        {
+            if (peer.m_socket == null) continue;
+            peer.m_rpc.Update();
+            if (!peer.m_socket.IsConnected()) Disconnect(peer);
+        }
+        Player me = Player.m_localPlayer;
+        if (instance != this || me == null || me.GetZDO() == null) return;
+        if (!m_isServer && !m_sentPeerInfo && m_peers.Count > 0)
+        {
+            m_sentPeerInfo = true;
+            m_peers[0].m_rpc.Invoke("PeerInfo", PeerInfo());
+        }
+        if (Time.time < m_nextSend) return;
+        m_nextSend = Time.time + 0.1f;
+        // Our player's object and the values published on it go to the other games; the server also sends who is on.
+        ZDO zdo = me.GetZDO();
+        zdo.Set("playerName", me.GetPlayerName());
+        zdo.Set("playerID", me.GetPlayerID());
+        var data = new ZPackage();
+        data.Write(zdo.m_uid);
+        data.Write(me.transform.position);
+        data.Write(m_publicReferencePosition);
+        zdo.Serialize(data);
+        var list = new ZPackage();
+        list.Write(GetPlayerList().Count);
+        foreach (PlayerInfo info in m_players) { list.Write(info.m_name); list.Write(info.m_characterID); list.Write(info.m_publicPosition); }
+        foreach (ZNetPeer peer in m_peers)
+        {
+            if (peer.m_socket == null) continue;
+            peer.m_rpc.Invoke("PlayerData", data);
+            if (m_isServer) peer.m_rpc.Invoke("PlayerList", list);
+        }
+    }
+
+    ZPackage PeerInfo()
+    {
+        var pkg = new ZPackage();
+        pkg.Write(ZDOMan.GetSessionID());
+        pkg.Write(Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "");
+        return pkg;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnNewConnection(ZNetPeer peer)
     {
         peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
+        if (peer.m_socket == null) return;
+        peer.m_rpc.Register<int>("Error", RPC_Error);
+        peer.m_rpc.Register<ZPackage>("RoutedRPC", RPC_RoutedRPC);
+        peer.m_rpc.Register<ZPackage>("PlayerData", RPC_PlayerData);
+        peer.m_rpc.Register<ZPackage>("PlayerList", RPC_PlayerList);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -51,12 +200,93 @@ public class ZNet : MonoBehaviour
         if (peer == null) return;
         peer.m_uid = pkg.ReadLong();
         peer.m_playerName = pkg.ReadString();
+        if (m_isServer && peer.m_socket != null) rpc.Invoke("PeerInfo", PeerInfo());
+    }
+
+    // The server turned this game away: back to the start screen, which tells why.
+    void RPC_Error(ZRpc rpc, int error)
+    {
+        s_connectionStatus = (ConnectionStatus)error;
+        Debug.LogWarning("Connection failed: " + s_connectionStatus);
+        GetPeer(rpc)?.m_socket.Close();
+    }
+
+    void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg)
+    {
+        long sender = pkg.ReadLong(), target = pkg.ReadLong();
+        ZDOID zdo = pkg.ReadZDOID();
+        int method = pkg.ReadInt();
+        ZPackage parameters = pkg.ReadPackage();
+        if (m_isServer) ZRoutedRpc.instance?.RouteRPC(sender, target, zdo, method, parameters);
+        else ZRoutedRpc.instance?.HandleRoutedRPC(sender, zdo, method, parameters);
+    }
+
+    // Another game's player: its object here mirrors the position and the values published on it there.
+    void RPC_PlayerData(ZRpc rpc, ZPackage pkg)
+    {
+        ZDOID id = pkg.ReadZDOID();
+        Vector3 pos = pkg.ReadVector3();
+        bool publicPosition = pkg.ReadBool();
+        if (id.UserID == ZDOMan.GetSessionID() || ZDOMan.instance == null) return;
+        ZNetPeer from = GetPeer(rpc);
+        if (m_isServer)
+        {
+            (from.m_characterID, from.m_publicRefPos) = (id, publicPosition);
+            foreach (ZNetPeer peer in m_peers)
+                if (peer.m_socket != null && peer != from) peer.m_rpc.Invoke("PlayerData", pkg);
+        }
+        ZDO zdo = ZDOMan.instance.GetZDO(id);
+        GameObject go = ZNetScene.instance?.FindInstance(id);
+        if (go == null && ZNetScene.instance != null && Game.instance != null)
+        {
+            if (zdo == null) ZDOMan.instance.m_objectsByID[id] = zdo = new ZDO(id, "Player".GetStableHashCode()) { m_owner = id.UserID };
+            Player local = Player.m_localPlayer;
+            ZNetView.m_initZDO = zdo;
+            go = Instantiate(ZNetScene.instance.GetPrefab(zdo.GetPrefab()), pos, Quaternion.identity);
+            (ZNetView.m_initZDO, Player.m_localPlayer) = (null, local);
+        }
+        if (go == null) return;
+        zdo.Deserialize(pkg);
+        go.transform.position = pos;
+        var player = go.GetComponent<Player>();
+        (player.m_playerName, player.m_playerID) = (zdo.GetString("playerName"), zdo.GetLong("playerID"));
+    }
+
+    void RPC_PlayerList(ZRpc rpc, ZPackage pkg)
+    {
+        m_players.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--)
+            m_players.Add(new PlayerInfo { m_name = pkg.ReadString(), m_characterID = pkg.ReadZDOID(), m_publicPosition = pkg.ReadBool() });
+        foreach (Player p in Player.GetAllPlayers().ToArray())
+            if (p != Player.m_localPlayer && !m_players.Exists(i => i.m_characterID == p.GetZDOID())) RemovePlayer(p);
+    }
+
+    void RemovePlayer(Player p)
+    {
+        ZDO zdo = p.GetZDO();
+        ZNetScene.instance?.Destroy(p.gameObject);
+        if (zdo != null) ZDOMan.instance?.DestroyZDO(zdo);
+    }
+
+    void Disconnect(ZNetPeer peer)
+    {
+        peer.m_socket.Close();
+        m_peers.Remove(peer);
+        foreach (Player p in Player.GetAllPlayers().ToArray())
+            if (p != Player.m_localPlayer && (!m_isServer || p.GetZDOID().UserID == peer.m_uid)) RemovePlayer(p);
+        if (m_isServer) return;
+        // The connection to the server is gone: this game leaves the world and the start screen tells why.
+        if (s_connectionStatus == ConnectionStatus.Connected) s_connectionStatus = ConnectionStatus.ErrorDisconnected;
+        Destroy(this);
+        FejdStartup.instance?.ShowConnectError();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDestroy()
     {
         if (instance == this) instance = null;
+        m_listener?.Stop();
+        foreach (ZNetPeer peer in m_peers) peer.m_socket?.Close();
         m_peers.Clear();
         ZRoutedRpc.instance = null;
         ZDOMan.instance = null;
@@ -72,12 +302,17 @@ public class ZNet : MonoBehaviour
 
     public double GetTimeSeconds() => m_netTime;
 
+    // The server's list of who is on (itself and each connected game); a client has the one the server sends.
     public List<PlayerInfo> GetPlayerList()
     {
+        if (!m_isServer) return m_players;
         m_players.Clear();
         Player p = Player.m_localPlayer;
         if (p != null)
             m_players.Add(new PlayerInfo { m_name = p.GetPlayerName(), m_characterID = p.GetZDOID(), m_publicPosition = m_publicReferencePosition });
+        foreach (ZNetPeer peer in m_peers)
+            if (peer.m_socket != null && peer.m_playerName.Length > 0)
+                m_players.Add(new PlayerInfo { m_name = peer.m_playerName, m_characterID = peer.m_characterID, m_publicPosition = peer.m_publicRefPos });
         return m_players;
     }
 }
@@ -86,10 +321,14 @@ public class ZNetPeer
 {
     public long m_uid;
     public ZRpc m_rpc;
+    public ZSocket m_socket;
     public string m_playerName = "";
+    public ZDOID m_characterID = ZDOID.None;
+    public bool m_publicRefPos;
 
-    public ZNetPeer(ISocket socket, long uid)
+    public ZNetPeer(ZSocket socket, long uid)
     {
+        m_socket = socket;
         m_rpc = new ZRpc(socket);
         m_uid = uid;
     }
@@ -159,6 +398,30 @@ public class ZDO
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
+
+    // The values, for another game's copy of this object.
+    public void Serialize(ZPackage pkg)
+    {
+        foreach (Dictionary<int, object> values in m_values)
+        {
+            pkg.Write(values.Count);
+            foreach (KeyValuePair<int, object> kv in values)
+            {
+                pkg.Write(kv.Key);
+                switch (kv.Value) { case float f: pkg.Write(f); break; case int i: pkg.Write(i); break; case long l: pkg.Write(l); break; default: pkg.Write((string)kv.Value); break; }
+            }
+        }
+    }
+
+    public void Deserialize(ZPackage pkg)
+    {
+        for (int kind = 0; kind < m_values.Length; kind++)
+            for (int n = pkg.ReadInt(); n > 0; n--)
+            {
+                int hash = pkg.ReadInt();
+                m_values[kind][hash] = kind == 0 ? pkg.ReadSingle() : kind == 1 ? pkg.ReadInt() : kind == 2 ? pkg.ReadLong() : pkg.ReadString();
+            }
+    }
 }
 
 public static class ZDOVars
@@ -194,6 +457,7 @@ public class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
     public static bool m_forceDisableInit;
+    public static ZDO m_initZDO;   // another game's object: the view takes this ZDO instead of a new one
     [NonSerialized]
     public ZDO m_zdo;
     public readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
@@ -201,7 +465,8 @@ public class ZNetView : MonoBehaviour
     public void Awake()
     {
         if (m_forceDisableInit || ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(Utils.GetPrefabName(gameObject).GetStableHashCode());
+        m_zdo = m_initZDO ?? ZDOMan.instance.CreateNewZDO(Utils.GetPrefabName(gameObject).GetStableHashCode());
+        m_initZDO = null;
         ZNetScene.instance?.AddInstance(m_zdo, this);
     }
 
@@ -350,9 +615,17 @@ public class ZRoutedRpc
         RouteRPC(ZNet.GetUID(), targetPeerID, targetZDO, methodName.GetStableHashCode(), ZRpc.Serialize(parameters));
     }
 
+    // Here when it is for us or everybody; on to the other games (a client sends all to the server, which passes it on).
     public void RouteRPC(long sender, long target, ZDOID targetZDO, int methodHash, ZPackage parameters)
     {
         if (target == Everybody || target == ZNet.GetUID()) HandleRoutedRPC(sender, targetZDO, methodHash, parameters);
+        if (target == ZNet.GetUID() || ZNet.instance == null || parameters.m_refs.Count > 0) return;   // objects by reference stay in this game
+        var pkg = new ZPackage();
+        pkg.Write(sender); pkg.Write(target); pkg.Write(targetZDO); pkg.Write(methodHash); pkg.Write(parameters);
+        bool server = ZNet.instance.IsServer();
+        foreach (ZNetPeer peer in ZNet.instance.m_peers)
+            if (peer.m_socket != null && peer.m_uid != sender && (!server || target == Everybody || target == peer.m_uid))
+                peer.m_rpc.Invoke("RoutedRPC", pkg);
     }
 
     public void HandleRoutedRPC(long sender, ZDOID targetZDO, int methodHash, ZPackage parameters)
@@ -369,19 +642,39 @@ public class ZRoutedRpc
 
 public class ZRpc
 {
-    public ISocket m_socket;
+    public ZSocket m_socket;
     public readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
-    public ZRpc(ISocket socket) => m_socket = socket;
+    public ZRpc(ZSocket socket) => m_socket = socket;
 
     public ISocket GetSocket() => m_socket;
 
     public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = f;
 
+    // Over the connection when there is one (else to this game's own handlers).
     public void Invoke(string method, params object[] parameters)
     {
-        if (m_functions.TryGetValue(method.GetStableHashCode(), out Delegate f)) Call(f, this, Serialize(parameters));
+        int hash = method.GetStableHashCode();
+        if (m_socket != null)
+        {
+            var pkg = new ZPackage();
+            pkg.Write(hash);
+            pkg.Write(Serialize(parameters));
+            m_socket.Send(pkg);
+        }
+        else if (m_functions.TryGetValue(hash, out Delegate f)) Call(f, this, Serialize(parameters));
+    }
+
+    // What the other game sent, handled on the main thread.
+    public void Update()
+    {
+        for (ZPackage pkg; (pkg = m_socket?.Recv()) != null;)
+        {
+            int hash = pkg.ReadInt();
+            ZPackage parameters = pkg.ReadPackage();
+            if (m_functions.TryGetValue(hash, out Delegate f)) Call(f, this, parameters);
+        }
     }
 
     internal static ZPackage Serialize(object[] parameters)

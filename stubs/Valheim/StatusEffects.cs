@@ -19,6 +19,11 @@ public class SEMan
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int variant = -1)
     {
         if (nameHash == 0) return null;
+        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())
+        {
+            m_nview.InvokeRPC("RPC_AddStatusEffect", nameHash, resetTime, itemLevel, skillLevel);   // another game's character: added there
+            return null;
+        }
         StatusEffect have = GetStatusEffect(nameHash);
         StatusEffect prefab = have ?? (ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect(nameHash) : null);
         return prefab != null ? AddStatusEffect(prefab, resetTime, itemLevel, skillLevel, variant) : null;

@@ -249,12 +249,21 @@ public class GameCamera : MonoBehaviour
 
 public class FejdStartup : MonoBehaviour
 {
+    public static FejdStartup instance;
     public TMPro.TMP_Text m_connectionFailedError;
+    public GameObject m_connectionFailedPanel;
 
+    public void Awake() => instance = this;
+
+    // Back at the start screen after a connection ended: why, in the failed-connection dialog.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowConnectError()
     {
-        if (m_connectionFailedError != null) m_connectionFailedError.text = Localization.instance.Localize("$error_connectfailed");
+        ZNet.ConnectionStatus status = ZNet.GetConnectionStatus();
+        if (m_connectionFailedError != null)
+            m_connectionFailedError.text = Localization.instance.Localize(status == ZNet.ConnectionStatus.ErrorVersion ? "$error_incompatibleversion"
+                : status == ZNet.ConnectionStatus.ErrorDisconnected ? "$error_disconnected" : "$error_connectfailed");
+        if (m_connectionFailedPanel != null) m_connectionFailedPanel.SetActive(true);
     }
 }
 

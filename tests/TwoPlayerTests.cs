@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection.Emit;
+using System.Text;
+using HarmonyLib;
+using Host;
+using Xunit;
+
+// Two players (issue 24): this world hosts, the second player is the example program joining it over the loopback.
+[Collection("game")]
+public class TwoPlayerTests
+{
+    // The example program as a second player ("Bob"), joined to this world on a free port, driven through its standard input.
+    sealed class Joiner : IDisposable
+    {
+        static readonly Lazy<string> Dll = new Lazy<string>(Build);
+        readonly Process _p;
+        readonly StringBuilder _out = new StringBuilder();
+        readonly string _dir = GameFixture.ConfigDir + "-joiner";   // its own folder (kept for the next test's joiner: it starts faster)
+        public string Host = "";   // what this world's player saw meanwhile
+
+        public Joiner()
+        {
+            int port = 0;
+            Game.Capture(() => port = World.Host("127.0.0.1:0"));
+            Directory.CreateDirectory(_dir);
+            var info = new ProcessStartInfo("dotnet", $"\"{Dll.Value}\" --join 127.0.0.1:{port} --name Bob")
+                { WorkingDirectory = _dir, RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            _p = Process.Start(info);
+            _p.OutputDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
+            _p.BeginOutputReadLine();
+        }
+
+        // The example, built beside the tests' own build.
+        static string Build()
+        {
+            string root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "example", "Example.csproj"))) root = Path.GetDirectoryName(root);
+            var build = Process.Start(new ProcessStartInfo("dotnet", "build example/Example.csproj -nologo -v q -nodeReuse:false -p:UseSharedCompilation=false")
+                { WorkingDirectory = root, RedirectStandardOutput = true, UseShellExecute = false });
+            build.OutputDataReceived += (_, _) => { };
+            build.BeginOutputReadLine();
+            Assert.True(build.WaitForExit(300000) && build.ExitCode == 0, "example build failed");
+            return Path.Combine(root, "example", "bin", "Debug", "net10.0", "Example.dll");
+        }
+
+        public string Dir => _dir;
+        public string Output { get { lock (_out) return _out.ToString(); } }
+
+        // This world runs on until `done` (the joiner runs in real time meanwhile).
+        public void Until(Func<bool> done, string what, float seconds = 60f)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.False(clock.Elapsed.TotalSeconds > seconds, "timed out waiting for " + what + "\n--- joiner:\n" + Output + "\n--- host:\n" + Host);
+                Host += Game.Wait(0.04f);
+                System.Threading.Thread.Sleep(30);
+            }
+        }
+
+        // A line to the joiner, repeated each second until what it printed since shows `text`.
+        public void Expect(string line, string text)
+        {
+            for (var clock = Stopwatch.StartNew(); ;)
+            {
+                int from = Output.Length;
+                _p.StandardInput.WriteLine(line);
+                var once = Stopwatch.StartNew();
+                Until(() => Output.IndexOf(text, from, StringComparison.Ordinal) >= 0 || once.Elapsed.TotalSeconds > 1, line);
+                if (Output.IndexOf(text, from, StringComparison.Ordinal) >= 0) return;
+                Assert.False(clock.Elapsed.TotalSeconds > 20, $"'{text}' not seen after '{line}'\n--- joiner:\n{Output}");
+            }
+        }
+
+        public void Joined() => Until(() => ZNet.instance.GetPlayerList().Exists(p => p.m_name == "Bob" && !p.m_characterID.IsNone()), "Bob joining");
+
+        public void Dispose()
+        {
+            try { _p.StandardInput.WriteLine("quit"); } catch (IOException) { }
+            if (!_p.WaitForExit(5000)) _p.Kill(true);
+            ZNet.instance.CloseServer();
+            Game.Wait(0.1f);
+        }
+    }
+
+    [Fact]
+    public void InviteAcceptedMakesBothMembers()
+    {
+        using var bob = new Joiner();
+        try
+        {
+            bob.Joined();
+            Assert.Contains("Invited Bob to your party.", Game.Run("inv Bob"));
+            bob.Expect("screen", "Player invites you to join their party.");
+            bob.Expect("click Join", "You joined the party.");
+            bob.Until(() => bob.Host.Contains("Bob joined the party."), "the leader's roster");
+            bob.Until(() => Screen.Dump().Contains("Name \"Bob\""), "Bob's party frame");   // each member's frame on the other's screen
+            bob.Expect("screen", "Name \"Player\"");
+        }
+        finally { Game.Run("leave"); }
+    }
+
+    [Fact]
+    public void HostSettingReachesJoinerUnsavedAndGoesWithIt()
+    {
+        var ring = HudTests.Cfg<string>("Ring 1 levels", "6 - Monsters");
+        string own = (string)ring.DefaultValue;
+        ring.Value = "2-3 | 50,50";
+        try
+        {
+            using var bob = new Joiner();
+            bob.Joined();
+            bob.Expect("screen", "Monster Lv. 2-3");
+            Assert.Contains("Ring 1 levels = " + own, File.ReadAllText(Path.Combine(bob.Dir, "BepInEx", "config", "local.LegacyOfTheEinherjar.cfg")));
+            ZNet.instance.CloseServer();
+            bob.Until(() => bob.Output.Contains("Settings sync: back to your own ZallaRex settings."), "the joiner leaving");
+            bob.Expect("screen", "Monster Lv. 0-");
+        }
+        finally { ring.Value = own; }
+    }
+
+    // The host on another version of the mod than the joiner's.
+    static IEnumerable<CodeInstruction> OtherVersion(IEnumerable<CodeInstruction> code) =>
+        code.Select(i => i.opcode == OpCodes.Ldstr && (string)i.operand == Version ? new CodeInstruction(OpCodes.Ldstr, "0.0.1") : i);
+    static readonly string Version = (string)AccessTools.Field("ZallaRex.ConfigSync:ModVersion").GetRawConstantValue();
+
+    [Fact]
+    public void AnotherVersionIsRefusedAndToldTheHostsVersion()
+    {
+        var harmony = new Harmony("tests.twoplayer.version");
+        foreach (string m in new[] { "OnVersion", "CheckVersion" })
+            harmony.Patch(AccessTools.Method("ZallaRex.ConfigSync:" + m), transpiler: new HarmonyMethod(typeof(TwoPlayerTests), nameof(OtherVersion)));
+        try
+        {
+            using var bob = new Joiner();
+            bob.Until(() => bob.Host.Contains("Version check: turned away"), "the refusal");
+            bob.Expect("screen", $"This server uses Legacy of the Einherjar 0.0.1. You have {Version}.");
+            Assert.DoesNotContain(ZNet.instance.GetPlayerList(), p => p.m_name == "Bob");
+            Assert.DoesNotContain("Settings sync: using the host's", bob.Output);
+        }
+        finally { harmony.UnpatchAll(harmony.Id); }
+    }
+}
