@@ -7,6 +7,8 @@ using System.Reflection.Emit;
 using System.Text;
 using HarmonyLib;
 using Host;
+using ZallaRex;
+using UnityEngine;
 using Xunit;
 
 // Two players (issue 24): this world hosts, the second player is the example program joining it over the loopback.
@@ -87,19 +89,45 @@ public class TwoPlayerTests
         }
     }
 
+    // Bob invited by this world's player and joining the party.
+    static void Party(Joiner bob)
+    {
+        bob.Joined();
+        Assert.Contains("Invited Bob to your party.", Game.Run("inv Bob"));
+        bob.Expect("screen", "Player invites you to join their party.");
+        bob.Expect("click Join", "You joined the party.");
+        bob.Until(() => bob.Host.Contains("Bob joined the party."), "the leader's roster");
+    }
+
     [Fact]
     public void InviteAcceptedMakesBothMembers()
     {
         using var bob = new Joiner();
         try
         {
-            bob.Joined();
-            Assert.Contains("Invited Bob to your party.", Game.Run("inv Bob"));
-            bob.Expect("screen", "Player invites you to join their party.");
-            bob.Expect("click Join", "You joined the party.");
-            bob.Until(() => bob.Host.Contains("Bob joined the party."), "the leader's roster");
-            bob.Until(() => Screen.Dump().Contains("Name \"Bob\""), "Bob's party frame");   // each member's frame on the other's screen
+            Party(bob);
+            bob.Until(() => Host.Screen.Dump().Contains("Name \"Bob\""), "Bob's party frame");   // each member's frame on the other's screen
             bob.Expect("screen", "Name \"Player\"");
+        }
+        finally { Game.Run("leave"); }
+    }
+
+    [Fact]
+    public void PartySpellReachesTheOtherPlayer()
+    {
+        HudTests.Mage(60);
+        Game.Run("zallarex_resetcooldowns");
+        using var bob = new Joiner();
+        try
+        {
+            Party(bob);
+            Player other = Player.GetAllPlayers().Find(p => p.GetPlayerName() == "Bob");
+            World.Player.transform.position = other.transform.position + Vector3.right * 2f;
+            Progress.SetSlot(Progress.Current, 0, "Mage_ArcaneBrilliance");
+            World.Player.AddEitr(10000f);
+            Game.Press(KeyCode.LeftAlt, KeyCode.Alpha1);
+            string buff = "ZallaRex_ArcaneBrilliance".GetStableHashCode() + ",";   // in the effects Bob's game publishes on his player
+            bob.Until(() => other.GetZDO().GetString("zallarex_se").Contains(buff), "the buff on Bob");
         }
         finally { Game.Run("leave"); }
     }

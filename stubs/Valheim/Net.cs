@@ -211,8 +211,12 @@ public class ZNet : MonoBehaviour
         GetPeer(rpc)?.m_socket.Close();
     }
 
+    // A game the server has not taken in (its PeerInfo turned away) has no say in this world.
+    bool Unknown(ZRpc rpc) => m_isServer && GetPeer(rpc)?.m_uid == 0L;
+
     void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg)
     {
+        if (Unknown(rpc)) return;
         long sender = pkg.ReadLong(), target = pkg.ReadLong();
         ZDOID zdo = pkg.ReadZDOID();
         int method = pkg.ReadInt();
@@ -224,6 +228,7 @@ public class ZNet : MonoBehaviour
     // Another game's player: its object here mirrors the position and the values published on it there.
     void RPC_PlayerData(ZRpc rpc, ZPackage pkg)
     {
+        if (Unknown(rpc)) return;
         ZDOID id = pkg.ReadZDOID();
         Vector3 pos = pkg.ReadVector3();
         bool publicPosition = pkg.ReadBool();
