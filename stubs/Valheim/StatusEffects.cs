@@ -19,6 +19,11 @@ public class SEMan
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int variant = -1)
     {
         if (nameHash == 0) return null;
+        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())
+        {
+            m_nview.InvokeRPC("RPC_AddStatusEffect", nameHash, resetTime, itemLevel, skillLevel);   // another game's character: added there
+            return null;
+        }
         StatusEffect have = GetStatusEffect(nameHash);
         StatusEffect prefab = have ?? (ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect(nameHash) : null);
         return prefab != null ? AddStatusEffect(prefab, resetTime, itemLevel, skillLevel, variant) : null;
@@ -252,7 +257,7 @@ public class SE_Burning : SE_Stats
         m_timer += dt;
         if (m_timer < m_damageInterval) return;
         m_timer -= m_damageInterval;
-        HitData hit = new HitData();
+        HitData hit = new HitData { m_point = m_character.GetCenterPoint() };
         hit.m_damage.m_fire = System.Math.Min(m_fireDamagePerHit, m_fireDamageLeft);
         hit.m_damage.m_spirit = System.Math.Min(m_spiritDamagePerHit, m_spiritDamageLeft);
         (hit.m_hitType, hit.m_point) = (HitData.HitType.Burning, m_character.GetTopPoint());
@@ -282,7 +287,7 @@ public class SE_Poison : SE_Stats
         m_timer += dt;
         if (m_timer < m_damageInterval || m_damageLeft <= 0f) return;
         m_timer -= m_damageInterval;
-        HitData hit = new HitData();
+        HitData hit = new HitData { m_point = m_character.GetCenterPoint() };
         hit.m_damage.m_poison = System.Math.Min(m_damagePerHit, m_damageLeft);
         (hit.m_hitType, hit.m_point) = (HitData.HitType.Poisoned, m_character.GetTopPoint());
         m_damageLeft -= hit.m_damage.m_poison;
