@@ -24,7 +24,7 @@ public class CombatTests
     }
 
     // A spell cast from hotbar slot 1 (Alt+1) at a creature put 6 m in front and looked at; the damage it took.
-    static float Cast(string spell, Character at)
+    static float Cast(string spell, Character at, Action pressing = null)
     {
         at.transform.position = P.transform.position + P.transform.forward * 6f;
         at.m_pushForce = Vector3.zero;
@@ -37,6 +37,7 @@ public class CombatTests
         Game.Run("zallarex_resetcooldowns");
         Game.Wait(1.1f);                                                  // the global cooldown
         float before = at.GetHealth();
+        pressing?.Invoke();
         Game.Press(KeyCode.LeftAlt, KeyCode.Alpha1);
         Game.Wait(1f);
         return before - at.GetHealth();
@@ -160,14 +161,13 @@ public class CombatTests
         Assert.Equal(sp * 0.5f, Cast("Mage_LightningBolt", troll) - without, 1);
     }
 
-    // What a 10-blunt hit from a creature takes off the player's health.
-    static float Taken(Character from)
+    // What a 10-blunt hit takes off the player's health.
+    static float Taken()
     {
         P.SetHealth(P.GetMaxHealth());
         float before = P.GetHealth();
         var hit = new HitData { m_point = P.GetCenterPoint(), m_dir = P.transform.forward * -1f };
         hit.m_damage.m_blunt = 10f;
-        hit.SetAttacker(from);
         P.Damage(hit);
         return before - P.GetHealth();
     }
@@ -178,22 +178,21 @@ public class CombatTests
         const string A = "19 - Armor";
         using var t = new Setup().Set(A, "Armor needed per attacker level", 0f);
         foreach (var se in P.GetSEMan().GetStatusEffects().ToList()) P.GetSEMan().RemoveStatusEffect(se, true);
-        var foe = t.Spawn("Greydwarf", 3f).GetComponent<Character>();
         Equip("ArmorIronChest");
         float armor = P.GetBodyArmor();
-        Assert.Equal(10f * (1f - armor / (armor + 20f)), Taken(foe), 2);  // armor / (armor + 20) of it blocked
+        Assert.Equal(10f * (1f - armor / (armor + 20f)), Taken(), 2);  // armor / (armor + 20) of it blocked
         t.Set(A, "Armor constant", 0f);
-        Assert.Equal(2.5f, Taken(foe), 2);                                 // never more than 75%
+        Assert.Equal(2.5f, Taken(), 2);                                 // never more than 75%
         t.Set(A, "Most armor can block (percent)", 50f);
-        Assert.Equal(5f, Taken(foe), 2);
+        Assert.Equal(5f, Taken(), 2);
         t.Set(A, "Most armor can block (percent)", 75f);
         var skin = "ZallaRex_IronSkin".GetStableHashCode();
         P.GetSEMan().AddStatusEffect(skin, true, 90);                      // Iron Skin: 90% less, the Balance cap keeps 25%
-        Assert.Equal(1.5f, Taken(foe), 2);                                 // armor's 75% on top stops at 85% in total
+        Assert.Equal(1.5f, Taken(), 2);                                 // armor's 75% on top stops at 85% in total
         t.Set(A, "Most damage reduction in total (percent)", 100f);
-        Assert.Equal(0.625f, Taken(foe), 2);
+        Assert.Equal(0.625f, Taken(), 2);
         t.Set("18 - Balance", "Damage reduction cap (percent)", 50f);
-        Assert.Equal(1.25f, Taken(foe), 2);
+        Assert.Equal(1.25f, Taken(), 2);
         P.GetSEMan().RemoveStatusEffect(skin, true);
     }
 
@@ -319,5 +318,31 @@ public class CombatTests
         ZNetScene.instance.Destroy(floor);
         Game.Wait(1f);
         Assert.False(P.GetSEMan().HaveStatusEffect("ZallaRex_Path".GetStableHashCode()));
+    }
+
+    [Fact]
+    public void TalentCutsToCostsAndCooldownsStopAtTheirFloors()
+    {
+        using var t = new Setup();
+        var c = Pick("Mage", 60);
+        var troll = t.Spawn("Troll", 6f).GetComponent<Character>();
+        var nova = Progress.Current.Skills.First(s => s.Key == "Mage_FrostNova");
+        float Spent(string spell) { P.AddEitr(10000f); float e = 0f; Cast(spell, troll, () => e = P.GetEitr()); return e - P.GetEitr(); }
+        float Cooldown() { Cast("Mage_FrostNova", troll); return nova.CooldownLeft / nova.CooldownFraction; }   // its whole length
+        float cost = Spent("Mage_Firebolt"), cooldown = Cooldown();
+        foreach (string id in new[] { "MF_Kindling", "MR_Glaciation" })   // Fire spells cost 12% less; Frost cooldowns 15% shorter
+        {
+            var talent = c.GetTalent(id);
+            foreach (var f in c.Talents.Where(x => x.Tree == talent.Tree && x.Tier < talent.Tier).OrderBy(x => x.Tier))
+                while (!Talents.CanLearn(c, talent, out _) && Talents.CanLearn(c, f, out _)) Talents.Learn(c, f);
+            while (Talents.CanLearn(c, talent, out _)) Talents.Learn(c, talent);
+        }
+        Talents.Submit(c);
+        Assert.Equal(0.88f, Spent("Mage_Firebolt") / cost, 2);
+        Assert.Equal(1f / 1.15f, Cooldown() / cooldown, 2);
+        t.Set("18 - Balance", "Lowest ability cost (percent of base)", 95f).Set("18 - Balance", "Cooldown floor (percent)", 90f);
+        Assert.Equal(0.95f, Spent("Mage_Firebolt") / cost, 2);
+        Assert.Equal(0.9f, Cooldown() / cooldown, 2);
+        Talents.ResetAll(c);
     }
 }

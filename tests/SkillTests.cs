@@ -177,12 +177,19 @@ public class SkillTests
     [Fact]
     public void ChoppingAndMiningTrainWoodcuttingAndMining()
     {
-        using var t = new Setup();
+        using var t = new Setup().Level("Wood Cutting", 10).Level("Pickaxes", 10);
         var axe = Equip("AxeBronze");
         float wood = Exp("Wood Cutting");
         t.Spawn("Beech1", 1.2f);
         Swing();
         Assert.Equal(wood + 2f + 5f, Exp("Wood Cutting"), 3);   // a hit, and the tree felled
+        int Wood() => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Count(d => d.name.StartsWith("Wood("));
+        foreach (var log in Object.FindObjectsByType<TreeLog>(FindObjectsSortMode.None)) ZNetScene.instance.Destroy(log.gameObject);
+        Game.Wait(0.1f);
+        int wood3 = Wood();
+        t.Level("Wood Cutting", 50).Spawn("Beech1", 1.2f);                // +2% wood a level: twice the 3 Wood
+        Swing();
+        Assert.Equal(6, Wood() - wood3);
         foreach (var log in Object.FindObjectsByType<TreeLog>(FindObjectsSortMode.None)) t.Spawned.Add(log.gameObject);
         var pick = Equip("PickaxeIron");
         float mine = Exp("Pickaxes");

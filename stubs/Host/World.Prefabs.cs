@@ -162,7 +162,7 @@ public static partial class World
         + "piece_stonecutter:$piece_stonecutter:Wood*10,Iron*2 wood_wall_half:$piece_woodwallhalf:Wood*1 stone_wall_2x1:$piece_stonewall2x1:Stone*3 "
         + "piece_cookingstation:$piece_cookingstation:Wood*2 fermenter:$piece_fermenter:FineWood*30,Bronze*5,Resin*10 Karve:$ship_karve:FineWood*30";
 
-    // Trees (each drops the log listed before it), logs and rocks: prefab:kind:health:drops (item*most,...).
+    // Trees (each drops the log listed before it), logs and rocks: prefab:kind:health:drops (item*amount,...).
     const string Gatherables = "Beech_log:log:60:Wood*4 Beech1:tree:40:Wood*3 rock4_forest:rock5:60:Stone*4 MineRock_Copper:rock:100:CopperOre*3";
 
     // The boss altars: prefab:boss:offered item:amount.
@@ -514,7 +514,7 @@ public static partial class World
     {
         GameObject go = Prefab(f[0], "static_solid", typeof(CapsuleCollider));
         var table = new DropTable { m_dropMin = 1, m_dropMax = 1 };
-        foreach (string d in f[3].Split(',')) table.m_drops.Add(new DropTable.DropData { m_item = s_named[d.Split('*')[0]], m_stackMax = (int)Num(d.Split('*')[1]) });
+        foreach (string d in f[3].Split(',')) table.m_drops.Add(new DropTable.DropData { m_item = s_named[d.Split('*')[0]], m_stackMin = (int)Num(d.Split('*')[1]), m_stackMax = (int)Num(d.Split('*')[1]) });
         float hp = Num(f[2]);
         switch (f[1])
         {
