@@ -222,7 +222,7 @@ public class SkillTests
     }
 
     [Fact]
-    public void MovingJumpingSneakingDodgingAndBlockingTrainTheirSkills()
+    public void MovingJumpingSneakingDodgingBlockingAndSwimmingTrainTheirSkills()
     {
         using var t = new Setup();
         var foe = t.Spawn("Greydwarf", 3f).GetComponent<Humanoid>();
@@ -240,8 +240,18 @@ public class SkillTests
         Assert.True(foe.StartAttack(P, false));
         World.Frames(0.2f);
         P.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
-        foreach (var kv in exp) Assert.True(Exp(kv.Key) > kv.Value, kv.Key);
         P.UnequipItem(shield);
+        var water = ZoneSystem.instance.m_waterLevel;
+        try
+        {
+            ZoneSystem.instance.m_waterLevel = P.transform.position.y + 4f;   // deep water over the ground
+            exp["Swim"] = Exp("Swim");
+            P.transform.position += Vector3.up * 2.5f;
+            Controls(1.5f, P.transform.right);
+        }
+        finally { ZoneSystem.instance.m_waterLevel = water; }
+        World.Frames(1f);
+        foreach (var kv in exp) Assert.True(Exp(kv.Key) > kv.Value, kv.Key);
     }
 
     // The Craft button of the crafting panel at a station: a recipe made (or an item upgraded).

@@ -388,7 +388,7 @@ public class Character : MonoBehaviour, IDestructible
         Vector3 move = m_moveDir.sqrMagnitude > 1f ? m_moveDir.normalized : m_moveDir;
         Vector3 vel = move * speed + m_pushForce;
         ApplyRootMotion(ref vel);
-        vel.y = m_body.linearVelocity.y;
+        vel.y = InLiquidSwimDepth() ? m_liquidLevel - m_swimDepth - transform.position.y : m_body.linearVelocity.y;   // deep water holds a swimmer up
         m_body.linearVelocity = vel;
         m_pushForce = Vector3.MoveTowards(m_pushForce, Vector3.zero, 20f * dt);
     }
