@@ -10,14 +10,17 @@ using ZallaRex.Warrior;
 public class WarriorTests : System.IDisposable
 {
     readonly ITestOutputHelper _out;
+    readonly bool _cheat = Terminal.m_cheat;
     public WarriorTests(ITestOutputHelper o) { _out = o; }
 
-    // After each test: no monsters, loot or Warrior buffs left, the player standing still.
+    // After each test: no monsters, loot or Warrior buffs left, the player standing still at the start spot.
     public void Dispose()
     {
         Clear();
         NoBuffs();
         P.m_moveDir = Vector3.zero;
+        P.transform.position = new Vector3(0f, 31.6f, 0f);
+        if (Terminal.m_cheat != _cheat) Game.Run("devcommands");
     }
 
     static Player P => World.Player;
@@ -132,12 +135,13 @@ public class WarriorTests : System.IDisposable
             P.GetSEMan().RemoveStatusEffect(("ZallaRex_" + se).GetStableHashCode());
     }
 
-    // Takes away the monsters, their ragdolls and their loot: nothing left in the way of the next test.
+    // Takes away the monsters about the start spot, their ragdolls and their loot: nothing in the way of the next test.
     static void Clear()
     {
-        foreach (var c in Character.GetAllCharacters().Where(c => !c.IsPlayer())) Object.Destroy(c.gameObject);
-        foreach (var r in Object.FindObjectsOfType<Ragdoll>()) Object.Destroy(r.gameObject);
-        foreach (var d in Object.FindObjectsOfType<ItemDrop>().Where(d => d.GetComponentInParent<Character>() == null)) Object.Destroy(d.gameObject);
+        bool Near(Component c) => c.transform.position.magnitude < 60f && c.GetComponentInParent<Player>() == null;
+        foreach (var c in Character.GetAllCharacters().Where(Near)) Object.Destroy(c.gameObject);
+        foreach (var r in Object.FindObjectsOfType<Ragdoll>().Where(Near)) Object.Destroy(r.gameObject);
+        foreach (var d in Object.FindObjectsOfType<ItemDrop>().Where(Near)) Object.Destroy(d.gameObject);
         Game.Wait(0.05f);
     }
 
@@ -419,5 +423,25 @@ public class WarriorTests : System.IDisposable
         Assert.IsType<SE_ZallaRex_SecondWind>(ObjectDB.instance.GetStatusEffect("ZallaRex_SecondWind".GetStableHashCode()));
         Assert.IsType<ZallaRex.SE_ZallaRex_Berserk>(ObjectDB.instance.GetStatusEffect("ZallaRex_EliteBerserk".GetStableHashCode()));
         Assert.IsType<ZallaRex.SE_ZallaRex_SecondWind>(ObjectDB.instance.GetStatusEffect("ZallaRex_EliteSecondWind".GetStableHashCode()));
+    }
+
+    // Heavy armor training: from class level 10 a Warrior's armor no longer slows him (an iron chest that slows 5%).
+    [Theory]
+    [InlineData(9, -0.05f)]
+    [InlineData(10, 0f)]
+    public void HeavyArmorTrainingLiftsTheArmorsSlowdown(int level, float modifier)
+    {
+        Warrior(level);
+        var shared = ObjectDB.instance.GetItemPrefab("ArmorIronChest").GetComponent<ItemDrop>().m_itemData.m_shared;
+        float old = shared.m_movementModifier;
+        shared.m_movementModifier = -0.05f;
+        var chest = ObjectDB.instance.GetItemPrefab("ArmorIronChest").GetComponent<ItemDrop>().m_itemData.Clone();
+        P.GetInventory().AddItem(chest);
+        P.EquipItem(chest);
+        float now = P.GetEquipmentMovementModifier();
+        P.UnequipItem(chest);
+        P.GetInventory().RemoveItem(chest);
+        shared.m_movementModifier = old;
+        Assert.Equal(modifier, now, 0.001f);
     }
 }
