@@ -1,8 +1,13 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using Host;
 using UnityEngine;
 using Xunit;
+using Xunit.Sdk;
+
+[assembly: FreshWorld]
 
 // Every test runs in one game world, started once the way the example starts it.
 [CollectionDefinition("game")]
@@ -18,6 +23,20 @@ public sealed class GameFixture
     public GameFixture()
     {
         if (StartLog == null) StartLog = Game.Capture(() => World.Start(ConfigDir));
+    }
+}
+
+/// <summary>Before each test: no creature left from another test, and the player back on their feet.</summary>
+public sealed class FreshWorldAttribute : BeforeAfterTestAttribute
+{
+    public override void Before(MethodInfo methodUnderTest)
+    {
+        if (GameFixture.StartLog == null) return;
+        foreach (var c in Character.GetAllCharacters().ToArray())
+            if (c is not Player) ZNetScene.instance.Destroy(c.gameObject);
+        var p = World.Player;
+        if (p != null && p.GetHealth() < p.GetMaxHealth()) p.SetHealth(p.GetMaxHealth());
+        World.Frames(0.02f);
     }
 }
 
