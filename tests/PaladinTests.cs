@@ -15,7 +15,6 @@ public class PaladinTests : IDisposable
 {
     static Player Me => World.Player;
     readonly List<Character> _spawned = new List<Character>();
-    readonly bool _cheat = Terminal.m_cheat;
     readonly Dictionary<string, string> _character = new Dictionary<string, string>(Me.m_customData);   // class, level, talents, bar
     readonly (Vector3, Vector3) _stood = (Me.transform.position, Me.GetLookDir());
     readonly List<ItemDrop.ItemData> _given = new List<ItemDrop.ItemData>();
@@ -55,7 +54,6 @@ public class PaladinTests : IDisposable
         foreach (var kv in _character) Me.m_customData[kv.Key] = kv.Value;
         Progress.Touch();
         Game.Wait(0.1f);
-        if (Terminal.m_cheat != _cheat) Game.Run("devcommands");
         foreach (var kv in _settings) kv.Key.BoxedValue = kv.Value;
     }
 
