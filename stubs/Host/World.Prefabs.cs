@@ -162,7 +162,7 @@ public static partial class World
         + "piece_stonecutter:$piece_stonecutter:Wood*10,Iron*2 wood_wall_half:$piece_woodwallhalf:Wood*1 stone_wall_2x1:$piece_stonewall2x1:Stone*3 "
         + "piece_cookingstation:$piece_cookingstation:Wood*2 fermenter:$piece_fermenter:FineWood*30,Bronze*5,Resin*10 Karve:$ship_karve:FineWood*30";
 
-    // Trees (each drops the log listed before it), logs and rocks: prefab:kind:health:drops (item*most,...).
+    // Trees (each drops the log listed before it), logs and rocks: prefab:kind:health:drops (item*amount,...).
     const string Gatherables = "Beech_log:log:60:Wood*4 Beech1:tree:40:Wood*3 rock4_forest:rock5:60:Stone*4 MineRock_Copper:rock:100:CopperOre*3";
 
     // The boss altars: prefab:boss:offered item:amount.
@@ -384,6 +384,7 @@ public static partial class World
         s.m_damages = Damages(damage, a);
         s.m_damagesPerLevel = Damages(damage, gear ? 6f : 0f);
         if (kind is "helmet" or "chest" or "legs" or "cape") (s.m_armor, s.m_armorPerLevel) = (a, 2f);
+        if (kind is "chest" or "legs" && name.Contains("Iron")) s.m_movementModifier = -0.05f;
         if (kind == "shield") (s.m_blockPower, s.m_blockPowerPerLevel, s.m_deflectionForce) = (a, 5f, 20f);
         if (kind == "food") (s.m_food, s.m_foodStamina, s.m_foodEitr, s.m_foodBurnTime, s.m_foodRegen) = (a, v.ElementAtOrDefault(1), v.ElementAtOrDefault(2), 1200f, 2f);
         if (kind == "mead")
@@ -483,7 +484,8 @@ public static partial class World
         piece.m_name = station;
         piece.m_icon = Icon(name);
         piece.m_resources = resources.Split(',').Select(r => new Piece.Requirement { m_resItem = Item<ItemDrop>(r.Split('*')[0]), m_amount = (int)Num(r.Split('*')[1]) }).ToArray();
-        go.GetComponent<WearNTear>().m_health = 1000f;
+        var wear = go.GetComponent<WearNTear>();
+        (wear.m_health, wear.m_materialType) = (1000f, name.StartsWith("stone") ? WearNTear.MaterialType.Stone : WearNTear.MaterialType.Wood);
         if (name == "fermenter")
             go.AddComponent<Fermenter>().m_conversion.Add(new Fermenter.ItemConversion { m_from = Item<ItemDrop>("MeadBaseTasty"), m_to = Item<ItemDrop>("MeadTasty"), m_producedItems = 6 });
         if (name == "piece_cookingstation")
@@ -512,7 +514,7 @@ public static partial class World
     {
         GameObject go = Prefab(f[0], "static_solid", typeof(CapsuleCollider));
         var table = new DropTable { m_dropMin = 1, m_dropMax = 1 };
-        foreach (string d in f[3].Split(',')) table.m_drops.Add(new DropTable.DropData { m_item = s_named[d.Split('*')[0]], m_stackMax = (int)Num(d.Split('*')[1]) });
+        foreach (string d in f[3].Split(',')) table.m_drops.Add(new DropTable.DropData { m_item = s_named[d.Split('*')[0]], m_stackMin = (int)Num(d.Split('*')[1]), m_stackMax = (int)Num(d.Split('*')[1]) });
         float hp = Num(f[2]);
         switch (f[1])
         {
