@@ -91,9 +91,11 @@ public class CraftedItemTests
         LootTests.Cheats();
         foreach (string s in new[] { "ZallaRex_StaffFire", "ZallaRex_StaffFrost", "ZallaRex_StaffLightning", "ZallaRex_StaffHoly", "ZallaRex_StaffNature", "ZallaRex_StaffSummoning" })
             Assert.Contains(ObjectDB.instance.m_recipes, r => r.m_item?.name == s && r.m_craftingStation?.m_name == "$piece_workbench");
-        Clear("$item_wood", "$item_resin", "$item_leatherscraps", "Garnet");
-        Give("Wood", 20); Give("Resin", 20); Give("LeatherScraps", 4); Give("ZallaRex_Garnet", 3);
-        Game.Run("zallarex_setskill crafting 100");
+        Clear("$item_wood", "$item_resin", "$item_leatherscraps", "Garnet", "Beginner's Fire Staff");
+        Give("Wood", 25); Give("Resin", 20); Give("LeatherScraps", 8); Give("ZallaRex_Garnet", 5);
+        int[] Left() => new[] { Inv.CountItems("$item_wood"), Inv.CountItems("$item_resin"), Inv.CountItems("$item_leatherscraps"), Inv.CountItems("Garnet") };
+        ItemDrop.ItemData Staff() => Inv.GetAllItems().Last(i => i.m_shared.m_name == "Beginner's Fire Staff");
+        Game.Run("zallarex_setskill crafting 0");                               // no bonus crafts or refunds
         var bench = World.Spawn("piece_workbench");
         try
         {
@@ -102,26 +104,28 @@ public class CraftedItemTests
             Game.Click("Beginner's Fire Staff");
             Assert.Contains("Beginner's Fire Staff", Host.Screen.Dump());
             Game.Click("CraftButton");
-            var staffs = Inv.GetAllItems().Where(i => i.m_shared.m_name == "Beginner's Fire Staff").ToList();
-            var staff = staffs[0];
-            staffs.Skip(1).ToList().ForEach(Drop);                              // a bonus craft (30% at Crafting 100)
-            Assert.Equal(new[] { 10, 12, 0, 1 }, new[] { Inv.CountItems("$item_wood"), Inv.CountItems("$item_resin"), Inv.CountItems("$item_leatherscraps"), Inv.CountItems("Garnet") });
-            string tip = staff.GetTooltip();
-            Assert.Contains("Crafted: +50% durability", tip);                   // Crafting 100 stamps
-            Assert.Contains("Masterwork: +20% damage, armor and block", tip);
+            var staff = Staff();
+            Assert.Equal(new[] { 15, 12, 4, 3 }, Left());                      // Wood 10, Resin 8, Leather 4, Garnet 2
+            Assert.DoesNotContain("Crafted:", staff.GetTooltip());
             Game.Click("Upgrade");
             Game.Click("Beginner's Fire Staff +2");
             Game.Click("CraftButton");
             Assert.Equal(2, staff.m_quality);
-            Assert.Equal(new[] { 5, 8, 0, 0 }, new[] { Inv.CountItems("$item_wood"), Inv.CountItems("$item_resin"), Inv.CountItems("$item_leatherscraps"), Inv.CountItems("Garnet") });
-            Drop(staff);
+            Assert.Equal(new[] { 10, 8, 4, 2 }, Left());                       // quality 2: Wood 5, Resin 4, Garnet 1
+            Game.Run("zallarex_setskill crafting 100");
+            Game.Click("Craft");
+            Game.Click("Beginner's Fire Staff");
+            Game.Click("CraftButton");
+            string tip = Staff().GetTooltip();
+            Assert.Contains("Crafted: +50% durability", tip);                   // Crafting 100 stamps
+            Assert.Contains("Masterwork: +20% damage, armor and block", tip);
         }
         finally
         {
-            Game.Press(KeyCode.Tab);
+            if (InventoryGui.IsVisible()) Game.Press(KeyCode.Tab);
             Game.Run("zallarex_setskill crafting 0");
             ZNetScene.instance.Destroy(bench);
-            Clear("$item_wood", "$item_resin", "$item_leatherscraps", "Garnet");
+            Clear("$item_wood", "$item_resin", "$item_leatherscraps", "Garnet", "Beginner's Fire Staff");
         }
     }
 

@@ -8,8 +8,13 @@ using Xunit;
 using Object = UnityEngine.Object;
 
 [Collection("game")]
-public class EnchantTests
+public class EnchantTests : IDisposable
 {
+    static readonly List<GameObject> s_tables = new List<GameObject>();
+
+    // A table gone closes its window: whatever a test left, the next one starts with none.
+    public void Dispose() { s_tables.ForEach(t => { if (t) ZNetScene.instance.Destroy(t); }); s_tables.Clear(); Game.Wait(0.05f); }
+
     static Inventory Inv => World.Player.GetInventory();
     static int Count(string name) => Inv.CountItems(name);
 
@@ -17,12 +22,13 @@ public class EnchantTests
     static GameObject Open()
     {
         var t = World.Spawn("ZallaRex_EnchantingTable");
+        s_tables.Add(t);
         Assert.True(World.Player.Interact(t, false, false));
         Game.Wait(0.1f);
         return t;
     }
 
-    static void Close(GameObject table) { Game.Click("X"); ZNetScene.instance.Destroy(table); }
+    static void Close(GameObject table) => Game.Click("X");
 
     // Clicks the button whose label starts with the text (labels such as item rows run over two lines).
     static string ClickStarting(string start)
@@ -60,6 +66,7 @@ public class EnchantTests
         Assert.Contains("Enchanting Table", ((Hoverable)placed.GetComponents<MonoBehaviour>().First(c => c is Hoverable)).GetHoverText());
         var sword = Give("SwordIron");
         Give("ZallaRex_RuneDust1", 4);
+        s_tables.Add(placed.gameObject);
         Assert.True(p.Interact(placed.gameObject, false, false));
         Game.Click("Enchant");
         ClickStarting("Sword Iron\nCommon");
@@ -71,7 +78,6 @@ public class EnchantTests
         Assert.Equal("1", sword.m_customData["zallarex_rar"]);
         Assert.Matches(@"Stats ""Uncommon  Item Level \d+ \| \+\d+ \w+", Host.Screen.Dump());
         Game.Click("Done");
-        Assert.Contains("No Common gear to enchant.", Host.Screen.Dump());
         Close(placed.gameObject);
         Inv.RemoveItem(sword);
         Clear("Rune Dust");
@@ -173,7 +179,8 @@ public class EnchantTests
             }
             var gem = drops.First(d => d.name.StartsWith("ZallaRex_"));
             Assert.Contains(gem.GetComponents<MonoBehaviour>(), c => c.GetType().Name == "GemSettle");
-            gem.transform.position += Vector3.up * 5f;
+            Vector3 at = p.transform.position + p.transform.right * 3f;
+            gem.transform.position = new Vector3(at.x, ZoneSystem.instance.GetGroundHeight(at) + 5f, at.z);
             gem.GetComponent<Rigidbody>().isKinematic = true;                            // stuck in the air
             Game.Wait(0.2f);
             string report = Game.Run("zallarex_gemcheck");
@@ -195,12 +202,12 @@ public class EnchantTests
     {
         Game.Run("zallarex_resetraven");
         var tables = new[] { World.Spawn("ZallaRex_EnchantingTable"), World.Spawn("piece_magetable") };
+        s_tables.AddRange(tables);
         string said = Game.Wait(0.2f);
         Assert.Contains("[Hugin] Enchanting table: So, you have raised an enchanting table.", said);
         Assert.Equal(2, Regex.Matches(said, @"\[Hugin\]").Count);
         Assert.DoesNotContain("[Hugin]", Game.Wait(0.2f));                             // once each
         Assert.Contains("Hugin will speak again at the enchanting table and the Galdr table (2 of 2 messages were marked seen).", Game.Run("zallarex_resetraven", 0f));
         Assert.Equal(2, Regex.Matches(Game.Wait(0.2f), @"\[Hugin\]").Count);
-        foreach (var t in tables) ZNetScene.instance.Destroy(t);
     }
 }

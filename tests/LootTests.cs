@@ -43,6 +43,18 @@ public class LootTests
         Game.Click(Host.Screen.Dump().Contains("[button \"Warrior\" disabled]") ? "X" : "Warrior");
     }
 
+    // Kills give class EXP: the level and EXP are put back afterwards, so the shared character stays as it was.
+    internal static void KeepingLevel(Action act)
+    {
+        (int, double) Now() { var m = Regex.Match(Game.Run("zallarex_addxp 0"), @"Level (\d+), ([\d.]+) EXP"); return m.Success ? (int.Parse(m.Groups[1].Value), double.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture)) : (0, 0); }
+        var (level, xp) = Now();
+        try { act(); }
+        finally
+        {
+            if (level > 0) { Game.Run("zallarex_setlevel " + level); Game.Run(FormattableString.Invariant($"zallarex_addxp {xp - Now().Item2}")); }
+        }
+    }
+
     internal static ItemDrop Loot(string args) { Cheats(); var d = NewGear(() => Game.Run("zallarex_loot " + args)); Assert.Single(d); return d[0]; }
 
     // A monster in front of the player that stands still (its AI off), so it can't kill the shared world's player.
@@ -62,7 +74,7 @@ public class LootTests
     public void KillingAnEliteDropsGearWithRarityLevelAndStatsForTheKiller()
     {
         Cheats();
-        var drops = NewGear(() => { Game.Run("zallarex_elite Greydwarf Thorned 7", 0.5f); Game.Run("killall", 0.5f); });
+        var drops = NewGear(() => KeepingLevel(() => { Game.Run("zallarex_elite Greydwarf Thorned 7", 0.5f); Game.Run("killall", 0.5f); }));
         Assert.NotEmpty(drops);
         var d = drops[0];
         Assert.Matches(@"^<color=#\w+>\[(Uncommon|Rare|Epic)\]</color> ", d.GetHoverText());
@@ -77,21 +89,21 @@ public class LootTests
     public void BossDropsItsPiecesAndNormalMonstersDropByChance()
     {
         Cheats();
-        var boss = NewGear(() => { Dummy("Eikthyr", 15f); Game.Run("killall", 0.5f); });
+        var boss = NewGear(() => KeepingLevel(() => { Dummy("Eikthyr", 15f); Game.Run("killall", 0.5f); }));
         Assert.InRange(boss.Count, 4, 5);                               // "Boss drops" 4, one more if it rolled Elite
         Assert.All(boss, b => Assert.Matches(@"\[(Uncommon|Rare|Epic)\]", b.GetHoverText()));
         Remove(boss);
         object old = Setting("20 - Loot", "Gear drop chance (percent)", 100f);
         try
         {
-            var one = NewGear(() => { Dummy("Boar"); Game.Run("killall", 0.5f); });
+            var one = NewGear(() => KeepingLevel(() => { Dummy("Boar"); Game.Run("killall", 0.5f); }));
             Assert.Single(one);
             Assert.Contains("Item Level 1", Tip(one[0].m_itemData));
             Assert.Equal(0L, one[0].GetComponent<ZNetView>().GetZDO().GetLong("zallarex_for", 0L)); // shared
             Remove(one);
             Setting("20 - Loot", "Gear drop chance (percent)", 0f);
             Setting("20 - Loot", "Extra drop chance per star (percent)", 0f);
-            Assert.Empty(NewGear(() => { Dummy("Boar", 2f, 30); Game.Run("killall", 0.5f); }));
+            Assert.Empty(NewGear(() => KeepingLevel(() => { Dummy("Boar", 2f, 30); Game.Run("killall", 0.5f); })));
         }
         finally { Setting("20 - Loot", "Gear drop chance (percent)", old); Setting("20 - Loot", "Extra drop chance per star (percent)", 0.05f); }
     }
@@ -192,7 +204,7 @@ public class LootTests
             Assert.Contains("Slowed", on);
             ZNetScene.instance.Destroy(troll.gameObject);
             var g = Dummy("Greydwarf");
-            string saw = Game.Capture(() => { p.StartAttack(null, false); Game.Wait(2.5f); });
+            string saw = Game.Capture(() => KeepingLevel(() => { p.StartAttack(null, false); Game.Wait(2.5f); }));
             Assert.True(g.IsDead(), saw + " stamina " + p.GetStamina());
             Assert.Matches(@"Plunder: valuables worth \d+!", saw);
         }
@@ -264,6 +276,8 @@ public class LootTests
         Assert.True(World.Player.Interact(d.gameObject, false, false));
         Game.Wait(0.2f);
         Assert.True(World.Player.GetInventory().GetAllItems().Exists(i => i.m_customData.TryGetValue("zallarex_rar", out var r) && r == "3" && i.m_shared.m_name == item.m_shared.m_name), string.Join(",", World.Player.GetInventory().GetAllItems().Select(i => i.m_shared.m_name)) + d.CanPickup(false));
-        World.Player.GetInventory().RemoveItem(World.Player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == item.m_shared.m_name));
+        var got = World.Player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == item.m_shared.m_name);
+        World.Player.UnequipItem(got);                                                 // picked up, it was put on
+        World.Player.GetInventory().RemoveItem(got);
     }
 }
