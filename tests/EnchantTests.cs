@@ -177,6 +177,8 @@ public class EnchantTests : IDisposable
                 Assert.Equal(ore, GemNames(got).Count(n => !n.StartsWith("ZallaRex_Pure")));   // a gem for each stone or ore
                 Assert.Equal(silver, GemNames(got).Count(n => n.StartsWith("ZallaRex_Pure")));  // a pure one for each silver ore
             }
+            var fuse = ObjectDB.instance.m_recipes.Single(r => r.m_item?.name == "ZallaRex_PureGarnet");          // ten gems fuse into a pure one
+            Assert.Equal(("$piece_workbench", "ZallaRex_Garnet", 10), (fuse.m_craftingStation.m_name, fuse.m_resources.Single().m_resItem.name, fuse.m_resources.Single().m_amount));
             var gem = drops.First(d => d.name.StartsWith("ZallaRex_"));
             Assert.Contains(gem.GetComponents<MonoBehaviour>(), c => c.GetType().Name == "GemSettle");
             Vector3 at = p.transform.position + p.transform.right * 3f;

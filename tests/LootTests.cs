@@ -88,9 +88,10 @@ public class LootTests
     [Fact]
     public void BossDropsItsPiecesAndNormalMonstersDropByChance()
     {
-        Cheats();
+        Warrior();
         var boss = NewGear(() => KeepingLevel(() => { Dummy("Eikthyr", 15f); Game.Run("killall", 0.5f); }));
         Assert.InRange(boss.Count, 4, 5);                               // "Boss drops" 4, one more if it rolled Elite
+        Assert.Contains("Monster gear drops up to Meadows gear (your strongest boss).", Game.Run("zallarex_loot cap"));
         Assert.All(boss, b => Assert.Matches(@"\[(Uncommon|Rare|Epic)\]", b.GetHoverText()));
         Remove(boss);
         object old = Setting("20 - Loot", "Gear drop chance (percent)", 100f);
