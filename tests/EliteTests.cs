@@ -208,8 +208,9 @@ public class EliteTests
         Mon.Heal();
         Character b = Elite("Greyling Berserking 0", 400f);
         b.SetHealth(b.GetMaxHealth() * 0.1f);
-        Assert.Equal(7f, Mon.Hit(p, b, 5f), 2);
-        Mon.Remove(b);
+        Player other = World.Spawn("Player", Mon.At(400f, 250f)).GetComponent<Player>();   // no gear to take the hit
+        Assert.Equal(7f, Mon.Hit(other, b, 5f), 2);
+        Mon.Remove(b, other);
         Mon.Done();
     }
 
