@@ -115,8 +115,10 @@ public class TwoPlayerTests
     [Fact]
     public void PartySpellReachesTheOtherPlayer()
     {
+        ZallarexClass before = Progress.Current;
         HudTests.Mage(60);
         Game.Run("zallarex_resetcooldowns");
+        Vector3 was = World.Player.transform.position;
         using var bob = new Joiner();
         try
         {
@@ -129,14 +131,20 @@ public class TwoPlayerTests
             string buff = "ZallaRex_ArcaneBrilliance".GetStableHashCode() + ",";   // in the effects Bob's game publishes on his player
             bob.Until(() => other.GetZDO().GetString("zallarex_se").Contains(buff), "the buff on Bob");
         }
-        finally { Game.Run("leave"); }
+        finally
+        {
+            Game.Run("leave");
+            World.Player.GetSEMan().RemoveStatusEffect("ZallaRex_ArcaneBrilliance".GetStableHashCode());
+            World.Player.transform.position = was;
+            Progress.SetClass(before);
+        }
     }
 
     [Fact]
     public void HostSettingReachesJoinerUnsavedAndGoesWithIt()
     {
         var ring = HudTests.Cfg<string>("Ring 1 levels", "6 - Monsters");
-        string own = (string)ring.DefaultValue;
+        string own = ring.Value;
         ring.Value = "2-3 | 50,50";
         try
         {

@@ -152,7 +152,7 @@ public class ZNet : MonoBehaviour
             m_sentPeerInfo = true;
             m_peers[0].m_rpc.Invoke("PeerInfo", PeerInfo());
         }
-        if (Time.time < m_nextSend) return;
+        if (Time.time < m_nextSend || !m_peers.Exists(p => p.m_socket != null)) return;
         m_nextSend = Time.time + 0.1f;
         // Our player's object and the values published on it go to the other games; the server also sends who is on.
         ZDO zdo = me.GetZDO();
