@@ -33,9 +33,9 @@ public class CombatTests
         P.SetLookDir(dir);
         GameCamera.instance.transform.SetPositionAndRotation(ZallarexUtils.GetPerfectEyePosition(), P.m_eye.rotation);   // the crosshair
         Progress.SetSlot(Progress.Current, 0, spell);
-        P.AddEitr(10000f);
         Game.Run("zallarex_resetcooldowns");
         Game.Wait(1.1f);                                                  // the global cooldown
+        P.AddEitr(10000f);
         float before = at.GetHealth();
         pressing?.Invoke();
         Game.Press(KeyCode.LeftAlt, KeyCode.Alpha1);
@@ -327,9 +327,10 @@ public class CombatTests
         var c = Pick("Mage", 60);
         var troll = t.Spawn("Troll", 6f).GetComponent<Character>();
         var nova = Progress.Current.Skills.First(s => s.Key == "Mage_FrostNova");
-        float Spent(string spell) { P.AddEitr(10000f); float e = 0f; Cast(spell, troll, () => e = P.GetEitr()); return e - P.GetEitr(); }
+        float cost = Progress.Current.Skills.First(s => s.Key == "Mage_Firebolt").BaseCost;
+        float Spent(string spell) { float e = 0f; Cast(spell, troll, () => e = P.GetEitr()); return e - P.GetEitr(); }
         float Cooldown() { Cast("Mage_FrostNova", troll); return nova.CooldownLeft / nova.CooldownFraction; }   // its whole length
-        float cost = Spent("Mage_Firebolt"), cooldown = Cooldown();
+        float cooldown = Cooldown();
         foreach (string id in new[] { "MF_Kindling", "MR_Glaciation" })   // Fire spells cost 12% less; Frost cooldowns 15% shorter
         {
             var talent = c.GetTalent(id);

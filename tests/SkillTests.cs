@@ -37,6 +37,7 @@ public class SkillTests
     {
         readonly bool _cheat = Terminal.m_cheat;
         readonly List<ItemDrop.ItemData> _items = P.GetInventory().GetAllItems().ToList();
+        readonly List<ItemDrop.ItemData> _worn = P.GetInventory().GetEquippedItems().ToList();
         // The items the test has added, of one prefab.
         public List<ItemDrop.ItemData> Made(string prefab) => P.GetInventory().GetAllItems().Except(_items).Where(i => i.m_dropPrefab.name == prefab).ToList();
         readonly List<(Skills.Skill s, float level, float acc)> _old = new List<(Skills.Skill, float, float)>();
@@ -56,6 +57,7 @@ public class SkillTests
             if (!Terminal.m_cheat) Game.Run("devcommands");
             P.SetHealth(P.GetMaxHealth());
             P.SetLookDir(P.transform.forward);
+            foreach (var item in _worn) P.UnequipItem(item);              // only what the test equips counts
         }
         public Setup Level(string name, int level)
         {
@@ -70,6 +72,7 @@ public class SkillTests
             P.m_currentStation = null;
             InventoryGui.instance.m_craftRecipe = null;
             InventoryGui.instance.m_craftUpgradeItem = null;
+            foreach (var item in _worn) P.EquipItem(item);
             foreach (var undo in _undo) undo();
             foreach (var (s, level, acc) in _old) (s.m_level, s.m_accumulator) = (level, acc);
             foreach (var go in Spawned.Where(g => g)) ZNetScene.instance.Destroy(go);
@@ -319,8 +322,10 @@ public class SkillTests
         var exp = new[] { "Ride", "Animal Handling", "Packmaster", "Sailing" }.ToDictionary(n => n, Exp);
         var boar = t.Spawn("Boar", 3f).GetComponent<Tameable>();
         boar.m_lastFed = Time.time;                              // it has eaten: tame-able while near, tamed in time
+        int fed = Character.GetAllCharacters().Count(c => c.GetComponent<Tameable>() is Tameable m && !c.IsTamed() && !m.IsHungry()
+            && Vector3.Distance(c.transform.position, P.transform.position) <= 30f);
         World.Frames(1.2f);
-        Assert.Equal(exp["Animal Handling"] + 0.1f, Exp("Animal Handling"), 3);
+        Assert.Equal(exp["Animal Handling"] + 0.1f * fed, Exp("Animal Handling"), 3);   // 0.1 a second for each
         boar.m_tamingTime = 3f;
         World.Frames(3f);
         Assert.True(boar.m_character.IsTamed());
