@@ -236,7 +236,7 @@ public class CombatTests
     }
 
     [Fact]
-    public void TrueDamageStrikesComeOnlyFromAPlayerOnTheirOwnMachine()
+    public void TrueDamageStrikesComeFromGearAndOnlyFromAPlayerOnTheirOwnMachine()
     {
         using var t = new Setup();
         var troll = t.Spawn("Troll", 3f).GetComponent<Character>();
@@ -252,6 +252,14 @@ public class CombatTests
         Assert.Equal(0f, Struck(troll, ZDOID.None));                       // nobody named
         Assert.Equal(0f, Struck(troll, other.GetZDOID()));                 // a monster
         Assert.Equal(0f, Struck(P, P.GetZDOID()));                         // a player out of PvP
+        Pick("Warrior", 10);
+        var sword = Equip("SwordIron");                                     // an Epic sword that rolled True Damage
+        (sword.m_customData["zallarex_rar"], sword.m_customData["zallarex_sec"]) = ("3", "truedamage:1");
+        P.UnequipItem(sword);
+        P.EquipItem(sword);
+        float strike = Talents.Stat("truedamage");
+        Assert.True(strike >= 1f);
+        Assert.Contains($"[Text] Normal {strike:0}\n", Game.Capture(() => Hit(troll)));   // every hit strikes it again
     }
 
     [Fact]
