@@ -47,7 +47,7 @@ public class PaladinTests : IDisposable
         foreach (Character c in _spawned) if (c) Object.Destroy(c.gameObject);
         HarmonyLib.AccessTools.Method(typeof(PalActives), "Reset").Invoke(null, null);   // no zone or falling sword carries into the next test
         Talents();
-        foreach (StatusEffect se in Me.GetSEMan().GetStatusEffects().ToList()) if (se.name.StartsWith("ZallaRex_PAL_")) Me.GetSEMan().RemoveStatusEffect(se, true);
+        PaladinEffectsOff();
         foreach (ItemDrop.ItemData item in _given) { Me.UnequipItem(item); Me.GetInventory().RemoveItem(item); }
         (Me.transform.position, Me.m_lookDir) = _stood;
         Me.m_customData.Clear();
@@ -55,6 +55,11 @@ public class PaladinTests : IDisposable
         Progress.Touch();
         Game.Wait(0.1f);
         foreach (var kv in _settings) kv.Key.BoxedValue = kv.Value;
+    }
+
+    static void PaladinEffectsOff()
+    {
+        foreach (StatusEffect se in Me.GetSEMan().GetStatusEffects().ToList()) if (se.name.StartsWith("ZallaRex_PAL_")) Me.GetSEMan().RemoveStatusEffect(se, true);
     }
 
     // The talents as the tree's Submit saves them (full ranks), then everything ready and full.
@@ -547,7 +552,7 @@ public class PaladinTests : IDisposable
         Cast(PalSkills.Devotion);
         float devotion = Me.GetBodyArmor() - armor;
         Cast(PalSkills.Devotion);
-        Me.GetSEMan().RemoveAllStatusEffects(true);
+        PaladinEffectsOff();
         Talents("Paladin_HealingLight", "Paladin_AuraMastery");
         Cast(PalSkills.DivineShield);
         Assert.Equal(absorb * 1.15f, Absorbs(), 0.5f);
@@ -564,5 +569,55 @@ public class PaladinTests : IDisposable
         Talents("Paladin_BlessedWeapons");
         Hit(troll, Me, 100f, skill: Skills.SkillType.Swords);
         Assert.Equal(plain * 1.24f, Lost(troll) - plain, 0.5f);
+    }
+
+    // Bob, a second game (the example program joined to this world, driven through its standard input), in my party and
+    // beside me, gets my blessing through its RPC: his game puts it on him and publishes it on his player.
+    [Fact]
+    public void BlessingsReachAPartyMemberInRangeThroughTheirRpc()
+    {
+        string root = AppContext.BaseDirectory, seen = "";
+        while (!System.IO.File.Exists(System.IO.Path.Combine(root, "example", "Example.csproj"))) root = System.IO.Path.GetDirectoryName(root);
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet", "build example/Example.csproj -nologo -v q -nodeReuse:false -p:UseSharedCompilation=false")
+            { WorkingDirectory = root, RedirectStandardOutput = true }).WaitForExit();
+        int port = 0;
+        Game.Capture(() => port = World.Host("127.0.0.1:0"));
+        string dir = GameFixture.ConfigDir + "-paladin-bob";
+        System.IO.Directory.CreateDirectory(dir);
+        var bob = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet", $"\"{root}/example/bin/Debug/net10.0/Example.dll\" --join 127.0.0.1:{port} --name Bob")
+            { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true });
+        var said = new System.Text.StringBuilder();
+        bob.OutputDataReceived += (_, e) => { lock (said) said.AppendLine(e.Data); };
+        bob.BeginOutputReadLine();
+        // This world runs on (Bob in real time) until `done`; Bob is told `line` each second meanwhile.
+        void Until(Func<bool> done, string line = null)
+        {
+            for (var clock = System.Diagnostics.Stopwatch.StartNew(); !done(); System.Threading.Thread.Sleep(30))
+            {
+                lock (said) Assert.False(clock.Elapsed.TotalSeconds > 60, "timed out; Bob saw:\n" + said);
+                if (line != null && clock.ElapsedMilliseconds % 1000 < 40) bob.StandardInput.WriteLine(line);
+                seen += Game.Wait(0.04f);
+            }
+        }
+        bool Said(string text) { lock (said) return said.ToString().Contains(text); }
+        try
+        {
+            Until(() => ZNet.instance.GetPlayerList().Exists(p => p.m_name == "Bob" && !p.m_characterID.IsNone()));
+            Assert.Contains("Invited Bob to your party.", Game.Run("inv Bob"));
+            Until(() => Said("You joined the party."), "click Join");
+            Until(() => seen.Contains("Bob joined the party."));
+            Player other = Player.GetAllPlayers().Find(p => p.GetPlayerName() == "Bob");
+            Me.transform.position = other.transform.position + Vector3.right * 3f;
+            Cast(PalSkills.Vitality);
+            Until(() => other.GetZDO().GetString("zallarex_se").Contains(SE_PAL_Vitality.Hash + ","));
+        }
+        finally
+        {
+            Game.Run("leave");
+            bob.StandardInput.WriteLine("quit");
+            if (!bob.WaitForExit(5000)) bob.Kill(true);
+            ZNet.instance.CloseServer();
+            Game.Wait(0.1f);
+        }
     }
 }
