@@ -94,6 +94,7 @@ public class PaladinTests : IDisposable
         return c;
     }
 
+    // Another player's character (not in my party) at that offset.
     Player Ally(Vector3 offset)
     {
         var p = World.Spawn("Player", Me.transform.position + offset).GetComponent<Player>();
@@ -102,13 +103,13 @@ public class PaladinTests : IDisposable
         return p;
     }
 
+    // The ability put on slot 1 (as the book's drag does) and its key pressed, ready and with Eitr for it.
     static string Cast(PalSkill s)
     {
         Progress.SetSlot(Progress.Current, 0, s.Id);
         Game.Run("zallarex_resetcooldowns", 1f);   // and the global cooldown of the last cast
         Me.AddEitr(1e4f);
-        string o = Game.Press(KeyCode.LeftAlt, KeyCode.Alpha1);
-        return o != "" ? o : $"DBG dead={Me.IsDead()} hp={Me.GetHealth()} eitr={Me.GetEitr()} cur={Progress.Current?.Id} lvl={s.MyRank} cd={Progress.SkillInSlot(0)?.CooldownLeft} lance={PalLance.Flying} hammer={PalHammer.Busy} console={Console.IsVisible()} menu={Menu.IsVisible()} inv={InventoryGui.IsVisible()}";
+        return Game.Press(KeyCode.LeftAlt, KeyCode.Alpha1);
     }
 
     static float Lost(Character c) => c.GetMaxHealth() - c.GetHealth();
@@ -162,12 +163,11 @@ public class PaladinTests : IDisposable
         Me.SetHealth(10f);
         string seen = Cast(PalSkills.LayOnHands);
         Assert.Contains("[Text] Heal +", seen);
-        Assert.True(Me.GetHealth() >= 10f + PalSkills.LayOnHands.Mine("heal"), seen);
+        Assert.True(Me.GetHealth() >= 10f + PalSkills.LayOnHands.Mine("heal"));
 
         Player ally = Ally(Vector3.forward * 5f);
         ally.SetHealth(5f);
         Me.SetHealth(10f);
-        Game.Run("zallarex_resetcooldowns");
         Cast(PalSkills.LayOnHands);
         Assert.True(ally.GetHealth() > 5f + PalSkills.LayOnHands.Mine("heal"));
         Assert.Equal(10f, Me.GetHealth(), 1);
@@ -206,7 +206,7 @@ public class PaladinTests : IDisposable
         Me.SetHealth(20f);
         Hit(troll, Me, 100f, skill: Skills.SkillType.Swords);
         float bonus = Lost(troll) - 2f * plain;
-        Assert.True(bonus >= 2f * plain, $"{plain} {bonus}");       // 200% of the weapon's hit, as holy damage
+        Assert.True(bonus >= 2f * plain);                         // 200% of the weapon's hit, as holy damage
         Assert.True(Me.GetHealth() - 20f >= 0.2f * bonus * 0.5f);  // part of it heals me
         Assert.Null(Se<SE_PAL_HolyStrike>(Me));
     }
@@ -224,10 +224,10 @@ public class PaladinTests : IDisposable
         Character troll = Mob("Troll", 2f);
         Hit(Me, troll, 10f, block: 0.5f);
         float strike = Lost(troll);
-        Assert.True(strike >= PalSkills.HolyShield.Mine("damage"), strike.ToString());
+        Assert.True(strike >= PalSkills.HolyShield.Mine("damage"));
         Assert.Equal(3, shield.Charges);
-        Hit(Me, troll, 10f, block: 0.05f);                           // a parry strikes twice as hard, and staggers:
-        Assert.Equal(5f * strike, Lost(troll), 1f);                // the staggered troll takes double
+        Hit(Me, troll, 10f, block: 0.05f);                        // a parry strikes twice as hard, and staggers:
+        Assert.Equal(5f * strike, Lost(troll), 1f);               // the staggered troll takes double
     }
 
     [Fact]
@@ -334,8 +334,8 @@ public class PaladinTests : IDisposable
     public void LightsHammerBlastsEverythingAroundTheImpact()
     {
         Character a = Mob("Troll", 2.5f), b = Mob("Troll", 0f, new Vector3(2f, 0f, 4f)), away = Mob("Troll", 0f, new Vector3(0f, 0f, -12f));
-        string seen = Cast(PalSkills.LightsHammer) + Game.Wait(2f);
-        Assert.True(Lost(a) > 0, seen + a.transform.position + Me.transform.position + Me.transform.forward);
+        Cast(PalSkills.LightsHammer);
+        Game.Wait(2f);
         Assert.True(Lost(a) >= PalSkills.LightsHammer.Mine("flat"));
         Assert.True(Lost(b) >= PalSkills.LightsHammer.Mine("flat"));
         Assert.Equal(0f, Lost(away));
@@ -351,9 +351,7 @@ public class PaladinTests : IDisposable
         Cast(PalSkills.Avenger);
         Game.Wait(2f);
         Assert.Equal(5, mobs.Count(m => Lost(m) >= PalSkills.Avenger.Mine("damage")));   // "Avengers Shield Enemies"
-        Assert.True(Host.Screen.Hover("Slot1"));
-        Assert.Contains("Enemies Hit: 5", Host.Screen.Dump());      // its tooltip says so
-        Host.Screen.Hover("Slot2");
+        Assert.Contains("Enemies Hit: 5", Tip("Slot1"));           // and its tooltip says so
     }
 
     [Fact]
