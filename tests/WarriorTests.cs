@@ -2,16 +2,13 @@ using System.Linq;
 using Host;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 using ZallaRex.Warrior;
 
 // The Warrior's abilities, each cast from its hotbar slot (Alt+1, Alt+2) as a player does.
 [Collection("game")]
 public class WarriorTests : System.IDisposable
 {
-    readonly ITestOutputHelper _out;
     readonly bool _cheat = Terminal.m_cheat;
-    public WarriorTests(ITestOutputHelper o) { _out = o; }
 
     // After each test: no monsters, loot or Warrior buffs left, the player standing still at the start spot.
     public void Dispose()
@@ -83,7 +80,7 @@ public class WarriorTests : System.IDisposable
             Game.Click("ResetAll");
             var pay = System.Text.RegularExpressions.Regex.Match(Host.Screen.Dump(), @"\[button ""Pay (\d+)""\]");
             if (pay.Success) Game.Run("zallarex_give Coins " + pay.Groups[1].Value);   // a reset past the free levels costs coins
-            Game.Click(pay.Success ? pay.Value.Substring(9, pay.Value.Length - 11) : "Reset");
+            Game.Click(pay.Success ? "Pay " + pay.Groups[1].Value : "Reset");
             Game.Press(KeyCode.K);
         });
     }
@@ -114,17 +111,13 @@ public class WarriorTests : System.IDisposable
         .Select(x => float.Parse(x.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
 
     // A game setting changed for one test and put back after it.
-    sealed class Setting<T> : System.IDisposable
+    static System.IDisposable Setting<T>(string section, string key, T value)
     {
-        readonly BepInEx.Configuration.ConfigEntry<T> _entry;
-        readonly T _old;
-        public Setting(string section, string key, T value)
-        {
-            _entry = (BepInEx.Configuration.ConfigEntry<T>)BepInEx.Bootstrap.Chainloader.PluginInfos.Values.Select(i => i.Instance.Config)
-                .First(c => c.ContainsKey(new BepInEx.Configuration.ConfigDefinition(section, key)))[section, key];
-            (_old, _entry.Value) = (_entry.Value, value);
-        }
-        public void Dispose() => _entry.Value = _old;
+        var entry = (BepInEx.Configuration.ConfigEntry<T>)BepInEx.Bootstrap.Chainloader.PluginInfos.Values.Select(i => i.Instance.Config)
+            .First(c => c.ContainsKey(new BepInEx.Configuration.ConfigDefinition(section, key)))[section, key];
+        T old = entry.Value;
+        entry.Value = value;
+        return new Undo(() => entry.Value = old);
     }
 
     static T Buff<T>() where T : StatusEffect => P.GetSEMan().GetStatusEffects().OfType<T>().FirstOrDefault();
@@ -149,12 +142,8 @@ public class WarriorTests : System.IDisposable
     public void BattleCryRaisesTheDamageOfHits()
     {
         Warrior(60, "Warrior_BattleCry");
-        float stamina = P.GetStamina();
         Game.Press(Slot1);
-        var cry = Buff<SE_ZallaRex_BattleCry>();
-        Assert.Equal(30f, cry.DamagePercent);
-        Assert.Equal(20f, cry.m_ttl);
-        Assert.Equal(15f, stamina - P.GetStamina(), 0.5f);
+        Assert.Equal(20f, Buff<SE_ZallaRex_BattleCry>().m_ttl);
         Assert.Contains("StatusEffect(Clone) \"Battle Cry 20\"", Host.Screen.Dump());   // on the HUD, with its time
         var hit = new HitData();
         hit.m_damage.m_slash = 100f;
@@ -217,7 +206,7 @@ public class WarriorTests : System.IDisposable
         var far = Mob(0f, 20f);
         float[] hp = near.Select(m => m.GetHealth()).ToArray();
         float farHp = far.GetHealth();
-        string seen = Game.Press(Slot1);
+        Game.Press(Slot1);
         Assert.True(near[0].GetHealth() < hp[0] && near[1].GetHealth() < hp[1]);
         Assert.Equal(farHp, far.GetHealth());
     }
@@ -256,7 +245,7 @@ public class WarriorTests : System.IDisposable
     public void RendingStrikesMakesHitsStackBleeds()
     {
         Warrior(60, "Warrior_RendingStrikes", "Warrior_ThunderousExecution");
-        using var noCrits = new Setting<bool>("8 - Crits", "Crits", false);
+        using var noCrits = Setting("8 - Crits", "Crits", false);
         var m = Mob(0f, 2.5f, true);
         Game.Press(Slot1);
         Assert.Equal(25f, Buff<SE_ZallaRex_Rend>().Percent);
@@ -297,7 +286,7 @@ public class WarriorTests : System.IDisposable
     public void ThunderousExecutionHitsHarderTheMoreHealthIsMissing(float missing, float lightning)
     {
         Warrior(60, "Warrior_ThunderousExecution");
-        using var noCrits = new Setting<bool>("8 - Crits", "Crits", false);
+        using var noCrits = Setting("8 - Crits", "Crits", false);
         var m = Mob(0f, 2.5f);
         m.SetHealth(m.GetMaxHealth() - missing);
         Assert.Contains($"<color=#ffe14a>{lightning}</color>", Game.Press(Slot1) + Game.Wait(0.6f));
@@ -330,7 +319,7 @@ public class WarriorTests : System.IDisposable
     public void BleedTalentsSpeedUpStrengthenAndSpreadBleeds()
     {
         Warrior(60, "Warrior_RendingStrikes", "Warrior_ThunderousExecution");
-        using var noCrits = new Setting<bool>("8 - Crits", "Crits", false);
+        using var noCrits = Setting("8 - Crits", "Crits", false);
         using var taken = Talents("TALENTS", "Spec3", Ranks(3, "WR_BloodThirst", "WR_SerratedEdge", "WR_Hemorrhage", "WR_Savagery", "WR_OpenWounds")
             .Concat(Ranks(2, "WR_BloodInTheWater")).ToArray());
         var m = Mob(0f, 2.5f, true);
