@@ -89,6 +89,27 @@ public class MonsterAbilityTests
         Mon.Done();
     }
 
+    // The other bosses' shots: Moder's ice bolt bursts into an ice storm, Yagluth's meteor leaves scorched earth; both hurt
+    // whoever stands in them.
+    [Theory]
+    [InlineData("Dragon", "dragon_spit_projectile", "ZallaRex_IceStorm")]
+    [InlineData("GoblinKing", "goblinking_meteors_projectile", "ZallaRex_ScorchedEarth")]
+    public void BossShotsLeaveTheirStorms(string prefab, string projectile, string storm)
+    {
+        Mon.Heal();
+        Player p = World.Player;
+        Character boss = Far(prefab, 0);
+        ShotLands(boss, projectile, 40f);
+        Game.Wait(0.2f);
+        Assert.NotNull(GameObject.Find(storm));
+        float hp = p.GetHealth();
+        Game.Wait(1.5f);
+        Assert.True(p.GetHealth() < hp);
+        Mon.Remove(boss);
+        Game.Wait(8f);
+        Mon.Done();
+    }
+
     // Frost Patch (Hatchlings) and Tar Puddle (Tar Growths) from 10 stars: the ground they hit slows whoever stands in it.
     [Theory]
     [InlineData("Hatchling", 10, "ZallaRex_IcyGround")]
