@@ -70,7 +70,7 @@ public class EliteTests
         float max = p.GetMaxHealth();
         float took = Mon.Hit(c, p, 10f);
         Assert.Equal(max - took * 0.15f, p.GetHealth(), 2);
-        Mon.Hit(c, p, 500f);
+        Mon.Hit(c, p, c.GetHealth() * 0.3f);                   // a big hit it lives through, even as a crit
         Assert.Equal(max * 0.8f, p.GetHealth(), 2);
         Game.Wait(1.05f);
         took = Mon.Hit(c, p, 10f);
