@@ -2,22 +2,22 @@ using System.Linq;
 using Host;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 using ZallaRex.Warrior;
 
 // The Warrior's abilities, each cast from its hotbar slot (Alt+1, Alt+2) as a player does.
 [Collection("game")]
 public class WarriorTests : System.IDisposable
 {
-    readonly ITestOutputHelper _out;
-    public WarriorTests(ITestOutputHelper o) { _out = o; }
+    readonly bool _cheat = Terminal.m_cheat;
 
-    // After each test: no monsters, loot or Warrior buffs left, the player standing still.
+    // After each test: no monsters, loot or Warrior buffs left, the player standing still at the start spot.
     public void Dispose()
     {
         Clear();
         NoBuffs();
         P.m_moveDir = Vector3.zero;
+        P.transform.position = new Vector3(0f, 31.6f, 0f);
+        if (Terminal.m_cheat != _cheat) Game.Run("devcommands");
     }
 
     static Player P => World.Player;
@@ -38,11 +38,12 @@ public class WarriorTests : System.IDisposable
         P.transform.rotation = Quaternion.identity;
         P.SetLookDir(Vector3.forward);
         P.m_moveDir = Vector3.zero;
-        Game.Wait(0.1f);
+        Game.Wait(1f);
         P.SetHealth(P.GetMaxHealth());
         P.m_stamina = P.GetMaxStamina();
         if (abilities.Length == 0) return;
         Game.Press(KeyCode.K);
+        Game.Click("ACTIVE");
         for (int i = 0; i < abilities.Length; i++)
         {
             Game.Click(abilities[i]);
@@ -51,23 +52,56 @@ public class WarriorTests : System.IDisposable
         Game.Press(KeyCode.K);
     }
 
-    static Character Mob(float x, float z)
+    static Character Mob(float x, float z, bool still = false)
     {
         var m = World.Spawn("Greydwarf", new Vector3(x, 32f, z)).GetComponent<Character>();
+        m.GetComponent<BaseAI>().enabled = !still;
         Game.Wait(0.05f);
         m.SetMaxHealth(5000f);   // sturdy: lives through every hit a test counts
         m.SetHealth(5000f);
         return m;
     }
 
+    // Ranks taken in a tree of the book (its tab, the spec, then each node clicked once a rank) and submitted;
+    // given back (Reset All) when the returned scope ends.
+    static System.IDisposable Talents(string tab, string spec, params string[] nodes)
+    {
+        Game.Press(KeyCode.K);
+        Game.Click(tab);
+        if (spec != null) Game.Click(spec);
+        foreach (string n in nodes) Game.Click(n);
+        Game.Click("Submit");
+        Game.Click("Submit");
+        Game.Press(KeyCode.K);
+        return new Undo(() =>
+        {
+            Game.Press(KeyCode.K);
+            Game.Click(tab);
+            Game.Click("ResetAll");
+            var pay = System.Text.RegularExpressions.Regex.Match(Host.Screen.Dump(), @"\[button ""Pay (\d+)""\]");
+            if (pay.Success) Game.Run("zallarex_give Coins " + pay.Groups[1].Value);   // a reset past the free levels costs coins
+            Game.Click(pay.Success ? "Pay " + pay.Groups[1].Value : "Reset");
+            Game.Press(KeyCode.K);
+        });
+    }
+
+    sealed class Undo : System.IDisposable
+    {
+        readonly System.Action _undo;
+        public Undo(System.Action undo) { _undo = undo; }
+        public void Dispose() => _undo();
+    }
+
+    static string[] Ranks(int n, params string[] nodes) => nodes.SelectMany(x => Enumerable.Repeat(x, n)).ToArray();
+
     // Holds the slot key while aiming at the ground that far ahead, then lets go.
-    static string Aim(float ahead)
+    static string Aim(float ahead, KeyCode[] slot)
     {
         Vector3 eye = P.m_eye.position + P.m_eye.right * 0.3f + Vector3.up * 0.5f;
         P.SetLookDir(new Vector3(0f, 32f, ahead) - eye);
-        Loop.Hold(Slot1);
+        Loop.Hold(slot);
         string seen = Game.Wait(0.3f);
-        Loop.Release(Slot1);
+        Loop.Release(slot);
         return seen + Game.Wait(0.1f);
     }
 
@@ -77,17 +111,13 @@ public class WarriorTests : System.IDisposable
         .Select(x => float.Parse(x.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
 
     // A game setting changed for one test and put back after it.
-    sealed class Setting<T> : System.IDisposable
+    static System.IDisposable Setting<T>(string section, string key, T value)
     {
-        readonly BepInEx.Configuration.ConfigEntry<T> _entry;
-        readonly T _old;
-        public Setting(string section, string key, T value)
-        {
-            _entry = (BepInEx.Configuration.ConfigEntry<T>)BepInEx.Bootstrap.Chainloader.PluginInfos.Values.Select(i => i.Instance.Config)
-                .First(c => c.ContainsKey(new BepInEx.Configuration.ConfigDefinition(section, key)))[section, key];
-            (_old, _entry.Value) = (_entry.Value, value);
-        }
-        public void Dispose() => _entry.Value = _old;
+        var entry = (BepInEx.Configuration.ConfigEntry<T>)BepInEx.Bootstrap.Chainloader.PluginInfos.Values.Select(i => i.Instance.Config)
+            .First(c => c.ContainsKey(new BepInEx.Configuration.ConfigDefinition(section, key)))[section, key];
+        T old = entry.Value;
+        entry.Value = value;
+        return new Undo(() => entry.Value = old);
     }
 
     static T Buff<T>() where T : StatusEffect => P.GetSEMan().GetStatusEffects().OfType<T>().FirstOrDefault();
@@ -98,12 +128,13 @@ public class WarriorTests : System.IDisposable
             P.GetSEMan().RemoveStatusEffect(("ZallaRex_" + se).GetStableHashCode());
     }
 
-    // Takes away the monsters, their ragdolls and their loot: nothing left in the way of the next test.
+    // Takes away the monsters about the start spot, their ragdolls and their loot: nothing in the way of the next test.
     static void Clear()
     {
-        foreach (var c in Character.GetAllCharacters().Where(c => !c.IsPlayer())) Object.Destroy(c.gameObject);
-        foreach (var r in Object.FindObjectsOfType<Ragdoll>()) Object.Destroy(r.gameObject);
-        foreach (var d in Object.FindObjectsOfType<ItemDrop>().Where(d => d.GetComponentInParent<Character>() == null)) Object.Destroy(d.gameObject);
+        bool Near(Component c) => c.transform.position.magnitude < 60f && c.GetComponentInParent<Player>() == null;
+        foreach (var c in Character.GetAllCharacters().Where(Near)) Object.Destroy(c.gameObject);
+        foreach (var r in Object.FindObjectsOfType<Ragdoll>().Where(Near)) Object.Destroy(r.gameObject);
+        foreach (var d in Object.FindObjectsOfType<ItemDrop>().Where(Near)) Object.Destroy(d.gameObject);
         Game.Wait(0.05f);
     }
 
@@ -111,12 +142,9 @@ public class WarriorTests : System.IDisposable
     public void BattleCryRaisesTheDamageOfHits()
     {
         Warrior(60, "Warrior_BattleCry");
-        float stamina = P.GetStamina();
         Game.Press(Slot1);
-        var cry = Buff<SE_ZallaRex_BattleCry>();
-        Assert.Equal(30f, cry.DamagePercent);
-        Assert.Equal(20f, cry.m_ttl);
-        Assert.Equal(15f, stamina - P.GetStamina(), 0.5f);
+        Assert.Equal(20f, Buff<SE_ZallaRex_BattleCry>().m_ttl);
+        Assert.Contains("StatusEffect(Clone) \"Battle Cry 20\"", Host.Screen.Dump());   // on the HUD, with its time
         var hit = new HitData();
         hit.m_damage.m_slash = 100f;
         P.GetSEMan().ModifyAttack(Skills.SkillType.Swords, ref hit);
@@ -150,9 +178,9 @@ public class WarriorTests : System.IDisposable
     }
 
     [Theory]
-    [InlineData("Warrior_IronSkin", 0.6f)]
-    [InlineData("Warrior_Berserk", 1.2f)]
-    public void IronSkinAndBerserkChangeDamageTakenAndStopStagger(string ability, float factor)
+    [InlineData("Warrior_IronSkin", 0.6f, "Iron Skin 15")]
+    [InlineData("Warrior_Berserk", 1.2f, "Berserk 15")]
+    public void IronSkinAndBerserkChangeDamageTakenAndStopStagger(string ability, float factor, string hud)
     {
         Warrior(60, ability);
         float Hit()
@@ -167,6 +195,7 @@ public class WarriorTests : System.IDisposable
         Assert.Equal(plain * factor, Hit(), 0.5f);
         P.Stagger(Vector3.back);
         Assert.False(P.IsStaggering());
+        Assert.Contains($"\"{hud}\"", Host.Screen.Dump());
     }
 
     [Fact]
@@ -177,7 +206,7 @@ public class WarriorTests : System.IDisposable
         var far = Mob(0f, 20f);
         float[] hp = near.Select(m => m.GetHealth()).ToArray();
         float farHp = far.GetHealth();
-        string seen = Game.Press(Slot1);
+        Game.Press(Slot1);
         Assert.True(near[0].GetHealth() < hp[0] && near[1].GetHealth() < hp[1]);
         Assert.Equal(farHp, far.GetHealth());
     }
@@ -188,7 +217,7 @@ public class WarriorTests : System.IDisposable
         Warrior(60, "Warrior_RallyingBanner");
         float hp = P.GetMaxHealth(), st = P.GetMaxStamina();
         Game.Press(Slot1);
-        Game.Wait(0.5f);
+        Game.Wait(1f);                           // the maxima follow the food totals once a second
         Assert.Equal(hp + 75f, P.GetMaxHealth(), 0.5f);
         Assert.Equal(st + 75f, P.GetMaxStamina(), 0.5f);
         Assert.Equal(60f, Buff<SE_ZallaRex_Rally>().m_ttl);
@@ -216,8 +245,8 @@ public class WarriorTests : System.IDisposable
     public void RendingStrikesMakesHitsStackBleeds()
     {
         Warrior(60, "Warrior_RendingStrikes", "Warrior_ThunderousExecution");
-        using var noCrits = new Setting<bool>("8 - Crits", "Crits", false);
-        var m = Mob(0f, 2.5f);
+        using var noCrits = Setting("8 - Crits", "Crits", false);
+        var m = Mob(0f, 2.5f, true);
         Game.Press(Slot1);
         Assert.Equal(25f, Buff<SE_ZallaRex_Rend>().Percent);
         float Strike()
@@ -244,7 +273,7 @@ public class WarriorTests : System.IDisposable
         Warrior(60, "Warrior_Leap");
         var m = Mob(0f, 12f);
         float hp = m.GetHealth();
-        Aim(10f);
+        Aim(10f, Slot1);
         Game.Wait(2f);
         Assert.Equal(10f, P.transform.position.z, 1f);
         Assert.True(m.GetHealth() < hp);
@@ -257,7 +286,7 @@ public class WarriorTests : System.IDisposable
     public void ThunderousExecutionHitsHarderTheMoreHealthIsMissing(float missing, float lightning)
     {
         Warrior(60, "Warrior_ThunderousExecution");
-        using var noCrits = new Setting<bool>("8 - Crits", "Crits", false);
+        using var noCrits = Setting("8 - Crits", "Crits", false);
         var m = Mob(0f, 2.5f);
         m.SetHealth(m.GetMaxHealth() - missing);
         Assert.Contains($"<color=#ffe14a>{lightning}</color>", Game.Press(Slot1) + Game.Wait(0.6f));
@@ -267,7 +296,7 @@ public class WarriorTests : System.IDisposable
     public void EarthquakeRootsWhileItsShockwavesHit()
     {
         Warrior(60, "Warrior_Earthquake");
-        var m = Mob(0f, 8f);
+        var m = Mob(0f, 8f, true);
         int hits = 0;
         float hp = m.GetHealth(), z = 0f;
         Game.Press(Slot1);
@@ -282,5 +311,126 @@ public class WarriorTests : System.IDisposable
         }
         Assert.Equal(3, hits);
         Assert.True(P.transform.position.z > z + 0.5f);
+    }
+
+    // Blood Reaver talents: Hemorrhage (bleeds tick 30% faster), Open Wounds (+30% on enemies under half Health),
+    // Blood in the Water (a dying enemy's bleeds jump to enemies within 10 m).
+    [Fact]
+    public void BleedTalentsSpeedUpStrengthenAndSpreadBleeds()
+    {
+        Warrior(60, "Warrior_RendingStrikes", "Warrior_ThunderousExecution");
+        using var noCrits = Setting("8 - Crits", "Crits", false);
+        using var taken = Talents("TALENTS", "Spec3", Ranks(3, "WR_BloodThirst", "WR_SerratedEdge", "WR_Hemorrhage", "WR_Savagery", "WR_OpenWounds")
+            .Concat(Ranks(2, "WR_BloodInTheWater")).ToArray());
+        var m = Mob(0f, 2.5f, true);
+        var next = Mob(6f, 2.5f, true);
+        m.SetHealth(m.GetMaxHealth() * 0.4f);
+        Game.Press(Slot1);
+        float rend = Buff<SE_ZallaRex_Rend>().Percent / 100f;
+        Game.Wait(1f);
+        float hit = Damage(Game.Press(Slot2) + Game.Wait(0.5f), true).Sum();
+        var ticks = new System.Collections.Generic.List<(int frame, float dmg)>();
+        float hp = m.GetHealth();
+        for (int i = 0; i < 100; i++) { Loop.Frame(); if (m.GetHealth() < hp) ticks.Add((i, hp - m.GetHealth())); hp = m.GetHealth(); }
+        Assert.InRange(ticks[1].frame - ticks[0].frame, 37, 40);           // every 0.77 s (50 frames without)
+        Assert.Equal(hit * rend * 1.3f, ticks[0].dmg, 0.2f);
+        m.SetHealth(1f);                                                   // the next tick kills it
+        Game.Wait(3f);
+        Assert.True(next.GetHealth() < next.GetMaxHealth(), "no bleed jumped over");
+    }
+
+    // The Warrior tree's passives at 3/3: Toughness and Endurance +50 max Health and Stamina, Sword Mastery +15 Swords,
+    // Vitality heals 0.75% of max Health a second (with its text), Bloodlust up to +40% damage as Health runs out.
+    [Fact]
+    public void WarriorTreePassivesWorkAtTheirRank()
+    {
+        Warrior(60);
+        float hp = P.GetMaxHealth(), st = P.GetMaxStamina(), swords = P.GetSkills().GetSkillLevel(Skills.SkillType.Swords);
+        using var taken = Talents("WARRIOR", null, Ranks(3, "Warrior_Toughness", "Warrior_Endurance", "Warrior_ClubMastery",
+            "Warrior_SwordMastery", "Warrior_AxeMastery", "Warrior_Vitality", "Warrior_Bloodlust"));
+        Game.Wait(1f);
+        Assert.Equal(hp + 50f, P.GetMaxHealth(), 0.5f);
+        Assert.Equal(st + 50f, P.GetMaxStamina(), 0.5f);
+        Assert.Equal(swords + 15f, P.GetSkills().GetSkillLevel(Skills.SkillType.Swords), 0.01f);
+        P.SetHealth(P.GetMaxHealth() / 2f);
+        Assert.Contains($"[Text] Heal +{P.GetMaxHealth() * 0.0075f:0.0} Vitality", Game.Wait(1.1f));
+        var hit = new HitData();
+        hit.m_damage.m_slash = 100f;
+        P.GetSEMan().ModifyAttack(Skills.SkillType.Swords, ref hit);
+        Assert.Equal(100f * (1f + 0.4f * (1f - P.GetHealthPercentage())), hit.m_damage.m_slash, 0.1f);
+    }
+
+    // Rank scaling from the skill's settings: rank 1 at level 1 (the MIN values), rank 5 at level 30, rank 10 at the
+    // top (the MAX values); the book shows them and the cast pays, applies and waits what it shows.
+    [Theory]
+    [InlineData(1, "Current Rank (1)", 10f, 30f, "60 Alt+1 30", "Damage Bonus: 10% | Duration: 10s | Ally Radius: 10m | Cooldown: 60s | Stamina Cost: 30")]
+    [InlineData(30, "Current Rank (5)", 19f, 23.3f, "47 Alt+1 23", "Damage Bonus: 18.9% | Duration: 14.4s | Ally Radius: 14.4m | Cooldown: 46.7s | Stamina Cost: 23.3")]
+    [InlineData(60, "Current Rank (10) - max", 30f, 15f, "30 Alt+1 15", "Damage Bonus: 30% | Duration: 20s | Ally Radius: 20m | Cooldown: 30s | Stamina Cost: 15")]
+    public void RanksScaleValueCostAndCooldown(int level, string rank, float bonus, float cost, string slot, string lines)
+    {
+        Warrior(level, "Warrior_BattleCry");
+        Game.Press(KeyCode.K);
+        string book = Host.Screen.Dump();
+        Game.Press(KeyCode.K);
+        Assert.Contains($"Head \"{rank}\"", book);
+        Assert.Contains($"Lines \"{lines}\"", book);
+        float stamina = P.GetStamina();
+        Game.Press(Slot1);
+        Assert.Equal(bonus, Buff<SE_ZallaRex_BattleCry>().DamagePercent);
+        Assert.Equal(cost, stamina - P.GetStamina(), 0.5f);
+        Assert.Contains($"Slot1 [clickable \"{slot}\"]", Host.Screen.Dump());   // cooldown left, key, cost
+    }
+
+    // What a cast is refused for: a locked ability, one cooling down, too little Stamina, a leap aimed too far.
+    [Fact]
+    public void CastsAreRefusedWithAMessage()
+    {
+        Warrior(49, "Warrior_Earthquake", "Warrior_Leap");
+        Assert.Contains("[Center] Earthquake unlocks at level 50", Game.Press(Slot1));
+        Game.Run("zallarex_setlevel 60");
+        Game.Press(Slot1);
+        Assert.Contains("[Center] Earthquake is ready in", Game.Wait(3f) + Game.Press(Slot1));
+        Game.Wait(1f);
+        P.m_stamina = 10f;
+        Assert.Contains("Not enough Stamina", Game.Press(Slot2));
+        Assert.True(P.GetStamina() >= 10f);
+        P.m_stamina = P.GetMaxStamina();
+        float stamina = P.GetStamina();
+        Assert.Contains("Too far", Aim(70f, Slot2));
+        Assert.Equal(stamina, P.GetStamina(), 0.5f);          // paid back
+        Game.Wait(1f);
+        Aim(30f, Slot2);                                      // and no cooldown started: it leaps
+        Assert.Equal(stamina - 40f, P.GetStamina(), 0.5f);
+    }
+
+    // The Warrior's buffs are its own effects, apart from the Elite affixes that once shared their names.
+    [Fact]
+    public void WarriorBuffsAreRegisteredUnderTheirOwnNames()
+    {
+        Warrior(1);
+        Assert.IsType<SE_ZallaRex_Berserk>(ObjectDB.instance.GetStatusEffect("ZallaRex_Berserk".GetStableHashCode()));
+        Assert.IsType<SE_ZallaRex_SecondWind>(ObjectDB.instance.GetStatusEffect("ZallaRex_SecondWind".GetStableHashCode()));
+        Assert.IsType<ZallaRex.SE_ZallaRex_Berserk>(ObjectDB.instance.GetStatusEffect("ZallaRex_EliteBerserk".GetStableHashCode()));
+        Assert.IsType<ZallaRex.SE_ZallaRex_SecondWind>(ObjectDB.instance.GetStatusEffect("ZallaRex_EliteSecondWind".GetStableHashCode()));
+    }
+
+    // Heavy armor training: from class level 10 a Warrior's armor no longer slows him (an iron chest that slows 5%).
+    [Theory]
+    [InlineData(9, -0.05f)]
+    [InlineData(10, 0f)]
+    public void HeavyArmorTrainingLiftsTheArmorsSlowdown(int level, float modifier)
+    {
+        Warrior(level);
+        var shared = ObjectDB.instance.GetItemPrefab("ArmorIronChest").GetComponent<ItemDrop>().m_itemData.m_shared;
+        float old = shared.m_movementModifier;
+        shared.m_movementModifier = -0.05f;
+        var chest = ObjectDB.instance.GetItemPrefab("ArmorIronChest").GetComponent<ItemDrop>().m_itemData.Clone();
+        P.GetInventory().AddItem(chest);
+        P.EquipItem(chest);
+        float now = P.GetEquipmentMovementModifier();
+        P.UnequipItem(chest);
+        P.GetInventory().RemoveItem(chest);
+        shared.m_movementModifier = old;
+        Assert.Equal(modifier, now, 0.001f);
     }
 }

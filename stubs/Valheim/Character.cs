@@ -49,6 +49,8 @@ public class Character : MonoBehaviour, IDestructible
         if (m_eye == null) m_eye = transform.Find("EyePos") ?? transform;
         s_characters.Add(this);
         m_seman = new SEMan(this, m_nview);
+        m_nview?.Register<float, bool>("RPC_Heal", RPC_Heal);
+        m_nview?.Register<int, bool, int, float>("RPC_AddStatusEffect", (sender, hash, resetTime, itemLevel, skillLevel) => m_seman.AddStatusEffect(hash, resetTime, itemLevel, skillLevel));
         if (!IsPlayer() && Z.GetFloat("max_health") <= 0f) SetupMaxHealth();
     }
 
@@ -178,7 +180,8 @@ public class Character : MonoBehaviour, IDestructible
 
     public void Heal(float hp, bool showText = true)
     {
-        if (hp > 0f) RPC_Heal(ZNet.GetUID(), hp, showText);
+        if (hp > 0f && !IsOwner()) m_nview.InvokeRPC("RPC_Heal", hp, showText);   // another game's character: healed there
+        else if (hp > 0f) RPC_Heal(ZNet.GetUID(), hp, showText);
     }
 
     public void RPC_Heal(long sender, float hp, bool showText)
@@ -351,11 +354,12 @@ public class Character : MonoBehaviour, IDestructible
         m_inWater = transform.position.y < m_liquidLevel;
         float reach = GetHeight() / 2f + 0.2f;
         bool ground = false;
+        float nearest = float.MaxValue;
         foreach (RaycastHit h in Physics.RaycastAll(GetCenterPoint(), Vector3.down, reach))
         {
-            if (h.collider.isTrigger || h.collider.transform.IsChildOf(transform)) continue;
-            ground = true;
-            m_lastGroundCollider = h.collider;
+            if (h.collider.isTrigger || h.collider.transform.IsChildOf(transform) || h.distance >= nearest) continue;
+            (ground, nearest) = (true, h.distance);
+            m_lastGroundCollider = h.collider;   // what the feet stand on: the nearest below
         }
         float y = transform.position.y;
         if (!ground)
@@ -384,7 +388,7 @@ public class Character : MonoBehaviour, IDestructible
         Vector3 move = m_moveDir.sqrMagnitude > 1f ? m_moveDir.normalized : m_moveDir;
         Vector3 vel = move * speed + m_pushForce;
         ApplyRootMotion(ref vel);
-        vel.y = m_body.linearVelocity.y;
+        vel.y = InLiquidSwimDepth() ? m_liquidLevel - m_swimDepth - transform.position.y : m_body.linearVelocity.y;   // deep water holds a swimmer up
         m_body.linearVelocity = vel;
         m_pushForce = Vector3.MoveTowards(m_pushForce, Vector3.zero, 20f * dt);
     }
