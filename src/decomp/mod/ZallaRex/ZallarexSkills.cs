@@ -306,7 +306,7 @@ namespace ZallaRex
             // reassignments made those items vanish from it. Show the original
             // skill around its refresh instead (the skills themselves are
             // untouched).
-            if (Chainloader.PluginInfos.ContainsKey("othermodder.mods.epicloot"))
+            if (Chainloader.PluginInfos.ContainsKey("randyknapp.mods.epicloot"))
             {
                 try
                 {
