@@ -472,6 +472,7 @@ public class MageTests : IDisposable
     {
         Mage(2000f);
         Learn("Mage_ArcaneFeedback");
+        Game.Run("zallarex_setskill lightning 0");   // no Lightning unlocks adding to the hit after it lands
         var m = Monster(8f);
         P.SetHealth(10f);
         float dealt = Dmg("Mage_LightningBolt", m);
