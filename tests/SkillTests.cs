@@ -325,7 +325,8 @@ public class SkillTests
         int fed = Character.GetAllCharacters().Count(c => c.GetComponent<Tameable>() is Tameable m && !c.IsTamed() && !m.IsHungry()
             && Vector3.Distance(c.transform.position, P.transform.position) <= 30f);
         World.Frames(1.2f);
-        Assert.Equal(exp["Animal Handling"] + 0.1f * fed, Exp("Animal Handling"), 3);   // 0.1 a second for each
+        float ticks = (Exp("Animal Handling") - exp["Animal Handling"]) / (0.1f * fed);   // 0.1 a second for each
+        Assert.True(Math.Abs(ticks - 1f) < 0.01f || Math.Abs(ticks - 2f) < 0.01f, $"{ticks}");   // 1.2 s: one or two seconds end
         boar.m_tamingTime = 3f;
         World.Frames(3f);
         Assert.True(boar.m_character.IsTamed());
