@@ -234,6 +234,42 @@ public class MonsterTests
         }
     }
 
+    // The map shows the rings' levels, the legend and the levels under the player (ring and biome), until "Show zone levels" goes off.
+    [Fact]
+    public void MapShowsTheLevelRings()
+    {
+        Mon.Cheats();
+        Game.Run("zallarex_time 0.5");
+        Mon.Heal();
+        using (Mon.Set((M, "Ring 1 levels", "3-6"), (M, "Biome bonus Meadows", "1-2"), ("0 - General", "Show level rings on map", "true")))
+        {
+            if (!Minimap.IsOpen()) Game.Press(KeyCode.M);
+            Game.Wait(1.5f);
+            string screen = Host.Screen.Dump();
+            Assert.Contains("Ring1 \"Lv. 3-6 | 0-0.5 km\"", screen);
+            Assert.Contains("Meadows+1-2", screen);
+            Assert.Contains("ZallaRex_ZoneHere \"Monster Lv. 4-8 | Meadows +1-2\"", screen);
+            Game.Click("Show zone levels");
+            Assert.DoesNotContain("Lv. 3-6", Host.Screen.Dump());
+            Game.Click("Show zone levels");
+            Game.Press(KeyCode.M);
+        }
+        Mon.Done();
+        Game.Run("zallarex_time reset");
+    }
+
+    // The game change Monsters.txt's loader makes: a Seal takes 50% more lightning.
+    [Fact]
+    public void SealIsWeakToLightning()
+    {
+        Character seal = Mon.Spawn("Seal", Mon.At(-300f, 300f));
+        var hit = new HitData { m_point = seal.transform.position };
+        hit.m_damage.m_lightning = 10f;
+        seal.Damage(hit);
+        Assert.Equal(15f, seal.GetMaxHealth() - seal.GetHealth(), 2);
+        Mon.Remove(seal);
+    }
+
     // A spawner's monster comes back the "9 - Respawns" minutes after it dies (here 0.05 min = 3 s, in a dungeon).
     [Fact]
     public void SpawnerRespawnsAfterItsTime()

@@ -124,7 +124,7 @@ public static partial class World
     {
         (F.AnimalsVeg, "Boar:10::TrophyBoar,RawMeat,LeatherScraps Deer:10:animal:TrophyDeer,DeerMeat,DeerHide Hare:20:animal:TrophyHare,HareMeat "
                      + "Chicken:10::ChickenMeat,Feathers Hen:10::ChickenMeat,Feathers Lox_Calf:100::LoxMeat Wolf_cub:20::WolfMeat "
-                     + "Asksvin_hatchling:100::AsksvinMeat Neck:5::TrophyNeck,NeckTail"),
+                     + "Asksvin_hatchling:100::AsksvinMeat Neck:5::TrophyNeck,NeckTail Seal:50:animal"),
         (F.ForestMonsters, "Greydwarf:40:throw:TrophyGreydwarf,Resin,GreydwarfEye Greydwarf_Elite:300::TrophyGreydwarfBrute,Resin,GreydwarfEye "
                          + "Greydwarf_Shaman:60:throw+heal:TrophyGreydwarfShaman,Resin,GreydwarfEye Greyling:20::Resin "
                          + "Troll:600:throw:TrophyFrostTroll,TrollHide Troll_Summoned:600 Abomination:800::TrophyAbomination,Root Bjorn:400::TrophyBjorn"),
