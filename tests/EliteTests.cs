@@ -214,6 +214,65 @@ public class EliteTests
         Mon.Done();
     }
 
+    // Quick: moves 50% faster; Summoner: in a fight, 2 allies 2 stars lower 3 s on; Rejuvenator: a hurt ally heals 2% a second;
+    // Mage Hunter: a staff swung near it makes it hunt.
+    [Fact]
+    public void EliteFightAffixesWork()
+    {
+        using (Mon.Set((E, "Elite chance (percent)", "0")))
+        {
+            Player p = World.Player;
+            Character hunt = Elite("Draugr MageHunter 0", 600f), quick = Elite("Draugr Quick 0", 450f), rej = Elite("Draugr Rejuvenator 0", 550f);
+            Character sum = Elite("Draugr Summoner 3", 500f), ally = Mon.Spawn("Draugr", Mon.At(550f, 303f));
+            ally.SetHealth(ally.GetMaxHealth() / 2f);
+            Mon.Hit(sum, p, 1f);
+            Game.Wait(1.05f);
+            Assert.Equal(0.5f, (quick.GetSEMan().GetStatusEffect("ZallaRex_Quick".GetStableHashCode()) as SE_Stats)?.m_speedModifier);
+            Assert.True(Has(ally, "ZallaRex_Rejuvenation"));
+            Game.Wait(5f);
+            Assert.InRange(ally.GetHealthPercentage(), 0.55f, 0.7f);
+            var calls = Character.s_characters.Where(x => x != sum && x.name.StartsWith("Draugr(") && Vector3.Distance(x.transform.position, sum.transform.position) < 6f).ToList();
+            Assert.Equal(2, calls.Count);
+            Assert.All(calls, x => Assert.Equal(2, x.GetLevel()));
+            Game.Run("zallarex_give StaffIceShards");
+            ItemDrop.ItemData staff = p.GetInventory().GetAllItems().Last(i => i.m_shared.m_name.Contains("staff", System.StringComparison.OrdinalIgnoreCase));
+            p.EquipItem(staff);
+            p.AddEitr(10000f);
+            Mon.Heal();
+            hunt.transform.position = p.transform.position + Vector3.forward * 40f;
+            Assert.True(p.StartAttack(null, false));
+            Game.Wait(0.2f);
+            Assert.True(Has(hunt, "ZallaRex_Hunting"));
+            p.UnequipItem(staff);
+            p.GetInventory().RemoveItem(staff);
+            Mon.Remove(calls.Append(quick).Append(sum).Append(rej).Append(hunt).Append(ally).ToArray());
+            Mon.Done();
+        }
+    }
+
+    // An Elite gives 25% more class EXP than the same monster at the same stars.
+    [Fact]
+    public void EliteGivesMoreExp()
+    {
+        if (ZallaRex.Progress.Current == null) Lx.Pick("Warrior");
+        using (Mon.Set(("6 - Monsters", "Ring 1 levels", "0"), ("6 - Monsters", "Biome bonus Meadows", "0"), ("6 - Monsters", "Night bonus", "0"), (E, "Elite chance (percent)", "0")))
+        {
+            double plain = Exp(Mon.Spawn("Troll", World.Player.transform.position + Vector3.forward * 8f));
+            Assert.True(plain > 0);
+            Assert.Equal(plain * 1.25, Exp(Mon.Command("zallarex_elite Troll Armored 0").c), 1);
+        }
+        Mon.Done();
+    }
+
+    static double Exp(Character c)
+    {
+        double before = ZallaRex.Progress.XpExact(ZallaRex.Progress.Current);
+        Mon.Heal();
+        Mon.Hit(c, World.Player, 1e7f);
+        Game.Wait(0.3f);
+        return ZallaRex.Progress.XpExact(ZallaRex.Progress.Current) - before;
+    }
+
     // The glossary in the Einherjar settings tab shows the current Elite settings.
     [Fact]
     public void GlossaryShowsTheSettings()
