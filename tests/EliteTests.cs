@@ -254,13 +254,17 @@ public class EliteTests
     [Fact]
     public void EliteGivesMoreExp()
     {
+        Mon.Cheats();
         if (ZallaRex.Progress.Current == null) Lx.Pick("Warrior");
+        int level = ZallaRex.Progress.Level(), max = Lx.Cfg<int>("MaxLevel").Value;
+        if (level >= max) Game.Run("zallarex_setlevel " + (max - 1));      // the highest level gets no EXP
         using (Mon.Set(("6 - Monsters", "Ring 1 levels", "0"), ("6 - Monsters", "Biome bonus Meadows", "0"), ("6 - Monsters", "Night bonus", "0"), (E, "Elite chance (percent)", "0")))
         {
             double plain = Exp(Mon.Spawn("Troll", World.Player.transform.position + Vector3.forward * 8f));
             Assert.True(plain > 0);
             Assert.Equal(plain * 1.25, Exp(Mon.Command("zallarex_elite Troll Armored 0").c), 1);
         }
+        if (level >= max) Game.Run("zallarex_setlevel " + level);
         Mon.Done();
     }
 
