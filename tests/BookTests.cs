@@ -148,6 +148,21 @@ public class BookTests
     }
 
     [Fact]
+    public void RightClickOnASlotCastsItsAbilityOrTakesAPassiveOff()
+    {
+        var c = Lx.Pick("Mage", 20);
+        Progress.SetSlot(c, 0, "Mage_Firebolt");
+        Progress.SetSlot(c, 2, "Mage_ArcaneFlow");
+        Game.Run("zallarex_resetcooldowns");
+        Fill();
+        float full = World.Player.GetEitr();
+        Game.Click("Slot1", right: true);
+        Assert.Equal(full - (float)Lx.Call("Balance", "CastCost", c.GetSkill("Mage_Firebolt")), World.Player.GetEitr(), 0);
+        Game.Click("Slot3", right: true);
+        Assert.Null(Progress.SkillInSlot(2));
+    }
+
+    [Fact]
     public void CastingPaysOrRefusesAndKeepsTheCooldownsChargesAndGlobalCooldown()
     {
         var c = Lx.Pick("Mage", 20);

@@ -22,7 +22,7 @@ internal static class Lx
         return Progress.Current;
     }
 
-    public static ConfigEntry<T> Cfg<T>(string name) => (ConfigEntry<T>)Mod.GetType("ZallaRex.ZallarexConfig").GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+    public static ConfigEntry<T> Cfg<T>(string name, string type = "ZallarexConfig") => (ConfigEntry<T>)Mod.GetType("ZallaRex." + type).GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
 
     public static object Call(string type, string method, params object[] args) =>
         Mod.GetType("ZallaRex." + type).GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, args);
@@ -55,6 +55,9 @@ public class ClassTests
     public void TheClassMenuSetsTheClassAndAPermanentPathRefusesASecond()
     {
         bool cheats = Terminal.m_cheat;
+        var permanent = Lx.Cfg<bool>("PermanentClass");
+        bool was = permanent.Value;
+        permanent.Value = true;
         Progress.SetClass(null);
         Lx.Cheats(false);
         Game.Press(KeyCode.K);   // the book with no class opens the class menu
@@ -79,6 +82,7 @@ public class ClassTests
         Game.Click("Mage");
         Assert.Equal("mage", Progress.Current.Id);
         Lx.Cheats(cheats);
+        permanent.Value = was;
     }
 
     [Fact]
@@ -121,6 +125,20 @@ public class ClassTests
 
         Lx.Spawn("Boar");
         Assert.Equal(Lx.Cfg<int>("AnimalXp").Value, Lx.KillAll(c, out _), 2);
+    }
+
+    [Theory]
+    [InlineData(1, 1.935)]    // 40/80 of the reference health x 20 EXP / 5.17 kills (level 1)
+    [InlineData(11, 1.003)]   // 10 stars: a level 10 kill, 43.46 EXP / 21.67 kills
+    public void AStarredKillGivesTheShareOfItsStarLevel(int level, double xp)
+    {
+        var c = Lx.Pick("Warrior", 5);
+        var elites = Lx.Cfg<float>("Chance", "Affixes");
+        float was = elites.Value;
+        elites.Value = 0f;
+        Game.Run("spawn Greydwarf 1 " + level);
+        elites.Value = was;
+        Assert.InRange(Lx.KillAll(c, out _), xp - 0.011, xp + 0.011);
     }
 
     [Theory]
