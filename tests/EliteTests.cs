@@ -65,12 +65,12 @@ public class EliteTests
     [Fact]
     public void ThornedEliteHurtsItsAttacker()
     {
-        Character c = Elite("Troll Thorned 0", 0f);
+        Character c = Elite("Troll Thorned 10", 0f);
         Player p = World.Player;
         float max = p.GetMaxHealth();
         float took = Mon.Hit(c, p, 10f);
         Assert.Equal(max - took * 0.15f, p.GetHealth(), 2);
-        Mon.Hit(c, p, c.GetHealth() * 0.3f);                   // a big hit it lives through, even as a crit
+        Mon.Hit(c, p, c.GetHealth() * 0.2f);                   // a big hit it lives through, even as a crit with class bonuses
         Assert.Equal(max * 0.8f, p.GetHealth(), 2);
         Game.Wait(1.05f);
         took = Mon.Hit(c, p, 10f);
@@ -124,6 +124,7 @@ public class EliteTests
     [Fact]
     public void BossesAndUndeadRollOnlyWhatSuitsThem()
     {
+        Mon.Cheats();
         string list = Mon.Command("zallarex_elite list", 0.1f).text;
         var off = list.Split('\n')[0].Replace("[Console] Affixes: ", "").Split(", ").Where(a => a is not ("Splitting" or "Summoner" or "Armored"))
             .Select(a => (E, "Affix " + a.Trim(), "false"))
@@ -195,15 +196,13 @@ public class EliteTests
     {
         Player p = World.Player;
         Character c = Elite("Greyling Crippling Sundering Cursed EitrIgnition Vampiric Fire 0", 350f);
+        float healed = Healed(p);                              // before the curse, with whatever the player's class adds
         c.SetHealth(c.GetMaxHealth() / 2f);
         float before = c.GetHealth();
         float dealt = Mon.Hit(p, c, 5f);
         Assert.Equal(before + dealt * 0.2f, c.GetHealth(), 2);
         foreach (string se in new[] { "ZallaRex_Crippled", "ZallaRex_Sundered", "ZallaRex_Cursed", "ZallaRex_EitrBurn", "Burning" }) Assert.True(Has(p, se), se);
-        p.SetHealth(p.GetMaxHealth() - 10f);
-        float hp = p.GetHealth();
-        p.Heal(4f);
-        Assert.Equal(hp + 2f, p.GetHealth(), 2);
+        Assert.Equal(healed / 2f, Healed(p), 2);
         Mon.Remove(c);
         Mon.Heal();
         Character b = Elite("Greyling Berserking 0", 400f);
@@ -275,6 +274,13 @@ public class EliteTests
         Mon.Hit(c, World.Player, 1e7f);
         Game.Wait(0.3f);
         return ZallaRex.Progress.XpExact(ZallaRex.Progress.Current) - before;
+    }
+
+    static float Healed(Player p)
+    {
+        p.SetHealth(p.GetMaxHealth() - 10f);
+        p.Heal(4f);
+        return p.GetHealth() - (p.GetMaxHealth() - 10f);
     }
 
     // The glossary in the Einherjar settings tab shows the current Elite settings.

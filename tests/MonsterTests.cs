@@ -81,7 +81,7 @@ static class Mon
     }
 
     /// <summary>The player alive, on full health, with no effects, at a spot of these tests' own (ring 1, the Meadows),
-    /// away from what other tests leave at the start point.</summary>
+    /// away from what other tests leave at the start point; no food heal for the next 10 s.</summary>
     public static void Heal(bool home = false)
     {
         Player p = World.Player;
@@ -89,6 +89,7 @@ static class Mon
         p.GetSEMan().RemoveAllStatusEffects();
         p.transform.position = home ? At(0f) : At(-250f, -250f);
         p.SetHealth(p.GetMaxHealth());
+        p.m_foodRegenTimer = 0f;
     }
 
     /// <summary>The player healed and back at the start point.</summary>
@@ -129,6 +130,7 @@ public class MonsterTests
     [InlineData("Eikthyr", 4, 500f * (1f + 0.05f * 4 + 0.0025f * 16))]
     public void HealthPerStarFollowsTheFloorAndTheBossRule(string prefab, int stars, float health)
     {
+        Mon.Cheats();
         Game.Run("zallarex_time 0.5");
         using (Mon.Set((M, "Ring 3 levels", stars.ToString()), (M, "Biome bonus Black Forest", "0"), NoElites))
         {
