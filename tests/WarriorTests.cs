@@ -54,6 +54,7 @@ public class WarriorTests : System.IDisposable
 
     static Character Mob(float x, float z, bool still = false)
     {
+        using var elites = Setting("7 - Elites", "Elite chance (percent)", 0f);   // no Elite affixes in the numbers
         var m = World.Spawn("Greydwarf", new Vector3(x, 32f, z)).GetComponent<Character>();
         m.GetComponent<BaseAI>().enabled = !still;
         Game.Wait(0.05f);
