@@ -16,7 +16,7 @@ public class WarriorTests : System.IDisposable
         Clear();
         NoBuffs();
         P.m_moveDir = Vector3.zero;
-        P.transform.position = new Vector3(0f, 31.6f, 0f);
+        P.transform.position = new Vector3(0f, 32f, 0f);
         if (Terminal.m_cheat != _cheat) Game.Run("devcommands");
     }
 
@@ -34,7 +34,7 @@ public class WarriorTests : System.IDisposable
         Game.Run("zallarex_setlevel " + level);
         Game.Run("zallarex_resetcooldowns");
         NoBuffs();
-        P.transform.position = new Vector3(0f, 31.6f, 0f);
+        P.transform.position = new Vector3(0f, 32f, 0f);
         P.transform.rotation = Quaternion.identity;
         P.SetLookDir(Vector3.forward);
         P.m_moveDir = Vector3.zero;
