@@ -16,7 +16,7 @@ public class WarriorTests : System.IDisposable
         Clear();
         NoBuffs();
         P.m_moveDir = Vector3.zero;
-        P.transform.position = new Vector3(0f, 31.6f, 0f);
+        P.transform.position = new Vector3(0f, 32f, 0f);
         if (Terminal.m_cheat != _cheat) Game.Run("devcommands");
     }
 
@@ -34,7 +34,7 @@ public class WarriorTests : System.IDisposable
         Game.Run("zallarex_setlevel " + level);
         Game.Run("zallarex_resetcooldowns");
         NoBuffs();
-        P.transform.position = new Vector3(0f, 31.6f, 0f);
+        P.transform.position = new Vector3(0f, 32f, 0f);
         P.transform.rotation = Quaternion.identity;
         P.SetLookDir(Vector3.forward);
         P.m_moveDir = Vector3.zero;
@@ -54,6 +54,7 @@ public class WarriorTests : System.IDisposable
 
     static Character Mob(float x, float z, bool still = false)
     {
+        using var elites = Setting("7 - Elites", "Elite chance (percent)", 0f);   // no Elite affixes in the numbers
         var m = World.Spawn("Greydwarf", new Vector3(x, 32f, z)).GetComponent<Character>();
         m.GetComponent<BaseAI>().enabled = !still;
         Game.Wait(0.05f);
