@@ -198,6 +198,25 @@ public class HudTests
     }
 
     [Fact]
+    public void APoisonedMonstersPlateShowsTheDebuffWithItsTime()
+    {
+        var c = Spawn("Boar");
+        try
+        {
+            var hit = new HitData { m_point = c.GetTopPoint() };
+            hit.m_damage.m_poison = 30f;
+            hit.SetAttacker(World.Player);
+            c.Damage(hit);
+            Game.Wait(0.6f);
+            var debuffs = PlateOf("Boar").Find("Section_debuff");
+            Assert.True(debuffs.gameObject.activeSelf);
+            Assert.Matches(@"Debuffs\|\d+s", Texts(debuffs));
+            Assert.False(PlateOf("Boar").Find("Section_buff")?.gameObject.activeSelf ?? false);
+        }
+        finally { UnityEngine.Object.Destroy(c.gameObject); }
+    }
+
+    [Fact]
     public void ElitesShowTheirAffixAndTamesTheirBadge()
     {
         var elite = Game.Run("zallarex_elite Deer Thorned 1");

@@ -107,9 +107,74 @@ public class TwoPlayerTests
         {
             Party(bob);
             bob.Until(() => Host.Screen.Dump().Contains("Name \"Bob\""), "Bob's party frame");   // each member's frame on the other's screen
+            bob.Until(() => System.Text.RegularExpressions.Regex.IsMatch(Host.Screen.Dump(), @"Name ""Bob""\s+Health\s+Text ""100%   \d+ / \d+""\s+Second\s+Text ""\d+%   \d+ / \d+""\s+Eitr\s+Text ""\d+%"), "Bob's bars");
+            Assert.Contains(Minimap.instance.m_pins, p => p.m_name == "Bob");                   // and a pin on the map
             bob.Expect("screen", "Name \"Player\"");
         }
         finally { Game.Run("leave"); }
+    }
+
+    [Fact]
+    public void PickersInviteAndRemoveAndLeaveEndsTheParty()
+    {
+        using var bob = new Joiner();
+        try
+        {
+            bob.Joined();
+            Assert.Contains("You're not in a party.", Game.Run("kick"));
+            Game.Run("inv");                                                   // the picker of everyone on the server
+            Game.Click("Bob");
+            Assert.Contains("Invited Bob to your party.", Game.Click("Invite"));
+            bob.Expect("screen", "Player invites you to join their party.");
+            bob.Expect("click Join", "You joined the party.");
+            bob.Until(() => bob.Host.Contains("Bob joined the party."), "the leader's roster");
+            bob.Expect("kick Player", "Only the party leader can remove players.");
+            Game.Run("kick");                                                  // the picker of the members
+            Game.Click("Bob");
+            Assert.Contains("You removed Bob from the party.", Game.Click("Remove"));
+            bob.Until(() => bob.Output.Contains("You were removed from the party."), "Bob removed");
+
+            Party(bob);
+            bob.Expect("leave", "You left the party.");
+            bob.Until(() => bob.Host.Contains("Bob left the party.") && bob.Host.Contains("The party has disbanded."), "the leader told");
+        }
+        finally { Game.Run("leave"); }
+    }
+
+    [Fact]
+    public void AKillSharesExpInRangeAndAMembersEliteLootReachesTheParty()
+    {
+        Vector3 was = World.Player.transform.position;
+        long me = World.Player.GetPlayerID();
+        static void Clear() { foreach (var d in UnityEngine.Object.FindObjectsOfType<ItemDrop>()) if (d.GetComponent<ZNetView>().GetZDO().GetLong("zallarex_for", 0L) != 0L) ZNetScene.instance.Destroy(d.gameObject); }
+        Clear();
+        using var bob = new Joiner();
+        try
+        {
+            bob.Joined();
+            Player other = Player.GetAllPlayers().Find(p => p.GetPlayerName() == "Bob");
+            foreach (string line in new[] { "ZALLAREX_class_choice", "click Warrior", "click Warrior", "devcommands" }) bob.Expect(line, "");
+            bob.Until(() => other.GetZDO().GetString("zallarex_cls", "") == "Warrior", "Bob a Warrior");
+            var boar = World.Spawn("Boar", other.transform.position + Vector3.forward * 3f).GetComponent<Character>();
+            var hit = new HitData { m_point = boar.GetTopPoint() };
+            hit.m_damage.m_slash = 9999f;
+            hit.SetAttacker(World.Player);
+            boar.Damage(hit);                                                  // this world's kill, Bob standing by
+            bob.Until(() => bob.Output.Contains("<color=#5fe6ff>EXP</color>"), "Bob's share of the EXP");
+
+            Party(bob);
+            World.Player.transform.position = other.transform.position + Vector3.right * 100f;   // past the loot range, in the party's
+            Game.Wait(1f);
+            bob.Expect("zallarex_elite Boar Thorned 1", "Spawned Boar as an Elite");
+            bob.Expect("killall", "");
+            bob.Until(() => UnityEngine.Object.FindObjectsOfType<ItemDrop>().Any(d => d.GetComponent<ZNetView>().GetZDO().GetLong("zallarex_for", 0L) == me), "party loot");
+        }
+        finally
+        {
+            Game.Run("leave");
+            World.Player.transform.position = was;
+            Clear();
+        }
     }
 
     [Fact]
