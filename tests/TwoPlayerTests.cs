@@ -209,19 +209,24 @@ public class TwoPlayerTests
     public void HostSettingReachesJoinerUnsavedAndGoesWithIt()
     {
         var ring = HudTests.Cfg<string>("Ring 1 levels", "6 - Monsters");
-        string own = ring.Value;
+        string own = ring.Value, path = Path.Combine(BepInEx.Paths.ConfigPath, "LegacyOfTheEinherjar.Monsters.txt"), text = File.Exists(path) ? File.ReadAllText(path) : null;
         ring.Value = "2-3 | 50,50";
+        File.AppendAllText(path, "\n[Monster: Boar]\nFire = Immune\n");               // read when sent: this world keeps its own
         try
         {
             using var bob = new Joiner();
             bob.Joined();
             bob.Expect("screen", "Monster Lv. 2-3");
             Assert.Contains("Ring 1 levels = " + own, File.ReadAllText(Path.Combine(bob.Dir, "BepInEx", "config", "local.LegacyOfTheEinherjar.cfg")));
+            foreach (string line in new[] { "devcommands", "spawn Boar" }) bob.Expect(line, "");
+            bob.Expect("screen", "Title \"Immunities\"");                                // the host's Monsters.txt on Bob's nameplate
+            string mine = Path.Combine(bob.Dir, "BepInEx", "config", "LegacyOfTheEinherjar.Monsters.txt");
+            Assert.False(File.Exists(mine) && File.ReadAllText(mine).Contains("[Monster: Boar]"));
             ZNet.instance.CloseServer();
             bob.Until(() => bob.Output.Contains("Settings sync: back to your own ZallaRex settings."), "the joiner leaving");
             bob.Expect("screen", "Monster Lv. 0-");
         }
-        finally { ring.Value = own; }
+        finally { ring.Value = own; if (text == null) File.Delete(path); else File.WriteAllText(path, text); }
     }
 
     // The host on another version of the mod than the joiner's.
