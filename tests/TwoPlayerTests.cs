@@ -195,6 +195,7 @@ public class TwoPlayerTests
             Game.Press(KeyCode.LeftAlt, KeyCode.Alpha1);
             string buff = "ZallaRex_ArcaneBrilliance".GetStableHashCode() + ",";   // in the effects Bob's game publishes on his player
             bob.Until(() => other.GetZDO().GetString("zallarex_se").Contains(buff), "the buff on Bob");
+            bob.Until(() => System.Text.RegularExpressions.Regex.IsMatch(Host.Screen.Dump(), @"Name ""Bob""[^\[]*Section_buff\s+Label ""1h"""), "the buff on Bob's party frame");
         }
         finally
         {
