@@ -24,10 +24,14 @@ public class HudTests
 
     static Transform Hotbar(int n) => GameObject.Find("ZallaRex_UI").transform.Find("ZallaRex_Hotbar" + n);
 
-    static Character Spawn(string prefab, int level = 1)
+    // A plain monster: no Elite roll (it comes in the first frames) to change its plate, resistances or numbers.
+    internal static Character Spawn(string prefab, int level = 1)
     {
-        var p = World.Player.transform;
-        return World.Spawn(prefab, p.position + p.forward * 4f, level).GetComponent<Character>();
+        var (p, chance) = (World.Player.transform, Cfg<float>("Elite chance (percent)", "7 - Elites"));
+        float was = chance.Value;
+        chance.Value = 0f;
+        try { var c = World.Spawn(prefab, p.position + p.forward * 4f, level).GetComponent<Character>(); Game.Wait(0.1f); return c; }
+        finally { chance.Value = was; }
     }
 
     static string Hit(Character c, float slash, float frost) => Game.Capture(() =>

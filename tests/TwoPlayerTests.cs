@@ -155,7 +155,8 @@ public class TwoPlayerTests
             Player other = Player.GetAllPlayers().Find(p => p.GetPlayerName() == "Bob");
             foreach (string line in new[] { "ZALLAREX_class_choice", "click Warrior", "click Warrior", "devcommands" }) bob.Expect(line, "");
             bob.Until(() => other.GetZDO().GetString("zallarex_cls", "") == "Warrior", "Bob a Warrior");
-            var boar = World.Spawn("Boar", other.transform.position + Vector3.forward * 3f).GetComponent<Character>();
+            World.Player.transform.position = other.transform.position + Vector3.back * 4f;
+            var boar = HudTests.Spawn("Boar");
             var hit = new HitData { m_point = boar.GetTopPoint() };
             hit.m_damage.m_slash = 9999f;
             hit.SetAttacker(World.Player);
