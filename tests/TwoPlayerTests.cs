@@ -107,9 +107,75 @@ public class TwoPlayerTests
         {
             Party(bob);
             bob.Until(() => Host.Screen.Dump().Contains("Name \"Bob\""), "Bob's party frame");   // each member's frame on the other's screen
+            bob.Until(() => System.Text.RegularExpressions.Regex.IsMatch(Host.Screen.Dump(), @"Name ""Bob""\s+Health\s+Text ""100%   \d+ / \d+""\s+Second\s+Text ""\d+%   \d+ / \d+""\s+Eitr\s+Text ""\d+%"), "Bob's bars");
+            Assert.Contains(Minimap.instance.m_pins, p => p.m_name == "Bob");                   // and a pin on the map
             bob.Expect("screen", "Name \"Player\"");
         }
         finally { Game.Run("leave"); }
+    }
+
+    [Fact]
+    public void PickersInviteAndRemoveAndLeaveEndsTheParty()
+    {
+        using var bob = new Joiner();
+        try
+        {
+            bob.Joined();
+            Assert.Contains("You're not in a party.", Game.Run("kick"));
+            Game.Run("inv");                                                   // the picker of everyone on the server
+            Game.Click("Bob");
+            Assert.Contains("Invited Bob to your party.", Game.Click("Invite"));
+            bob.Expect("screen", "Player invites you to join their party.");
+            bob.Expect("click Join", "You joined the party.");
+            bob.Until(() => bob.Host.Contains("Bob joined the party."), "the leader's roster");
+            bob.Expect("kick Player", "Only the party leader can remove players.");
+            Game.Run("kick");                                                  // the picker of the members
+            Game.Click("Bob");
+            Assert.Contains("You removed Bob from the party.", Game.Click("Remove"));
+            bob.Until(() => bob.Output.Contains("You were removed from the party."), "Bob removed");
+
+            Party(bob);
+            bob.Expect("leave", "You left the party.");
+            bob.Until(() => bob.Host.Contains("Bob left the party.") && bob.Host.Contains("The party has disbanded."), "the leader told");
+        }
+        finally { Game.Run("leave"); }
+    }
+
+    [Fact]
+    public void AKillSharesExpInRangeAndAMembersEliteLootReachesTheParty()
+    {
+        Vector3 was = World.Player.transform.position;
+        long me = World.Player.GetPlayerID();
+        static void Clear() { foreach (var d in UnityEngine.Object.FindObjectsOfType<ItemDrop>()) if (d.GetComponent<ZNetView>().GetZDO().GetLong("zallarex_for", 0L) != 0L) ZNetScene.instance.Destroy(d.gameObject); }
+        Clear();
+        using var bob = new Joiner();
+        try
+        {
+            bob.Joined();
+            Player other = Player.GetAllPlayers().Find(p => p.GetPlayerName() == "Bob");
+            foreach (string line in new[] { "ZALLAREX_class_choice", "click Warrior", "click Warrior", "devcommands" }) bob.Expect(line, "");
+            bob.Until(() => other.GetZDO().GetString("zallarex_cls", "") == "Warrior", "Bob a Warrior");
+            World.Player.transform.position = other.transform.position + Vector3.back * 4f;
+            var boar = HudTests.Spawn("Boar");
+            var hit = new HitData { m_point = boar.GetTopPoint() };
+            hit.m_damage.m_slash = 9999f;
+            hit.SetAttacker(World.Player);
+            boar.Damage(hit);                                                  // this world's kill, Bob standing by
+            bob.Until(() => bob.Output.Contains("<color=#5fe6ff>EXP</color>"), "Bob's share of the EXP");
+
+            Party(bob);
+            World.Player.transform.position = other.transform.position + Vector3.right * 100f;   // past the loot range, in the party's
+            Game.Wait(1f);
+            bob.Expect("zallarex_elite Boar Thorned 1", "Spawned Boar as an Elite");
+            bob.Expect("killall", "");
+            bob.Until(() => UnityEngine.Object.FindObjectsOfType<ItemDrop>().Any(d => d.GetComponent<ZNetView>().GetZDO().GetLong("zallarex_for", 0L) == me), "party loot");
+        }
+        finally
+        {
+            Game.Run("leave");
+            World.Player.transform.position = was;
+            Clear();
+        }
     }
 
     [Fact]
@@ -130,6 +196,7 @@ public class TwoPlayerTests
             Game.Press(KeyCode.LeftAlt, KeyCode.Alpha1);
             string buff = "ZallaRex_ArcaneBrilliance".GetStableHashCode() + ",";   // in the effects Bob's game publishes on his player
             bob.Until(() => other.GetZDO().GetString("zallarex_se").Contains(buff), "the buff on Bob");
+            bob.Until(() => System.Text.RegularExpressions.Regex.IsMatch(Host.Screen.Dump(), @"Name ""Bob""[^\[]*Section_buff\s+Label ""1h"""), "the buff on Bob's party frame");
         }
         finally
         {
@@ -144,19 +211,24 @@ public class TwoPlayerTests
     public void HostSettingReachesJoinerUnsavedAndGoesWithIt()
     {
         var ring = HudTests.Cfg<string>("Ring 1 levels", "6 - Monsters");
-        string own = ring.Value;
+        string own = ring.Value, path = Path.Combine(BepInEx.Paths.ConfigPath, "LegacyOfTheEinherjar.Monsters.txt"), text = File.Exists(path) ? File.ReadAllText(path) : null;
         ring.Value = "2-3 | 50,50";
+        File.AppendAllText(path, "\n[Monster: Boar]\nFire = Immune\n");               // read when sent: this world keeps its own
         try
         {
             using var bob = new Joiner();
             bob.Joined();
             bob.Expect("screen", "Monster Lv. 2-3");
             Assert.Contains("Ring 1 levels = " + own, File.ReadAllText(Path.Combine(bob.Dir, "BepInEx", "config", "local.LegacyOfTheEinherjar.cfg")));
+            foreach (string line in new[] { "devcommands", "spawn Boar" }) bob.Expect(line, "");
+            bob.Expect("screen", "Title \"Immunities\"");                                // the host's Monsters.txt on Bob's nameplate
+            string mine = Path.Combine(bob.Dir, "BepInEx", "config", "LegacyOfTheEinherjar.Monsters.txt");
+            Assert.False(File.Exists(mine) && File.ReadAllText(mine).Contains("[Monster: Boar]"));
             ZNet.instance.CloseServer();
             bob.Until(() => bob.Output.Contains("Settings sync: back to your own ZallaRex settings."), "the joiner leaving");
             bob.Expect("screen", "Monster Lv. 0-");
         }
-        finally { ring.Value = own; }
+        finally { ring.Value = own; if (text == null) File.Delete(path); else File.WriteAllText(path, text); }
     }
 
     // The host on another version of the mod than the joiner's.
