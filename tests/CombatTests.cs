@@ -55,7 +55,7 @@ public class CombatTests
         t.Level("Swords", 0);                                             // no crit chance or damage from the weapon skill
         string saw = Game.Capture(() => Assert.Equal(3f + Talents.Stat("critdamage") / 100f, Hit(troll) / plain, 2));
         Assert.Contains("Crit!", saw);
-        t.Set(Crit, "Base crit chance (percent)", 0f).Level("Swords", 0);
+        t.Set(Crit, "Base crit chance (percent)", -100f).Level("Swords", 0);   // nor from talents or blessings
         Assert.DoesNotContain("Crit!", Game.Capture(() => Assert.Equal(1f, Hit(troll) / plain, 2)));
     }
 
@@ -120,6 +120,14 @@ public class CombatTests
         Assert.Equal((39.5f, 38.5f), (Talents.Stat("str"), Talents.Stat("con")));
         Assert.Equal(37f, Talents.Stat("maxhp"));
         Assert.Equal(health + 30f, P.GetMaxHealth(), 1);
+        var sword = Equip("SwordIron");                                    // an Epic sword that rolled Strength
+        (sword.m_customData["zallarex_rar"], sword.m_customData["zallarex_stats"]) = ("3", "str:1");
+        P.UnequipItem(sword);
+        P.EquipItem(sword);
+        float str = Talents.Stat("str") - 39.5f;
+        Assert.True(str >= 1f);
+        Assert.Equal(9.75f + str * 0.5f, Talents.Stat("attackpower"));
+        P.UnequipItem(sword);
         Talents.Learn(c, c.GetTalent("WB_Might"));                        // Might: 4 attack power a rank
         Talents.Submit(c);
         Assert.Equal(9.75f + 4f, Talents.Stat("attackpower"));
@@ -326,6 +334,18 @@ public class CombatTests
         ZNetScene.instance.Destroy(floor);
         Game.Wait(1f);
         Assert.False(P.GetSEMan().HaveStatusEffect("ZallaRex_Path".GetStableHashCode()));
+        var map = Heightmap.FindHeightmap(P.transform.position);
+        var paint = (Color[])map.m_paintMask.Clone();
+        try
+        {
+            Array.Fill(map.m_paintMask, Color.red);                          // a dirt path worked into the ground
+            Game.Wait(1f);
+            Assert.Equal("Dirt path", P.GetSEMan().GetStatusEffect("ZallaRex_Path".GetStableHashCode())?.m_name);
+            speed = 5f;
+            P.GetSEMan().ApplyStatusEffectSpeedMods(ref speed, Vector3.forward);
+            Assert.Equal(5.75f, speed, 2);                                   // 1.15 times as fast
+        }
+        finally { map.m_paintMask = paint; }
     }
 
     [Fact]

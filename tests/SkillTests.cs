@@ -49,7 +49,7 @@ public class SkillTests
             var e = Setting<T>(section, key);
             T old = e.Value;
             e.Value = value;
-            _undo.Add(() => e.Value = old);
+            _undo.Insert(0, () => e.Value = old);                          // put back last set first
             return this;
         }
         public Setup()
@@ -83,6 +83,7 @@ public class SkillTests
         // A fresh prefab a little in front of the player; a creature stands still (its AI off) and never fights back.
         public GameObject Spawn(string prefab, float ahead = 1.5f)
         {
+            Set("7 - Elites", "Elite chance (percent)", 0f);               // no affixes or infusions to skew what it takes
             var go = World.Spawn(prefab, P.transform.position + P.transform.forward * ahead);
             foreach (var ai in go.GetComponents<BaseAI>()) ai.enabled = false;
             if (go.GetComponent<Character>() is Character c)
