@@ -200,6 +200,11 @@ public class SkillTests
         t.Spawn("MineRock_Copper", 1.2f);
         Swing(0.6f);
         Assert.Equal(mine + 2f, Exp("Pickaxes"), 3);
+        var earth = "ZallaRex_SK_earthsplitter".GetStableHashCode();
+        t.Level("Pickaxes", 100);                                          // Earthsplitter counts the hits to a 5x strike
+        Swing(0.6f);
+        Assert.True(P.GetSEMan().HaveStatusEffect(earth));
+        P.GetSEMan().RemoveStatusEffect(earth, true);
         P.UnequipItem(pick);
     }
 
