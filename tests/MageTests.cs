@@ -545,13 +545,19 @@ public class MageTests : IDisposable
     {
         Mage(2350f);
         var m = Monster(8f);
-        Game.Run("zallarex_setskill lightning 0");
-        float low = Dmg("Mage_LightningBolt", m);
-        Assert.Contains("Skill improved Lightning", Game.Run("zallarex_skillinfo lightning") + Cast("Mage_LightningBolt", 0.5f));
-        Game.Run("zallarex_setskill lightning 20");   // below its first unlock at 25
-        float pool = 100f + Talents.Stat("damage") + Talents.Stat("magicdamage") + Talents.Stat("spelldamage");
-        Near((pool + 6f) / pool, Dmg("Mage_LightningBolt", m) / low);
-        Game.Run("zallarex_setskill lightning 0");
+        var crits = Setting<bool>("8 - Crits", "Crits", "Main");
+        bool was = crits.Value;
+        crits.Value = false;   // no crit, and no retry that trains the skill before it is read
+        try
+        {
+            Game.Run("zallarex_setskill lightning 0");
+            float low = Dmg("Mage_LightningBolt", m);
+            Assert.Contains("Skill improved Lightning", Game.Run("zallarex_skillinfo lightning") + Cast("Mage_LightningBolt", 0.5f));
+            Game.Run("zallarex_setskill lightning 20");   // below its first unlock at 25
+            float pool = 100f + Talents.Stat("damage") + Talents.Stat("magicdamage") + Talents.Stat("spelldamage");
+            Near((pool + 6f) / pool, Dmg("Mage_LightningBolt", m) / low);
+        }
+        finally { crits.Value = was; Game.Run("zallarex_setskill lightning 0"); }
         Gone(m);
     }
 
