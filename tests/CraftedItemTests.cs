@@ -86,6 +86,29 @@ public class CraftedItemTests
     }
 
     [Fact]
+    public void TippedArrowsShotFromABowStackThePoison()
+    {
+        LootTests.Cheats();
+        var bow = Give("Bow"); P.EquipItem(bow);
+        var arrows = Give("ZallaRex_PInfused_ArrowWood_Venom1", 2);
+        var troll = LootTests.Dummy("Troll");
+        for (int i = 0; i < 2; i++)
+        {
+            troll.transform.position = P.transform.position + P.transform.forward * 1.5f + Vector3.up * 0.1f;
+            P.AddStamina(100f);
+            P.SetControls(Vector3.zero, false, true, false, false, false, false, false, false, false, false);   // drawn in full
+            Game.Wait(1.1f);
+            Assert.True(P.StartAttack(null, false));
+            P.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+            Game.Wait(0.5f);
+        }
+        Assert.False(Inv.ContainsItem(arrows));                                 // both shot
+        Assert.Equal("x2", troll.GetSEMan().GetStatusEffects().OfType<ZallaRex.SE_ZallaRex_Poison>().Single().GetIconText());
+        ZNetScene.instance.Destroy(troll.gameObject);
+        Drop(bow);
+    }
+
+    [Fact]
     public void BeginnerStaffIsCraftedAtTheWorkbenchAndUpgradedWithItsOwnAmounts()
     {
         LootTests.Cheats();

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's attacks, projectiles and effect lists: plain working behaviour written from the mod's callers.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -64,6 +65,13 @@ public class Attack
         if ((stamina > 0f && !character.HaveStamina(stamina + 0.1f)) || (eitr > 0f && !character.HaveEitr(eitr + 0.1f)) || (health > 0f && character.GetHealth() <= health))
         {
             return false;
+        }
+        if (m_attackProjectile == null && weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow)
+        {   // a bow or crossbow shoots the first arrow or bolt of its skill in the inventory (an equipped one first)
+            m_ammoItem = character.GetInventory().GetAllItems().FindAll(i => i != weapon && i.m_shared.m_skillType == weapon.m_shared.m_skillType && i.m_shared.m_attack.m_attackProjectile != null).OrderBy(i => !i.m_equipped).FirstOrDefault();
+            if (m_ammoItem == null) return false;
+            m_attackProjectile = m_ammoItem.m_shared.m_attack.m_attackProjectile;
+            character.GetInventory().RemoveItem(m_ammoItem, 1);
         }
         character.UseStamina(stamina);
         character.UseEitr(eitr);
