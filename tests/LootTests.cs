@@ -110,6 +110,37 @@ public class LootTests
     }
 
     [Fact]
+    public void BossCapHoldsNormalDropsToTheKillersStrongestBossBiome()
+    {
+        Cheats();
+        object chance = Setting("20 - Loot", "Gear drop chance (percent)", 100f), older = Setting("20 - Loot", "Older tier chance (percent)", 0f);
+        GameObject Kill()                                               // a boar in the Black Forest, killed by the player
+        {
+            var d = NewGear(() => KeepingLevel(() =>
+            {
+                var hit = new HitData(); hit.m_damage.m_damage = 1e6f; hit.SetAttacker(World.Player);
+                World.Spawn("Boar", new Vector3(1200f, 32f, 0f)).GetComponent<Character>().Damage(hit);
+                Game.Wait(0.5f);
+            }));
+            Assert.Single(d);
+            var prefab = d[0].m_itemData.m_dropPrefab;
+            Remove(d);
+            return prefab;
+        }
+        var pool = Type.GetType("ZallaRex.ZallarexLoot, LegacyOfTheEinherjar").GetField("_pool", (System.Reflection.BindingFlags)40);
+        try
+        {
+            Assert.Contains("up to Meadows gear", Game.Run("zallarex_loot cap"));  // no boss past Eikthyr
+            var capped = Kill();
+            var tiers = (List<GameObject>[])pool.GetValue(null);
+            Assert.Contains(capped, tiers[0]);
+            Setting("20 - Loot", "Gear capped by bosses killed", false);
+            Assert.Contains(Kill(), tiers[1]);
+        }
+        finally { Setting("20 - Loot", "Gear drop chance (percent)", chance); Setting("20 - Loot", "Older tier chance (percent)", older); Setting("20 - Loot", "Gear capped by bosses killed", true); }
+    }
+
+    [Fact]
     public void LootCommandDropsWhatItNamesAndRefusesWhatIsNotGear()
     {
         Cheats();
@@ -119,8 +150,10 @@ public class LootTests
         Assert.StartsWith("<color=#a335ee>Epic</color>  <color=#bfb59e>Item Level 30</color>", tip);
         Assert.InRange(PrimaryCount(tip), 2, 3);                        // "Stats per rarity": Epic 2-3
         Remove(new[] { d });
-        var any = Loot("");
-        Assert.StartsWith("<color=#0070dd>Rare</color>", Tip(any.m_itemData)); // the default rarity
+        ItemDrop any = null;
+        Warrior();
+        KeepingLevel(() => { Game.Run("zallarex_setlevel 12"); any = Loot(""); });
+        Assert.StartsWith("<color=#0070dd>Rare</color>  <color=#bfb59e>Item Level 12</color>", Tip(any.m_itemData)); // the defaults: Rare, your level
         Remove(new[] { any });
         Assert.Contains("No gear called Bogus (use the prefab name", Game.Run("zallarex_loot Rare Bogus"));
         Assert.Contains("No gear called Wood", Game.Run("zallarex_loot Wood"));
