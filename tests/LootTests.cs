@@ -221,7 +221,7 @@ public class LootTests
         Warrior();
         var p = World.Player;
         var sword = Loot("Rare 60 SwordIron").m_itemData;
-        sword.m_customData["zallarex_sec"] = "procfire:0.5:1;slow:0.3:1;plunder:0.2:1";
+        sword.m_customData["zallarex_sec"] = "procfire:0.5:1;slow:0.3:1;plunder:0.2:1;eitrleech:0.2:1";
         Assert.Matches(@"\+[\d.]+% Slow on Hit", Tip(sword));
         object chance = Setting("20 - Loot", "Chance on hit (percent)", 100f), rates = Setting("20 - Loot", "Secondary stat per point", "plunder:50");
         try
@@ -231,8 +231,10 @@ public class LootTests
             p.EquipItem(sword);
             Game.Wait(1.2f);                                                // the kill stats are published once a second
             var troll = Dummy("Troll");
+            p.UseEitr(1000f);                                               // none, and no regen for 1 s
             p.StartAttack(null, false);
             Game.Wait(0.8f);
+            Assert.True(p.GetEitr() > 0f, "eitr leech, max " + p.GetMaxEitr());
             var on = troll.GetSEMan().GetStatusEffects().Select(s => s.m_name).ToList();
             Assert.Contains("$se_burning_name", on);                        // the fire proc
             Assert.Contains("Slowed", on);
@@ -247,6 +249,37 @@ public class LootTests
             Setting("20 - Loot", "Chance on hit (percent)", chance); Setting("20 - Loot", "Secondary stat per point", rates);
             p.UnequipItem(sword); p.GetInventory().RemoveItem(sword);
         }
+    }
+
+    [Fact]
+    public void ShieldAndBowStatsActWhenBlockingAndShooting()
+    {
+        Warrior();
+        var p = World.Player;
+        ItemDrop.ItemData Wear(string args, string sec) { var d = Loot(args); var i = d.m_itemData; Remove(new[] { d }); i.m_customData["zallarex_sec"] = sec; p.GetInventory().AddItem(i); p.EquipItem(i); return i; }
+        void Hold(bool block, bool draw) => p.SetControls(Vector3.zero, false, draw, false, false, false, block, false, false, false, false);
+        var shield = Wear("Rare 30 ShieldBronzeBuckler", "indomitable:1:1");
+        Hold(true, false);
+        Game.Wait(0.1f);
+        p.Stagger(-p.transform.forward);                                // (from behind: the player keeps facing ahead)
+        Assert.False(p.IsStaggering());                                 // Indomitable while blocking
+        shield.m_customData["zallarex_sec"] = "";
+        p.Stagger(-p.transform.forward);
+        Assert.True(p.IsStaggering());
+        Hold(false, false);
+        p.UnequipItem(shield); p.GetInventory().RemoveItem(shield);
+        Game.Wait(1.5f);
+        var bow = Wear("Rare 30 Bow", "explosive:1:1");
+        Game.Run("zallarex_give ArrowWood 1");
+        var troll = Dummy("Troll"); var near = Dummy("Greydwarf", 2.5f);
+        Hold(false, true);
+        Game.Wait(1.1f);
+        Assert.True(p.StartAttack(null, false));
+        Hold(false, false);
+        Game.Wait(0.5f);
+        Assert.Contains("$se_burning_name", near.GetSEMan().GetStatusEffects().Select(s => s.m_name));   // the arrow's blast reached it
+        ZNetScene.instance.Destroy(troll.gameObject); ZNetScene.instance.Destroy(near.gameObject);
+        p.UnequipItem(bow); p.GetInventory().RemoveItem(bow);
     }
 
     // The rarity glow behind a slot's icon: its colour, or null when the slot shows none.
