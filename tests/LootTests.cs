@@ -161,16 +161,17 @@ public class LootTests
     }
 
     [Theory]
-    [InlineData("Uncommon", 1, 1)]
-    [InlineData("Rare", 2, 2)]
-    [InlineData("Legendary", 3, 3)]
-    [InlineData("Set", 3, 3)]       // Set is never rolled: the command gives Artifact
-    [InlineData("Common", 0, 0)]
-    public void RarityDecidesHowManyStatsRoll(string rarity, int min, int max)
+    [InlineData("Uncommon", 1, 1, 2, 2)]
+    [InlineData("Rare", 2, 2, 2, 3)]
+    [InlineData("Legendary", 3, 3, 4, 5)]
+    [InlineData("Set", 3, 3, 4, 4)]       // Set is never rolled: the command gives Artifact
+    [InlineData("Common", 0, 0, 0, 0)]
+    public void RarityDecidesHowManyStatsRoll(string rarity, int min, int max, int secMin, int secMax)
     {
         var d = Loot(rarity + " 40 ArmorIronChest");
         string tip = Tip(d.m_itemData);
         Assert.InRange(PrimaryCount(tip), min, max);
+        Assert.InRange(Regex.Matches(tip, "<color=#7ec8ff>").Count, secMin, secMax);   // "Secondary stats per rarity"
         Assert.StartsWith("<color=#", tip);
         Assert.Contains(rarity == "Set" ? "Artifact" : rarity, tip.Substring(0, 40));
         Assert.Equal(rarity == "Common" ? "" : "<color=#", Regex.Match(d.GetHoverText(), "^<color=#").Value);
