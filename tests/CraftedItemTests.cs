@@ -91,21 +91,19 @@ public class CraftedItemTests
         LootTests.Cheats();
         var bow = Give("Bow"); P.EquipItem(bow);
         var arrows = Give("ZallaRex_PInfused_ArrowWood_Venom1", 2);
-        var troll = LootTests.Dummy("Troll");
-        for (int i = 0; i < 2; i++)
+        try { LootTests.Away(() =>
         {
-            troll.transform.position = P.transform.position + P.transform.forward * 1.5f + Vector3.up * 0.1f;
-            P.AddStamina(100f);
-            P.SetControls(Vector3.zero, false, true, false, false, false, false, false, false, false, false);   // drawn in full
-            Game.Wait(1.1f);
-            Assert.True(P.StartAttack(null, false));
-            P.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
-            Game.Wait(0.5f);
-        }
-        Assert.False(Inv.ContainsItem(arrows));                                 // both shot
-        Assert.Equal("x2", troll.GetSEMan().GetStatusEffects().OfType<ZallaRex.SE_ZallaRex_Poison>().Single().GetIconText());
-        ZNetScene.instance.Destroy(troll.gameObject);
-        Drop(bow);
+            var troll = LootTests.Dummy("Troll");
+            for (int i = 0; i < 2; i++)
+            {
+                troll.transform.position = P.transform.position + P.transform.forward * 1.5f + Vector3.up * 0.1f;
+                LootTests.Shoot();
+            }
+            Assert.False(Inv.ContainsItem(arrows));                             // both shot
+            Assert.Equal("x2", troll.GetSEMan().GetStatusEffects().OfType<ZallaRex.SE_ZallaRex_Poison>().Single().GetIconText());
+            ZNetScene.instance.Destroy(troll.gameObject);
+        }); }
+        finally { Drop(bow); }
     }
 
     [Fact]
@@ -180,6 +178,7 @@ public class CraftedItemTests
         LootTests.Cheats();
         var tea = Give("ZallaRex_ThistleTea");
         Assert.Contains(ObjectDB.instance.m_recipes, r => r.m_item?.name == "ZallaRex_ThistleTea" && r.m_craftingStation?.m_name == "$piece_cauldron");
+        Game.Wait(1.1f);                                                        // the pool as it is now (it's worked out once a second)
         float before = P.GetMaxEitr();
         P.UseItem(Inv, tea, true);
         Game.Wait(0.2f);

@@ -170,6 +170,7 @@ public class EnchantTests : IDisposable
                 var before = new HashSet<ItemDrop>(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None));
                 var r = World.Spawn(rock, p.transform.position + p.transform.forward * 1.5f);
                 for (int i = 0; i < 4 && r; i++) { p.StartAttack(null, false); Game.Wait(1.2f); }
+                if (r) ZNetScene.instance.Destroy(r);                                     // what is left of it would stop others' arrows
                 var got = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => !before.Contains(d)).ToList();
                 drops.AddRange(got);
                 int ore = got.Count(d => !d.name.StartsWith("ZallaRex_")), silver = got.Count(d => d.name.StartsWith("SilverOre"));

@@ -258,29 +258,51 @@ public class LootTests
         Warrior();
         var p = World.Player;
         ItemDrop.ItemData Wear(string args, string sec) { var d = Loot(args); var i = d.m_itemData; Remove(new[] { d }); i.m_customData["zallarex_sec"] = sec; p.GetInventory().AddItem(i); p.EquipItem(i); return i; }
-        void Hold(bool block, bool draw) => p.SetControls(Vector3.zero, false, draw, false, false, false, block, false, false, false, false);
+        void Hold(bool block) => p.SetControls(Vector3.zero, false, false, false, false, false, block, false, false, false, false);
         var shield = Wear("Rare 30 ShieldBronzeBuckler", "indomitable:1:1");
-        Hold(true, false);
+        Hold(true);
         Game.Wait(0.1f);
         p.Stagger(-p.transform.forward);                                // (from behind: the player keeps facing ahead)
         Assert.False(p.IsStaggering());                                 // Indomitable while blocking
         shield.m_customData["zallarex_sec"] = "";
         p.Stagger(-p.transform.forward);
         Assert.True(p.IsStaggering());
-        Hold(false, false);
+        Hold(false);
         p.UnequipItem(shield); p.GetInventory().RemoveItem(shield);
         Game.Wait(1.5f);
         var bow = Wear("Rare 30 Bow", "explosive:1:1");
         Game.Run("zallarex_give ArrowWood 1");
-        var troll = Dummy("Troll"); var near = Dummy("Greydwarf", 2.5f);
-        Hold(false, true);
+        try
+        {
+            Away(() =>
+            {
+                var troll = Dummy("Troll"); var near = Dummy("Greydwarf", 2.5f);
+                Shoot();
+                Assert.Contains("$se_burning_name", near.GetSEMan().GetStatusEffects().Select(s => s.m_name));   // the arrow's blast reached it
+                ZNetScene.instance.Destroy(troll.gameObject); ZNetScene.instance.Destroy(near.gameObject);
+            });
+        }
+        finally { p.UnequipItem(bow); p.GetInventory().RemoveItem(bow); }
+    }
+
+    // Done 40 m aside, clear of what other tests left in front of the player.
+    internal static void Away(Action act)
+    {
+        var p = World.Player; var home = p.transform.position;
+        p.transform.position = home + p.transform.right * 40f;
+        try { act(); } finally { p.transform.position = home; }
+    }
+
+    // A bow shot, drawn in full.
+    internal static void Shoot()
+    {
+        var p = World.Player;
+        p.AddStamina(100f);
+        p.SetControls(Vector3.zero, false, true, false, false, false, false, false, false, false, false);
         Game.Wait(1.1f);
         Assert.True(p.StartAttack(null, false));
-        Hold(false, false);
+        p.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
         Game.Wait(0.5f);
-        Assert.Contains("$se_burning_name", near.GetSEMan().GetStatusEffects().Select(s => s.m_name));   // the arrow's blast reached it
-        ZNetScene.instance.Destroy(troll.gameObject); ZNetScene.instance.Destroy(near.gameObject);
-        p.UnequipItem(bow); p.GetInventory().RemoveItem(bow);
     }
 
     // The rarity glow behind a slot's icon: its colour, or null when the slot shows none.
