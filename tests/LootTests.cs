@@ -110,6 +110,37 @@ public class LootTests
     }
 
     [Fact]
+    public void BossCapHoldsNormalDropsToTheKillersStrongestBossBiome()
+    {
+        Cheats();
+        object chance = Setting("20 - Loot", "Gear drop chance (percent)", 100f), older = Setting("20 - Loot", "Older tier chance (percent)", 0f);
+        GameObject Kill()                                               // a boar in the Black Forest, killed by the player
+        {
+            var d = NewGear(() => KeepingLevel(() =>
+            {
+                var hit = new HitData(); hit.m_damage.m_damage = 1e6f; hit.SetAttacker(World.Player);
+                World.Spawn("Boar", new Vector3(1200f, 32f, 0f)).GetComponent<Character>().Damage(hit);
+                Game.Wait(0.5f);
+            }));
+            Assert.Single(d);
+            var prefab = d[0].m_itemData.m_dropPrefab;
+            Remove(d);
+            return prefab;
+        }
+        var pool = Type.GetType("ZallaRex.ZallarexLoot, LegacyOfTheEinherjar").GetField("_pool", (System.Reflection.BindingFlags)40);
+        try
+        {
+            Assert.Contains("up to Meadows gear", Game.Run("zallarex_loot cap"));  // no boss past Eikthyr
+            var capped = Kill();
+            var tiers = (List<GameObject>[])pool.GetValue(null);
+            Assert.Contains(capped, tiers[0]);
+            Setting("20 - Loot", "Gear capped by bosses killed", false);
+            Assert.Contains(Kill(), tiers[1]);
+        }
+        finally { Setting("20 - Loot", "Gear drop chance (percent)", chance); Setting("20 - Loot", "Older tier chance (percent)", older); Setting("20 - Loot", "Gear capped by bosses killed", true); }
+    }
+
+    [Fact]
     public void LootCommandDropsWhatItNamesAndRefusesWhatIsNotGear()
     {
         Cheats();
@@ -119,8 +150,10 @@ public class LootTests
         Assert.StartsWith("<color=#a335ee>Epic</color>  <color=#bfb59e>Item Level 30</color>", tip);
         Assert.InRange(PrimaryCount(tip), 2, 3);                        // "Stats per rarity": Epic 2-3
         Remove(new[] { d });
-        var any = Loot("");
-        Assert.StartsWith("<color=#0070dd>Rare</color>", Tip(any.m_itemData)); // the default rarity
+        ItemDrop any = null;
+        Warrior();
+        KeepingLevel(() => { Game.Run("zallarex_setlevel 12"); any = Loot(""); });
+        Assert.StartsWith("<color=#0070dd>Rare</color>  <color=#bfb59e>Item Level 12</color>", Tip(any.m_itemData)); // the defaults: Rare, your level
         Remove(new[] { any });
         Assert.Contains("No gear called Bogus (use the prefab name", Game.Run("zallarex_loot Rare Bogus"));
         Assert.Contains("No gear called Wood", Game.Run("zallarex_loot Wood"));
@@ -128,16 +161,17 @@ public class LootTests
     }
 
     [Theory]
-    [InlineData("Uncommon", 1, 1)]
-    [InlineData("Rare", 2, 2)]
-    [InlineData("Legendary", 3, 3)]
-    [InlineData("Set", 3, 3)]       // Set is never rolled: the command gives Artifact
-    [InlineData("Common", 0, 0)]
-    public void RarityDecidesHowManyStatsRoll(string rarity, int min, int max)
+    [InlineData("Uncommon", 1, 1, 2, 2)]
+    [InlineData("Rare", 2, 2, 2, 3)]
+    [InlineData("Legendary", 3, 3, 4, 5)]
+    [InlineData("Set", 3, 3, 4, 4)]       // Set is never rolled: the command gives Artifact
+    [InlineData("Common", 0, 0, 0, 0)]
+    public void RarityDecidesHowManyStatsRoll(string rarity, int min, int max, int secMin, int secMax)
     {
         var d = Loot(rarity + " 40 ArmorIronChest");
         string tip = Tip(d.m_itemData);
         Assert.InRange(PrimaryCount(tip), min, max);
+        Assert.InRange(Regex.Matches(tip, "<color=#7ec8ff>").Count, secMin, secMax);   // "Secondary stats per rarity"
         Assert.StartsWith("<color=#", tip);
         Assert.Contains(rarity == "Set" ? "Artifact" : rarity, tip.Substring(0, 40));
         Assert.Equal(rarity == "Common" ? "" : "<color=#", Regex.Match(d.GetHoverText(), "^<color=#").Value);
@@ -188,7 +222,7 @@ public class LootTests
         Warrior();
         var p = World.Player;
         var sword = Loot("Rare 60 SwordIron").m_itemData;
-        sword.m_customData["zallarex_sec"] = "procfire:0.5:1;slow:0.3:1;plunder:0.2:1";
+        sword.m_customData["zallarex_sec"] = "procfire:0.5:1;slow:0.3:1;plunder:0.2:1;eitrleech:0.2:1";
         Assert.Matches(@"\+[\d.]+% Slow on Hit", Tip(sword));
         object chance = Setting("20 - Loot", "Chance on hit (percent)", 100f), rates = Setting("20 - Loot", "Secondary stat per point", "plunder:50");
         try
@@ -198,8 +232,10 @@ public class LootTests
             p.EquipItem(sword);
             Game.Wait(1.2f);                                                // the kill stats are published once a second
             var troll = Dummy("Troll");
+            p.UseEitr(1000f);                                               // none, and no regen for 1 s
             p.StartAttack(null, false);
             Game.Wait(0.8f);
+            Assert.True(p.GetEitr() > 0f, "eitr leech, max " + p.GetMaxEitr());
             var on = troll.GetSEMan().GetStatusEffects().Select(s => s.m_name).ToList();
             Assert.Contains("$se_burning_name", on);                        // the fire proc
             Assert.Contains("Slowed", on);
@@ -214,6 +250,59 @@ public class LootTests
             Setting("20 - Loot", "Chance on hit (percent)", chance); Setting("20 - Loot", "Secondary stat per point", rates);
             p.UnequipItem(sword); p.GetInventory().RemoveItem(sword);
         }
+    }
+
+    [Fact]
+    public void ShieldAndBowStatsActWhenBlockingAndShooting()
+    {
+        Warrior();
+        var p = World.Player;
+        ItemDrop.ItemData Wear(string args, string sec) { var d = Loot(args); var i = d.m_itemData; Remove(new[] { d }); i.m_customData["zallarex_sec"] = sec; p.GetInventory().AddItem(i); p.EquipItem(i); return i; }
+        void Hold(bool block) => p.SetControls(Vector3.zero, false, false, false, false, false, block, false, false, false, false);
+        var shield = Wear("Rare 30 ShieldBronzeBuckler", "indomitable:1:1");
+        Hold(true);
+        Game.Wait(0.1f);
+        p.Stagger(-p.transform.forward);                                // (from behind: the player keeps facing ahead)
+        Assert.False(p.IsStaggering());                                 // Indomitable while blocking
+        shield.m_customData["zallarex_sec"] = "";
+        p.Stagger(-p.transform.forward);
+        Assert.True(p.IsStaggering());
+        Hold(false);
+        p.UnequipItem(shield); p.GetInventory().RemoveItem(shield);
+        Game.Wait(1.5f);
+        var bow = Wear("Rare 30 Bow", "explosive:1:1");
+        Game.Run("zallarex_give ArrowWood 1");
+        try
+        {
+            Away(() =>
+            {
+                var troll = Dummy("Troll"); var near = Dummy("Greydwarf", 2.5f);
+                Shoot();
+                Assert.Contains("$se_burning_name", near.GetSEMan().GetStatusEffects().Select(s => s.m_name));   // the arrow's blast reached it
+                ZNetScene.instance.Destroy(troll.gameObject); ZNetScene.instance.Destroy(near.gameObject);
+            });
+        }
+        finally { p.UnequipItem(bow); p.GetInventory().RemoveItem(bow); }
+    }
+
+    // Done 40 m aside, clear of what other tests left in front of the player.
+    internal static void Away(Action act)
+    {
+        var p = World.Player; var home = p.transform.position;
+        p.transform.position = home + p.transform.right * 40f;
+        try { act(); } finally { p.transform.position = home; }
+    }
+
+    // A bow shot, drawn in full.
+    internal static void Shoot()
+    {
+        var p = World.Player;
+        p.AddStamina(100f);
+        p.SetControls(Vector3.zero, false, true, false, false, false, false, false, false, false, false);
+        Game.Wait(1.1f);
+        Assert.True(p.StartAttack(null, false));
+        p.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+        Game.Wait(0.5f);
     }
 
     // The rarity glow behind a slot's icon: its colour, or null when the slot shows none.
