@@ -259,7 +259,7 @@ public class CombatTests
         Assert.Equal(30f, Struck(troll, P.GetZDOID()), 2);                 // whole: no armor, no resistance
         Assert.Equal(0f, Struck(troll, ZDOID.None));                       // nobody named
         Assert.Equal(0f, Struck(troll, other.GetZDOID()));                 // a monster
-        Assert.Equal(0f, Struck(P, P.GetZDOID()));                         // a player out of PvP
+        Assert.Equal(0f, Struck(P, P.GetZDOID()), 1);                      // a player out of PvP (a regen tick aside)
         Pick("Warrior", 10);
         var sword = Equip("SwordIron");                                     // an Epic sword that rolled True Damage
         (sword.m_customData["zallarex_rar"], sword.m_customData["zallarex_sec"]) = ("3", "truedamage:1");
