@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection.Emit;
 using System.Text;
+using System.Text.RegularExpressions;
 using HarmonyLib;
 using Host;
 using ZallaRex;
@@ -64,7 +65,7 @@ public class TwoPlayerTests
             }
         }
 
-        // A line to the joiner, repeated each second until what it printed since shows `text`.
+        // A line to the joiner, repeated each second until what it printed since shows `text` (a pattern).
         public void Expect(string line, string text)
         {
             for (var clock = Stopwatch.StartNew(); ;)
@@ -72,8 +73,8 @@ public class TwoPlayerTests
                 int from = Output.Length;
                 _p.StandardInput.WriteLine(line);
                 var once = Stopwatch.StartNew();
-                Until(() => Output.IndexOf(text, from, StringComparison.Ordinal) >= 0 || once.Elapsed.TotalSeconds > 1, line);
-                if (Output.IndexOf(text, from, StringComparison.Ordinal) >= 0) return;
+                Until(() => Regex.IsMatch(Output.Substring(from), text) || once.Elapsed.TotalSeconds > 1, line);
+                if (Regex.IsMatch(Output.Substring(from), text)) return;
                 Assert.False(clock.Elapsed.TotalSeconds > 20, $"'{text}' not seen after '{line}'\n--- joiner:\n{Output}");
             }
         }
@@ -105,7 +106,23 @@ public class TwoPlayerTests
         using var bob = new Joiner();
         try
         {
-            Party(bob);
+            bob.Joined();
+            // Up to 5 members: this world's player leads three who are away (places in the roster only: dropped 20 s on).
+            var roster = (System.Collections.IList)AccessTools.Field("ZallaRex.Party:Members").GetValue(null);
+            void Add(long id, string name) { var m = AccessTools.CreateInstance(AccessTools.TypeByName("ZallaRex.PartyMember")); Traverse.Create(m).Field("Id").SetValue(id); Traverse.Create(m).Field("Name").SetValue(name); roster.Add(m); }
+            roster.Clear();
+            AccessTools.Field("ZallaRex.Party:LeaderId").SetValue(null, ZNet.GetUID());
+            Add(ZNet.GetUID(), World.Player.GetPlayerName());
+            for (long i = -1; i > -4; i--) Add(i, "Away");
+            Assert.Contains("Invited Bob to your party.", Game.Run("inv Bob"));
+            bob.Expect("screen", "Player invites you to join their party.");
+            Add(-4, "Away");                                                                 // a fifth before Bob answers
+            bob.Expect("click Join", "");
+            bob.Until(() => bob.Host.Contains("Bob couldn't join: the party is full."), "Bob turned away");
+            Assert.Contains("Your party is full (5).", Game.Run("inv Bob"));
+            roster.RemoveAt(4);
+            Party(bob);                                                                      // Bob the fifth
+            Assert.Contains("Your party is full (5).", Game.Run("inv Bob"));
             bob.Until(() => Host.Screen.Dump().Contains("Name \"Bob\""), "Bob's party frame");   // each member's frame on the other's screen
             bob.Until(() => System.Text.RegularExpressions.Regex.IsMatch(Host.Screen.Dump(), @"Name ""Bob""\s+Health\s+Text ""100%   \d+ / \d+""\s+Second\s+Text ""\d+%   \d+ / \d+""\s+Eitr\s+Text ""\d+%"), "Bob's bars");
             Assert.Contains(Minimap.instance.m_pins, p => p.m_name == "Bob");                   // and a pin on the map
@@ -197,11 +214,15 @@ public class TwoPlayerTests
             string buff = "ZallaRex_ArcaneBrilliance".GetStableHashCode() + ",";   // in the effects Bob's game publishes on his player
             bob.Until(() => other.GetZDO().GetString("zallarex_se").Contains(buff), "the buff on Bob");
             bob.Until(() => System.Text.RegularExpressions.Regex.IsMatch(Host.Screen.Dump(), @"Name ""Bob""[^\[]*Section_buff\s+Label ""1h"""), "the buff on Bob's party frame");
+            Game.Wait(1.1f);                                                   // the global cooldown
+            Progress.SetSlot(Progress.Current, 0, "Mage_ArcaneBarrier");
+            Game.Press(KeyCode.LeftAlt, KeyCode.Alpha1);                       // a shield on this world's player, on Bob's frame of him
+            bob.Expect("screen", @"Name ""Player""[^\[]*?Health\s+Text ""[^""]* \+\d+""");
         }
         finally
         {
             Game.Run("leave");
-            World.Player.GetSEMan().RemoveStatusEffect("ZallaRex_ArcaneBrilliance".GetStableHashCode());
+            foreach (string se in new[] { "ZallaRex_ArcaneBrilliance", "ZallaRex_ArcaneBarrier" }) World.Player.GetSEMan().RemoveStatusEffect(se.GetStableHashCode());
             World.Player.transform.position = was;
             Progress.SetClass(before);
         }
