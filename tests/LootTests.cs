@@ -370,4 +370,30 @@ public class LootTests
         World.Player.UnequipItem(got);                                                 // picked up, it was put on
         World.Player.GetInventory().RemoveItem(got);
     }
+
+    [Fact]
+    public void RecallingSpearThrownComesBackToTheThrower()
+    {
+        Warrior();
+        var p = World.Player;
+        var d = Loot("Rare 30 SpearBronze"); var spear = d.m_itemData; Remove(new[] { d });
+        spear.m_customData["zallarex_sec"] = "recall:1:1";
+        Assert.Contains("Recalling", Tip(spear));
+        p.GetInventory().AddItem(spear); p.EquipItem(spear);
+        bool Held() => p.GetCurrentWeapon().m_customData.GetValueOrDefault("zallarex_sec") == "recall:1:1";
+        Away(() =>
+        {
+            p.AddStamina(100f); Game.Wait(0.6f);                        // (clear of any attack still running)
+            var left = NewGear(() =>
+            {
+                p.SetControls(Vector3.zero, false, false, true, false, false, false, false, false, false, false);   // the secondary attack: a throw
+                Assert.False(Held());                                   // it left the hand
+                Game.Wait(2f);
+            });
+            Assert.Empty(left);                                         // it landed and came back, not left lying
+            Assert.True(Held());
+        });
+        var back = p.GetCurrentWeapon();
+        p.UnequipItem(back); p.GetInventory().RemoveItem(back);
+    }
 }

@@ -396,6 +396,7 @@ public static partial class World
         (at.m_attackType, at.m_attackAnimation, at.m_attackChainLevels) = (k.Attack, k.Anim, k.Attack == AT.Horizontal ? 3 : 0);
         if (kind is "staff" or "bloodstaff") (at.m_attackEitr, at.m_attackStamina) = (15f, 0f);
         if (kind is "staff" or "throw" or "rod") at.m_attackProjectile = Projectile(name.ToLowerInvariant() + "_projectile", damage, a);
+        if (kind == "spear") (s.m_secondaryAttack.m_attackType, s.m_secondaryAttack.m_attackAnimation, s.m_secondaryAttack.m_consumeItem, s.m_secondaryAttack.m_attackProjectile) = (AT.Projectile, "spear_throw", true, Projectile(name.ToLowerInvariant() + "_projectile", damage, a, true));
         if (kind is "arrow" or "bolt") at.m_attackProjectile = Projectile(kind == "arrow" ? "bow_projectile" : "arbalest_projectile", null, 0f);
         if (s.m_damages.m_chop > 0f) (at.m_specialHitSkill, at.m_specialHitType) = (ST.WoodCutting, DestructibleType.Tree);
         if (kind == "crossbow") (at.m_requiresReload, at.m_reloadTime) = (true, 2.5f);
@@ -416,12 +417,12 @@ public static partial class World
             if (i == camel.Length || char.IsUpper(camel[i])) { yield return camel.Substring(start, i - start); start = i; }
     }
 
-    static GameObject Projectile(string name, string damage, float v)
+    static GameObject Projectile(string name, string damage, float v, bool thrown = false)
     {
         if (s_named.TryGetValue(name, out GameObject have)) return have;
         var p = Prefab(name, "Default", typeof(SphereCollider), typeof(Projectile)).GetComponent<Projectile>();
         p.GetComponent<SphereCollider>().radius = 0.1f;
-        (p.m_damage, p.m_gravity, p.m_ttl) = (Damages(damage, v), 5f, 4f);
+        (p.m_damage, p.m_gravity, p.m_ttl, p.m_respawnItemOnHit) = (Damages(damage, v), 5f, 4f, thrown);   // a thrown weapon lands as the item
         p.m_hitEffects = Fx(new[] { "vfx_HitSparks" });
         return p.gameObject;
     }

@@ -123,10 +123,6 @@ public class Attack
         }
         Transform t = m_character.transform;
         m_triggerEffect.Create(t.position, t.rotation, t);
-        if (m_consumeItem)
-        {
-            m_character.GetInventory()?.RemoveItem(m_weapon, 1);
-        }
         switch (m_attackType)
         {
             case AttackType.Horizontal:
@@ -143,6 +139,11 @@ public class Attack
             case AttackType.None:
                 DoNonAttack();
                 break;
+        }
+        if (m_consumeItem)   // (after the throw: the projectile carries the whole item; the last one leaves the hand)
+        {
+            if (m_weapon.m_stack <= 1) m_character.UnequipItem(m_weapon, false);
+            m_character.GetInventory()?.RemoveItem(m_weapon, 1);
         }
     }
 
