@@ -316,7 +316,7 @@ internal sealed class Plate
 
     /// One bar: a backing (the skin's bar frame in the framed styles, flat in Minimal), the fill, a
     /// shield laid past the fill, and the percentage and numbers as the options ask.
-    sealed class Bar
+    internal sealed class Bar
     {
         readonly Image _back, _fill;
         readonly RectTransform _track, _extra;
@@ -338,7 +338,7 @@ internal sealed class Plate
         }
 
         // Revealed left to right as a fraction of the track.
-        static void Span(RectTransform r, float f)
+        internal static void Span(RectTransform r, float f)
         {
             r.anchorMin = Vector2.zero;
             r.anchorMax = new Vector2(Mathf.Clamp01(f), 1f);

@@ -95,6 +95,25 @@ internal static class WorldObjectHealth
         return health;
     }
 
+    // One area of a rock takes a pickaxe hit; true when that area breaks (its drops fall and its piece goes).
+    public static bool HitArea(float[] health, Collider[] areas, int index, HitData hit, int minToolTier, DropTable drops)
+    {
+        if (index < 0 || index >= health.Length || health[index] <= 0f || hit.m_damage.m_pickaxe <= 0f || !hit.CheckToolTier(minToolTier))
+        {
+            return false;
+        }
+        if ((health[index] -= hit.m_damage.m_pickaxe) > 0f)
+        {
+            return false;
+        }
+        Drop(drops, hit.m_point);
+        if (index < areas.Length && areas[index] != null)
+        {
+            areas[index].gameObject.SetActive(false);
+        }
+        return true;
+    }
+
     public static void Drop(DropTable table, Vector3 at)
     {
         foreach (GameObject item in table.GetDropList())
@@ -237,20 +256,7 @@ public class MineRock : MonoBehaviour, IDestructible
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Hit(long sender, HitData hit, int hitAreaIndex)
     {
-        if (hitAreaIndex < 0 || hitAreaIndex >= m_areaHealth.Length || m_areaHealth[hitAreaIndex] <= 0f || hit.m_damage.m_pickaxe <= 0f || !hit.CheckToolTier(m_minToolTier))
-        {
-            return;
-        }
-        if ((m_areaHealth[hitAreaIndex] -= hit.m_damage.m_pickaxe) > 0f)
-        {
-            return;
-        }
-        WorldObjectHealth.Drop(m_dropItems, hit.m_point);
-        if (hitAreaIndex < m_hitAreas.Length && m_hitAreas[hitAreaIndex] != null)
-        {
-            m_hitAreas[hitAreaIndex].gameObject.SetActive(false);
-        }
-        if (System.Array.TrueForAll(m_areaHealth, h => h <= 0f))
+        if (WorldObjectHealth.HitArea(m_areaHealth, m_hitAreas, hitAreaIndex, hit, m_minToolTier, m_dropItems) && System.Array.TrueForAll(m_areaHealth, h => h <= 0f))
         {
             WorldObjectHealth.Remove(gameObject);
         }
@@ -291,20 +297,7 @@ public class MineRock5 : MonoBehaviour, IDestructible
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool DamageArea(int hitAreaIndex, HitData hit)
     {
-        if (hitAreaIndex < 0 || hitAreaIndex >= m_areaHealth.Length || m_areaHealth[hitAreaIndex] <= 0f || hit.m_damage.m_pickaxe <= 0f || !hit.CheckToolTier(m_minToolTier))
-        {
-            return false;
-        }
-        if ((m_areaHealth[hitAreaIndex] -= hit.m_damage.m_pickaxe) > 0f)
-        {
-            return false;
-        }
-        WorldObjectHealth.Drop(m_dropItems, hit.m_point);
-        if (hitAreaIndex < m_hitAreas.Length && m_hitAreas[hitAreaIndex] != null)
-        {
-            m_hitAreas[hitAreaIndex].gameObject.SetActive(false);
-        }
-        return true;
+        return WorldObjectHealth.HitArea(m_areaHealth, m_hitAreas, hitAreaIndex, hit, m_minToolTier, m_dropItems);
     }
 }
 
