@@ -10,7 +10,7 @@ public class BossTests
 
     static Player P => World.Player;
 
-    // A deer altar 60 m ahead of the player (its boss comes 5 m past it), looked at by the player, no window in the way.
+    // A deer altar just ahead of the player, looked at, no window in the way (its boss comes 65 m past it, out of sight).
     static OfferingBowl Altar()
     {
         Mon.Cheats();
@@ -18,9 +18,13 @@ public class BossTests
         Game.Wait(3.5f);                                  // the class menu a new player gets, out of the way
         if (Host.Screen.Dump().Contains("ZallaRex_ClassChoice")) Game.Press(KeyCode.Escape);
         P.GetInventory().RemoveItem("$item_trophydeer", Trophies());
-        var bowl = World.Spawn("offeraltar_deer", P.transform.position + new Vector3(0f, 0.4f, 60f)).GetComponent<OfferingBowl>();
+        foreach (ItemDrop i in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
+            if (Vector3.Distance(i.transform.position, P.transform.position) < 6f) Object.Destroy(i.gameObject);   // what others left lying in the way
+        var bowl = World.Spawn("offeraltar_deer", P.transform.position + new Vector3(0f, 0.4f, 2f)).GetComponent<OfferingBowl>();
+        bowl.m_spawnBossMaxDistance = 65f;
+        P.SetLookDir(Vector3.forward);
         Game.Wait(0.1f);
-        P.m_hovering = bowl.gameObject;
+        Assert.Same(bowl.gameObject, P.GetHoverObject());
         Intensity(0);
         return bowl;
     }
@@ -31,12 +35,13 @@ public class BossTests
         for (int i = 0; i < steps; i++) Game.Press(i % 2 == 0 ? KeyCode.Equals : KeyCode.KeypadPlus);
     }
 
-    // Offers the deer trophies the player carries; returns what the player saw and the boss that came.
-    static (string text, Character boss) Offer(OfferingBowl bowl)
+    // Offers the deer trophies the player carries (their hotbar key); returns what the player saw and the boss that came.
+    static (string text, Character boss) Offer()
     {
         var before = Character.s_characters.ToList();
         ItemDrop.ItemData trophy = P.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_trophydeer");
-        string text = Game.Capture(() => bowl.UseItem(P, trophy)) + Game.Wait(5.5f);
+        Assert.Equal(0, trophy.m_gridPos.y);
+        string text = Game.Press(KeyCode.Alpha1 + trophy.m_gridPos.x) + Game.Wait(5.5f);
         return (text, Character.s_characters.Except(before).FirstOrDefault(c => c.IsBoss()));
     }
 
@@ -45,7 +50,6 @@ public class BossTests
     static void Done(OfferingBowl bowl, Character boss)
     {
         Intensity(0);
-        P.m_hovering = null;
         P.GetInventory().RemoveItem("$item_trophydeer", Trophies());
         if (boss != null) Mon.Remove(boss);
         Object.Destroy(bowl.gameObject);
@@ -63,7 +67,7 @@ public class BossTests
             Intensity(2);
             Assert.Contains("Intensity 2: boss +10 levels, 2 more Trophy Deer", bowl.GetHoverText());
             Game.Run("zallarex_give TrophyDeer 4");
-            var (text, boss) = Offer(bowl);
+            var (text, boss) = Offer();
             Assert.Contains("Intensity 2: 2 more Trophy Deer offered", text);
             Assert.Equal(0, Trophies());
             Assert.Equal(11, boss.GetLevel());
@@ -87,7 +91,7 @@ public class BossTests
             Assert.Contains("Intensity 0 (up to 3)", bowl.GetHoverText());
             Intensity(1);
             Game.Run("zallarex_give TrophyDeer 2");
-            var (text, boss) = Offer(bowl);
+            var (text, boss) = Offer();
             Assert.Contains("Incomplete offering: Trophy Deer 2 / 3 (intensity 1)", text);
             Assert.Null(boss);
             Assert.Equal(2, Trophies());
@@ -103,7 +107,7 @@ public class BossTests
         using (Mon.Set((B, "Time limit (minutes)", "0.05")))
         {
             Game.Run("zallarex_give TrophyDeer 2");
-            var (_, boss) = Offer(bowl);
+            var (_, boss) = Offer();
             Vector3 at = boss.transform.position;
             string text = Game.Wait(5f);
             Assert.Contains("Eikthyr has left: it was never beaten (no loot or EXP)", text);
@@ -121,7 +125,7 @@ public class BossTests
         using (Mon.Set((B, "Alone seconds", "2"), (B, "Alone range (m)", "80")))
         {
             Game.Run("zallarex_give TrophyDeer 2");
-            var (_, boss) = Offer(bowl);
+            var (_, boss) = Offer();
             boss.SetHealth(boss.GetMaxHealth() * 0.5f);
             Game.Wait(3f);
             Assert.Equal(0.5f, boss.GetHealthPercentage(), 3);

@@ -225,13 +225,13 @@ public class CombatTests
         bool Parried()
         {
             foe.m_staggerTimer = 0f;
-            P.SetControls(Vector3.zero, false, false, false, false, true, true, false, false, false, false);
+            Loop.Hold(KeyCode.Mouse1);
             World.Frames(0.35f);                                         // the shield raised a third of a second
             foe.transform.position = P.transform.position + P.transform.forward * 1.2f;
             foe.SetLookDir(P.transform.position - foe.transform.position);
             foe.m_currentAttack = null;
             Assert.True(foe.StartAttack(P, false));                      // a claw: it lands at once
-            P.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+            Loop.Release(KeyCode.Mouse1);
             World.Frames(0.1f);
             return foe.IsStaggering();                                   // a parry staggers the attacker
         }

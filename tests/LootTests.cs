@@ -258,16 +258,15 @@ public class LootTests
         Warrior();
         var p = World.Player;
         ItemDrop.ItemData Wear(string args, string sec) { var d = Loot(args); var i = d.m_itemData; Remove(new[] { d }); i.m_customData["zallarex_sec"] = sec; p.GetInventory().AddItem(i); p.EquipItem(i); return i; }
-        void Hold(bool block) => p.SetControls(Vector3.zero, false, false, false, false, false, block, false, false, false, false);
         var shield = Wear("Rare 30 ShieldBronzeBuckler", "indomitable:1:1");
-        Hold(true);
+        Loop.Hold(KeyCode.Mouse1);
         Game.Wait(0.1f);
         p.Stagger(-p.transform.forward);                                // (from behind: the player keeps facing ahead)
         Assert.False(p.IsStaggering());                                 // Indomitable while blocking
         shield.m_customData["zallarex_sec"] = "";
         p.Stagger(-p.transform.forward);
         Assert.True(p.IsStaggering());
-        Hold(false);
+        Loop.Release(KeyCode.Mouse1);
         p.UnequipItem(shield); p.GetInventory().RemoveItem(shield);
         Game.Wait(1.5f);
         var bow = Wear("Rare 30 Bow", "explosive:1:1");
@@ -293,16 +292,16 @@ public class LootTests
         try { act(); } finally { p.transform.position = home; }
     }
 
-    // A bow shot, drawn in full.
+    // A bow shot, drawn in full: the attack key held, then let go.
     internal static void Shoot()
     {
         var p = World.Player;
         p.AddStamina(100f);
-        p.SetControls(Vector3.zero, false, true, false, false, false, false, false, false, false, false);
+        Loop.Hold(KeyCode.Mouse0);
         Game.Wait(1.1f);
-        Assert.True(p.StartAttack(null, false));
-        p.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+        Loop.Release(KeyCode.Mouse0);
         Game.Wait(0.5f);
+        Assert.True(p.GetTimeSinceLastAttack() < 0.6f);                 // shot on letting go
     }
 
     // The rarity glow behind a slot's icon: its colour, or null when the slot shows none.
@@ -386,7 +385,7 @@ public class LootTests
             p.AddStamina(100f); Game.Wait(0.6f);                        // (clear of any attack still running)
             var left = NewGear(() =>
             {
-                p.SetControls(Vector3.zero, false, false, true, false, false, false, false, false, false, false);   // the secondary attack: a throw
+                Game.Press(KeyCode.Mouse2);                                 // the secondary attack: a throw
                 Assert.False(Held());                                   // it left the hand
                 Game.Wait(2f);
             });

@@ -124,8 +124,8 @@ public class PaladinTests : IDisposable
 
     static void NoShield() { if (Me.m_leftItem != null) Me.UnequipItem(Me.m_leftItem); }
 
-    // What the game's player controller hands on from the keys: block held, or nothing.
-    static void Controls(bool block = false) => Me.SetControls(Vector3.zero, false, false, false, false, block, block, false, false, false, false);
+    // The block key held, or let go.
+    static void Controls(bool block = false) { if (block) Loop.Hold(KeyCode.Mouse1); else Loop.Release(KeyCode.Mouse1); }
 
     // A hit of this much blunt damage (or armor-free "pure" damage) from one character on another; when it lands on
     // me, blocked with the block key held this long before (block >= 0).
@@ -513,13 +513,13 @@ public class PaladinTests : IDisposable
     {
         Equip("ShieldWood");
         Character troll = Mob("Troll", 2f);
-        Hit(Me, troll, 8f, block: 0.28f);                         // past the game's 0.25 s parry window
+        Hit(Me, troll, 8f, block: 0.3f);                          // past the game's 0.25 s parry window
         Assert.False(troll.IsStaggering());
         Assert.Equal(0f, Lost(troll));
         Talents("Paladin_ShieldOfFaith", "Paladin_DivineVengeance");
         Hit(Me, troll, 8f, block: 0.5f);                          // a block: the blocked 8 back as holy damage
         Assert.InRange(Lost(troll), 8f, 8f * 1.1f);               // (holy spells gain a little with the Holy skill)
-        Hit(Me, troll, 8f, block: 0.28f);                         // within Shield of Faith's window: a parry, which staggers
+        Hit(Me, troll, 8f, block: 0.3f);                          // within Shield of Faith's window: a parry, which staggers
         Assert.True(troll.IsStaggering());
     }
 

@@ -220,13 +220,13 @@ public class SkillTests
         return before - c.GetHealth();
     }
 
-    // The player's controls for a while, as the input sets them each frame.
-    internal static void Controls(float seconds, Vector3 move = default, bool jump = false, bool crouch = false, bool run = false, bool dodge = false, bool block = false)
+    // The player's keys held for a while, then let go.
+    internal static void Controls(float seconds, params KeyCode[] keys)
     {
         P.AddStamina(999f);
-        P.SetControls(move, false, false, false, false, block, block, jump, crouch, run, false, dodge);
+        Loop.Hold(keys);
         World.Frames(seconds);
-        P.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+        Loop.Release(keys);
         World.Frames(0.6f);
     }
 
@@ -236,19 +236,19 @@ public class SkillTests
         using var t = new Setup();
         var foe = t.Spawn("Greydwarf", 3f).GetComponent<Humanoid>();
         var exp = new[] { "Jump", "Run", "Sneak", "Dodge", "Blocking" }.ToDictionary(n => n, Exp);
-        Controls(0.5f, jump: true);
-        Controls(1.5f, P.transform.forward * -1f, run: true);
-        Controls(2.1f, crouch: true);
+        Controls(0.5f, KeyCode.Space);
+        Controls(1.5f, KeyCode.S, KeyCode.LeftShift);
+        Controls(2.1f, KeyCode.LeftControl);
         foe.transform.position = P.transform.position + P.transform.forward * 1.2f;
-        Controls(0.8f, P.transform.right, dodge: true);
+        Controls(0.8f, KeyCode.D, KeyCode.Mouse1, KeyCode.Space);
         var shield = Equip("ShieldWood");
-        P.SetControls(Vector3.zero, false, false, false, false, true, true, false, false, false, false);
+        Loop.Hold(KeyCode.Mouse1);
         World.Frames(0.5f);
         foe.transform.position = P.transform.position + P.transform.forward * 1.2f;
         foe.SetLookDir(P.transform.position - foe.transform.position);
         Assert.True(foe.StartAttack(P, false));
         World.Frames(0.2f);
-        P.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+        Loop.Release(KeyCode.Mouse1);
         P.UnequipItem(shield);
         var water = ZoneSystem.instance.m_waterLevel;
         try
@@ -256,7 +256,7 @@ public class SkillTests
             ZoneSystem.instance.m_waterLevel = P.transform.position.y + 4f;   // deep water over the ground
             exp["Swim"] = Exp("Swim");
             P.transform.position += Vector3.up * 2.5f;
-            Controls(1.5f, P.transform.right);
+            Controls(1.5f, KeyCode.D);
         }
         finally { ZoneSystem.instance.m_waterLevel = water; }
         World.Frames(1f);
@@ -339,7 +339,7 @@ public class SkillTests
         Assert.True(Exp("Animal Handling") >= exp["Animal Handling"] + 10.2f);
 
         Game.Run("zallarex_give Stone 300");                     // a load of 300 walked with for 3 s
-        Controls(3.2f, -P.transform.forward);
+        Controls(3.2f, KeyCode.S);
         Assert.True(Exp("Packmaster") > exp["Packmaster"]);
         P.GetInventory().RemoveItem("$item_stone", 300);
 
@@ -366,8 +366,9 @@ public class SkillTests
         {
             P.AddStamina(999f);
             float before = P.GetStamina();
-            P.SetControls(-P.transform.forward, false, false, false, false, false, false, false, false, true, false);
+            Loop.Hold(KeyCode.S, KeyCode.LeftShift);
             World.Frames(1f);
+            Loop.Release(KeyCode.S, KeyCode.LeftShift);
             float used = before - P.GetStamina();
             Controls(0f);
             return used;

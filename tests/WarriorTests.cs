@@ -301,7 +301,7 @@ public class WarriorTests : System.IDisposable
         int hits = 0;
         float hp = m.GetHealth(), z = 0f;
         Game.Press(Slot1);
-        P.m_moveDir = Vector3.forward;   // walking on
+        Loop.Hold(KeyCode.W);   // walking on
         for (int i = 0; i < 150; i++)
         {
             Loop.Frame();
@@ -310,6 +310,7 @@ public class WarriorTests : System.IDisposable
             if (m.GetHealth() < hp) hits++;
             hp = m.GetHealth();
         }
+        Loop.Release(KeyCode.W);
         Assert.Equal(3, hits);
         Assert.True(P.transform.position.z > z + 0.5f);
     }

@@ -10,12 +10,14 @@ public static class Loop
 {
     static readonly HashSet<KeyCode> s_hold = new HashSet<KeyCode>(), s_press = new HashSet<KeyCode>();
     static float s_scroll, s_fixedAcc;
+    static Vector2 s_look;
 
     public static void Press(params KeyCode[] keys) => s_press.UnionWith(keys);
     public static void Hold(params KeyCode[] keys) => s_hold.UnionWith(keys);
     public static void Release(params KeyCode[] keys) => s_hold.ExceptWith(keys);
     public static void Mouse(Vector2 pos) => Input.mousePosition = pos;
     public static void Scroll(float delta) => s_scroll += delta;
+    public static void MoveMouse(Vector2 delta) => s_look += delta;
 
     public static void Run(float seconds, float dt = 0.02f)
     {
@@ -31,6 +33,7 @@ public static class Loop
         s_press.Clear();
         Input.mouseScrollDelta = new Vector2(0f, s_scroll);
         s_scroll = 0f;
+        (Input.mouseDelta, s_look) = (s_look, Vector2.zero);
 
         Time.frameCount++;
         Time.unscaledDeltaTime = dt;

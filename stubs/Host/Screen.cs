@@ -34,8 +34,13 @@ namespace Host
         // bare check box the label just before it) or else whose name is the label; the topmost one wins.
         public static bool Click(string label, bool right = false)
         {
-            GameObject go = Find(label, Clickable);
-            if (go == null)
+            return Click(Find(label, Clickable), right);
+        }
+
+        // Clicks that element, when it is one to click.
+        public static bool Click(GameObject go, bool right = false)
+        {
+            if (go == null || !Clickable(go))
             {
                 return false;
             }

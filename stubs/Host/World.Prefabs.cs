@@ -190,7 +190,7 @@ public static partial class World
         + "Potion_poison_resist:600 Potion_frost_resist:600";
 
     // The game's English for its own keys that the game's messages and pieces show.
-    const string Words = "msg_youdied=You died;msg_skillup=Skill improved;msg_added=Added;msg_incompleteoffering=Incomplete offering;"
+    const string Words = "KEY_Use=E;inventory_pickup=Pick up;msg_youdied=You died;msg_skillup=Skill improved;msg_added=Added;msg_incompleteoffering=Incomplete offering;"
         + "hud_equipping=Equipping;hud_reloading=Reloading;error_connectfailed=Connection failed;tool_cart=Cart;piece_cart_attach=Attach;"
         + "piece_cart_detach=Detach;piece_beehive=Beehive;piece_fermenter=Fermenter;piece_offerbowl=Offering bowl;piece_offerbowl_offeritem=Offer;"
         + "piece_workbench=Workbench;piece_forge=Forge;piece_cauldron=Cauldron;piece_blackforge=Black forge;piece_magetable=Galdr table;"
@@ -563,6 +563,7 @@ public static partial class World
         var vis = go.AddComponent<VisEquipment>();
         (vis.m_rightHand, vis.m_leftHand) = (Child(visual.transform, "RightHand", 1.2f).transform, Child(visual.transform, "LeftHand", 1.2f).transform);
         var p = go.AddComponent<Player>();
+        go.AddComponent<PlayerController>();
         (p.m_name, p.m_faction, p.m_health, p.m_skills, p.m_visEquipment) = ("Human", F.Players, 25f, skills, vis);
         p.m_eye = Child(go.transform, "EyePos", 1.6f).transform;
         p.m_unarmedWeapon = Item("PlayerUnarmed", "unarmed", 4f);

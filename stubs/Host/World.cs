@@ -222,6 +222,7 @@ public static partial class World
         hud.m_radialMenu = Hidden(Ui("Radial", hudRoot));
         hud.m_statusEffectListRoot = (RectTransform)Ui("StatusEffects", hudRoot);
         hud.m_statusEffectTemplate = (RectTransform)Hidden(Text(hud.m_statusEffectListRoot, "StatusEffect", "").transform).transform;
+        hud.m_hoverName = Text(hudRoot, "HoverName", "");
         var bar = Ui("HotKeyBar", hudRoot).gameObject.AddComponent<HotkeyBar>();
         bar.m_elementPrefab = Slot("HotkeyElement");
         var hints = Ui("KeyHints", hudRoot).gameObject.AddComponent<KeyHints>();

@@ -24,6 +24,7 @@ public static class Input
     internal static HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
     public static Vector3 mousePosition { get; internal set; }
     public static Vector2 mouseScrollDelta { get; internal set; }
+    internal static Vector2 mouseDelta;
     public static bool anyKey => held.Count > 0;
     public static bool anyKeyDown => down.Count > 0;
     public static bool GetKey(KeyCode key) => held.Contains(key);
@@ -32,15 +33,15 @@ public static class Input
     public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
     public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
     public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-    public static float GetAxis(string axisName) => axisName == "Mouse ScrollWheel" ? mouseScrollDelta.y : 0f;
+    public static float GetAxis(string axisName) => axisName == "Mouse ScrollWheel" ? mouseScrollDelta.y : axisName == "Mouse X" ? mouseDelta.x : axisName == "Mouse Y" ? mouseDelta.y : 0f;
     public static float GetAxisRaw(string axisName) => GetAxis(axisName);
 }
 
 public enum KeyCode
 {
-    None = 0, Backspace = 8, Tab = 9, Escape = 27, Minus = 45,
+    None = 0, Backspace = 8, Tab = 9, Escape = 27, Space = 32, Minus = 45,
     Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-    Equals = 61, K = 107, M = 109, Delete = 127, KeypadMinus = 269, KeypadPlus = 270,
+    Equals = 61, A = 97, D = 100, E = 101, K = 107, M = 109, S = 115, W = 119, Delete = 127, KeypadMinus = 269, KeypadPlus = 270,
     RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
     Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4
 }

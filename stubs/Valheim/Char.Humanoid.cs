@@ -152,6 +152,8 @@ public class Humanoid : Character
     {
         if (inventory == null) inventory = m_inventory;
         if (item == null || !inventory.ContainsItem(item)) return;
+        GameObject hover = !fromInventoryGui ? (this as Player)?.GetHoverObject() : null;   // from the hotbar: offered to what the player looks at first
+        if (hover != null && hover.GetComponentInParent<Interactable>() is Interactable target && target.UseItem(this, item)) return;
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) (this as Player)?.ConsumeItem(inventory, item);
         else ToggleEquipped(item);
     }

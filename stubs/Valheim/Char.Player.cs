@@ -32,7 +32,7 @@ public class Player : Humanoid
     public long m_playerID;
     public string m_playerName = "";
     public bool m_pvp, m_attached, m_teleporting, m_dodgeInvincible, m_beenHitWhileDodging, m_intro, m_cutscene, m_interior, m_weaponLoaded;
-    public float m_baseHP = 25f, m_baseStamina = 75f, m_maxCarryWeight = 300f;
+    public float m_baseHP = 25f, m_baseStamina = 75f, m_maxCarryWeight = 300f, m_maxInteractDistance = 5f;
     public float m_stamina = 75f, m_maxStamina = 75f, m_staminaRegen = 6f, m_staminaRegenDelay = 1f, m_staminaRegenTimer;
     public float m_eitr, m_maxEitr, m_eiterRegen = 5f, m_eitrRegenDelay = 1f, m_eitrRegenTimer;
     public float m_dodgeStaminaUsage = 10f, m_perfectDodgeStaminaReturnMultiplier = 0.5f, m_dodgeTimer;
@@ -138,7 +138,36 @@ public class Player : Humanoid
     public override bool IsDodgeInvincible() { return m_dodgeInvincible; }
     public override bool InDodge() { return m_dodgeTimer > 0f; }
     public override bool IsEncumbered() { return m_inventory.GetTotalWeight() > GetMaxCarryWeight(); }
-    public bool TakeInput() { return !IsDead() && !InCutscene() && !IsTeleporting(); }
+    public bool TakeInput() { return !IsDead() && !InCutscene() && !IsTeleporting() && GetComponent<PlayerController>() is PlayerController c && c.TakeInput(); }
+
+    // The local player's keys besides moving and fighting: the hotbar's item keys and E on what the player looks at.
+    public void Update()
+    {
+        if (this != m_localPlayer) return;
+        UpdateHover();
+        if (!TakeInput()) return;
+        if (Input.GetKeyDown(KeyCode.E) && m_hovering != null) Interact(m_hovering, false, false);
+        for (int i = 1; i <= 8; i++) if (Input.GetKeyDown(KeyCode.Alpha0 + i)) UseHotbarItem(i);
+    }
+
+    // What the player looks at: within reach, the thing to use or read nearest the crosshair (the look direction).
+    public void UpdateHover()
+    {
+        m_hovering = null;
+        float best = 30f;
+        foreach (Collider c in Physics.OverlapSphere(m_eye.position, m_maxInteractDistance))
+        {
+            float angle = Vector3.Angle(m_lookDir, c.ClosestPoint(m_eye.position) - m_eye.position);
+            if (c.transform.IsChildOf(transform) || angle >= best || (c.GetComponentInParent<Interactable>() == null && c.GetComponentInParent<Hoverable>() == null)) continue;
+            (m_hovering, best) = (c.gameObject, angle);
+        }
+    }
+
+    public void UseHotbarItem(int index)
+    {
+        ItemDrop.ItemData item = m_inventory.GetItemAt(index - 1, 0);
+        if (item != null) UseItem(null, item, false);
+    }
 
     public bool HaveUniqueKey(string name) { return m_uniques.Contains(name); }
     public void AddUniqueKey(string name) { m_uniques.Add(name); }
@@ -347,12 +376,13 @@ public class Player : Humanoid
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
         SetMoveDir(movedir);
-        if (movedir.sqrMagnitude > 0f) SetLookDir(movedir);
         m_running = run;
         m_crouching = crouch;
         m_blocking = blockHold;
+        bool draw = GetCurrentWeapon() is ItemDrop.ItemData weapon && weapon.m_shared.m_attack.m_drawStaminaDrain > 0f;   // a bow: drawn while held, shot on release
+        bool shoot = draw ? m_attackHold && !attackHold : attack;
         m_attackHold = attackHold;
-        if (attack) StartAttack(null, false);
+        if (shoot) StartAttack(null, false);
         if (secondaryAttack) StartAttack(null, true);
         if (jump) Jump();
         if (dodge) Dodge(movedir);

@@ -16,6 +16,7 @@ public class Hud : MonoBehaviour
     public GameObject m_pieceSelectionWindow;
     public GameObject m_radialMenu;
     public RectTransform m_statusEffectListRoot, m_statusEffectTemplate;
+    public TMP_Text m_hoverName;
     readonly List<RectTransform> m_statusEffects = new List<RectTransform>();
     public bool m_userHidden;
     public float m_staminaFlashTimer;
@@ -31,6 +32,8 @@ public class Hud : MonoBehaviour
         m_staminaFlashTimer = Mathf.Max(0f, m_staminaFlashTimer - Time.deltaTime);
         m_eitrFlashTimer = Mathf.Max(0f, m_eitrFlashTimer - Time.deltaTime);
         if (Player.m_localPlayer != null && m_statusEffectListRoot != null) UpdateStatusEffects(Player.m_localPlayer.GetSEMan().GetStatusEffects());
+        GameObject hover = Player.m_localPlayer?.GetHoverObject();   // the crosshair's text: what the player looks at
+        if (m_hoverName != null) m_hoverName.text = hover != null && hover.GetComponentInParent<Hoverable>() is Hoverable h ? Localization.instance.Localize(h.GetHoverText()) : "";
     }
 
     // The local player's status effects that have an icon, one line each: the name and the icon text (time left).

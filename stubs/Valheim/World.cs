@@ -267,8 +267,37 @@ public class FejdStartup : MonoBehaviour
     }
 }
 
+// The game's controls: each frame the local player gets what the keys and the mouse say (the mouse turns the look).
 public class PlayerController : MonoBehaviour
 {
+    public float m_mouseSens = 1f;   // degrees a unit of mouse movement turns the look
+    Player m_character;
+
+    public void Awake() => m_character = GetComponent<Player>();
+
+    public void Update()
+    {
+        if (m_character != Player.m_localPlayer) return;
+        if (!TakeInput())
+        {
+            m_character.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+            return;
+        }
+        Vector3 look = m_character.GetLookDir();
+        Vector2 mouse = new Vector2(Input.GetAxis("Mouse X"), Input.GetAxis("Mouse Y")) * m_mouseSens;
+        float yaw = Mathf.Atan2(look.x, look.z) * Mathf.Rad2Deg + mouse.x, pitch = Mathf.Clamp(Mathf.Asin(Mathf.Clamp(look.y, -1f, 1f)) * Mathf.Rad2Deg + mouse.y, -89f, 89f);
+        if (mouse != Vector2.zero)
+        {
+            m_character.SetLookDir(Quaternion.Euler(-pitch, yaw, 0f) * Vector3.forward);
+            m_character.transform.rotation = Quaternion.Euler(0f, yaw, 0f);   // the body turns with the look
+        }
+        float Key(KeyCode key) => Input.GetKey(key) ? 1f : 0f;
+        Vector3 move = Quaternion.Euler(0f, yaw, 0f) * new Vector3(Key(KeyCode.D) - Key(KeyCode.A), 0f, Key(KeyCode.W) - Key(KeyCode.S));
+        bool block = Input.GetKey(KeyCode.Mouse1), jump = Input.GetKeyDown(KeyCode.Space);
+        m_character.SetControls(move, Input.GetKeyDown(KeyCode.Mouse0), Input.GetKey(KeyCode.Mouse0), Input.GetKeyDown(KeyCode.Mouse2), Input.GetKey(KeyCode.Mouse2),
+            Input.GetKeyDown(KeyCode.Mouse1), block, jump && !block, Input.GetKey(KeyCode.LeftControl), Input.GetKey(KeyCode.LeftShift), false, jump && block);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TakeInput()
     {

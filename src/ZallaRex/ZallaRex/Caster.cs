@@ -196,3 +196,10 @@ internal static class Caster
             try { Affixes.OnSpellCast(t.Player.transform.position); } catch { }
     }
 }
+
+// A slot key pressed with its modifier casts; the game's own hotbar key stays out of it.
+[HarmonyLib.HarmonyPatch(typeof(Player), "UseHotbarItem")]
+internal static class HotbarItemPatch
+{
+    private static bool Prefix() => !ZallarexConfig.ModifierHeld();
+}
