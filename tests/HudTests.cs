@@ -80,7 +80,7 @@ public class HudTests
             Assert.Equal(new[] { "Slot11", "Slot12", "Slot13" }, bar.Find("Slots").Cast<Transform>().Select(t => t.name));
             Assert.Equal(new Vector2(-300f, 95f), bar.anchoredPosition);
             Assert.Equal(1.5f, bar.localScale.x);
-            Assert.StartsWith(Mathf.CeilToInt(World.Player.GetHealth()) + " / ", Hotbar(1).Find("Hud/Bars/Health/Text").GetComponent<TMPro.TMP_Text>().text);
+            Assert.StartsWith(Mathf.RoundToInt(World.Player.GetHealth()) + " / ", Hotbar(1).Find("Hud/Bars/Health/Text").GetComponent<TMPro.TMP_Text>().text);
             Assert.False(hud.m_healthBarRoot.activeSelf);                 // the class HUD shows them instead
 
             slots.Value = 10;
