@@ -34,7 +34,7 @@ public class EliteTests
         Assert.Equal((20f + 50f * 0.15f * 5 + 25f) * 1.25f, c.GetMaxHealth(), 1);     // the stars' health, then +25%
         Game.Wait(1f);
         Assert.Equal(1.02f * 1.25f, c.transform.localScale.x, 3);                    // 1% per even star, then +25%
-        Assert.True(Host.Screen.Dump().Contains("6  Greyling  Thorned Splitting"), Host.Screen.Dump().Split("canvas 2]").Last());       // its nameplate
+        Assert.True(Host.Screen.Dump().Contains("5  Greyling  Thorned Splitting"), Host.Screen.Dump().Split("canvas 2]").Last());       // its nameplate
         Mon.Remove(c);
         Mon.Done();
     }

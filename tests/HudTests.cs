@@ -156,12 +156,13 @@ public class HudTests
     [Fact]
     public void AMonsterGetsANameplateWithItsLevelAndHealth()
     {
-        var c = Spawn("Draugr");
+        Character c;
+        using (Mon.Set(("6 - Monsters", "Ring 1 levels", "2"), ("6 - Monsters", "Night bonus", "0"))) c = Spawn("Draugr");   // 2 stars
         try
         {
             Game.Wait(0.1f);
             float max = c.GetMaxHealth();
-            Assert.StartsWith($"{c.GetLevel()}  Draugr|100%   {max:N0} / {max:N0}", Texts(PlateOf("Draugr")));
+            Assert.StartsWith($"2  Draugr|100%   {max:N0} / {max:N0}", Texts(PlateOf("Draugr")));
             Hit(c, 20f, 0f);
             Game.Wait(0.1f);
             Assert.Contains($"{Mathf.RoundToInt(100f * c.GetHealth() / max)}%   {c.GetHealth():N0} / {max:N0}", Texts(PlateOf("Draugr")));

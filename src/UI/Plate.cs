@@ -146,7 +146,7 @@ internal sealed class Plate
             }
         }
         float stagger = tame ? 0f : c.GetStaggerTreshold();
-        Draw(c.GetHoverName(), sub, c.GetLevel(), hp, max, remote ? 0f : Shield(c), stagger > 0f ? c.m_staggerDamage : 0f, stagger, StaggerColor, 0f, 0f, localPos, scale);
+        Draw(c.GetHoverName(), sub, MonsterControl.Stars(c), hp, max, remote ? 0f : Shield(c), stagger > 0f ? c.m_staggerDamage : 0f, stagger, StaggerColor, 0f, 0f, localPos, scale);
     }
 
     /// A party member as the party messages carry them: class level, health with shield, stamina,
