@@ -340,6 +340,19 @@ public class WarriorTests : System.IDisposable
         Assert.True(next.GetHealth() < next.GetMaxHealth(), "no bleed jumped over");
     }
 
+    // Battlemaster's Sunder at 3/3: a hit, an ability's too, strikes again for 6% of it as true damage.
+    [Fact]
+    public void SunderAddsAShareOfTheHitAsTrueDamage()
+    {
+        Warrior(60, "Warrior_GroundSlam");
+        using var noCrits = Setting("8 - Crits", "Crits", false);
+        using var taken = Talents("TALENTS", "Spec1", Ranks(3, "WB_Precision", "WB_Might", "WB_Momentum", "WB_Shockwave", "WB_Brutality", "WB_Skyfall", "WB_Economy", "WB_Sunder"));
+        Mob(0f, 2.5f, true);
+        float[] hits = Damage(Game.Press(Slot1) + Game.Wait(0.5f));
+        Assert.Equal(2, hits.Length);
+        Assert.Equal(hits.Max() * 0.06f, hits.Min(), 0.5f);
+    }
+
     // The Warrior tree's passives at 3/3: Toughness and Endurance +50 max Health and Stamina, Sword Mastery +15 Swords,
     // Vitality heals 0.75% of max Health a second (with its text), Bloodlust up to +40% damage as Health runs out.
     [Fact]

@@ -63,6 +63,8 @@ namespace ZallaRex
                 Text = "You attack {0}% faster." },
             new Node { Id = "WB_Thunderclap", Class = "warrior", Tree = 0, Row = 5, Col = 2, Ranks = 3, Name = "Thunderclap", Stats = new[] { "skill:Warrior_ThunderousExecution:value" }, Per = new[] { 10f },
                 Text = "Thunderous Execution's bonus from missing Health is {0}% higher." },
+            new Node { Id = "WB_Sunder", Class = "warrior", Tree = 0, Row = 5, Col = 3, Ranks = 3, Name = "Sunder", Stats = new[] { "truedamagepct" }, Per = new[] { 2f }, Icons = new[] { "SwordBlackmetal" },
+                Text = "Your hits deal another {0}% of their damage as true damage, which nothing can reduce." },
             new Node { Id = "WB_FlowingStrikes", Class = "warrior", Tree = 0, Row = 5, Col = 4, Ranks = 3, Name = "Flowing Strikes", Stats = new[] { "staminaonhit" }, Per = new[] { 1f }, Icons = new[] { "MeadStaminaMedium" }, Parents = new[] { "WB_WeaponMaster" },
                 Text = "Every melee hit restores {0} Stamina." },
             new Node { Id = "WB_Brawn", Class = "warrior", Tree = 0, Row = 6, Col = 2, Ranks = 3, Name = "Brawn", Stats = new[] { "strpct" }, Per = new[] { 3f }, Icons = new[] { "TrophyTroll" },
