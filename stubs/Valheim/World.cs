@@ -289,7 +289,8 @@ public class PlayerController : MonoBehaviour
         if (mouse != Vector2.zero)
         {
             m_character.SetLookDir(Quaternion.Euler(-pitch, yaw, 0f) * Vector3.forward);
-            m_character.transform.rotation = Quaternion.Euler(0f, yaw, 0f);   // the body turns with the look
+            m_character.transform.rotation = Quaternion.Euler(0f, yaw, 0f);   // the body turns with the look, the eyes with its pitch too
+            m_character.m_eye.rotation = Quaternion.Euler(-pitch, yaw, 0f);
         }
         float Key(KeyCode key) => Input.GetKey(key) ? 1f : 0f;
         Vector3 move = Quaternion.Euler(0f, yaw, 0f) * new Vector3(Key(KeyCode.D) - Key(KeyCode.A), 0f, Key(KeyCode.W) - Key(KeyCode.S));
