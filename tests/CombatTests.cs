@@ -77,7 +77,7 @@ public class CombatTests
     [Fact]
     public void SpellsAndTheBurnsTheyLeaveCritOnTheSpellCritChance()
     {
-        using var t = new Setup().Level("Lightning", 50).Level("Fire", 50).Set(Crit, "Crits", false);
+        using var t = new Setup().Level("Lightning", 50).Level("Fire", 24).Set(Crit, "Crits", false);   // Fire below Kindling (25)
         var troll = t.Spawn("Troll").GetComponent<Character>();
         Equip("StaffLightning");
         Hit(troll);

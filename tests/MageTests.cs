@@ -556,8 +556,10 @@ public class MageTests : IDisposable
             Game.Run("zallarex_setskill lightning 20");   // below its first unlock at 25
             float pool = 100f + Talents.Stat("damage") + Talents.Stat("magicdamage") + Talents.Stat("spelldamage");
             Near((pool + 6f) / pool, Dmg("Mage_LightningBolt", m) / low);
+            Game.Run("zallarex_setskill fire 0");   // a Firebolt's burn trains Fire as it lands
+            Assert.Contains("Skill improved Fire", Cast("Mage_Firebolt", 0.5f));
         }
-        finally { crits.Value = was; Game.Run("zallarex_setskill lightning 0"); }
+        finally { crits.Value = was; Game.Run("zallarex_setskill lightning 0"); Game.Run("zallarex_setskill fire 0"); }
         Gone(m);
     }
 

@@ -201,7 +201,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public void Damage(HitData hit)
     {
-        if (!m_dead) RPC_Damage(ZNet.GetUID(), hit);
+        if (!m_dead) RPC_Damage(ZNet.GetUID(), hit.Clone());   // the receiver's own copy, as a ZPackage carries it
     }
 
     public void RPC_Damage(long sender, HitData hit)
