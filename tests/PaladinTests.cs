@@ -251,6 +251,8 @@ public class PaladinTests : IDisposable
         float hp = Me.GetHealth();
         Hit(Me, troll, 30f);
         Assert.Equal(hp, Me.GetHealth());
+        Game.Wait(PalSkills.DivineShield.Mine("duration"));   // and ends after the book's duration
+        Assert.False(Me.GetSEMan().HaveStatusEffect("ZallaRex_PAL_DivineShield".GetStableHashCode()));
     }
 
     [Fact]

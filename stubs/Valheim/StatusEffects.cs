@@ -306,7 +306,7 @@ public class SE_Shield : StatusEffect
 
     public override void SetLevel(int itemLevel, float skillLevel)
     {
-        m_ttl += m_ttlPerItemLevel * itemLevel;
+        if (m_ttlPerItemLevel > 0) m_ttl = m_ttlPerItemLevel * itemLevel;
         m_totalAbsorbDamage = m_absorbDamage + m_absorbDamagePerSkillLevel * skillLevel;
     }
 
