@@ -460,10 +460,11 @@ public class MageTests : IDisposable
         var m = Monster(8f);
         m.m_damageModifiers.m_lightning = HitData.DamageModifier.Resistant;
         var top = Setting<float>("Mage_SpellPiercer", "MAX Rank Resistant Damage (%)");
+        Game.Run("zallarex_setskill lightning 20");   // no level gained between the two casts
         float pierced = Dmg("Mage_LightningBolt", m);
         top.Value = 50f;   // the normal share: nothing pierced
         try { Near(80f / 50f, pierced / Dmg("Mage_LightningBolt", m)); }
-        finally { top.Value = 80f; }
+        finally { top.Value = 80f; Game.Run("zallarex_setskill lightning 0"); }
         Gone(m);
     }
 
