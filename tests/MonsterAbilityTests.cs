@@ -89,25 +89,27 @@ public class MonsterAbilityTests
         Mon.Done();
     }
 
-    // The other bosses' shots: Moder's ice bolt bursts into an ice storm, Yagluth's meteor leaves scorched earth; both hurt
-    // whoever stands in them.
+    // The other bosses' shots, among the attacks they fight with (here a tamed Lox): Moder's ice bolt bursts into an ice
+    // storm, Yagluth's meteor leaves scorched earth; both hurt whoever stands in them.
     [Theory]
-    [InlineData("Dragon", "dragon_spit_projectile", "ZallaRex_IceStorm")]
-    [InlineData("GoblinKing", "goblinking_meteors_projectile", "ZallaRex_ScorchedEarth")]
-    public void BossShotsLeaveTheirStorms(string prefab, string projectile, string storm)
+    [InlineData("Dragon", "ZallaRex_IceStorm")]
+    [InlineData("GoblinKing", "ZallaRex_ScorchedEarth")]
+    public void BossShotsLeaveTheirStorms(string prefab, string storm)
     {
         Mon.Heal();
         Player p = World.Player;
-        Character boss = Far(prefab, 0);
-        ShotLands(boss, projectile, 40f);
-        Game.Wait(0.2f);
-        Assert.NotNull(GameObject.Find(storm));
+        Character boss = Far(prefab, 0), lox = Far("Lox", 0, 5f);
+        lox.SetTamed(true);
+        for (int i = 0; i < 100 && GameObject.Find(storm) == null; i++) { lox.SetHealth(lox.GetMaxHealth()); Game.Wait(0.2f); }
+        Mon.Remove(boss, lox);
+        GameObject found = GameObject.Find(storm);
+        Assert.NotNull(found);
+        p.transform.position = found.transform.position;
         float hp = p.GetHealth();
         Game.Wait(1.5f);
         Assert.True(p.GetHealth() < hp);
-        Mon.Remove(boss);
-        Game.Wait(8f);
         Mon.Done();
+        Game.Wait(15f);   // till the storms it left are gone
     }
 
     // Frost Patch (Hatchlings) and Tar Puddle (Tar Growths) from 10 stars: the ground they hit slows whoever stands in it.

@@ -99,7 +99,7 @@ public class MonsterAI : BaseAI
     public Vector3 m_lastKnownTargetPos;
     public bool m_beenAtLastPos, m_circulateWhileCharging, m_fleeIfNotAlerted, m_afraidOfFire, m_avoidFire, m_attackPlayerObjects = true, m_enableHuntPlayer, m_eventCreature;
     public float m_fleeIfLowHealth, m_maxChaseDistance, m_circleTargetDuration = 5f, m_circleTargetInterval;
-    public float m_timeSinceSensedTargetCreature, m_alertRange = 9999f, m_lastAttackTime = -9999f;
+    public float m_timeSinceSensedTargetCreature, m_alertRange = 9999f;
     public GameObject m_follow;
 
     public override bool UpdateAI(float dt)
@@ -127,6 +127,12 @@ public class MonsterAI : BaseAI
             return true;
         }
         Humanoid humanoid = m_character as Humanoid;
+        if (humanoid != null && !humanoid.InAttack() && !Ready(humanoid.GetCurrentWeapon()))   // another of its attacks that is ready, a prioritized one first
+        {
+            List<ItemDrop.ItemData> ready = humanoid.GetInventory().GetAllItems().FindAll(Ready);
+            ItemDrop.ItemData pick = ready.Find(i => i.m_shared.m_aiPrioritized) ?? (ready.Count > 0 ? ready[Random.Range(0, ready.Count)] : null);
+            if (pick != null) humanoid.EquipItem(pick, false);
+        }
         ItemDrop.ItemData weapon = humanoid != null ? humanoid.GetCurrentWeapon() : null;
         float range = (weapon != null ? weapon.m_shared.m_aiAttackRange : 2f) + m_targetCreature.GetRadius();
         if (Vector3.Distance(m_lastKnownTargetPos, transform.position) > range)
@@ -136,10 +142,13 @@ public class MonsterAI : BaseAI
         }
         StopMoving();
         m_character.SetLookDir(m_lastKnownTargetPos - transform.position);
-        float interval = weapon != null ? weapon.m_shared.m_aiAttackInterval : 2f;
-        if (humanoid != null && Time.time - m_lastAttackTime > interval && humanoid.StartAttack(m_targetCreature, false)) m_lastAttackTime = Time.time;
+        if (Ready(weapon)) humanoid.StartAttack(m_targetCreature, false);
         return true;
     }
+
+    // An attack on enemies whose own interval has passed since it was last used.
+    static bool Ready(ItemDrop.ItemData item) => item != null && Humanoid.IsWeapon(item) && item.m_shared.m_aiTargetType == ItemDrop.ItemData.AiTarget.Enemy
+        && Time.time - item.m_lastAttackTime > item.m_shared.m_aiAttackInterval;
 
     public override bool HaveTarget() { return m_targetCreature != null; }
     public Character GetTargetCreature() { return m_targetCreature; }

@@ -65,7 +65,7 @@ public class Humanoid : Character
 
     public Inventory GetInventory() { return m_inventory; }
 
-    static bool IsWeapon(ItemDrop.ItemData item)
+    internal static bool IsWeapon(ItemDrop.ItemData item)
     {
         ItemDrop.ItemData.ItemType t = item.m_shared.m_itemType;
         return t == ItemDrop.ItemData.ItemType.OneHandedWeapon || t == ItemDrop.ItemData.ItemType.TwoHandedWeapon || t == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft || t == ItemDrop.ItemData.ItemType.Bow || t == ItemDrop.ItemData.ItemType.Torch;
