@@ -475,10 +475,17 @@ public class MageTests : IDisposable
         Learn("Mage_ArcaneFeedback");
         Game.Run("zallarex_setskill lightning 0");   // no Lightning unlocks adding to the hit after it lands
         var m = Monster(8f);
+        var crits = Setting<bool>("8 - Crits", "Crits", "Main");
+        bool was = crits.Value;
+        crits.Value = false;   // one cast: no retry after a crit, whose leech would add up
         P.SetHealth(10f);
-        float dealt = Dmg("Mage_LightningBolt", m);
-        Assert.True(P.GetHealth() > 10f);
-        Assert.InRange(P.GetHealth() - 10f, dealt * Talents.Stat("spellleech") / 100f * 0.7f, dealt * Talents.Stat("spellleech") / 100f * 1.01f);   // of the damage before the target's own bonuses
+        try
+        {
+            float dealt = Dmg("Mage_LightningBolt", m);
+            Assert.True(P.GetHealth() > 10f);
+            Assert.InRange(P.GetHealth() - 10f, dealt * Talents.Stat("spellleech") / 100f * 0.7f, dealt * Talents.Stat("spellleech") / 100f * 1.01f);   // of the damage before the target's own bonuses
+        }
+        finally { crits.Value = was; }
         Gone(m);
     }
 
