@@ -272,13 +272,13 @@ public class MonsterTests
         Mon.Remove(seal);
     }
 
-    // A spawner's monster comes back the "9 - Respawns" minutes after it dies (here 0.05 min = 3 s, in a dungeon).
+    // A placed spawner's monster comes back the "9 - Respawns" minutes after it dies (here 0.05 min = 3 s, in a dungeon).
     [Fact]
     public void SpawnerRespawnsAfterItsTime()
     {
         using (Mon.Set(("9 - Respawns", "Dungeon monsters (minutes)", "0.05"), NoElites))
         {
-            CreatureSpawner sp = Spawner("Draugr", new Vector3(3000f, 5000f, 0f));
+            CreatureSpawner sp = World.Spawn("Spawner_Greydwarf", new Vector3(3000f, 5000f, 0f)).GetComponent<CreatureSpawner>();
             Game.Wait(1.2f);
             Character first = sp.m_spawned.GetComponent<Character>();
             Mon.Kill(first);

@@ -226,6 +226,7 @@ public static partial class World
                 Creature(f[0], Num(f[1]), faction, f.Length > 2 ? f[2] : "", f.Length > 3 && f[3].Length > 0 ? f[3].Split(',') : new string[0],
                     f.Length > 4 ? f[4].Replace('_', ' ') : null);
             }
+        Prefab("Spawner_Greydwarf", "Default", typeof(CreatureSpawner)).GetComponent<CreatureSpawner>().m_creaturePrefab = s_named["Greydwarf"];
         var table = new GameObject("_HammerPieceTable").AddComponent<PieceTable>();
         table.transform.SetParent(s_prefabs, false);
         Item<ItemDrop>("Hammer").m_itemData.m_shared.m_buildPieces = table;
