@@ -460,10 +460,11 @@ public class MageTests : IDisposable
         var m = Monster(8f);
         m.m_damageModifiers.m_lightning = HitData.DamageModifier.Resistant;
         var top = Setting<float>("Mage_SpellPiercer", "MAX Rank Resistant Damage (%)");
+        Game.Run("zallarex_setskill lightning 20");   // no level gained between the two casts
         float pierced = Dmg("Mage_LightningBolt", m);
         top.Value = 50f;   // the normal share: nothing pierced
         try { Near(80f / 50f, pierced / Dmg("Mage_LightningBolt", m)); }
-        finally { top.Value = 80f; }
+        finally { top.Value = 80f; Game.Run("zallarex_setskill lightning 0"); }
         Gone(m);
     }
 
@@ -474,10 +475,17 @@ public class MageTests : IDisposable
         Learn("Mage_ArcaneFeedback");
         Game.Run("zallarex_setskill lightning 0");   // no Lightning unlocks adding to the hit after it lands
         var m = Monster(8f);
+        var crits = Setting<bool>("8 - Crits", "Crits", "Main");
+        bool was = crits.Value;
+        crits.Value = false;   // one cast: no retry after a crit, whose leech would add up
         P.SetHealth(10f);
-        float dealt = Dmg("Mage_LightningBolt", m);
-        Assert.True(P.GetHealth() > 10f);
-        Assert.InRange(P.GetHealth() - 10f, dealt * Talents.Stat("spellleech") / 100f * 0.7f, dealt * Talents.Stat("spellleech") / 100f * 1.01f);   // of the damage before the target's own bonuses
+        try
+        {
+            float dealt = Dmg("Mage_LightningBolt", m);
+            Assert.True(P.GetHealth() > 10f);
+            Assert.InRange(P.GetHealth() - 10f, dealt * Talents.Stat("spellleech") / 100f * 0.7f, dealt * Talents.Stat("spellleech") / 100f * 1.01f);   // of the damage before the target's own bonuses
+        }
+        finally { crits.Value = was; }
         Gone(m);
     }
 
@@ -556,8 +564,10 @@ public class MageTests : IDisposable
             Game.Run("zallarex_setskill lightning 20");   // below its first unlock at 25
             float pool = 100f + Talents.Stat("damage") + Talents.Stat("magicdamage") + Talents.Stat("spelldamage");
             Near((pool + 6f) / pool, Dmg("Mage_LightningBolt", m) / low);
+            Game.Run("zallarex_setskill fire 0");   // a Firebolt's burn trains Fire as it lands
+            Assert.Contains("Skill improved Fire", Cast("Mage_Firebolt", 0.5f));
         }
-        finally { crits.Value = was; Game.Run("zallarex_setskill lightning 0"); }
+        finally { crits.Value = was; Game.Run("zallarex_setskill lightning 0"); Game.Run("zallarex_setskill fire 0"); }
         Gone(m);
     }
 
