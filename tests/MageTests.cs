@@ -99,11 +99,16 @@ public class MageTests : IDisposable
         return (ConfigEntry<T>)cfg[section, key];
     }
 
-    // A monster of its own that stands still (its AI off).
+    // A monster of its own that stands still (its AI off), never an Elite (an affix such as Armored would change what a spell takes off).
     static Character Troll(Vector3 at)
     {
-        var c = World.Spawn("Troll", at).GetComponent<Character>();
-        c.GetComponent<BaseAI>().enabled = false;
+        Character c;
+        using (Mon.Set(("7 - Elites", "Elite chance (percent)", "0")))
+        {
+            c = World.Spawn("Troll", at).GetComponent<Character>();
+            c.GetComponent<BaseAI>().enabled = false;
+            World.Frames(0.02f);   // its first frame rolls its level and affixes
+        }
         return c;
     }
 
