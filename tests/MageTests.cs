@@ -99,7 +99,7 @@ public class MageTests : IDisposable
         return (ConfigEntry<T>)cfg[section, key];
     }
 
-    // A monster of its own that stands still (its AI off), never an Elite (an affix such as Armored would change what a spell takes off).
+    // A monster of its own that stands still (its AI off), never an Elite (an affix such as Spellbreaker would change what a spell takes off).
     static Character Troll(Vector3 at)
     {
         Character c;

@@ -83,6 +83,7 @@ public class PaladinTests : IDisposable
     // A monster of its own that stands still (its AI off) with plenty of health, this far ahead of the player (or at an offset).
     Character Mob(string prefab, float ahead = 4f, Vector3? offset = null, float health = 1e5f)
     {
+        using var elites = Mon.Set(("7 - Elites", "Elite chance (percent)", "0"));   // no Elite affixes in the numbers
         var c = World.Spawn(prefab, Me.transform.position + (offset ?? Me.transform.forward * ahead)).GetComponent<Character>();
         c.GetComponent<BaseAI>().enabled = false;
         c.GetComponent<Rigidbody>().mass = 1e6f;   // and isn't pushed away
