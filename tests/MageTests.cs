@@ -102,13 +102,10 @@ public class MageTests : IDisposable
     // A monster of its own that stands still (its AI off), never an Elite (an affix such as Spellbreaker would change what a spell takes off).
     static Character Troll(Vector3 at)
     {
-        Character c;
-        using (Mon.Set(("7 - Elites", "Elite chance (percent)", "0")))
-        {
-            c = World.Spawn("Troll", at).GetComponent<Character>();
-            c.GetComponent<BaseAI>().enabled = false;
-            World.Frames(0.02f);   // its first frame rolls its level and affixes
-        }
+        using var elites = Mon.Set(("7 - Elites", "Elite chance (percent)", "0"));
+        var c = World.Spawn("Troll", at).GetComponent<Character>();
+        c.GetComponent<BaseAI>().enabled = false;
+        World.Frames(0.02f);   // its first frame rolls its level and affixes
         return c;
     }
 
