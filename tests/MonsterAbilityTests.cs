@@ -60,6 +60,21 @@ public class MonsterAbilityTests
         Mon.Done();
     }
 
+    // Sap Fling: a 10-star Greydwarf a few meters off throws sap; the player it hits is Sapped, and the HUD shows it.
+    [Fact]
+    public void SapFlingShowsSappedOnTheHud()
+    {
+        Mon.Heal();
+        Player p = World.Player;
+        Character dwarf = Far("Greydwarf", 10);
+        dwarf.m_runSpeed = dwarf.m_walkSpeed = 0f;   // it stays where it stands, in throwing range
+        p.transform.position = dwarf.transform.position + new Vector3(0f, 0f, 10f);
+        for (int i = 0; i < 40 && !Host.Screen.Dump().Contains("Sapped"); i++) Game.Wait(0.2f);
+        Assert.Contains("StatusEffect(Clone) \"Sapped 5\"", Host.Screen.Dump());
+        Mon.Remove(dwarf);
+        Mon.Done();
+    }
+
     // How much a swing scales the player's animation speed as it starts.
     static float Swing(Player p)
     {

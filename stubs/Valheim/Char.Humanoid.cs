@@ -168,7 +168,7 @@ public class Humanoid : Character
         if (ZNetScene.instance != null && go.GetComponent<ZNetView>() is ZNetView nview && nview.IsValid()) ZNetScene.instance.Destroy(go);
         else Destroy(go);
         m_pickupEffects.Create(transform.position, Quaternion.identity);
-        if (autoequip && item.IsEquipable() && GetCurrentWeapon() == (m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null))
+        if (autoequip && IsWeapon(item) && GetCurrentWeapon() == (m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null))
         {
             List<ItemDrop.ItemData> items = m_inventory.GetAllItems();
             EquipItem(items[items.Count - 1]);
