@@ -140,16 +140,20 @@ internal static class Crits
     }
 
     internal static HitData LastCritHit;
+    internal static Character StaggerTarget;
 
-    // Replaces Valheim's stagger multiplier: 1 for hits from players (our
-    // crit already applied), 2 otherwise.
+    // Replaces Valheim's stagger multiplier: 1 for player hits our crit
+    // already applied to, 2 otherwise.
     internal static float StaggerBonus(HitData hit)
     {
         if (Enabled == null || !Enabled.Value) return 2f;
         try
         {
-            if (hit != null && hit.GetAttacker() is Player)
-                return 1f;
+            if (hit != null && hit.GetAttacker() is Player && !(StaggerTarget is Player) && CanCrit(hit))
+            {
+                IsSpell(hit, out bool any);
+                if (any) return 1f;
+            }
         }
         catch { }
         return 2f;
@@ -172,6 +176,7 @@ internal static class CritDamagePatch
 [HarmonyPatch(typeof(Character), "RPC_Damage")]
 internal static class StaggerBonusPatch
 {
+    private static void Prefix(Character __instance) => Crits.StaggerTarget = __instance;
     private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> code)
     {
         var list = new List<CodeInstruction>(code);
