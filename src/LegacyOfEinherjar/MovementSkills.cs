@@ -212,7 +212,7 @@ namespace ZallaRex
 
         static float _lastJump = -1000f;
 
-        static void BlockPowerPost(float __1, ref float __result)
+        static void BlockPowerPost(ItemDrop.ItemData __instance, float __1, ref float __result)
         {
             if (__1 > 0f)
             {
@@ -220,7 +220,8 @@ namespace ZallaRex
                 __result *= (1f + 0.75f * __1) / (1f + 0.5f * __1);
             }
 
-            __result *= Mult(BlockPower);
+            Player p = Me;
+            if (p != null && p.GetInventory() != null && p.GetInventory().ContainsItem(__instance)) __result *= Mult(BlockPower);
         }
 
         static void BlockPre(Humanoid __instance, HitData __0, out BlockState __state)
