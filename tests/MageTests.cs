@@ -318,6 +318,35 @@ public class MageTests : IDisposable
     }
 
     [Fact]
+    public void CreepingColdBitesMoreOftenForTheSameTotal()
+    {
+        Mage(1125f);
+        Learn("MR_FrostbiteSpell");
+        var crits = Setting<bool>("8 - Crits", "Crits", "Main");
+        var seconds = Setting<float>("Mage_Frostbite", "Duration (s)");
+        (bool, float) was = (crits.Value, seconds.Value);
+        (crits.Value, seconds.Value) = (false, 4f);   // 4 bites, or 6 with Creeping Cold
+        float Bitten()
+        {
+            var m = Monster(8f);
+            float h = m.GetHealth();
+            Game.Run("zallarex_resetcooldowns");
+            Cast("Mage_Frostbite", 5f);
+            h -= m.GetHealth();
+            Gone(m);
+            return h;
+        }
+        try
+        {
+            float plain = Bitten();
+            Learn("MR_CreepingCold");
+            Assert.True(Talents.Stat("frostbitetick") > 0f);
+            Near(1f, Bitten() / plain);   // more bites, each smaller
+        }
+        finally { (crits.Value, seconds.Value) = was; }
+    }
+
+    [Fact]
     public void CryofreezeEncasesHealsAndTakesNoDamage()
     {
         Mage(1600f);

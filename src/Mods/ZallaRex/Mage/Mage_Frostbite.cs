@@ -39,7 +39,7 @@ namespace ZallaRex.Mage
             float ramp = Mathf.Max(1f, Mage_Frostbite.Instance != null ? Mage_Frostbite.Instance.Ramp.Value : 3f);
             if (seconds <= 1) return total / Mathf.Max(1, n);
             float t = n <= 1 ? 0f : i / (n - 1f);
-            return total * (1f + (ramp - 1f) * t) / (seconds * (1f + ramp) / 2f);
+            return total * (1f + (ramp - 1f) * t) / (Mathf.Max(1, n) * (1f + ramp) / 2f);
         }
 
         // The shards are a part of one Ice Shards bolt, in damage and in the Mage Power they owe.
