@@ -65,7 +65,14 @@ namespace ZallaRex
                 s.Warlord = MonsterAbilities.Warlord.Value && FaderNear(c);
             }
             bool warlord = s.Minion && s.Warlord;
-            if (!warlord && (!s.On || MonsterControl.Stars(c) < MonsterAbilities.CharredWarriorLevel.Value)) return;
+            if (!warlord && (!s.On || MonsterControl.Stars(c) < MonsterAbilities.CharredWarriorLevel.Value))
+            {
+                SEMan off = c.GetSEMan();
+                s.Since = -1f;
+                if (off != null && off.HaveStatusEffect(SE_ZallaRex_March.Hash)) off.RemoveStatusEffect(SE_ZallaRex_March.Hash, true);
+                if (off != null && off.HaveStatusEffect(SE_ZallaRex_DamnedFury.Hash)) off.RemoveStatusEffect(SE_ZallaRex_DamnedFury.Hash, true);
+                return;
+            }
 
             SEMan sem = c.GetSEMan();
 
