@@ -95,9 +95,9 @@ internal static class QueenFx
 
         // her own call, read back through the ZDO
         float frac = q.GetHealth() / Mathf.Max(1f, q.GetMaxHealth());
-        bool called = z.GetBool(ZdoCalled);
-        if (called && frac >= 0.99f) { z.Set(ZdoCalled, false); called = false; } // back above the line resets the call, so a second emergency works
-        if (!called && frac < Mathf.Clamp01(MonsterAbilities.RoyalGuardHealth.Value / 100f))
+        bool owner = v.IsOwner(); bool called = z.GetBool(ZdoCalled);
+        if (owner && called && frac >= 0.99f) { z.Set(ZdoCalled, false); called = false; } // back above the line resets the call, so a second emergency works
+        if (owner && !called && frac < Mathf.Clamp01(MonsterAbilities.RoyalGuardHealth.Value / 100f))
         {
             z.Set(ZdoCalled, true); Call(q);
         }
