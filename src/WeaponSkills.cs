@@ -177,7 +177,7 @@ internal static class WeaponSkills
     internal static void Patch(Harmony h)
     {
         if (!ZallarexSkills.On) return;
-        pm(typeof(Character), "Damage", new[] { typeof(HitData) }, null, nameof(DamagePost));
+        pm(typeof(Character), "Damage", new[] { typeof(HitData) }, nameof(DamagePre), null);
         pm(typeof(Humanoid), "BlockAttack", new[] { typeof(HitData), typeof(Character) }, null, nameof(BlockPost));
         pm(typeof(Attack), "GetAttackStamina", null, null, nameof(AttackStaminaPost));
         pm(typeof(ItemDrop.ItemData), "GetDrawStaminaDrain", null, null, nameof(DrawStaminaPost));
@@ -197,7 +197,8 @@ internal static class WeaponSkills
                 var m = args != null ? AccessTools.Method(t, method, args)
                                      : AccessTools.Method(t, method);
                 if (m == null) { Plugin.Log.LogWarning($"Weapon skills: {t.Name}.{method} not found (game update?)"); return; }
-                h.Patch(m, prefix: prefix != null ? new HarmonyMethod(AccessTools.Method(typeof(WeaponSkills), prefix)) : null,
+                h.Patch(m, prefix: prefix != null ? new HarmonyMethod(AccessTools.Method(typeof(WeaponSkills), prefix))
+                                                      { priority = Priority.Last } : null,
                             postfix: postfix != null ? new HarmonyMethod(AccessTools.Method(typeof(WeaponSkills), postfix))
                                                        { priority = Priority.Last } : null);
             }
@@ -205,7 +206,7 @@ internal static class WeaponSkills
         }
     }
 
-    private static void DamagePost(Character __instance, HitData __0)
+    private static void DamagePre(Character __instance, HitData __0)
     {
         try { OnHit(__instance, __0); }
         catch (Exception e) { if (Plugin.DebugLog.Value) Plugin.Log.LogWarning("Weapon EXP: " + e.Message); }

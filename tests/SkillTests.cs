@@ -156,10 +156,14 @@ public class SkillTests
         using var t = new Setup();
         var item = Equip(weapon);
         Assert.Equal(skill, Name(item.m_shared.m_skillType));
-        t.Level(skill, 10).Spawn("Troll");
+        var troll = t.Level(skill, 10).Spawn("Troll").GetComponent<Character>();
         float before = Exp(skill);
         Swing();
         Assert.True(Exp(skill) > before);
+        troll.SetHealth(1f);                                    // the killing blow trains it too
+        before = Exp(skill);
+        Swing();
+        Assert.True(troll.IsDead() && Exp(skill) > before);
         P.UnequipItem(item);
     }
 
