@@ -290,6 +290,8 @@ namespace ZallaRex
             if (__state <= 0 || Me == null) return;
             try
             {
+                __state -= (int)MHoney.Invoke(__instance, null); // only the honey taken counts
+                if (__state <= 0) return;
                 ZallarexSkills.Grant(Me, AnimalHandling, 2f * __state);
                 int extra = RoundRandom(__state * 0.01f * Lvl(AnimalHandling)); // 1% of honey per level
                 if (extra <= 0 || __instance.m_honeyItem == null) return;
