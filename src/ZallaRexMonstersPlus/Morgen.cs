@@ -91,7 +91,9 @@ namespace ZallaRex
         {
             if (!(c is Humanoid hum) || CurrentAttack == null || !c.InAttack()) return false;
             Attack a = CurrentAttack(hum);
-            return a != null && IsRoll(null, a.m_attackAnimation);
+            ItemDrop.ItemData w = hum.GetCurrentWeapon();
+            string item = w == null ? null : (w.m_dropPrefab != null ? w.m_dropPrefab.name : w.m_shared?.m_name);
+            return a != null && IsRoll(item, a.m_attackAnimation);
         }
 
         private static bool Frenzied(Character c)
