@@ -35,7 +35,7 @@ namespace ZallaRex.Mage
         private static float _shared = -1f;
         private static float _nextShare;
         private static bool _messages;
-        private static bool _registered;
+        private static ZRoutedRpc _registeredOn;
 
         // Each burned character remembers the player who lit it and the chance
         // while it is burning; both go when it stops.
@@ -59,10 +59,11 @@ namespace ZallaRex.Mage
             _nextShare = Time.time + 2f;
 
             float chance = Mathf.Max(0f, Talents.Stat(StatKey));
-            if (Mathf.Approximately(chance, _shared)) return;
 
             ZNetView z = p.GetComponent<ZNetView>();
             if (z == null || !z.IsValid() || !z.IsOwner()) return;
+            if (Mathf.Approximately(chance, _shared) &&
+                Mathf.Approximately(chance, z.GetZDO().GetFloat(ZdoHash, -1f))) return;
 
             z.GetZDO().Set(ZdoHash, chance);
             _shared = chance;
@@ -175,8 +176,8 @@ namespace ZallaRex.Mage
 
         internal static void Register()
         {
-            if (_registered || ZRoutedRpc.instance == null) return;
-            _registered = true;
+            if (_registeredOn == ZRoutedRpc.instance || ZRoutedRpc.instance == null) return;
+            _registeredOn = ZRoutedRpc.instance;
 
             ZRoutedRpc.instance.Register<ZPackage>(Rpc, (long sender, ZPackage pkg) =>
             {
