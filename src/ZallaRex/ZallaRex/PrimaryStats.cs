@@ -191,10 +191,10 @@ internal static class PrimaryStats
 [HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetBlockPower), typeof(int), typeof(float))]
 internal static class ClassLevelBlockPatch
 {
-    private static void Postfix(ref float __result)
+    private static void Postfix(ItemDrop.ItemData __instance, ref float __result)
     {
         float pct = Talents.Stat("blockpower");
-        if (pct != 0f) __result *= 1f + pct / 100f;
+        if (pct != 0f && Player.m_localPlayer?.GetInventory()?.ContainsItem(__instance) == true) __result *= 1f + pct / 100f;
     }
 }
 
