@@ -16,7 +16,7 @@ namespace ZallaRex
     /// </summary>
     internal static class ElderPoolFx
     {
-        private static bool _registered;
+        private static ZRoutedRpc _registeredOn;
         private const string Rpc = "ZallaRex_PoisonPool";
         private const string Boss = "gd_king";
         private static readonly AccessTools.FieldRef<Projectile, HitData.DamageTypes> ProjDamage = Ref();
@@ -56,8 +56,8 @@ namespace ZallaRex
 
         internal static void Register()
         {
-            if (_registered || ZRoutedRpc.instance == null) return;
-            _registered = true;
+            if (_registeredOn == ZRoutedRpc.instance || ZRoutedRpc.instance == null) return;
+            _registeredOn = ZRoutedRpc.instance;
             ZRoutedRpc.instance.Register<ZPackage>(Rpc, (_, pkg) =>
             {
                 try
