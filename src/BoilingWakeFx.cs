@@ -72,7 +72,7 @@ namespace ZallaRex
             float secs = Mathf.Max(0.5f, MonsterAbilities.BoilingTime.Value);
 
             ElderPoolFx.Announce(at, radius, secs, dmg, c.GetZDOID(), 8);
-            ((MonoBehaviour)Plugin.Instance).StartCoroutine(Boats(at, radius, secs, c.GetZDOID()));
+            Plugin.Instance.StartCoroutine(Boats(at, radius, secs, c.GetZDOID()));
         }
 
         private static readonly ConditionalWeakTable<WearNTear, float[]> _boiled =

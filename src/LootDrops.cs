@@ -298,7 +298,7 @@ internal static class ZallarexLoot
             "Noise from all your gear together never drops by more than this.");
         PlunderValue = cfg.Bind(Section, "Plunder: valuables worth", "5-100",
             "What a Plunder drop is worth in coins, as min-max: rubies, amber pearls and amber adding up to about that (like RaidTweaks' Andvari's Hoard).");
-        RankChance = cfg.Bind(Section, "Ability rank chance on Epic gear (percent)", 0f, // off since 0.1.16
+        RankChance = cfg.Bind(Section, "Ability rank chance on Epic gear (percent)", 0f,
             "Chance an Epic item also rolls +1 rank to one class ability (any class's; it does nothing unless you're that class and have learned it). Off (0) since 0.1.16; gear that already has a rank keeps it.");
         LegendaryRankChance = cfg.Bind(Section, "Ability rank chance on Legendary gear (percent)", 0f,
             "The same for a Legendary item. Off (0) since 0.1.16.");

@@ -246,7 +246,7 @@ namespace ZallaRex
             try
             {
                 var pkg = new ZPackage();
-                pkg.Write((int)15);
+                pkg.Write(15);
                 pkg.Write(p.GetCenterPoint());
                 pkg.Write(0.6f);
                 pkg.Write(new Vector3(0.35f, 0.75f, 0.85f));
@@ -332,7 +332,7 @@ namespace ZallaRex
             if (MonsterControl.Stars(c) < MonsterAbilities.ThickSkullLevel.Value) return;
             if (hit.GetTotalDamage() <= 0f) return;
             hit.m_damage.Modify(1f - Mathf.Clamp01(MonsterAbilities.ThickSkullPct.Value / 100f));
-            try { var pkg = new ZPackage(); pkg.Write((int)15); pkg.Write(c.GetTopPoint()); pkg.Write(0.8f); pkg.Write(new Vector3(0.7f, 0.68f, 0.62f)); ZallaRex.Paladin.PalVisuals.SendPackage(pkg); } catch { }
+            try { var pkg = new ZPackage(); pkg.Write(15); pkg.Write(c.GetTopPoint()); pkg.Write(0.8f); pkg.Write(new Vector3(0.7f, 0.68f, 0.62f)); ZallaRex.Paladin.PalVisuals.SendPackage(pkg); } catch { }
         }
     }
 
@@ -362,7 +362,7 @@ namespace ZallaRex
             if (c == null || c.IsDead() || c.IsTamed() || MonsterControl.Stars(c) < MonsterAbilities.AlarmHornLevel.Value) return;
             st.Next = Time.time + Mathf.Max(1f, MonsterAbilities.AlarmHornCooldown.Value);
             PackHowlFx.PlayHowl(c);                            // the horn
-            try { var pkg = new ZPackage(); pkg.Write((int)15); pkg.Write(c.transform.position + Vector3.up * 0.2f); pkg.Write(2.2f); pkg.Write(new Vector3(0.95f, 0.55f, 0.2f)); ZallaRex.Paladin.PalVisuals.SendPackage(pkg); } catch { }
+            try { var pkg = new ZPackage(); pkg.Write(15); pkg.Write(c.transform.position + Vector3.up * 0.2f); pkg.Write(2.2f); pkg.Write(new Vector3(0.95f, 0.55f, 0.2f)); ZallaRex.Paladin.PalVisuals.SendPackage(pkg); } catch { }
             float r = Mathf.Max(1f, MonsterAbilities.AlarmHornRadius.Value);
             int called = 0;
             foreach (var n in Character.GetAllCharacters())

@@ -230,7 +230,7 @@ namespace ZallaRex
             hit.m_statusEffectHash = SE_ZallaRex_Sapped.Hash;
             hit.SetAttacker(c);
 
-            p.Setup(c, vel, -1f, hit, c as Humanoid is Humanoid h ? h.GetCurrentWeapon() : null, null);
+            p.Setup(c, vel, -1f, hit, c is Humanoid h ? h.GetCurrentWeapon() : null, null);
         }
     }
 

@@ -185,7 +185,7 @@ namespace ZallaRex
                 // told to accept this join.
                 Send(LeaderId, RpcVouch, id);
             }
-            Send(id, RpcInvite, MyName, InParty ? LeaderId : (long)MyId);
+            Send(id, RpcInvite, MyName, InParty ? LeaderId : MyId);
             Say("Invited " + name + " to your party.");
         }
 

@@ -135,7 +135,7 @@ namespace ZallaRex
             se.ResSlashPct = Mathf.Clamp(Talents.Stat("resslash") + phys, 0f, physCap);
             se.ResPiercePct = Mathf.Clamp(Talents.Stat("respierce") + phys, 0f, physCap);
             GearStats.AddSkillBonuses(p, se.SkillBonus);
-            seman.AddStatusEffect(se, true, 0, 0f, (short)(-1));
+            seman.AddStatusEffect(se, true, 0, 0f, -1);
         }
     }
 

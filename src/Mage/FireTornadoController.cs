@@ -94,7 +94,7 @@ namespace ZallaRex.Mage
             t.Column.AddComponent<TornadoSpin>().DegreesPerSecond = t.VSpin;
             var light = new GameObject("light").AddComponent<Light>();
             light.transform.SetParent(t.Column.transform, false);
-            light.transform.localPosition = Vector3.up * (radius * 1f);
+            light.transform.localPosition = Vector3.up * radius;
             light.type = LightType.Point; light.color = new Color(1f, 0.5f, 0.15f); light.range = radius * 4f; light.intensity = 2.5f;
             t.Visuals.Add(t.Column);
 

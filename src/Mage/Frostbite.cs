@@ -107,7 +107,7 @@ namespace ZallaRex.Mage
                 any = false;
                 for (int i = 0; i < near.Count; i++) if (given[i] > 0) { queue.Add(near[i]); given[i]--; any = true; }
             }
-            ((MonoBehaviour)Plugin.Instance).StartCoroutine(Fire(p, at, queue, ShardDamage()));
+            Plugin.Instance.StartCoroutine(Fire(p, at, queue, ShardDamage()));
         }
 
         private static IEnumerator Fire(Player p, Vector3 at, List<Character> queue, float dmg)

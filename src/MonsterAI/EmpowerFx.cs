@@ -35,7 +35,7 @@ namespace ZallaRex
             if (c == null || c.IsPlayer()) return false;
             return _minion.GetValue(c, (Character k) =>
                 List(ref _minions, MonsterAbilities.EmpowerMinionList, "Charred_Twitcher").Contains(Utils.GetPrefabName(k.gameObject))
-                    ? (object)Yes : (object)No) == Yes;
+                    ? Yes : No) == Yes;
         }
 
         private static bool On(Character c)

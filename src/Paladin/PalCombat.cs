@@ -100,7 +100,7 @@ namespace ZallaRex.Paladin
             hit.m_dir = dir.sqrMagnitude > 0.01f ? dir.normalized : Vector3.forward;
             hit.m_pushForce = 0f;
             hit.m_staggerMultiplier = 1f;
-            hit.m_skill = ZallarexSkills.On ? (Skills.SkillType)(int)MagicSchools.Holy : Skills.SkillType.None;
+            hit.m_skill = ZallarexSkills.On ? MagicSchools.Holy : Skills.SkillType.None;
             hit.m_ranged = true;
             hit.SetAttacker(Pal.Me);
             return hit;

@@ -72,7 +72,7 @@ namespace ZallaRex.Paladin
             if (TakenPercent <= 0f) return;
 
             bool mine = CasterTag != 0
-                && (attacker as Player) is Player p && Tag(p.GetZDOID().UserID) == CasterTag;
+                && attacker is Player p && Tag(p.GetZDOID().UserID) == CasterTag;
             float pct = mine ? TakenPercent : TakenPercent * OthersShare();
             if (pct > 0f) hit.ApplyModifier(1f + pct / 100f);
         }

@@ -205,7 +205,7 @@ namespace ZallaRex
         {
             try
             {
-                if ((__instance) != Me || __1?.m_dropPrefab == null || !IsOil(__1.m_dropPrefab.name, out Gems.Element e, out int tier)) return true;
+                if (__instance != Me || __1?.m_dropPrefab == null || !IsOil(__1.m_dropPrefab.name, out Gems.Element e, out int tier)) return true;
                 Player p = Me;
                 ItemDrop.ItemData w = CoatableWeapon(p);
                 if (w == null)
@@ -283,7 +283,7 @@ namespace ZallaRex
         {
             try
             {
-                if (__0 == null || (__instance) != Me || Me.GetCurrentCraftingStation() == null) return;
+                if (__0 == null || __instance != Me || Me.GetCurrentCraftingStation() == null) return;
                 __0.RemoveAll(r => r?.m_item != null && (IsInfused(r.m_item.gameObject.name) || Poisons.IsInfused(r.m_item.gameObject.name)));
             }
             catch { }

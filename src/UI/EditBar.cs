@@ -271,12 +271,12 @@ namespace ZallaRex.UI
             {
                 string name = _picked == New ? (_name != null ? _name.text : "") : _picked;
                 if (!HudLayouts.Save(name)) return;
-                ((Character)Player.m_localPlayer)?.Message(MessageHud.MessageType.TopLeft, "HUD layout \"" + HudLayouts.Clean(name) + "\" saved.");
+                Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, "HUD layout \"" + HudLayouts.Clean(name) + "\" saved.");
             }
             else
             {
                 if (_picked == null || !HudLayouts.Load(_picked)) return;
-                ((Character)Player.m_localPlayer)?.Message(MessageHud.MessageType.TopLeft, "HUD layout \"" + _picked + "\" loaded.");
+                Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, "HUD layout \"" + _picked + "\" loaded.");
             }
             CloseDrop();
         }

@@ -30,7 +30,7 @@ static class HideVanillaEnemyBars
                     continue;
                 if (_gui == null) _gui = HarmonyLib.AccessTools.Field(kv.Value.GetType(), "m_gui");
                 var go = _gui?.GetValue(kv.Value) as GameObject;
-                if (go != null && go != null && go.activeSelf)
+                if (go != null && go.activeSelf)
                     go.SetActive(false);
             }
         }

@@ -130,8 +130,8 @@ namespace ZallaRex
                 go.GetComponent<Image>().raycastTarget = false;
                 t = go.transform;
             }
-            ((Component)t).gameObject.SetActive(true);
-            return ((Component)t).GetComponent<Image>();
+            t.gameObject.SetActive(true);
+            return t.GetComponent<Image>();
         }
     }
 

@@ -191,7 +191,7 @@ namespace ZallaRex.Warrior
 
         private static bool IsLocal(SEMan seman)
             => seman != null && Player.m_localPlayer != null
-            && SEManCharacter(seman) == (Character)Player.m_localPlayer;
+            && SEManCharacter(seman) == Player.m_localPlayer;
 
         // Health and Stamina maxima, added to the food totals.
         [HarmonyPatch(typeof(Player), nameof(Player.GetTotalFoodValue))]
@@ -199,7 +199,7 @@ namespace ZallaRex.Warrior
         {
             private static void Postfix(Player __instance, ref float hp, ref float stamina)
             {
-                if (__instance != (Player)Player.m_localPlayer) return;
+                if (__instance != Player.m_localPlayer) return;
                 hp += Total(PassiveKind.MaxHealth);
                 stamina += Total(PassiveKind.MaxStamina);
             }
@@ -215,7 +215,7 @@ namespace ZallaRex.Warrior
             private static float _timer;
             private static void Postfix(Player __instance, float dt)
             {
-                if (__instance != (Player)Player.m_localPlayer || __instance.IsDead()) return;
+                if (__instance != Player.m_localPlayer || __instance.IsDead()) return;
                 _timer += dt;
                 if (_timer < 1f) return;
                 _timer--;
@@ -266,7 +266,7 @@ namespace ZallaRex.Warrior
         public static float BloodlustMultiplier(Character c)
         {
             // Only the local player's hits.
-            if (c == null || c != (Character)Player.m_localPlayer) return 1f;
+            if (c == null || c != Player.m_localPlayer) return 1f;
             float pct = Total(PassiveKind.LowHealthDamage)
                 + Talents.Stat("lowhpdamage");
             if (pct <= 0f) return 1f;

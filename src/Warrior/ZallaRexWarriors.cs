@@ -296,7 +296,7 @@ namespace ZallaRex.Warrior
             float radius = ZallarexUtils.CalculateSkillAoe(this, -1);
             List<Player> allies = Party.MembersNear(p.transform.position, radius);
             if (!allies.Contains(p)) { allies.Add(p); }
-            foreach (Player ally in allies) { ally.GetSEMan().AddStatusEffect(SE_ZallaRex_BattleCry.Hash, true, damage, duration, (short)-1); }
+            foreach (Player ally in allies) { ally.GetSEMan().AddStatusEffect(SE_ZallaRex_BattleCry.Hash, true, damage, duration, -1); }
             Fx.Play(p.transform.position, new[] { "fx_GP_Activation" });
             StartCooldown(ZallarexUtils.CalculateSkillCooldown(this, -1, false), false);
         }
@@ -360,7 +360,7 @@ namespace ZallaRex.Warrior
             p.AddStamina(p.GetMaxStamina() * instant / 100f);
             int regenParam = Mathf.RoundToInt(RegenPercent(-1));
             float duration = ZallarexUtils.CalculateSkillDuration(this, -1);
-            if (regenParam > 0 && duration > 0f) { p.GetSEMan().AddStatusEffect(SE_ZallaRex_SecondWind.Hash, true, regenParam, duration, (short)-1); }
+            if (regenParam > 0 && duration > 0f) { p.GetSEMan().AddStatusEffect(SE_ZallaRex_SecondWind.Hash, true, regenParam, duration, -1); }
             Fx.Play(p.transform.position, new[] { "vfx_Potion_stamina_medium", "sfx_Potion_stamina_medium" });
             StartCooldown(ZallarexUtils.CalculateSkillCooldown(this, -1, false), false);
         }

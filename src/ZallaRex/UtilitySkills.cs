@@ -199,7 +199,7 @@ namespace ZallaRex
                 foreach (object o in all)
                 {
                     Vagon vg = o as Vagon;
-                    if ((object)vg != null && vg != null && vg.IsAttached(p)) return vg;
+                    if (vg != null && vg.IsAttached(p)) return vg;
                 }
             }
             catch { }

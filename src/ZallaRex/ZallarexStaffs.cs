@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace ZallaRex
 {
-    /// <summary>Beginner staffs for the three elemental schools' apprentices (Chapter 2).</summary>
+    /// <summary>Beginner staffs for the three elemental schools' apprentices.</summary>
     internal static class ZallarexStaffs
     {
         internal const float BoltRadius = 6f;              // healing when a bolt lands
@@ -127,7 +127,7 @@ namespace ZallaRex
             });
         }
 
-        // ---- Healing staffs (Chapter 3) ---------------------------------------------------
+        // ---- Healing staffs ---------------------------------------------------------------
         internal sealed class HealStaff
         {
             public string Prefab, Bolt, School;

@@ -99,7 +99,7 @@ namespace ZallaRex.Mage
                 FaceAim(player, lookPoint);
                 Vector3 origin = HandPoint(player, anim);
                 Vector3 dir = (lookPoint - origin).normalized;
-                ((MonoBehaviour)Plugin.Instance).StartCoroutine(Fly(player, origin, dir, damage, keep, bounces, range));
+                Plugin.Instance.StartCoroutine(Fly(player, origin, dir, damage, keep, bounces, range));
             });
 
             StartCooldown(ZallarexUtils.CalculateSkillCooldown(this, -1), false);
@@ -326,7 +326,7 @@ namespace ZallaRex.Mage
             int bounces = Mathf.Max(0, JumpsAt(r));
             float range = Mathf.Max(1f, RangeAt(r));
             Blast(first.GetCenterPoint(), -1);
-            ((MonoBehaviour)Plugin.Instance).StartCoroutine(
+            Plugin.Instance.StartCoroutine(
                 Chain(p, first, damage, keep, bounces, range));
         }
 

@@ -145,7 +145,7 @@ namespace ZallaRex
         internal static double KillsPerLevel(int level)
         {
             int l = Mathf.Max(1, level);
-            return Math.Max(1d, ZallarexConfig.KillsBase.Value + (double)l * (double)l / Mathf.Max(0.01f, ZallarexConfig.KillsDivisor.Value));
+            return Math.Max(1d, ZallarexConfig.KillsBase.Value + (double)l * l / Mathf.Max(0.01f, ZallarexConfig.KillsDivisor.Value));
         }
 
         /// <summary>Share of one average kill's EXP toward reaching (level+1).</summary>
@@ -173,7 +173,7 @@ namespace ZallaRex
                 float share = GroupShare(n);
                 if (share < 1f) xp = Math.Max(0.1, xp * share);
             }
-            var killer = (lastHit?.GetAttacker()) as Player;
+            var killer = lastHit?.GetAttacker() as Player;
             long killerId = killer?.GetPlayerID() ?? 0;
             string boss = c.IsBoss() ? (c.m_name ?? "") : "";
             int hitSkill = lastHit != null ? (int)lastHit.m_skill : 0;
