@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using HarmonyLib;
 using ZallaRex.Paladin;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace ZallaRex.Mage;
 
@@ -88,7 +87,7 @@ internal static class ArcTether
 			CastAnims.Hold(localPlayer, Pose, false);
 			if (message && !string.IsNullOrEmpty(why))
 			{
-				((Character)localPlayer).Message(MessageHud.MessageType.Center, why);
+				localPlayer.Message(MessageHud.MessageType.Center, why);
 			}
 		}
 		Mage_ArcTether.Instance?.Ended();
@@ -101,34 +100,34 @@ internal static class ArcTether
 			return;
 		}
 		Mage_ArcTether instance = Mage_ArcTether.Instance;
-		if ((bool)p == false || ((Character)p).IsDead() || instance == null || Cryofreeze.Encased)
+		if (!p || p.IsDead() || instance == null || Cryofreeze.Encased)
 		{
 			End("");
 			return;
 		}
-		if (((Character)p).IsRunning() && ((Character)p).GetVelocity().magnitude > 1f)
+		if (p.IsRunning() && p.GetVelocity().magnitude > 1f)
 		{
 			End("Arc Tether broken: sprinting");
 			return;
 		}
 		Character primary = _target;
-		if ((Object)primary == (Object)null || primary.IsDead())
+		if (primary == null || primary.IsDead())
 		{
 			primary = NextPrimary(p, instance);
 		}
-		if ((Object)primary == (Object)null)
+		if (primary == null)
 		{
 			End("");
 			return;
 		}
-		if (Vector3.Distance(((Component)p).transform.position, ((Component)primary).transform.position) > instance.RangeNow * 1.15f + primary.GetRadius())
+		if (Vector3.Distance(p.transform.position, primary.transform.position) > instance.RangeNow * 1.15f + primary.GetRadius())
 		{
 			End("Arc Tether broken: out of range");
 			return;
 		}
-		Vector3 eye = (((Object)(object)((Character)p).m_eye != (Object)null) ? ((Character)p).m_eye.position : ((Character)p).GetCenterPoint());
+		Vector3 eye = p.m_eye != null ? p.m_eye.position : p.GetCenterPoint();
 		Vector3 centerPoint = primary.GetCenterPoint();
-		if (Physics.Linecast(eye, centerPoint, out var hitInfo, PalCombat.WorldMask, QueryTriggerInteraction.Ignore) && (bool)hitInfo.collider && (Object)((Component)hitInfo.collider).GetComponentInParent<Character>() != (Object)primary)
+		if (Physics.Linecast(eye, centerPoint, out var hitInfo, PalCombat.WorldMask, QueryTriggerInteraction.Ignore) && (bool)hitInfo.collider && hitInfo.collider.GetComponentInParent<Character>() != primary)
 		{
 			_blockedFor += Time.deltaTime;
 		}
@@ -151,13 +150,13 @@ internal static class ArcTether
 			float amount = instance.DrainAt(held) * interval;
 			if (held > 0.05f)
 			{
-				if (!((Character)p).HaveEitr(amount))
+				if (!p.HaveEitr(amount))
 				{
 					End("<color=#7ec8ff>Arc Tether: out of Eitr</color>");
 					Hud.instance?.EitrBarEmptyFlash();
 					return;
 				}
-				((Character)p).UseEitr(amount);
+				p.UseEitr(amount);
 			}
 			float ramp = instance.DpsAt(held) / Mathf.Max(0.01f, instance.DpsAt(0f));
 			float damage = instance.DpsAt(held) * interval;
@@ -166,7 +165,7 @@ internal static class ArcTether
 			for (int i = 0; i < _chain.Count; i++)
 			{
 				Character linked = _chain[i];
-				if (!((Object)linked == (Object)null) && !linked.IsDead())
+				if (linked != null && !linked.IsDead())
 				{
 					MageSkill.SpellHit(linked, MageSkill.NewHit(linked, 0f, 0f, damage), spellPower, "Mage_ArcTether");
 				}
@@ -174,12 +173,12 @@ internal static class ArcTether
 		}
 	}
 
-	private static Character NextPrimary(Player p, Mage_ArcTether s)
+	private static Character NextPrimary(Player p, Mage_ArcTether skill)
 	{
 		for (int i = 0; i < _chain.Count; i++)
 		{
 			Character next = _chain[i];
-			if ((bool)next && !next.IsDead() && !(Vector3.Distance(((Component)p).transform.position, ((Component)next).transform.position) > s.RangeNow * 1.15f + next.GetRadius()))
+			if ((bool)next && !next.IsDead() && !(Vector3.Distance(p.transform.position, next.transform.position) > skill.RangeNow * 1.15f + next.GetRadius()))
 			{
 				_chain.RemoveRange(0, i + 1);
 				_target = next;
@@ -233,7 +232,7 @@ internal static class ArcTether
 		for (int i = 0; i < _chain.Count; i++)
 		{
 			Character link = _chain[i];
-			if ((Object)link == (Object)null || link.IsDead() || (Object)prev == (Object)null || Vector3.Distance(((Component)prev).transform.position, ((Component)link).transform.position) > WebRange * 1.15f + link.GetRadius())
+			if (link == null || link.IsDead() || prev == null || Vector3.Distance(prev.transform.position, link.transform.position) > WebRange * 1.15f + link.GetRadius())
 			{
 				_chain.RemoveAt(i);
 				i--;
@@ -263,21 +262,21 @@ internal static class ArcTether
 
 	private static Character Nearest(Character from)
 	{
-		if ((Object)from == (Object)null)
+		if (from == null)
 		{
 			return null;
 		}
 		Character result = null;
 		float best = WebRange;
-		foreach (Character allCharacter in Character.GetAllCharacters())
+		foreach (Character c in Character.GetAllCharacters())
 		{
-			if (!((Object)allCharacter == (Object)null) && !((Object)allCharacter == (Object)from) && !((Object)allCharacter == (Object)_target) && !allCharacter.IsDead() && !_chain.Contains(allCharacter) && PalCombat.IsEnemy(allCharacter))
+			if (c != null && c != from && c != _target && !c.IsDead() && !_chain.Contains(c) && PalCombat.IsEnemy(c))
 			{
-				float dist = Vector3.Distance(((Component)from).transform.position, ((Component)allCharacter).transform.position);
+				float dist = Vector3.Distance(from.transform.position, c.transform.position);
 				if (dist < best)
 				{
 					best = dist;
-					result = allCharacter;
+					result = c;
 				}
 			}
 		}
@@ -291,12 +290,12 @@ internal static class ArcTether
 			Character prev = _target;
 			ZPackage pkg = new ZPackage();
 			pkg.Write(62);
-			pkg.Write(((Character)p).GetZDOID());
+			pkg.Write(p.GetZDOID());
 			pkg.Write(_chain.Count);
 			foreach (Character item in _chain)
 			{
-				pkg.Write(((Object)prev != (Object)null) ? prev.GetZDOID() : ZDOID.None);
-				pkg.Write(((Object)item != (Object)null) ? item.GetZDOID() : ZDOID.None);
+				pkg.Write(prev != null ? prev.GetZDOID() : ZDOID.None);
+				pkg.Write(item != null ? item.GetZDOID() : ZDOID.None);
 				prev = item;
 			}
 			PalVisuals.SendPackage(pkg);
@@ -305,7 +304,7 @@ internal static class ArcTether
 		{
 			if (Plugin.DebugLog.Value)
 			{
-				Plugin.Log.LogInfo((object)("Arc Web sync: " + ex.Message));
+				Plugin.Log.LogInfo("Arc Web sync: " + ex.Message);
 			}
 		}
 	}
@@ -321,18 +320,18 @@ internal static class ArcTether
 			}
 			else
 			{
-				Plugin.Log.LogWarning((object)"Arc Tether: Character.Jump not found (game update?)");
+				Plugin.Log.LogWarning("Arc Tether: Character.Jump not found (game update?)");
 			}
 		}
 		catch (Exception ex)
 		{
-			Plugin.Log.LogWarning((object)("Arc Tether: " + ex.Message));
+			Plugin.Log.LogWarning("Arc Tether: " + ex.Message);
 		}
 	}
 
 	private static void JumpPostfix(Character __instance)
 	{
-		if (_on && !((Object)__instance != (Object)Player.m_localPlayer) && !(Talents.Stat("tetherjump") > 0f))
+		if (_on && __instance == Player.m_localPlayer && !(Talents.Stat("tetherjump") > 0f))
 		{
 			End("Arc Tether broken: jumped");
 		}
@@ -344,7 +343,7 @@ internal static class ArcTether
 		{
 			ZPackage pkg = new ZPackage();
 			pkg.Write(on ? 58 : 59);
-			pkg.Write(((Character)p).GetZDOID());
+			pkg.Write(p.GetZDOID());
 			if (on)
 			{
 				pkg.Write(target.GetZDOID());
@@ -355,7 +354,7 @@ internal static class ArcTether
 		{
 			if (Plugin.DebugLog.Value)
 			{
-				Plugin.Log.LogInfo((object)("Arc Tether sync: " + ex.Message));
+				Plugin.Log.LogInfo("Arc Tether sync: " + ex.Message);
 			}
 		}
 	}
@@ -367,7 +366,7 @@ internal static class ArcTether
 			Hide(caster);
 			Character casterChar = Find(caster);
 			Character targetChar = Find(target);
-			if (!((Object)casterChar == (Object)null) && !((Object)targetChar == (Object)null))
+			if (casterChar != null && targetChar != null)
 			{
 				TetherBeam beam = new GameObject("ZallaRex_ArcTether").AddComponent<TetherBeam>();
 				beam.Init(casterChar, targetChar);
@@ -378,7 +377,7 @@ internal static class ArcTether
 		{
 			if (Plugin.DebugLog.Value)
 			{
-				Plugin.Log.LogInfo((object)("Arc Tether show: " + ex.Message));
+				Plugin.Log.LogInfo("Arc Tether show: " + ex.Message);
 			}
 		}
 	}
@@ -434,8 +433,8 @@ internal static class ArcTether
 
 	private static Character Find(ZDOID id)
 	{
-		GameObject obj = ((!((Object)ZNetScene.instance != (Object)null)) ? null : ZNetScene.instance.FindInstance(id));
-		if (!((Object)obj != (Object)null))
+		GameObject obj = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(id) : null;
+		if (obj == null)
 		{
 			return null;
 		}

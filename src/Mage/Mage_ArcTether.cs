@@ -75,14 +75,14 @@ public sealed class Mage_ArcTether : MageSkill
 	public override bool CanExecute()
 	{
 		Player localPlayer = Player.m_localPlayer;
-		if (localPlayer == null || ((Character)localPlayer).IsDead())
+		if (localPlayer == null || localPlayer.IsDead())
 		{
 			return false;
 		}
 		_target = PalCombat.UnderCrosshair(RangeNow, PalCombat.IsEnemy);
 		if (_target == null)
 		{
-			((Character)localPlayer).Message(MessageHud.MessageType.Center, "No enemy targeted");
+			localPlayer.Message(MessageHud.MessageType.Center, "No enemy targeted");
 			return false;
 		}
 		return true;
@@ -93,7 +93,7 @@ public sealed class Mage_ArcTether : MageSkill
 		Player localPlayer = Player.m_localPlayer;
 		Character target = _target;
 		_target = null;
-		if (!(localPlayer == null) && !(target == null))
+		if (localPlayer != null && target != null)
 		{
 			ArcTether.Begin(localPlayer, target);
 		}
