@@ -81,7 +81,7 @@ namespace ZallaRex
         internal static string Tip()
         {
             float armor = Current();
-            int range = Mathf.Max(1, Progress.Level());
+            int level = Mathf.Max(1, Progress.Level());
             if (!On)
                 return $"<color=#ffd56a>Armor {armor:0.#}</color>\n" +
                        "<color=#bfb59e>Valheim's own armor: subtracted from each hit, so it stops most of a small hit and little of a big one.</color>";
@@ -91,8 +91,8 @@ namespace ZallaRex
             if (Talents.Stat("bonusarmor") > 0f)
                 bonus += $"\n<color=#bfb59e>{Talents.Stat("bonusarmor"):0.#} of it from Bonus Armor on your gear.</color>";
             return $"<color=#ffd56a>Armor {armor:0.#}</color>{bonus}\n\n" +
-                   $"Blocks {Share(armor, range) * 100f:0.#}% of every hit from a level {range} monster\n" +
-                   $"{Share(armor, range + 20) * 100f:0.#}% from level {range + 20}, {Share(armor, range + 40) * 100f:0.#}% from level {range + 40}\n" +
+                   $"Blocks {Share(armor, level) * 100f:0.#}% of every hit from a level {level} monster\n" +
+                   $"{Share(armor, level + 20) * 100f:0.#}% from level {level + 20}, {Share(armor, level + 40) * 100f:0.#}% from level {level + 40}\n" +
                    $"<color=#bfb59e>Higher-level monsters get through more of it, up to level {MaxAttackerLevel()}. Never more than {Cap?.Value ?? 75f:0}%.</color>";
         }
 

@@ -87,17 +87,17 @@ namespace ZallaRex
                 HashSet<WearNTear> got = new HashSet<WearNTear>();
                 foreach (Collider col in Physics.OverlapSphere(at, radius))
                 {
-                    Ship kit = col != null ? col.GetComponentInParent<Ship>() : null;
-                    WearNTear wnt = kit != null ? kit.GetComponent<WearNTear>() : null;
+                    Ship ship = col != null ? col.GetComponentInParent<Ship>() : null;
+                    WearNTear wnt = ship != null ? ship.GetComponent<WearNTear>() : null;
                     if (wnt == null || !got.Add(wnt)) continue;
-                    float[] at0;
-                    if (_boiled.TryGetValue(wnt, out at0) && Time.time - at0[0] < 0.9f) continue;
-                    if (at0 == null) _boiled.Add(wnt, at0 = new float[1]);
-                    at0[0] = Time.time;
+                    float[] boiledAt;
+                    if (_boiled.TryGetValue(wnt, out boiledAt) && Time.time - boiledAt[0] < 0.9f) continue;
+                    if (boiledAt == null) _boiled.Add(wnt, boiledAt = new float[1]);
+                    boiledAt[0] = Time.time;
 
                     HitData hit = new HitData();
                     hit.m_damage.m_damage = wnt.m_health * Mathf.Max(0f, MonsterAbilities.BoilingBoat.Value) / 100f;
-                    hit.m_point = kit.transform.position;
+                    hit.m_point = ship.transform.position;
                     hit.m_toolTier = 100;
                     if (!from.IsNone()) hit.m_attacker = from;
                     try { wnt.Damage(hit); } catch { }

@@ -166,21 +166,21 @@ internal static class EitrLog
     {
 
         [HarmonyPriority(Priority.First)]
-        private static void Prefix(Player __instance, out S __state)
+        private static void Prefix(Player __instance, out State __state)
         {
-            __state = new S();
+            __state = new State();
             if (!Mine(__instance)) {
                 return;
             }
             _statsDepth++;
             _addsInStats = 0f;
-            __state = new S {
+            __state = new State {
                 On = true, Eitr = EitrF.Invoke(__instance), Paused = TimerF.Invoke(__instance) > 0f
             };
         }
 
         [HarmonyPriority(Priority.Last)]
-        private static void Postfix(Player __instance, float __0, S __state)
+        private static void Postfix(Player __instance, float __0, State __state)
         {
             if (!__state.On) {
                 return;
@@ -210,7 +210,7 @@ internal static class EitrLog
             }
         }
 
-        private struct S
+        private struct State
         {
 
             public bool On;

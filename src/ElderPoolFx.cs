@@ -19,7 +19,7 @@ namespace ZallaRex
         private static ZRoutedRpc _registeredOn;
         private const string Rpc = "ZallaRex_PoisonPool";
         private const string Boss = "gd_king";
-        private static readonly AccessTools.FieldRef<Projectile, HitData.DamageTypes> ProjDamage = Ref();
+        private static readonly AccessTools.FieldRef<Projectile, HitData.DamageTypes> ProjDamage = DamageRef();
         private static readonly AccessTools.FieldRef<Projectile, Character> ProjOwner = OwnerRef();
         internal static readonly Color Fire = new Color(1f, 0.42f, 0.1f);
         internal static readonly Color Pink = new Color(1f, 0.3f, 0.75f);
@@ -27,7 +27,7 @@ namespace ZallaRex
         internal static readonly Color Green = new Color(0.45f, 0.85f, 0.2f);
         internal static readonly Color Ice = new Color(0.6f, 0.85f, 1f);
         internal static readonly Color Tar = new Color(0.42f, 0.28f, 0.12f);
-        private static AccessTools.FieldRef<Projectile, HitData.DamageTypes> Ref()
+        private static AccessTools.FieldRef<Projectile, HitData.DamageTypes> DamageRef()
         {
             try { return AccessTools.FieldRefAccess<Projectile, HitData.DamageTypes>("m_damage"); }
             catch { return null; }
@@ -43,9 +43,9 @@ namespace ZallaRex
 
         internal static void Build(Func<string, UnityEngine.GameObject> find, Transform container)
         {
-            var th = find(Boss)?.GetComponent<Humanoid>();
-            if (th?.m_defaultItems == null) return;
-            foreach (var item in th.m_defaultItems)
+            var humanoid = find(Boss)?.GetComponent<Humanoid>();
+            if (humanoid?.m_defaultItems == null) return;
+            foreach (var item in humanoid.m_defaultItems)
             {
                 var proj = item ? item.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_attack?.m_attackProjectile : null;
                 if (proj) _shots.Add(proj.name);
@@ -133,9 +133,9 @@ namespace ZallaRex
         // weapon's or the projectile's name.
         internal static void BuildYagluth(Func<string, UnityEngine.GameObject> find, Transform container)
         {
-            var th = find("GoblinKing")?.GetComponent<Humanoid>();
-            if (th?.m_defaultItems == null) return;
-            foreach (var item in th.m_defaultItems)
+            var humanoid = find("GoblinKing")?.GetComponent<Humanoid>();
+            if (humanoid?.m_defaultItems == null) return;
+            foreach (var item in humanoid.m_defaultItems)
             {
                 var proj = item ? item.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_attack?.m_attackProjectile : null;
                 if (proj == null) continue;
@@ -174,10 +174,10 @@ namespace ZallaRex
 
         internal static void BuildModer(Func<string, UnityEngine.GameObject> find, Transform container)
         {
-            var th = find("Dragon")?.GetComponent<Humanoid>();
-            if (th?.m_defaultItems == null) return;
-            var spits = new List<string>();
-            foreach (var item in th.m_defaultItems)
+            var humanoid = find("Dragon")?.GetComponent<Humanoid>();
+            if (humanoid?.m_defaultItems == null) return;
+            var otherShots = new List<string>();
+            foreach (var item in humanoid.m_defaultItems)
             {
                 var proj = item ? item.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_attack?.m_attackProjectile : null;
                 if (proj == null) continue;
@@ -186,11 +186,11 @@ namespace ZallaRex
                 if (itemName.Contains("spit") || itemName.Contains("shotgun") || itemName.Contains("ice"))
                     _moderBolts.Add(proj.name);
                 else
-                    spits.Add(proj.name);
+                    otherShots.Add(proj.name);
             }
             // no spit / shotgun / ice weapon found: every other projectile counts
             if (_moderBolts.Count == 0)
-                foreach (var s in spits) _moderBolts.Add(s);
+                foreach (var s in otherShots) _moderBolts.Add(s);
             Plugin.Log.LogInfo("Moder Ice Storm: ice bolts are " +
                 (_moderBolts.Count > 0 ? string.Join(", ", _moderBolts) : "none found (no storms)"));
         }

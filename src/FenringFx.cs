@@ -97,9 +97,9 @@ namespace ZallaRex
             st.HadTarget = target != null;
             if (!edge || !MonsterAbilities.FenringHowl.Value || Time.time < st.NextHowl || c.IsTamed()) return;
             st.NextHowl = Time.time + Mathf.Max(1f, MonsterAbilities.FenHowlCooldown.Value);
-            try { var fr = new ZPackage(); fr.Write(15); fr.Write(c.transform.position + Vector3.up * 0.2f);
-                fr.Write(2.2f); fr.Write(new Vector3(0.6f, 0.6f, 0.75f));
-                ZallaRex.Paladin.PalVisuals.SendPackage(fr); } catch {}
+            try { var pkg = new ZPackage(); pkg.Write(15); pkg.Write(c.transform.position + Vector3.up * 0.2f);
+                pkg.Write(2.2f); pkg.Write(new Vector3(0.6f, 0.6f, 0.75f));
+                ZallaRex.Paladin.PalVisuals.SendPackage(pkg); } catch {}
             PackHowlFx.PlayHowl(c);
             float rad = Mathf.Max(1f, MonsterAbilities.FenHowlRadius.Value);
             foreach (var other in Character.GetAllCharacters())

@@ -9,7 +9,7 @@ namespace ZallaRex
     // it happens. The burst's damage is the strongest of the monster's default items, 50 if none has any.
     internal static class FlareUpFx
     {
-        private static readonly Dictionary<string, float> _ball = new Dictionary<string, float>();
+        private static readonly Dictionary<string, float> _burstDamage = new Dictionary<string, float>();
 
         internal static void Build(System.Func<string, GameObject> find, Transform container)
         {
@@ -24,7 +24,7 @@ namespace ZallaRex
                     if (s == null) { continue; }
                     dmg = Mathf.Max(dmg, s.m_damages.GetTotalDamage());
                 }
-                if (name.Length > 0) { _ball[name] = dmg > 0f ? dmg : 50f; }
+                if (name.Length > 0) { _burstDamage[name] = dmg > 0f ? dmg : 50f; }
             }
         }
 
@@ -32,7 +32,7 @@ namespace ZallaRex
         internal static void Died(Character c)
         {
             if (c == null || c.IsPlayer() || MonsterAbilities.FlareUp == null || !MonsterAbilities.FlareUp.Value) { return; }
-            if (!_ball.TryGetValue(Utils.GetPrefabName(c.gameObject), out float dmg)) { return; }
+            if (!_burstDamage.TryGetValue(Utils.GetPrefabName(c.gameObject), out float dmg)) { return; }
             var zv = c.GetComponent<ZNetView>();
             if (zv == null || !zv.IsValid() || !zv.IsOwner()) { return; }
             if (MonsterControl.Stars(c) < MonsterAbilities.FlareUpLevel.Value) { return; }

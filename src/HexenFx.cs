@@ -22,7 +22,7 @@ internal static class HexenFx
         public bool On;
         public float Next, NextNova;
     }
-    private static HashSet<string> _h, _k;
+    private static HashSet<string> _hexenNames, _krigenNames;
     private static HashSet<string> List(ref HashSet<string> set, ConfigEntry<string> e, string def)
     {
         if (set == null)
@@ -34,10 +34,10 @@ internal static class HexenFx
         return set;
     }
     private static bool IsHexen(Character c)
-        => c != null && !c.IsPlayer() && List(ref _h, MonsterAbilities.HexenMonsters, "JotunWitch").Contains(Utils.GetPrefabName(c.gameObject));
+        => c != null && !c.IsPlayer() && List(ref _hexenNames, MonsterAbilities.HexenMonsters, "JotunWitch").Contains(Utils.GetPrefabName(c.gameObject));
     private static bool IsKrigen(Character c)
         => c != null && !c.IsPlayer()
-            && _krigen.GetValue(c, k => List(ref _k, MonsterAbilities.KrigenMonsters, "JotunWarrior").Contains(Utils.GetPrefabName(k.gameObject)) ? Yes : No) == Yes;
+            && _krigen.GetValue(c, k => List(ref _krigenNames, MonsterAbilities.KrigenMonsters, "JotunWarrior").Contains(Utils.GetPrefabName(k.gameObject)) ? Yes : No) == Yes;
 
     // Hot path: cached lookups and a float compare.
     internal static float Speed(Character c)

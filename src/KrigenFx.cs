@@ -12,7 +12,7 @@ internal static class KrigenFx
     private static readonly ConditionalWeakTable<MonsterAI, float[]> _next = new ConditionalWeakTable<MonsterAI, float[]>();
     private static readonly object Yes = new object();
     private static readonly object No = new object();
-    private static HashSet<string> _k, _h;
+    private static HashSet<string> _krigenNames, _hexenNames;
     private static HashSet<string> List(ref HashSet<string> set, ConfigEntry<string> e, string def)
     {
         if (set == null)
@@ -25,7 +25,7 @@ internal static class KrigenFx
     }
     private static bool IsKrigen(Character c)
         => c != null && !c.IsPlayer()
-            && _krigen.GetValue(c, k => List(ref _k, MonsterAbilities.KrigenMonsters, "JotunWarrior").Contains(Utils.GetPrefabName(k.gameObject)) ? Yes : No) == Yes;
+            && _krigen.GetValue(c, k => List(ref _krigenNames, MonsterAbilities.KrigenMonsters, "JotunWarrior").Contains(Utils.GetPrefabName(k.gameObject)) ? Yes : No) == Yes;
     internal static void Tick(MonsterAI ai)
     {
         if (MonsterAbilities.JotunPride == null || !MonsterAbilities.JotunPride.Value) return;
@@ -35,7 +35,7 @@ internal static class KrigenFx
         if (Time.time < next[0]) return;
         next[0] = Time.time + 1f;
         if (c.IsDead() || MonsterControl.Stars(c) < MonsterAbilities.JotunPrideLevel.Value) return;
-        var hexen = List(ref _h, MonsterAbilities.HexenMonsters, "JotunWitch");
+        var hexen = List(ref _hexenNames, MonsterAbilities.HexenMonsters, "JotunWitch");
         float r = Mathf.Max(1f, MonsterAbilities.JotunPrideRange.Value);
         bool near = false;
         foreach (Character other in Character.GetAllCharacters())

@@ -46,7 +46,7 @@ namespace ZallaRex
         static Dictionary<string, List<KeyValuePair<float, int>>> _known;
         static ObjectDB _knownDb;
         static string _knownMats;
-        static int _knownList = -1;
+        static int _knownListVersion = -1;
 
         static readonly Regex EffectsArray = new Regex(@"""Effects""\s*:\s*\[(.*?)\]", RegexOptions.Singleline);
         static readonly Regex EffectObj = new Regex(@"\{[^{}]*\}", RegexOptions.Singleline);
@@ -139,10 +139,10 @@ namespace ZallaRex
         {
             if (item?.m_shared == null || ObjectDB.instance == null) return 0;
             Parse();
-            if (_knownDb != ObjectDB.instance || _knownMats != _materialsParsed || _knownList != LootList.Version)
+            if (_knownDb != ObjectDB.instance || _knownMats != _materialsParsed || _knownListVersion != LootList.Version)
             {
                 _known = null; _guessed.Clear(); _base.Clear();
-                _knownDb = ObjectDB.instance; _knownMats = _materialsParsed; _knownList = LootList.Version;
+                _knownDb = ObjectDB.instance; _knownMats = _materialsParsed; _knownListVersion = LootList.Version;
             }
             if (_base.TryGetValue(item.m_shared.m_name, out int b)) return b;
             int lvl;

@@ -1133,8 +1133,8 @@ internal static class ZallarexLoot
             if (p.Length != 2 || !int.TryParse(p[1].Trim(), out int v)) continue;
             string key = p[0].Trim();
             if (key.Length == 0) continue;
-            bool whosQuest = key.StartsWith("$", StringComparison.Ordinal) ? killed.Contains(key) : me.HaveUniqueKey(key); // ZallaRex's own record : Valheim's own record
-            if (!whosQuest) continue;
+            bool defeated = key.StartsWith("$", StringComparison.Ordinal) ? killed.Contains(key) : me.HaveUniqueKey(key); // ZallaRex's own record : Valheim's own record
+            if (!defeated) continue;
             t = Mathf.Max(t, Mathf.Clamp(v, 0, TierLevels.Length - 1));
         }
         return t;

@@ -564,7 +564,7 @@ namespace ZallaRex
                 Crits.ShowCrit(target, target.GetCenterPoint(), false);
             }
 
-            float wasted = Mathf.Max(0f, target.GetMaxHealth() - target.GetHealth());
+            float missing = Mathf.Max(0f, target.GetMaxHealth() - target.GetHealth());
 
             // Holy heals.
             if (school == Holy)
@@ -585,9 +585,9 @@ namespace ZallaRex
                 if (At(Nature, 75) && target == Me)
                     SkillEffects.Apply(Thornskin, 5f, 1, 1,
                         "Melee attackers take 10% back");
-                if (At(Nature, 100) && amount > wasted)
+                if (At(Nature, 100) && amount > missing)
                     SkillEffects.Shield(target, Verdant,
-                        Mathf.Min(amount - wasted, target.GetMaxHealth() * 0.1f), 10f);
+                        Mathf.Min(amount - missing, target.GetMaxHealth() * 0.1f), 10f);
             }
 
             return amount;

@@ -1397,10 +1397,10 @@ namespace ZallaRex
         {
             if (FulingHeal == null || !FulingHeal.Value) return;
             GameObject greydwarfProto = find("Greydwarf_Shaman");
-            GameObject gojallProto = find("GoblinShaman");
+            GameObject goblinProto = find("GoblinShaman");
             Humanoid gd = greydwarfProto ? greydwarfProto.GetComponent<Humanoid>() : null;
-            Humanoid gojall = gojallProto ? gojallProto.GetComponent<Humanoid>() : null;
-            if (gd == null || gojall == null)
+            Humanoid goblin = goblinProto ? goblinProto.GetComponent<Humanoid>() : null;
+            if (gd == null || goblin == null)
             {
                 Plugin.Log.LogWarning("Monster abilities: Greydwarf_Shaman or GoblinShaman not found; "
                     + "no Fuling Shaman heal.");
@@ -1410,20 +1410,20 @@ namespace ZallaRex
             GameObject healSrc = null, shieldSrc = null;
             foreach (GameObject item in Items(gd))
                 if (Targets(item, "FriendHurt") || item.name.ToLowerInvariant().Contains("heal")) { healSrc = item; break; }
-            foreach (GameObject item in Items(gojall))
+            foreach (GameObject item in Items(goblin))
             {
                 string l = item.name.ToLowerInvariant();
                 if (l.Contains("protect") || l.Contains("shield")) { shieldSrc = item; break; }
             }
             if (shieldSrc == null)
-                foreach (GameObject item in Items(gojall))
+                foreach (GameObject item in Items(goblin))
                     if (Shared(item) != null && !Targets(item, "Enemy")) { shieldSrc = item; break; }
             if (healSrc == null || Shared(healSrc)?.m_attack == null)
             {
                 Plugin.Log.LogWarning("Monster abilities: the Greydwarf Shaman's heal wasn't found; no Fuling Shaman heal.");
                 return;
             }
-            foreach (GameObject item in Items(gojall))
+            foreach (GameObject item in Items(goblin))
                 if (item.name == "ZallaRex_GoblinShaman_Heal") return;
 
             // A copy of the heal item under the Fuling's own name, so the shaman casts it as the Greydwarf
@@ -1441,9 +1441,9 @@ namespace ZallaRex
             shared.m_aiAttackInterval = Mathf.Max(1f, FulingHealCooldown.Value);
             shared.m_aiPrioritized = true;
 
-            var items = new List<GameObject>(gojall.m_defaultItems ?? new GameObject[0]);
+            var items = new List<GameObject>(goblin.m_defaultItems ?? new GameObject[0]);
             items.Add(heal);
-            gojall.m_defaultItems = items.ToArray();
+            goblin.m_defaultItems = items.ToArray();
             ZallarexItems.AddExtraPrefab(heal);
             Plugin.Log.LogInfo(string.Format(
                 "Monster abilities: Fuling Shamans heal (copy of {0}, animation '{1}' from {2}, every {3:0} s, "

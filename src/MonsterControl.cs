@@ -16,16 +16,16 @@ namespace ZallaRex
     internal const string HealthKeyName = "zallarex_hpkey";
     const int HealthFormulaVersion = 6;   // bump when the health formula changes: nets rebuild under it
 
-    struct gg { public Harmony h; }
+    struct PatchContext { public Harmony h; }
     static readonly Dictionary<string, Table> _parsed = new Dictionary<string, Table>();
 
-    static void pb(Type t, string method, Type patch, string prefix, string postfix, ref gg a)
+    static void TryPatch(Type t, string method, Type patch, string prefix, string postfix, ref PatchContext ctx)
     {
       try
       {
         MethodInfo m = AccessTools.Method(t, method);
         if (m == null) { Plugin.Log.LogWarning("Monster controller: " + t.Name + "." + method + " not found (game update?)"); return; }
-        a.h.Patch(m,
+        ctx.h.Patch(m,
           prefix: prefix != null ? new HarmonyMethod(patch, prefix) : null,
           postfix: postfix != null ? new HarmonyMethod(patch, postfix) : null);
       }
@@ -294,18 +294,18 @@ namespace ZallaRex
 
     internal static void Patch(Harmony h)
     {
-      gg v = default(gg);
-      v.h = h;
-      pb(typeof(Character), "SetupMaxHealth", typeof(MonsterHealthPatch), "Prefix", null, ref v);
-      pb(typeof(Attack), "GetLevelDamageFactor", typeof(MonsterDamagePatch), null, "Postfix", ref v);
-      pb(typeof(CharacterDrop), "GenerateDropList", typeof(MonsterLootPatch), "Prefix", "Postfix", ref v);
+      PatchContext ctx = default(PatchContext);
+      ctx.h = h;
+      TryPatch(typeof(Character), "SetupMaxHealth", typeof(MonsterHealthPatch), "Prefix", null, ref ctx);
+      TryPatch(typeof(Attack), "GetLevelDamageFactor", typeof(MonsterDamagePatch), null, "Postfix", ref ctx);
+      TryPatch(typeof(CharacterDrop), "GenerateDropList", typeof(MonsterLootPatch), "Prefix", "Postfix", ref ctx);
       // the game's difficulty damage scaling is neutralised while monster control is on:
       // the monster knobs already carry the damage budget
-      pb(typeof(Game), "GetDifficultyDamageScaleEnemy", typeof(MonsterControl), null, "NoVanillaScale", ref v);
-      pb(typeof(Game), "GetDifficultyDamageScalePlayer", typeof(MonsterControl), null, "NoVanillaScale", ref v);
+      TryPatch(typeof(Game), "GetDifficultyDamageScaleEnemy", typeof(MonsterControl), null, "NoVanillaScale", ref ctx);
+      TryPatch(typeof(Game), "GetDifficultyDamageScalePlayer", typeof(MonsterControl), null, "NoVanillaScale", ref ctx);
       // console spawn level (`spawn <name> <amount> <level>`): remember which Characters
       // came out of the console so the roll leaves them alone
-      pb(typeof(Terminal), "TryRunCommand", typeof(ConsoleSpawnLevel), "Before", "After", ref v);
+      TryPatch(typeof(Terminal), "TryRunCommand", typeof(ConsoleSpawnLevel), "Before", "After", ref ctx);
     }
 
     static void NoVanillaScale(ref float __result)

@@ -634,9 +634,9 @@ namespace ZallaRex
             if (a == null) return;
             long id = a.GetPlayerID();
             if (id == 0) return;
-            HashSet<long> names;
-            if (!_hitBy.TryGetValue(c, out names)) _hitBy[c] = names = new HashSet<long>();
-            names.Add(id);
+            HashSet<long> ids;
+            if (!_hitBy.TryGetValue(c, out ids)) _hitBy[c] = ids = new HashSet<long>();
+            ids.Add(id);
             if (Time.time >= _nextPrune) Prune();
         }
 
@@ -656,11 +656,11 @@ namespace ZallaRex
         {
             var list = new List<Player>();
             if (c == null) return list;
-            HashSet<long> names;
-            if (_hitBy.TryGetValue(c, out names))
+            HashSet<long> ids;
+            if (_hitBy.TryGetValue(c, out ids))
             {
                 foreach (Player p in Player.GetAllPlayers())
-                    if (p != null && !p.IsDead() && names.Contains(p.GetPlayerID()) && !list.Contains(p)) list.Add(p);
+                    if (p != null && !p.IsDead() && ids.Contains(p.GetPlayerID()) && !list.Contains(p)) list.Add(p);
                 _hitBy.Remove(c);
             }
             var nearby = new List<Player>();
@@ -701,13 +701,13 @@ namespace ZallaRex
                 Vector3 pos = pkg.ReadVector3();
                 int kind = pkg.ReadInt(), tier = pkg.ReadInt(), ilvl = pkg.ReadInt();
                 int n = pkg.ReadInt();
-                long my = Party.MyId, myGame = me.GetPlayerID();
+                long myUserId = Party.MyId, myPlayerId = me.GetPlayerID();
                 bool mine = false; bool party = false;
                 for (int i = 0; i < n; i++)
                 {
-                    long game = pkg.ReadLong();
-                    if (pkg.ReadLong() == myGame || game == my) mine = true;
-                    else if (Party.InParty && Party.Members.Exists(m => m.Id == game)) party = true;
+                    long userId = pkg.ReadLong();
+                    if (pkg.ReadLong() == myPlayerId || userId == myUserId) mine = true;
+                    else if (Party.InParty && Party.Members.Exists(m => m.Id == userId)) party = true;
                 }
                 if (!mine)
                 {

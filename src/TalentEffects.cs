@@ -74,14 +74,14 @@ namespace ZallaRex
             if (m_character == null || m_character != Player.m_localPlayer) return;
             if (ResBluntPct > 0f || ResSlashPct > 0f || ResPiercePct > 0f)
             {
-                float pre3 = hit.GetTotalDamage();
+                float pre = hit.GetTotalDamage();
                 hit.m_damage.m_blunt *= Mathf.Clamp01(1f - ResBluntPct / 100f);
                 hit.m_damage.m_slash *= Mathf.Clamp01(1f - ResSlashPct / 100f);
                 hit.m_damage.m_pierce *= Mathf.Clamp01(1f - ResPiercePct / 100f);
                 // Scales the tracked reduction keep by this share of the reduction.
                 float post = hit.GetTotalDamage();
-                if (pre3 > 0f && post < pre3 && Balance.LastReductionKeep > 0f)
-                    Balance.LastReductionKeep *= post / pre3;
+                if (pre > 0f && post < pre && Balance.LastReductionKeep > 0f)
+                    Balance.LastReductionKeep *= post / pre;
             }
             // Thorns: reflect to the attacker.
             if (ThornsPct > 0f && attacker != null && attacker != m_character

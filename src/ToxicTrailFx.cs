@@ -19,10 +19,10 @@ namespace ZallaRex
             foreach (var raw in (MonsterAbilities.ToxicTrailMonsters?.Value ?? "Blob").Split(','))
             {
                 var name = raw.Trim();
-                var th = name.Length > 0 ? find(name)?.GetComponent<Humanoid>() : null;
+                var humanoid = name.Length > 0 ? find(name)?.GetComponent<Humanoid>() : null;
                 float dmg = 0f;
-                if (th?.m_defaultItems != null)
-                    foreach (var item in th.m_defaultItems)
+                if (humanoid?.m_defaultItems != null)
+                    foreach (var item in humanoid.m_defaultItems)
                     {
                         var shared = item ? item.GetComponent<ItemDrop>()?.m_itemData?.m_shared : null;
                         if (shared != null) dmg = Mathf.Max(dmg, shared.m_damages.GetTotalDamage());

@@ -14,9 +14,9 @@ namespace ZallaRex
         internal static int Hash, LastHash;
         private static HashSet<string> _who;
 
-        private static AccessTools.FieldRef<Projectile, HitData.DamageTypes> DR()
+        private static AccessTools.FieldRef<Projectile, HitData.DamageTypes> DamageRef()
         { try { return AccessTools.FieldRefAccess<Projectile, HitData.DamageTypes>("m_damage"); } catch { return null; } }
-        private static AccessTools.FieldRef<Projectile, Character> OR()
+        private static AccessTools.FieldRef<Projectile, Character> OwnerRef()
         { try { return AccessTools.FieldRefAccess<Projectile, Character>("m_owner"); } catch { return null; } }
 
         private static bool Is(Character c)
@@ -70,12 +70,12 @@ namespace ZallaRex
                      MonsterAbilities.LastLightPct.Value, new Vector3(1f, 0.85f, 0.5f));
         }
 
-        private static void Once(Character c, ZDO zdo, int flag, int shield, float pct,
-            float below, float size, Vector3 colour)
+        private static void Once(Character c, ZDO zdo, int flag, int shield, float hp,
+            float below, float shieldPct, Vector3 colour)
         {
-            if (zdo.GetBool(flag) || pct >= Mathf.Clamp01(below / 100f)) return;
+            if (zdo.GetBool(flag) || hp >= Mathf.Clamp01(below / 100f)) return;
             zdo.Set(flag, true);
-            float guard = c.GetMaxHealth() * Mathf.Max(0f, size) / 100f;
+            float guard = c.GetMaxHealth() * Mathf.Max(0f, shieldPct) / 100f;
             if (guard <= 0f) return;
             SkillEffects.Shield(c, shield, guard, 600f);
             try
@@ -90,9 +90,9 @@ namespace ZallaRex
             catch { }
         }
 
-        private static readonly AccessTools.FieldRef<Projectile, HitData.DamageTypes> ProjDamage = DR();
-        private static readonly AccessTools.FieldRef<Projectile, Character> ProjOwner = OR();
-        private static readonly List<KeyValuePair<Vector3, float>> _patches =
+        private static readonly AccessTools.FieldRef<Projectile, HitData.DamageTypes> ProjDamage = DamageRef();
+        private static readonly AccessTools.FieldRef<Projectile, Character> ProjOwner = OwnerRef();
+        private static readonly List<KeyValuePair<Vector3, float>> _recentPools =
             new List<KeyValuePair<Vector3, float>>();
 
         internal static void OrbLanded(Projectile proj, Vector3 point)
@@ -112,10 +112,10 @@ namespace ZallaRex
 
             // No new pool where one raised recently is still burning.
             float now = Time.time;
-            _patches.RemoveAll(k => now - k.Value > secs);
-            foreach (KeyValuePair<Vector3, float> k in _patches)
+            _recentPools.RemoveAll(k => now - k.Value > secs);
+            foreach (KeyValuePair<Vector3, float> k in _recentPools)
                 if (Vector3.Distance(k.Key, point) < radius * 0.8f) return;
-            _patches.Add(new KeyValuePair<Vector3, float>(point, now));
+            _recentPools.Add(new KeyValuePair<Vector3, float>(point, now));
 
             float dmg = d.GetTotalDamage() * Mathf.Max(0f, MonsterAbilities.HaloPct.Value) / 100f;
             ElderPoolFx.Announce(point, radius, secs, dmg, owner.GetZDOID(), 7);

@@ -142,11 +142,11 @@ namespace ZallaRex
 			// Console check: which projectile the lightning staff would fire
 		internal static void CheckCommand(Terminal.ConsoleEventArgs args)
 		{
-			Terminal rows = args.Context;
-			if (ZNetScene.instance == null) { rows.AddString("Load into a world first."); return; }
+			Terminal terminal = args.Context;
+			if (ZNetScene.instance == null) { terminal.AddString("Load into a world first."); return; }
 			_searched = false; _eikthyrBolt = null;
 			GameObject bolt = EikthyrBolt();
-			rows.AddString("Lightning staff now fires: " + (bolt != null ? bolt.name : "the ember bolt (no safe lightning bolt found)")
+			terminal.AddString("Lightning staff now fires: " + (bolt != null ? bolt.name : "the ember bolt (no safe lightning bolt found)")
 				+ (bolt != null && SpawnsCreature(bolt) ? "  <color=red>SPAWNS A CREATURE</color>" : ""));
             // Flight tuning from the staff's shared data.
             try
@@ -162,12 +162,12 @@ namespace ZallaRex
                     float ttl = sr > 0f && vel > 1f ? Mathf.Max(pp.m_ttl, sr / vel + 0.25f) : pp.m_ttl;
                     float tip = vel * ttl;
                     if (sr > 0f) tip = Mathf.Min(tip, sr);
-                    rows.AddString(string.Format("  Speed {0:0.#} m/s, lifetime {1:0.##} s (made long enough for the range cap: {2:0.##} s), flies straight (no drop). Reach: {3:0.#} m",
+                    terminal.AddString(string.Format("  Speed {0:0.#} m/s, lifetime {1:0.##} s (made long enough for the range cap: {2:0.##} s), flies straight (no drop). Reach: {3:0.#} m",
                         vel, pp.m_ttl, ttl, tip)
                         + (sr > 0f ? string.Format(" (\"Staff projectile range (m)\" is {0:0} m)", sr) : " (no staff range cap)"));
                 }
             }
-            catch (Exception e) { rows.AddString("  (couldn't read its flight numbers: " + e.Message + ")"); }
+            catch (Exception e) { terminal.AddString("  (couldn't read its flight numbers: " + e.Message + ")"); }
 			GameObject exactHit = null, handDown = null;
 			foreach (GameObject p in ZNetScene.instance.m_prefabs)
 			{
@@ -183,22 +183,22 @@ namespace ZallaRex
 				if (handDown == null && p.GetComponent<Projectile>() != null) handDown = p;
 			}
 			exactHit = exactHit ?? handDown;
-			rows.AddString("The old search would have fired: " + (exactHit != null ? exactHit.name : "nothing")
+			terminal.AddString("The old search would have fired: " + (exactHit != null ? exactHit.name : "nothing")
 				+ (exactHit != null && SpawnsCreature(exactHit) ? "  <color=red>SPAWNS A CREATURE (the bug)</color>" : ""));
-			rows.AddString("Weapons with lightning damage it could use:");
+			terminal.AddString("Weapons with lightning damage it could use:");
 			foreach (GameObject wep in LightningWeapons())
 			{
 				GameObject wproj = wep.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile;
-				rows.AddString("  " + wep.name + " -> " + wproj.name + (Modded(wep.name) ? " (modded)" : "")
+				terminal.AddString("  " + wep.name + " -> " + wproj.name + (Modded(wep.name) ? " (modded)" : "")
 					+ (SpawnsCreature(wproj) ? "  <color=red>spawns a creature</color>" : ""));
 			}
-			rows.AddString("Every projectile with \"eikthyr\" in its name:");
+			terminal.AddString("Every projectile with \"eikthyr\" in its name:");
 			foreach (GameObject p in ZNetScene.instance.m_prefabs)
 			{
 				if (p == null || p.name.IndexOf("eikthyr", StringComparison.OrdinalIgnoreCase) < 0) continue;
 				GameObject pr = p.GetComponent<Projectile>() != null ? p : p.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_attack?.m_attackProjectile;
 				if (pr == null || pr.GetComponent<Projectile>() == null) continue;
-				rows.AddString("  " + p.name + (pr != p ? " -> " + pr.name : "") + (SpawnsCreature(pr) ? "  <color=red>spawns a creature</color>" : ""));
+				terminal.AddString("  " + p.name + (pr != p ? " -> " + pr.name : "") + (SpawnsCreature(pr) ? "  <color=red>spawns a creature</color>" : ""));
 			}
 		}
 

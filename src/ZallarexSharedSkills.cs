@@ -30,8 +30,8 @@ internal static class SharedSkills
     {
         if (p == null || !ZallarexSkills.On) return 0f;
         if (p == Player.m_localPlayer) return ZallarexSkills.Level(p, UtilitySkills.AnimalHandling);
-        var zdo = p.GetComponent<ZNetView>();
-        return zdo != null && zdo.IsValid() ? zdo.GetZDO().GetFloat(KAnimals, 0f) : 0f;
+        var nv = p.GetComponent<ZNetView>();
+        return nv != null && nv.IsValid() ? nv.GetZDO().GetFloat(KAnimals, 0f) : 0f;
     }
 
     internal static float BestAnimalHandling(Vector3 at, float range)

@@ -294,12 +294,12 @@ namespace ZallaRex
             // Impactful Skills does the same jobs, so warn that the two stack.
             if (Chainloader.PluginInfos.ContainsKey("SomeModder.ImpactfulSkills"))
                 Plugin.Log.LogWarning("Impactful Skills is installed. ZallaRex's skill system does the same jobs, so the two will stack on the skills both change. Removing Impactful Skills is recommended.");
-            ov(typeof(Skills), nameof(Skills.Awake), null, null, nameof(SkillsAwake));
-            ov(typeof(Skills), nameof(Skills.IsSkillValid), new[] { typeof(Skills.SkillType) }, null, nameof(IsValid));
-            ov(typeof(Skills), nameof(Skills.RaiseSkill), new[] { typeof(Skills.SkillType), typeof(float) }, nameof(BlockVanillaRaise), null);
-            ov(typeof(Localization), "SetupLanguage", null, null, nameof(LanguageChanged));
-            ov(typeof(Skills), nameof(Skills.Load), null, null, nameof(SkillsLoaded));
-            ov(typeof(Skills), "GetSkillList", null, null, nameof(HideRetired));
+            Hook(typeof(Skills), nameof(Skills.Awake), null, null, nameof(SkillsAwake));
+            Hook(typeof(Skills), nameof(Skills.IsSkillValid), new[] { typeof(Skills.SkillType) }, null, nameof(IsValid));
+            Hook(typeof(Skills), nameof(Skills.RaiseSkill), new[] { typeof(Skills.SkillType), typeof(float) }, nameof(BlockVanillaRaise), null);
+            Hook(typeof(Localization), "SetupLanguage", null, null, nameof(LanguageChanged));
+            Hook(typeof(Skills), nameof(Skills.Load), null, null, nameof(SkillsLoaded));
+            Hook(typeof(Skills), "GetSkillList", null, null, nameof(HideRetired));
 
             // Epic Loot builds its "Enchanting Categories" window by reading
             // every item's skillType and finding its display name, so ZallaRex's
@@ -319,7 +319,7 @@ namespace ZallaRex
                 catch (Exception e) { Plugin.Log.LogWarning("Skills: Epic Loot enchanting categories: " + e.Message); }
             }
 
-            void ov(Type t, string method, Type[] args, string prefix = null, string postfix = null)
+            void Hook(Type t, string method, Type[] args, string prefix = null, string postfix = null)
             {
                 try
                 {

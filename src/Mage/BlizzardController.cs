@@ -351,7 +351,7 @@ internal sealed class BlizzardBounds : MonoBehaviour
                 ps.transform.position = transform.position + Vector3.up * Height;
                 ps.transform.rotation = Quaternion.identity;
                 // whose scale the inherited shape size is in, so the area stays the radius asked for
-                var parent = Mathf.Max(0.001f, ps.transform.lossyScale.x);
+                var parentScale = Mathf.Max(0.001f, ps.transform.lossyScale.x);
 
                 // a flat box at the top, the size of the area, falling straight down; the sprites keep the global gravity
                 var shape = ps.shape;
@@ -359,7 +359,7 @@ internal sealed class BlizzardBounds : MonoBehaviour
                 shape.shapeType = ParticleSystemShapeType.Box;
                 shape.position = Vector3.zero;
                 shape.rotation = new Vector3(90f, 0f, 0f);
-                shape.scale = new Vector3(radius * 2f / parent, radius * 2f / parent, 0.1f);
+                shape.scale = new Vector3(radius * 2f / parentScale, radius * 2f / parentScale, 0.1f);
 
                 var main = ps.main;
                 main.simulationSpace = ParticleSystemSimulationSpace.World;   // do not follow the mist

@@ -340,7 +340,7 @@ namespace ZallaRex.Mage
     [HarmonyPatch(typeof(Player), "UpdateFood")]
     internal static class ChainIgnitionTickShare
     {
-        private static float _clean;
+        private static float _nextClean;
 
         static void Postfix(Player __instance)
         {
@@ -349,9 +349,9 @@ namespace ZallaRex.Mage
             {
                 ChainIgnition.Register();
                 ChainIgnition.Share(__instance);
-                if (Time.time > _clean)
+                if (Time.time > _nextClean)
                 {
-                    _clean = Time.time + 5f;
+                    _nextClean = Time.time + 5f;
                     ChainIgnition.Clean();
                 }
             }

@@ -203,25 +203,25 @@ namespace ZallaRex.Mage
         public override string BuildDescription()
         {
             var all = new StringBuilder();
-            var core = new StringBuilder();
+            var next = new StringBuilder();
             all.AppendLine(Localization.instance.Localize(Description));
             all.AppendLine();
 
-            AppendStat(all, core, "Fire Damage Per Second", l => ZallarexUtils.CalculateSkillValue(this, l), "");
-            AppendStat(all, core, "Duration", l => ZallarexUtils.CalculateSkillDuration(this, l), "s");
-            AppendStat(all, core, "Radius", l => ZallarexUtils.CalculateSkillAoe(this, l), "m");
-            AppendStat(all, core, "Cast Range", l => RangeAt(l), "m");
+            AppendStat(all, next, "Fire Damage Per Second", l => ZallarexUtils.CalculateSkillValue(this, l), "");
+            AppendStat(all, next, "Duration", l => ZallarexUtils.CalculateSkillDuration(this, l), "s");
+            AppendStat(all, next, "Radius", l => ZallarexUtils.CalculateSkillAoe(this, l), "m");
+            AppendStat(all, next, "Cast Range", l => RangeAt(l), "m");
             float tick = Mathf.Max(0.2f, _tick.Value);
             AppendPowerCalc(all, ZallarexUtils.CalculateSkillValue(this, CurrentLevel) * tick, "Per Tick", tick);
             if (_hitTrees.Value)
             {
-                AppendStat(all, core, "Chop Damage Per Second", l => ChopAt(l), "");
+                AppendStat(all, next, "Chop Damage Per Second", l => ChopAt(l), "");
                 all.AppendLine("Fells: " + TierName(TierAt(CurrentLevel)));
-                if (Level > 0 && Level < MaxLevel && TierAt(Level + 1) > TierAt(Level)) core.AppendLine("Fells: " + TierName(TierAt(Level + 1)));
+                if (Level > 0 && Level < MaxLevel && TierAt(Level + 1) > TierAt(Level)) next.AppendLine("Fells: " + TierName(TierAt(Level + 1)));
             }
-            AppendStat(all, core, "Cooldown", l => ZallarexUtils.CalculateSkillCooldown(this, l), "s");
-            AppendStat(all, core, "Eitr Cost", l => ZallarexUtils.CalculateSkillManacost(this, l), "");
-            return FinishDescription(all, core);
+            AppendStat(all, next, "Cooldown", l => ZallarexUtils.CalculateSkillCooldown(this, l), "s");
+            AppendStat(all, next, "Eitr Cost", l => ZallarexUtils.CalculateSkillManacost(this, l), "");
+            return FinishDescription(all, next);
         }
 
         private static readonly int AimMask = LayerMask.GetMask("terrain", "Default", "piece", "piece_nonsolid", "static_solid");

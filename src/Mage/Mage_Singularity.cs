@@ -300,8 +300,8 @@ namespace ZallaRex.Mage
 
             if (_fellTrees.Value)
             {
-                string[] did = { "", "beech, fir and pine", "+ birch and oak", "+ ancient trees", "+ Yggdrasil shoots" };
-                card.AppendLine("Cuts: " + did[Mathf.Clamp(TierAt(-1), 1, 4)]);
+                string[] tierNames = { "", "beech, fir and pine", "+ birch and oak", "+ ancient trees", "+ Yggdrasil shoots" };
+                card.AppendLine("Cuts: " + tierNames[Mathf.Clamp(TierAt(-1), 1, 4)]);
             }
 
             return FinishDescription(card, calc);

@@ -87,7 +87,7 @@ internal sealed class SingularityFx : MonoBehaviour
     private float _radius, _life;
     private float _age;
     private GameObject _ring;
-    private static Material _coreMat, _coreMatOld;
+    private static Material _coreMat, _coreMatViolet;
     private static Mesh _discMesh;
     private const float DiscInner = 0.34f;
     private const float DiscTilt = 12f;
@@ -167,9 +167,9 @@ internal sealed class SingularityFx : MonoBehaviour
             SpellSounds.Local("zallarex_singularity_pull", transform.position, 1f, 1f, Mathf.Max(40f, _radius * 4f));
             var clip = PalSound.File("zallarex_singularity_loop.wav");
             if (clip == null) return;
-            var weto = new GameObject("ZallaRex_SingularityWind");
-            weto.transform.SetParent(transform, false);
-            var a = weto.AddComponent<AudioSource>();
+            var windGo = new GameObject("ZallaRex_SingularityWind");
+            windGo.transform.SetParent(transform, false);
+            var a = windGo.AddComponent<AudioSource>();
             a.clip = clip;
             a.outputAudioMixerGroup = PalSound.Group();
             a.loop = true;
@@ -202,7 +202,7 @@ internal sealed class SingularityFx : MonoBehaviour
     // The core: a small generated texture, transparent at the edge with a coloured ring around a dark centre.
     private static Material CoreMaterial(bool old = false)
     {
-        if (old ? _coreMatOld != null : _coreMat != null) return old ? _coreMatOld : _coreMat;
+        if (old ? _coreMatViolet != null : _coreMat != null) return old ? _coreMatViolet : _coreMat;
         var t = new Texture2D(64, 64, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp };
         for (int y = 0; y < 64; y++)
             for (int x = 0; x < 64; x++)
@@ -215,7 +215,7 @@ internal sealed class SingularityFx : MonoBehaviour
         t.Apply();
         var sh = Shader.Find("Sprites/Default") ?? Shader.Find("Legacy Shaders/Particles/Alpha Blended") ?? Shader.Find("UI/Default");
         var mat = new Material(sh) { mainTexture = t, color = Color.white, renderQueue = 3090 };
-        if (old) _coreMatOld = mat; else _coreMat = mat;
+        if (old) _coreMatViolet = mat; else _coreMat = mat;
         return mat;
     }
 

@@ -14,12 +14,12 @@ namespace ZallaRex
 
         private static HashSet<string> _who;
         private static readonly ConditionalWeakTable<Character, float[]> _next = new ConditionalWeakTable<Character, float[]>();
-        private static readonly AccessTools.FieldRef<Projectile, HitData.DamageTypes> ProjDamage = DR();
-        private static readonly AccessTools.FieldRef<Projectile, Character> ProjOwner = OR();
+        private static readonly AccessTools.FieldRef<Projectile, HitData.DamageTypes> ProjDamage = DamageRef();
+        private static readonly AccessTools.FieldRef<Projectile, Character> ProjOwner = OwnerRef();
 
-        private static AccessTools.FieldRef<Projectile, HitData.DamageTypes> DR()
+        private static AccessTools.FieldRef<Projectile, HitData.DamageTypes> DamageRef()
         { try { return AccessTools.FieldRefAccess<Projectile, HitData.DamageTypes>("m_damage"); } catch { return null; } }
-        private static AccessTools.FieldRef<Projectile, Character> OR()
+        private static AccessTools.FieldRef<Projectile, Character> OwnerRef()
         { try { return AccessTools.FieldRefAccess<Projectile, Character>("m_owner"); } catch { return null; } }
 
         internal static void Fired(Projectile proj, Character owner)
@@ -110,23 +110,23 @@ namespace ZallaRex
 
         internal static void ShowTornado(Vector3 at, float radius, float seconds)
         {
-            ZPackage out0 = new ZPackage();
-            out0.Write(at);
-            out0.Write(radius);
-            out0.Write(seconds);
-            out0.Write(1f);
-            out0.Write(4);
-            out0.Write(0.35f);
-            out0.Write(720f);
-            out0.Write(7f);
-            out0.Write(0.4f);
-            out0.Write("fire");
-            out0.Write("sfx_fire_loop");
-            out0.Write("");
-            out0.Write(0.6f);
-            out0.Write(1f);
-            out0.SetPos(0);
-            ZallaRex.Mage.FireTornadoController.ShowVisual(out0);
+            ZPackage pkg = new ZPackage();
+            pkg.Write(at);
+            pkg.Write(radius);
+            pkg.Write(seconds);
+            pkg.Write(1f);
+            pkg.Write(4);
+            pkg.Write(0.35f);
+            pkg.Write(720f);
+            pkg.Write(7f);
+            pkg.Write(0.4f);
+            pkg.Write("fire");
+            pkg.Write("sfx_fire_loop");
+            pkg.Write("");
+            pkg.Write(0.6f);
+            pkg.Write(1f);
+            pkg.SetPos(0);
+            ZallaRex.Mage.FireTornadoController.ShowVisual(pkg);
         }
     }
 
@@ -152,12 +152,12 @@ namespace ZallaRex
 
         internal const string GlowRpc = "ZallaRex_SingularityShotGlow";
 
-        private static readonly AccessTools.FieldRef<Projectile, HitData.DamageTypes> ProjDamage = DR();
-        private static readonly AccessTools.FieldRef<Projectile, Character> ProjOwner = OR();
+        private static readonly AccessTools.FieldRef<Projectile, HitData.DamageTypes> ProjDamage = DamageRef();
+        private static readonly AccessTools.FieldRef<Projectile, Character> ProjOwner = OwnerRef();
 
-        private static AccessTools.FieldRef<Projectile, HitData.DamageTypes> DR()
+        private static AccessTools.FieldRef<Projectile, HitData.DamageTypes> DamageRef()
         { try { return AccessTools.FieldRefAccess<Projectile, HitData.DamageTypes>("m_damage"); } catch { return null; } }
-        private static AccessTools.FieldRef<Projectile, Character> OR()
+        private static AccessTools.FieldRef<Projectile, Character> OwnerRef()
         { try { return AccessTools.FieldRefAccess<Projectile, Character>("m_owner"); } catch { return null; } }
 
         internal static void Mark(Projectile proj, ZNetView nv)

@@ -10,21 +10,21 @@ internal static class GjallStormFx
     // Set while the split shots are fired, so they do not split again.
     [System.ThreadStatic] private static bool _splitting;
 
-    private static HarmonyLib.AccessTools.FieldRef<ItemDrop.ItemData, float> LA()
+    private static HarmonyLib.AccessTools.FieldRef<ItemDrop.ItemData, float> LastAttackRef()
     {
         try { return HarmonyLib.AccessTools.FieldRefAccess<ItemDrop.ItemData, float>("m_lastAttackTime"); }
         catch { return null; }
     }
 
-    private static HarmonyLib.AccessTools.FieldRef<Projectile, int> PI(string f)
+    private static HarmonyLib.AccessTools.FieldRef<Projectile, int> ProjectileIntRef(string f)
     {
         try { return HarmonyLib.AccessTools.FieldRefAccess<Projectile, int>(f); }
         catch { return null; }
     }
 
-    private static readonly HarmonyLib.AccessTools.FieldRef<ItemDrop.ItemData, float> LastAttack = LA();
-    private static readonly HarmonyLib.AccessTools.FieldRef<Projectile, int> SpawnCount    = PI("m_spawnCount");
-    private static readonly HarmonyLib.AccessTools.FieldRef<Projectile, int> RandomCount   = PI("m_randomSpawnOnHitCount");
+    private static readonly HarmonyLib.AccessTools.FieldRef<ItemDrop.ItemData, float> LastAttack = LastAttackRef();
+    private static readonly HarmonyLib.AccessTools.FieldRef<Projectile, int> SpawnCount    = ProjectileIntRef("m_spawnCount");
+    private static readonly HarmonyLib.AccessTools.FieldRef<Projectile, int> RandomCount   = ProjectileIntRef("m_randomSpawnOnHitCount");
 
     private sealed class State { public float Seen; }
     private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ItemDrop.ItemData, State>

@@ -77,8 +77,8 @@ namespace ZallaRex.Paladin
                 catch { }
                 finally { PalCombat.DealingDot = false; }
 
-                float ret = PalSkills.HolyPower.Mine("eitr");
-                if (ret > 0f) Pal.Me.AddEitr(total * ret / 100f);
+                float eitrPct = PalSkills.HolyPower.Mine("eitr");
+                if (eitrPct > 0f) Pal.Me.AddEitr(total * eitrPct / 100f);
 
                 // Everyone sees the tick, not just the paladin whose stack dealt it.
                 var p = new ZPackage();

@@ -68,30 +68,30 @@ namespace ZallaRex.Paladin
         {
             Player me = Pal.Me;
             float amount = Amount();
-            Character hit = _target != null && !_target.IsDead() ? _target : Nearest(_spot, 4f);
+            Character victim = _target != null && !_target.IsDead() ? _target : Nearest(_spot, 4f);
             _target = null;
-            if (me == null || hit == null || amount <= 0f) return;
+            if (me == null || victim == null || amount <= 0f) return;
 
-            float damage = Holy.Scaled(hit, amount);
+            float damage = Holy.Scaled(victim, amount);
             if (damage <= 0f) return;
 
-            var hit_data = new HitData();
-            hit_data.m_damage.m_damage = damage;
-            hit_data.m_point = hit.GetCenterPoint();
-            hit_data.m_dir = Vector3.down;
-            hit_data.m_pushForce = 0f;
-            hit_data.m_staggerMultiplier = 2f;
-            hit_data.m_blockable = false;
-            hit_data.m_dodgeable = false;
-            hit_data.m_ranged = true;
-            hit_data.SetAttacker(me);
+            var hit = new HitData();
+            hit.m_damage.m_damage = damage;
+            hit.m_point = victim.GetCenterPoint();
+            hit.m_dir = Vector3.down;
+            hit.m_pushForce = 0f;
+            hit.m_staggerMultiplier = 2f;
+            hit.m_blockable = false;
+            hit.m_dodgeable = false;
+            hit.m_ranged = true;
+            hit.SetAttacker(me);
             PalCombat.DealingDot = true;
-            try { hit.Damage(hit_data); }
+            try { victim.Damage(hit); }
             catch { }
             finally { PalCombat.DealingDot = false; }
 
-            SpellSounds.Play("pal_judgment", hit.GetCenterPoint(), 1.2f, 0.8f, 60f);
-            PalVisuals.Burst(hit.GetCenterPoint(), 2.2f);
+            SpellSounds.Play("pal_judgment", victim.GetCenterPoint(), 1.2f, 0.8f, 60f);
+            PalVisuals.Burst(victim.GetCenterPoint(), 2.2f);
         }
 
         private static float Amount()

@@ -359,10 +359,10 @@ namespace ZallaRex.Paladin
                 if (hit.GetAttacker() != paladin || PalCombat.DealingDot) return;
 
                 var nview = __instance.GetComponent<ZNetView>();
-                ZDO dot = nview != null && nview.IsValid() ? nview.GetZDO() : null;
-                if (dot == null || ZNet.instance == null) return;
-                float heal = dot.GetFloat("zallarex_jdg_heal", 0f);
-                if (heal <= 0f || dot.GetLong("zallarex_jdg_end", 0L) < ZNet.instance.GetTime().Ticks) return;
+                ZDO zdo = nview != null && nview.IsValid() ? nview.GetZDO() : null;
+                if (zdo == null || ZNet.instance == null) return;
+                float heal = zdo.GetFloat("zallarex_jdg_heal", 0f);
+                if (heal <= 0f || zdo.GetLong("zallarex_jdg_end", 0L) < ZNet.instance.GetTime().Ticks) return;
 
                 // ignore status-effect ticks
                 if (!_hitTypeLooked) { _hitTypeLooked = true; _hitType = AccessTools.Field(typeof(HitData), "m_hitType"); }
@@ -373,7 +373,7 @@ namespace ZallaRex.Paladin
                 string spell = ZallaRex.Mage.MageSkill.CurrentSpell;
                 if (!string.IsNullOrEmpty(spell))
                 {
-                    string key = dot.m_uid.ToString() + "|" + spell;
+                    string key = zdo.m_uid.ToString() + "|" + spell;
                     bool seen = _jdgSpellHits.TryGetValue(key, out float t0) && Time.time - t0 < 1.5f;
                     _jdgSpellHits[key] = Time.time;
                     if (_jdgSpellHits.Count > 200) _jdgSpellHits.Clear();

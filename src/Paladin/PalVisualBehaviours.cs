@@ -479,11 +479,11 @@ namespace ZallaRex.Paladin
                     for (int x = 0; x < 64; x++)
                     {
                         float vy = y / 127f;
-                        float jag = (x + 0.5f) / 64f * 2f - 1f;  // -1..1 across
-                        float halfW = Mathf.Lerp(0.9f, 0.05f, Mathf.Pow(vy, 0.8f)) * (0.7f + 0.3f * Mathf.Sin(vy * 9f + jag * 3f));
-                        float a = Mathf.Clamp01(1f - Mathf.Abs(jag) / Mathf.Max(0.05f, halfW)) * Mathf.Clamp01(vy * 6f) * Mathf.Clamp01((1f - vy) * 1.5f);
+                        float vx = (x + 0.5f) / 64f * 2f - 1f;  // -1..1 across
+                        float halfW = Mathf.Lerp(0.9f, 0.05f, Mathf.Pow(vy, 0.8f)) * (0.7f + 0.3f * Mathf.Sin(vy * 9f + vx * 3f));
+                        float a = Mathf.Clamp01(1f - Mathf.Abs(vx) / Mathf.Max(0.05f, halfW)) * Mathf.Clamp01(vy * 6f) * Mathf.Clamp01((1f - vy) * 1.5f);
                         // White-hot at the centre, warming toward the rim and upward.
-                        var c = Color.Lerp(Color.white, new Color(1f, 0.94f, 0.7f), Mathf.Clamp01(vy * 1.4f + Mathf.Abs(jag) * 0.7f));
+                        var c = Color.Lerp(Color.white, new Color(1f, 0.94f, 0.7f), Mathf.Clamp01(vy * 1.4f + Mathf.Abs(vx) * 0.7f));
                         c = Color.Lerp(c, new Color(1f, 0.86f, 0.45f), Mathf.Clamp01((vy - 0.55f) * 2.2f));
                         c.a = a;
                         _tex.SetPixel(x, y, c);

@@ -277,13 +277,13 @@ namespace ZallaRex.Paladin
 				crossed = att > sp;
 				sp = Mathf.Max(att, sp);
 			}
-			float sponly = sp * share;
-			float total = baseVal + sponly;
+			float spPart = sp * share;
+			float total = baseVal + spPart;
 			string powerWord = crossed ? "attack power" : "spell power";
 			string line = basisWord.Length > 0 ? term + " " + basisWord : term;
 
 			System.Text.StringBuilder sb = new System.Text.StringBuilder();
-			sb.AppendLine(line + ": " + PalSkill.Fmt(baseVal, 1) + " base + " + PalSkill.Fmt(sponly, 1) + " " + powerWord + " = " + PalSkill.Fmt(total, 1));
+			sb.AppendLine(line + ": " + PalSkill.Fmt(baseVal, 1) + " base + " + PalSkill.Fmt(spPart, 1) + " " + powerWord + " = " + PalSkill.Fmt(total, 1));
 			if (weaponNote != null) sb.AppendLine("<color=#9a9a9a>(" + weaponNote + ")</color>");
 			sb.Append(Skill == PalSkills.Judgment
 				? string.Format("Attack Or Spell Power Coefficient: {0:0.#}% of {1} ({2}, the higher)", share * 100f, PalSkill.Fmt(sp, 1), powerWord)

@@ -662,7 +662,7 @@ namespace ZallaRex.UI
                 tagX += tagW + 6f;
             }
 
-            SkillText.Split(s, out string description, out var current2, out var next);
+            SkillText.Split(s, out string description, out var currentLines, out var next);
 
             TMPro.TextMeshProUGUI desc = ZallarexUI.Text(pane, "Description", description, 14f,
                 Skin.TextColor, TMPro.TextAlignmentOptions.Left);
@@ -695,18 +695,18 @@ namespace ZallaRex.UI
             if (!unlocked)
             {
                 head = "<color=#d07254>" + s.LockedText + "</color>";
-                lines = current2;
+                lines = currentLines;
             }
             else if (current >= max)
             {
                 head = "Current Rank (" + current + ") - max";
-                lines = current2;
+                lines = currentLines;
             }
             else
             {
                 head = "Current Rank (" + current + ")";
                 headNext = "Next Rank (" + (current + 1) + ")";
-                lines = current2;
+                lines = currentLines;
             }
 
             Column(pane, 20f, 310f, 168f, head, lines);
@@ -1038,8 +1038,8 @@ namespace ZallaRex.UI
             }
 
             // Each tree's grid is its own width, so it's centered on its own columns.
-            const float wheelWidth = 426f;
-            float left = (wheelWidth - (maxCol - minCol) * ColStep - NodeW) / 2f - minCol * ColStep;
+            const float gridWidth = 426f;
+            float left = (gridWidth - (maxCol - minCol) * ColStep - NodeW) / 2f - minCol * ColStep;
 
             RectTransform holder = ZallarexUI.At(
                 ZallarexUI.Rect("Scroll_tree" + tree, treePane), 2f, 38f, 436f, 516f);
@@ -1092,8 +1092,8 @@ namespace ZallaRex.UI
 
             scroll.verticalScrollbar = sbar;
             scroll.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.AutoHide;
-            var srK = holder.gameObject.name;
-            scroll.onValueChanged.AddListener(_ => ScrollPos[srK] = scroll.verticalNormalizedPosition);
+            var key = holder.gameObject.name;
+            scroll.onValueChanged.AddListener(_ => ScrollPos[key] = scroll.verticalNormalizedPosition);
 
             // A gate line above each row past the first, with the points it takes to open.
             for (int tier = 2; tier <= rows; tier++)
@@ -1103,10 +1103,10 @@ namespace ZallaRex.UI
                 float gateY = GridTop + (tier - 1) * RowStep - 13f;
                 ZallarexUI.At(ZallarexUI.Img(content, "Gate" + tier, Skin.White,
                         open ? new Color(0.75f, 0.6f, 0.3f, 0.35f) : new Color(0.6f, 0.3f, 0.25f, 0.45f)).rectTransform,
-                    10f, gateY, wheelWidth - 20f, 1f);
+                    10f, gateY, gridWidth - 20f, 1f);
                 TMPro.TextMeshProUGUI gate = ZallarexUI.Text(content, "GateText" + tier, need + " points", 11f,
                     open ? new Color(0.75f, 0.65f, 0.45f) : Skin.Bad, TMPro.TextAlignmentOptions.Right);
-                ZallarexUI.At(gate.rectTransform, wheelWidth - 70f, gateY - 15f, 58f, 14f);
+                ZallarexUI.At(gate.rectTransform, gridWidth - 70f, gateY - 15f, 58f, 14f);
                 gate.fontStyle = TMPro.FontStyles.Bold;
             }
 
@@ -1188,7 +1188,7 @@ namespace ZallaRex.UI
             }
 
             LayoutRebuilder.ForceRebuildLayoutImmediate(content);
-            scroll.verticalNormalizedPosition = ScrollPos.TryGetValue(srK, out float p) ? p : 1f;
+            scroll.verticalNormalizedPosition = ScrollPos.TryGetValue(key, out float p) ? p : 1f;
         }
 
         // A straight run of the game's connector when the two are in line, or a plain drawn

@@ -261,7 +261,7 @@ namespace ZallaRex.UI
             if (_tab != Tab.Reforge && !string.IsNullOrEmpty(header)) T(header, 16, Skin.TextColor, _tab == Tab.Enchant ? 30 : 140);
 
             List<Enchanting.Cost> cost = null;
-            var isTrophy = false;
+            var yields = false;
             var affordable = true;
             var action = TabNames[(int)_tab];
             switch (_tab)
@@ -343,22 +343,22 @@ namespace ZallaRex.UI
                     break;
                 case Tab.Disenchant:
                     cost = Enchanting.DisenchantYieldOf(_picked);
-                    isTrophy = true;
+                    yields = true;
                     break;
                 case Tab.Salvage:
                     cost = Enchanting.SalvageYieldOf(_picked);
-                    isTrophy = true;
+                    yields = true;
                     break;
             }
 
             y += 8;
-            T(!isTrophy ? "Costs:" : Enchanting.IsChance(cost) ? "You get one of:" : "You get:", 16, Skin.Gold, 24);
+            T(!yields ? "Costs:" : Enchanting.IsChance(cost) ? "You get one of:" : "You get:", 16, Skin.Gold, 24);
             var extra = CostHeight;
-            T(Enchanting.CostText(cost ?? new List<Enchanting.Cost>(), isTrophy), 16, Skin.TextColor, extra);
+            T(Enchanting.CostText(cost ?? new List<Enchanting.Cost>(), yields), 16, Skin.TextColor, extra);
 
-            var b2 = ZallarexUI.MakeButton(_detail, "Do", action, Do, 19);
-            ZallarexUI.At(b2.GetComponent<RectTransform>(), 18, 420, 444, 44);
-            b2.interactable = affordable;
+            var doButton = ZallarexUI.MakeButton(_detail, "Do", action, Do, 19);
+            ZallarexUI.At(doButton.GetComponent<RectTransform>(), 18, 420, 444, 44);
+            doButton.interactable = affordable;
             if (_message.Length > 0) ZallarexUI.At(ZallarexUI.Text(_detail, "Message", _message, 16, Skin.Gold).rectTransform, 18, 472, 444, 40);
         }
 

@@ -24,9 +24,9 @@ static class HideVanillaEnemyBars
                 if (kv.Key is not Character c || c == null || kv.Value == null) continue;
                 // Bosses, players other than the shown one, and tames (when tame nameplates are off)
                 // keep the game's own tracker.
-                bool isMine = c.IsBoss() || (c is Player && c != Nameplates.ShownPlayer)
+                bool keepVanilla = c.IsBoss() || (c is Player && c != Nameplates.ShownPlayer)
                     || (!(c is Player) && c.IsTamed() && ZallarexConfig.NpTames != null && !ZallarexConfig.NpTames.Value);
-                if (isMine)
+                if (keepVanilla)
                     continue;
                 if (_gui == null) _gui = HarmonyLib.AccessTools.Field(kv.Value.GetType(), "m_gui");
                 var go = _gui?.GetValue(kv.Value) as GameObject;

@@ -32,8 +32,8 @@ internal static class GearCompare
     private static readonly Color Gain = new(0.45f, 1f, 0.35f);
     private static readonly Color Loss = new(1f, 0.4f, 0.35f);
     private static int _hoverFrame = -10;
-    private static readonly Vector3[] _m = new Vector3[4];
-    private static readonly Vector3[] _b = new Vector3[4];
+    private static readonly Vector3[] _mainCorners = new Vector3[4];
+    private static readonly Vector3[] _boxCorners = new Vector3[4];
 
     internal static void Hovered(ItemDrop.ItemData item)
     {
@@ -236,15 +236,15 @@ internal static class GearCompare
     // Beside the main tooltip on the side facing the screen centre, tops aligned, then pushed back on screen.
     private static void Place(RectTransform main, RectTransform box)
     {
-        main.GetWorldCorners(_m);
-        box.GetWorldCorners(_b);
-        var dx = (_m[0].x + _m[2].x) * 0.5f > Screen.width * 0.5f ? _m[0].x - _b[2].x : _m[2].x - _b[0].x;
-        var dy = _m[2].y - _b[2].y;
+        main.GetWorldCorners(_mainCorners);
+        box.GetWorldCorners(_boxCorners);
+        var dx = (_mainCorners[0].x + _mainCorners[2].x) * 0.5f > Screen.width * 0.5f ? _mainCorners[0].x - _boxCorners[2].x : _mainCorners[2].x - _boxCorners[0].x;
+        var dy = _mainCorners[2].y - _boxCorners[2].y;
         box.position += new Vector3(dx, dy, 0f);
 
-        box.GetWorldCorners(_b);
-        var fx = _b[0].x < 0f ? -_b[0].x : _b[2].x > Screen.width ? Screen.width - _b[2].x : 0f;
-        var fy = _b[0].y < 0f ? -_b[0].y : _b[2].y > Screen.height ? Screen.height - _b[2].y : 0f;
+        box.GetWorldCorners(_boxCorners);
+        var fx = _boxCorners[0].x < 0f ? -_boxCorners[0].x : _boxCorners[2].x > Screen.width ? Screen.width - _boxCorners[2].x : 0f;
+        var fy = _boxCorners[0].y < 0f ? -_boxCorners[0].y : _boxCorners[2].y > Screen.height ? Screen.height - _boxCorners[2].y : 0f;
         if (fx != 0f || fy != 0f) box.position += new Vector3(fx, fy, 0f);
     }
 

@@ -368,11 +368,11 @@ internal static class HudEdit
         if (Hud.instance && Hud.instance.transform.IsChildOf(go.transform)) return;  // the HUD stays,
         if (ZallarexUI.Root && ZallarexUI.Root.IsChildOf(go.transform)) return;                // and so does ours
         var cg = go.GetComponent<CanvasGroup>();
-        var h2 = new Hidden { Group = cg, Added = cg == null };
+        var entry = new Hidden { Group = cg, Added = cg == null };
         if (cg == null) cg = go.AddComponent<CanvasGroup>();
-        h2.Group = cg; h2.Alpha = cg.alpha; h2.Rays = cg.blocksRaycasts; h2.Inter = cg.interactable;
+        entry.Group = cg; entry.Alpha = cg.alpha; entry.Rays = cg.blocksRaycasts; entry.Inter = cg.interactable;
         cg.alpha = 0f; cg.blocksRaycasts = false; cg.interactable = false;
-        _hidden.Add(h2);
+        _hidden.Add(entry);
     }
 
     internal static void Tick()

@@ -152,7 +152,7 @@ internal sealed class MapRings : MonoBehaviour
         for (int i = 0; i < rings; i++)
         {
             MonsterControl.Table t = MonsterControl.Ring(i);
-            float rmax = i == 0 ? 0f : (i + 0.5f) * width;
+            float mid = i == 0 ? 0f : (i + 0.5f) * width;
             // The outermost ring is open ended.
             string km = i == rings - 1
                 ? $"{i * width / 1000f:0.#} km+"
@@ -164,7 +164,7 @@ internal sealed class MapRings : MonoBehaviour
             lab.enableWordWrapping = false;
             lab.rectTransform.sizeDelta = new Vector2(160, 40);
             _labels.Add(lab);
-            _labelAt.Add(new Vector2(0f, i == 0 ? -width * 0.35f : rmax));
+            _labelAt.Add(new Vector2(0f, i == 0 ? -width * 0.35f : mid));
         }
 
         BuildToggle();

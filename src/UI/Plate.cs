@@ -319,7 +319,7 @@ internal sealed class Plate
     internal sealed class Bar
     {
         readonly Image _back, _fill;
-        readonly RectTransform _track, _extra;
+        readonly RectTransform _track, _shield;
         readonly TextMeshProUGUI _text;
         internal Color Color { set => _fill.color = value; }
 
@@ -327,7 +327,7 @@ internal sealed class Plate
         {
             _back = ZallarexUI.Img(parent, name, Skin.White, Color.black);
             _track = ZallarexUI.Rect("Track", _back.transform);
-            _extra = ZallarexUI.Img(_track, "Shield", Skin.White, new Color(0.85f, 0.88f, 1f, 0.8f)).rectTransform;
+            _shield = ZallarexUI.Img(_track, "Shield", Skin.White, new Color(0.85f, 0.88f, 1f, 0.8f)).rectTransform;
             _fill = ZallarexUI.Img(_track, "Fill", Skin.White, color);
             _text = ZallarexUI.Text(_back.transform, "Text", "", 30f, Color.white, TextAlignmentOptions.Center);
             ZallarexUI.Fill(_text.rectTransform);
@@ -359,8 +359,8 @@ internal sealed class Plate
             ZallarexUI.Fill(_track, framed ? Mathf.Round(h * 0.14f) : 2f);
             cur = Mathf.Clamp(cur, 0f, max);
             Span(_fill.rectTransform, cur / max);
-            _extra.gameObject.SetActive(shield > 0f);
-            Span(_extra, (cur + shield) / max);
+            _shield.gameObject.SetActive(shield > 0f);
+            Span(_shield, (cur + shield) / max);
             string text = o.Pct ? Mathf.RoundToInt(100f * cur / max) + "%" : "";
             if (o.Nums) text += (text.Length > 0 ? "   " : "") + Num(cur) + " / " + Num(max) + (shield > 0f ? " <color=#dfe4ff>+" + Num(shield) + "</color>" : "");
             _text.text = text;

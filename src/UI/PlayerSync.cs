@@ -112,9 +112,9 @@ internal static class TickRate
             // Burning: (fire + spirit) per tick, ticking every damageInterval seconds.
             if (se is SE_Burning && BurnFire != null && BurnInterval != null)
             {
-                float dps = (float)BurnFire.GetValue(se) + (BurnSpirit != null ? (float)BurnSpirit.GetValue(se) : 0f);
+                float perTick = (float)BurnFire.GetValue(se) + (BurnSpirit != null ? (float)BurnSpirit.GetValue(se) : 0f);
                 float interval = Mathf.Max(0.1f, (float)BurnInterval.GetValue(se));
-                return -dps / interval;
+                return -perTick / interval;
             }
             // Poison: damage per tick, ticking every damageInterval seconds.
             if (se is SE_Poison && PoisonPerHit != null && PoisonInterval != null)

@@ -138,14 +138,14 @@ internal sealed class Section
         if (!Visible) return;
 
         _slotX.Clear();
-        float x = 0; int n2 = 0;
+        float x = 0; int compactSlots = 0;
         if (Compact)
         {
             _left.gameObject.SetActive(false); _right.gameObject.SetActive(false);
             foreach (var m in _mids) m.gameObject.SetActive(false);
             if (_miniBg != null) _miniBg.gameObject.SetActive(false);
-            n2 = Mathf.Max(1, n);
-            while (_frames.Count < n2)
+            compactSlots = Mathf.Max(1, n);
+            while (_frames.Count < compactSlots)
             {
                 // dark translucent backing behind each frame
                 var bg = ZallarexUI.Img(_root, "FrameBg", Skin.White, new Color(0.03f, 0.03f, 0.03f, 0.8f));
@@ -155,8 +155,8 @@ internal sealed class Section
                 _frames.Add(f);
                 _reorder = true;
             }
-            for (int i = 0; i < n2; i++) _slotX.Add(CompactSlotW * (i + 0.5f));
-            x = CompactSlotW * n2;
+            for (int i = 0; i < compactSlots; i++) _slotX.Add(CompactSlotW * (i + 0.5f));
+            x = CompactSlotW * compactSlots;
         }
         else if (Minimal)
         {
@@ -228,7 +228,7 @@ internal sealed class Section
         }
         for (int i = 0; i < _frames.Count; i++)
         {
-            bool use = Compact && i < n2;
+            bool use = Compact && i < compactSlots;
             _frames[i].gameObject.SetActive(use);
             _frameBgs[i].gameObject.SetActive(use);
             if (use)

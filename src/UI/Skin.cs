@@ -95,10 +95,10 @@ namespace ZallaRex.UI
         /// that is not found is also looked for as a .jpg of the same name.</summary>
         private static Sprite Art(string file, Vector4 border = default)
         {
-            string alpha = file.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? Path.ChangeExtension(file, ".jpg") : null;
-            Sprite disk = Load(file, border) ?? (alpha != null ? Load(alpha, border) : null);
+            string jpg = file.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? Path.ChangeExtension(file, ".jpg") : null;
+            Sprite disk = Load(file, border) ?? (jpg != null ? Load(jpg, border) : null);
             if (disk) return disk;
-            Texture2D tex = GameData.EmbeddedTexture("UI." + file) ?? (alpha != null ? GameData.EmbeddedTexture("UI." + alpha) : null);
+            Texture2D tex = GameData.EmbeddedTexture("UI." + file) ?? (jpg != null ? GameData.EmbeddedTexture("UI." + jpg) : null);
             if (tex == null) return null;
             tex.filterMode = FilterMode.Bilinear;
             return GameData.MakeSprite(tex, file, border);

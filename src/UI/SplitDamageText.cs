@@ -142,14 +142,14 @@ namespace ZallaRex.UI
         {
             var bucket = FTexts?.GetValue(dt) as System.Collections.IList;
             if (bucket == null || bucket.Count == 0) return;
-            object rb = bucket[bucket.Count - 1];
-            if (rb == null) return;
+            object entry = bucket[bucket.Count - 1];
+            if (entry == null) return;
 
-            if (_fPos == null) _fPos = AccessTools.Field(rb.GetType(), "m_worldPos");
-            _fPos?.SetValue(rb, at);
+            if (_fPos == null) _fPos = AccessTools.Field(entry.GetType(), "m_worldPos");
+            _fPos?.SetValue(entry, at);
 
-            if (_fField == null) _fField = AccessTools.Field(rb.GetType(), "m_textField");
-            if (_fField?.GetValue(rb) is TMPro.TMP_Text label && label != null)
+            if (_fField == null) _fField = AccessTools.Field(entry.GetType(), "m_textField");
+            if (_fField?.GetValue(entry) is TMPro.TMP_Text label && label != null)
             {
                 label.richText = true;
                 label.ForceMeshUpdate();

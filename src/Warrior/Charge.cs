@@ -15,7 +15,7 @@ namespace ZallaRex.Warrior
         private const float BlockedAfter = 0.15f; // grace before the wall-stop check (lets the first frame's zero velocity pass)
         private static bool _active;
         private static Vector3 _dir;
-        private static float Speed = 40f;
+        private static float _speed = 40f;
         private static float _timeLeft;
         private static float _elapsed;
         private static float _damagePercent;
@@ -36,14 +36,14 @@ namespace ZallaRex.Warrior
         public static void Begin(Player p, float distance, float speed, float damagePercent, bool staggerBosses,
             bool hitObjects, bool hitBuildings)
         {
-            Speed = Mathf.Max(5f, speed);
+            _speed = Mathf.Max(5f, speed);
             // Aim along the horizontal look direction.
             Vector3 look = p.GetLookDir();
             look.y = 0f;
             if (look.sqrMagnitude < 0.01f)
                 look = p.transform.forward;
             _dir = look.normalized;
-            _timeLeft = Mathf.Max(0.1f, distance / Speed);
+            _timeLeft = Mathf.Max(0.1f, distance / _speed);
             _elapsed = 0f;
             _damagePercent = damagePercent;
             _staggerBosses = staggerBosses;
@@ -143,7 +143,7 @@ namespace ZallaRex.Warrior
                 return;
             }
             Vector3 v = body.linearVelocity;
-            body.linearVelocity = new Vector3(_dir.x * Speed, v.y, _dir.z * Speed);
+            body.linearVelocity = new Vector3(_dir.x * _speed, v.y, _dir.z * _speed);
             HitEnemies(p);
             if (_hitObjects)
                 HitWorldObjects(p);
@@ -152,7 +152,7 @@ namespace ZallaRex.Warrior
             Vector3 moved = pos - _lastPos;
             moved.y = 0f;
             _lastPos = pos;
-            if (_elapsed > BlockedAfter && dt > 0f && moved.magnitude / dt < Speed * 0.25f)
+            if (_elapsed > BlockedAfter && dt > 0f && moved.magnitude / dt < _speed * 0.25f)
                 _slowFrames++;
             else
                 _slowFrames = 0;

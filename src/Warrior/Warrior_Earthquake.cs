@@ -70,18 +70,18 @@ namespace ZallaRex.Warrior
 
         public override string BuildDescription()
         {
-            var common = new StringBuilder();
-            var plan = new StringBuilder();
-            common.AppendLine(Localization.instance.Localize(Description));
-            common.AppendLine();
-            AppendStat(common, plan, "Damage Per Quake", l => ZallarexUtils.CalculateSkillValue(this, l), "%");
-            AppendStat(common, plan, "Quakes", l => Quakes, "");
-            AppendStat(common, plan, "Total Damage", l => Quakes * ZallarexUtils.CalculateSkillValue(this, l), "%");
-            AppendWeaponCalc(common, ZallarexUtils.CalculateSkillValue(this, CurrentLevel), "Per Quake", null);
-            AppendStat(common, plan, "Radius", l => ZallarexUtils.CalculateSkillAoe(this, l), "m");
-            AppendStat(common, plan, "Cooldown", l => ZallarexUtils.CalculateSkillCooldown(this, l, false), "s");
-            AppendStat(common, plan, "Stamina Cost", l => ZallarexUtils.CalculateSkillManacost(this, l, false), "");
-            return FinishDescription(common, plan);
+            var sb = new StringBuilder();
+            var next = new StringBuilder();
+            sb.AppendLine(Localization.instance.Localize(Description));
+            sb.AppendLine();
+            AppendStat(sb, next, "Damage Per Quake", l => ZallarexUtils.CalculateSkillValue(this, l), "%");
+            AppendStat(sb, next, "Quakes", l => Quakes, "");
+            AppendStat(sb, next, "Total Damage", l => Quakes * ZallarexUtils.CalculateSkillValue(this, l), "%");
+            AppendWeaponCalc(sb, ZallarexUtils.CalculateSkillValue(this, CurrentLevel), "Per Quake", null);
+            AppendStat(sb, next, "Radius", l => ZallarexUtils.CalculateSkillAoe(this, l), "m");
+            AppendStat(sb, next, "Cooldown", l => ZallarexUtils.CalculateSkillCooldown(this, l, false), "s");
+            AppendStat(sb, next, "Stamina Cost", l => ZallarexUtils.CalculateSkillManacost(this, l, false), "");
+            return FinishDescription(sb, next);
         }
     }
 

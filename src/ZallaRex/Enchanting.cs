@@ -242,10 +242,10 @@ namespace ZallaRex
 
             // triggers and effect areas stay; the solid colliders go, and the first one's layer is the model's
             bool haveLayer = false;
-            int tablePieceLayer = LayerMask.NameToLayer("character_trigger");
+            int triggerLayer = LayerMask.NameToLayer("character_trigger");
             foreach (Collider c in table.GetComponentsInChildren<Collider>(true))
             {
-                if (c.isTrigger || c.GetComponent<EffectArea>() != null || c.gameObject.layer == tablePieceLayer) continue;
+                if (c.isTrigger || c.GetComponent<EffectArea>() != null || c.gameObject.layer == triggerLayer) continue;
                 if (!haveLayer) { realLayer = c.gameObject.layer; haveLayer = true; }
                 UnityEngine.Object.DestroyImmediate(c);
             }

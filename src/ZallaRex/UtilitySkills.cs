@@ -317,10 +317,10 @@ namespace ZallaRex
                 float boss = MonsterControl.Enabled ? MonsterControl.LootMult(c) : 1f;
                 for (int i = 0; i < __result.Count; i++)
                 {
-                    KeyValuePair<GameObject, int> que = __result[i];
-                    if (que.Key == null || que.Value <= 0) continue;
-                    int extra = RoundRandom(que.Value / Mathf.Max(1f, boss) * 0.04f * best);
-                    if (extra > 0) __result[i] = new KeyValuePair<GameObject, int>(que.Key, que.Value + extra);
+                    KeyValuePair<GameObject, int> drop = __result[i];
+                    if (drop.Key == null || drop.Value <= 0) continue;
+                    int extra = RoundRandom(drop.Value / Mathf.Max(1f, boss) * 0.04f * best);
+                    if (extra > 0) __result[i] = new KeyValuePair<GameObject, int>(drop.Key, drop.Value + extra);
                 }
             }
             catch { }

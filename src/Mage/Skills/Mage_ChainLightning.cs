@@ -19,7 +19,7 @@ namespace ZallaRex.Mage
         private readonly ConfigEntry<float> _falloff;
         private readonly ConfigEntry<float> _castRange;
         private readonly ConfigEntry<float> _aimAssist;
-        private readonly ConfigEntry<float> _bounceDelay;
+        private readonly ConfigEntry<float> _bounceSpeed;
         private readonly ConfigEntry<float> _bounceVolume;
         private readonly ConfigEntry<float> _pitchStep;
 
@@ -51,7 +51,7 @@ namespace ZallaRex.Mage
             _bounceVolume = Cfg("Bounce Sound Volume", 1f, "Loudness of each bounce's crack (the first hit plays Lightning Bolt's full sound). Up to 2.");
             _pitchStep = Cfg("Bounce Sound Pitch Step (percent)", 3f,
                 "Each bounce's crack plays this much higher than the last (up to 8 steps), so you hear the chain build.");
-            _bounceDelay = Cfg("Bounce Speed (m/s)", 40f, "How fast the lightning ball flies, both when cast and between enemies.");
+            _bounceSpeed = Cfg("Bounce Speed (m/s)", 40f, "How fast the lightning ball flies, both when cast and between enemies.");
 
             SetAnimation(AnimationHelpers.CastAnimations.CastAnim.MageProjectile, 0.45f);
         }
@@ -105,7 +105,7 @@ namespace ZallaRex.Mage
             StartCooldown(ZallarexUtils.CalculateSkillCooldown(this, -1), false);
         }
 
-        private float Speed => Mathf.Max(5f, _bounceDelay.Value);
+        private float Speed => Mathf.Max(5f, _bounceSpeed.Value);
 
         private IEnumerator Fly(Player player, Vector3 pos, Vector3 dir,
             float damage, float keep, int bounces, float range)
@@ -335,19 +335,19 @@ namespace ZallaRex.Mage
         public override string BuildDescription()
         {
             StringBuilder sb = new StringBuilder();
-            StringBuilder powerText = new StringBuilder();
+            StringBuilder next = new StringBuilder();
             sb.AppendLine(Localization.instance.Localize(Description));
             sb.AppendLine();
-            AppendStat(sb, powerText, "Damage Per Strike", l => ZallarexUtils.CalculateSkillValue(this, l));
+            AppendStat(sb, next, "Damage Per Strike", l => ZallarexUtils.CalculateSkillValue(this, l));
             AppendPowerCalc(sb, ZallarexUtils.CalculateSkillValue(this, CurrentLevel), "Per Strike");
-            AppendStat(sb, powerText, "Bounces", l => JumpsAt(l));
-            AppendStat(sb, powerText, "Bounce Range", l => RangeAt(l), "m");
+            AppendStat(sb, next, "Bounces", l => JumpsAt(l));
+            AppendStat(sb, next, "Bounce Range", l => RangeAt(l), "m");
             sb.AppendLine(_falloff.Value >= 100f
                 ? "Every bounce hits at full damage. Can strike the same enemy again."
                 : "Each bounce: " + Fmt(_falloff.Value) + "% of the previous strike. Can strike the same enemy again.");
-            AppendStat(sb, powerText, "Cooldown", l => ZallarexUtils.CalculateSkillCooldown(this, l), "s");
-            AppendStat(sb, powerText, "Eitr Cost", l => ZallarexUtils.CalculateSkillManacost(this, l));
-            return FinishDescription(sb, powerText);
+            AppendStat(sb, next, "Cooldown", l => ZallarexUtils.CalculateSkillCooldown(this, l), "s");
+            AppendStat(sb, next, "Eitr Cost", l => ZallarexUtils.CalculateSkillManacost(this, l));
+            return FinishDescription(sb, next);
         }
 
         private static readonly int AimMask = LayerMask.GetMask("Default", "static_solid",

@@ -72,13 +72,13 @@ namespace ZallaRex.Mage
                 SpellPower.Share(InternalName), true, "zallarex_lightningbolt", null,
                 Mathf.Clamp(_volume.Value, 0f, 2f), 1f, null))
             {
-                Vector3 end = MageSkill.AimPoint(p, _range.Value, out var hit2);
-                if (hit2 == null) hit2 = NearestEnemy(end, 2.5f);
-                var target = hit2 != null ? hit2.GetCenterPoint() : end;
+                Vector3 end = MageSkill.AimPoint(p, _range.Value, out var enemy);
+                if (enemy == null) enemy = NearestEnemy(end, 2.5f);
+                var target = enemy != null ? enemy.GetCenterPoint() : end;
                 ChainBolt.Draw(new List<Vector3> { origin, target });
                 MageFx.Impact("StaffLightning", target, 1f, false);
-                if (hit2 != null)
-                    MageSkill.SpellHit(hit2, MageSkill.NewHit(hit2, 0f, 0f, dmg, 5f, 1.5f),
+                if (enemy != null)
+                    MageSkill.SpellHit(enemy, MageSkill.NewHit(enemy, 0f, 0f, dmg, 5f, 1.5f),
                         SpellPower.Share(InternalName), InternalName);
             }
         }

@@ -178,10 +178,10 @@ namespace ZallaRex
             // overall weight, split evenly between every ability. With the rarity requirement
             // registered, the weight is raised by the top rarity multiplier, since the requirement
             // then filters by rarity.
-            var numClasses = 0;
-            foreach (var c in Classes.All) numClasses += c.Skills.Count;
+            var numSkills = 0;
+            foreach (var c in Classes.All) numSkills += c.Skills.Count;
             bool reqRegistered = _registerReq != null;
-            var weight = Mathf.Max(0.001f, (RankWeight != null ? RankWeight.Value : 4f) * (reqRegistered ? _maxMult : 1f) / Mathf.Max(1, numClasses));
+            var weight = Mathf.Max(0.001f, (RankWeight != null ? RankWeight.Value : 4f) * (reqRegistered ? _maxMult : 1f) / Mathf.Max(1, numSkills));
             var classKeys = new Dictionary<string, List<string>>();
             foreach (var c in Classes.All)
             {

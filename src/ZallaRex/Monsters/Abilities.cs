@@ -89,14 +89,14 @@ internal sealed class PoisonPool : MonoBehaviour
         float mult = 1f;
         try
         {
-            HitData.DamageModifier ash = p.GetDamageModifiers().GetModifier(HitData.DamageType.Poison);
-            if (ash == HitData.DamageModifier.Immune) mult = 0f;
-            else if (ash == HitData.DamageModifier.VeryResistant) mult = 0.25f;
-            else if (ash == HitData.DamageModifier.Resistant) mult = 0.5f;
-            else if (ash == HitData.DamageModifier.SlightlyResistant) mult = 0.75f;
-            else if (ash == HitData.DamageModifier.SlightlyWeak) mult = 1.25f;
-            else if (ash == HitData.DamageModifier.Weak) mult = 1.5f;
-            else if (ash == HitData.DamageModifier.VeryWeak) mult = 2f;
+            HitData.DamageModifier poisonMod = p.GetDamageModifiers().GetModifier(HitData.DamageType.Poison);
+            if (poisonMod == HitData.DamageModifier.Immune) mult = 0f;
+            else if (poisonMod == HitData.DamageModifier.VeryResistant) mult = 0.25f;
+            else if (poisonMod == HitData.DamageModifier.Resistant) mult = 0.5f;
+            else if (poisonMod == HitData.DamageModifier.SlightlyResistant) mult = 0.75f;
+            else if (poisonMod == HitData.DamageModifier.SlightlyWeak) mult = 1.25f;
+            else if (poisonMod == HitData.DamageModifier.Weak) mult = 1.5f;
+            else if (poisonMod == HitData.DamageModifier.VeryWeak) mult = 2f;
         }
         catch { }
         if (mult <= 0f) return;
