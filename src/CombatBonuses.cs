@@ -763,24 +763,24 @@ namespace ZallaRex
             if (!ZallarexSkills.On) return;
 
             // who's swinging, with what, which attack, and the combo count
-            og(typeof(Attack), "Start", postfix: "AttackStartPost");
+            Hook(typeof(Attack), "Start", postfix: "AttackStartPost");
             // Long Reach and Tremor widen the melee and area attacks
-            og(typeof(Attack), "DoMeleeAttack", prefix: nameof(ReachPre), postfix: nameof(ReachPost));
-            og(typeof(Attack), "DoAreaAttack", prefix: nameof(SlamPre), postfix: nameof(SlamPost));
+            Hook(typeof(Attack), "DoMeleeAttack", prefix: nameof(ReachPre), postfix: nameof(ReachPost));
+            Hook(typeof(Attack), "DoAreaAttack", prefix: nameof(SlamPre), postfix: nameof(SlamPost));
             // Juggernaut
-            og(typeof(Character), "RPC_Stagger", prefix: nameof(StaggerPre));
+            Hook(typeof(Character), "RPC_Stagger", prefix: nameof(StaggerPre));
             // Chain Impale keeps the spear of the projectile that hit
-            og(typeof(Projectile), "OnHit", prefix: nameof(ProjectileHitPre), postfix: nameof(ProjectileHitPost));
+            Hook(typeof(Projectile), "OnHit", prefix: nameof(ProjectileHitPre), postfix: nameof(ProjectileHitPost));
             // Volley fires the extras from here so they don't count towards the next 5
-            og(typeof(Projectile), "Setup", postfix: "VolleyPost");
+            Hook(typeof(Projectile), "Setup", postfix: "VolleyPost");
             // Steady Hands
-            og(typeof(Player), "CancelReloadAction", prefix: nameof(CancelReloadPre));
+            Hook(typeof(Player), "CancelReloadAction", prefix: nameof(CancelReloadPre));
             // Deadly Precision and Steady Hands on the fresh reload
-            og(typeof(Player), "QueueReloadAction", postfix: nameof(QueueReloadPost));
+            Hook(typeof(Player), "QueueReloadAction", postfix: nameof(QueueReloadPost));
             // Blocking Practiced: the shield wears less
-            og(typeof(Humanoid), "BlockAttack", new[] { typeof(HitData), typeof(Character) }, nameof(ShieldWearPre), nameof(ShieldWearPost));
+            Hook(typeof(Humanoid), "BlockAttack", new[] { typeof(HitData), typeof(Character) }, nameof(ShieldWearPre), nameof(ShieldWearPost));
 
-            void og(Type t, string method, Type[] args = null, string prefix = null, string postfix = null)
+            void Hook(Type t, string method, Type[] args = null, string prefix = null, string postfix = null)
             {
                 try
                 {

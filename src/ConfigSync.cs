@@ -56,13 +56,13 @@ namespace ZallaRex
         // swapping your settings back on leaving, and keeping the host's values out of your own files.
         internal static void Patch(Harmony h)
         {
-            oh(typeof(ZNet), "OnNewConnection", null, nameof(OnNewConnection));  // register the RPCs; a joining client sends its ZallaRex version
-            oh(typeof(ZNet), "RPC_PeerInfo", nameof(CheckVersion), nameof(OnPeerInfo));  // the host turns away players with a different ZallaRex version (if required), then sends its settings
-            oh(typeof(FejdStartup), "ShowConnectError", null, nameof(ExplainVersionError));  // and explain the disconnect
-            oh(typeof(ZNet), "OnDestroy", null, nameof(OnLeave));  // swap your own settings back when you leave
-            oh(typeof(ConfigFile), "Save", nameof(SavePrefix), nameof(SavePostfix));  // never save the host's settings into your own config files
+            Hook(typeof(ZNet), "OnNewConnection", null, nameof(OnNewConnection));  // register the RPCs; a joining client sends its ZallaRex version
+            Hook(typeof(ZNet), "RPC_PeerInfo", nameof(CheckVersion), nameof(OnPeerInfo));  // the host turns away players with a different ZallaRex version (if required), then sends its settings
+            Hook(typeof(FejdStartup), "ShowConnectError", null, nameof(ExplainVersionError));  // and explain the disconnect
+            Hook(typeof(ZNet), "OnDestroy", null, nameof(OnLeave));  // swap your own settings back when you leave
+            Hook(typeof(ConfigFile), "Save", nameof(SavePrefix), nameof(SavePostfix));  // never save the host's settings into your own config files
 
-            void oh(Type t, string method, string prefix = null, string postfix = null, Type[] args = null)
+            void Hook(Type t, string method, string prefix = null, string postfix = null, Type[] args = null)
             {
                 try
                 {

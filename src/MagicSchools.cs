@@ -226,10 +226,10 @@ namespace ZallaRex
         {
             if (!ZallarexSkills.On) return;
             // School weapons don't get the vanilla skill discount on their Eitr and health costs.
-            Pa(typeof(Attack), "GetAttackEitr", null, null, nameof(StaffCostPost), 400);
-            Pa(typeof(Attack), "GetAttackHealth", null, null, nameof(StaffCostPost), 400);
+            Hook(typeof(Attack), "GetAttackEitr", null, null, nameof(StaffCostPost), 400);
+            Hook(typeof(Attack), "GetAttackHealth", null, null, nameof(StaffCostPost), 400);
 
-            void Pa(Type t, string method, Type[] args, string prefix = null, string postfix = null,
+            void Hook(Type t, string method, Type[] args, string prefix = null, string postfix = null,
                 int priority = 400)
             {
                 try

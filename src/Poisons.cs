@@ -361,14 +361,14 @@ namespace ZallaRex
         internal static void Patch(Harmony h)
         {
             if (!ZallarexSkills.On) return;
-            pe(typeof(Humanoid), "UseItem", new[] { typeof(Inventory), typeof(ItemDrop.ItemData), typeof(bool) }, nameof(UsePre), null, Priority.First);
-            pe(typeof(ItemDrop.ItemData), "GetTooltip", new[] { typeof(ItemDrop.ItemData), typeof(int), typeof(bool), typeof(float), typeof(int), typeof(bool) }, postfix: nameof(TooltipPost));
-            pe(typeof(InventoryGui), "DoCrafting", null, nameof(CraftPre), nameof(CraftPost));
-            pe(typeof(Projectile), "Setup", null, nameof(ProjectilePre));
-            pe(typeof(Character), "Heal", new[] { typeof(float), typeof(bool) }, nameof(HealPre));
+            Hook(typeof(Humanoid), "UseItem", new[] { typeof(Inventory), typeof(ItemDrop.ItemData), typeof(bool) }, nameof(UsePre), null, Priority.First);
+            Hook(typeof(ItemDrop.ItemData), "GetTooltip", new[] { typeof(ItemDrop.ItemData), typeof(int), typeof(bool), typeof(float), typeof(int), typeof(bool) }, postfix: nameof(TooltipPost));
+            Hook(typeof(InventoryGui), "DoCrafting", null, nameof(CraftPre), nameof(CraftPost));
+            Hook(typeof(Projectile), "Setup", null, nameof(ProjectilePre));
+            Hook(typeof(Character), "Heal", new[] { typeof(float), typeof(bool) }, nameof(HealPre));
             SkillEffects.BeforeHit.Add(OnHit);
 
-            void pe(Type t, string method, Type[] args, string prefix = null, string postfix = null, int priority = Priority.Normal)
+            void Hook(Type t, string method, Type[] args, string prefix = null, string postfix = null, int priority = Priority.Normal)
             {
                 try
                 {

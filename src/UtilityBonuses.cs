@@ -243,7 +243,7 @@ namespace ZallaRex
         // ------------------------------------------------------------------ patch
         internal static void Patch(Harmony h)
         {
-            void Pk(Type t, string method, Type[] args, string prefix = null, string postfix = null)
+            void Hook(Type t, string method, Type[] args, string prefix = null, string postfix = null)
             {
                 try
                 {
@@ -258,22 +258,22 @@ namespace ZallaRex
 
             if (!ZallarexSkills.On) return;
             // Animal Handling: taming/growth/breeding ticks
-            Pk(typeof(Tameable), "GetHoverText", null, null, nameof(TameHoverPost));
-            Pk(typeof(Tameable), "Tame", null, null, nameof(TamePost));
-            Pk(typeof(Procreation), "Procreate", null, nameof(ProcreatePre), nameof(ProcreatePost));
-            Pk(typeof(Growup), "GrowUpdate", null, nameof(GrowPre), nameof(GrowPost));
-            Pk(typeof(Growup), "Start", null, null, nameof(GrowStartPost));
+            Hook(typeof(Tameable), "GetHoverText", null, null, nameof(TameHoverPost));
+            Hook(typeof(Tameable), "Tame", null, null, nameof(TamePost));
+            Hook(typeof(Procreation), "Procreate", null, nameof(ProcreatePre), nameof(ProcreatePost));
+            Hook(typeof(Growup), "GrowUpdate", null, nameof(GrowPre), nameof(GrowPost));
+            Hook(typeof(Growup), "Start", null, null, nameof(GrowStartPost));
             // Hives anywhere + tended label
-            Pk(typeof(Beehive), "CheckBiome", null, null, nameof(BiomePost));
-            Pk(typeof(Beehive), "GetHoverText", null, null, nameof(HiveHoverPost));
+            Hook(typeof(Beehive), "CheckBiome", null, null, nameof(BiomePost));
+            Hook(typeof(Beehive), "GetHoverText", null, null, nameof(HiveHoverPost));
             // Packmaster: lighter items + cart tooltips + cart damage
-            Pk(typeof(Inventory), "UpdateTotalWeight", null, null, nameof(WeightPost));
-            Pk(typeof(Vagon), "GetHoverText", null, null, nameof(CartHoverPost));
-            Pk(typeof(WearNTear), "Damage", new[] { typeof(HitData) }, nameof(WntDamagePre), null);
+            Hook(typeof(Inventory), "UpdateTotalWeight", null, null, nameof(WeightPost));
+            Hook(typeof(Vagon), "GetHoverText", null, null, nameof(CartHoverPost));
+            Hook(typeof(WearNTear), "Damage", new[] { typeof(HitData) }, nameof(WntDamagePre), null);
             // Sailing: storm waves mask, sail drag, steady hull
-            Pk(typeof(Ship), "UpdateWaterForce", null, nameof(WavePre), nameof(WavePost));
-            Pk(typeof(Ship), "GetWindAngleFactor", null, null, nameof(WindPost));
-            Pk(typeof(Ship), "GetSailForce", null, null, nameof(SailForcePost));
+            Hook(typeof(Ship), "UpdateWaterForce", null, nameof(WavePre), nameof(WavePost));
+            Hook(typeof(Ship), "GetWindAngleFactor", null, null, nameof(WindPost));
+            Hook(typeof(Ship), "GetSailForce", null, null, nameof(SailForcePost));
         }
 
         // ----- Animal Handling -----

@@ -177,20 +177,20 @@ internal static class WeaponSkills
     internal static void Patch(Harmony h)
     {
         if (!ZallarexSkills.On) return;
-        pm(typeof(Character), "Damage", new[] { typeof(HitData) }, nameof(DamagePre), null);
-        pm(typeof(Humanoid), "BlockAttack", new[] { typeof(HitData), typeof(Character) }, null, nameof(BlockPost));
-        pm(typeof(Attack), "GetAttackStamina", null, null, nameof(AttackStaminaPost));
-        pm(typeof(ItemDrop.ItemData), "GetDrawStaminaDrain", null, null, nameof(DrawStaminaPost));
-        pm(typeof(Projectile), "Setup", null, nameof(ProjectilePre), null);
+        Hook(typeof(Character), "Damage", new[] { typeof(HitData) }, nameof(DamagePre), null);
+        Hook(typeof(Humanoid), "BlockAttack", new[] { typeof(HitData), typeof(Character) }, null, nameof(BlockPost));
+        Hook(typeof(Attack), "GetAttackStamina", null, null, nameof(AttackStaminaPost));
+        Hook(typeof(ItemDrop.ItemData), "GetDrawStaminaDrain", null, null, nameof(DrawStaminaPost));
+        Hook(typeof(Projectile), "Setup", null, nameof(ProjectilePre), null);
         // Durability: the wear of each attack path is measured before and after.
-        pm(typeof(Attack), "DoMeleeAttack", null, nameof(DurabilityPre), nameof(DurabilityPost));
-        pm(typeof(Attack), "ProjectileAttackTriggered", null, nameof(DurabilityPre), nameof(DurabilityPost));
-        pm(typeof(Attack), "DoNonAttack", null, nameof(DurabilityPre), nameof(DurabilityPost));
+        Hook(typeof(Attack), "DoMeleeAttack", null, nameof(DurabilityPre), nameof(DurabilityPost));
+        Hook(typeof(Attack), "ProjectileAttackTriggered", null, nameof(DurabilityPre), nameof(DurabilityPost));
+        Hook(typeof(Attack), "DoNonAttack", null, nameof(DurabilityPre), nameof(DurabilityPost));
         // Equip duration: patch the queued action the vanilla entry point pushes.
-        pm(typeof(Player), "QueueEquipAction", null, null, nameof(EquipPost));
+        Hook(typeof(Player), "QueueEquipAction", null, null, nameof(EquipPost));
 
         // Patches one method by name; a missing method only logs a warning.
-        void pm(Type t, string method, Type[] args, string prefix = null, string postfix = null)
+        void Hook(Type t, string method, Type[] args, string prefix = null, string postfix = null)
         {
             try
             {

@@ -75,16 +75,16 @@ internal static class GatheringSkills
     {
         if (!ZallarexSkills.On) return;
         foreach (Type t in new[] { typeof(TreeBase), typeof(TreeLog), typeof(MineRock), typeof(MineRock5), typeof(Destructible) })
-            pg(t, "Damage", new[] { typeof(HitData) }, nameof(HitPre), null);
-        pg(typeof(TreeBase), "RPC_Damage", new[] { typeof(long), typeof(HitData) }, nameof(OwnerPre), nameof(OwnerPost));
-        pg(typeof(TreeLog), "RPC_Damage", new[] { typeof(long), typeof(HitData) }, nameof(OwnerPre), nameof(OwnerPost));
-        pg(typeof(Destructible), "RPC_Damage", new[] { typeof(long), typeof(HitData) }, nameof(OwnerPre), nameof(OwnerPost));
-        pg(typeof(MineRock), "RPC_Hit", new[] { typeof(long), typeof(HitData), typeof(int) }, nameof(OwnerPre), nameof(OwnerPost));
-        pg(typeof(MineRock5), "RPC_Damage", new[] { typeof(long), typeof(HitData), typeof(int) }, nameof(OwnerPre), nameof(OwnerPost));
-        pg(typeof(DropTable), "GetDropList", Type.EmptyTypes, null, nameof(DropsPost));
-        pg(typeof(DropTable), "GetDropList", new[] { typeof(int) }, null, nameof(DropsPost));
+            Hook(t, "Damage", new[] { typeof(HitData) }, nameof(HitPre), null);
+        Hook(typeof(TreeBase), "RPC_Damage", new[] { typeof(long), typeof(HitData) }, nameof(OwnerPre), nameof(OwnerPost));
+        Hook(typeof(TreeLog), "RPC_Damage", new[] { typeof(long), typeof(HitData) }, nameof(OwnerPre), nameof(OwnerPost));
+        Hook(typeof(Destructible), "RPC_Damage", new[] { typeof(long), typeof(HitData) }, nameof(OwnerPre), nameof(OwnerPost));
+        Hook(typeof(MineRock), "RPC_Hit", new[] { typeof(long), typeof(HitData), typeof(int) }, nameof(OwnerPre), nameof(OwnerPost));
+        Hook(typeof(MineRock5), "RPC_Damage", new[] { typeof(long), typeof(HitData), typeof(int) }, nameof(OwnerPre), nameof(OwnerPost));
+        Hook(typeof(DropTable), "GetDropList", Type.EmptyTypes, null, nameof(DropsPost));
+        Hook(typeof(DropTable), "GetDropList", new[] { typeof(int) }, null, nameof(DropsPost));
 
-        void pg(Type t, string method, Type[] args, string prefix, string postfix)
+        void Hook(Type t, string method, Type[] args, string prefix, string postfix)
         {
             try
             {

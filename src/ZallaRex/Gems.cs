@@ -175,20 +175,20 @@ internal static class Gems
         {
             return;
         }
-        om(typeof(MineRock5), "RPC_Damage", new[] { typeof(long), typeof(HitData), typeof(int) },
+        Hook(typeof(MineRock5), "RPC_Damage", new[] { typeof(long), typeof(HitData), typeof(int) },
             "Rock5Pre", "End");
-        om(typeof(MineRock), "RPC_Hit", new[] { typeof(long), typeof(HitData), typeof(int) },
+        Hook(typeof(MineRock), "RPC_Hit", new[] { typeof(long), typeof(HitData), typeof(int) },
             "RockPre", "End");
-        om(typeof(Destructible), "RPC_Damage", new[] { typeof(long), typeof(HitData) },
+        Hook(typeof(Destructible), "RPC_Damage", new[] { typeof(long), typeof(HitData) },
             "DestPre", "End");
-        om(typeof(MineRock5), "DamageArea", new[] { typeof(int), typeof(HitData) },
+        Hook(typeof(MineRock5), "DamageArea", new[] { typeof(int), typeof(HitData) },
             "AreaPre", "End");
-        om(typeof(Destructible), "Destroy", new[] { typeof(HitData) },
+        Hook(typeof(Destructible), "Destroy", new[] { typeof(HitData) },
             "DestroyPre", "End");
-        om(typeof(DropTable), "GetDropList", new System.Type[0], null, "DropsPost");
-        om(typeof(DropTable), "GetDropList", new[] { typeof(int) }, null, "DropsPost");
+        Hook(typeof(DropTable), "GetDropList", new System.Type[0], null, "DropsPost");
+        Hook(typeof(DropTable), "GetDropList", new[] { typeof(int) }, null, "DropsPost");
 
-        void om(System.Type t, string method, System.Type[] args, string prefix = null, string postfix = null)
+        void Hook(System.Type t, string method, System.Type[] args, string prefix = null, string postfix = null)
         {
             try
             {

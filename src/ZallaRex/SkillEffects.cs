@@ -356,14 +356,14 @@ namespace ZallaRex
         internal static void Patch(Harmony h)
         {
             if (!ZallarexSkills.On) return;
-            P(typeof(CharacterAnimEvent), "CustomFixedUpdate", null, null, nameof(AnimFixedPost));
-            P(typeof(CharacterAnimEvent), "Speed", null, null, nameof(AnimSpeedPost));
-            P(typeof(Character), "Damage", new[] { typeof(HitData) }, nameof(DamageHigh), null, 600);
-            P(typeof(Character), "Damage", new[] { typeof(HitData) }, null, nameof(DamageAfter), 600);
-            P(typeof(Character), "RPC_Damage", new[] { typeof(long), typeof(HitData) }, nameof(IncomingPre), null, 600);
-            P(typeof(Character), "Heal", new[] { typeof(float), typeof(bool) }, nameof(HealPre), null, 400);
+            Hook(typeof(CharacterAnimEvent), "CustomFixedUpdate", null, null, nameof(AnimFixedPost));
+            Hook(typeof(CharacterAnimEvent), "Speed", null, null, nameof(AnimSpeedPost));
+            Hook(typeof(Character), "Damage", new[] { typeof(HitData) }, nameof(DamageHigh), null, 600);
+            Hook(typeof(Character), "Damage", new[] { typeof(HitData) }, null, nameof(DamageAfter), 600);
+            Hook(typeof(Character), "RPC_Damage", new[] { typeof(long), typeof(HitData) }, nameof(IncomingPre), null, 600);
+            Hook(typeof(Character), "Heal", new[] { typeof(float), typeof(bool) }, nameof(HealPre), null, 400);
 
-            void P(Type t, string method, Type[] args, string prefix = null, string postfix = null, int priority = 400)
+            void Hook(Type t, string method, Type[] args, string prefix = null, string postfix = null, int priority = 400)
             {
                 try
                 {

@@ -210,22 +210,22 @@ namespace ZallaRex
         internal static void Patch(Harmony h)
         {
             if (!ZallarexSkills.On) return;
-            pl(typeof(Character), "GetRunSpeedFactor", null, null, "MountSpeedPost");
-            pl(typeof(Tameable), "DecreaseRemainingTime", new[] { typeof(float) }, "TamingPre", null);
-            pl(typeof(Tameable), "Tame", null, null, "TamedPost");
-            pl(typeof(Procreation), "MakePregnant", null, null, "PregnantPost");
-            pl(typeof(Beehive), "Interact", null, "HoneyPre", "HoneyPost");
-            pl(typeof(CharacterDrop), "GenerateDropList", null, null, "TamedLootPost");
-            pl(typeof(Character), "OnDeath", null, "TamedDeathPre", null);
-            pl(typeof(Player), "GetMaxCarryWeight", null, null, "CarryPost");
-            pl(typeof(Vagon), "SetMass", new[] { typeof(float) }, "CartMassPre", null);
-            pl(typeof(Ship), "GetSailForce", null, null, "SailForcePost");
-            pl(typeof(Ship), "CustomFixedUpdate", null, "ShipUpdatePre", "ShipUpdatePost");
-            pl(typeof(WearNTear), "RPC_Damage", new[] { typeof(long), typeof(HitData) }, "ShipDamagePre", null);
-            pl(typeof(Minimap), "UpdateExplore", null, "ExplorePre", "ExplorePost");
+            Hook(typeof(Character), "GetRunSpeedFactor", null, null, "MountSpeedPost");
+            Hook(typeof(Tameable), "DecreaseRemainingTime", new[] { typeof(float) }, "TamingPre", null);
+            Hook(typeof(Tameable), "Tame", null, null, "TamedPost");
+            Hook(typeof(Procreation), "MakePregnant", null, null, "PregnantPost");
+            Hook(typeof(Beehive), "Interact", null, "HoneyPre", "HoneyPost");
+            Hook(typeof(CharacterDrop), "GenerateDropList", null, null, "TamedLootPost");
+            Hook(typeof(Character), "OnDeath", null, "TamedDeathPre", null);
+            Hook(typeof(Player), "GetMaxCarryWeight", null, null, "CarryPost");
+            Hook(typeof(Vagon), "SetMass", new[] { typeof(float) }, "CartMassPre", null);
+            Hook(typeof(Ship), "GetSailForce", null, null, "SailForcePost");
+            Hook(typeof(Ship), "CustomFixedUpdate", null, "ShipUpdatePre", "ShipUpdatePost");
+            Hook(typeof(WearNTear), "RPC_Damage", new[] { typeof(long), typeof(HitData) }, "ShipDamagePre", null);
+            Hook(typeof(Minimap), "UpdateExplore", null, "ExplorePre", "ExplorePost");
 
             // Raw patch helper; postfixes run at priority 200.
-            void pl(Type t, string method, Type[] args, string prefix = null, string postfix = null)
+            void Hook(Type t, string method, Type[] args, string prefix = null, string postfix = null)
             {
                 try
                 {
