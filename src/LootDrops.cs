@@ -789,7 +789,7 @@ internal static class ZallarexLoot
         ParsePart(parts[idx], out string current, out float share, out _);
         if (share <= 0f) share = 1f / parts.Count;
         var offered = new List<string> { parts[idx] };
-        for (int n = 1; n < 4 && pool.Count > 0; n++)
+        for (int n = 1; n < ReforgeChoices && pool.Count > 0; n++)
         {
             int i = PickIndex(poolW);
             offered.Add(Part(pool[i], share, UnityEngine.Random.value));

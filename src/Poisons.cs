@@ -47,7 +47,7 @@ namespace ZallaRex
 
         private static int Ti(int tier) => Mathf.Clamp(tier, 1, Tiers) - 1;
         internal static float StackDamage(P t, int tier) => t == P.LingeringVenom ? LingerDmg[Ti(tier)] : t == P.Venom ? VenomDmg[Ti(tier)] : HalfDmg[Ti(tier)];
-        internal static float Duration(P t) => t == P.LingeringVenom ? 16f : 8f;
+        internal static float Duration(P t) => t == P.LingeringVenom ? 2f * BaseDuration : BaseDuration;
         internal static float EffectPct(P t, int tier) => t == P.Withering ? Wither[Ti(tier)] : t == P.Weakening ? Weaken[Ti(tier)] : t == P.Crippling ? Slow[Ti(tier)] : 0f;
         internal static float EffectSeconds(P t) => t == P.Weakening ? 6f : t == P.Crippling ? 4f : 8f;
         internal static float EffectCap(P t) => t == P.Weakening ? 50f : t == P.Crippling ? 70f : 90f;

@@ -28,7 +28,7 @@ namespace ZallaRex
 				Humanoid character = FChar(__instance);
 				if (character == null || character != Player.m_localPlayer) return;
 
-				ZallarexStaffs.HealArea(staff, character.transform.position, 20f, ZallarexStaffs.Q(staff.PulseHeal, weapon.m_quality));
+				ZallarexStaffs.HealArea(staff, character.transform.position, ZallarexStaffs.PulseRadius, ZallarexStaffs.Q(staff.PulseHeal, weapon.m_quality));
 			}
 			catch (Exception e)
 			{

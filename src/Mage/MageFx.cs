@@ -547,7 +547,7 @@ namespace ZallaRex.Mage
         private string _staff;
         private Vector3 _start;
         private HitData _hit;
-        private float _range = 40f;
+        private float _range = MageFx.SpellRange;
         private float _aoe;
 
         internal void Init(string staff, Vector3 start, HitData hit, float aoe, float range = 0f)

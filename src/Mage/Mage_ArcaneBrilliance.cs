@@ -35,7 +35,7 @@ public sealed class Mage_ArcaneBrilliance : MageSkill
 	{
 		var player = Player.m_localPlayer;
 		if (player == null) return;
-		int intellect = UnityEngine.Mathf.Clamp(UnityEngine.Mathf.RoundToInt(ZallarexUtils.CalculateSkillValue(this, -1)), 0, 999);
+		int intellect = UnityEngine.Mathf.Clamp(UnityEngine.Mathf.RoundToInt(ZallarexUtils.CalculateSkillValue(this, -1)), 0, SE_ZallaRex_ArcaneBrilliance.MaxIntellect);
 		float duration = ZallarexUtils.CalculateSkillDuration(this, -1);
 		var targets = Party.MembersNear(player.transform.position, _range.Value);
 		if (!targets.Contains(player)) targets.Add(player);

@@ -285,7 +285,7 @@ namespace ZallaRex.Mage
         internal static void Burst(Character c)
         {
             if (c == null || c.IsDead()) return;
-            MageRoot.Apply(c, 1f);
+            MageRoot.Apply(c, RootSeconds);
             SkillEffects.Debuff(c, BitterCold.FrozenHash, BitterCold.FrozenSeconds, 1, 0f);   // +10% frost taken for 5s
             try { MageFx.ElementBlast(c.GetCenterPoint(), new Color(0.6f, 0.85f, 1f)); } catch { }
         }

@@ -92,7 +92,7 @@ namespace ZallaRex.Mage
                     var point = target + new Vector3(spot.x, 0f, spot.y);
                     if (Physics.Raycast(point + Vector3.up * 20f, Vector3.down, out var hit, 40f, GroundMask))
                         point = hit.point;
-                    Plugin.Instance.StartCoroutine(Fall(point, dmg * size / 100f, radius * 0.5f, delay, 0.45f, i * ShowerGap));
+                    Plugin.Instance.StartCoroutine(Fall(point, dmg * size / 100f, radius * ShowerRadius, delay, 0.45f, i * ShowerGap));
                 }
             }));
         }
@@ -224,7 +224,7 @@ namespace ZallaRex.Mage
             {
                 int extra = ExtraLow;
                 string range = extra > 0 ? $"{ShowerCount + extra}-{ShowerCount + extra + RagnarokSpread}" : ShowerCount.ToString();
-                d = d + $"\n<color=#ffae5a>Meteor Shower: {range} meteors scattered over the area, each dealing {MageSkill.Fmt(ZallarexUtils.CalculateSkillValue(this) * size / 100f)} fire damage ({size:0}%) in a {MageSkill.Fmt(ZallarexUtils.CalculateSkillAoe(this) * 0.5f)}m blast</color>";
+                d = d + $"\n<color=#ffae5a>Meteor Shower: {range} meteors scattered over the area, each dealing {MageSkill.Fmt(ZallarexUtils.CalculateSkillValue(this) * size / 100f)} fire damage ({size:0}%) in a {MageSkill.Fmt(ZallarexUtils.CalculateSkillAoe(this) * ShowerRadius)}m blast</color>";
             }
             float cd = Talents.Stat("meteorcdadd");
             return cd > 0f ? d + $"\n<color=#ffae5a>Ragnarök: cooldown {cd:0}s longer</color>" : d;

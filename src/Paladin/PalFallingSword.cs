@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace ZallaRex.Paladin
 {
-    // Falling Sword: a sword hangs over a marked target. Heals recorded while it
+    // Falling Sword: a sword hangs over a marked target. Damage dealt while it
     // falls add a share to the strike. The strike lands when the time runs out, or
     // earlier as soon as it would kill the target.
     internal static class PalFallingSword
@@ -17,7 +17,7 @@ namespace ZallaRex.Paladin
 
         internal static bool Active { get { return _active; } }
 
-        // baseDamage is added on top of the stored-healing share.
+        // baseDamage is added on top of the stored-damage share.
         internal static void Start(Character target, float duration, float share, float baseDamage = 0f)
         {
             _target = target;
@@ -33,7 +33,7 @@ namespace ZallaRex.Paladin
                 target.GetCenterPoint() + Vector3.up * 5f, 0.6f, 0.7f, 45f);
         }
 
-        // every recorded heal grows the strike
+        // every recorded hit grows the strike
         internal static void Record(float damage)
         {
             if (_active && damage > 0f) _stored += damage;

@@ -320,31 +320,31 @@ namespace ZallaRex.Paladin
                         break;
                     }
                     case 37: Mage.FireTornadoController.ShowVisual(pkg); break;
-                    case 38:
+                    case (int)PalMsg.MeteorFall:
                     {
-                        Vector3 target = pkg.ReadVector3();
                         Vector3 start = pkg.ReadVector3();
-                        float factor = pkg.ReadSingle();
-                        Mage.Mage_Meteor.ShowFall(target, start, factor, pkg.ReadSingle());
+                        Vector3 target = pkg.ReadVector3();
+                        float radius = pkg.ReadSingle();
+                        Mage.Mage_Meteor.ShowFall(start, target, radius, pkg.ReadSingle());
                         break;
                     }
-                    case 39: Mage.FlameWaveFx.Create(pkg.ReadVector3(), pkg.ReadSingle()); break;
+                    case (int)PalMsg.FlameWave: Mage.FlameWaveFx.Create(pkg.ReadVector3(), pkg.ReadSingle()); break;
                     case 40:
                     {
-                        Vector3 l = pkg.ReadVector3();
-                        float f = pkg.ReadSingle();
-                        float s = pkg.ReadSingle();
-                        Mage.Mage_Thunderstorm.ShowStorm(l, f, s, pkg.ReadSingle());
+                        Vector3 at = pkg.ReadVector3();
+                        float radius = pkg.ReadSingle();
+                        float seconds = pkg.ReadSingle();
+                        Mage.Mage_Thunderstorm.ShowStorm(at, radius, seconds, pkg.ReadSingle());
                         break;
                     }
                     case 41:
                     {
                         Vector3 centre = pkg.ReadVector3();
-                        float r = pkg.ReadSingle();
-                        float d = pkg.ReadSingle();
-                        float f = pkg.ReadSingle();
-                        bool F = pkg.ReadBool();
-                        Mage.BlizzardController.ShowRemote(centre, r, d, f, F, pkg.ReadZDOID());
+                        float radius = pkg.ReadSingle();
+                        float density = pkg.ReadSingle();
+                        float duration = pkg.ReadSingle();
+                        bool follow = pkg.ReadBool();
+                        Mage.BlizzardController.ShowRemote(centre, radius, density, duration, follow, pkg.ReadZDOID());
                         break;
                     }
                     case 42:
@@ -954,7 +954,7 @@ namespace ZallaRex.Paladin
                 Renderer r = prefab != null ? prefab.GetComponentInChildren<MeshRenderer>(true) : null;
                 if (r != null && r.sharedMaterial != null) { src = r.sharedMaterial; break; }
             }
-            var m = src != null ? new Material(src) : new Material(Shader.Find("Standard") ?? GlowShaderPublic());
+            var m = src != null ? new Material(src) : new Material(Shader.Find("Standard") ?? GlowShader());
             m.name = "PAL_" + name;
             m.mainTexture = Texture(name + "_basecolor.png");
             if (m.HasProperty("_Color")) m.SetColor("_Color", Color.white);
@@ -980,7 +980,7 @@ namespace ZallaRex.Paladin
                 Renderer r = prefab != null ? prefab.GetComponentInChildren<MeshRenderer>(true) : null;
                 if (r != null && r.sharedMaterial != null) { src = r.sharedMaterial; break; }
             }
-            _lanceMat = src != null ? new Material(src) : new Material(Shader.Find("Standard") ?? GlowShaderPublic());
+            _lanceMat = src != null ? new Material(src) : new Material(Shader.Find("Standard") ?? GlowShader());
             _lanceMat.name = "PAL_Lance";
             _lanceMat.mainTexture = Texture("pal_lance_albedo.png");
             if (_lanceMat.HasProperty("_Color")) _lanceMat.SetColor("_Color", Color.white);
@@ -993,11 +993,6 @@ namespace ZallaRex.Paladin
                 _lanceMat.SetColor("_EmissionColor", _lanceMat.HasProperty("_EmissionMap") ? Gold * 2f : Gold * 0.25f);
             }
             return _lanceMat;
-        }
-
-        private static Shader GlowShaderPublic()
-        {
-            return GlowShader();
         }
 
         private static void AlignLongAxis(GameObject vis, Transform parent, float length)

@@ -151,11 +151,11 @@ namespace ZallaRex
         {
             _bloom = SkillEffects.HotType("staffbloom", "Nature's Bloom", "dmg_nature");
             Healer(new HealStaff { Prefab = "ZallaRex_StaffHoly", Bolt = "ZallaRex_HolyBolt", School = "Holy", GemEl = Gems.Element.Holy,
-                    BoltHeal = new[] { 15f, PulseRadius, 25f, 30f }, PulseHeal = new[] { 10f, 13f, 16f, PulseRadius }, Color = HolyGold }, "holy",
+                    BoltHeal = new[] { 15f, 20f, 25f, 30f }, PulseHeal = new[] { 10f, 13f, 16f, 20f }, Color = HolyGold }, "holy",
                 "A white ash staff crowned with a golden sunburst. Made for healers who take up the Holy school early.",
                 "holy bolt", "heals");
             Healer(new HealStaff { Prefab = "ZallaRex_StaffNature", Bolt = "ZallaRex_NatureBolt", School = "Nature", GemEl = Gems.Element.Nature,
-                    BoltHeal = new[] { 22f, 30f, 37f, 45f }, PulseHeal = new[] { 15f, PulseRadius, 24f, 30f }, OverTime = true, Color = NatureGreen }, "nature",
+                    BoltHeal = new[] { 22f, 30f, 37f, 45f }, PulseHeal = new[] { 15f, 20f, 24f, 30f }, OverTime = true, Color = NatureGreen }, "nature",
                 "A living staff of gnarled wood and vines, roots wrapped around a green seed. Made for healers who take up the Nature school early.",
                 "seed bolt", $"heals over {HotSeconds:0} seconds");
         }
