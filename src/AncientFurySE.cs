@@ -5,7 +5,7 @@ namespace ZallaRex
     public class SE_ZallaRex_AncientFury : SE_Stats, IZallarexLabel, IZallarexNoTimer
     {
         public const string SEName = "ZallaRex_AncientFury";
-        public static readonly int Hash = "ZallaRex_AncientFury".GetStableHashCode();
+        public static readonly int Hash = SEName.GetStableHashCode();
         public int Steps;
 
         public string Label => string.Format("x{0}", Steps);

@@ -5,7 +5,7 @@ namespace ZallaRex
     public class SE_ZallaRex_GlacialArmor : SE_Stats, IZallarexLabel, IZallarexNoTimer
     {
         public const string SEName = "ZallaRex_GlacialArmor";
-        public static readonly int Hash = "ZallaRex_GlacialArmor".GetStableHashCode();
+        public static readonly int Hash = SEName.GetStableHashCode();
 
         public string Label => string.Format("-{0:0}%",
             MonsterAbilities.GlacialPct != null ? MonsterAbilities.GlacialPct.Value : 30f);

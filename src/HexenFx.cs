@@ -144,7 +144,7 @@ internal static class HexenFx
 public class SE_ZallaRex_FrozenSolid : SE_Stats
 {
     public const string SEName = "ZallaRex_FrozenSolid";
-    public static readonly int Hash = "ZallaRex_FrozenSolid".GetStableHashCode();
+    public static readonly int Hash = SEName.GetStableHashCode();
 
     public override void Setup(Character character)
     {
@@ -159,7 +159,7 @@ public class SE_ZallaRex_FrozenSolid : SE_Stats
 public class SE_ZallaRex_Rallied : SE_Stats, IZallarexNoTimer
 {
     public const string SEName = "ZallaRex_Rallied";
-    public static readonly int Hash = "ZallaRex_Rallied".GetStableHashCode();
+    public static readonly int Hash = SEName.GetStableHashCode();
 
     public override void Setup(Character character)
     {

@@ -69,7 +69,7 @@ internal static class KrigenFx
 public class SE_ZallaRex_JotunPride : SE_Stats, IZallarexLabel, IZallarexNoTimer
 {
     public const string SEName = "ZallaRex_JotunPride";
-    public static readonly int Hash = "ZallaRex_JotunPride".GetStableHashCode();
+    public static readonly int Hash = SEName.GetStableHashCode();
     public string Label => "-" + ((MonsterAbilities.JotunPridePct != null ? MonsterAbilities.JotunPridePct.Value : 30f).ToString("0")) + "%";
 
     public override void Setup(Character character)

@@ -109,7 +109,7 @@ namespace ZallaRex
     }
     public class SE_ZallaRex_PackTactics : SE_Stats, IZallarexNoTimer
     {
-        public new static readonly int Hash = "ZallaRex_PackTactics".GetStableHashCode();
+        public new static readonly int Hash = SEName.GetStableHashCode();
         public const string SEName = "ZallaRex_PackTactics";
         public override void Setup(Character character)
         {
@@ -122,7 +122,7 @@ namespace ZallaRex
     // ---- Pack Howl: a timed run-speed SE, its remaining time stamped on the ZDO ----
     public class SE_ZallaRex_PackHowl : SE_Stats
     {
-        public new static readonly int Hash = "ZallaRex_PackHowl".GetStableHashCode();
+        public new static readonly int Hash = SEName.GetStableHashCode();
         public const string SEName = "ZallaRex_PackHowl";
         public override void Setup(Character character)
         {

@@ -104,7 +104,7 @@ internal static class SerpentFx
 public class SE_ZallaRex_StormFury : SE_Stats, IZallarexNoTimer
 {
     public const string SEName = "ZallaRex_StormFury";
-    public static readonly int Hash = "ZallaRex_StormFury".GetStableHashCode();
+    public static readonly int Hash = SEName.GetStableHashCode();
 
     public override void Setup(Character character)
     {
@@ -121,7 +121,7 @@ public class SE_ZallaRex_StormFury : SE_Stats, IZallarexNoTimer
 public class SE_ZallaRex_Hunger : SE_Stats, IZallarexLabel, IZallarexNoTimer
 {
     public const string SEName = "ZallaRex_Hunger";
-    public static readonly int Hash = "ZallaRex_Hunger".GetStableHashCode();
+    public static readonly int Hash = SEName.GetStableHashCode();
     public float Pct;
 
     public string Label => "+" + Pct.ToString("0") + "%";

@@ -15,5 +15,5 @@ public class SE_ZallaRex_DamnedFury : SE_Stats, IZallarexNoTimer
         base.Setup(character);
     }
 
-    public static readonly int Hash = "ZallaRex_DamnedFury".GetStableHashCode();
+    public static readonly int Hash = SEName.GetStableHashCode();
 }

@@ -5,7 +5,7 @@ namespace ZallaRex;
 // Last Rites: more damage for the dvergr near one that fell
 public class SE_ZallaRex_LastRites : SE_Stats
 {
-    public static readonly int Hash = "ZallaRex_LastRites".GetStableHashCode();
+    public static readonly int Hash = SEName.GetStableHashCode();
     public const string SEName = "ZallaRex_LastRites";
 
     public override void Setup(Character character)

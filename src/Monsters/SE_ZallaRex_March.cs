@@ -27,5 +27,5 @@ public class SE_ZallaRex_March : SE_Stats, IZallarexLabel, IZallarexNoTimer
         return $"Relentless March: moving {Pct:0}% faster";
     }
 
-    public static readonly int Hash = "ZallaRex_March".GetStableHashCode();
+    public static readonly int Hash = SEName.GetStableHashCode();
 }

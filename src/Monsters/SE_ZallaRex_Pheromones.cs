@@ -26,5 +26,5 @@ public class SE_ZallaRex_Pheromones : SE_Stats, IZallarexNoTimer
         try { ZNetView v = c != null ? c.GetComponent<ZNetView>() : null; if (v != null && v.IsValid() && v.IsOwner() && ZNet.instance != null) { v.GetZDO().Set(QueenFx.ZdoUntil, (float)ZNet.instance.GetTimeSeconds() + m_ttl); } } catch { }
     }
 
-    public static readonly int Hash = "ZallaRex_Pheromones".GetStableHashCode();
+    public static readonly int Hash = SEName.GetStableHashCode();
 }

@@ -18,5 +18,5 @@ public class SE_ZallaRex_RoyalGuard : SE_Stats, IZallarexLabel, IZallarexNoTimer
         return "Royal Guard: " + Label + " damage taken while her guard live";
     }
 
-    public static readonly int Hash = "ZallaRex_RoyalGuard".GetStableHashCode();
+    public static readonly int Hash = SEName.GetStableHashCode();
 }

@@ -20,5 +20,5 @@ public class SE_ZallaRex_RuneShell : SE_Stats, IZallarexLabel, IZallarexNoTimer
         return $"Rune Shell: soaks {Mathf.RoundToInt(Amount)} more magic damage";
     }
 
-    public static readonly int Hash = "ZallaRex_RuneShell".GetStableHashCode();
+    public static readonly int Hash = SEName.GetStableHashCode();
 }

@@ -23,7 +23,7 @@ namespace ZallaRex.Warrior
 
         public override string GetTooltipString() => m_tooltip;
 
-        public static readonly int Hash = "ZallaRex_BattleCry".GetStableHashCode();
+        public static readonly int Hash = SEName.GetStableHashCode();
     }
 
     public class SE_ZallaRex_SecondWind : StatusEffect
@@ -51,7 +51,7 @@ namespace ZallaRex.Warrior
 
         public override string GetTooltipString() => m_tooltip;
 
-        public static readonly int Hash = "ZallaRex_SecondWind".GetStableHashCode();
+        public static readonly int Hash = SEName.GetStableHashCode();
     }
 
     public class SE_ZallaRex_IronSkin : StatusEffect
@@ -78,7 +78,7 @@ namespace ZallaRex.Warrior
 
         public override string GetTooltipString() => m_tooltip;
 
-        public static readonly int Hash = "ZallaRex_IronSkin".GetStableHashCode();
+        public static readonly int Hash = SEName.GetStableHashCode();
     }
 
     public class SE_ZallaRex_Berserk : StatusEffect
@@ -109,7 +109,7 @@ namespace ZallaRex.Warrior
 
         public override string GetTooltipString() => m_tooltip;
 
-        public static readonly int Hash = "ZallaRex_Berserk".GetStableHashCode();
+        public static readonly int Hash = SEName.GetStableHashCode();
     }
 
     public class SE_ZallaRex_Rally : StatusEffect
@@ -127,7 +127,7 @@ namespace ZallaRex.Warrior
 
         public override string GetTooltipString() => m_tooltip;
 
-        public static readonly int Hash = "ZallaRex_Rally".GetStableHashCode();
+        public static readonly int Hash = SEName.GetStableHashCode();
     }
 
     public class SE_ZallaRex_Rend : StatusEffect
@@ -145,6 +145,6 @@ namespace ZallaRex.Warrior
 
         public override string GetTooltipString() => m_tooltip;
 
-        public static readonly int Hash = "ZallaRex_Rend".GetStableHashCode();
+        public static readonly int Hash = SEName.GetStableHashCode();
     }
 }

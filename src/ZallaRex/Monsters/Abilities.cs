@@ -206,7 +206,7 @@ internal static class ElderPoolRegister
 
 public class SE_ZallaRex_TrollRegen : SE_Stats, IZallarexLabel, IZallarexNoTimer
 {
-    public static readonly int Hash = "ZallaRex_TrollRegen".GetStableHashCode();
+    public static readonly int Hash = SEName.GetStableHashCode();
     public const string SEName = "ZallaRex_TrollRegen";
     // Percent of the holder's own maximum health restored each second.
     public float Rate;

@@ -8,7 +8,7 @@ namespace ZallaRex;
 
 public class SE_ZallaRex_Sapped : SE_Stats
 {
-    public static readonly int Hash = "ZallaRex_Sapped".GetStableHashCode();
+    public static readonly int Hash = SEName.GetStableHashCode();
     public const string SEName = "ZallaRex_Sapped";
 
     public override void Setup(Character character)

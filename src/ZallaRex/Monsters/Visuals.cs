@@ -48,7 +48,7 @@ internal static class DarkWardFx
 
 public class SE_ZallaRex_BarkSkin : SE_Stats, IZallarexLabel
 {
-    public static readonly int Hash = "ZallaRex_BarkSkin".GetStableHashCode();
+    public static readonly int Hash = SEName.GetStableHashCode();
     public const string SEName = "ZallaRex_BarkSkin";
     // Percent shaved off incoming damage.
     public float Cut;
@@ -61,7 +61,7 @@ public class SE_ZallaRex_BarkSkin : SE_Stats, IZallarexLabel
 
 public class SE_ZallaRex_AncientBarkSkin : SE_ZallaRex_BarkSkin
 {
-    public new static readonly int Hash = "ZallaRex_AncientBarkSkin".GetStableHashCode();
+    public new static readonly int Hash = SEName.GetStableHashCode();
     public new const string SEName = "ZallaRex_AncientBarkSkin";
     protected override string Title => "Ancient Bark Skin";
 }
