@@ -128,8 +128,7 @@ internal static class Crits
         Player me = Player.m_localPlayer;
         if (me == null || hit.GetAttacker() != me || target == me || target.IsPlayer() || target.IsDead()) return;
         if (!CanCrit(hit)) return;
-        bool spell, any;
-        spell = IsSpell(hit, out any);
+        bool spell = IsSpell(hit, out bool any);
         if (!any) return;
         bool stagger = target.IsStaggering();
         if (!stagger && Random.value >= Chance(spell) + WeaponSkills.CritChanceBonus(hit, spell) + MagicSchools.CritChanceBonus(hit)) return;

@@ -105,9 +105,8 @@ namespace ZallaRex
         {
             if (!ZallarexSkills.On)
                 return;
-            foreach (Food food in Foods)
+            foreach (Food f in Foods)
             {
-                Food f = food;
                 ZallarexItems.Add(f.Prefab, new[] { f.From, "CarrotSoup" }, delegate (GameObject go, ItemDrop.ItemData.SharedData s)
                 {
                     s.m_name = f.Name; s.m_description = f.Desc; s.m_itemType = ItemDrop.ItemData.ItemType.Consumable;

@@ -375,8 +375,7 @@ namespace ZallaRex
         static string Tooltip(ItemDrop.ItemData item, string data)
         {
             if (string.IsNullOrEmpty(data)) return null;
-            string outJson = data;
-            outJson = RankEffect.Replace(outJson, m =>
+            string outJson = RankEffect.Replace(data, m =>
             {
                 string group = EpicLootStats.ClassOfRank(m.Groups[1].Value);
                 if (group == null || (Progress.Current != null && Progress.Current.Id == group)) return m.Value;

@@ -37,8 +37,7 @@ namespace ZallaRex
         // the capped window
         internal static float Window()
         {
-            float w = Uncapped();
-            return Mathf.Min(w, CapSeconds);
+            return Mathf.Min(Uncapped(), CapSeconds);
         }
 
         // remembers the block timer before the block is resolved
@@ -58,8 +57,7 @@ namespace ZallaRex
             try
             {
                 float w = PalPatches.ParryWindow(h);
-                float cap = CapSeconds;
-                float excess = Mathf.Max(0f, cap - w);
+                float excess = Mathf.Max(0f, CapSeconds - w);
                 float t = Mathf.Max(0f, _timer - excess);
                 if (BlockTimer(h) < t) BlockTimer(h) = t;
             }

@@ -127,8 +127,7 @@ public abstract class ZallarexSkill
     {
         seconds = Mathf.Max(0f, seconds);
         if (MaxCharges <= 1) { _charges = -1; _cdTotal = seconds; _cdEnd = Time.time + seconds; return; }
-        int next = Charges - 1;
-        _charges = Mathf.Max(0, next);
+        _charges = Mathf.Max(0, Charges - 1);
         if (_cdEnd <= 0f || _cdEnd < Time.time) { _cdTotal = seconds; _cdEnd = Time.time + seconds; }
         _gapEnd = Time.time + Mathf.Max(0f, ZallarexConfig.ChargeGap != null ? ZallarexConfig.ChargeGap.Value : 0.75f);
     }

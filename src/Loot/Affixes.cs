@@ -885,8 +885,7 @@ internal static class Affixes
         float now = Time.time;
         if (_thornFrom.Count > 64) { _thornFrom.Clear(); _thornUsed.Clear(); } // stale attackers' counters; they restart when they hit again
         if (!_thornFrom.TryGetValue(attacker, out float from) || now - from >= 1f) { _thornFrom[attacker] = now; _thornUsed[attacker] = 0f; }
-        float used;
-        used = _thornUsed.TryGetValue(attacker, out used) ? used : 0f;
+        float used = _thornUsed.TryGetValue(attacker, out float stored) ? stored : 0f;
         float left = Mathf.Max(0f, attacker.GetMaxHealth() * cap / 100f - used);
         float take = Mathf.Min(amount, left);
         _thornUsed[attacker] = used + take;

@@ -49,8 +49,7 @@ namespace ZallaRex.Mage
             if (RankLines != null)
             {
                 // A passive with its own lines prints them as given, for this rank and the next.
-                int l0 = Mathf.Max(1, Level);
-                sb.Append(RankLines(ZallarexUtils.CalculateSkillValue(this, l0)));
+                sb.Append(RankLines(ZallarexUtils.CalculateSkillValue(this, Mathf.Max(1, Level))));
                 if (Level > 0 && Level < MaxLevel)
                     sb.Append("\n<color=#9a9a9a>Next rank:</color>\n" + RankLines(ZallarexUtils.CalculateSkillValue(this, Level + 1)));
                 return sb.ToString();

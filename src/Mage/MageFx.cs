@@ -133,8 +133,7 @@ namespace ZallaRex.Mage
         /// </summary>
         public static GameObject Visual(string staff, Vector3 pos, Quaternion rot, Color? tint = null)
         {
-            bool tinted;
-            GameObject burst = staff == LightningStaff ? LightningProjectile(out tinted) : Projectile(staff);
+            GameObject burst = staff == LightningStaff ? LightningProjectile(out _) : Projectile(staff);
             GameObject v = VisualFx.SpawnVisual(burst, pos, rot);
             if (v == null) { return null; }
             if (tint != null || (staff == LightningStaff && Projectile(LightningStaff) == null))
@@ -146,8 +145,7 @@ namespace ZallaRex.Mage
 
         public static void Impact(string staff, Vector3 pos, float scale = 1f, bool local = false)
         {
-            bool tinted;
-            GameObject burst = staff == LightningStaff ? LightningProjectile(out tinted) : Projectile(staff);
+            GameObject burst = staff == LightningStaff ? LightningProjectile(out _) : Projectile(staff);
             Projectile p = burst != null ? burst.GetComponent<Projectile>() : null;
             bool was = ZNetView.m_forceDisableInit;
             try
@@ -192,8 +190,7 @@ namespace ZallaRex.Mage
         /// </summary>
         public static void ImpactSound(string staff, Vector3 pos)
         {
-            bool tinted;
-            GameObject burst = staff == LightningStaff ? LightningProjectile(out tinted) : Projectile(staff);
+            GameObject burst = staff == LightningStaff ? LightningProjectile(out _) : Projectile(staff);
             Projectile p = burst != null ? burst.GetComponent<Projectile>() : null;
             if (p == null || p.m_hitEffects == null) { return; }
             try
@@ -296,8 +293,7 @@ namespace ZallaRex.Mage
             string castSound = null, string impactSound = null,
             float castVolume = 1f, float impactVolume = 1f, Action<GameObject> made = null)
         {
-            bool tinted;
-            GameObject burstProj = staff == LightningStaff ? LightningProjectile(out tinted) : Projectile(staff);
+            GameObject burstProj = staff == LightningStaff ? LightningProjectile(out _) : Projectile(staff);
             ItemDrop.ItemData forge;
             if (burstProj == null || !_items.TryGetValue(
                     staff == LightningStaff && Projectile(LightningStaff) == null ? FireStaff : staff, out forge))

@@ -93,8 +93,7 @@ namespace ZallaRex.Mage
 
         public override string GetSpecialTags()
         {
-            var tags = "<color=#ffae5a>Projectile, Fire Damage, Burning</color>";
-            return tags;
+            return "<color=#ffae5a>Projectile, Fire Damage, Burning</color>";
         }
 
         public override string BuildDescription()

@@ -75,8 +75,7 @@ namespace ZallaRex.Mage
 
         public override string GetSpecialTags()
         {
-            var tags = "<color=#ffae5a>Area Around You, Fire Damage, Burning, Knockback</color>";
-            return tags;
+            return "<color=#ffae5a>Area Around You, Fire Damage, Burning, Knockback</color>";
         }
 
         public override string BuildDescription()

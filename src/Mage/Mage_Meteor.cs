@@ -212,8 +212,7 @@ namespace ZallaRex.Mage
 
         public override string GetSpecialTags()
         {
-            var tags = "<color=#ffae5a>Targeted, Fire Damage, Area, Knockback</color>";
-            return tags;
+            return "<color=#ffae5a>Targeted, Fire Damage, Area, Knockback</color>";
         }
 
         public override string BuildDescription()

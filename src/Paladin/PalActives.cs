@@ -60,8 +60,7 @@ namespace ZallaRex.Paladin
 
         private static void Msg(string text)
         {
-            Player me = Pal.Me;
-            me?.Message(MessageHud.MessageType.Center, text);
+            Pal.Me?.Message(MessageHud.MessageType.Center, text);
         }
 
 

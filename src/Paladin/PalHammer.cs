@@ -116,9 +116,7 @@ namespace ZallaRex.Paladin
             if (weapon == null) return 0f;
             try
             {
-                float zero = 0f;
-                HitData.DamageTypes damage = weapon.GetDamage();
-                return Mathf.Max(zero, damage.GetTotalDamage());
+                return Mathf.Max(0f, weapon.GetDamage().GetTotalDamage());
             }
             catch { return 0f; }
         }

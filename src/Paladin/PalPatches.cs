@@ -282,8 +282,7 @@ namespace ZallaRex.Paladin
                 if (!done && ins.opcode == OpCodes.Ldc_R4 && ins.operand is float f && Mathf.Approximately(f, .25f))
                 {
                     done = true;
-                    var repl = new CodeInstruction(OpCodes.Ldarg_0) { labels = ins.labels, blocks = ins.blocks };
-                    yield return repl;
+                    yield return new CodeInstruction(OpCodes.Ldarg_0) { labels = ins.labels, blocks = ins.blocks };
                     yield return new CodeInstruction(OpCodes.Call, window);
                     continue;
                 }

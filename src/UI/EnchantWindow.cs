@@ -353,8 +353,7 @@ namespace ZallaRex.UI
 
             y += 8;
             T(!yields ? "Costs:" : Enchanting.IsChance(cost) ? "You get one of:" : "You get:", 16, Skin.Gold, 24);
-            var extra = CostHeight;
-            T(Enchanting.CostText(cost ?? new List<Enchanting.Cost>(), yields), 16, Skin.TextColor, extra);
+            T(Enchanting.CostText(cost ?? new List<Enchanting.Cost>(), yields), 16, Skin.TextColor, CostHeight);
 
             var doButton = ZallarexUI.MakeButton(_detail, "Do", action, Do, 19);
             ZallarexUI.At(doButton.GetComponent<RectTransform>(), 18, 420, 444, 44);

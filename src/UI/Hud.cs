@@ -379,8 +379,7 @@ internal static class HudEdit
     {
         if (!_active) return;
         if (_owner == null || Player.m_localPlayer == null || ZallarexUI.Root == null) { Stop(false); return; }
-        var kb = BepInEx.UnityInput.Current;
-        if (kb.GetKeyDown(KeyCode.Escape))
+        if (BepInEx.UnityInput.Current.GetKeyDown(KeyCode.Escape))
         {
             UiInput.EscapeEaten = Time.frameCount;   // Settings must not react to the same press
             if (EditBar.DropOpen) { EditBar.CloseDrop(); return; }

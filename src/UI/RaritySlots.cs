@@ -192,8 +192,7 @@ namespace ZallaRex
             _rt.anchoredPosition = new Vector2(x * pr.width, x * pr.height);
             _img.enabled = true;
             // a sine fade: in at the corner, peak across the face, out at the far corner
-            float tri = Mathf.Sin(p * Mathf.PI);
-            _img.color = new Color(_color.r, _color.g, _color.b, _alpha * tri);
+            _img.color = new Color(_color.r, _color.g, _color.b, _alpha * Mathf.Sin(p * Mathf.PI));
         }
     }
 }

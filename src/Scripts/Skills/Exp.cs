@@ -137,8 +137,7 @@ namespace ZallaRex
             int level = MonsterControl.Enabled ? MonsterControl.Stars(c) : Mathf.Max(0, c.GetLevel() - 1);
             double xp = c.m_health / Mathf.Max(1f, ZallarexConfig.XpRefHealth.Value) * LevelShare(level) * rate;
             if (c.IsBoss()) xp *= Mathf.Max(0f, ZallarexConfig.BossXpShare.Value);
-            float modMult = Affixes.XpMultiplier(c);
-            return Math.Max(0.1, xp * modMult);
+            return Math.Max(0.1, xp * Affixes.XpMultiplier(c));
         }
 
         /// <summary>How many kills the curve expects for one level (min 1).</summary>

@@ -66,8 +66,7 @@ namespace ZallaRex
         {
             if (Describer != null) return Describer(rank);
             var sb = new StringBuilder();
-            int r = Mathf.Max(1, rank);
-            sb.AppendLine(Fill(Description, r));
+            sb.AppendLine(Fill(Description, Mathf.Max(1, rank)));
             if (rank > 0 && rank < MaxRank) sb.AppendLine("\n<color=#9a9a9a>Next rank:</color> " + Fill(Description, rank + 1));
             return sb.ToString();
         }
