@@ -269,8 +269,8 @@ namespace ZallaRex
                     || !(FWeapon?.GetValue(__instance) is ItemDrop.ItemData w) || w.m_shared == null
                     || !IsSchool(w.m_shared.m_skillType)) return;
                 float f = p.GetSkillFactor(w.m_shared.m_skillType);
-                float floor = 1f - 0.33f * f; // vanilla skill discount
-                if (floor > 0.01f) __result /= floor;
+                float vanillaFactor = 1f - 0.33f * f; // vanilla skill discount
+                if (vanillaFactor > 0.01f) __result /= vanillaFactor;
             }
             catch { }
         }

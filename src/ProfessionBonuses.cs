@@ -319,10 +319,10 @@ namespace ZallaRex
         private static void StampFood(ItemDrop.ItemData item, bool rollPerfect)
         {
             if (item == null || Me == null) return;
-            float a = L(Skills.SkillType.Cooking);
-            if (Tag(item, KCooked) <= 0f && a >= 10f) SetTag(item, KCooked, Mathf.Floor(a / 10f));
-            if (Tag(item, KHearty) <= 0f && a >= 25f) SetTag(item, KHearty, Mathf.Floor(a / 10f));
-            if (rollPerfect) RollPerfect(item, a);
+            float lvl = L(Skills.SkillType.Cooking);
+            if (Tag(item, KCooked) <= 0f && lvl >= 10f) SetTag(item, KCooked, Mathf.Floor(lvl / 10f));
+            if (Tag(item, KHearty) <= 0f && lvl >= 25f) SetTag(item, KHearty, Mathf.Floor(lvl / 10f));
+            if (rollPerfect) RollPerfect(item, lvl);
         }
 
         private static void RollPerfect(ItemDrop.ItemData item, float lvl)

@@ -323,21 +323,21 @@ namespace ZallaRex
         /// <summary>Growth multiplier (Gentle Hand, 50%): ×1.5 near the player.</summary>
         private static float GrowFactor(Vector3 at) => At(Animals, 50) && Near(at, 30f) ? 1.5f : 1f;
 
-        private static void ProcreatePre(Procreation __instance, out Saved2 __state)
+        private static void ProcreatePre(Procreation __instance, out SavedBreeding __state)
         {
             __state = default;
             float f = BreedFactor(__instance.transform.position);
             if (f <= 1f) return;
-            __state = new Saved2 { On = true, A = __instance.m_pregnancyDuration, B = __instance.m_pregnancyChance };
+            __state = new SavedBreeding { On = true, Duration = __instance.m_pregnancyDuration, Chance = __instance.m_pregnancyChance };
             __instance.m_pregnancyDuration /= f;
             __instance.m_pregnancyChance = Mathf.Min(1f, __instance.m_pregnancyChance * f);
         }
 
-        private static void ProcreatePost(Procreation __instance, Saved2 __state)
+        private static void ProcreatePost(Procreation __instance, SavedBreeding __state)
         {
             if (!__state.On) return;
-            __instance.m_pregnancyDuration = __state.A;
-            __instance.m_pregnancyChance = __state.B;
+            __instance.m_pregnancyDuration = __state.Duration;
+            __instance.m_pregnancyChance = __state.Chance;
         }
 
         private static void GrowPre(Growup __instance, out float __state)
@@ -534,6 +534,6 @@ namespace ZallaRex
         }
 
         // ------------------------------------------------------------------ small helpers
-        private struct Saved2 { public bool On; public float A, B; }
+        private struct SavedBreeding { public bool On; public float Duration, Chance; }
     }
 }

@@ -147,7 +147,7 @@ namespace ZallaRex.Mage
 
         internal static void Register()
         {
-            void P(MagePassive p) { Passives.Add(p); Def.Add(p); }
+            void AddPassive(MagePassive p) { Passives.Add(p); Def.Add(p); }
 
             MageSkill.InitShared();
             Def = new ZallarexClass(Id, "Mage",
@@ -175,35 +175,35 @@ namespace ZallaRex.Mage
             Def.Add(new Mage_Frostbite());
             Def.Add(new Mage_ArcTether());
 
-            P(new MagePassive("Mage_EitrAttunement", "Eitr Attunement",
+            AddPassive(new MagePassive("Mage_EitrAttunement", "Eitr Attunement",
                 "Eitr flows through you. Increases your Intellect (from levels and gear), and with it your maximum Eitr and spell power.",
                 "intpct", 2f, 6f, "Intellect", "%", "Intellect", "MeadEitrMinor"));
-            P(new MagePassive("Mage_ArcaneFlow", "Arcane Flow",
+            AddPassive(new MagePassive("Mage_ArcaneFlow", "Arcane Flow",
                 "Your Eitr returns a little faster once the pause after casting is over.",
                 "eitrregen", 5f, 15f, "Eitr Regeneration", "%", "Eitr Regeneration", "MeadEitrLingering", "MeadEitrMinor"));
-            P(new MagePassive("Mage_ElementalAttunement", "Elemental Attunement",
+            AddPassive(new MagePassive("Mage_ElementalAttunement", "Elemental Attunement",
                 "You are attuned to the elements. All your magic deals more damage: spells, staffs and wands alike.",
                 "magicdamage", 5f, 15f, "Magic Damage", "%", "Magic Damage", "StaffFireball"));
-            P(new MagePassive("Mage_ArcaneResilience", "Arcane Resilience",
+            AddPassive(new MagePassive("Mage_ArcaneResilience", "Arcane Resilience",
                 "You've learned to turn the elements aside. Take less fire, frost, lightning and poison damage.",
                 "elemresist", 10f, 30f, "Elemental Damage Taken", "% less", "Elemental Resistance",
                 "ArmorMageChest_Ashlands", "HelmetMage"));
-            P(new MagePassive("Mage_ArcaneHaste", "Arcane Haste",
+            AddPassive(new MagePassive("Mage_ArcaneHaste", "Arcane Haste",
                 "Your spells come back faster. Shortens all your cooldowns.",
                 "skill:*:cooldown", 3.33f, 10f, "Cooldowns", "% shorter", "Cooldown Reduction", "Feathers"));
-            P(new MagePassive("Mage_ArcaneEfficiency", "Arcane Efficiency",
+            AddPassive(new MagePassive("Mage_ArcaneEfficiency", "Arcane Efficiency",
                 "You waste nothing when you cast. Your spells cost less Eitr.",
                 "skill:*:cost", 3.33f, 10f, "Eitr Costs", "% lower", "Cost Reduction", "Eitr"));
-            P(new MagePassive("Mage_ArcaneFeedback", "Arcane Feedback",
+            AddPassive(new MagePassive("Mage_ArcaneFeedback", "Arcane Feedback",
                 "Your magic feeds back into you. Heal for a share of all the magic damage you deal, from spells and staffs alike.",
                 "spellleech", 0.33f, 1f, "Magic Damage Returned As Health", "%", "Healing", "MeadHealthMinor"));
-            P(new MagePassive("Mage_Spellblade", "Spellblade",
+            AddPassive(new MagePassive("Mage_Spellblade", "Spellblade",
                 "Channel your Eitr through your weapon. Your melee weapon attacks deal bonus lightning " +
                 "damage equal to a share of your maximum Eitr, so you can still fight when your spells run dry.",
                 "spellblade", 5f, 15f, "Max Eitr As Lightning Damage", "%", "Weapon Damage", "SwordMistwalker", "StaffFireball"));
 
             // Spell Piercer's tooltip comes from PierceLines rather than one stat line.
-            P(new MagePassive("Mage_SpellPiercer", "Spell Piercer",
+            AddPassive(new MagePassive("Mage_SpellPiercer", "Spell Piercer",
                 "Your spells break through enemy resistance. Enemies that resist an element take more of its "
                 + "damage from your spells, and enemies immune to it take a little.",
                 "spellpierce", 33.33f, 100f, "Resistance Pierced", "%", "Resistance Piercing",

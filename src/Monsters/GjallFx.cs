@@ -161,13 +161,13 @@ internal static class GjallStormFx
             }
 
             State st  = _seen.GetValue(it, k => new State { Seen = LastAttack(k) });
-            float now = LastAttack(it);
-            if (Mathf.Approximately(now, st.Seen))
+            float attackedAt = LastAttack(it);
+            if (Mathf.Approximately(attackedAt, st.Seen))
             {
                 continue;
             }
 
-            float anchored = now - it.m_shared.m_aiAttackInterval * (1f - 1f / rate);
+            float anchored = attackedAt - it.m_shared.m_aiAttackInterval * (1f - 1f / rate);
             LastAttack(it) = anchored;
             st.Seen        = anchored;
         }

@@ -222,25 +222,25 @@ namespace ZallaRex.UI
 
         internal static Image Img(Transform parent, string name, Sprite sprite, Color color, bool raycast = false)
         {
-            var go = Rect(name, parent).gameObject.AddComponent<Image>();
-            go.sprite = sprite; go.color = color; go.raycastTarget = raycast;
-            if (sprite != null && sprite.border != Vector4.zero) go.type = Image.Type.Sliced;
-            return go;
+            var img = Rect(name, parent).gameObject.AddComponent<Image>();
+            img.sprite = sprite; img.color = color; img.raycastTarget = raycast;
+            if (sprite != null && sprite.border != Vector4.zero) img.type = Image.Type.Sliced;
+            return img;
         }
 
         internal static TextMeshProUGUI Text(Transform parent, string name, string text, float size,
                                              Color color, TextAlignmentOptions align = TextAlignmentOptions.MidlineLeft)
         {
-            var go = Rect(name, parent);
+            var rt = Rect(name, parent);
             if (Font == null) Font = FindFont();
             // set the font while the object is INACTIVE (avoids TMP's OnEnable trying to use font before its ready)
             // then re-enable
-            bool wasActive = go.gameObject.activeSelf;
-            go.gameObject.SetActive(false);
-            var t = go.gameObject.AddComponent<TextMeshProUGUI>();
+            bool wasActive = rt.gameObject.activeSelf;
+            rt.gameObject.SetActive(false);
+            var t = rt.gameObject.AddComponent<TextMeshProUGUI>();
             if (Font != null) t.font = Font;
             if (FakeBold) t.fontStyle |= FontStyles.Bold;    // no bold TMP font available - render this label bold
-            go.gameObject.SetActive(wasActive);
+            rt.gameObject.SetActive(wasActive);
             t.text = text; t.fontSize = size; t.color = color; t.alignment = align;
             t.raycastTarget = false; t.enableWordWrapping = true; t.richText = true;
             return t;

@@ -251,7 +251,7 @@ internal static class LeapController
     private static void Slam(Player p)
     {
         var center = p.transform.position;
-        var hit = 0;
+        var hits = 0;
         foreach (var c in Character.GetAllCharacters())
         {
             if (c == null || c == p || c.IsDead() || !BaseAI.IsEnemy(p, c)) continue;
@@ -268,12 +268,12 @@ internal static class LeapController
             h.m_dodgeable = true;
             c.Damage(h);
             if (!c.IsBoss() || _staggerBosses) c.Stagger(dir);
-            hit++;
+            hits++;
         }
         if (_hitObjects) { LandObjects.Clear(); ChargeController.HitObjectsAround(p, center + Vector3.up, _radius, _damagePercent, LandObjects, _hitBuildings, "Leap"); }
         Fx.PlayFirst(center, "vfx_sledge_iron_hit", "vfx_sledge_hit", "fx_troll_groundslam", "vfx_troll_groundslam", "vfx_clubhit");
         Fx.PlayFirst(center, "sfx_sledge_iron_hit", "sfx_sledge_hit", "sfx_troll_groundslam", "sfx_club_hit");
         GameCamera.instance?.AddShake(center, 15f, .7f, false);
-        if (Plugin.DebugLog.Value) Plugin.Log.LogInfo($"Leap landed, hit {hit} enemies ({_damagePercent:0}% weapon damage)");
+        if (Plugin.DebugLog.Value) Plugin.Log.LogInfo($"Leap landed, hit {hits} enemies ({_damagePercent:0}% weapon damage)");
     }
 }

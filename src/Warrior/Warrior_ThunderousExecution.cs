@@ -118,7 +118,7 @@ internal static class ExecutionController
         if (ZoneSystem.instance != null) center.y = Mathf.Max(center.y - 2f, ZoneSystem.instance.GetGroundHeight(center));
         Fx.PlayFirst(center, "fx_Lightning", "vfx_lightning", "vfx_HitSparks");
         GameCamera.instance?.AddShake(center, 20f, 1f, false);
-        var hit = 0;
+        var hits = 0;
         foreach (var c in Character.GetAllCharacters())
         {
             if (c == null || c == p || c.IsDead() || !BaseAI.IsEnemy(p, c)) continue;
@@ -129,20 +129,20 @@ internal static class ExecutionController
 
             var h = ChargeController.BuildWeaponHit(p, 100f, _dir);
             var weaponDmg = h.m_damage.GetTotalDamage();
-            var missingHealth = Mathf.Max(0f, c.GetMaxHealth() - c.GetHealth()) * _missingPct / 100f;
-            if (_bonusCap > 0f) missingHealth = Mathf.Min(missingHealth, _bonusCap);
-            if (_bonusCapWeapon > 0f) missingHealth = Mathf.Min(missingHealth, weaponDmg * _bonusCapWeapon);
-            h.m_damage.m_lightning += weaponDmg * _lightningShare / 100f + missingHealth;
+            var bonus = Mathf.Max(0f, c.GetMaxHealth() - c.GetHealth()) * _missingPct / 100f;
+            if (_bonusCap > 0f) bonus = Mathf.Min(bonus, _bonusCap);
+            if (_bonusCapWeapon > 0f) bonus = Mathf.Min(bonus, weaponDmg * _bonusCapWeapon);
+            h.m_damage.m_lightning += weaponDmg * _lightningShare / 100f + bonus;
             h.m_point = c.GetCenterPoint();
             h.m_pushForce = 40f;
             h.m_staggerMultiplier = 1.5f;
             h.m_blockable = true;
             h.m_dodgeable = true;
             c.Damage(h);
-            hit++;
-            if (Plugin.DebugLog.Value) Plugin.Log.LogInfo($"Thunderous Execution: {c.GetHoverName()} weapon {weaponDmg:0}, lightning {weaponDmg * _lightningShare / 100f:0} + missing-health bonus {missingHealth:0}");
+            hits++;
+            if (Plugin.DebugLog.Value) Plugin.Log.LogInfo($"Thunderous Execution: {c.GetHoverName()} weapon {weaponDmg:0}, lightning {weaponDmg * _lightningShare / 100f:0} + missing-health bonus {bonus:0}");
         }
-        if (hit == 0 && Plugin.DebugLog.Value) Plugin.Log.LogInfo("Thunderous Execution hit nothing");
+        if (hits == 0 && Plugin.DebugLog.Value) Plugin.Log.LogInfo("Thunderous Execution hit nothing");
     }
 
     [HarmonyPatch(typeof(Player), "UpdateFood")]

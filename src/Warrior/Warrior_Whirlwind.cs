@@ -103,7 +103,7 @@ namespace ZallaRex.Warrior
         private static bool _active;
         private static float _timeLeft;
         private static float _tickTimer;
-        private static float _animTimer;
+        private static bool _firstSpin;
         private static float _radius;
         private static float _damagePercent;
         private static float _tickInterval;
@@ -138,7 +138,7 @@ namespace ZallaRex.Warrior
             _moveMult = moveMult;
             _animRepeat = animRepeat;
             _tickTimer = 0.15f;
-            _animTimer = 0f;
+            _firstSpin = true;
             _anim = FindSpinAnimation();
             _active = true;
             WeaponTrails.Start(p);
@@ -193,11 +193,11 @@ namespace ZallaRex.Warrior
             // next loop when the previous spin animation finished (attack flag dropped) — with a safety timeout
             bool finished = _spinStarted && !attacking;
             bool timedOut = _sinceTrigger > _animRepeat;
-            if (_animTimer == 0f || finished || timedOut)
+            if (_firstSpin || finished || timedOut)
             {
                 _sinceTrigger = 0f;
                 _spinStarted = false;
-                _animTimer = -1f;
+                _firstSpin = false;
                 ZanimRef(p)?.SetTrigger(_anim);
                 PlaySwingSound(p);
             }

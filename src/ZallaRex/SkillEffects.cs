@@ -448,9 +448,9 @@ namespace ZallaRex
             catch { }
         }
 
-        private static void Absorb(Character me, HitData hit)
+        private static void Absorb(Character target, HitData hit)
         {
-            var sem = me.GetSEMan();
+            var sem = target.GetSEMan();
             foreach (var se in sem.GetStatusEffects())
             {
                 if (!(se is SE_ZallaRex_SkillShield s) || s.Amount <= 0f) continue;

@@ -503,18 +503,18 @@ namespace ZallaRex
 
         private static bool Prefix(Projectile __instance, UnityEngine.Collider __0, Vector3 __1)
         {
-            var lb = __instance.GetComponent<ZallarexHealBolt>();
-            if (lb == null) return true;                                         // not one of ours
+            var healBolt = __instance.GetComponent<ZallarexHealBolt>();
+            if (healBolt == null) return true;                                         // not one of ours
             try
             {
                 var c = __0 != null ? __0.GetComponentInParent<Character>() : null;
                 if (c != null && c == FOwner(__instance)) return false;          // spent on the caster: pass through
-                if (lb.enabled)
+                if (healBolt.enabled)
                 {
-                    lb.enabled = false;                                          // heal once per bolt, not every frame until it is destroyed
+                    healBolt.enabled = false;                                          // heal once per bolt, not every frame until it is destroyed
                     string name = __instance.gameObject.name.Replace("(Clone)", "").Trim();
                     if (ZallarexStaffs.HealBolts.TryGetValue(name, out var hs))
-                        ZallarexStaffs.HealArea(hs, __1, ZallarexStaffs.BoltRadius, ZallarexStaffs.Q(hs.BoltHeal, lb.Quality));
+                        ZallarexStaffs.HealArea(hs, __1, ZallarexStaffs.BoltRadius, ZallarexStaffs.Q(hs.BoltHeal, healBolt.Quality));
                 }
                 var netZ = __instance.GetComponent<ZNetView>();
                 if (netZ != null && netZ.IsValid() && netZ.IsOwner()) ZNetScene.instance.Destroy(__instance.gameObject);

@@ -77,13 +77,13 @@ internal sealed class PoisonPool : MonoBehaviour
         if (_kind == 2 || _kind == 4 || _kind == 5 || _kind == 7 || _kind == 8)
         {
             if (Mathf.Abs(d.y) > 4f || _dps <= 0f) return;
-            var ch = new HitData();
-            if (_kind == 2) ch.m_damage.m_frost = _dps; else ch.m_damage.m_fire = _dps;
-            ch.m_point = p.GetCenterPoint();
-            ch.m_dodgeable = false; ch.m_blockable = false; ch.m_ranged = true;
-            ch.m_pushForce = 0f; ch.m_staggerMultiplier = 0f;
-            if (!_from.IsNone()) ch.m_attacker = _from;
-            p.Damage(ch);
+            var h = new HitData();
+            if (_kind == 2) h.m_damage.m_frost = _dps; else h.m_damage.m_fire = _dps;
+            h.m_point = p.GetCenterPoint();
+            h.m_dodgeable = false; h.m_blockable = false; h.m_ranged = true;
+            h.m_pushForce = 0f; h.m_staggerMultiplier = 0f;
+            if (!_from.IsNone()) h.m_attacker = _from;
+            p.Damage(h);
             return;
         }
         float mult = 1f;
