@@ -237,8 +237,8 @@ namespace ZallaRex
                     if (d?.m_itemData?.m_shared == null) continue;
                     string k = Kind(d.m_itemData.m_shared);
                     if (k == null) continue;
-                    int lvl = MaterialLevel(d.m_itemData, 0, out bool open);
-                    if (lvl <= 0 || open) continue;
+                    int lvl = MaterialLevel(d.m_itemData, 0, out bool unknown);
+                    if (lvl <= 0 || unknown) continue;
                     if (!_known.TryGetValue(k, out List<KeyValuePair<float, int>> list)) _known[k] = list = new List<KeyValuePair<float, int>>();
                     list.Add(new KeyValuePair<float, int>(Strength(d.m_itemData.m_shared), lvl));
                 }

@@ -390,8 +390,8 @@ namespace ZallaRex
         private static readonly MethodInfo MAlert = AccessTools.Method(typeof(BaseAI), "SetAlerted");
         // the Leviathan leaves BOTH when it surfaces to strike and when it submerges
         // again: only the surfacing matters for this ability
-        private static readonly AccessTools.FieldRef<Leviathan, bool> Left = L();
-        private static AccessTools.FieldRef<Leviathan, bool> L() { try { return AccessTools.FieldRefAccess<Leviathan, bool>("m_left"); } catch { return null; } }
+        private static readonly AccessTools.FieldRef<Leviathan, bool> Left = LeftRef();
+        private static AccessTools.FieldRef<Leviathan, bool> LeftRef() { try { return AccessTools.FieldRefAccess<Leviathan, bool>("m_left"); } catch { return null; } }
         private static void Prefix(Leviathan __instance)
         {
             try

@@ -253,7 +253,7 @@ namespace ZallaRex
         }
 
         static HashSet<string> _who;
-        static HashSet<string> _old;
+        static HashSet<string> _ancient;
 
         static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Character, State> _state =
             new System.Runtime.CompilerServices.ConditionalWeakTable<Character, State>();
@@ -267,12 +267,12 @@ namespace ZallaRex
                     _who = new HashSet<string>();
                     foreach (string w in (MonsterAbilities.BarkSkinMonsters?.Value ?? "Greydwarf").Split(','))
                         if (w.Trim().Length > 0) _who.Add(w.Trim());
-                    _old = new HashSet<string>();
+                    _ancient = new HashSet<string>();
                     foreach (string w in (MonsterAbilities.AncientBarkMonsters?.Value ?? "Abomination").Split(','))
-                        if (w.Trim().Length > 0) _old.Add(w.Trim());
+                        if (w.Trim().Length > 0) _ancient.Add(w.Trim());
                 }
                 string n = Utils.GetPrefabName(k.gameObject);
-                bool ancient = _old.Contains(n);
+                bool ancient = _ancient.Contains(n);
                 return new State { Ancient = ancient, Dwarf = !ancient && _who.Contains(n) };
             });
         }

@@ -11,8 +11,8 @@ namespace ZallaRex
     internal static class MorgenFx
     {
         private sealed class State { public bool On; public bool Rolling; public float Next; }
-        private static readonly AccessTools.FieldRef<Humanoid, Attack> CurrentAttack = CA();
-        private static readonly AccessTools.FieldRef<ItemDrop.ItemData, float> LastAttack = LA();
+        private static readonly AccessTools.FieldRef<Humanoid, Attack> CurrentAttack = CurrentAttackRef();
+        private static readonly AccessTools.FieldRef<ItemDrop.ItemData, float> LastAttack = LastAttackRef();
         private static HashSet<string> _who;
         private static string[] _words;
         private static readonly ConditionalWeakTable<MonsterAI, State> _state =
@@ -20,13 +20,13 @@ namespace ZallaRex
         private static readonly ConditionalWeakTable<ItemDrop.ItemData, float[]> _seen =
             new ConditionalWeakTable<ItemDrop.ItemData, float[]>();
 
-        private static AccessTools.FieldRef<Humanoid, Attack> CA()
+        private static AccessTools.FieldRef<Humanoid, Attack> CurrentAttackRef()
         {
             try { return AccessTools.FieldRefAccess<Humanoid, Attack>("m_currentAttack"); }
             catch { return null; }
         }
 
-        private static AccessTools.FieldRef<ItemDrop.ItemData, float> LA()
+        private static AccessTools.FieldRef<ItemDrop.ItemData, float> LastAttackRef()
         {
             try { return AccessTools.FieldRefAccess<ItemDrop.ItemData, float>("m_lastAttackTime"); }
             catch { return null; }

@@ -61,9 +61,9 @@ namespace ZallaRex
             string parm = AnimFor(c, st.Prefab);
             if (parm != null) { try { Zanim(c)?.SetTrigger(parm); } catch {} }
             // Silver ring visual, whether or not the model has a howling animation.
-            try { var fv = new ZPackage(); fv.Write(15); fv.Write(c.transform.position + Vector3.up * 0.2f);
-                fv.Write(1.5f); fv.Write(new Vector3(0.75f, 0.78f, 0.82f));
-                ZallaRex.Paladin.PalVisuals.SendPackage(fv); } catch {}
+            try { var pkg = new ZPackage(); pkg.Write(15); pkg.Write(c.transform.position + Vector3.up * 0.2f);
+                pkg.Write(1.5f); pkg.Write(new Vector3(0.75f, 0.78f, 0.82f));
+                ZallaRex.Paladin.PalVisuals.SendPackage(pkg); } catch {}
             float r = Mathf.Max(1f, MonsterAbilities.PackHowlRadius.Value);
             bool tamed = c.IsTamed();
             foreach (var o in Character.GetAllCharacters())

@@ -18,7 +18,7 @@ namespace ZallaRex
 
         internal static float PerHit()
         {
-            return Mathf.Max(0f, Talents.Stat("truedamage") + EpicLootStats.Value(Rpc, 1f));
+            return Mathf.Max(0f, Talents.Stat("truedamage") + EpicLootStats.Value(EpicLootStats.TrueDamage));
         }
 
         internal static float Percent()

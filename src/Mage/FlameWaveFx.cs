@@ -68,10 +68,10 @@ namespace ZallaRex.Mage
                 _flameMat = FlameMaterial(new Color(1f, 0.55f, 0.15f));
             if (_emberMat == null)
                 _emberMat = FlameMaterial(new Color(1f, 0.8f, 0.35f));
-            var glow = new GameObject("light");
-            glow.transform.SetParent(transform, false);
-            glow.transform.localPosition = Vector3.up * 0.8f;
-            _light = PalVisuals.AddLight(glow, _radius * 1.5f, 3f);
+            var lightGo = new GameObject("light");
+            lightGo.transform.SetParent(transform, false);
+            lightGo.transform.localPosition = Vector3.up * 0.8f;
+            _light = PalVisuals.AddLight(lightGo, _radius * 1.5f, 3f);
             if (_light != null)
                 _light.color = Orange;
         }

@@ -94,19 +94,19 @@ namespace ZallaRex.Mage
 
         public override string BuildDescription()
         {
-            var preview = new StringBuilder();
-            var stats = new StringBuilder();
+            var sb = new StringBuilder();
+            var next = new StringBuilder();
 
-            preview.AppendLine(Localization.instance.Localize(Description));
-            preview.AppendLine();
+            sb.AppendLine(Localization.instance.Localize(Description));
+            sb.AppendLine();
 
-            AppendStat(preview, stats, "Eitr Per Second", l => ZallarexUtils.CalculateSkillValue(this, l), "");
-            AppendStat(preview, stats, "Duration", l => ZallarexUtils.CalculateSkillDuration(this, l), "s");
-            AppendStat(preview, stats, "Radius", l => ZallarexUtils.CalculateSkillAoe(this, l), "m");
-            AppendStat(preview, stats, "Cooldown", l => ZallarexUtils.CalculateSkillCooldown(this, l, false), "s");
-            AppendStat(preview, stats, "Eitr Cost", l => ZallarexUtils.CalculateSkillManacost(this, l, false), "");
+            AppendStat(sb, next, "Eitr Per Second", l => ZallarexUtils.CalculateSkillValue(this, l), "");
+            AppendStat(sb, next, "Duration", l => ZallarexUtils.CalculateSkillDuration(this, l), "s");
+            AppendStat(sb, next, "Radius", l => ZallarexUtils.CalculateSkillAoe(this, l), "m");
+            AppendStat(sb, next, "Cooldown", l => ZallarexUtils.CalculateSkillCooldown(this, l, false), "s");
+            AppendStat(sb, next, "Eitr Cost", l => ZallarexUtils.CalculateSkillManacost(this, l, false), "");
 
-            return FinishDescription(preview, stats);
+            return FinishDescription(sb, next);
         }
     }
 

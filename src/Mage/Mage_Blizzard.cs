@@ -376,18 +376,18 @@ namespace ZallaRex.Mage
 
         public override string BuildDescription()
         {
-            var sb = new StringBuilder(); var miss = new StringBuilder();
+            var sb = new StringBuilder(); var next = new StringBuilder();
             sb.AppendLine(Localization.instance.Localize(Description));
             sb.AppendLine();
-            AppendStat(sb, miss, "Frost Damage Per Second", l => ZallarexUtils.CalculateSkillValue(this, l), "");
-            AppendStat(sb, miss, "Duration", l => ZallarexUtils.CalculateSkillDuration(this, l), "s");
-            AppendStat(sb, miss, "Total Damage (per enemy)", l => ZallarexUtils.CalculateSkillValue(this, l) * ZallarexUtils.CalculateSkillDuration(this, l), "");
-            AppendStat(sb, miss, "Radius", l => ZallarexUtils.CalculateSkillAoe(this, l), "m");
+            AppendStat(sb, next, "Frost Damage Per Second", l => ZallarexUtils.CalculateSkillValue(this, l), "");
+            AppendStat(sb, next, "Duration", l => ZallarexUtils.CalculateSkillDuration(this, l), "s");
+            AppendStat(sb, next, "Total Damage (per enemy)", l => ZallarexUtils.CalculateSkillValue(this, l) * ZallarexUtils.CalculateSkillDuration(this, l), "");
+            AppendStat(sb, next, "Radius", l => ZallarexUtils.CalculateSkillAoe(this, l), "m");
             float tick = Mathf.Max(0.2f, _tick.Value);
             AppendPowerCalc(sb, ZallarexUtils.CalculateSkillValue(this, CurrentLevel) * tick, "Per Tick", tick);
-            AppendStat(sb, miss, "Cooldown", l => ZallarexUtils.CalculateSkillCooldown(this, l), "s");
-            AppendStat(sb, miss, "Eitr Cost", l => ZallarexUtils.CalculateSkillManacost(this, l), "");
-            return FinishDescription(sb, miss);
+            AppendStat(sb, next, "Cooldown", l => ZallarexUtils.CalculateSkillCooldown(this, l), "s");
+            AppendStat(sb, next, "Eitr Cost", l => ZallarexUtils.CalculateSkillManacost(this, l), "");
+            return FinishDescription(sb, next);
         }
     }
 }

@@ -79,18 +79,18 @@ namespace ZallaRex.Mage
         public override string BuildDescription()
         {
             StringBuilder sb = new StringBuilder();
-            StringBuilder s = new StringBuilder();
+            StringBuilder next = new StringBuilder();
 
             sb.AppendLine(Localization.instance.Localize(Description));
             sb.AppendLine();
             if (FrozenPath.IsCasterActive) sb.AppendLine("<color=#7ec8ff>Active</color>");
 
-            AppendStat(sb, s, "Party Radius", l => ZallarexUtils.CalculateSkillValue(this, l), "m");
-            AppendStat(sb, s, "Eitr Per Second", l => DrainAt(l), "");
+            AppendStat(sb, next, "Party Radius", l => ZallarexUtils.CalculateSkillValue(this, l), "m");
+            AppendStat(sb, next, "Eitr Per Second", l => DrainAt(l), "");
             if (ZallarexUtils.CalculateSkillManacost(this, -1, false) > 0f)
-                AppendStat(sb, s, "Eitr To Turn On", l => ZallarexUtils.CalculateSkillManacost(this, l, false), "");
+                AppendStat(sb, next, "Eitr To Turn On", l => ZallarexUtils.CalculateSkillManacost(this, l, false), "");
 
-            return FinishDescription(sb, s);
+            return FinishDescription(sb, next);
         }
     }
 }

@@ -102,9 +102,9 @@ internal sealed class SingularityFx : MonoBehaviour
     private float K => Mathf.Max(1f, _radius / 8f);
 
     // orange (look 1) or violet (look 2)
-    private Color Hot => Look == 2 ? new Color(0.95f, 0.9f, 1f) : new Color(1f, 0.95f, 0.85f);
-    private Color Gold => Look == 2 ? new Color(0.72f, 0.5f, 1f) : new Color(1f, 0.72f, 0.28f);
-    private Color Ember => Look == 2 ? new Color(0.5f, 0.22f, 0.95f) : new Color(1f, 0.45f, 0.1f);
+    private Color Hot => Look == 2 ? new Color(0.95f, 0.9f, 1f) : OHot;
+    private Color Gold => Look == 2 ? new Color(0.72f, 0.5f, 1f) : OGold;
+    private Color Ember => Look == 2 ? new Color(0.5f, 0.22f, 0.95f) : OEmber;
 
     private void Build()
     {
@@ -200,9 +200,9 @@ internal sealed class SingularityFx : MonoBehaviour
     }
 
     // The core: a small generated texture, transparent at the edge with a coloured ring around a dark centre.
-    private static Material CoreMaterial(bool old = false)
+    private static Material CoreMaterial(bool violet = false)
     {
-        if (old ? _coreMatViolet != null : _coreMat != null) return old ? _coreMatViolet : _coreMat;
+        if (violet ? _coreMatViolet != null : _coreMat != null) return violet ? _coreMatViolet : _coreMat;
         var t = new Texture2D(64, 64, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp };
         for (int y = 0; y < 64; y++)
             for (int x = 0; x < 64; x++)
@@ -210,12 +210,12 @@ internal sealed class SingularityFx : MonoBehaviour
                 float r = Vector2.Distance(new Vector2(x, y), new Vector2(32f, 32f)) / 32f;
                 float alpha = Mathf.Clamp01((1f - r) * 3f);
                 float rim = Mathf.Clamp01(1f - Mathf.Abs(r - 0.72f) * 8f);
-                t.SetPixel(x, y, old ? new Color(0.35f * rim, 0.15f * rim, 0.6f * rim, alpha) : new Color(0.6f * rim, 0.25f * rim, 0.05f * rim, alpha));
+                t.SetPixel(x, y, violet ? new Color(0.35f * rim, 0.15f * rim, 0.6f * rim, alpha) : new Color(0.6f * rim, 0.25f * rim, 0.05f * rim, alpha));
             }
         t.Apply();
         var sh = Shader.Find("Sprites/Default") ?? Shader.Find("Legacy Shaders/Particles/Alpha Blended") ?? Shader.Find("UI/Default");
         var mat = new Material(sh) { mainTexture = t, color = Color.white, renderQueue = 3090 };
-        if (old) _coreMatViolet = mat; else _coreMat = mat;
+        if (violet) _coreMatViolet = mat; else _coreMat = mat;
         return mat;
     }
 

@@ -321,7 +321,7 @@ namespace ZallaRex
       var who = Utils.GetPrefabName(c.gameObject);
       float baseStomp = _stomp.TryGetValue(who, out var s) ? s : 100f;
       float stomp = baseStomp * MonsterControl.DamageMult(c, baseStomp) * Mathf.Max(0f, MonsterAbilities.TramplePct.Value) / 100f;
-      float dt = Mathf.Max(0.5f, MonsterAbilities.TrampleTime.Value), until = Time.time + dt;
+      float until = Time.time + Mathf.Max(0.5f, MonsterAbilities.TrampleTime.Value);
       // keep the attacker as target while charging
       while (Time.time < until)
       {

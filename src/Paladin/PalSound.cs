@@ -43,8 +43,8 @@ namespace ZallaRex.Paladin
         {
             if (_holy != null && _holy.Length > 0) return _holy;
             List<AudioClip> found = new List<AudioClip>();
-            GameObject veilEffect = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("fx_GP_Activation") : null;
-            if (veilEffect != null) CollectFrom(veilEffect, found);
+            GameObject activationFx = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("fx_GP_Activation") : null;
+            if (activationFx != null) CollectFrom(activationFx, found);
             // fallback (only used if that prefab yielded nothing): valheim's own staff-shield
             if (found.Count == 0 && ObjectDB.instance != null)
             {

@@ -217,7 +217,7 @@ namespace ZallaRex
                 // brewing steps add to its strength.
                 float alchemy = ZallarexSkills.Level(CraftingSkills.Alchemy);
                 int hits = 10 + (alchemy >= 25f ? Mathf.FloorToInt(alchemy / 25f) : 0);
-                float strength = 1f + Bonus(ProfessionBonuses.Tag(__1, "zallarex_pt"));
+                float strength = 1f + Bonus(ProfessionBonuses.Tag(__1, ProfessionBonuses.KBrewed));
                 Poisons.Clear(w);   // an oil replaces any poison on the blade
                 Write(w, new Coat { Element = e, Tier = tier, Hits = hits, Strength = strength });
                 p.GetInventory().RemoveItem(__1, 1);
@@ -263,7 +263,7 @@ namespace ZallaRex
                 var inv = new HashSet<ItemDrop.ItemData>(Me.GetInventory().GetAllItems());
                 foreach (var kv in __state.Oils)
                     if (!inv.Contains(kv.Key) || kv.Key.m_stack < kv.Value)
-                        steps = Mathf.Max(steps, ProfessionBonuses.Tag(kv.Key, "zallarex_pt"));
+                        steps = Mathf.Max(steps, ProfessionBonuses.Tag(kv.Key, ProfessionBonuses.KBrewed));
                 float bonus = Bonus(steps);
                 if (bonus <= 0f) return;
                 foreach (ItemDrop.ItemData it in inv)

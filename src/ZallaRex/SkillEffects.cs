@@ -171,7 +171,7 @@ namespace ZallaRex
         }
         #endregion
 
-        #region Reads: returns player stat tests + enemy auras
+        #region Reads: stacks and presence of an effect
 
         internal static int Stacks(Character c, int hash)
         {
@@ -314,7 +314,7 @@ namespace ZallaRex
         // Keyed by the anim event component, not the character, so remote players'
         // animators are sped up wherever they're seen.
         // Weak keys so dead animators don't pin their last AnimState forever.
-        private static readonly ConditionalWeakTable<CharacterAnimEvent, AnimState> _anim = new ConditionalWeakTable<CharacterAnimEvent, AnimState>();
+        private static readonly ConditionalWeakTable<CharacterAnimEvent, AnimState> _animStates = new ConditionalWeakTable<CharacterAnimEvent, AnimState>();
         private static readonly AccessTools.FieldRef<CharacterAnimEvent, Character> AnimChar =
             AccessTools.FieldRefAccess<CharacterAnimEvent, Character>("m_character");
         private static readonly AccessTools.FieldRef<CharacterAnimEvent, Animator> AnimAnimator =
@@ -327,7 +327,7 @@ namespace ZallaRex
             {
                 var c = AnimChar(__instance);
                 if (c == null) return;
-                var st = _anim.GetOrCreateValue(__instance);
+                var st = _animStates.GetOrCreateValue(__instance);
                 bool inAtk = c.InAttack();
                 if (inAtk && !st.InAttack)
                 {

@@ -104,16 +104,16 @@ namespace ZallaRex.Mage
 
         public override string BuildDescription()
         {
-            var left = new StringBuilder();
-            var right = new StringBuilder();
-            left.AppendLine(Localization.instance.Localize(Description));
-            left.AppendLine();
-            AppendStat(left, right, "Frost Damage Per Shard", l => ZallarexUtils.CalculateSkillValue(this, l));
-            AppendStat(left, right, "Shards", l => ShardsAt(l));
-            AppendPowerCalc(left, ZallarexUtils.CalculateSkillValue(this, CurrentLevel), "Per Shard", 0, -1);
-            AppendStat(left, right, "Cooldown", l => ZallarexUtils.CalculateSkillCooldown(this, l), "s");
-            AppendStat(left, right, "Eitr Cost", l => ZallarexUtils.CalculateSkillManacost(this, l));
-            return FinishDescription(left, right);
+            var sb = new StringBuilder();
+            var next = new StringBuilder();
+            sb.AppendLine(Localization.instance.Localize(Description));
+            sb.AppendLine();
+            AppendStat(sb, next, "Frost Damage Per Shard", l => ZallarexUtils.CalculateSkillValue(this, l));
+            AppendStat(sb, next, "Shards", l => ShardsAt(l));
+            AppendPowerCalc(sb, ZallarexUtils.CalculateSkillValue(this, CurrentLevel), "Per Shard", 0, -1);
+            AppendStat(sb, next, "Cooldown", l => ZallarexUtils.CalculateSkillCooldown(this, l), "s");
+            AppendStat(sb, next, "Eitr Cost", l => ZallarexUtils.CalculateSkillManacost(this, l));
+            return FinishDescription(sb, next);
         }
     }
 }
