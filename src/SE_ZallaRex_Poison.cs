@@ -130,7 +130,7 @@ namespace ZallaRex
 
             if (!_stacks.TryGetValue(key, out var s)) _stacks[key] = s = new Stack();
 
-            s.Cap = 5 + potCap;
+            s.Cap = Poisons.BaseCap + potCap;
             s.Count = Mathf.Min(s.Cap, s.Count + add);
             s.Tier = tier;
             s.Strength = strength;

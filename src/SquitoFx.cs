@@ -15,7 +15,7 @@ internal static class SquitoFx
 	internal static int Bleed;
 	internal static void Build(Func<string, GameObject> find, Transform container)
 	{
-		Humanoid h = find("Deathsquito")?.GetComponent<Humanoid>(); if (h?.m_defaultItems == null) return;
+		Humanoid h = find(Prefab)?.GetComponent<Humanoid>(); if (h?.m_defaultItems == null) return;
 		float mult = MonsterAbilities.SquitoSting.Value ? Mathf.Max(0f, MonsterAbilities.SquitoDamage.Value) / 100f : 1f;
 		foreach (GameObject it in h.m_defaultItems)
 		{

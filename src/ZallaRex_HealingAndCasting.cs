@@ -446,8 +446,8 @@ namespace ZallaRex
 			_next = Time.time + 0.5f;
 			if (_nv == null || !_nv.IsValid() || !_nv.IsOwner() || ZNet.instance == null) return;
 			ZDO z = _nv.GetZDO();
-			float until = z.GetFloat("zallarex_summon_until", 0f);
-			Player owner = Player.GetPlayer(z.GetLong("zallarex_summoner", 0L));
+			float until = z.GetFloat(ZallarexSummons.KUntil, 0f);
+			Player owner = Player.GetPlayer(z.GetLong(ZallarexSummons.KSummoner, 0L));
 			if (until <= 0f || ZNet.instance.GetTimeSeconds() > until)
 			{
 				ZallaRex.Paladin.PalVisuals.Burst(transform.position + Vector3.up, 0.6f, ZallarexSummons.Magenta);

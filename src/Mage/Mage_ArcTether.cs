@@ -53,7 +53,7 @@ public sealed class Mage_ArcTether : MageSkill
 	internal float RangeNow => Mathf.Max(5f, WithRange(Range.Value));
 
 	public Mage_ArcTether()
-		: base("Mage_ArcTether", "Arc Tether", "Channel a continuous stream of lightning into an enemy. Its damage grows the longer you hold the connection, but so does the Eitr it drains. Cast it again to stop; jumping or sprinting breaks it.")
+		: base(InternalName, "Arc Tether", "Channel a continuous stream of lightning into an enemy. Its damage grows the longer you hold the connection, but so does the Eitr it drains. Cast it again to stop; jumping or sprinting breaks it.")
 	{
 		Instance = this;
 		Range = Cfg("Range (m)", 30f, "How far away you can target an enemy. The tether breaks if it gets 15% further than this.");

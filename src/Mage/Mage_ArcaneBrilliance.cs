@@ -13,7 +13,7 @@ public sealed class Mage_ArcaneBrilliance : MageSkill
 	private readonly ConfigEntry<float> _range;
 
 	public Mage_ArcaneBrilliance()
-		: base("Mage_ArcaneBrilliance", "Arcane Brilliance", "Fill yourself and your party with arcane insight: more Intellect for an hour. Intellect raises your max Eitr and your spell power.")
+		: base(InternalName, "Arcane Brilliance", "Fill yourself and your party with arcane insight: more Intellect for an hour. Intellect raises your max Eitr and your spell power.")
 	{
 		_definition.MinLvlValue = Cfg("MIN Lvl Intellect", 5f, "Intellect (Min Lvl)");
 		_definition.MaxLvlValue = Cfg("MAX Lvl Intellect", 40f, "Intellect (Max Lvl)");

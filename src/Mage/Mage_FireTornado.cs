@@ -96,7 +96,7 @@ namespace ZallaRex.Mage
             Vector3 target = Vector3.zero;
             GameObject rangeGo = AimVisuals.RangeCircle(p.transform.position, maxDistance);
             Material markerMat;
-            GameObject markerGo = AimVisuals.Marker(new Color(1f, 0.45f, 0.1f), out markerMat, Mathf.Max(2f, radius * 2f));
+            GameObject markerGo = AimVisuals.Marker(SkillColor, out markerMat, Mathf.Max(2f, radius * 2f));
             markerGo.SetActive(false);
 
             while (held() && p != null && !p.IsDead())
@@ -115,7 +115,7 @@ namespace ZallaRex.Mage
                     markerGo.SetActive(true);
                     AimVisuals.Place(markerGo, target, hit.normal);
                     bool inRange = Utils.DistanceXZ(target, p.transform.position) <= maxDistance;
-                    PalVisuals.SetColor(markerMat, inRange ? new Color(1f, 0.45f, 0.1f) : new Color(1f, 0.15f, 0.1f));
+                    PalVisuals.SetColor(markerMat, inRange ? SkillColor : new Color(1f, 0.15f, 0.1f));
                 }
                 else
                 {

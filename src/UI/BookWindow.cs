@@ -411,7 +411,7 @@ namespace ZallaRex.UI
                 "How long after raising your guard a block still counts as a parry. Shield of Faith and Epic Loot gear add to it, up to the cap (13 - Parry).");
             Static("Health / Stamina / Eitr", () => Pools(),
                 "Your maximums right now, with food, talents, blessings and gear.");
-            Static("Party", () => Party.InParty ? Party.Members.Count + " / " + 5 : "none",
+            Static("Party", () => Party.InParty ? Party.Members.Count + " / " + Party.MaxSize : "none",
                 "Invite with /inv or /invite. Party members share buffs like blessings and Arcane Brilliance.");
         }
 
@@ -986,7 +986,7 @@ namespace ZallaRex.UI
             Reset(classTree ? Talents.ResetPart.ClassTree : Talents.ResetPart.SpecTrees, 690f, 42f, 13f);
             Reset(Talents.ResetPart.All, 738f, 34f, 12f);
 
-            BuildTree(c, classTree ? 3 : _tree);
+            BuildTree(c, classTree ? Talents.ClassTree : _tree);
         }
 
         void BuildTree(ZallarexClass c, int tree)

@@ -166,7 +166,7 @@ namespace ZallaRex.UI
             f.textComponent = text;
             f.placeholder = placeholder;
             f.targetGraphic = box;
-            f.characterLimit = 24;
+            f.characterLimit = HudLayouts.NameLimit;
             f.lineType = TMP_InputField.LineType.SingleLine;
             f.richText = false;
             if (ZallarexUI.Font != null) f.fontAsset = ZallarexUI.Font;

@@ -316,7 +316,7 @@ namespace ZallaRex.UI
         public int BuffRow = 1, DebuffRow = 1, WeakRow = 2, ResistRow = 2, ImmuneRow = 2;
         public bool BuffsAlways, DebuffsAlways, WeakAlways, ResistAlways, ImmuneAlways;
         public string Style = "Minimal";
-        public string Font = "Averia Sans Bold";
+        public string Font = ZallarexFonts.Default;
 
         internal NpOptions WithStyle(string style)
         {
@@ -341,7 +341,7 @@ namespace ZallaRex.UI
             o.BuffsAlways = ZallarexConfig.NpBuffAlways.Value; o.DebuffsAlways = ZallarexConfig.NpDebuffAlways.Value;
             o.WeakAlways = ZallarexConfig.NpWeakAlways.Value; o.ResistAlways = ZallarexConfig.NpResistAlways.Value; o.ImmuneAlways = ZallarexConfig.NpImmuneAlways.Value;
             o.Style = ZallarexConfig.NpStyle.Value;
-            o.Font = ZallarexConfig.NpFont != null ? ZallarexConfig.NpFont.Value : "Averia Sans Bold";
+            o.Font = ZallarexConfig.NpFont != null ? ZallarexConfig.NpFont.Value : ZallarexFonts.Default;
             o.SpaceH = ZallarexConfig.NpSpaceH.Value; o.SpaceV = ZallarexConfig.NpSpaceV.Value;
             o.BuffSize = ZallarexConfig.NpBuffSize.Value; o.DebuffSize = ZallarexConfig.NpDebuffSize.Value;
             o.WeakSize = ZallarexConfig.NpWeakSize.Value; o.ResistSize = ZallarexConfig.NpResistSize.Value; o.ImmuneSize = ZallarexConfig.NpImmuneSize.Value;

@@ -383,11 +383,10 @@ namespace ZallaRex.UI
             side.anchorMax = new Vector2(1f, 1f);
             side.offsetMin = new Vector2(10f, 20f);
             side.offsetMax = new Vector2(-30f, -20f);
-            RectTransform box = side;
 
             // Everything else scales by the same transform, so the whole panel grows and its rows stay in step.
-            RectTransform scaled = ZallarexUI.Rect("Scaled", box);
-            _scaledBoxes.Add(new KeyValuePair<RectTransform, RectTransform>(scaled, box));
+            RectTransform scaled = ZallarexUI.Rect("Scaled", side);
+            _scaledBoxes.Add(new KeyValuePair<RectTransform, RectTransform>(scaled, side));
             Heading(scaled, "Ability Keybinds (1-" + 20 + ")", TextAlignmentOptions.Center);
 
             for (int col = 0; col < 2; col++)
@@ -437,7 +436,7 @@ namespace ZallaRex.UI
         private void ApplyTextScale()
         {
             float k = 0.75f * Mathf.Clamp(_uiScale, 0.6f, 1.6f);
-            Vector3 one = Vector3.one * k;
+            Vector3 scale = Vector3.one * k;
             foreach (KeyValuePair<RectTransform, RectTransform> kv in _scaledLists)
             {
                 RectTransform r = kv.Key;
@@ -446,18 +445,18 @@ namespace ZallaRex.UI
                 if (r.anchorMax != new Vector2(0f, 1f)) { r.anchorMin = r.anchorMax = new Vector2(0f, 1f); r.pivot = new Vector2(0f, 1f); }
                 float width = Mathf.Max(60f, viewport.rect.width - 14f) / k;
 
-                if (r.localScale != one) r.localScale = one;
+                if (r.localScale != scale) r.localScale = scale;
                 if (!Mathf.Approximately(r.sizeDelta.x, width)) r.sizeDelta = new Vector2(width, r.sizeDelta.y);
                 if (r.anchoredPosition.x != 0f) r.anchoredPosition = new Vector2(0f, r.anchoredPosition.y);
             }
             foreach (KeyValuePair<RectTransform, RectTransform> kv in _scaledBoxes)
             {
                 RectTransform r = kv.Key;
-                RectTransform play = kv.Value;
-                if (r == null || play == null) continue;
+                RectTransform area = kv.Value;
+                if (r == null || area == null) continue;
                 if (r.anchorMax != new Vector2(0f, 1f)) { r.anchorMin = r.anchorMax = new Vector2(0f, 1f); r.pivot = new Vector2(0f, 1f); r.anchoredPosition = Vector2.zero; }
-                Vector2 size = play.rect.size / k;                        // the box's size, in the scaled space
-                if (r.localScale != one) r.localScale = one;
+                Vector2 size = area.rect.size / k;                        // the box's size, in the scaled space
+                if (r.localScale != scale) r.localScale = scale;
                 if (r.sizeDelta != size) r.sizeDelta = size;
             }
         }
@@ -715,23 +714,23 @@ namespace ZallaRex.UI
             divider.rectTransform.offsetMax = new Vector2(1f, -30f);
 
             // The preview: a sample nameplate shown as every toggle changes, without touching a world.
-            RectTransform book = ZallarexUI.Rect("PreviewSide", _customizer);
-            book.anchorMin = new Vector2(0.4f, 0f);
-            book.anchorMax = new Vector2(1f, 1f);
-            book.offsetMin = new Vector2(10f, 30f);
-            book.offsetMax = new Vector2(-30f, -20f);
-            Heading(book, "Preview", TextAlignmentOptions.Center);
+            RectTransform previewSide = ZallarexUI.Rect("PreviewSide", _customizer);
+            previewSide.anchorMin = new Vector2(0.4f, 0f);
+            previewSide.anchorMax = new Vector2(1f, 1f);
+            previewSide.offsetMin = new Vector2(10f, 30f);
+            previewSide.offsetMax = new Vector2(-30f, -20f);
+            Heading(previewSide, "Preview", TextAlignmentOptions.Center);
 
-            Button done = ZallarexUI.MakeButton(book, "Done", "Done", CloseCustomizer, 18f);
+            Button done = ZallarexUI.MakeButton(previewSide, "Done", "Done", CloseCustomizer, 18f);
             ZallarexUI.Place((RectTransform)done.transform, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(0f, 0f), new Vector2(140f, 38f));
-            Button reset = ZallarexUI.MakeButton(book, "ResetNameplate", "Reset to Default", AskReset, 16f);
+            Button reset = ZallarexUI.MakeButton(previewSide, "ResetNameplate", "Reset to Default", AskReset, 16f);
             ZallarexUI.Place((RectTransform)reset.transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0f, 0f), new Vector2(190f, 38f));
-            ZallarexUI.Place(ZallarexUI.Text(book, "Note",
+            ZallarexUI.Place(ZallarexUI.Text(previewSide, "Note",
                 "Shows how a monster's nameplate will look as you change the options. Press OK in the Settings menu to keep them.",
                 15f, Skin.Dim, TextAlignmentOptions.Center).rectTransform,
                 new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 0f), new Vector2(0f, 40f));
 
-            _previewFrame = ZallarexUI.Rect("Frame", book);
+            _previewFrame = ZallarexUI.Rect("Frame", previewSide);
             _previewFrame.anchorMin = Vector2.zero;
             _previewFrame.anchorMax = Vector2.one;
             _previewFrame.offsetMin = new Vector2(0f, 50f);
@@ -1080,21 +1079,21 @@ namespace ZallaRex.UI
             divider.rectTransform.offsetMin = new Vector2(-1f, 30f);
             divider.rectTransform.offsetMax = new Vector2(1f, -30f);
 
-            RectTransform book = ZallarexUI.Rect("PreviewSide", _ptCustomizer);
-            book.anchorMin = new Vector2(0.4f, 0f);
-            book.anchorMax = new Vector2(1f, 1f);
-            book.offsetMin = new Vector2(10f, 30f);
-            book.offsetMax = new Vector2(-30f, -20f);
-            Heading(book, "Preview", TextAlignmentOptions.Center);
+            RectTransform previewSide = ZallarexUI.Rect("PreviewSide", _ptCustomizer);
+            previewSide.anchorMin = new Vector2(0.4f, 0f);
+            previewSide.anchorMax = new Vector2(1f, 1f);
+            previewSide.offsetMin = new Vector2(10f, 30f);
+            previewSide.offsetMax = new Vector2(-30f, -20f);
+            Heading(previewSide, "Preview", TextAlignmentOptions.Center);
 
-            ZallarexUI.Place((RectTransform)ZallarexUI.MakeButton(book, "Done", "Done", ClosePartyCustomizer, 18f).transform, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(0f, 0f), new Vector2(140f, 38f));
-            ZallarexUI.Place((RectTransform)ZallarexUI.MakeButton(book, "ResetPartyFrames", "Reset to Default", AskResetParty, 16f).transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0f, 0f), new Vector2(190f, 38f));
-            ZallarexUI.Place(ZallarexUI.Text(book, "Note",
+            ZallarexUI.Place((RectTransform)ZallarexUI.MakeButton(previewSide, "Done", "Done", ClosePartyCustomizer, 18f).transform, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(0f, 0f), new Vector2(140f, 38f));
+            ZallarexUI.Place((RectTransform)ZallarexUI.MakeButton(previewSide, "ResetPartyFrames", "Reset to Default", AskResetParty, 16f).transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0f, 0f), new Vector2(190f, 38f));
+            ZallarexUI.Place(ZallarexUI.Text(previewSide, "Note",
                 "Two sample party members, as they'll look, and below, where they sit on your screen. Press OK in the Settings menu to keep the changes.",
                 15f, Skin.Dim, TextAlignmentOptions.Center).rectTransform,
                 new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 0f), new Vector2(0f, 40f));
 
-            _ptFrame = ZallarexUI.Rect("Frame", book);
+            _ptFrame = ZallarexUI.Rect("Frame", previewSide);
             _ptFrame.anchorMin = Vector2.zero;
             _ptFrame.anchorMax = Vector2.one;
             _ptFrame.offsetMin = new Vector2(0f, 50f);
