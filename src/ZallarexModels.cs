@@ -23,11 +23,11 @@ namespace ZallaRex
             if (c == null) return;
             c.TreeNames[3] = c.Name;
             TreeData.Apply(c, 3);
-            Leftovers(c);
 
             // Trees 0-2 take their names from the tree data when it has one.
             for (int i = 0; i < 3; i++)
                 if (TreeData.Apply(c, i) && !string.IsNullOrEmpty(TreeData.TreeName(c.Id, i))) c.TreeNames[i] = TreeData.TreeName(c.Id, i);
+            Leftovers(c);
         }
 
         /// <summary>Passive skills that no talent covers get talents of their own in tree 3, in tiers after its last one.</summary>
